@@ -1,0 +1,64 @@
+namespace Lanrera.Windows.AppStatus;
+
+/// <summary>
+/// Broad cause of a failure, independent of which subsystem raised it.
+/// </summary>
+public enum ErrorKind
+{
+    Network,
+    Timeout,
+    Auth,
+    Permission,
+    NotFound,
+    RateLimit,
+    BadResponse,
+    BadFormat,
+    Cancelled,
+    Unknown,
+}
+
+public enum ErrorLevel
+{
+    Info,
+    Warning,
+    Error,
+    Fatal,
+}
+
+public enum ErrorParentGroup
+{
+    App,
+    Network,
+    Persistence,
+    Session,
+    Sync,
+    Ui,
+    Other,
+}
+
+public enum ErrorStage
+{
+    Started,
+    Succeeded,
+    Failed,
+}
+
+/// <summary>
+/// P0 is the first member and P3 the last.
+/// </summary>
+public enum Priority
+{
+    P0,
+    P1,
+    P2,
+    P3,
+}
+
+/// <summary>
+/// States in which error surfacing may be suppressed.
+/// </summary>
+public enum SuppressCondition
+{
+    Offline,
+    SessionInvalid,
+}

@@ -1,0 +1,12 @@
+namespace Lanrera.Windows.Data;
+
+/// <summary>
+/// Data store category.
+/// </summary>
+public enum GateStore
+{
+    Other,
+    Email,
+    User,
+    Workflow,
+}

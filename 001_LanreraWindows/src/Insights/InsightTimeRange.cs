@@ -1,0 +1,12 @@
+namespace Lanrera.Windows.Insights;
+
+public enum InsightTimeRange
+{
+    ThisWeek,
+    ThisMonth,
+    ThisYear,
+    Week,
+    Month,
+    Year,
+    All,
+}

@@ -1,0 +1,5 @@
+namespace Lanrera.Windows.Views.EmailControl;
+
+public partial class EmailSenderViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+{
+}

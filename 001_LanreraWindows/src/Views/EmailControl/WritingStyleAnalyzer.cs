@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Lanrera.Windows.Models;
+using Lanrera.Windows.Repositories;
+
+namespace Lanrera.Windows.Views.EmailControl
+{
+    /// <summary>보낸 메일에서 인사말·맺음말·어조를 추출해 작성 스타일 프롬프트를 만든다(수신자 최대 2명 기준).</summary>
+    public static class WritingStyleAnalyzer
+    {
+        /// <summary>
+        /// Reads up to 60 of the account's most recent sent mails, takes at most three per
+        /// recipient for the first two recipients, and tops up with general samples when fewer than
+        /// three survive filtering.
+        /// </summary>
+        public static async Task<WritingStyleContext> GatherStyleContextAsync(
+            IReadOnlyList<string> recipientEmails,
+            string accountEmail,
+            IEmailRepository emails,
+            CancellationToken ct = default)
+        {
+            IReadOnlyList<EmailEntity> sentBatch;
+            try
+            {
+                // A failed fetch is swallowed and treated as an empty batch, so drafting goes
+                // ahead with no style hints instead of failing.
+                sentBatch = await emails.GetEmailsAsync(accountEmail, "sent", 0, 60, ct);
+            }
+            catch
+            {
+                sentBatch = Array.Empty<EmailEntity>();
+            }
+
+            // Cancellation returns an empty context rather than throwing, so callers must not rely
+            // on OperationCanceledException here.
+            if (ct.IsCancellationRequested || sentBatch.Count == 0)
+                return new WritingStyleContext(Array.Empty<WritingStyleSample>(), null, null, null);
+
+            var merged = new List<WritingStyleSample>();
+
+            foreach (var rcp in recipientEmails.Take(2).Where(r => !string.IsNullOrWhiteSpace(r)))
+            {
+                var rNorm = rcp.Trim().ToLowerInvariant();
+                var targeted = sentBatch
+                    .Where(m => (m.ToRecipients ?? string.Empty).ToLowerInvariant().Contains(rNorm))
+                    .Take(3)
+                    .ToList();
+                merged.AddRange(ConvertAndFilter(targeted, rcp));
+            }
+
+            // Fillers only run when fewer than 3 targeted samples survive, and they stop at 5;
+            // with 2 recipients giving 6 targeted samples, no fillers are added.
+            if (merged.Count < 3)
+            {
+                var fillers = ConvertAndFilter(sentBatch.Take(10).ToList(), null);
+                // Samples count as duplicates when their first 100 characters match, which keeps a
+                // mail chosen for a recipient from being added again as a filler.
+                var usedSigs = new HashSet<string>(merged.Select(s => Prefix(s.PlainBody, 100)), StringComparer.Ordinal);
+                foreach (var f in fillers)
+                {
+                    if (merged.Count >= 5) break;
+                    if (usedSigs.Contains(Prefix(f.PlainBody, 100))) continue;
+                    merged.Add(f);
+                }
+            }
+
+            var greet = DetectGreetingPattern(merged);
+            var clos  = DetectClosingPattern(merged);
+            var fl    = DetectFormality(merged);
+            return new WritingStyleContext(merged, greet, clos, fl);
+        }
+
+        public static string BuildStylePrompt(WritingStyleContext context)
+        {
+            var sb = new List<string>();
+            if (context.GreetingPattern is { } g) sb.Add("Greeting pattern: " + g);
+            if (context.ClosingPattern is { } cl) sb.Add("Closing pattern: " + cl);
+            if (context.FormalityHint is { } fh) sb.Add("Register: " + fh);
+            // Only the first three samples are shown, each cut to 800 characters, so the prompt
+            // stays at most about 2.4k body characters even when five samples were gathered.
+            if (context.Samples.Count > 0)
+            {
+                sb.Add("\n[PAST EMAILS WRITTEN BY THE USER]");
+                int idx = 0;
+                foreach (var samp in context.Samples.Take(3))
+                {
+                    idx++;
+                    var preview = Prefix(samp.PlainBody, 800);
+                    sb.Add($"--- Example {idx} ---\nSubject: {samp.Subject}\nBody:\n{preview}");
+                }
+            }
+            return string.Join("\n", sb);
+        }
+
+        private static IReadOnlyList<WritingStyleSample> ConvertAndFilter(IReadOnlyList<EmailEntity> entities, string? recipientHint)
+        {
+            var acc = new List<WritingStyleSample>();
+            foreach (var e in entities)
+            {
+                var (subj, body, ts) = Extract(e);
+                if (body is not { } raw) continue;
+                var t = raw.Trim();
+                // Bodies shorter than 20 characters after trimming carry too little style to use.
+                if (t.Length < 20 || LooksAutoGenerated(t)) continue;
+                acc.Add(new WritingStyleSample(subj, t, recipientHint, ts));
+            }
+            return acc;
+        }
+
+        private static (string subj, string? body, DateTime? ts) Extract(EmailEntity entity)
+        {
+            var rawSubj = entity.Subject ?? "(No Subject)";
+            // The subject keeps only the part before the first " - ", so "Budget - Q3 draft"
+            // becomes "Budget".
+            var withoutShield = rawSubj.Replace("**", string.Empty);
+            var headWords = withoutShield.Split(new[] { " - " }, StringSplitOptions.None).FirstOrDefault() ?? rawSubj;
+            var ts = entity.Timestamp;
+            string? body = null;
+
+            var plainKo = entity.Body?.ImapPlainBody;
+            var htmlKo = entity.Body?.ImapHtmlBody;
+            if (!string.IsNullOrWhiteSpace(plainKo)) body = plainKo;
+            else if (!string.IsNullOrWhiteSpace(htmlKo)) body = StripHtml(htmlKo);
+            return (headWords, body, ts);
+        }
+
+        private static string StripHtml(string src)
+        {
+            // Style and script blocks go before the generic tag strip, since that strip would
+            // leave their CSS or code behind as text.
+            var s = Regex.Replace(src, "<style.*?>.*?</style>", string.Empty, RegexOptions.Singleline);
+            s = Regex.Replace(s, "<script.*?>.*?</script>", string.Empty, RegexOptions.Singleline);
+            s = Regex.Replace(s, @"<br\s*/?>", "\n");
+            s = s.Replace("</p>", "\n");
+            s = Regex.Replace(s, @"<[^>]+>", string.Empty);
+            s = s.Replace("&nbsp;", " ").Replace("&amp;", "&").Replace("&lt;", "<").Replace("&gt;", ">");
+            // Collapses three or more line breaks, with any whitespace between them, into one
+            // blank line.
+            s = Regex.Replace(s, @"\s*\n\s*\n\s*\n+", "\n\n");
+            return s.Trim();
+        }
+
+        private static bool LooksAutoGenerated(string body)
+        {
+            var low = body.ToLowerInvariant();
+            var kw = new[] { "unsubscribe", "do not reply", "자동 발송", "automated message",
+                             "no-reply", "noreply", "mailer-daemon" };
+            return kw.Any(k => low.Contains(k));
+        }
+
+        private static string? DetectGreetingPattern(IReadOnlyList<WritingStyleSample> samples)
+        {
+            var firstLines = samples.Select(s => FirstLine(s.PlainBody)).Where(l => l != null).Select(l => l!).ToList();
+            if (firstLines.Count == 0) return null;
+            // The first line holding any starter wins, in sample order, so targeted samples take
+            // priority over fillers. The trailing spaces keep words such as "Hiring" from
+            // matching.
+            var starters = new[] { "안녕하세요", "안녕하십니까", "Hi ", "Hello ", "Dear ", "Good " };
+            foreach (var fl in firstLines)
+                foreach (var st in starters)
+                    if (fl.Contains(st)) return fl;
+            return null;
+        }
+
+        private static string? DetectClosingPattern(IReadOnlyList<WritingStyleSample> samples)
+        {
+            var lastLines = samples.Select(s => LastMeaningfulLine(s.PlainBody)).Where(l => l != null).Select(l => l!).ToList();
+            if (lastLines.Count == 0) return null;
+            // "드림" is a sign-off suffix that appears after the name, which is why the last
+            // non-empty line is tested rather than a fixed phrase.
+            var starters = new[] { "감사합니다", "감사드립니다", "수고하세요", "드림", "Best", "Regards", "Thanks", "Sincerely", "Cheers" };
+            foreach (var ll in lastLines)
+                foreach (var st in starters)
+                    if (ll.Contains(st)) return ll;
+            return null;
+        }
+
+        private static string? DetectFormality(IReadOnlyList<WritingStyleSample> samples)
+        {
+            if (samples.Count == 0) return null;
+            int formalSig = 0, casualSig = 0;
+            var formalT = new[] { "습니다", "합니다", "입니다", "드립니다", "십시오", "하십시오" };
+            var casualT = new[] { "해요", "할게요", "할게", "했어", "~", "ㅋ", "ㅎ" };
+            foreach (var samp in samples)
+            {
+                var t = samp.PlainBody;
+                foreach (var w in formalT) if (t.Contains(w)) formalSig++;
+                foreach (var w in casualT) if (t.Contains(w)) casualSig++;
+            }
+            // Each marker counts once per sample, however often it appears. One side must more
+            // than double the other; for example 5 formal against 2 casual gives formal, while 4
+            // against 2 gives mixed.
+            if (formalSig > casualSig * 2) return "formal / polite register";
+            if (casualSig > formalSig * 2) return "casual / informal register";
+            if (formalSig > 0 || casualSig > 0) return "mixed register";
+            return null;
+        }
+
+        private static string? FirstLine(string text) => text.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l));
+        private static string? LastMeaningfulLine(string text) => text.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0);
+        private static string Prefix(string? s, int n) => TextClip.Prefix(s, n);
+    }
+}

@@ -1,0 +1,5 @@
+namespace Lanrera.Windows.Views.Settings;
+public enum SettingsCategory
+{
+    Account, Ai, General, Touring
+}

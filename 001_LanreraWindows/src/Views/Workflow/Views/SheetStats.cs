@@ -1,0 +1,16 @@
+using Lanrera.Windows.WorkflowEngine.Core;
+using Lang = Lanrera.Windows.Resources.Localization.Strings;
+
+namespace Lanrera.Windows.Views.Workflow.Views;
+
+/// <summary>
+/// All texts arrive preformatted; the optional parts stay null when nothing is selected or no sort
+/// is active.
+/// </summary>
+public sealed record SheetStats(
+    string                        RowsText,
+    string                        ColumnsText,
+    string                        SortedByText,
+    string?                       SelectedText                     = null,
+    string?                       SortSymbol                       = null,
+    string?                       SortColumnName                   = null);

@@ -1,0 +1,9 @@
+namespace Lanrera.Windows.WorkflowEngine.Core;
+
+public enum FileTypeGroup
+{
+    Image,
+    Document,
+    Presentation,
+    Spreadsheet,
+}

@@ -1,0 +1,8 @@
+namespace Lanrera.Windows.WorkflowEngine.Core;
+
+public enum WorkflowDocumentKind
+{
+    Report,
+    TaskStatus,
+    File,
+}

@@ -1,0 +1,1 @@
+namespace Lanrera.Windows.WorkflowEngine.Executors;

@@ -1,0 +1,14 @@
+namespace Lanrera.Windows.WorkflowEngine.Mcp;
+
+/// <summary>
+/// Form payload for an MCP draft.
+/// </summary>
+/// <param name="To">Recipient addresses.</param>
+/// <param name="Subject">Subject line.</param>
+/// <param name="Html">Rich HTML body.</param>
+/// <param name="Plain">Plain-text variant.</param>
+public sealed record McpDraftForm(
+    IReadOnlyList<string> To,
+    string Subject,
+    string Html,
+    string Plain);

@@ -1,0 +1,18 @@
+using CommunityToolkit.Mvvm.Input;
+using Lanrera.Avalonia.ViewModels;
+
+namespace Lanrera.Avalonia.Views.Common;
+
+/// <summary>
+/// Standard edit commands shared by the mail action menus.
+/// </summary>
+internal enum EditCommand
+{
+    Undo,
+    Redo,
+    Cut,
+    Copy,
+    Paste,
+    Delete,
+    SelectAll,
+}

@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Lanrera.Avalonia.Views.Insights;
+
+/// <summary>
+/// Detected-category color-mix visualizations.
+/// </summary>
+public partial class AccountColorBreakdownView : UserControl
+{
+    /// <summary>
+    /// Loads the XAML markup; bindings resolve against whatever DataContext the host assigns.
+    /// </summary>
+    public AccountColorBreakdownView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Lanrera.Avalonia.Views.Insights;
+
+public partial class InsightDrilldownView : UserControl
+{
+}

@@ -1,0 +1,21 @@
+using Avalonia;
+using Avalonia.Controls;
+
+namespace Lanrera.Avalonia.Views.Insights;
+
+#nullable enable
+
+/// <summary>
+/// One expanded insight row with its drill-down content.
+/// </summary>
+public partial class InsightDrilldownView : UserControl
+{
+    #region Constructor
+
+    /// <summary>
+    /// Initializes the control from its axaml layout.
+    /// </summary>
+    public InsightDrilldownView() => InitializeComponent();
+
+    #endregion
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Lanrera.Avalonia.Views.NetworkCanvas;
+
+public partial class NetworkCanvasView : UserControl
+{
+}
