@@ -48,7 +48,7 @@ public sealed class AuthLifecycleTracker
                 SensorHub.Escalate(
                     ErrorCode.X_UnexpectedLogout, "Launch",
                     "AuthLifecycleTracker", "ValidateOnStartup", ErrorLevel.Warning,
-                    context: new() {
+                    extraTags: new() {
                         ["expected_state"] = state.ExpectedState,
                         ["actual_state"] = "logged_out",
                         ["last_login_at"] = state.LastLoginAt?.ToString("o") ?? "-",

@@ -349,14 +349,14 @@ public sealed class CrashReporter
             tags.GetValueOrDefault("exception_name") ?? "-", recovered.UserTag is null ? "없음" : "있음");
 
         var ctx = new ErrorContext(
-            ModulePath: "CrashReporter",
-            FuncName: "recover",
-            UserIdHash: tags.GetValueOrDefault("userIdHash"),
-            AccountIdHash: tags.GetValueOrDefault("accountIdHash"));
+            module: "CrashReporter",
+            function: "recover",
+            userIdHash: tags.GetValueOrDefault("userIdHash"),
+            accountIdHash: tags.GetValueOrDefault("accountIdHash"));
 
         // The report is sent before the file is deleted; if the delete fails, the same crash is
         // reported again on the next start.
-        SensorHub.Escalate(ErrorCode.AppCrash, ctx, ErrorLevel.Fatal, extraInfo: tags);
+        SensorHub.Escalate(ErrorCode.AppCrash, ctx, ErrorLevel.Fatal, tags: tags);
 
         // 보낸 뒤에만 지운다.
         try { File.Delete(path); }

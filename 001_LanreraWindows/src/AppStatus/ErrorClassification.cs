@@ -23,6 +23,9 @@ public enum ErrorLevel
     Warning,
     Error,
     Fatal,
+    /// <summary>An error that keeps recurring until its cause is fixed.</summary>
+    Persistent,
+    Warn = Warning,
 }
 
 public enum ErrorParentGroup
@@ -41,6 +44,8 @@ public enum ErrorStage
     Started,
     Succeeded,
     Failed,
+    Detected,
+    Occurred,
 }
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
-using Lanrera.Core.Analysis;
 
 namespace Lanrera.Windows.AppStatus;
 

@@ -53,11 +53,11 @@ internal static class CalendarPendingReplay
                 continue;
             }
 
-            if (op.Type == PendingCalendarOperationType.Push)
+            if (op.Type == PendingOperationType.Push)
             {
                 pushTotal++;
                 var result = await bridge.PushAsync(
-                    op.Item, op.PreferredCalendar, op.OriginalCalendarId, op.OriginalAccountEmail, cancellationToken: CancellationToken.None);
+                    op.Item, op.PreferredCalendar, op.OriginalCalendarId, op.OriginalAccountEmail, ct: CancellationToken.None);
                 if (result != null)
                 {
                     pushOk++;

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using Lanrera.Windows.EmailControl;
-using Lanrera.Windows.Providers;
 using Lanrera.Windows.Utilities;
 using Serilog;
 

@@ -1,5 +1,3 @@
-using Lanrera.Windows.Providers;
-
 namespace Lanrera.Windows.Calendar;
 
 /// <summary>
@@ -33,5 +31,3 @@ public sealed class PendingCalendarOperation
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 }
 
-/// <summary>보류 작업 종류.</summary>
-public enum PendingOperationType { Add, Update, Delete }

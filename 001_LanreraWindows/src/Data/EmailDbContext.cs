@@ -225,7 +225,7 @@ namespace Lanrera.Windows.Data
                     kind = EmailChangeKind.BodyUpdated;
                 }
                 // Entries are not merged. Adding an email together with its body yields both
-                // (Added, id) and (BodyLoaded, id).
+                // (HeaderInserted, id) and (BodyInserted, id).
                 _pendingChanges.Add((kind.Value, id));
             }
         }
@@ -266,11 +266,11 @@ namespace Lanrera.Windows.Data
             var deleting = entry.State == EntityState.Deleted;
             return entry.Entity switch
             {
-                EmailEntity => deleting ? EmailChangeKind.Removed
-                    : creating ? EmailChangeKind.Added
+                EmailEntity => deleting ? EmailChangeKind.Deleted
+                    : creating ? EmailChangeKind.HeaderInserted
                     : OnlyAiFieldsModified(entry) ? EmailChangeKind.AiDataUpdated
                     : EmailChangeKind.HeaderUpdated,
-                EmailBodyEntity => creating ? EmailChangeKind.BodyLoaded : EmailChangeKind.BodyUpdated,
+                EmailBodyEntity => creating ? EmailChangeKind.BodyInserted : EmailChangeKind.BodyUpdated,
                 EmailAIDataEntity => EmailChangeKind.AiDataUpdated,
                 _ => null
             };

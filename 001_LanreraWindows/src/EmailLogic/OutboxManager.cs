@@ -332,7 +332,7 @@ public sealed class OutboxManager : INotifyPropertyChanged
             }
 
             var newDraftId = await _draftComposer.SaveDraftAsync(account, host, port, message,
-                replacingDraftId: request.OriginDraftId).ConfigureAwait(false);
+                replaceDraftId: request.OriginDraftId).ConfigureAwait(false);
             _log.Info(
                 "[Outbox] 원본 초안을 보내려던 내용으로 덮어씀(편집본 보존 · 초안 1벌) draft={Old}→{New} cid={Cid}",
                 Lanrera.Windows.ViewModels.LogPrivacy.MailTag(request.OriginDraftId),

@@ -223,7 +223,7 @@ public sealed class GraphMailboxBackend : IMailboxBackend
             var allFailed = new List<MailboxItemRef>(changes.Count);
             foreach (var c in changes) allFailed.Add(c.Item);
             // With no token the whole batch fails and is flagged for reauth. No request is sent.
-            return new MailboxLabelBatchResult(allFailed, AbortedByReauth: false, NeedsReauth: true);
+            return new MailboxLabelBatchResult(allFailed, QueuedForRetry: false, NeedsReauth: true);
         }
         var failed = new List<MailboxItemRef>();
         foreach (var c in changes)
@@ -243,7 +243,7 @@ public sealed class GraphMailboxBackend : IMailboxBackend
         else
             _log.Warn("⚠️ [GraphBackend] {Account} 범주 {Op} '{Label}' {Done}/{Total} — {Failed}통 서버 미반영(로컬 되돌림 대상)",
                 account, add ? "add" : "remove", LabelForLog(label), changes.Count - failed.Count, changes.Count, failed.Count);
-        return new MailboxLabelBatchResult(failed, AbortedByReauth: false, NeedsReauth: false);
+        return new MailboxLabelBatchResult(failed, QueuedForRetry: false, NeedsReauth: false);
     }
 
     public async Task<int> PermanentlyDeleteAsync(IList<EmailOperationsManager.MailDeletionDescriptor> items,

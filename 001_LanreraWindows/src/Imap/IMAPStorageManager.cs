@@ -9,7 +9,6 @@ using Lanrera.Windows.Imap.Sync;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Logger;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Settings;
 using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Windows.Imap;

@@ -251,7 +251,7 @@ public sealed class ImapMailboxBackend : IMailboxBackend
                 }
             }
         }
-        return new MailboxLabelBatchResult(failed, queued);
+        return new MailboxLabelBatchResult(failed, queued, false);
     }
 
     /// <summary>폴더 역할별 묶음(삽입 순, 대소문자 무시) — 역할 없는 항목은 폴백 역할로.</summary>

@@ -362,7 +362,7 @@ namespace Lanrera.Windows.Imap
                         if (advanced != null)
                             await _syncState.UpdateLastUidAsync(email, role, (long)advanced.Value, CancellationToken.None);
                     }
-                    catch (Exception ex) when (ex.GetImapPolicy() == IMAPErrorPolicy.Reconnect
+                    catch (Exception ex) when (ex.GetImapPolicy() == IMAPErrorPolicy.Transient
                                             || ex.GetImapPolicy() == IMAPErrorPolicy.RateLimited)
                     {
                         // 청크 폴백: 실패한 청크만 건너뛰고 파이프라인을 유지

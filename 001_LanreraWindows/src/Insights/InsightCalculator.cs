@@ -102,7 +102,7 @@ public sealed class InsightCalculator(
 
     public async Task<InsightRecalcResult> RecalculateOutdatedAsync(
         string storeAccount, IReadOnlyCollection<string> linkedAccounts,
-        Guid? onlyDocument = null, CancellationToken ct = default)
+        Guid? docId = null, CancellationToken ct = default)
     {
         var recalculated = 0;
         var kept = 0;
@@ -115,7 +115,7 @@ public sealed class InsightCalculator(
                 // calculation-rule filter runs in memory; only the id and summary are fetched to
                 // keep that load small.
                 targets = (await ctx.InsightDocuments.AsNoTracking()
-                        .Where(d => onlyDocument == null || d.Id == onlyDocument)
+                        .Where(d => docId == null || d.Id == docId)
                         .Select(d => new { d.Id, d.SummaryJson }).ToListAsync(ct))
                     .Where(d => CalcRuleOf(d.SummaryJson) < CurrentCalcRule)
                     .Select(d => d.Id).ToList();

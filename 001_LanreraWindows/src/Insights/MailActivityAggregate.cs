@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Lanrera.Windows.Backend;
 
 namespace Lanrera.Windows.Insights;
 

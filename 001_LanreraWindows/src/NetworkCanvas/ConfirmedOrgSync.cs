@@ -111,7 +111,7 @@ public sealed class ConfirmedOrgSync
         [property: System.Text.Json.Serialization.JsonPropertyName("description")] string? Description,
         [property: System.Text.Json.Serialization.JsonPropertyName("member_emails")] List<string> MemberEmails,
         [property: System.Text.Json.Serialization.JsonPropertyName("origin")] string Origin,
-        [property: System.Text.Json.Serialization.JsonPropertyName("event")] EventBody Event,
+        [property: System.Text.Json.Serialization.JsonPropertyName("event")] SyncOrganizationBody.EventBody Event,
         // 카드 업종 도메인(nullable).
         [property: System.Text.Json.Serialization.JsonPropertyName("domain")] string? Domain = null,
         // 카드 메타 — 로컬 OrganizationMeta(위치 포함)를 함께 보낸다. 로컬 비움(null) = null 로 보낸다.

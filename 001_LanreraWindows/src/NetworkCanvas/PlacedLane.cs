@@ -5,4 +5,4 @@ namespace Lanrera.Windows.NetworkCanvas;
 /// <param name="OrgName">The organisation's name.</param>
 /// <param name="Basis">The rule that routed it there.</param>
 /// <param name="Why">The rule, in words — shown to the analyst.</param>
-public sealed record PlacedLane(string Ref, string OrgName, string Basis, string Why);
+public sealed record PlacedLane(string Ref, string OrgName, string Basis, string? Why = null);

@@ -114,3 +114,14 @@ public static class ExternalCreateGate
         return sb.ToString();
     }
 }
+
+/// <summary>
+/// Why creating an item on an external service (calendar event ...) failed. The default,
+/// NotReceived, means the server never got the request, so it may always be sent again.
+/// </summary>
+public enum CreateFailure
+{
+    NotReceived,
+    Unknown,
+    Refused,
+}

@@ -1,4 +1,3 @@
-using Lanrera.Utilities;
 using Lanrera.Windows.Utilities;
 
 namespace Lanrera.Windows.ViewModels;

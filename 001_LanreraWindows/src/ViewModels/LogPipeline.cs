@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using Lanrera.Windows.Configuration;
 using Lanrera.Windows.Utilities;
 using Serilog;
 using Serilog.Core;

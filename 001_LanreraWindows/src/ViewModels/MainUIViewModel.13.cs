@@ -6,15 +6,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.Core;
 using Lanrera.Windows.EmailControl;
-using Lanrera.Windows.Manager.Account;
-using Lanrera.Windows.Manager.Ai;
 using Lanrera.Windows.Manager.Auth;
-using Lanrera.Windows.Manager.Identity;
-using Lanrera.Windows.Manager.Validation;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Service;
-using Lanrera.Windows.Strings;
-using Lanrera.Windows.ViewModels.AI;
 using Serilog;
 
 namespace Lanrera.Windows.ViewModels

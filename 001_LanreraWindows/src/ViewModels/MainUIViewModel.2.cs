@@ -1,31 +1,16 @@
-using Windows.System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using CoreUI = Lanrera.Windows;   // escape hatch for types our namespace shadows
 using Lanrera.Windows.Insights;   // InsightLocalizer (bare) for toast strings
-using Microsoft.UI.Dispatching;
 using Lanrera.Windows.AiProposal.Models;
 using Lanrera.Windows.AiProposal.Services;
 using Lanrera.Windows.Core;
-using Lanrera.Windows.Services;
 using Lanrera.Windows.Manager;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Services.Automation;
-using Lanrera.Windows.Services.Preferences;
-using Lanrera.Windows.Views.Field;
-using Lanrera.Windows.Views.MainUI.Dialog;
 using Lanrera.Windows.Views.MainUI.Sidebar;
 using Lanrera.Windows.Views.Tour;
-using Al = Lanrera.Windows.Resources.Localization.LanguageService;
-using UiFormat = Lanrera.Windows.Resources.UiFormat;
-using CoreModels = Lanrera.Windows.Core.Models;
-using CoreServices = Lanrera.Windows.Core.Services;
-using DataServices = Lanrera.Windows.Services;
-using UtilExtensions = Lanrera.Windows.Utils.Extensions;
-using DbRepository = Lanrera.Windows.Repository.EmailRepository;
-using static Lanrera.Windows.Utils.Extensions;
 
 #nullable enable
 namespace Lanrera.Windows.ViewModels

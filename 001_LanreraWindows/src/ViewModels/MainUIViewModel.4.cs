@@ -9,10 +9,7 @@ using Lanrera.Windows.Data;
 using Lanrera.Windows.Imap;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Manager;
-using Lanrera.Windows.Manager.AI;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Models.Options;
-using Lanrera.Windows.ViewModels.Common;
 using Lanrera.Windows.Views.MainUI.Sidebar;
 using Lanrera.Windows.Views.Tour;
 

@@ -1,27 +1,13 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Lanrera.Windows.Configuration;
-using Lanrera.Windows.Controls;
 using Lanrera.Windows.Core;
-using Lanrera.Windows.Core.Account;
-using Lanrera.Windows.Core.Coordination;
 using Lanrera.Windows.EmailLogic;
 using Lanrera.Windows.Imap;
-using Lanrera.Windows.Infra;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Models.Site;
-using Lanrera.Windows.Sending;
-using Lanrera.Windows.Services;
 using Microsoft.Win32;
-using Lanrera.Windows.Smtp;
-using Lanrera.Windows.Storage;
-using Lanrera.Windows.UI.Pages;
-using Lanrera.Windows.Utils;
-using Lanrera.Windows.Views.MainUI.Panels.Content;
-using Lanrera.Windows.Views.MainUI.Panels.ContentList;
 using Lanrera.Windows.Views.MainUI.Sidebar;
 using Serilog;
 

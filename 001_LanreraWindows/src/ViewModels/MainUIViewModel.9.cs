@@ -1,19 +1,9 @@
-using Lanrera.Core.UI;
-using Lanrera.Presentation.WindowsUI.Core;
 using Lanrera.Windows.Core;
-using Lanrera.Windows.Core.Utils;
 using Lanrera.Windows.Imap;
-using Lanrera.Windows.Infra;
 using Lanrera.Windows.Insights;
-using Lanrera.Windows.Macros;
 using Lanrera.Windows.Manager;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Remote;
 using Lanrera.Windows.Repositories;
-using Lanrera.Windows.Security;
-using Lanrera.Windows.Settings;
-using Lanrera.Windows.Sync;
-using Lanrera.Windows.ViewModels.Infra;
 using Lanrera.Windows.Views.MainUI.Sidebar;
 using Serilog;
 

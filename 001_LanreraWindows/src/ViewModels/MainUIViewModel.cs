@@ -10,13 +10,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.AiProposal.Services;
-using Lanrera.Windows.Classification;
-using Lanrera.Windows.AccountManagement;
 using Lanrera.Windows.Core;
-using Lanrera.Windows.Data.Entities.ContentManager;
-using Lanrera.Windows.Data.Entities.Email;
-using Lanrera.Windows.Data.Entities.Workflow;
-using Lanrera.Windows.Data.Util;
 using Lanrera.Windows.EmailControl;
 using Lanrera.Windows.EmailLogic;
 using Lanrera.Windows.Imap;
@@ -24,18 +18,12 @@ using Lanrera.Windows.Imap.Sync;
 using Lanrera.Windows.Views.MainUI;
 using Lanrera.Windows.Views.MainUI.EmailDetail;
 using Lanrera.Windows.Views.MainUI.Sidebar;
-using Lanrera.Windows.Events;
 using System.Text.Json;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Manager;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.Repositories;
-using Lanrera.Windows.Resources.Controls;
-using Lanrera.Windows.Resources.Controls.Code;
-using Lanrera.Windows.Resources.Controls.FileType;
-using Lanrera.Windows.Resources.Controls.FileType.Image;
 using Lanrera.Windows.Views;
-using Lanrera.Windows.Views.MainUI.Approval;
 using Lanrera.Windows.Utilities;
 
 namespace Lanrera.Windows.ViewModels;
@@ -86,7 +74,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
     /// A property rather than a bare field so flipping it tears search results down (and,
     /// when a query is open, re-searches under the new scope).
     /// </summary>
-    [ObservableProperty] private EmailSearchScope _searchScope = EmailSearchScope.CurrentFolder;
+    [ObservableProperty] private EmailSearchScope _searchScope = EmailSearchScope.CurrentMailbox;
     /// <summary>The fixed header label separator, between mailbox scope and count.</summary>
     internal const string ListHeaderSeparator = "  ·  ";
     /// <summary>Notice shown when a body search hit the local body-index cap.</summary>
@@ -140,7 +128,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
     [ObservableProperty] private bool _hasMoreEmails;
     [ObservableProperty] private bool _isInitialSyncRunning;
     [ObservableProperty] private double _syncProgress;
-    [ObservableProperty] private SyncIndicatorStage _syncStage = SyncIndicatorStage.Finished;
+    [ObservableProperty] private SyncIndicatorStage _syncStage = SyncIndicatorStage.None;
     [ObservableProperty] private double _syncStageProgress;
     [ObservableProperty] private int _newEmailCountSinceIdle;
     [ObservableProperty] private bool _isComposeAccountPickerOpen;

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.Manager.Auth;
-using Lanrera.Windows.Service;
-using Lanrera.Windows.Strings;
 using Lanrera.Windows.Views;
 using System;
 using System.Threading.Tasks;

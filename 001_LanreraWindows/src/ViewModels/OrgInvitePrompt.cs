@@ -240,11 +240,11 @@ namespace Lanrera.Windows.ViewModels
                 title: AppCopy.L("wf.org.inviteCodeTitle"),
                 message: message,
                 field: new TextPromptField(
-                    Value: string.Empty,
+                    Prefill: string.Empty,
                     Placeholder: AppCopy.L("wf.org.inviteCodePlaceholder")),
-                isAccepted: IsCodeForm,
-                rejectionMessage: AppCopy.L("wf.org.inviteCodeFormat"),
-                acceptLabel: AppCopy.L("common.confirm"),
+                validate: IsCodeForm,
+                invalidMessage: AppCopy.L("wf.org.inviteCodeFormat"),
+                okLabel: AppCopy.L("common.confirm"),
                 cancelLabel: AppCopy.L("common.cancel")));
             // The field validator already trimmed when checking, so trimming here sends exactly
             // the six digits that passed.

@@ -14,10 +14,10 @@ internal sealed class AvaloniaPdfFontSource : IPdfFontSource
     /// <summary>글꼴 면마다 읽을 자산 주소다 — 본문 면은 Pretendard, 강조 면은 Noto Sans JP 한자 글꼴이다.</summary>
     private static readonly IReadOnlyDictionary<PdfFontFace, string> Uris = new Dictionary<PdfFontFace, string>
     {
-        [PdfFontFace.UiRegular] = "avares://Lanrera/Assets/PdfFonts/Pretendard-Regular.ttf",
-        [PdfFontFace.UiBold] = "avares://Lanrera/Assets/PdfFonts/Pretendard-Bold.ttf",
-        [PdfFontFace.HighlightRegular] = "avares://Lanrera/Assets/Fonts/NotoSansJP-Regular-kanji.ttf",
-        [PdfFontFace.HighlightBold] = "avares://Lanrera/Assets/Fonts/NotoSansJP-Bold-kanji.ttf",
+        [PdfFontFace.Text] = "avares://Lanrera/Assets/PdfFonts/Pretendard-Regular.ttf",
+        [PdfFontFace.TextBold] = "avares://Lanrera/Assets/PdfFonts/Pretendard-Bold.ttf",
+        [PdfFontFace.Kanji] = "avares://Lanrera/Assets/Fonts/NotoSansJP-Regular-kanji.ttf",
+        [PdfFontFace.KanjiBold] = "avares://Lanrera/Assets/Fonts/NotoSansJP-Bold-kanji.ttf",
     };
 
     private readonly ConcurrentDictionary<PdfFontFace, byte[]?> _cache = new();

@@ -26,7 +26,7 @@ public sealed class AvaloniaThemeTokens : IThemeTokens
         // value.
         var variant = app.ActualThemeVariant;
         object? raw;
-        try { if (!app.Resources.TryGetResource(key, variant, out raw)) return false; }
+        try { if (!app.TryGetResource(key, variant, out raw)) return false; }
         catch { return false; }
 
         if (raw is Color c) { argb = AvaloniaColorBridge.ToArgb(c); return true; }

@@ -1,16 +1,5 @@
 namespace Lanrera.Windows.AppStatus.ErrorKit;
 
-/// <summary>
-/// Combination of online/offline with a valid or invalid session.
-/// </summary>
-public enum AppModeQuadrant
-{
-    OnlineValid,
-    OnlineInvalid,
-    OfflineValid,
-    OfflineInvalid,
-}
-
 public enum ErrorUISurface
 {
     Toast,

@@ -19,7 +19,7 @@ public static class AIServerSensor
         => SensorHub.Escalate(
             ErrorCode.AutoaiJsonSerializeFailed,
             SafeScreen(), "AIServerClient", "SerializeFailed", ErrorLevel.Error, error,
-            tags: new() { ["endpoint"] = endpoint, ["reason"] = $"JSON 직렬화 실패 ({endpoint})" });
+            extraTags: new() { ["endpoint"] = endpoint, ["reason"] = $"JSON 직렬화 실패 ({endpoint})" });
 
     /// <summary>HTTP status failed without retry.</summary>
     public static void HttpNonRetryable(string endpoint, int statusCode, string? responseHint = null)
@@ -28,7 +28,7 @@ public static class AIServerSensor
         // The response hint is cut to at most 200 characters by TextClip.Prefix.
         if (responseHint != null) { tags["responseHint"] = TextClip.Prefix(responseHint, 200); }
         SensorHub.Escalate(ErrorCode.AutoaiResponseParseFailed,
-            SafeScreen(), "AIServerClient", "HttpNonRetryable", ErrorLevel.Error, tags: tags);
+            SafeScreen(), "AIServerClient", "HttpNonRetryable", ErrorLevel.Error, extraTags: tags);
     }
 
     /// <summary>Network or timeout failure.</summary>
@@ -36,14 +36,14 @@ public static class AIServerSensor
         => SensorHub.Escalate(
             ErrorCode.AutoaiResponseParseFailed,
             SafeScreen(), "AIServerClient", "NetworkFailed", ErrorLevel.Error, error,
-            tags: new() { ["endpoint"] = endpoint, ["op"] = "network_failed", ["reason"] = $"네트워크 실패 ({endpoint})" });
+            extraTags: new() { ["endpoint"] = endpoint, ["op"] = "network_failed", ["reason"] = $"네트워크 실패 ({endpoint})" });
 
     /// <summary>All retries consumed.</summary>
     public static void MaxRetryExceeded(string endpoint, int? lastStatusCode, Exception? lastError)
         => SensorHub.Escalate(
             ErrorCode.AutoaiResponseParseFailed,
             SafeScreen(), "AIServerClient", "MaxRetryExceeded", ErrorLevel.Error, lastError,
-            tags: new() { ["endpoint"] = endpoint, ["op"] = "max_retry_exceeded", ["status"] = (lastStatusCode ?? 0).ToString(), ["reason"] = $"최대 재시도 초과 ({endpoint}, status={lastStatusCode ?? 0})" });
+            extraTags: new() { ["endpoint"] = endpoint, ["op"] = "max_retry_exceeded", ["status"] = (lastStatusCode ?? 0).ToString(), ["reason"] = $"최대 재시도 초과 ({endpoint}, status={lastStatusCode ?? 0})" });
 
     /// <summary>Batch send failed after retries.</summary>
     public static void BatchSendFailed(string endpoint, int batchIndex, int? batchSize = null)
@@ -51,7 +51,7 @@ public static class AIServerSensor
         var tags = new Dictionary<string, string> { ["endpoint"] = endpoint, ["op"] = "batch_send_failed", ["batch"] = batchIndex.ToString(), ["reason"] = $"배치 {batchIndex} 전송 실패 ({endpoint})" };
         if (batchSize.HasValue) { tags["batchSize"] = batchSize.Value.ToString(); }
         SensorHub.Escalate(ErrorCode.AutoaiResponseParseFailed,
-            SafeScreen(), "AIServerClient", "BatchSendFailed", ErrorLevel.Error, tags: tags);
+            SafeScreen(), "AIServerClient", "BatchSendFailed", ErrorLevel.Error, extraTags: tags);
     }
 
     /// <summary>Response is not an HTTP response.</summary>
@@ -60,7 +60,7 @@ public static class AIServerSensor
         var tags = new Dictionary<string, string> { ["endpoint"] = endpoint, ["op"] = "invalid_response", ["reason"] = $"응답이 HTTP 응답이 아님 ({endpoint})" };
         if (statusCode.HasValue) { tags["status_code"] = statusCode.Value.ToString(); }
         SensorHub.Escalate(ErrorCode.AutoaiResponseParseFailed,
-            SafeScreen(), "AIServerClient", "InvalidResponse", ErrorLevel.Error, tags: tags);
+            SafeScreen(), "AIServerClient", "InvalidResponse", ErrorLevel.Error, extraTags: tags);
     }
 
     /// <summary>Batch send threw an exception.</summary>
@@ -68,14 +68,14 @@ public static class AIServerSensor
         => SensorHub.Escalate(
             ErrorCode.AutoaiResponseParseFailed,
             SafeScreen(), "AIServerClient", "BatchException", ErrorLevel.Error, error,
-            tags: new() { ["endpoint"] = endpoint, ["op"] = "batch_exception", ["reason"] = $"배치 전송 예외 ({endpoint})" });
+            extraTags: new() { ["endpoint"] = endpoint, ["op"] = "batch_exception", ["reason"] = $"배치 전송 예외 ({endpoint})" });
 
     /// <summary>Endpoint string is not a valid URL.</summary>
     public static void InvalidURL(string endpoint)
         => SensorHub.Escalate(
             ErrorCode.AutoaiResponseParseFailed,
             SafeScreen(), "AIServerClient", "InvalidURL", ErrorLevel.Error,
-            tags: new() { ["endpoint"] = endpoint, ["op"] = "invalid_url", ["reason"] = $"잘못된 URL ({endpoint})" });
+            extraTags: new() { ["endpoint"] = endpoint, ["op"] = "invalid_url", ["reason"] = $"잘못된 URL ({endpoint})" });
 
     /// <summary>A requested field could not be exposed as a data field.</summary>
     public static void DataFieldCreationFailed(string endpoint, string identifier)
@@ -90,7 +90,7 @@ public static class AIServerSensor
         => SensorHub.Escalate(
             ErrorCode.AutoaiResponseParseFailed,
             SafeScreen(), "AIServerClient", "EmptyPayload", ErrorLevel.Error,
-            tags: new() { ["endpoint"] = endpoint, ["op"] = "empty_payload", ["detail"] = context, ["reason"] = $"유효한 데이터 필드가 없음 ({endpoint})" });
+            extraTags: new() { ["endpoint"] = endpoint, ["op"] = "empty_payload", ["detail"] = context, ["reason"] = $"유효한 데이터 필드가 없음 ({endpoint})" });
 
     /// <summary>Email store fetch failed; the raw account is only sent redacted or hashed.</summary>
     public static void StoreFetchFailed(string endpoint, string account)
@@ -111,7 +111,7 @@ public static class AIServerSensor
         // An empty hash adds no accountIdHash tag.
         if (!string.IsNullOrEmpty(accountHash)) { tags["accountIdHash"] = accountHash; }
         SensorHub.Escalate(ErrorCode.AutoaiResponseParseFailed,
-            SafeScreen(), "AIServerClient", "StoreFetchFailed", ErrorLevel.Error, tags: tags);
+            SafeScreen(), "AIServerClient", "StoreFetchFailed", ErrorLevel.Error, extraTags: tags);
     }
 
     /// <summary>Token missing before an authenticated request.</summary>
@@ -119,6 +119,6 @@ public static class AIServerSensor
         => SensorHub.Escalate(
             ErrorCode.AutoaiNetworkException,
             SafeScreen(), "AIServerClient", "TokenMissing", ErrorLevel.Error,
-            tags: new() { ["endpoint"] = endpoint, ["reason"] = $"세션 토큰 없음 ({endpoint})" });
+            extraTags: new() { ["endpoint"] = endpoint, ["reason"] = $"세션 토큰 없음 ({endpoint})" });
 
 }

@@ -15,7 +15,7 @@ public static class ActionSensor
         // A missing screen name is sent as "-", and so is a null resource.
         SensorHub.Resolve(ErrorCode.UserActionSuccess,
             string.IsNullOrEmpty(screen) ? "-" : screen!, "UserAction", "LogSuccess",
-            ErrorLevel.Info, tags: new Dictionary<string, string>
+            ErrorLevel.Info, extraTags: new Dictionary<string, string>
             {
                 ["action"] = action,
                 ["resource"] = resource ?? "-",
@@ -27,7 +27,7 @@ public static class ActionSensor
         string? screen = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.UserActionFailed,
             string.IsNullOrEmpty(screen) ? "-" : screen!, "UserAction", "LogFailure",
-            ErrorLevel.Error, error, tags: new Dictionary<string, string>
+            ErrorLevel.Error, error, extraTags: new Dictionary<string, string>
             {
                 ["action"] = action,
                 ["resource"] = resource ?? "-",
@@ -64,7 +64,7 @@ public static class ActionSensor
             function,
             level,
             correlationId: correlationId,
-            tags: mergedTags);
+            extraTags: mergedTags);
     }
 
     /// <summary>Failure variant — escalates at error level; otherwise same envelope as <see cref="Log"/>.</summary>
@@ -92,7 +92,7 @@ public static class ActionSensor
             ErrorLevel.Error,
             error,
             correlationId,
-            tags: mergedTags);
+            extraTags: mergedTags);
     }
 
     /// <summary>Account switch marker (the account must be hashed before the call).</summary>

@@ -44,7 +44,7 @@ public static class EmailBodyEntitySensor
         var aHash = TelemetryRuntime.ComputeAccountHash(accountEmail);
         if (!string.IsNullOrEmpty(aHash)) ctx["accountIdHash"] = aHash;
         SensorHub.Escalate(ErrorCode.BodyDuplicateDetected, SafeScreen(), module, function,
-            ErrorLevel.Error, extraContext: ctx);
+            ErrorLevel.Error, extraTags: ctx);
     }
 
     /// <summary>
@@ -93,7 +93,7 @@ public static class EmailBodyEntitySensor
         // Reported at Error level although the body was recovered, the same level as the duplicate
         // case.
         SensorHub.Escalate(ErrorCode.BodyRecovered, SafeScreen(), module, function,
-            ErrorLevel.Error, extraContext: ctx);
+            ErrorLevel.Error, extraTags: ctx);
     }
 
     /// <summary>
@@ -117,6 +117,6 @@ public static class EmailBodyEntitySensor
         var aHash = TelemetryRuntime.ComputeAccountHash(accountEmail);
         if (!string.IsNullOrEmpty(aHash)) ctx["accountIdHash"] = aHash;
         SensorHub.Escalate(ErrorCode.BodyReconciled, SafeScreen(), module, function,
-            ErrorLevel.Error, extraContext: ctx);
+            ErrorLevel.Error, extraTags: ctx);
     }
 }

@@ -27,7 +27,7 @@ public static class EmailParseSensor
         // parameters before the context with null positionally, so adding or reordering those
         // parameters on Escalate changes what this call binds.
         if (level == ErrorLevel.Warning)
-            SensorHub.Escalate(code, SafeScreen(), module, "", ErrorLevel.Warning, extraContext: ctx);
+            SensorHub.Escalate(code, SafeScreen(), module, "", ErrorLevel.Warning, extraTags: ctx);
         else
             SensorHub.Escalate(code, SafeScreen(), module, "", ErrorLevel.Error, null, null, null, ctx);
     }
@@ -52,7 +52,7 @@ public static class EmailParseSensor
         // Parser init failure is filed under XamlParseException, not EmailParseFailed like
         // NoRawData, so queries by error code must include both.
         SensorHub.Escalate(ErrorCode.XamlParseException, SafeScreen(), "EmailBodyEntity", "",
-            ErrorLevel.Error, extraContext: ctx);
+            ErrorLevel.Error, extraTags: ctx);
     }
 
     /// <summary>Body fetch fail.</summary>
@@ -99,7 +99,7 @@ public static class EmailParseSensor
         // Detail-fetch and nil-source failures share NetApiCallFailed; the op value is what tells
         // them apart.
         SensorHub.Escalate(ErrorCode.NetApiCallFailed, SafeScreen(), "EmailContentView", "",
-            ErrorLevel.Error, extraContext: ctx);
+            ErrorLevel.Error, extraTags: ctx);
     }
 
     /// <summary>
@@ -122,6 +122,6 @@ public static class EmailParseSensor
         var aHash = TelemetryRuntime.ComputeAccountHash(account);
         if (!string.IsNullOrEmpty(aHash)) ctx["accountIdHash"] = aHash;
         SensorHub.Escalate(ErrorCode.NetApiCallFailed, SafeScreen(), "EmailContentView", "",
-            ErrorLevel.Error, extraContext: ctx);
+            ErrorLevel.Error, extraTags: ctx);
     }
 }

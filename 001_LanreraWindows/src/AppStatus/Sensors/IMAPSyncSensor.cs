@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Lanrera.Errors;
-using Lanrera.Windows.Telemetry;
 using Serilog;
 
 namespace Lanrera.Windows.AppStatus.Sensors;

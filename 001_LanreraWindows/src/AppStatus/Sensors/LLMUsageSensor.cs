@@ -31,10 +31,10 @@ namespace Lanrera.Windows.AppStatus.Sensors
             // Usage is reported through Resolve at Info level, with no exception attached.
             SensorHub.Resolve(
                 ErrorCode.LlmCall,
-                context: new ErrorContext(File: "LLM", Function: "call"),
+                context: new ErrorContext(file: "LLM", function: "call"),
                 level: ErrorLevel.Info,
                 error: null,
-                extraTags: extra);
+                tags: extra);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
     public static class MCPAgentSensor
     {
         private static ErrorContext Ctx(string function)
-            => new ErrorContext("MCPAgent", File: "MCPClient", Function: function);
+            => new ErrorContext("MCPAgent", file: "MCPClient", function: function);
 
         /// <summary>
         /// Three things are recorded: the duration, a category count with value 0, and a Resolve
@@ -318,7 +318,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                 foreach (var (k, v) in extraTags) tags[k] = v;
             // A retry count of zero or less is passed as null, so first attempts carry no retry
             // count.
-            var ctx = new ErrorContext(File: "CollabAPIClient", Function: function, RetryCount: retryCount > 0 ? retryCount : null);
+            var ctx = new ErrorContext(file: "CollabAPIClient", function: function, retryCount: retryCount > 0 ? retryCount : null);
             SensorHub.Escalate(ErrorCode.AppUnexpectedError, ctx, ErrorLevel.Error, null, tags);
         }
 
@@ -327,7 +327,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
             var tags = new Dictionary<string, string> { ["endpoint"] = endpoint };
             if (extraTags != null)
                 foreach (var (k, v) in extraTags) tags[k] = v;
-            var ctx = new ErrorContext(File: "CollabAPIClient", Function: function, RetryCount: retryCount > 0 ? retryCount : null);
+            var ctx = new ErrorContext(file: "CollabAPIClient", function: function, retryCount: retryCount > 0 ? retryCount : null);
             SensorHub.Escalate(ErrorCode.AppUnexpectedError, ctx, ErrorLevel.Error, error, tags);
         }
 
@@ -336,7 +336,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
             var tags = new Dictionary<string, string> { ["endpoint"] = endpoint, ["status_code"] = statusCode.ToString() };
             if (extraTags != null)
                 foreach (var (k, v) in extraTags) tags[k] = v;
-            var ctx = new ErrorContext(File: "CollabAPIClient", Function: function, RetryCount: retryCount > 0 ? retryCount : null);
+            var ctx = new ErrorContext(file: "CollabAPIClient", function: function, retryCount: retryCount > 0 ? retryCount : null);
             SensorHub.Escalate(ErrorCode.NetworkRequestFailed, ctx, ErrorLevel.Error, null, tags);
         }
 
@@ -345,7 +345,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
             var tags = new Dictionary<string, string> { ["endpoint"] = endpoint, ["status_code"] = statusCode.ToString() };
             if (extraTags != null)
                 foreach (var (k, v) in extraTags) tags[k] = v;
-            var ctx = new ErrorContext(File: "CollabAPIClient", Function: function, RetryCount: retryCount > 0 ? retryCount : null);
+            var ctx = new ErrorContext(file: "CollabAPIClient", function: function, retryCount: retryCount > 0 ? retryCount : null);
             SensorHub.Escalate(ErrorCode.NetworkServerError, ctx, ErrorLevel.Error, null, tags);
         }
 
@@ -354,7 +354,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
             var tags = new Dictionary<string, string> { ["endpoint"] = endpoint };
             if (extraTags != null)
                 foreach (var (k, v) in extraTags) tags[k] = v;
-            var ctx = new ErrorContext(File: "CollabAPIClient", Function: function, RetryCount: retryCount > 0 ? retryCount : null);
+            var ctx = new ErrorContext(file: "CollabAPIClient", function: function, retryCount: retryCount > 0 ? retryCount : null);
             SensorHub.Escalate(ErrorCode.NetworkRequestFailed, ctx, ErrorLevel.Error, error, tags);
         }
     }

@@ -234,7 +234,7 @@ public sealed class NetworkStatusSensor
             // flap_count 는 임계값이 아니라 실제 전환 누적치다.
             if (flapCount >= FlapThreshold)
                 SensorHub.Escalate(ErrorCode.NetworkFlapping, ctx, "Network", "HandlePath",
-                    ErrorLevel.Warning, correlationId: cid, extra: new()
+                    ErrorLevel.Warning, correlationId: cid, extraTags: new()
                     {
                         ["flap_count"] = flapCount.ToString(),
                         ["window_sec"] = ((int)FlapWindow.TotalSeconds).ToString()

@@ -15,7 +15,7 @@ public static class OutboxSensor
         if (mode is not null) extra["mode"] = mode;
         SensorHub.Resolve(ErrorCode.OutboxSendFailed,
             string.IsNullOrEmpty(screen) ? "-" : screen,
-            "Outbox/SMTP", "SendSuccess", ErrorLevel.Info, extra: extra);
+            "Outbox/SMTP", "SendSuccess", ErrorLevel.Info, extraTags: extra);
     }
 
     public static void SendFailure(string origin, Exception error, int retryCount = 0)
@@ -26,7 +26,7 @@ public static class OutboxSensor
             string.IsNullOrEmpty(screen) ? "-" : screen,
             "Outbox/SMTP", "SendFailure", ErrorLevel.Error,
             error, retryCount: retryCount > 0 ? retryCount : null,
-            extra: new Dictionary<string, string> { ["origin"] = origin, ["sendOrigin"] = origin, ["smtp_error"] = error.Message });
+            extraTags: new Dictionary<string, string> { ["origin"] = origin, ["sendOrigin"] = origin, ["smtp_error"] = error.Message });
     }
 
     // Raise(기록만) — 재대기만 기록하고 격상하지 않는다.
@@ -37,7 +37,7 @@ public static class OutboxSensor
             string.IsNullOrEmpty(screen) ? "-" : screen,
             "Outbox/SMTP", "EnqueueAfterFail", ErrorLevel.Warning,
             retryCount: retryCount > 0 ? retryCount : null,
-            extra: new Dictionary<string, string>
+            extraTags: new Dictionary<string, string>
             {
                 ["reason"] = "전송 실패 후 재대기",
                 ["origin"] = origin,
@@ -58,7 +58,7 @@ public static class OutboxSensor
         SensorHub.Escalate(ErrorCode.OutboxTransportFailed,
             string.IsNullOrEmpty(screen) ? "-" : screen,
             $"Outbox/{transport}", "TransportFailed", ErrorLevel.Error,
-            error, retryCount: retryCount > 0 ? retryCount : null, extra: extra);
+            error, retryCount: retryCount > 0 ? retryCount : null, extraTags: extra);
     }
 
     public static void TokenMissing(string transport, string? accountEmail = null)
@@ -71,7 +71,7 @@ public static class OutboxSensor
         SensorHub.Escalate(ErrorCode.OutboxTransportFailed,
             string.IsNullOrEmpty(screen) ? "-" : screen,
             $"Outbox/{transport}", "TokenMissing", ErrorLevel.Error,
-            extra: extra);
+            extraTags: extra);
     }
 
     public static void OptimisticInsertFailed(string op, Exception? error = null, string? accountEmail = null, string? reason = null)
@@ -85,6 +85,6 @@ public static class OutboxSensor
         SensorHub.Escalate(ErrorCode.OutboxOptimisticSentFailed,
             string.IsNullOrEmpty(screen) ? "-" : screen,
             "Outbox/OptimisticSent", "OptimisticInsertFailed", ErrorLevel.Error,
-            error, extra: extra);
+            error, extraTags: extra);
     }
 }

@@ -35,7 +35,7 @@ public sealed class PersistenceGuardSensor
         if (cid is null) return;
         var screen = TelemetryRuntime.CurrentScreenName;
         SensorHub.Resolve(ErrorCode.PersistenceSaveFailed, screen, "CoreData", "NotifySaved",
-            ErrorLevel.Info, correlationId: cid, extra: new() { ["reason"] = "복구됨" });
+            ErrorLevel.Info, correlationId: cid, extraTags: new() { ["reason"] = "복구됨" });
         _lastCid = null;
     }
 
@@ -127,7 +127,7 @@ public sealed class PersistenceGuardSensor
         if (suppressed > 0) extra["count"] = suppressed.ToString();
         if (accountHash is not null) extra["accountIdHash"] = accountHash;
         SensorHub.Escalate(ErrorCode.PersistenceSaveFailed,
-            screen, module, function, ErrorLevel.Error, error, correlationId: cid, extra: extra);
+            screen, module, function, ErrorLevel.Error, error, correlationId: cid, extraTags: extra);
     }
 
     // 영속 머지 충돌 — 폴더·건수 정보를 실어 Escalate 로 발화한다.
@@ -137,7 +137,7 @@ public sealed class PersistenceGuardSensor
         var cid = Guid.NewGuid().ToString();
         SensorHub.Escalate(ErrorCode.PersistenceMergeConflict,
             screen, module, function, ErrorLevel.Info, correlationId: cid,
-            extra: new()
+            extraTags: new()
             {
                 ["accountIdHash"] = accountHash,
                 ["folder_paths"] = folderPaths,
@@ -164,7 +164,7 @@ public sealed class PersistenceGuardSensor
         if (suppressed > 0) extra["count"] = suppressed.ToString();
         if (accountHash is not null) extra["accountIdHash"] = accountHash;
         SensorHub.Escalate(ErrorCode.PersistenceFetchFailed,
-            screen, module, function, ErrorLevel.Error, error, correlationId: cid, extra: extra);
+            screen, module, function, ErrorLevel.Error, error, correlationId: cid, extraTags: extra);
     }
 
     // 부트 무결성 프로브(quick_check) 비정상 — 마이그레이션은 진행하고 원본 파일은 보존된다.
@@ -185,7 +185,7 @@ public sealed class PersistenceGuardSensor
         var extra = new Dictionary<string, string> { ["op"] = "quick_check", ["status"] = status, ["reason"] = PrevSessionReason() };
         if (suppressed > 0) extra["count"] = suppressed.ToString();
         SensorHub.Escalate(ErrorCode.PersistenceFetchFailed,
-            screen, "Persistence", "QuickCheckProbe", ErrorLevel.Error, error, correlationId: cid, extra: extra);
+            screen, "Persistence", "QuickCheckProbe", ErrorLevel.Error, error, correlationId: cid, extraTags: extra);
     }
 
     // WAL 체크포인트 실패 — busy 건수를 extra 의 count 에 싣는다.
@@ -195,7 +195,7 @@ public sealed class PersistenceGuardSensor
         var cid = Guid.NewGuid().ToString();
         SensorHub.Escalate(ErrorCode.PersistenceCheckpointFailed,
             screen, "Persistence", "CheckpointWal", ErrorLevel.Error, error, correlationId: cid,
-            extra: new() { ["op"] = label, ["status"] = status, ["count"] = busy.ToString() });
+            extraTags: new() { ["op"] = label, ["status"] = status, ["count"] = busy.ToString() });
     }
 
     public static void InitFailed(string reason, string function = "", Exception? error = null)
@@ -203,7 +203,7 @@ public sealed class PersistenceGuardSensor
         var screen = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.PersistenceInitFailed,
             screen, "PersistenceController", function, ErrorLevel.Fatal, error,
-            extra: new() { ["reason"] = reason });
+            extraTags: new() { ["reason"] = reason });
     }
 
     // Reset 실패 — NotifySaved 로 해소될 수 있도록 correlation id 를 남긴다.
@@ -215,7 +215,7 @@ public sealed class PersistenceGuardSensor
         Shared._lastCid = cid;
         SensorHub.Escalate(ErrorCode.PersistenceSaveFailed,
             screen, "PersistenceController", function, ErrorLevel.Error, error, correlationId: cid,
-            extra: new() { ["reason"] = reason });
+            extraTags: new() { ["reason"] = reason });
     }
 
     public static void NilAccess(string module, string function)
@@ -223,7 +223,7 @@ public sealed class PersistenceGuardSensor
         var screen = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.PersistenceNilAccess,
             string.IsNullOrEmpty(screen) ? "-" : screen, module, function, ErrorLevel.Error,
-            extra: new() { ["reason"] = "PersistenceController 없음" });
+            extraTags: new() { ["reason"] = "PersistenceController 없음" });
     }
 
     public static void ContextNilAccess(string module, string function)
@@ -231,7 +231,7 @@ public sealed class PersistenceGuardSensor
         var screen = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.PersistenceContextNil,
             string.IsNullOrEmpty(screen) ? "-" : screen, module, function, ErrorLevel.Error,
-            extra: new() { ["reason"] = "viewContext 없음" });
+            extraTags: new() { ["reason"] = "viewContext 없음" });
     }
 
     // 초기화 성공은 Verbose 로만 기록한다.

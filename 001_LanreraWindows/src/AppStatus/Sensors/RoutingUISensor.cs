@@ -52,12 +52,12 @@ public sealed class RoutingUISensor
             if (_lastEnterAt is { } enterAt)
                 extra["duration_ms"] = CalculateDurationMs(enterAt, now).ToString();
             SensorHub.Resolve(ErrorCode.UIScreenFailed, prevScreen, "UI", "Mark", ErrorLevel.Info,
-                correlationId: prevCid, extra: extra);
+                correlationId: prevCid, extraTags: extra);
         }
 
         var cid = Guid.NewGuid().ToString();
         SensorHub.Raise(ErrorCode.UIScreenFailed, normalized, "UI", "Mark", ErrorLevel.Info,
-            correlationId: cid, extra: new() { ["screen"] = normalized });
+            correlationId: cid, extraTags: new() { ["screen"] = normalized });
         AppErrorSender.FlushEventsOnScreenChange();
 
         _lastScreenName = normalized;
@@ -78,7 +78,7 @@ public sealed class RoutingUISensor
             if (_lastEnterAt is { } enterAt)
                 extra["duration_ms"] = CalculateDurationMs(enterAt, now).ToString();
             SensorHub.Resolve(ErrorCode.UIScreenFailed, screen, "UI", "OnAppDidEnterBackground",
-                ErrorLevel.Info, correlationId: cid, extra: extra);
+                ErrorLevel.Info, correlationId: cid, extraTags: extra);
         }
         _lastCid = null; _lastScreenName = null; _lastEnterAt = null;
         AppErrorSender.FlushImmediately();

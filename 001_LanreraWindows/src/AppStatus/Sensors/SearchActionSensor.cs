@@ -29,7 +29,7 @@ public static class SearchActionSensor
         // A new submit starts a fresh session, so the next Visible for it is reported as the
         // first.
         lock (Lk) { _activeSid = sid; _submittedAt = DateTime.UtcNow; _firstVisibleCommittedSid = null; }
-        SensorHub.Raise(ErrorCode.SearchSubmit, "EmailList", "Search", "submit", ErrorLevel.Info, tags: new() {
+        SensorHub.Raise(ErrorCode.SearchSubmit, "EmailList", "Search", "submit", ErrorLevel.Info, extraTags: new() {
             ["action"] = "search_submit", ["searchSessionId"] = sid,
             ["search_surface"] = surface, ["search_scope"] = scope });
         return sid;
@@ -62,7 +62,7 @@ public static class SearchActionSensor
         // Zero results is reported as zero_hit rather than as a failure, and the event still
         // resolves the submit.
         var outcome = resultCount > 0 ? "valid" : "zero_hit";
-        SensorHub.Resolve(ErrorCode.SearchSubmit, "EmailList", "Search", "visible", tags: new() {
+        SensorHub.Resolve(ErrorCode.SearchSubmit, "EmailList", "Search", "visible", extraTags: new() {
             ["action"] = "search_visible", ["searchSessionId"] = sid,
             ["resultCount"] = resultCount.ToString(),
             ["search_surface"] = surface, ["search_scope"] = scope,
@@ -93,6 +93,6 @@ public static class SearchActionSensor
         // Both id and start time are copied under the lock, so the age check uses a consistent
         // pair.
         if (sid is not null && submittedAt is { } t && DateTime.UtcNow - t < AssociationTTL) { tags["searchSessionId"] = sid; }
-        SensorHub.Resolve(ErrorCode.SearchSubmit, "EmailList", "Search", "list_changed", tags: tags);
+        SensorHub.Resolve(ErrorCode.SearchSubmit, "EmailList", "Search", "list_changed", extraTags: tags);
     }
 }

@@ -114,7 +114,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                 module: m,
                 function: nameof(LoginFailure),
                 level: ErrorLevel.Error,
-                ex: error,
+                error: error,
                 correlationId: LoginCorrelation(m),
                 extraTags: new Dictionary<string, string> { { "stage", "failure" } });
         }
@@ -216,7 +216,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                 module: "Auth/Session",
                 function: nameof(SessionValidationFailure),
                 level: ErrorLevel.Error,
-                ex: error,
+                error: error,
                 correlationId: SessionValidationCorrelation,
                 extraTags: new Dictionary<string, string> { { "stage", "failure" } });
         }
@@ -265,7 +265,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                 module: "Auth/Logout",
                 function: nameof(LogoutFailure),
                 level: ErrorLevel.Error,
-                ex: error,
+                error: error,
                 correlationId: corr,
                 extraTags: new Dictionary<string, string>
                 {
@@ -491,7 +491,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                     module: "AccessTokenManager",
                     function: function,
                     level: ErrorLevel.Warning,
-                    ex: error,
+                    error: error,
                     extraTags: tags);
             }
             else
@@ -502,7 +502,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                     module: "AccessTokenManager",
                     function: function,
                     level: ErrorLevel.Error,
-                    ex: error,
+                    error: error,
                     extraTags: tags);
             }
         }
@@ -611,7 +611,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                 module: "AccessTokenManager",
                 function: function,
                 level: ErrorLevel.Error,
-                ex: error,
+                error: error,
                 extraTags: tags);
         }
 
@@ -635,7 +635,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                 module: module,
                 function: function,
                 level: ErrorLevel.Error,
-                ex: error,
+                error: error,
                 extraTags: tags);
         }
 
@@ -768,7 +768,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                     module: "DeepLinkManager",
                     function: "handle"),
                 ErrorLevel.Error,
-                extraTags: tags);
+                tags: tags);
         }
     }
 

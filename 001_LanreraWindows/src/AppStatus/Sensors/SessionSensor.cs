@@ -51,8 +51,8 @@ public sealed class SessionSensor
         if (TelemetryRuntime.IsLoginPhase && !TelemetryRuntime.HasAttemptedSignIn && !TelemetryRuntime.EverHadSession)
         {
             var screen = TelemetryRuntime.CurrentScreenName;
-            var suppressedContext = new ErrorContext(screen, "Auth/Session", "NotifySessionValidationFailed", correlationId: Guid.NewGuid().ToString(), errorCode: "phase:policy.skipped;reason:onboarding-session(sensor);suppressed:1");
-            SensorHub.Raise(ErrorCode.SessionInvalid, suppressedContext, ErrorLevel.Warning, tags: new() { ["reason"] = message });
+            var suppressedContext = new ErrorContext(screen, "Auth/Session", "NotifySessionValidationFailed", correlationId: Guid.NewGuid().ToString());
+            SensorHub.Raise(ErrorCode.SessionInvalid, suppressedContext, ErrorLevel.Warning, tags: new() { ["reason"] = message, ["errorCode"] = "phase:policy.skipped;reason:onboarding-session(sensor);suppressed:1" });
             return;
         }
         // Repeated failures reuse one id until a validation success clears it.
@@ -60,7 +60,7 @@ public sealed class SessionSensor
         _correlationId = cid;
         var screen2 = TelemetryRuntime.CurrentScreenName;
         SensorHub.Raise(ErrorCode.SessionInvalid, screen2, "Auth/Session", "NotifySessionValidationFailed",
-            ErrorLevel.Info, correlationId: cid, tags: new() { ["reason"] = message });
+            ErrorLevel.Info, correlationId: cid, extraTags: new() { ["reason"] = message });
     }
 
     // valid 갱신 PUSH(UI 스레드 디스패처 마셜, UI 스레드 위에서 setter). VM 미등록이면 무-op.

@@ -107,8 +107,8 @@ public sealed class SyncSensor {
         // Attempt tags are added only when a maximum is given, so 0 means unknown and the tags are
         // left out.
         if (maxAttempts > 0) { tags["attempt"] = attempt.ToString(); tags["maxAttempts"] = maxAttempts.ToString(); tags["will_retry"] = willRetry ? "true" : "false"; }
-        if (willRetry) { SensorHub.Raise(ErrorCode.NetworkHostConnectionFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", "ConnectFailure", ErrorLevel.Info, error, tags: tags); }
-        else { SensorHub.Escalate(ErrorCode.NetworkHostConnectionFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", "ConnectFailure", ErrorLevel.Warning, error, tags: tags); }
+        if (willRetry) { SensorHub.Raise(ErrorCode.NetworkHostConnectionFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", "ConnectFailure", ErrorLevel.Info, error, extraTags: tags); }
+        else { SensorHub.Escalate(ErrorCode.NetworkHostConnectionFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", "ConnectFailure", ErrorLevel.Warning, error, extraTags: tags); }
     }
 
     /// <summary>문자열 사유형 연결 실패.</summary>
@@ -121,39 +121,39 @@ public sealed class SyncSensor {
         var screenName = TelemetryRuntime.CurrentScreenName;
         var tags = new Dictionary<string, string> { ["reason"] = reason };
         if (maxAttempts > 0) { tags["attempt"] = attempt.ToString(); tags["maxAttempts"] = maxAttempts.ToString(); tags["will_retry"] = willRetry ? "true" : "false"; }
-        if (willRetry) { SensorHub.Raise(ErrorCode.NetworkHostConnectionFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", function, ErrorLevel.Info, tags: tags); }
-        else { SensorHub.Escalate(ErrorCode.NetworkHostConnectionFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", function, ErrorLevel.Warning, tags: tags); }
+        if (willRetry) { SensorHub.Raise(ErrorCode.NetworkHostConnectionFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", function, ErrorLevel.Info, extraTags: tags); }
+        else { SensorHub.Escalate(ErrorCode.NetworkHostConnectionFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", function, ErrorLevel.Warning, extraTags: tags); }
     }
 
     /// <summary>연결 중 예외가 인증 실패로 판정된 경우, 재시도 대상 아닌 escalate.</summary>
     public void AuthFailure(Exception error) {
         var screenName = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.SensorPermissionAuthFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", "AuthFailure", ErrorLevel.Warning, error,
-            tags: new() { ["detail"] = error.Message });
+            extraTags: new() { ["detail"] = error.Message });
     }
 
     public void SendFailure(Exception error) {
         var screenName = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.NetworkDataTransferFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", "SendFailure", ErrorLevel.Warning, error,
-            tags: new() { ["detail"] = error.Message });
+            extraTags: new() { ["detail"] = error.Message });
     }
 
     /// <summary>세션 토큰 없음.</summary>
     public void SessionTokenMissing(string function) {
         var screenName = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.SessionInvalid, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", function, ErrorLevel.Warning,
-            tags: new() { ["reason"] = "세션 토큰 없음" });
+            extraTags: new() { ["reason"] = "세션 토큰 없음" });
     }
 
     public void SessionExpired(string function, string reason) {
         var screenName = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.SessionInvalid, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", function, ErrorLevel.Warning,
-            tags: new() { ["reason"] = reason });
+            extraTags: new() { ["reason"] = reason });
     }
 
     public void MessageParseFailed(string stage, string function, Exception error) {
         var screenName = TelemetryRuntime.CurrentScreenName;
         SensorHub.Escalate(ErrorCode.PayloadEncodeFailed, string.IsNullOrEmpty(screenName) ? "-" : screenName, "WebSocket", function, ErrorLevel.Warning, error,
-            tags: new() { ["stage"] = stage });
+            extraTags: new() { ["stage"] = stage });
     }
 }

@@ -20,11 +20,11 @@ public static class SyncStateSensor
     /// </summary>
     public static void SaveFailed(string key, Exception error)
         => SensorHub.Escalate(ErrorCode.TelemetrySinkWriteFailed, SafeScreen(), "SyncStateStore", "SaveFailed", ErrorLevel.Warning, error,
-            tags: new() { ["op"] = "save_final_failure", ["key"] = key });
+            extraTags: new() { ["op"] = "save_final_failure", ["key"] = key });
 
     public static void SaveFailed(string key, string reason)
         => SensorHub.Escalate(ErrorCode.TelemetrySinkWriteFailed, SafeScreen(), "SyncStateStore", "SaveFailed", ErrorLevel.Warning,
-            tags: new() { ["op"] = "save_final_failure", ["key"] = key, ["reason"] = reason });
+            extraTags: new() { ["op"] = "save_final_failure", ["key"] = key, ["reason"] = reason });
 
     /// <summary>
     /// Decode failures on load use the same code as write failures, so filter on op
@@ -32,16 +32,16 @@ public static class SyncStateSensor
     /// </summary>
     public static void LoadCorrupted(string key, Exception error)
         => SensorHub.Escalate(ErrorCode.TelemetrySinkWriteFailed, SafeScreen(), "SyncStateStore", "LoadCorrupted", ErrorLevel.Warning, error,
-            tags: new() { ["op"] = "json_decode_failure", ["key"] = key });
+            extraTags: new() { ["op"] = "json_decode_failure", ["key"] = key });
 
     public static void LoadCorrupted(string key, string reason)
         => SensorHub.Escalate(ErrorCode.TelemetrySinkWriteFailed, SafeScreen(), "SyncStateStore", "LoadCorrupted", ErrorLevel.Warning,
-            tags: new() { ["op"] = "json_decode_failure", ["key"] = key, ["reason"] = reason });
+            extraTags: new() { ["op"] = "json_decode_failure", ["key"] = key, ["reason"] = reason });
 
     /// <summary>
     /// Only an exception overload exists for backup recovery.
     /// </summary>
     public static void BackupRecoveryFailed(string key, Exception error)
         => SensorHub.Escalate(ErrorCode.TelemetrySinkWriteFailed, SafeScreen(), "SyncStateStore", "BackupRecoveryFailed", ErrorLevel.Warning, error,
-            tags: new() { ["op"] = "backup_recovery_failed", ["key"] = key });
+            extraTags: new() { ["op"] = "backup_recovery_failed", ["key"] = key });
 }

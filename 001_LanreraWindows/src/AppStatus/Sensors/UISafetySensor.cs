@@ -25,6 +25,6 @@ public sealed class UISafetySensor
         // it ends.
         if (now - _lastUIStateMismatchAt < Cooldown) { return; }
         _lastUIStateMismatchAt = now;
-        SensorHub.Raise(ErrorCode.VerificationFailed, screen, module, function, level, correlationId: correlationId, tags: tags);
+        SensorHub.Raise(ErrorCode.VerificationFailed, screen, module, function, level, correlationId: correlationId, extraTags: tags);
     }
 }

@@ -10,16 +10,16 @@ namespace Lanrera.Windows.AppStatus.Sensors;
 public static class UpdateSensor
 {
     /// <summary>부팅 업데이트 게이트 시작</summary>
-    public static void GateStarted() => SensorHub.Raise(ErrorCode.EnvironmentDetected, "LanreraApp", "UpdateGate", "", ErrorLevel.Info, tags: new() { ["action"] = "update.gate.started" });
+    public static void GateStarted() => SensorHub.Raise(ErrorCode.EnvironmentDetected, "LanreraApp", "UpdateGate", "", ErrorLevel.Info, extraTags: new() { ["action"] = "update.gate.started" });
 
     /// <summary>부팅 업데이트 게이트 종료 — result 태그로 결과 전달</summary>
-    public static void GateEnded(string result) => SensorHub.Resolve(ErrorCode.EnvironmentDetected, "LanreraApp", "UpdateGate", "", tags: new() { ["action"] = "update.gate.ended", ["result"] = result });
+    public static void GateEnded(string result) => SensorHub.Resolve(ErrorCode.EnvironmentDetected, "LanreraApp", "UpdateGate", "", extraTags: new() { ["action"] = "update.gate.ended", ["result"] = result });
 
     /// <summary>부팅 업데이트 게이트 건너뜀 — reason 태그로 사유 전달</summary>
-    public static void GateSkipped(string reason) => SensorHub.Raise(ErrorCode.EnvironmentDetected, "LanreraApp", "UpdateGate", "", ErrorLevel.Info, tags: new() { ["action"] = "update.gate.skipped", ["reason"] = reason });
+    public static void GateSkipped(string reason) => SensorHub.Raise(ErrorCode.EnvironmentDetected, "LanreraApp", "UpdateGate", "", ErrorLevel.Info, extraTags: new() { ["action"] = "update.gate.skipped", ["reason"] = reason });
 
     /// <summary>업데이트 큐 적재 — source=gate(부트 게이트)|view(설정 「업데이트 확인」 등)</summary>
-    public static void GateEnqueued(string source) => SensorHub.Raise(ErrorCode.EnvironmentDetected, "LanreraApp", "UpdateGate", "", ErrorLevel.Info, tags: new() { ["action"] = "update.gate.enqueued", ["source"] = source });
+    public static void GateEnqueued(string source) => SensorHub.Raise(ErrorCode.EnvironmentDetected, "LanreraApp", "UpdateGate", "", ErrorLevel.Info, extraTags: new() { ["action"] = "update.gate.enqueued", ["source"] = source });
 
     /// <summary>update check/다운로드/활성화 실패. op는 호출부 컨텍스트 식별자(예 `UpdateKit.check`, `UpdateKit.download` 등).</summary>
     public static void Failed(string op, string? version = null, Exception? error = null, Dictionary<string, string>? extraTags = null) {
@@ -30,6 +30,6 @@ public static class UpdateSensor
         // A missing version is sent as "unknown" so the tag is always present.
         tags["version"] = version ?? "unknown";
         // A null error still escalates, with the tags alone describing the failure.
-        SensorHub.Escalate(ErrorCode.UpdateDownloadFailed, "Update", "UpdateKit", "", ErrorLevel.Warning, error, tags: tags);
+        SensorHub.Escalate(ErrorCode.UpdateDownloadFailed, "Update", "UpdateKit", "", ErrorLevel.Warning, error, extraTags: tags);
     }
 }

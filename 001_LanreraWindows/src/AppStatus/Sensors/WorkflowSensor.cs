@@ -27,7 +27,7 @@ public static class WorkflowSensor
         // Resolves under WorkflowExecutionFailed, the same code ExecutionFailed escalates, so a
         // success can close an earlier failure for that code.
         SensorHub.Resolve(ErrorCode.WorkflowExecutionFailed, "Workflow", module, "ExecutionResolved",
-            ErrorLevel.Info, tags: tags);
+            ErrorLevel.Info, extraTags: tags);
     }
 
     public static void DataCorrupted(string module, string op, Exception? error = null)
@@ -35,7 +35,7 @@ public static class WorkflowSensor
         var tags = new Dictionary<string, string> { ["op"] = op };
         if (error != null) tags["reason"] = ReasonOf(error);
         SensorHub.Escalate(ErrorCode.WorkflowDataCorrupted, "Workflow", module, "DataCorrupted",
-            ErrorLevel.Error, error, tags: tags);
+            ErrorLevel.Error, error, extraTags: tags);
     }
 
     public static void FieldCorrupted(string module, string field, Exception? error = null,
@@ -48,7 +48,7 @@ public static class WorkflowSensor
             foreach (var (k, v) in extraTags) tags[k] = v;
         // Uses the ErrorContext overload with the module as feature, unlike the string overload
         // used by most other methods here.
-        SensorHub.Escalate(ErrorCode.WorkflowDataCorrupted, new ErrorContext(Feature: module, Stage: "FieldCorrupted"),
+        SensorHub.Escalate(ErrorCode.WorkflowDataCorrupted, new ErrorContext(module: module, function: "FieldCorrupted"),
             ErrorLevel.Error, error, tags);
     }
 
@@ -61,14 +61,14 @@ public static class WorkflowSensor
         if (extraTags != null)
             foreach (var (k, v) in extraTags) tags[k] = v;
         SensorHub.Escalate(ErrorCode.WorkflowExecutionFailed, "Workflow", module, "ExecutionFailed",
-            ErrorLevel.Error, error, tags: tags);
+            ErrorLevel.Error, error, extraTags: tags);
     }
 
     public static void DecodeFailed(string module, string stage, Exception? error = null)
     {
         var tags = new Dictionary<string, string> { ["stage"] = stage };
         if (error != null) tags["reason"] = ReasonOf(error);
-        SensorHub.Escalate(ErrorCode.JsonDecodeFailed, new ErrorContext(Feature: module, Stage: "DecodeFailed"),
+        SensorHub.Escalate(ErrorCode.JsonDecodeFailed, new ErrorContext(module: module, function: "DecodeFailed"),
             ErrorLevel.Error, error, tags);
     }
 
@@ -77,7 +77,7 @@ public static class WorkflowSensor
         var tags = new Dictionary<string, string>();
         if (error != null) tags["reason"] = ReasonOf(error);
         // Screen is a literal "-" because no screen is known at this point.
-        SensorHub.Escalate(ErrorCode.AppAttachmentSaveError, new ErrorContext(Screen: "-", Feature: module, Stage: "execute"),
+        SensorHub.Escalate(ErrorCode.AppAttachmentSaveError, new ErrorContext(screen: "-", module: module, function: "execute"),
             ErrorLevel.Error, error, tags);
     }
 
@@ -89,7 +89,7 @@ public static class WorkflowSensor
         if (extraTags != null)
             foreach (var (k, v) in extraTags) tags[k] = v;
         SensorHub.Escalate(ErrorCode.WorkflowMcpToolFailed, "Workflow", module, "McpToolFailed",
-            ErrorLevel.Error, error, tags: tags);
+            ErrorLevel.Error, error, extraTags: tags);
     }
 
     public static void TriggerFailed(string module, string op, Exception? error = null,
@@ -100,7 +100,7 @@ public static class WorkflowSensor
         if (extraTags != null)
             foreach (var (k, v) in extraTags) tags[k] = v;
         SensorHub.Escalate(ErrorCode.WorkflowTriggerFailed, "Workflow", module, "TriggerFailed",
-            ErrorLevel.Error, error, tags: tags);
+            ErrorLevel.Error, error, extraTags: tags);
     }
 
     public static void DatasheetCorrupted(string module, string op, Exception? error = null)
@@ -108,7 +108,7 @@ public static class WorkflowSensor
         var tags = new Dictionary<string, string> { ["op"] = op };
         if (error != null) tags["reason"] = ReasonOf(error);
         SensorHub.Escalate(ErrorCode.WorkflowDatasheetCorrupted, "Workflow", module, "DatasheetCorrupted",
-            ErrorLevel.Error, error, tags: tags);
+            ErrorLevel.Error, error, extraTags: tags);
     }
 
     public static void ComposeFailed(string module, string op, Exception? error = null)
@@ -116,7 +116,7 @@ public static class WorkflowSensor
         var tags = new Dictionary<string, string> { ["op"] = op };
         if (error != null) tags["reason"] = ReasonOf(error);
         SensorHub.Escalate(ErrorCode.WorkflowComposeFailed, "Workflow", module, "ComposeFailed",
-            ErrorLevel.Error, error, tags: tags);
+            ErrorLevel.Error, error, extraTags: tags);
     }
 
     public static void AgentGenerationFailed(string module, string toolName, string reason)
@@ -127,7 +127,7 @@ public static class WorkflowSensor
             ["reason"] = reason
         };
         SensorHub.Escalate(ErrorCode.WorkflowAgentGenerationFailed, "Workflow", module, "AgentGenerationFailed",
-            ErrorLevel.Error, tags: tags);
+            ErrorLevel.Error, extraTags: tags);
     }
 
     public static void AgentSessionFailed(
@@ -171,7 +171,7 @@ public static class WorkflowSensor
         // Shares the AgentGenerationFailed code with single-tool failures; the stage name tells
         // the two apart.
         SensorHub.Escalate(ErrorCode.WorkflowAgentGenerationFailed, "Workflow", module, "AgentSessionFailed",
-            ErrorLevel.Error, tags: tags);
+            ErrorLevel.Error, extraTags: tags);
     }
 
     public static void AgentChatSession(string module, string op, Dictionary<string, string>? extraTags = null)
@@ -189,7 +189,7 @@ public static class WorkflowSensor
             TelemetryRuntime.RecordInsight("agent_chat_length", "per_session", count);
 
         SensorHub.Resolve(ErrorCode.WorkflowAgentChatSession, "Workflow", module, "AgentChatSession",
-            ErrorLevel.Info, tags: tags);
+            ErrorLevel.Info, extraTags: tags);
     }
 
     /// <summary>
@@ -216,7 +216,7 @@ public static class WorkflowSensor
         // "true"/"false" flag.
         TelemetryRuntime.RecordInsight("agent_conversation_lifecycle", op);
         SensorHub.Resolve(ErrorCode.WorkflowAgentConversationLifecycle, "Workflow", module,
-            "AgentConversationLifecycle", ErrorLevel.Info, tags: tags);
+            "AgentConversationLifecycle", ErrorLevel.Info, extraTags: tags);
     }
 
     // ── Sync sensors ──
@@ -225,7 +225,7 @@ public static class WorkflowSensor
         var tags = new Dictionary<string, string> { ["op"] = op, ["reason"] = reason };
         // The reason here is a caller string, not derived from the exception.
         SensorHub.Escalate(ErrorCode.WorkflowSyncFailed, "Workflow", "WorkflowSync", "SyncFailed",
-            ErrorLevel.Error, error, tags: tags);
+            ErrorLevel.Error, error, extraTags: tags);
     }
 
     public static void SyncMigrationDone(int count)
@@ -233,7 +233,7 @@ public static class WorkflowSensor
         var tags = new Dictionary<string, string> { ["count"] = count.ToString() };
         // Raise at Info, not Escalate, since a finished migration is not a failure.
         SensorHub.Raise(ErrorCode.WorkflowSyncMigrationDone, "Workflow", "WorkflowSync", "SyncMigrationDone",
-            ErrorLevel.Info, tags: tags);
+            ErrorLevel.Info, extraTags: tags);
     }
 
     public static void SyncPartial(string op, int dropped, int total)
@@ -247,6 +247,6 @@ public static class WorkflowSensor
         // A partial sync is a warning; dropped and total are passed through without checking
         // dropped ≤ total.
         SensorHub.Raise(ErrorCode.WorkflowSyncPartial, "Workflow", "WorkflowSync", "SyncPartial",
-            ErrorLevel.Warn, tags: tags);
+            ErrorLevel.Warn, extraTags: tags);
     }
 }

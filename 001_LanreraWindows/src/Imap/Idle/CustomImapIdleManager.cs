@@ -5,7 +5,6 @@ using Lanrera.Windows.Logger;
 using Lanrera.Windows.Manager;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.Imap.Sync;
-using static Lanrera.Windows.Core.ObservableExtensions;
 
 namespace Lanrera.Windows.Imap.Idle;
 

@@ -182,7 +182,7 @@ public sealed class AuthManager
     private static LoginStartResult LoginFailed(LoginUrlFailure failure, int? status, double? retryAfter, Exception error)
     {
         // 로그인 신청의 실패도 '로그인' 사건에 기록한다.
-        try { AuthSessionSensor.LoginFailure("AuthManager", details: null, error); }
+        try { AuthSessionSensor.LoginFailure("AuthManager", screen: null, error); }
         catch (Exception tex) { Log.Debug(tex, "[AuthManager] 로그인 실패 센서 기록 실패 — 무시 reason={Reason}", failure); }
         return new(false, failure, status, retryAfter, error);
     }
@@ -497,7 +497,7 @@ public sealed class AuthManager
     }
 
     // 연결된 메일 계정을 분리한다. 계정 줄이 사라졌으면 IMAP·저장소·자격증명도 정리한다.
-    public async Task<UnlinkResult> UnlinkEmailAsync(string email, CancellationToken ct = default, bool userConfirmed = false)
+    public async Task<UnlinkResult> UnlinkEmailAsync(string email, CancellationToken ct = default, bool force = false)
     {
         // Null, empty or whitespace email returns Skipped without any call.
         var trimmed = email?.Trim();
@@ -506,7 +506,7 @@ public sealed class AuthManager
 
         _log.Info("Unlink requested: {Email}", trimmed);
 
-        var result = await _users.UnlinkEmail(trimmed, ct, userConfirmed);
+        var result = await _users.UnlinkEmail(trimmed, ct, force);
         if (result is UnlinkResult.Skipped or UnlinkResult.ServerFailed)
             return result;
 

@@ -538,7 +538,7 @@ public sealed class DeepLinkManager
         }
 
         if (isNewAccount)
-            bus.Publish(new MailboxLoginExplained(email, SignsInToOutlook: !sharedWithOther));
+            bus.Publish(new MailboxLoginExplained(email, LoginAllowed: !sharedWithOther));
 
         bus.Publish(new EmailLinkCompleted(email, isNewAccount));
 

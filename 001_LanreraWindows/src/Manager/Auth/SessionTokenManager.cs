@@ -306,12 +306,12 @@ public sealed class SessionTokenManager : IDisposable
                     _log.Warn("Soft teardown hook failed, falling back to SessionExpired: {Err}", ex.GetType().Name);
                     // Either way the user ends up signed out on this device, either through the
                     // hook or through a non-full SessionExpired.
-                    _bus.Publish(new SessionExpired(fullReset: false));
+                    _bus.Publish(new SessionExpired(FullReset: false));
                 }
             }
             else
             {
-                _bus.Publish(new SessionExpired(fullReset: false));
+                _bus.Publish(new SessionExpired(FullReset: false));
             }
         }
         catch (Exception ex)
@@ -652,12 +652,12 @@ public sealed class SessionTokenManager : IDisposable
             catch (Exception ex)
             {
                 _log.Warn("Soft teardown hook failed, falling back to SessionExpired: {Err}", ex.Message);
-                _bus.Publish(new SessionExpired(fullReset: false));
+                _bus.Publish(new SessionExpired(FullReset: false));
             }
         }
         else
         {
-            _bus.Publish(new SessionExpired(fullReset: false));
+            _bus.Publish(new SessionExpired(FullReset: false));
         }
     }
 
@@ -849,20 +849,20 @@ public sealed class SessionTokenManager : IDisposable
                 {
                     _log.Warn("Account-gone wipe skipped (concurrent logout) — full-reset 라우팅 폴백");
                     ClearToken();
-                    _bus.Publish(new SessionExpired(fullReset: true));
+                    _bus.Publish(new SessionExpired(FullReset: true));
                 }
             }
             catch (Exception ex)
             {
                 _log.Warn("Account-gone teardown hook failed — full-reset 라우팅 폴백: {Err}", ex.Message);
                 ClearToken();
-                _bus.Publish(new SessionExpired(fullReset: true));
+                _bus.Publish(new SessionExpired(FullReset: true));
             }
         }
         else
         {
             ClearToken();
-            _bus.Publish(new SessionExpired(fullReset: true));
+            _bus.Publish(new SessionExpired(FullReset: true));
         }
     }
 
@@ -912,7 +912,7 @@ public sealed class SessionTokenManager : IDisposable
             if (linkToken is null && string.IsNullOrEmpty(CurrentToken))
             {
                 _log.Warn("Session validation skipped — no token");
-                _bus.Publish(new SessionExpired(fullReset: false));
+                _bus.Publish(new SessionExpired(FullReset: false));
                 return null;
             }
             int code;

@@ -11,6 +11,507 @@ namespace Lanrera.Windows.Migrations.Email
 {
     public partial class InitialCreate : Migration
     {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "Emails",
+                columns: table => new
+                {
+                    Id = table.Column<string>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: true),
+                    Uid = table.Column<long>(type: "INTEGER", nullable: false),
+                    ThreadID = table.Column<long>(type: "INTEGER", nullable: false),
+                    RfcMessageID = table.Column<string>(type: "TEXT", nullable: true),
+                    Email = table.Column<string>(type: "TEXT", nullable: true),
+                    Sender = table.Column<string>(type: "TEXT", nullable: true),
+                    Subject = table.Column<string>(type: "TEXT", nullable: true),
+                    ToRecipients = table.Column<string>(type: "TEXT", nullable: true),
+                    Timestamp = table.Column<DateTime?>(type: "TEXT", nullable: true),
+                    FolderRole = table.Column<string>(type: "TEXT", nullable: true),
+                    InboxType = table.Column<string>(type: "TEXT", nullable: true),
+                    Inbox = table.Column<string>(type: "TEXT", nullable: true),
+                    IsOutgoing = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsRead = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsDraft = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsFlagged = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsArchived = table.Column<bool>(type: "INTEGER", nullable: false),
+                    DraftOrigin = table.Column<string>(type: "TEXT", nullable: true),
+                    EmailColorTag = table.Column<string>(type: "TEXT", nullable: true),
+                    Labels = table.Column<string>(type: "TEXT", nullable: true),
+                    HeaderInfoJSON = table.Column<byte[]>(type: "BLOB", nullable: true),
+                    ClientID = table.Column<string>(type: "TEXT", nullable: true),
+                    DedupeKey = table.Column<string>(type: "TEXT", nullable: true),
+                    LastViewedAt = table.Column<DateTime?>(type: "TEXT", nullable: true),
+                    ProcessedBy = table.Column<string>(type: "TEXT", nullable: true),
+                    ReferenceToken = table.Column<string>(type: "TEXT", nullable: true),
+                    AnchorURI = table.Column<string>(type: "TEXT", nullable: true),
+                    AiSummary = table.Column<string>(type: "TEXT", nullable: true),
+                    Action = table.Column<string>(type: "TEXT", nullable: true),
+                    Status = table.Column<string>(type: "TEXT", nullable: true),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Emails", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "CalendarEvents",
+                columns: table => new
+                {
+                    Id = table.Column<string>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: true),
+                    Title = table.Column<string>(type: "TEXT", nullable: true),
+                    Description = table.Column<string>(type: "TEXT", nullable: true),
+                    Location = table.Column<string>(type: "TEXT", nullable: true),
+                    StartAt = table.Column<DateTime?>(type: "TEXT", nullable: true),
+                    EndAt = table.Column<DateTime?>(type: "TEXT", nullable: true),
+                    IsAllDay = table.Column<bool>(type: "INTEGER", nullable: false),
+                    AttendeesJson = table.Column<string>(type: "TEXT", nullable: true),
+                    Organizer = table.Column<string>(type: "TEXT", nullable: true),
+                    SourceEmailId = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_CalendarEvents", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "InsightDocuments",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: true),
+                    AccountEmails = table.Column<string>(type: "TEXT", nullable: true),
+                    PeriodType = table.Column<string>(type: "TEXT", nullable: true),
+                    PeriodStart = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    PeriodEnd = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    GeneratedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Title = table.Column<string>(type: "TEXT", nullable: true),
+                    SummaryJson = table.Column<string>(type: "TEXT", nullable: true),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_InsightDocuments", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "InsightEventCounters",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: true),
+                    EventKey = table.Column<string>(type: "TEXT", nullable: false),
+                    Count = table.Column<long>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_InsightEventCounters", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "MessageQueue",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: true),
+                    Kind = table.Column<string>(type: "TEXT", nullable: true),
+                    PayloadJson = table.Column<string>(type: "TEXT", nullable: true),
+                    QueuedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_MessageQueue", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkContacts",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: false),
+                    PrimaryEmail = table.Column<string>(type: "TEXT", nullable: false),
+                    DisplayName = table.Column<string>(type: "TEXT", nullable: true),
+                    FirstSeenAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    LastSeenAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkContacts", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkLayoutSnapshots",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: false),
+                    LayoutJson = table.Column<string>(type: "TEXT", nullable: true),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkLayoutSnapshots", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkOrganizations",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: false),
+                    Domain = table.Column<string>(type: "TEXT", nullable: true),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkOrganizations", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkProcessingCheckpoints",
+                columns: table => new
+                {
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: false),
+                    LastProcessedAt = table.Column<DateTime?>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkProcessingCheckpoints", x => x.AccountEmail);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkWorkspaces",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: false),
+                    StateJson = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkWorkspaces", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ReadTrackingEvents",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: true),
+                    EmailId = table.Column<string>(type: "TEXT", nullable: true),
+                    ReadAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Source = table.Column<string>(type: "TEXT", nullable: true),
+                    ActionType = table.Column<string>(type: "TEXT", nullable: true),
+                    DwellMs = table.Column<long?>(type: "INTEGER", nullable: true),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ReadTrackingEvents", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EmailAIData",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    EmailId = table.Column<string>(type: "TEXT", nullable: true),
+                    AiSummary = table.Column<string>(type: "TEXT", nullable: true),
+                    ActionJson = table.Column<string>(type: "TEXT", nullable: true),
+                    Status = table.Column<string>(type: "TEXT", nullable: true),
+                    Lang = table.Column<string>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EmailAIData", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_EmailAIData_Emails_EmailId",
+                        column: x => x.EmailId,
+                        principalTable: "Emails",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EmailBodies",
+                columns: table => new
+                {
+                    Id = table.Column<string>(type: "TEXT", nullable: false),
+                    Content = table.Column<byte[]>(type: "BLOB", nullable: true),
+                    MimeType = table.Column<string>(type: "TEXT", nullable: true),
+                    AttachmentIDs = table.Column<string>(type: "TEXT", nullable: true),
+                    ImapPlainBody = table.Column<string>(type: "TEXT", nullable: true),
+                    ImapHtmlBody = table.Column<string>(type: "TEXT", nullable: true),
+                    RawMessageData = table.Column<byte[]>(type: "BLOB", nullable: true),
+                    HasAttachmentsHint = table.Column<bool>(type: "INTEGER", nullable: false),
+                    AttachmentsCount = table.Column<short>(type: "INTEGER", nullable: false),
+                    HasBodyContent = table.Column<bool>(type: "INTEGER", nullable: false),
+                    BodyFetchStatus = table.Column<string>(type: "TEXT", nullable: true),
+                    Subject = table.Column<string>(type: "TEXT", nullable: true),
+                    CcRecipients = table.Column<string>(type: "TEXT", nullable: true),
+                    BccRecipients = table.Column<string>(type: "TEXT", nullable: true),
+                    ReplyTo = table.Column<string>(type: "TEXT", nullable: true),
+                    InReplyToID = table.Column<string>(type: "TEXT", nullable: true),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EmailBodies", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_EmailBodies_Emails_Id",
+                        column: x => x.Id,
+                        principalTable: "Emails",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "InsightSections",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    DocumentId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    SectionType = table.Column<string>(type: "TEXT", nullable: false),
+                    Order = table.Column<int>(type: "INTEGER", nullable: false),
+                    DataJson = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_InsightSections", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_InsightSections_InsightDocuments_DocumentId",
+                        column: x => x.DocumentId,
+                        principalTable: "InsightDocuments",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkContactAliases",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ContactId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Email = table.Column<string>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkContactAliases", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_NetworkContactAliases_NetworkContacts_ContactId",
+                        column: x => x.ContactId,
+                        principalTable: "NetworkContacts",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkContactMetrics",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ContactId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    PeriodType = table.Column<string>(type: "TEXT", nullable: false),
+                    PeriodStart = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    SentCount = table.Column<int>(type: "INTEGER", nullable: false),
+                    ReceivedCount = table.Column<int>(type: "INTEGER", nullable: false),
+                    ReplyCount = table.Column<int>(type: "INTEGER", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkContactMetrics", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_NetworkContactMetrics_NetworkContacts_ContactId",
+                        column: x => x.ContactId,
+                        principalTable: "NetworkContacts",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkContactTags",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ContactId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Tag = table.Column<string>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkContactTags", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_NetworkContactTags_NetworkContacts_ContactId",
+                        column: x => x.ContactId,
+                        principalTable: "NetworkContacts",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkInteractions",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    AccountEmail = table.Column<string>(type: "TEXT", nullable: false),
+                    ContactId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    EmailId = table.Column<string>(type: "TEXT", nullable: true),
+                    Direction = table.Column<string>(type: "TEXT", nullable: false),
+                    OccurredAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkInteractions", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_NetworkInteractions_NetworkContacts_ContactId",
+                        column: x => x.ContactId,
+                        principalTable: "NetworkContacts",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "NetworkOrganizationMemberships",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    OrganizationId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ContactId = table.Column<Guid>(type: "TEXT", nullable: false),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NetworkOrganizationMemberships", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_NetworkOrganizationMemberships_NetworkContacts_ContactId",
+                        column: x => x.ContactId,
+                        principalTable: "NetworkContacts",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_NetworkOrganizationMemberships_NetworkOrganizations_OrganizationId",
+                        column: x => x.OrganizationId,
+                        principalTable: "NetworkOrganizations",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EmailAttachments",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Filename = table.Column<string>(type: "TEXT", nullable: true),
+                    MimeType = table.Column<string>(type: "TEXT", nullable: true),
+                    ContentID = table.Column<string>(type: "TEXT", nullable: true),
+                    IsInline = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Data = table.Column<byte[]>(type: "BLOB", nullable: true),
+                    LocalPath = table.Column<string>(type: "TEXT", nullable: true),
+                    PartID = table.Column<string>(type: "TEXT", nullable: true),
+                    Size = table.Column<long>(type: "INTEGER", nullable: false),
+                    BodyId = table.Column<string>(type: "TEXT", nullable: true),
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EmailAttachments", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_EmailAttachments_EmailBodies_BodyId",
+                        column: x => x.BodyId,
+                        principalTable: "EmailBodies",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Emails_AccountEmail",
+                table: "Emails",
+                column: "AccountEmail");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Emails_AccountEmail_FolderRole",
+                table: "Emails",
+                columns: new[] { "AccountEmail", "FolderRole" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Emails_AccountEmail_Uid",
+                table: "Emails",
+                columns: new[] { "AccountEmail", "Uid" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Emails_DedupeKey",
+                table: "Emails",
+                column: "DedupeKey");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Emails_RfcMessageID",
+                table: "Emails",
+                column: "RfcMessageID");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Emails_ThreadID",
+                table: "Emails",
+                column: "ThreadID");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Emails_Timestamp",
+                table: "Emails",
+                column: "Timestamp");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_EmailAIData_EmailId",
+                table: "EmailAIData",
+                column: "EmailId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_EmailAttachments_BodyId",
+                table: "EmailAttachments",
+                column: "BodyId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_InsightSections_DocumentId",
+                table: "InsightSections",
+                column: "DocumentId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NetworkContactAliases_ContactId",
+                table: "NetworkContactAliases",
+                column: "ContactId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NetworkContactMetrics_ContactId",
+                table: "NetworkContactMetrics",
+                column: "ContactId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NetworkContactTags_ContactId",
+                table: "NetworkContactTags",
+                column: "ContactId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NetworkContacts_AccountEmail_PrimaryEmail",
+                table: "NetworkContacts",
+                columns: new[] { "AccountEmail", "PrimaryEmail" }, unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NetworkInteractions_ContactId",
+                table: "NetworkInteractions",
+                column: "ContactId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NetworkOrganizationMemberships_ContactId",
+                table: "NetworkOrganizationMemberships",
+                column: "ContactId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_NetworkOrganizationMemberships_OrganizationId",
+                table: "NetworkOrganizationMemberships",
+                column: "OrganizationId");
+        }
+
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropTable(

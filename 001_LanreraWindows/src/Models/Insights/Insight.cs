@@ -566,3 +566,26 @@ public sealed class LongestThreadsData
         public DateTime LastActivityAt { get; set; }
     }
 }
+
+// ─ 集合のメンバー・転送相手 ────────────────────────────────────────────────
+
+public sealed class GroupMember
+{
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("email")]
+    public string Email { get; set; } = string.Empty;
+}
+
+public sealed class ForwardContactSummary
+{
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("email")]
+    public string Email { get; set; } = string.Empty;
+
+    [JsonPropertyName("count")]
+    public int Count { get; set; }
+}

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using Lanrera.Windows.Core;
 using Lanrera.Windows.EmailControl;
 using Lanrera.Windows.ViewModels;
-using Lanrera.Windows.ViewModels.Theme;
 using Serilog;
 
 namespace Lanrera.Windows.Theme.Customization

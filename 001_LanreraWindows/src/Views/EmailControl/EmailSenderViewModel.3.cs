@@ -13,12 +13,10 @@ using Serilog;
 
 using Lanrera.Windows.EmailLogic;
 using Lanrera.Windows.EmailControl;
-using Lanrera.Windows.Macros;
 using Lanrera.Windows.Manager;
 using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.Repositories;
-using Lanrera.Windows.Services;
 using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Windows.Views.EmailControl;

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using MimeKit;
 using Lanrera.Windows.EmailLogic;
 using Lanrera.Windows.EmailControl;
-using Lanrera.Windows.EmailControl.BusinessCard;
 using Lanrera.Windows.Imap;
 using Lanrera.Windows.Manager.Contacts;
 using Lanrera.Windows.Manager.Auth;

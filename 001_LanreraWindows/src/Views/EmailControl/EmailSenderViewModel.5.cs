@@ -153,8 +153,6 @@ namespace Lanrera.Windows.Views.EmailControl
         /// <summary>"다음 칸 →".</summary>
         public string NextFieldLabel => PersonaLoc.L("compose.nextField");
 
-        System.Action _fieldFillStarter;
-        System.Action _nextFieldFocuser;
 
         /// <summary>
         /// 에디터가 뷰 배선 시점에 건넨다 — 채우기 시작과 "다음 칸 →" 동작.

@@ -5,49 +5,12 @@ using Lanrera.Windows.EmailLogic;
 namespace Lanrera.Windows.Views.EmailControl;
 public partial class EmailSenderViewModel : ObservableObject
 {
-    /// <summary>
-    /// Sending and having just sent both lock the send button, so both notify the lock state and
-    /// label.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSendLocked), nameof(SendButtonLabel))]
-    private bool _isSending;
-    [ObservableProperty]
-    private string _resultMessage = string.Empty;
-    [ObservableProperty]
-    private string _toastMessage = string.Empty;
-    [ObservableProperty]
-    private bool _shouldDismissAfterSend;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSendLocked), nameof(SendButtonLabel))]
-    private bool _justSent;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SaveButtonLabel), nameof(CanSaveDraft))]
-    private bool _isSavingDraft;
-    [ObservableProperty]
-    private string _attachmentWarning = string.Empty;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ExitPromptMessage))]
-    private bool _isExitPromptPresented;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanGenerateAIDraft))]
-    private bool _isAIDraftLoading;
-    [ObservableProperty]
-    private bool _isAIDraftInputPresented;
     partial void OnIsAIDraftInputPresentedChanged(bool value)
     {
         // Each time the prompt input opens, it starts from an empty prompt instead of the previous
         // text.
         if (value) AiDraftPromptText = string.Empty;
     }
-    [ObservableProperty]
-    private string _aiDraftError = string.Empty;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanGenerateAIDraft))]
-    private string _aiDraftPromptText = string.Empty;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AccountDisplayName), nameof(HasMultipleAccounts), nameof(AccountPrimaryLine), nameof(HasAccountDisplayName))]
-    private string _accountEmail = string.Empty;
     partial void OnAccountEmailChanged(string value)
     {
         // Until an attachment gate is assigned, changing the account leaves the attachment limits
@@ -60,12 +23,6 @@ public partial class EmailSenderViewModel : ObservableObject
         // the account that requested it.
         _ = RefreshAttachmentGateAsync(value);
     }
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasFieldsRemaining), nameof(FillRemainingText))]
-    private int _fieldsRemaining;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsPreviewHtmlMode), nameof(PreviewHtmlDocument))]
-    private string _previewHtml = string.Empty;
     private static readonly TimeSpan SuggestionDebounce = TimeSpan.FromMilliseconds(120);
     private static readonly TimeSpan ExitWaitBudget = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan LogPeekBudget = TimeSpan.FromSeconds(2);

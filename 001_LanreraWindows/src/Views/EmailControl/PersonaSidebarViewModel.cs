@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Lanrera.Models.Protocol.Imap;
 using Lanrera.Windows;
 using Lanrera.Windows.EmailControl;
 using Lanrera.Windows.Manager;

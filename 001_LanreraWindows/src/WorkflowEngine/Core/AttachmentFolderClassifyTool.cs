@@ -75,12 +75,12 @@ namespace Lanrera.Windows.WorkflowEngine.Core
 		{
 			// Folder names are capped at 60 characters with slash handling enabled, so the model
 			// cannot produce a nested path.
-			return FilenameTool.SanitizeName(raw, 60, slash: true);
+			return FilenameTool.SanitizeName(raw, 60);
 		}
 
 		private static string FirstLine(string text)
 		{
-			return LLMResponseParseTool.FirstLine(text, lowercase: false);
+			return LLMResponseParseTool.FirstLine(text);
 		}
 	}
 }

@@ -79,20 +79,18 @@ public sealed class AttachmentNodeManager
     /// <inheritdoc cref="AttachmentDownloadGuardTool.Classify(int,int,string?,int,int,bool)" />
     public AttachmentDownloadVerdict ClassifyDownload(int status, int byteCount, string? contentType,
         int minSize = 0, int maxSize = int.MaxValue) =>
-        AttachmentDownloadGuardTool.Classify(status, byteCount, contentType, minSize, maxSize,
-            isHtmlCloudLink: true);
+        AttachmentDownloadGuardTool.Classify(status, byteCount, contentType, minSize, maxSize);
 
     /// <summary>
     /// Response validation of a plain link GET. Standard = AttachmentDownloadGuardTool.
     /// </summary>
     public AttachmentDownloadVerdict ClassifyResponse(int status, int byteCount, string? contentType,
         int minSize = 0, int maxSize = int.MaxValue) =>
-        AttachmentDownloadGuardTool.Classify(status, byteCount, contentType, minSize, maxSize,
-            isHtmlCloudLink: false);
+        AttachmentDownloadGuardTool.Classify(status, byteCount, contentType, minSize, maxSize);
 
     /// <summary>Existing subfolders directly under the base folder.</summary>
     public IReadOnlyList<string> ExistingSubfolders(string baseDir) =>
-        DirectoryListTool.List(baseDir, recursive: false)
+        DirectoryListTool.List(baseDir)
             .Where(name => System.IO.Directory.Exists(Path.Combine(baseDir, name)))
             .ToList();
 

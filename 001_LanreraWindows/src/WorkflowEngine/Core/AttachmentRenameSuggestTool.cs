@@ -41,12 +41,12 @@ namespace Lanrera.Windows.WorkflowEngine.Core
 		private static string SanitizeStem(string raw)
 		{
 			// Stems are capped at 80 characters; the caller re-adds the extension.
-			return FilenameTool.SanitizeName(raw, 80, slash: false);
+			return FilenameTool.SanitizeName(raw, 80);
 		}
 
 		private static string FirstLine(string text)
 		{
-			return LLMResponseParseTool.FirstLine(text, lowercase: false);
+			return LLMResponseParseTool.FirstLine(text);
 		}
 
 		private static string DeletingPathExtension(string path)

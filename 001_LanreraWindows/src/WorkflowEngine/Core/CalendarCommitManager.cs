@@ -59,8 +59,8 @@ public sealed class CalendarCommitManager : INodeToolManager, IAsyncDisposable, 
             (emails, token) => _bridge.FetchCalendarsAsync(emails, token), allAccountEmails, ct);
         // Always hand the resolved target through; provider failures surface to the caller.
         RemindItem created = await CalendarEventTool.CreateAsync(
-            _bridge, title, startDate, endDate, isAllDay, location, notes, emailId, ct: ct,
-            provider: provider, target: resolved);
+            _bridge, title, startDate, endDate, isAllDay, location, notes, emailId, emailSubject: null, senderEmail: null, ct: ct,
+            provider: provider, preferredCalendar: resolved);
         return created;
     }
 

@@ -146,7 +146,7 @@ public sealed class ComposeMailManager : INodeToolManager,
     // ── dedupe key ────────
 
     public string DedupeKey(string workflowId, string emailId, string subject)
-        => "wf-" + DedupeTool.Key(workflowId, emailId, subject);
+        => "wf-" + DedupeTool.Key(new[] { workflowId, emailId, subject });
 
     // ── Draft payload 생성 (BuildDraftPayloadTool 위임) ──────────
 

@@ -64,22 +64,6 @@ public enum NotificationInterruptionLevel
     TimeSensitive,
 }
 
-public enum NotifyDispatchOutcome
-{
-    Deliver,
-    Reject,
-    Suppressed,
-}
-
-public enum SheetLifecycleErrorKind
-{
-    SheetNotFound,
-    SameSheet,
-    SameColumn,
-    Referenced,
-    ColumnNotFound,
-}
-
 public enum WebCrawlColumnSource
 {
     Url,

@@ -5,8 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Lanrera.Windows.AppStatus.Sensors;
-using Lanrera.Windows.Services.Llm;
-using Lanrera.Windows.Services.RAG;
 using Lanrera.Windows.Utilities;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Workflow.Model;

@@ -1,9 +1,9 @@
 using System.IO;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using Lanrera.Windows.ViewModels;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 namespace Lanrera.Windows.WorkflowEngine.Executors;
 
@@ -362,6 +362,9 @@ internal static class DocumentPDFRenderTool
                 _registered = true;
             }
         }
+
+        /// <summary>PdfSharpCore 가 이름 없는 글꼴에 쓰는 기본 패밀리 — 텍스트 패밀리.</summary>
+        public string DefaultFontName => TextFamily;
 
         /// <summary>
         /// Italic is ignored; every family other than the kanji family maps to the text faces.

@@ -1,5 +1,3 @@
-using Lanrera.Core.Services;
-using Lanrera.Windows.WorkflowEngine.Core.Services;
 
 namespace Lanrera.Windows.WorkflowEngine.Executors;
 

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using Lanrera.Services;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Workflow.Model;

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Serilog;
-using Lanrera.Windows.Services;
 using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Windows.WorkflowEngine.Executors;

@@ -2,13 +2,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Lanrera.Core.Models;
-using Lanrera.Core.Services;
-using Lanrera.Windows.WorkflowEngine.Core.Services;
-using Lanrera.Windows.WorkflowEngine.AI;
-using Lanrera.Windows.WorkflowEngine.Elements;
-using Lanrera.Windows.WorkflowEngine.Workflows;
-using WebCrawlFilter = Lanrera.Windows.WorkflowEngine.Core.Services.WebCrawlFilter;
 
 namespace Lanrera.Windows.WorkflowEngine.Executors;
 

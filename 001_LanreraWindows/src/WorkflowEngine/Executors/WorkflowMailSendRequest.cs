@@ -1,9 +1,5 @@
-using Lanrera.Windows.ApiClients;
-using Lanrera.Windows.AppStatus.Modules;
 using Lanrera.Windows.AppStatus.Sensors;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Services;
-using Lanrera.Windows.Services.Email;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
 using System;

@@ -1,6 +1,6 @@
 using Lanrera.Windows.WorkflowEngine.Core;
 
-namespace Lanrera.Windows.WorkflowEngine.Managers;
+namespace Lanrera.Windows.WorkflowEngine.Core;
 
 /// <summary>
 /// 메일에서 첨부 원본 바이트와 메일 스냅샷을 꺼내는 경계.

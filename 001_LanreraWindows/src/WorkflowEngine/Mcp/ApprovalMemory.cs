@@ -46,7 +46,7 @@ internal static class ApprovalValuesTool
             if (fields is null) return null;
             // Delete cards may only be recognised as a retry, while other mail cards get
             // tool-level approval; the card is non-null here because fields came from it.
-            var kind = card!.Kind == ConfirmCardKind.Delete ? ApprovalKind.RetryOnly : ApprovalKind.ToolOnly;
+            var kind = card!.Kind == MailCardKind.Manage && card.Action == MailManageAction.Delete ? ApprovalKind.RetryOnly : ApprovalKind.ToolOnly;
             return new ApprovalValues(toolName, kind, card.ApprovalScope, fields);
         }
         if (WorkflowTools.Contains(toolName)) return FromWorkflow(toolName, tool, args, outward);

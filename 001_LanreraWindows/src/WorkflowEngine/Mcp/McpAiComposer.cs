@@ -30,13 +30,13 @@ public sealed class McpAiComposer : IMcpAiComposer
         _ai.RequestCompositionOutcomeAsync(prompt, EmptyEmail, ReplyForwardIntent.None, ct);
 
     /// <summary>web_search — 앱의 <see cref="WebSearchTool.SearchAsync"/> 를 그대로 쓴다(본문 가져오기 없음).</summary>
-    public async Task<(bool TimedOut, WebSearchNativeResult Result)> WebSearchAsync(
+    public async Task<(bool Performed, WebSearchNativeResult? Result)> WebSearchAsync(
         string query, int maxResults, CancellationToken ct = default)
     {
         // The false flag turns off fetching page bodies, and 60 is passed as a fixed argument. The
         // timeout is reported back to the caller instead of being thrown.
         var outcome = await WebSearchTool.SearchAsync(_ai, query, maxResults, false, 60, ct).ConfigureAwait(false);
-        return (outcome.TimedOut, new WebSearchNativeResult(
+        return (!outcome.TimedOut, new WebSearchNativeResult(
             outcome.Document, outcome.Sources, outcome.Queries, outcome.PiiMasked, outcome.FailureReason, outcome.Actions));
     }
 

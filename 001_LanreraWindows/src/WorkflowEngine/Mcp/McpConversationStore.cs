@@ -1,6 +1,5 @@
 namespace Lanrera.Windows.WorkflowEngine.Mcp;
 
-using Lanrera.Windows.Mcp;
 
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ namespace Lanrera.Windows.WorkflowEngine.Mcp;
 
 using Lanrera.Windows.Core;
 using Lanrera.Windows.EmailControl;
-using Lanrera.Windows.Mcp;
 
 using System;
 using System.Collections.Generic;

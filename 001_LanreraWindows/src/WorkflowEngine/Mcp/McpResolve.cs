@@ -1,6 +1,5 @@
 using System.Text;
 using Lanrera.Windows.WorkflowEngine.Core;
-using Lanrera.Windows.WorkflowEngine.Core.Contracts;
 
 namespace Lanrera.Windows.WorkflowEngine.Mcp;
 

@@ -20,11 +20,11 @@ public sealed class McpParamDef
     /// </summary>
     public bool Required { get; }
 
-    public McpParamDef(McpParamType type, string description, bool required = false)
+    public McpParamDef(McpParamType type, string description, bool Required = false)
     {
         Type = type;
         Description = description;
-        Required = required;
+        this.Required = Required;
     }
 }
 

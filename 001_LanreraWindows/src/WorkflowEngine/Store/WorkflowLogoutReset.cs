@@ -27,6 +27,7 @@ public sealed partial class WorkflowLogoutReset
     private readonly WorkflowMetadataStore? _metadataStore;
     private readonly McpClient? _mcpClient;
     private readonly McpToolUsageMetrics? _toolUsage;
+    private readonly AccountWorkflowDbFactory? _accounts;
 
     public WorkflowLogoutReset(
         Lanrera.Windows.WorkflowEngine.Core.WorkflowTriggerDispatcher triggerDispatcher,

@@ -11,7 +11,6 @@ using Lanrera.Windows.EmailControl;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.Utilities;
 using Lanrera.Windows.Views.Workflow.SettingsPanels;
-using Lanrera.Windows.WorkflowEngine.Activities;
 using Lanrera.Windows.WorkflowEngine.Core;
 using Serilog;
 

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using Lanrera.Avalonia.ViewModels;
 
 namespace Lanrera.Avalonia.Views.Common;
 

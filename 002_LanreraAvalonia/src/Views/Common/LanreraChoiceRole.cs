@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Lanrera.Avalonia.Resources;
-using Lanrera.Avalonia.Views.Common.Abilities;
 
 namespace Lanrera.Avalonia.Views.Common;
 

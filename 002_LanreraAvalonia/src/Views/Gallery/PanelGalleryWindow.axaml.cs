@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Lanrera.Avalonia.ViewModels.Gallery;
 using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Avalonia.Views.Gallery;

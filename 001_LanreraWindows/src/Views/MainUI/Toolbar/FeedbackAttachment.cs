@@ -1,8 +1,6 @@
 using System;
 using Lanrera.Windows.AppStatus.Diagnostics;
 using Lanrera.Windows.Insights;
-using Lanrera.Windows.Tailwind.UI.Components;
-using Lanrera.Windows.Views.Components;
 using Serilog;
 
 namespace Lanrera.Windows.Views.MainUI.Toolbar;

@@ -6,9 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Models.Settings;
 using Lanrera.Windows.ViewModels;
-using Lanrera.Windows.Views.Controls;
 
 namespace Lanrera.Windows.Views.MainUI.Toolbar;
 

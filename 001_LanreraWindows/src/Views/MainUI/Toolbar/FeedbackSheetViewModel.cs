@@ -11,9 +11,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.AppStatus.Diagnostics;
 using Lanrera.Windows.Insights;
-using Lanrera.Windows.Tailwind.UI.Components;
 using Lanrera.Windows.ViewModels;
-using Lanrera.Windows.Views.Components;
 using Serilog;
 
 namespace Lanrera.Windows.Views.MainUI.Toolbar;

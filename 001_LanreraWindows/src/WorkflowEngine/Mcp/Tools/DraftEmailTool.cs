@@ -1,5 +1,3 @@
-using Lanrera.Windows.Workflows;
-using Lanrera.Windows.Mail;
 
 namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools;
 

@@ -1,4 +1,3 @@
-using Lanrera.Windows.Workflows;
 using Lanrera.Windows.AppStatus.Sensors;
 using Lanrera.Windows.Imap;
 

@@ -1,4 +1,3 @@
-using Lanrera.Windows.WorkflowEngine.Ai;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
 using Lanrera.Windows.WorkflowEngine.Executors;

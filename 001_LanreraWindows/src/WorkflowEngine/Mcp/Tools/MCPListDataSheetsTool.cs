@@ -2,7 +2,6 @@ using System.Linq;
 using System;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
-using static Lanrera.Windows.WorkflowEngine.Config.WorkflowConfigKeys;
 using static Lanrera.Windows.WorkflowEngine.Mcp.McpParams;
 
 namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools;

@@ -39,8 +39,8 @@ public sealed class MCPFindSheetReferencesTool : McpToolBase
     public override IReadOnlyDictionary<string, McpParamDef> ParameterSchema =>
         new Dictionary<string, McpParamDef>
         {
-            ["workflow_id"] = new McpParamDef(McpParamType.String, "Workflow ID or name that owns the sheet", required: true),
-            ["sheet_id"] = new McpParamDef(McpParamType.String, "ID or name of the data sheet to look up", required: true)
+            ["workflow_id"] = new McpParamDef(McpParamType.String, "Workflow ID or name that owns the sheet", Required: true),
+            ["sheet_id"] = new McpParamDef(McpParamType.String, "ID or name of the data sheet to look up", Required: true)
         };
 
     public override async Task<McpToolResult> ExecuteAsync(IReadOnlyDictionary<string, object?> p)
@@ -139,8 +139,8 @@ public sealed class MCPAnalyzeSheetColumnsTool : McpToolBase
     public override IReadOnlyDictionary<string, McpParamDef> ParameterSchema =>
         new Dictionary<string, McpParamDef>
         {
-            ["workflow_id"] = new McpParamDef(McpParamType.String, "Workflow ID or name", required: true),
-            ["sheet_id"] = new McpParamDef(McpParamType.String, "ID or name of the data sheet to analyze", required: true)
+            ["workflow_id"] = new McpParamDef(McpParamType.String, "Workflow ID or name", Required: true),
+            ["sheet_id"] = new McpParamDef(McpParamType.String, "ID or name of the data sheet to analyze", Required: true)
         };
 
     public override async Task<McpToolResult> ExecuteAsync(IReadOnlyDictionary<string, object?> p)

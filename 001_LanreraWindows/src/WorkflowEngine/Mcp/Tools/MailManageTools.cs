@@ -66,7 +66,7 @@ public sealed class FlagEmailTool(IMcpServices s) : McpToolBase, IMcpMailCardPre
         // Without a flagged value no action can be chosen, so no preview card is built.
         if (McpParams.Bool(p, "flagged") is not { } flagged) return null;
         return await MailConfirmCard.ForManageAsync(s.MailCommand, McpParams.StringArray(p, "emailIds") ?? new List<string>(),
-            flagged ? MailManageAction.FlagImportant : MailManageAction.ClearImportant, false);
+            flagged ? MailManageAction.Flag : MailManageAction.Unflag, false);
     }
 }
 

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
-using Lanrera.Windows.WorkflowEngine.Mcp.Abstractions;
 
 namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Lanrera.Windows.WorkflowEngine.Mcp.Abstractions;
 
 namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools;
 

@@ -1,7 +1,6 @@
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
 using Lanrera.Windows.WorkflowEngine.Mcp;
-using Lanrera.Windows.WorkflowEngine.Storage;
 using Lanrera.Windows.Views.Workflow.Model;
 
 namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools;
