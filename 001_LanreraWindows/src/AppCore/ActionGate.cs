@@ -69,14 +69,12 @@ namespace Lanrera.Windows.AppCore
             if (!string.IsNullOrEmpty(context)) extra["source"] = context!;
 
             ActionSensor.Log(
-                eventName: "action_gate.blocked",
-                errorCode: null,
-                domain: "action_gate",
-                file: nameof(ActionGate),
-                method: nameof(CanPerform),
+                action: "action_gate.blocked",
+                resource: null,
+                module: "action_gate",
+                function: nameof(CanPerform),
                 level: ErrorLevel.Info,
-                exception: null,
-                extra: extra);
+                tags: extra);
         }
     }
 }

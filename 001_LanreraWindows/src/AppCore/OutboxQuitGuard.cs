@@ -38,7 +38,7 @@ namespace Lanrera.Windows.AppCore
 
                 // Any index other than Quit, including -1 for a dismissed or failed dialog,
                 // cancels the close.
-                var decision = idx == IdxQuit ? OutboxQuitDecision.Quit : OutboxQuitDecision.Cancel;
+                var decision = idx == IdxQuit ? OutboxQuitDecision.QuitConfirmed : OutboxQuitDecision.CancelClose;
                 if (idx == -1)
                 {
                     Log.Warning("[close] OutboxQuitGuard: 선택 없음(Esc/Alt+F4 또는 다이얼로그 표시 실패) → CancelClose, inFlight={Count}", count);

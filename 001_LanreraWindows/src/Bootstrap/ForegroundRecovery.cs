@@ -70,9 +70,9 @@ public static class ForegroundRecovery
 
         var restored = s.IsRestored();
         Log.Information("[복귀복구] 시작 trigger={Trigger} restored={Restored}", trigger, restored);
-        // IdleResume은 두 앱 공용 복구 지점이라 인증 없이는 실패 인건비뿐이다(첫 실행·로그아웃 직후).
+        // Wake(잠에서 깸)는 두 앱 공용 복구 지점이라 인증 없이는 실패 인건비뿐이다(첫 실행·로그아웃 직후).
         // InitialRestore/ForegroundActivated는 복원 전에도 도므로 그대로 둔다.
-        if (trigger == BecameActiveTrigger.IdleResume && !restored)
+        if (trigger == BecameActiveTrigger.Wake && !restored)
         {
             Log.Information("[복귀복구] 건너뜀 reason=session_not_restored trigger={Trigger}", trigger);
             return;
@@ -96,8 +96,8 @@ public static class ForegroundRecovery
             // The session refresh runs only after the access-token refresh above has finished,
             // because it assumes that refresh has already happened.
             await Step("refresh_session", s.RefreshSessionIfNeeded);                                              // 순서 있음: RT→AT가 전제
-            // IdleResume에선 소켓이 연결돼 보여도 TCP 좀비일 수 있어 항상 재연결한다. 그 밖의 트리거는 끊겼을 때만 재연결한다.
-            if (trigger == BecameActiveTrigger.IdleResume || !s.IsSocketConnected()) await Step("reconnect_socket", s.ReconnectSocket);
+            // Wake에선 소켓이 연결돼 보여도 TCP 좀비일 수 있어 항상 재연결한다. 그 밖의 트리거는 끊겼을 때만 재연결한다.
+            if (trigger == BecameActiveTrigger.Wake || !s.IsSocketConnected()) await Step("reconnect_socket", s.ReconnectSocket);
             // Reauth reconciliation runs after the socket step, so it sees the connection state
             // that the reconnect produced.
             await Step("reconcile_reauth", s.ReconcileReauth);

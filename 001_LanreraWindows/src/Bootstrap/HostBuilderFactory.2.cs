@@ -183,33 +183,7 @@ internal static partial class HostBuilderFactory
         services.AddSingleton<NodeExecutorRegistry>();
         // The orchestrator receives the one shared executor registry; a second registry instance
         // would split node registrations between consumers.
-        services.AddSingleton(sp =>
-        {
-            var sheetStore = sp.GetRequiredService<WorkflowDataSheetStore>();
-            return new WorkflowOrchestrator(
-                sp.GetRequiredService<NodeExecutorRegistry>(),
-                sp.GetRequiredService<Core.EventBus>(),
-                sp.GetRequiredService<WorkflowCheckpointManager>(),
-                sp.GetRequiredService<WorkflowExecutionLog>(),
-                sp.GetRequiredService<WorkflowMetrics>(),
-                sp.GetRequiredService<WorkflowDataNodeLoader>(),
-                sp.GetRequiredService<WorkflowPersistenceController>(),
-                async (sheetId, accountEmail, ct) =>
-                {
-                    // A sheet that cannot be found yields an empty group rather than null, so
-                    // callers can always enumerate the result.
-                    var sheet = await sheetStore.LoadSheetAsync(sheetId, accountEmail, ct)
-                        .ConfigureAwait(false);
-                    return sheet?.LinkedGroup ?? (IReadOnlyList<string>)Array.Empty<string>();
-                },
-                // #2164 — the link check: hard-deny gate only; no fingerprint store and no
-                // alarm hook are wired here.
-                new LinkIntegrityTool.LinkCheckHooks(
-                    (addr, seedJson) =>
-                        LinkIntegrityTool.HardDenyPolicy.IsHardDenied(addr,
-                            LinkIntegrityTool.HardDenyPolicy.ParseSeed(seedJson)),
-                    null, null));
-        });
+        services.AddSingleton(CreateOrchestrator);
         // The dispatcher singleton also owns the UIDVALIDITY cache and its event subscription;
         // both live as long as the container.
         services.AddSingleton(sp =>

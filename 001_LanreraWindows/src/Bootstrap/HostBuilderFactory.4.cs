@@ -10,18 +10,14 @@ using Lanrera.Windows.Repositories;
 using Polly;
 using Polly.Extensions.Http;
 using Polly.Timeout;
-using Lanrera.Windows.AppShell;
 using Lanrera.Windows.NetworkCanvas;
 using Lanrera.Windows.Views.NetworkCanvas;
-using Lanrera.Windows.Startup;
-using Lanrera.Windows.Windows;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Settings;
 using Lanrera.Windows.Views.Onboarding;
 using Lanrera.Windows.Views.AIPersona;
 using Lanrera.Windows.Views.MainUI;
 using Lanrera.Windows.Views.MainUI.Sidebar;
-using Lanrera.Windows.Views.Settings.General;
 using Lanrera.Windows.Views.Insights;
 using Lanrera.Windows.Views.Calendar;
 using Lanrera.Windows.Models;
@@ -35,7 +31,6 @@ using Lanrera.Windows.Views.Crew;
 using Lanrera.Windows.Views.MainUI.Compose;
 using CommunityToolkit.Mvvm.Messaging;
 
-using Config = Lanrera.Windows.Startup.AppConfig;
 
 namespace Lanrera.Windows.Bootstrap
 {
@@ -402,6 +397,13 @@ namespace Lanrera.Windows.Bootstrap
                 }
                 finally { _inFlight.TryRemove(accountEmail, out _); }
             }
+
+            /// <summary>
+            /// The validity a baseline holds while the inbox's real UIDVALIDITY is not known yet. It is
+            /// 0xFFFFFFFF because that is never taken as a real value here (see the inbox fallback), 0
+            /// is refused by SetBaseline and 1 is the legacy stub.
+            /// </summary>
+            private const uint ProvisionalInboxUidValidity = 0xFFFFFFFFu;
 
             private readonly partial record struct CacheEntry(uint Value, bool FromAllMail, DateTime CheckedAtUtc);
 

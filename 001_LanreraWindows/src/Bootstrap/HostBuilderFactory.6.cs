@@ -130,7 +130,7 @@ internal static partial class HostBuilderFactory
         return new WorkflowScheduleDaemon(
             sp.GetRequiredService<WorkflowOrchestrator>(),
             () => persistence.FetchWorkflowsByTriggerTypeAsync(new[] { WorkflowNodeType.TriggerSchedule }),
-            persist: async wf =>
+            persistWorkflow: async wf =>
             {
                 // A false result from the store becomes an IOException, so the daemon sees a
                 // failed save as an exception instead of going on as if the change was kept.

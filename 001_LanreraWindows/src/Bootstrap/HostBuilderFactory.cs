@@ -147,6 +147,16 @@ internal static partial class HostBuilderFactory
         };
     }
 
+    // 저장소 주인 = 사용자 저장소의 주 계정(없으면 첫 계정). 저장소 조회는 풀 스레드에서 기다린다 —
+    // UI 스레드에서 불려도 동기화 문맥에 막히지 않게.
+    private static string? StoreOwnerName(IUserRepository users)
+    {
+        var all = Task.Run(() => users.ListAllAsync()).GetAwaiter().GetResult();
+        var owner = all.FirstOrDefault(u => u.IsPrimary && !string.IsNullOrWhiteSpace(u.Email))
+                    ?? all.FirstOrDefault(u => !string.IsNullOrWhiteSpace(u.Email));
+        return owner?.Email;
+    }
+
     // ── HTTP(요청 빌딩블록) ─────────────────────────────────────────
     private static void ConfigureHttp(IServiceCollection services)
     {
@@ -170,7 +180,7 @@ internal static partial class HostBuilderFactory
             .AddHttpMessageHandler<ApiTraceHandler>()
             .AddHttpMessageHandler<BearerAuthHandler>()
             .AddPolicyHandler(request => MayRetry(request)
-                ? RetryPolicyFor(request)
+                ? BffRetryPolicy(request)
                 : noRetry);
         services.AddSingleton<ApiClient>();
     }

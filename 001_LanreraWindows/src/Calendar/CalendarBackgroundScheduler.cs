@@ -283,6 +283,16 @@ public sealed partial class CalendarBackgroundScheduler : IDisposable
     }
 
     /// <summary>
+    /// 달력 제공자(Google·Outlook)를 아는 계정인지 — 계정 설정의 제공자, 없으면 주소 도메인으로 판별한다.
+    /// </summary>
+    private bool HasCalendarProvider(string account)
+    {
+        string? raw = null;
+        try { raw = _accounts.ProviderFor(account); } catch (Exception) { /* 모르는 계정 — 도메인으로 */ }
+        return (CalendarProviderExtensions.Parse(raw) ?? CalendarProviderExtensions.Detect(account)) is not null;
+    }
+
+    /// <summary>
     /// 사람이 뺀 계정(Missing)인지. 상태 조회가 실패하면 막지 않는다.
     /// </summary>
     private static bool CalendarPermissionMissing(string account)

@@ -54,7 +54,7 @@ public sealed class CalendarEngine
             var today = DateOnly.FromDateTime(DateTime.Today);
             cells.Add(new CalendarDayCell(
                 Day: day,
-                IsInMonth: day.Month == anchor.Month,
+                InCurrentMonth: day.Month == anchor.Month,
                 IsToday: day == today,
                 IsWeekend: day.DayOfWeek is DayOfWeek.Sunday or DayOfWeek.Saturday,
                 Events: dayEvents));

@@ -113,11 +113,11 @@ public sealed class GoogleCalendarBridge : INotifyPropertyChanged
 
     // ── 캘린더 만들기·지우기·바꾸기 ─────────────────────────────
 
-    /// <summary>새 캘린더. 색은 Google 만 적용한다(colorApplied). 실패면 (null, false).</summary>
-    public async Task<(SidebarCalendarItem? Item, bool ColorApplied)> CreateCalendarAsync(string accountEmail, string name, string? colorHex)
+    /// <summary>새 캘린더. 색은 Google 만 적용한다(colorApplied — 색을 안 줬거나 Outlook 이면 null). 실패면 (null, null).</summary>
+    public async Task<(SidebarCalendarItem? Item, bool? ColorApplied)> CreateCalendarAsync(string accountEmail, string name, string? colorHex)
     {
         var provider = ProviderOf(accountEmail);
-        if (provider == null) return (null, false);
+        if (provider == null) return (null, null);
         using var _ = Track();
         try
         {
@@ -125,16 +125,16 @@ public sealed class GoogleCalendarBridge : INotifyPropertyChanged
             {
                 var created = await SendAsync<GoogleCalendarCreateResponse>(accountEmail, provider.Value, HttpMethod.Post,
                     GoogleBase + "/calendars", new { summary = name }, CancellationToken.None).ConfigureAwait(false);
-                if (created == null || string.IsNullOrEmpty(created.Id)) return (null, false);
-                var colorApplied = !string.IsNullOrEmpty(colorHex)
-                    && await UpdateCalendarColorAsync(accountEmail, created.Id, colorHex!).ConfigureAwait(false);
+                if (created == null || string.IsNullOrEmpty(created.Id)) return (null, null);
+                bool? colorApplied = string.IsNullOrEmpty(colorHex)
+                    ? null : await UpdateCalendarColorAsync(accountEmail, created.Id, colorHex!).ConfigureAwait(false);
                 return (new SidebarCalendarItem
                 {
                     Id = SidebarCalendarItem.VisibilityKey(accountEmail, created.Id),
                     AccountEmail = accountEmail,
                     CalendarId = created.Id,
                     Name = created.Summary ?? name,
-                    ColorHex = colorApplied ? colorHex! : "#855EF7",
+                    ColorHex = colorApplied == true ? colorHex! : "#855EF7",
                     AccessRole = "owner",
                     Provider = CalendarProviderExtensions.GoogleRaw,
                 }, colorApplied);
@@ -142,7 +142,7 @@ public sealed class GoogleCalendarBridge : INotifyPropertyChanged
 
             var outlook = await SendAsync<OutlookCalendarItem>(accountEmail, provider.Value, HttpMethod.Post,
                 GraphBase + "/me/calendars", new { name }, CancellationToken.None).ConfigureAwait(false);
-            if (outlook == null || string.IsNullOrEmpty(outlook.Id)) return (null, false);
+            if (outlook == null || string.IsNullOrEmpty(outlook.Id)) return (null, null);
             return (new SidebarCalendarItem
             {
                 Id = SidebarCalendarItem.VisibilityKey(accountEmail, outlook.Id),
@@ -151,12 +151,12 @@ public sealed class GoogleCalendarBridge : INotifyPropertyChanged
                 Name = outlook.Name ?? name,
                 AccessRole = "owner",
                 Provider = CalendarProviderExtensions.OutlookRaw,
-            }, false);
+            }, null);
         }
         catch (Exception ex)
         {
             Log.Warning("[CalendarBridge] 캘린더 만들기 실패 account={Account} code={Code}", LogPrivacy.MaskEmails(accountEmail), Code(ex));
-            return (null, false);
+            return (null, null);
         }
     }
 

@@ -67,4 +67,36 @@ public static class AutoCreatedFileLedger
             return false;
         }
     }
+    // 계정을 지울 때 — 그 계정 폴더의 장부에 적힌 자동표 파일을 지우고 장부도 지운다. 자동표 폴더 밖을
+    // 가리키는 줄은 건드리지 않는다. (지운 수, 못 지운 수)를 돌려준다.
+    public static (int deleted, int failed) PurgeForAccount(string rootDir, string accountKey, string? documentsRoot = null)
+    {
+        int deleted = 0, failed = 0;
+        try
+        {
+            lock (s_gate)
+            {
+                string ledger = Path.Combine(AccountDataFolder.FolderFor(rootDir, accountKey), FileName);
+                if (!File.Exists(ledger)) return (0, 0);
+                var list = new G(() => ledger, "auto-created-files").Load() ?? [];
+                foreach (string path in list)
+                {
+                    // Only files still inside the auto folder are removed; a path outside it was
+                    // never created by the app.
+                    if (!IsAutoSlot(path, documentsRoot) || !File.Exists(path)) continue;
+                    try { File.Delete(path); }
+                    catch (Exception ex) { Serilog.Log.Debug("[자동표] 지우기 실패 code={Code}", ex.GetType().Name); }
+                    if (File.Exists(path)) failed++; else deleted++;
+                }
+                try { File.Delete(ledger); }
+                catch (Exception ex) { failed++; Serilog.Log.Warning("[자동표] 장부를 못 지움 code={Code}", ex.GetType().Name); }
+            }
+        }
+        catch (Exception ex)
+        {
+            failed++;
+            Serilog.Log.Warning("[자동표] 장부를 못 읽음 — 자동표를 지우지 못했다 code={Code}", ex.GetType().Name);
+        }
+        return (deleted, failed);
+    }
 }

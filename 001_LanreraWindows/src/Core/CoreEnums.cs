@@ -21,6 +21,8 @@ public enum LogoutResetScope
     Soft,
     Hard,
     Delete,
+    /// <summary>Nothing to clear; implementers return at once.</summary>
+    None,
 }
 
 public enum PendingDeleteKind

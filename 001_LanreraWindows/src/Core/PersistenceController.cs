@@ -1093,7 +1093,7 @@ public sealed class PersistenceController
     }
 
     /// <summary>이 계정 주인표로 옆으로 세워 둔 사본들을 지운다. (지움, 실패) 개수를 돌려준다.</summary>
-    internal (int, int) DeleteParkedCopiesOf(string ownerKey)
+    internal (int deleted, int failed) DeleteParkedCopiesOf(string ownerKey)
     {
         var tag = AppPaths.AccountOwnerTag(ownerKey);
         if (tag is null) return (0, 0);

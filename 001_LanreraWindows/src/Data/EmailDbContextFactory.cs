@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Lanrera.Windows.Core;
 using Serilog;
 
@@ -22,6 +23,9 @@ public sealed class EmailDbContextFactory : IDisposable
         AccountEmail = accountEmail;
         _options = new DbContextOptionsBuilder<EmailDbContext>()
             .UseSqlite(SqlitePools.ConnectionStringFor(dbPath))
+            // The migration carries no model snapshot; what the model has beyond it is added by
+            // SqliteModelSchema in Migrate, so a model ahead of the migration is expected here.
+            .ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning))
             .Options;
     }
 
@@ -47,12 +51,9 @@ public sealed class EmailDbContextFactory : IDisposable
     {
         using var ctx = new EmailDbContext(_options);
         ctx.Database.Migrate();
-        ctx.Database.ExecuteSqlRaw("PRAGMA journal_mode=WAL;");
         SqliteModelSchema.ReconcileAsync(ctx, "[EmailStore]").GetAwaiter().GetResult();
-        Log.Debug("[EmailStore] 준비됨 account={Account}", LogPrivacyTag());
+        Log.Debug("[EmailStore] 준비됨 file={File}", Path.GetFileName(DbPath));
     }
-
-    private string LogPrivacyTag() => Path.GetFileName(DbPath);
 
     public void Dispose()
     {

@@ -1,3 +1,4 @@
+using MailKit;
 using Lanrera.Windows.Imap;
 using Lanrera.Windows.Imap.Sync;
 

@@ -360,10 +360,10 @@ namespace Lanrera.Windows.EmailLogic {
             catch (Exception ex) { _log.Warn(ex, "[Graph] 보낸편지함 확인 — 토큰 조회 실패 → unknown cid={Cid}", clientId); return SentLookupResult.Error; }
             if (string.IsNullOrEmpty(token)) { _log.Warn("[Graph] 보낸편지함 확인 — 토큰 없음 → unknown cid={Cid}", clientId); return SentLookupResult.Error; }
 
-            // expectedStartDate is null, so the scan has no start time and matches on clientId
+            // since is null, so the scan has no start time and matches on clientId
             // alone.
             return await SentLookupService.ScanGraphSentAsync(_httpFactory.CreateClient(), token, clientId,
-                expectedStartDate: null,
+                since: null,
                 _log, accountEmail, ct);
         }
 

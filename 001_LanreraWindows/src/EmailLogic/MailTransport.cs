@@ -192,5 +192,5 @@ public sealed class MailTransportResolver
     }
 
     private static string? SmtpHostFor(string provider)
-        => MailProviderPolicy.ResolveHosts(provider).Smtp;   // "custom" 은 여기서 파생할 수 없다 — 계정 자신의 SmtpHost 가 근거다
+        => MailProviderPolicy.ResolveHosts(provider).SmtpHost;   // "custom" 은 여기서 파생할 수 없다 — 계정 자신의 SmtpHost 가 근거다
 }

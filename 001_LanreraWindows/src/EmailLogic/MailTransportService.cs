@@ -428,5 +428,5 @@ public sealed class MailTransportService
     }
 
     private static string? ImapHostFor(string? provider)
-        => MailProviderPolicy.ResolveHosts(provider).Imap;   // "custom" 은 여기서 파생할 수 없다 — 계정 자신의 ImapHost 가 근거다
+        => MailProviderPolicy.ResolveHosts(provider).ImapHost;   // "custom" 은 여기서 파생할 수 없다 — 계정 자신의 ImapHost 가 근거다
 }

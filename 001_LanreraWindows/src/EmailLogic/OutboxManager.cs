@@ -660,5 +660,5 @@ public sealed class OutboxManager : INotifyPropertyChanged
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
     private static string ImapHostFor(string? provider)
-        => MailProviderPolicy.ResolveHosts(provider).imap;
+        => MailProviderPolicy.ResolveHosts(provider).ImapHost;
 }

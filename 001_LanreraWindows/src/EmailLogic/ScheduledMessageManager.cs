@@ -223,7 +223,7 @@ namespace Lanrera.Windows.EmailLogic
 
         // 현재 저장 경로를 가리키는 예약 목록 파일을 만든다.
         private GuardedJsonFile<List<ScheduledMessage>> NewFile() => new(() => _storePath, "[ScheduledMessage]",
-            errorExtra: " — 예약 목록을 못 읽었다(읽기 전까지 지난 예약은 울리지 않는다)");
+            lossNote: " — 예약 목록을 못 읽었다(읽기 전까지 지난 예약은 울리지 않는다)");
 
         // 저장 파일에서 예약 목록을 복원한다(계정 전환 시 "현재 파일"로 재호출된다).
         private void Restore()

@@ -456,14 +456,14 @@ public sealed class AttachmentManager(PersistenceController persistence, Lanrera
         // 개인 namespace 자식 폴더(한 단계 하위까지)에서 role 매칭.
         try
         {
-            var top = await ImapNamespaces.PersonalRoot(client).GetSubfoldersAsync(ct: ct);
+            var top = await ImapNamespaces.PersonalRoot(client).GetSubfoldersAsync(false, ct);
             foreach (var folder in top)
             {
                 if (string.Equals(Lanrera.Windows.Imap.Sync.FolderRoleMapper.FromMailFolder(folder), folderRole, StringComparison.OrdinalIgnoreCase))
                     return folder;
                 if (folder.Attributes.HasFlag(FolderAttributes.HasChildren))
                 {
-                    var subs = await folder.GetSubfoldersAsync(ct: ct);
+                    var subs = await folder.GetSubfoldersAsync(false, ct);
                     foreach (var sub in subs)
                         if (string.Equals(Lanrera.Windows.Imap.Sync.FolderRoleMapper.FromMailFolder(sub), folderRole, StringComparison.OrdinalIgnoreCase))
                             return sub;

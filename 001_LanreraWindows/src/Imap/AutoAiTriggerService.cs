@@ -66,8 +66,8 @@ namespace Lanrera.Windows.Imap
                 if (_sub != null) return;
                 _sub = bus.On<EmailChangeBatch>()
                           .SelectMany(batch => batch.Changes)
-                          .Where(evt => evt.Kind is EmailChangeKind.Added or
-                                         EmailChangeKind.Updated or EmailChangeKind.BodyUpdated)
+                          .Where(evt => evt.Kind is EmailChangeKind.HeaderInserted or
+                                         EmailChangeKind.BodyInserted or EmailChangeKind.BodyUpdated)
                           .Subscribe(Handle);
             }
             Log.Information("[AutoAI] 새 메일 자동 AI 트리거 서비스 시작");
@@ -86,7 +86,7 @@ namespace Lanrera.Windows.Imap
             // MakeKey. Keys are therefore case-insensitive on the account but case-sensitive on
             // the id.
             if (string.IsNullOrEmpty(id) || string.IsNullOrWhiteSpace(account)) return;
-            var isBodyUpdate = evt.Kind is EmailChangeKind.Updated or EmailChangeKind.BodyUpdated;
+            var isBodyUpdate = evt.Kind is EmailChangeKind.BodyInserted or EmailChangeKind.BodyUpdated;
             var accountKey = MakeKey(account, id);
             DateTime? parkedAt = null;
             lock (_gate)

@@ -869,13 +869,14 @@ public sealed class GraphMailSyncManager
         {
             switch (pending.OpType)
             {
-                case MailRetryManager.PendingOpType.Move:
-                case MailRetryManager.PendingOpType.Delete:
-                case MailRetryManager.PendingOpType.DeletePermanent:
+                case MailRetryManager.PendingOpType.MoveToSpam:
+                case MailRetryManager.PendingOpType.MoveToTrash:
+                case MailRetryManager.PendingOpType.PermanentDelete:
                 case MailRetryManager.PendingOpType.Archive:
-                case MailRetryManager.PendingOpType.ArchiveUndo:
-                case MailRetryManager.PendingOpType.DeleteUndo:
-                case MailRetryManager.PendingOpType.TrashAttempt:
+                case MailRetryManager.PendingOpType.Unarchive:
+                case MailRetryManager.PendingOpType.RestoreFromTrash:
+                case MailRetryManager.PendingOpType.RestoreFromSpam:
+                case MailRetryManager.PendingOpType.PermanentDeleteSpam:
                     ids.Add(pending.EmailId);
                     break;
             }
@@ -1358,9 +1359,9 @@ public sealed class GraphMailSyncManager
             Bcc = Addrs(msg.BccRecipients),
             ReplyTo = Addrs(msg.ReplyTo),
             Subject = msg.Subject,
+            Date = date.HasValue ? new DateTimeOffset(date.Value) : (DateTimeOffset?)null,
+            MessageId = msg.InternetMessageId,
         };
-        header.Date = date.HasValue ? new DateTimeOffset(date.Value) : (DateTimeOffset?)null;
-        header.MessageId = msg.InternetMessageId;
 
         email.AccountEmail = account;
         // Uid keeps only the low 31 bits of the FNV hash, so it is always non-negative and fits an

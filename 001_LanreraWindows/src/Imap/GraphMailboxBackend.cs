@@ -251,8 +251,8 @@ public sealed class GraphMailboxBackend : IMailboxBackend
                                                   string account, CancellationToken ct = default)
     {
         var op = source == EmailOperationsManager.SourceFolder.Spam
-            ? MailRetryManager.PendingOpType.PermanentlyDeleteSpam
-            : MailRetryManager.PendingOpType.PermanentlyDeleteTrash;
+            ? MailRetryManager.PendingOpType.PermanentDeleteSpam
+            : MailRetryManager.PendingOpType.PermanentDelete;
         var role = source == EmailOperationsManager.SourceFolder.Spam ? "spam" : "trash";
         // Write-ahead comes before token acquisition, so even a failed sign-in leaves the deletes
         // queued for retry.

@@ -461,7 +461,7 @@ public sealed class IMAPStorageManager
                     // When the row found by id wins and carries a client id, it takes over the
                     // dedupe key. A separate optimistic row holding the same key is deleted so the
                     // key stays unique.
-                    if (decision == DedupeDecision.UpdateById && !string.IsNullOrEmpty(cid))
+                    if (decision == DedupeDecision.Update && !string.IsNullOrEmpty(cid))
                     {
                         toUpdate = byId;
                         toUpdate!.ClientID = cid;
@@ -497,7 +497,7 @@ public sealed class IMAPStorageManager
                         // the shared update at the end of the loop.
                         continue;   // UpdateExisting 스킵 — CreateFresh 가 이미 현재 플래그/폴더 역할 반영
                     }
-                    else if (decision == DedupeDecision.UpdateById)
+                    else if (decision == DedupeDecision.Update)
                     {
                         toUpdate = byId;
                     }

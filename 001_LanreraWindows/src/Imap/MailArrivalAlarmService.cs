@@ -248,7 +248,7 @@ public sealed class MailArrivalAlarmService
                 var (title, body) = DescribeConsolidated(batch[0].Sender, batch.Count);
                 // 묶음은 *대표 1건* 의 account/mail 로 라우팅.
                 WorkflowAlarmCenter.Shared.Show(title, body, "envelope.badge.fill", AlarmGroup.Mail,
-                    mailId: batch[0].Id, account: batch[0].Account);
+                    routeMailId: batch[0].Id, routeMailAccount: batch[0].Account);
                 Log.Information("[MailAlarm] 새 메일 통합 알람: {Count}건 → 배너 1건", batch.Count);
             }
             else
@@ -258,7 +258,7 @@ public sealed class MailArrivalAlarmService
                 {
                     var (title, body) = DescribeSingle(item.Sender, item.Subject);
                     WorkflowAlarmCenter.Shared.Show(title, body, "envelope.badge.fill", AlarmGroup.Mail,
-                        mailId: item.Id, account: item.Account);
+                        routeMailId: item.Id, routeMailAccount: item.Account);
                     Log.Information("[MailAlarm] 새 메일 알람: 제목 {Title} mail={Mail}",
                         LogPrivacy.Shape(title), LogPrivacy.MailTag(item.Id));
                 }

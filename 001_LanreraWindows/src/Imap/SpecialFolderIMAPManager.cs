@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Lanrera.Windows.Logger;
+using MailKit;
 using MailKit.Net.Imap;
 
 namespace Lanrera.Windows.Imap;

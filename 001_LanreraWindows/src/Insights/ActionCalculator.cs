@@ -121,7 +121,7 @@ public sealed class ActionCalculator
                     Name = infoHit ? c.Name : g.Key,
                     Account = infoHit ? c.Account : "",
                     Count = g.Count(),
-                    IsAuto = infoHit && c.Auto,
+                    IsAuto = infoHit && c.ReadOnly,
                 };
             }).ToList();
 

@@ -288,7 +288,7 @@ public sealed class InsightCalculator(
                 return thread.ComputeAsync(type, accounts, period, ct);
 
             case InsightSectionType.ReplyIntensity:
-                return replyIntensity.ComputeAsync(accounts, period, ct: ct);
+                return replyIntensity.ComputeAsync(accounts, period, 10, ct);
 
             case InsightSectionType.RecipientGroupOutbound:
             case InsightSectionType.RecipientGroupInbound:

@@ -129,14 +129,14 @@ public sealed class InsightDrilldownService
         var byAccount = await BuildAccountSummariesAsync(accounts, period, myAccounts, ct);
 
         return new MailActivityResult(
-            ByAccount: byAccount,
+            AccountSummaries: byAccount,
             ByInbox: byInbox,
             ByHour: byHour,
             ByWeekday: byWeekday,
             PerAccount: perAccount,
-            Contacts: new List<ContactComm>(),
-            AiActions: new List<AiActionItem>(),
-            AiActionsWithoutDone: doneWithout);
+            ContactComm: new List<ContactComm>(),
+            SuggestedNotDone: new List<AiActionItem>(),
+            DoneWithoutSuggestion: doneWithout);
     }
 
     // ---------- B1 / B6 共用的纯函数（静态便于单测）----------
@@ -312,7 +312,7 @@ public sealed class InsightDrilldownService
                         {
                             recipientExisting.Add(addr.Email);
                         }
-                        var stat = contactCounts.TryGetValue(addr.Email, out var existing) ? existing : (addr.Name, 0, 0);
+                        (string? name, int reply, int newMail) stat = contactCounts.TryGetValue(addr.Email, out var existing) ? existing : (addr.Name, 0, 0);
                         // Forwards are added to the contact's newMail column, because only replies
                         // are told apart here.
                         if (isReply) stat.reply++; else stat.newMail++;
@@ -331,14 +331,14 @@ public sealed class InsightDrilldownService
                 .ToList();
 
             result.Add(new AccountActivity(
-                Account: account,
-                SentCount: sent,
+                Email: account,
+                TotalSent: sent,
                 ReplyCount: reply,
                 NewMailCount: newMail,
                 ForwardCount: fwd,
                 SelfSendCount: selfSend,
-                RecipientExistingCount: recipientExisting.Count,
-                RecipientNewCount: recipientNew.Count,
+                ToExistingCount: recipientExisting.Count,
+                ToNewContactCount: recipientNew.Count,
                 TopContacts: topContacts));
         }
         return result;
@@ -366,7 +366,7 @@ public sealed class InsightDrilldownService
                 // contacts.
                 if (InsightHeuristics.IsAutomatedSender(email, InsightHeuristics.AutoPatterns10)) continue;
                 // The first Sender name seen for an address is kept for the contact.
-                var cur = receivedFrom.TryGetValue(email, out var v) ? v : (e.Sender, 0);
+                (string? name, int received) cur = receivedFrom.TryGetValue(email, out var v) ? v : (e.Sender, 0);
                 cur.received++;
                 receivedFrom[email] = cur;
             }
@@ -535,17 +535,17 @@ public sealed class InsightDrilldownService
             .Select(t => new ContactThreadSummary(t.Item1, t.Item2)).ToList();
 
         return new ContactDetailItem(
-            DisplayName: displayName,
+            Name: displayName,
             Email: target,
-            Total: inbound + outbound,
+            TotalCount: inbound + outbound,
             Inbound: inbound,
             Outbound: outbound,
-            IsAutomated: isAuto ? 1.0 : 0.0,
+            AutoMailRatio: isAuto ? 1.0 : 0.0,
             ReadRate: readRate,
-            ThreadHistoryCount: 0,
+            BurningCount: 0,
             TopThreads: topThreads,
-            FirstSeen: firstSeen,
-            LastSeen: lastSeen);
+            FirstSeenAt: firstSeen,
+            LastSeenAt: lastSeen);
     }
 
     // ---------- B2 收件流转 ----------
@@ -672,21 +672,21 @@ public sealed class InsightDrilldownService
             int peakWeekday = ArgMax(weekRead);
 
             perAccount.Add(new ReadPathRow(
-                Account: account,
+                Email: account,
                 TotalReceived: receivedIds.Count,
-                ProactiveRead: userReadIds.Count,
-                ForwardRead: systemReadIds.Count,
-                OtherRead: otherRead,
-                ReadOthers: others,
-                AvgDurationMinutes: avg,
-                DurationBucketLt1h: bucket1h,
-                DurationBucket1h_4h: bucket4h,
-                DurationBucket4h_1d: bucket1d,
-                DurationBucket1d_plus: bucketLt1d,
-                MeasurableCount: durations.Count,
+                AppReadCount: userReadIds.Count,
+                SystemMarkedCount: systemReadIds.Count,
+                ExternalReadCount: otherRead,
+                UnreadCount: others,
+                LatencyAvgMinutes: avg,
+                LatencyWithin1h: bucket1h,
+                LatencyWithin4h: bucket4h,
+                LatencyWithin24h: bucket1d,
+                LatencyOver24h: bucketLt1d,
+                LatencyMeasured: durations.Count,
                 PeakHour: peakHour,
                 PeakWeekday: peakWeekday,
-                UserReadTotal: userReadDates.Count));
+                AppReadEventCount: userReadDates.Count));
         }
 
         return new InboundResult(PerAccount: perAccount);
@@ -735,11 +735,11 @@ public sealed class InsightDrilldownService
         if (total == 0)
         {
             return new CrossTableData(
-                uncategorized: new List<CrossRow>(),
-                recvSubType: new List<CrossRow>(),
-                readReceived: new List<CrossRow>(),
-                recvTimeType: new List<CrossRow>(),
-                recvTimeWeekday: new List<CrossRow>());
+                ByCategory: new List<CrossRow>(),
+                BySenderType: new List<CrossRow>(),
+                ByReadStatus: new List<CrossRow>(),
+                ByHourBlock: new List<CrossRow>(),
+                ByWeekday: new List<CrossRow>());
         }
 
         // 1) 未分类（全部邮件一行）
@@ -887,11 +887,11 @@ public sealed class InsightDrilldownService
                 else if (!c && s) invTf++;
             }
             stats.Add(new AccountCalendarStat(
-                Account: g.Key,
-                NewCount: items.Count, AutoCount: allAuto, NormalNewCount: items.Count - allAuto,
-                PeriodCount: allInP, PeriodAuto: allInPAuto,
-                PeriodNormal: allInP - allInPAuto,
-                Invited: invZ, InvitedThisNotNext: invTn, InvitedNextNotThis: invTf));
+                Email: g.Key,
+                TotalAll: items.Count, TotalAuto: allAuto, TotalRegistered: items.Count - allAuto,
+                PeriodAll: allInP, PeriodAuto: allInPAuto,
+                PeriodRegistered: allInP - allInPAuto,
+                CreatedInStartIn: invZ, CreatedInStartOut: invTn, CreatedOutStartIn: invTf));
         }
 
         // ---------- AI 提醒：已完成 remind_date 的收件 ----------

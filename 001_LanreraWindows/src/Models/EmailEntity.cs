@@ -105,6 +105,20 @@ public partial class EmailEntity : ObservableObject, IMailRow
             ? Array.Empty<string>()
             : Labels.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
+    /// <summary>Label id of a tag row (negative for rows that only carry a label); 0 for folder rows.</summary>
+    [NotMapped]
+    public int KeywordID { get; set; }
+
+    /// <summary>Bumped when a row's shown values were patched in place, so bound cells redraw.</summary>
+    [NotMapped]
+    public int RowRevision { get; private set; }
+
+    public void BumpRowRevision()
+    {
+        RowRevision++;
+        OnPropertyChanged(nameof(RowRevision));
+    }
+
     /// <summary>
     /// A short identity of the loaded body (fetch state and part lengths), used as a re-render key:
     /// it changes when a body arrives or is replaced. "none" while no body row is attached.

@@ -123,7 +123,7 @@ namespace Lanrera.Windows.NetworkCanvas
                 return;
             }
             // 받기 전에 세션을 잡아 둔다 — 받는 사이 세션이 바뀌면 받은 것을 버린다.
-            var stamp = SessionStamp.Capture();
+            var stamp = SessionStamp.Capture(null);
             // Only one convergence runs at a time across all accounts. A signal that arrives while
             // another is running is dropped, not queued, and that account is not marked as
             // succeeded, so a later signal can retry it.
@@ -140,7 +140,7 @@ namespace Lanrera.Windows.NetworkCanvas
                 // clears the in-flight flag and the running gate.
                 if (pull is null) return;                            // 받기 실패 — 로컬 불변, 다음 신호에 재시도
                 // 받는 사이 세션이 바뀌었으면 받은 것을 버린다(SessionStamp).
-                if (!stamp.IsCurrent())
+                if (!stamp.IsCurrent(null))
                 {
                     Log.Information("[OrgConverge] 받은 목록 버림 — 받는 사이 세션이 바뀌었다 loggingOut={LoggingOut}", AppErrorSender.IsLoggingOut);
                     return;

@@ -48,8 +48,8 @@ public sealed class MailPurposeAiCache : ILogoutResettable
     /// <summary>로그아웃 정리 — 메모리의 값을 비우고 캐시 파일을 지운다.</summary>
     public void ResetForLogout(LogoutResetScope scope)
     {
-        if (scope == LogoutResetScope.Minimal)
-            return; // 최소 경로 — 아래의 상태·디스크 정리는 하지 않는다
+        if (scope == LogoutResetScope.Soft)
+            return; // 데이터를 남기는 로그아웃 — 아래의 상태·디스크 정리는 하지 않는다
 
         int dropped;
         bool fileRemainedPresent = false; // 한 번이라도 '지우지 못함'이었는가

@@ -197,7 +197,7 @@ public sealed class MailPurposeAiClient
         }
         catch (Exception e)
         {
-            return (null, AiOutcome.FromException(e), null, e);
+            return (null, AiOutcome.FromException(e, ct.IsCancellationRequested), null, e);
         }
     }
 

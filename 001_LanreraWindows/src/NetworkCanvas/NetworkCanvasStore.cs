@@ -48,7 +48,11 @@ public sealed class NetworkCanvasStore
     }
 
     /// <summary>멤버 추가 결과 — 저장됐는지, 새로 넣은 주소, 연락처가 없어 나중에 잇는 주소, 이미 멤버였던 수.</summary>
-    public sealed record MemberAddResult(bool Saved, IReadOnlyList<string> Added, IReadOnlyList<string> Missing, int AlreadyMembers);
+    public sealed record MemberAddResult(bool Saved, IReadOnlyList<string> Added, IReadOnlyList<string> Missing, int AlreadyMembers)
+    {
+        /// <summary>주소마다 이 계정의 연락처에 이어졌는지(나중에 이을 주소가 없는지).</summary>
+        public bool AllLinked => Missing.Count == 0;
+    }
 
     /// <summary>만든 조직 — ID(문자열), 이름, 멤버 주소.</summary>
     public sealed record CreatedOrganization(string Id, string Name, IReadOnlyList<string> MemberEmails);

@@ -97,10 +97,10 @@ public static class NetworkTourDemo
             IsUser = false,
             IsAccount = false,
             Position = new PointD(0, 0),
-            RelatedAccounts = [.. accountList],
+            RelatedAccounts = new HashSet<string>(accountList),
             EmailCount = count,
             AccountEmails = [.. accountList],
-            OrganizationIds = [.. orgIds],
+            OrganizationIds = new HashSet<string>(orgIds),
             ColorHex = colorHex,
         };
     }

@@ -172,8 +172,8 @@ public sealed partial class OrgMembershipSuggestionManager : ObservableObject
         // again with another canvas changes nothing once the delegates are set.
         _findLocalOrgId ??= canvas.FindLocalOrganizationIdAsync;
         _isAlreadyMember ??= canvas.IsLocalOrganizationMemberAsync;
-        // 수락 = 사용자의 명시적 경로 — suggested 체크 잠금 없이 멤버를 추가한다.
-        _addMember ??= (orgId, email) => OnUiAsync(() => canvas.AddMemberToOrganizationAsync(orgId, email, ignoreSuggestedLock: true));
+        // 수락 = 사용자의 명시적 경로 — 멤버를 바로 추가한다.
+        _addMember ??= (orgId, email) => OnUiAsync(() => canvas.AddMemberToOrganizationAsync(orgId, email));
         _createOrg ??= (orgName, email) => OnUiAsync(() => canvas.CreateOrganizationFromMembershipSuggestionAsync(orgName, email));
     }
 
@@ -586,8 +586,7 @@ public sealed partial class OrgMembershipSuggestionManager : ObservableObject
         => _file ??= new GuardedJsonFile<Dictionary<string, List<string>>>(
             () => _path,
             tag: "[OrgMembership]",
-            createIfMissing: null,
-            missingDetail: " — 무시했던 제안이 다시 뜰 수 있다");
+            lossNote: " — 무시했던 제안이 다시 뜰 수 있다");
     private GuardedJsonFile<Dictionary<string, List<string>>>? _file;
 
     private void Load()

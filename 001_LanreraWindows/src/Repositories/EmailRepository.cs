@@ -86,6 +86,25 @@ public class EmailRepository : IEmailRepository
         { ReportFetchFailed("list", nameof(GetEmailsAsync), accountEmail, ex); throw; }
     }
 
+    public async Task<IReadOnlyList<string>> GetLocalScopeFolderRolesAsync(string accountEmail, CancellationToken ct = default)
+    {
+        await using var ctx = _persistence.OpenStoreFor(accountEmail).Create();
+        return await ctx.Emails
+            .AsNoTracking()
+            .Where(e => e.AccountEmail == accountEmail && e.FolderRole != null && e.FolderRole != "")
+            .Select(e => e.FolderRole!)
+            .Distinct()
+            .ToListAsync(ct);
+    }
+
+    public Task<IReadOnlyList<EmailEntity>> GetEmailsForScopedFolderAsync(string accountEmail, string folderRole, CancellationToken ct = default)
+        => GetEmailsAsync(accountEmail, folderRole, 0, int.MaxValue, ct);
+
+    public Task<IReadOnlyList<EmailEntity>> GetEmailsForLocalFolderAsync(string accountEmail, string folderScope, int take = 500, CancellationToken ct = default)
+        => GetEmailsAsync(accountEmail,
+            string.Equals(folderScope, "inbox", StringComparison.OrdinalIgnoreCase) ? null! : folderScope,
+            0, take, ct);
+
     public async Task<IReadOnlyList<string>> GetIdsWithBodyContainingAsync(
         string accountEmail, string term, CancellationToken ct = default)
     {
@@ -243,7 +262,7 @@ public class EmailRepository : IEmailRepository
     /// 검색 merge 전용 — 주어진 ID들의 본문 2컬럼(ImapPlainBody/ImapHtmlBody)만 (id,plain,html)로
     /// 투영해 조회한다. 전체 본문 풀로드를 피한다.
     /// </summary>
-    public async Task<IReadOnlyDictionary<string, (string Plain, string Html)>> GetBodyTextsAsync(
+    public async Task<IReadOnlyDictionary<string, (string? TextBody, string? HtmlBody)>> GetBodyTextsAsync(
         string accountEmail, IReadOnlyCollection<string> emailIds, CancellationToken ct = default)
     {
         var map = new Dictionary<string, (string, string)>(StringComparer.Ordinal);

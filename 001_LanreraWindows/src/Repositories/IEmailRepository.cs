@@ -62,6 +62,19 @@ public interface IEmailRepository
     Task<bool> ApplyLocalLabelsAsync(string accountEmail, string emailId, string labelsCsv,
         CancellationToken ct = default, string? processedBy = null);
 
+    /// <summary>The folder roles the account's local rows carry (each once).</summary>
+    Task<IReadOnlyList<string>> GetLocalScopeFolderRolesAsync(string accountEmail, CancellationToken ct = default);
+
+    /// <summary>Every row of one folder role of the account, newest first (no window).</summary>
+    Task<IReadOnlyList<EmailEntity>> GetEmailsForScopedFolderAsync(string accountEmail, string folderRole, CancellationToken ct = default);
+
+    /// <summary>
+    /// The newest <paramref name="take"/> rows of the account's local mailbox. The "inbox" scope is
+    /// the whole mailbox (every folder role; the list filters by tab afterwards); any other scope
+    /// names one folder role.
+    /// </summary>
+    Task<IReadOnlyList<EmailEntity>> GetEmailsForLocalFolderAsync(string accountEmail, string folderScope, int take = 500, CancellationToken ct = default);
+
     /// <summary>다중 선택 경량 로드 — Id 집합으로 헤더만(본문 컬럼 제외). 사라진 Id는 결과에서 빠짐.</summary>
     Task<IReadOnlyList<EmailEntity>> GetEmailHeadersByIdsAsync(
         string accountEmail, IReadOnlyCollection<string> ids, CancellationToken ct = default)

@@ -78,7 +78,7 @@ internal sealed class SignedUpdateSource : IUpdateSource
     }
 
     public async Task<VelopackAssetFeed> GetReleaseFeed(
-        Microsoft.Extensions.Logging.ILogger logger, string channel, Guid? stagingId = null,
+        Velopack.Logging.IVelopackLogger logger, string? appId, string channel, Guid? stagingId = null,
         VelopackAsset? latestLocalRelease = null)
     {
         // The file name comes from the channel unchanged, so feed and signature share one path.
@@ -97,7 +97,7 @@ internal sealed class SignedUpdateSource : IUpdateSource
     }
 
     public Task DownloadReleaseEntry(
-        Microsoft.Extensions.Logging.ILogger logger, VelopackAsset releaseEntry, string localFile,
+        Velopack.Logging.IVelopackLogger logger, VelopackAsset releaseEntry, string localFile,
         Action<int> progress, CancellationToken cancelToken = default)
         => _inner.DownloadReleaseEntry(logger, releaseEntry, localFile, progress, cancelToken);
 }

@@ -83,7 +83,7 @@ public sealed class VelopackUpdateManager : IDisposable
             bool installed;
             try
             {
-                installed = VelopackLocator.GetDefault(NullLogger.Instance).CurrentlyInstalledVersion != null;
+                installed = VelopackLocator.CreateDefaultForPlatform().CurrentlyInstalledVersion != null;
             }
             catch (Exception ex)
             {
@@ -115,7 +115,7 @@ public sealed class VelopackUpdateManager : IDisposable
                 ExplicitChannel = _policy.AllowedChannels.Contains("default") || _policy.AllowedChannels.Count == 0
                     ? null : _policy.AllowedChannels.First()
             };
-            _manager = new UpdateManager(source, options, _loggerFactory.CreateLogger("Velopack"), null);
+            _manager = new UpdateManager(source, options);
             _isConfigured = true;
             Trace($"configure: feed={feed}, installed={_manager.IsInstalled}");
         }

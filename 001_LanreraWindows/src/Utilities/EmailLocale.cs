@@ -68,3 +68,9 @@ public sealed class EmailLocale
         };
     }
 }
+
+/// <summary><see cref="EmailLocale.FormatApp(DateTime, string)"/> as an extension of the date.</summary>
+public static class EmailLocaleDateExtensions
+{
+    public static string FormatApp(this DateTime date, string format) => EmailLocale.FormatApp(date, format);
+}

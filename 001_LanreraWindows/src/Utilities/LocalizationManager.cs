@@ -58,6 +58,23 @@ public partial class LocalizationManager : ObservableObject
         catch (FormatException) { return template; }
     }
 
+    /// <summary>
+    /// The text of <paramref name="key"/> in every language that has it (each once), for matching
+    /// a value the user may have saved in another language.
+    /// </summary>
+    public IReadOnlyList<string> AllValues(string key)
+    {
+        var values = new List<string>();
+        if (string.IsNullOrEmpty(key)) return values;
+        foreach (var language in Enum.GetValues<Language>())
+        {
+            if (TableFor(language).TryGetValue(key, out var text) && !string.IsNullOrEmpty(text)
+                && !values.Contains(text, StringComparer.Ordinal))
+                values.Add(text);
+        }
+        return values;
+    }
+
     // ── codes and names ─────────────
 
     /// <summary>Two-letter code of a language: ko, en, ja, fr, es.</summary>

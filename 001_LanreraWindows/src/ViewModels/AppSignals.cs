@@ -234,6 +234,19 @@ internal sealed class ToastAlertQueue
     }
 
     /// <summary>
+    /// Shows the alert now, or, while one is showing, keeps it as the pending one.
+    /// </summary>
+    internal void Enqueue(string message, string? reportCode, Action<string>? openReport)
+    {
+        lock (_gate)
+        {
+            if (_showing) { _pending = (message, reportCode, openReport); return; }
+            _showing = true;
+        }
+        _runInBackground(() => Drain(message, reportCode, openReport));
+    }
+
+    /// <summary>
     /// Shows alerts one at a time. After each, it takes the pending alert under the lock, or clears
     /// _showing and stops.
     /// </summary>

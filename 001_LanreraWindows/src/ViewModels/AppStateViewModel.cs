@@ -824,7 +824,7 @@ namespace Lanrera.Windows.ViewModels
             // 메일 알림 라우팅 — 종류 판정·신원·라우팅은 라우터에 둔다(MailNotificationRouter).
             _mailRouter = new MailNotificationRouter(
                 // 곁 화면에서 메일함으로 되돌린다 — 작성 창이 열려 있으면 먼저 닫는다.
-                shouldReturnFromOverlay: () =>
+                enterMain: () =>
                 {
                     // Compose is closed before the screen change. The route continues only if the
                     // main screen really became current, which is false when the gate blocks it.
@@ -833,7 +833,7 @@ namespace Lanrera.Windows.ViewModels
                     return CurrentScreen is MainUIViewModel;
                 },
                 // 연결된 계정인지 가른다.
-                isLinkedAccount: async account =>
+                isLinked: async account =>
                 {
                     var users = services.GetService<UserManager>();
                     if (users == null) return false;
@@ -843,15 +843,15 @@ namespace Lanrera.Windows.ViewModels
                     return (await users.GetLinkedEmailsAsync())
                         .Any(u => string.Equals(u.Email?.Trim(), account.Trim(), StringComparison.OrdinalIgnoreCase));
                 },
-                selectAccount: account => services.GetRequiredService<MainUIViewModel>().Navigator.SelectAccountAndInbox(account, "Received"),
-                reloadEmails: () => services.GetRequiredService<MainUIViewModel>().ReloadEmailsAsync("mail_notification"),
-                loadEmail: async (account, mailId) =>
+                selectInbox: account => services.GetRequiredService<MainUIViewModel>().Navigator.SelectAccountAndInbox(account, "Received"),
+                reload: () => services.GetRequiredService<MainUIViewModel>().ReloadEmailsAsync("mail_notification"),
+                find: async (account, mailId) =>
                 {
                     var emails = services.GetService<IEmailRepository>();
                     return emails != null ? await emails.GetByIdAsync(account, mailId) : null;
                 },
                 // 목록에 같은 메일이 있으면 그 객체를 선택하고, 없으면 불러온 메일을 선택한다.
-                selectEmail: mail => UiThread.PostBackgroundAsync(() =>
+                select: mail => UiThread.PostBackgroundAsync(() =>
                 {
                     var detailShell = services.GetRequiredService<MainUIViewModel>();
                     var key = MainUIViewModel.MailKey(mail);
@@ -963,7 +963,7 @@ namespace Lanrera.Windows.ViewModels
             });
 
             // 인증 성공: 세션 표식을 올리고 프로필을 다시 읽는다.
-            bus.On<LoginCompleted>().Subscribe(_ =>
+            bus.On<LoginCompleted>().Subscribe(login =>
             {
                 EverHadSession = true;
                 _ = RefreshCurrentUserAsync();
@@ -1026,7 +1026,7 @@ namespace Lanrera.Windows.ViewModels
                     Loc("session.loginHeldOwnerCheck"), null))));
 
             // 로그인 성공 시 진단 번들 자동 시도 + 보내지 못한 보고 카드 갱신.
-            bus.On<LoginCompleted>().Subscribe(_ => _ = AutoBundleThenScanAsync());
+            bus.On<LoginCompleted>().Subscribe(login => _ = AutoBundleThenScanAsync());
 
             // Not awaited. The method catches its own errors and sets properties through the UI
             // thread.
@@ -1209,7 +1209,7 @@ namespace Lanrera.Windows.ViewModels
             try
             {
                 var tutorial = CanvasTutorialStateManager.Shared;
-                if (fullReset) tutorial.ResetTutorialPhase(completed: false);
+                if (fullReset) tutorial.ResetTutorialPhase(preserveCompletion: false);
                 else tutorial.MarkSessionEnded();
             }
             catch (Exception ex) { Log.Warning(ex, "[AppState] 캔버스 튜토리얼 세션 정리 실패"); }

@@ -53,6 +53,39 @@ public static partial class DiagnosticMode
         }
     }
 
+    /// <summary>
+    /// 진단 모드가 켜져 있는가. 만료 시각이 지났으면 여기서 끄고(파일 정리) Changed(false) 를 낸다.
+    /// 테스트 오버라이드가 있으면 그 값을 돌려준다.
+    /// </summary>
+    public static bool IsOn {
+        get {
+            if (TestOverride.Value is { } forced) return forced;
+            bool expired;
+            lock (Gate) {
+                EnsureLoaded();
+                if (_untilUtc is not { } until) return false;
+                expired = until <= DateTime.UtcNow;
+                if (!expired) return true;
+                _untilUtc = null;
+                Persist();
+            }
+            Raise(false);
+            return false;
+        }
+    }
+
+    /// <summary>진단 모드를 끈다.</summary>
+    public static void Disable() {
+        bool wasOn;
+        lock (Gate) {
+            EnsureLoaded();
+            wasOn = _untilUtc is not null;
+            _untilUtc = null;
+            Persist();
+        }
+        if (wasOn) Raise(false);
+    }
+
     /// <summary>진단 모드를 켠다. 기간이 없거나 0 이하이면 DefaultDuration 을 쓴다.</summary>
     public static void Enable(TimeSpan? duration = null) {
         // A zero or negative duration counts as absent; for example, TimeSpan.Zero gives

@@ -449,7 +449,7 @@ public static class LogFiles
     }
 
     /// <summary>날짜별로 나뉘고 크기 상한에서 이어지는 파일 로거.</summary>
-    public static Logger CreateFileLogger(string path, bool detail, FileLifecycleHooks hooks)
+    public static Serilog.Core.Logger CreateFileLogger(string path, bool detail, FileLifecycleHooks hooks)
     {
         // Verbose is both the minimum level and the sink's restriction, so the logger drops
         // nothing by level. It rolls daily and at FileSizeLimitBytes, and keeps at most

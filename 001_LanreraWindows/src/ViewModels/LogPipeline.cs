@@ -85,7 +85,7 @@ public static class LogPipeline
                 ? LogFiles.PurgeLegacyRootOnce(Path.Combine(legacyRoot, "logs"), logDir, mainPrefix, detailPrefix)
                 : (false, 0, 0);
 
-            var mainRes = LogFiles.Prune(logDir, LogFiles.MainRetention, LogFiles.MainMaxTotalBytes, nowUtc, main: false);
+            var mainRes = LogFiles.Prune(logDir, LogFiles.MainRetention, LogFiles.MainMaxTotalBytes, nowUtc, detail: false);
 
             // 진단 모드가 켜져 있으면 상세 파일을 보관 기준으로 정리하고, 꺼져 있으면 모두 지운다.
             LogFiles.PruneResult detailRes = default;
@@ -96,7 +96,7 @@ public static class LogPipeline
             {
                 // With diagnostics on, detail files are kept within DetailRetention and
                 // DetailMaxTotalBytes.
-                detailRes = LogFiles.Prune(logDir, LogFiles.DetailRetention, LogFiles.DetailMaxTotalBytes, nowUtc, main: true);
+                detailRes = LogFiles.Prune(logDir, LogFiles.DetailRetention, LogFiles.DetailMaxTotalBytes, nowUtc, detail: true);
             }
             else
             {
@@ -268,7 +268,7 @@ public static class LogPipeline
             var wantDetail = Interlocked.Exchange(ref _detailPurgePending, 0) == 1;
             if (dir == null || !Directory.Exists(dir)) return;
             var nowUtc = DateTime.UtcNow;
-            var main = LogFiles.Prune(dir, LogFiles.MainRetention, LogFiles.MainMaxTotalBytes, nowUtc, main: false);
+            var main = LogFiles.Prune(dir, LogFiles.MainRetention, LogFiles.MainMaxTotalBytes, nowUtc, detail: false);
             LogFiles.PruneResult detail = default;
             var detailFailed = 0;
             var orgTraces = 0;
@@ -282,16 +282,16 @@ public static class LogPipeline
             }
             else
             {
-                if (LogFiles.NeedsPrune(dir, LogFiles.DetailRetention, LogFiles.DetailMaxTotalBytes, nowUtc, main: true))
+                if (LogFiles.NeedsPrune(dir, LogFiles.DetailRetention, LogFiles.DetailMaxTotalBytes, nowUtc, detail: true))
                 {
                     var gateDetail = LogScrubSink.Detail;
                     // The detail gate lets go of its file while Prune runs, so the file being
                     // written can also be pruned.
                     if (gateDetail != null)
                         gateDetail.ReleaseFileWhile(() => detail =
-                            LogFiles.Prune(dir, LogFiles.DetailRetention, LogFiles.DetailMaxTotalBytes, nowUtc, main: true));
+                            LogFiles.Prune(dir, LogFiles.DetailRetention, LogFiles.DetailMaxTotalBytes, nowUtc, detail: true));
                     else
-                        detail = LogFiles.Prune(dir, LogFiles.DetailRetention, LogFiles.DetailMaxTotalBytes, nowUtc, main: true);
+                        detail = LogFiles.Prune(dir, LogFiles.DetailRetention, LogFiles.DetailMaxTotalBytes, nowUtc, detail: true);
                 }
                 orgTraces = LogFiles.PruneOrgTraces(dir);
             }

@@ -1,4 +1,5 @@
 using Serilog;
+using Lanrera.Windows.Models;
 
 namespace Lanrera.Windows.ViewModels;
 
@@ -19,6 +20,9 @@ internal sealed class MailNotificationRouter
     /// 메인 준비 전에 받아 둔 뜻 — [<see cref="RouteAsync"/>] 참조.
     /// </summary>
     private (string MailId, string? Account)? _pending;
+
+    /// <summary>들고 있는 뜻이 있는지.</summary>
+    public bool HasPending => _pending is not null;
 
     public MailNotificationRouter(
         Func<bool> enterMain,

@@ -220,7 +220,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
             // restore calls run one at a time, in the order they were queued, even though each one
             // is started with Task.Run.
             await prior.ConfigureAwait(false);
-            await _mailArchive.ReflectOnServerAsync(target, reflectArchived: !restore).ConfigureAwait(false);
+            await _mailArchive.ReflectOnServerAsync(target, archive: !restore).ConfigureAwait(false);
         });
     }
 
@@ -256,7 +256,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
             {
                 // The target placement depends on whether the mail is outgoing, so sent mail goes
                 // back to its own folder and not to the inbox.
-                var placement = MailArchiveService.PlacementFor(isArchived: false, isOutgoing: e.IsOutgoing);
+                var placement = MailArchiveService.PlacementFor(archive: false, isOutgoing: e.IsOutgoing);
                 await ApplyLocalFolderMoveAsync(e, placement.FolderRole, placement.InboxType, placement.IsArchived);
                 await RecordReadTrackingAsync(e, "unarchive");
                 // The server restore is queued after the local move and does not block this loop;
@@ -304,7 +304,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
     }
 
     /// <summary>호스트가 비면 프로바이더 기준 IMAP 호스트를 유도한다.</summary>
-    private static string DeriveHost(string? provider) => MailProviderPolicy.ResolveHosts(provider).Imap;
+    private static string DeriveHost(string? provider) => MailProviderPolicy.ResolveHosts(provider).ImapHost;
 
     #endregion
     #region Interface

@@ -213,6 +213,6 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
     private sealed record RestoreUnit(
         LocalMoveSnapshot Rep,
         List<EmailEntity> Group,
-        List<(EmailEntity, string, string, bool)> Folded,
+        List<(EmailEntity Mail, string Role, string Inbox, bool IsArchived)> Folded,
         EmailOperationsManager.MailDeletionDescriptor[] Descriptors);
 }

@@ -68,7 +68,7 @@ public partial class MainUIViewModel
                 // Rollback only ever sets unread, because this path only pushes read=true to the
                 // server.
                 m.IsRead = false;
-                await PersistRowFlagsAsync(m, isReadOverride: false);
+                await PersistRowFlagsAsync(m, read: false);
             }
             // 원복이 unread 카운트를 올렸으므로 카운트를 새로 고친다.
             await Navigator.RefreshCountsAsync();
@@ -105,7 +105,7 @@ public partial class MainUIViewModel
             // Restores the value from before the toggle; newFlagged is what the user asked for, so
             // its negation is the prior state.
             e.IsFlagged = !newFlagged;
-            await PersistRowFlagsAsync(e, isFlaggedOverride: !newFlagged);
+            await PersistRowFlagsAsync(e, flagged: !newFlagged);
         });
     }
 
@@ -118,7 +118,7 @@ public partial class MainUIViewModel
             // is rolled back instead of silently kept.
             if (user == null) throw new InvalidOperationException("account not resolved: " + account);
             var backend = await _backends.BackendForAsync(user.Email);
-            var ok = await backend.MoveToTrashAsync(descriptors, sourceRole, user.Email);
+            var ok = await backend.MoveToTrashAsync(descriptors.ToList(), sourceRole, user.Email);
             NoteServerApplied("휴지통 이동", ok, mails.Count, account, sourceRole, mails, "반영");
         }
         catch (MailboxOpDeferredException dex)

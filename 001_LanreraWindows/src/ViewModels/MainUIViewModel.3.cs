@@ -308,7 +308,7 @@ namespace Lanrera.Windows.ViewModels
         {
             // This scope keeps the list and per-account state. Only the search is cancelled; the
             // full teardown is skipped.
-            if (scope == LogoutResetScope.SearchTransientsOnly)
+            if (scope == LogoutResetScope.Soft)
             {
                 // Only cancel a search query that may still be in flight.
                 try { _searchCts?.Cancel(); }

@@ -384,7 +384,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
         List<string>? patch = null;
         HashSet<string>? cacheKeys = null;
 
-        // Change kinds decide the outcome. Upsert or Deleted forces a broad (fast) reload. Other
+        // Change kinds decide the outcome. HeaderInserted or Deleted forces a broad (fast) reload. Other
         // kinds patch rows in place when allowed, and otherwise force a slow reload. One reload
         // request absorbs the whole batch, so patch ids are dropped whenever any change needs a
         // reload.
@@ -392,7 +392,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
         {
             // Arrival notices are skipped during initial sync, so bulk header downloads are not
             // treated as new mail.
-            if (!initialSync && change.Kind == EmailChangeKind.Upsert && change.EmailId is { Length: > 0 } upsertId)
+            if (!initialSync && change.Kind == EmailChangeKind.HeaderInserted && change.EmailId is { Length: > 0 } upsertId)
             {
                 NoteHeaderArrived(change.AccountEmail, upsertId);
             }
@@ -407,7 +407,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
             // Flag, body and label changes for a row that is neither on screen nor in the sorted
             // cache are ignored. The exception is while a search is active, because search results
             // may hinge on the changed values.
-            if (change.Kind is EmailChangeKind.FlagsChanged or EmailChangeKind.BodyChanged or EmailChangeKind.LabelsChanged &&
+            if (change.Kind is EmailChangeKind.HeaderUpdated or EmailChangeKind.BodyInserted or EmailChangeKind.BodyUpdated &&
                 change.EmailId is { Length: > 0 } eventId &&
                 string.IsNullOrWhiteSpace(SearchText) &&
                 !IsRowOnScreen(eventId) && !IsInListCache(batch.AccountEmail, eventId, ref cacheKeys))
@@ -415,7 +415,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
                 continue;
             }
 
-            if (change.Kind is EmailChangeKind.Upsert or EmailChangeKind.Deleted)
+            if (change.Kind is EmailChangeKind.HeaderInserted or EmailChangeKind.Deleted)
             {
                 globalReload = true;
                 broadReload = true;
@@ -522,7 +522,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
         IReadOnlyList<EmailEntity>? fresh;
         try
         {
-            fresh = await Task.Run(async () => await ReloadCoreDb.QueryPatchRowsAsync([.. ScopeAccounts()], ids));
+            fresh = await Task.Run(() => _emailRepo.GetEmailHeadersByIdsAsync(account, ids));
         }
         catch (Exception ex)
         {

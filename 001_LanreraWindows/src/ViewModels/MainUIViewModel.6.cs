@@ -275,7 +275,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
     private void ApplySearchBodyNotice(int missed)
     {
         SearchBodyNotice = missed > 0 && SearchFields.HasFlag(EmailFilterManager.SearchFields.Body)
-            ? Insights.InsightLocalizer.L("search.body.pending", missed) : null;
+            ? Lanrera.Windows.Insights.InsightLocalizer.L("search.body.pending", missed) : null;
     }
 
     /// <summary>
@@ -314,37 +314,32 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
             var folderRows = await Task.Run(() => _emailRepo.GetEmailsForLocalFolderAsync(email, "inbox"));
             NoteWindowFloor(email, folderRows);
             // 태그 행(KeywordID<0)은 폴더 자격이 없는 라벨 행이라 프리셋 폴더 경로에서 뺀다.
-            source = folderRows.Where(e => e.KeywordID >= 0).ToList();
+            source = folderRows.Where(e => e.KeywordID >= 0 && BelongsToInboxScope(e, inboxType)).ToList();
         }
         else
         {
-            // 그 밖의 탭(라벨) — 라벨 폴더에서 받아 필터에 맡긴다.
-            var labelRows = await Task.Run(() => _emailRepo.GetEmailsForLabelFolderAsync(
-                email,
-                // 워크플로 라벨은 2차 필터이지 목록이 아니다 — 라벨 행 읽기에서 제외한다.
-                excludeWorkflowLabels: true,
-                historyLabel: Navigator.FindHistoryLabelByName(Navigator.SelectedInboxType),
-                roleResolver: role => Navigator.ResolveLabelInbox(role, (Navigator.SelectedEmailAccount ?? "").ToLowerInvariant())));
+            // 그 밖의 탭(라벨) — 메일함 행을 받아 필터(라벨 판정)에 맡긴다.
+            var labelRows = await Task.Run(() => _emailRepo.GetEmailsForLocalFolderAsync(email, "inbox"));
             NoteWindowFloor(email, labelRows);
             source = labelRows.ToList();
         }
 
         bool isStreamView = string.Equals(inboxType, "stream", StringComparison.OrdinalIgnoreCase);
-        var dtos = source.Select(MembershipRules.ToFilterDto).ToList();
+        var dtos = source.Select(e => new EmailFilterManager.EmailFilterDTO(e)).ToList();
         var ctx = FilterContext.Create(inboxType, email,
                                        role => NavigatorViewModel.InboxTypeToFolderRole(role),
-                                       labelResolver: null,
-                                       standardInboxTypes: StandardInboxTypes);
+                                       displayNameFor: null!,
+                                       defaultInboxTypes: StandardInboxTypes);
         var snapshot = new FilterSnapshot(
             Account: email,
             InboxType: inboxType,
-            CategoryFilter: isStandard ? "Default" : string.Empty,
-            BodyMatchIds: EmptyIdSet,
+            InboxName: isStandard ? "Default" : string.Empty,
+            StatusFilters: EmptyIdSet,
             SearchText: SearchText ?? string.Empty,
             ArchiveCategory: ArchiveCategory.All,
-            SearchScope: SearchScope == EmailSearchScope.AllMail ? MailSearchScope.AllScope : MailSearchScope.CurrentInboxOnly,
-            SearchFields: SearchFields,
-            BodyMatchIndex: await BuildBodyMatchIndexAsync(email));
+            SearchScope: SearchScope == EmailSearchScope.AllMail ? MailSearchScope.AllMail : MailSearchScope.CurrentMailbox,
+            Fields: SearchFields,
+            BodyMatchIdsByToken: await BuildBodyMatchIndexAsync(email));
 
         IReadOnlySet<string> streamMemberIds = isStreamView
             ? new HashSet<string>(_streamMembers.AllRootIds(), StringComparer.Ordinal)
@@ -353,7 +348,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
         var filtered = await EmailFilterManager.Shared.FilterInBackgroundAsync(
             dtos, snapshot, ctx,
             streamMemberIds: streamMemberIds,
-            externalSenderSet: EmptyIdSet);
+            removingEmailIds: EmptyIdSet);
 
         // This reads shared state from the filter manager right after this call, so it must stay
         // right behind the FilterInBackgroundAsync it belongs to.

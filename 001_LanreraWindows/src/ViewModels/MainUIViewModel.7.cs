@@ -198,7 +198,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
         var item = new MailboxItemRef(e.Id, e.Uid, e.FolderRole ?? "inbox", e.RfcMessageID);
         // Run the server call in the background without awaiting it. The local state is already
         // changed and is not rolled back if the call fails; the failure is only logged.
-        _ = Task.Run(async () => { try { await _backends.SetReadAsync(item, newRead, account); }
+        _ = Task.Run(async () => { try { await (await _backends.BackendForAsync(account)).SetReadAsync(item, newRead, account); }
             catch (Exception ex) { Serilog.Log.Warning(ex, "[MainUI] 읽음 훅 실패 {Action} {Mail}", ReadMarkHook.Describe(newRead), LogPrivacy.MailTag(e.Id)); } });
     }
 
@@ -251,7 +251,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
             var account = group.First().account;
             var groupMails = group.Select(u => u.mail).ToList();
             var items = groupMails.Select(m => new MailboxItemRef(m.Id, m.Uid, m.FolderRole ?? "inbox", m.RfcMessageID)).ToList();
-            _ = Task.Run(async () => { try { await _backends.SetReadAsync(items, true, account); }
+            _ = Task.Run(async () => { try { await (await _backends.BackendForAsync(account)).SetReadManyAsync(items, true, account); }
             catch (Exception ex) { Serilog.Log.Warning(ex, "[MainUI] 읽음 훅 실패 일괄 {Action} n={N}", ReadMarkHook.Describe(true), items.Count); } });
         }
     }
@@ -393,7 +393,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
 
         // 서버 반영은 UI 스레드에서 await 하지 않는다.
         var item = new MailboxItemRef(e.Id, e.Uid, e.FolderRole ?? "inbox", e.RfcMessageID);
-        _ = Task.Run(async () => { try { await _backends.SetFlaggedAsync(item, newFlagged, account); }
+        _ = Task.Run(async () => { try { await (await _backends.BackendForAsync(account)).SetFlaggedAsync(item, newFlagged, account); }
             catch (Exception ex) { Serilog.Log.Warning(ex, "[MainUI] 별표 서버 반영 실패 {Action} {Mail}", StarMarkHook.Describe(newFlagged), LogPrivacy.MailTag(e.Id)); } });
     }
 

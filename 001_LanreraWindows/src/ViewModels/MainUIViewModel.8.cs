@@ -321,14 +321,7 @@ namespace Lanrera.Windows.ViewModels
                 var account = batch[0].Account; var sourceRole = group.Key.prev;
                 var descriptors = batch.Select(m => new EmailOperationsManager.MailDeletionDescriptor((uint)m.Mail.Uid, m.Mail.Id, m.Mail.RfcMessageID, null, false)).ToArray();
                 var mails = batch.Select(m => m.Mail).ToList();
-                _ = Task.Run(async () =>
-                {
-                    var folder = GraphFolderRole.IsTrashOrSpam(Navigator.SelectedInboxType) ? Navigator.SelectedInboxType
-                        : GraphWriteContract.PreferredTrashFolderName(batch[0].Mail.IsOutgoing);
-                    var meta = EmailOperationsManager.DeletedCacheRequest(account, folder, descriptors).MergedWith(GraphCachePersistence.MetadataFor(account, sourceRole, descriptors))
-                        .MergedWith(GraphCachePersistence.MetadataFor(account, GraphFolderRole.Normalize(folder), descriptors));
-                    ApplyServerArrival(await EmailOperationsManager.Instance.MoveFoldersBatchAsync(account, sourceRole, folder, descriptors, meta).ConfigureAwait(false), mails, account);
-                });
+                _ = Task.Run(() => MoveToTrashServerBatchAsync(account, descriptors, sourceRole, mails, batch));
             }
         }
 

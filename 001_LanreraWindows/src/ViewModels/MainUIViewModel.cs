@@ -1067,7 +1067,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
         }
 
         // Hover = pointer; reading-pane selection = keyboard.
-        var mode = fallback == MailActionFallback.Pointer ? FocusedActionTarget : KeyboardActionTarget;
+        var mode = fallback == MailActionFallback.Focused ? FocusedActionTarget : KeyboardActionTarget;
         return mode is { } single && !IsPendingRemoval(single) && !IsTourDemoEmail(single)
             ? new[] { single }
             : Array.Empty<EmailEntity>();

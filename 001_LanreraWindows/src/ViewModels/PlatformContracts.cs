@@ -122,3 +122,18 @@ public interface IUiTimerFactory
 {
     IUiTimer Create(TimeSpan interval, Action tick);
 }
+
+/// <summary>The faces the PDF renderer embeds.</summary>
+public enum PdfFontFace
+{
+    Text,
+    TextBold,
+    Kanji,
+    KanjiBold,
+}
+
+/// <summary>Font bytes for the PDF renderer; null when the face is not available.</summary>
+public interface IPdfFontSource
+{
+    byte[]? GetFont(PdfFontFace face);
+}

@@ -116,14 +116,16 @@ public static class UserPrompt
 /// </summary>
 public static class IrreversibleConfirm
 {
+    /// <summary>The confirm (destructive, index 0) and cancel (index 1) buttons.</summary>
+    public static IReadOnlyList<PromptChoice> Choices(string confirmLabel) => new[]
+    {
+        new PromptChoice(confirmLabel, PromptRole.Destructive),
+        new PromptChoice(AppCopy.L("common.cancel"), PromptRole.Cancel),
+    };
+
     public static bool Ask(string actionKey, string title, string? message, string confirmLabel)
     {
-        var choices = new[]
-        {
-            new PromptChoice(confirmLabel, PromptRole.Destructive),
-            new PromptChoice(AppCopy.L("common.cancel"), PromptRole.Cancel),
-        };
-        var picked = UserPrompt.Ask(title, message, choices, defaultIndex: 1);
+        var picked = UserPrompt.Ask(title, message, Choices(confirmLabel), defaultIndex: 1);
         Log.Information("[Confirm] {Action} → {Outcome}", actionKey, picked == 0 ? "confirm" : "cancel");
         return picked == 0;
     }

@@ -1611,7 +1611,7 @@ public sealed class WorkflowOrchestrator
         CancellationToken ct)
     {
         var loopBodyNodes = CollectLoopBodyNodes(node, context);
-        var exitTarget = context.BranchTarget(node, branchIndex: 1);
+        var exitTarget = context.BranchTarget(node, outputIndex: 1);
         var loopBodyIds = loopBodyNodes.Select(n => n.Id).ToHashSet();
         // Branch 1 of the loop node is its exit. Removing it from the body stops the body walk at
         // the exit instead of running it every iteration.

@@ -966,9 +966,9 @@ public sealed class AiRequestManager : System.IDisposable
                 In = $"{bin.Count}통·스레드 {threads}개",
                 Out = "-"
             };
-            call.Note = $"청크 {index + 1}/{total} regenerate={regenerate}"
+            call = call with { Note = $"청크 {index + 1}/{total} regenerate={regenerate}"
                 + (status is { } code && outcome != "ok" ? $" status={code}" : string.Empty)
-                + (AiOutcome.IsFailure(outcome) ? " · 사유는 [AiSummaryFetchClient] 줄" : string.Empty);
+                + (AiOutcome.IsFailure(outcome) ? " · 사유는 [AiSummaryFetchClient] 줄" : string.Empty) };
             AiObservation.Call(call, ex);
         }
         catch (Exception e)

@@ -217,7 +217,7 @@ public sealed class RemindManager
                 await _events.DeleteEarlierRemindersAsync(mailKey,
                     savedItems.Select(s => s.Id).ToList(), ct);
             // 이 메일에 묶인 로컬 예약도 취소한다 — 아래에서 새로 예약한다.
-            _scheduler.CancelForMail(mail.Id, olderThan: null);
+            _scheduler.CancelForMail(mail.Id, at: null);
         }
         // Local alerts are scheduled once with the first mail's id only; with several mails, the
         // later ones get no alert of their own after the cancellations above.
@@ -285,7 +285,7 @@ public sealed class RemindManager
             : remote.FirstOrDefault(IsRemoteAccount);
         // A null result tells the caller to skip the remote push, not to fail.
         if (account is null) return null; // 로그인 계정이 로컬이거나 연동 계정이 죄다 로컬
-        return await _events.ResolveTargetCalendarAsync(account, null, createIfMissing: true, ct);
+        return await _events.ResolveTargetCalendarAsync(account, null, allowNetworkFallback: true, ct);
     }
 
     private bool IsRemoteAccount(string email) => _events.IsRemoteAccount(email);
@@ -352,7 +352,7 @@ public sealed class RemindManager
             var jsonFile = new GuardedJsonFile<List<RemindLogEntry>>(
                 () => path, "[RemindManager] remind 메타 로그");
             jsonFile.Update(
-                create: () => new List<RemindLogEntry>(),
+                empty: () => new List<RemindLogEntry>(),
                 mutate: list =>
                 {
                     // Newest entries go first, so trimming from index RemindLogLimit drops the

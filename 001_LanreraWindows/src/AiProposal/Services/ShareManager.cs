@@ -609,7 +609,7 @@ public sealed class ShareManager
     }
 
     private static string ImapHostFor(string? provider) =>
-        MailProviderPolicy.ResolveHosts(provider).Imap;
+        MailProviderPolicy.ResolveHosts(provider).ImapHost;
 
     // 로그에는 파일 이름 원문 대신 태그를 남긴다.
     private static string FileTag(string? name) =>

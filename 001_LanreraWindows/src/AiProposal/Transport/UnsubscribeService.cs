@@ -430,7 +430,7 @@ public static class UnsubscribedRegistry
 
     /// <summary>JSON read/write is delegated to <see cref="GuardedJsonFile{T}"/>.</summary>
     private static readonly GuardedJsonFile<Dictionary<string, double>> File_ =
-        new(() => FilePath, "[Unsubscribe] 수신 거부 기록", defaultFactory: null, emptyTail: " — 빈 기록에서 시작(손상 사본은 옆에 남는다)");
+        new(() => FilePath, "[Unsubscribe] 수신 거부 기록", lossNote: " — 빈 기록에서 시작(손상 사본은 옆에 남는다)");
 
     private static string FilePath => Core.AccountDataFolder.PathFor(FileName);
 

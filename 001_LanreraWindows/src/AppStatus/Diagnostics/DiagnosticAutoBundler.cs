@@ -393,11 +393,11 @@ public sealed class DiagnosticAutoBundler : IDisposable
             };
             var draft = await builder.ComposeAsync(options, ct).ConfigureAwait(false);
             var save = builder.Save(draft);
-            if (save.Status != DiagnosticBundleStatus.Saved)
+            if (save.Status != DiagnosticBundleStatus.Ok)
             {
                 var saveFailed = save.Status == DiagnosticBundleStatus.ComposeFailed
                     ? DiagnosticAutoDecision.ComposeFailed
-                    : DiagnosticAutoDecision.SaveFailed;
+                    : DiagnosticAutoDecision.WriteFailed;
                 Log.Warning("[문제 보고] 자동 묶음 실패 — 종류={Origin} · report={Report} · 결과={Status} · {Error}",
                     DiagnosticBundleBuilder.OriginWire(origin), reportId, save.Status.ToString(), save.ErrorType ?? "-");
                 return new DiagnosticAutoResult(origin, saveFailed, reportId, code);
@@ -408,13 +408,13 @@ public sealed class DiagnosticAutoBundler : IDisposable
             ledger.Add(new LedgerEntry(kind, key, DayKey(now), reportId, now));
             SaveLedger(ledger, now);
 
-            // A bundle is Scheduled only when the pending mark is written; without it the user is
+            // A bundle is Made only when the pending mark is written; without it the user is
             // never asked, and the result is MarkFailed though the zip and ledger entry remain.
             var marked = new DiagnosticPendingReports(_reportsDir).MarkAuto(reportId, userTag, status);
             Log.Information("[문제 보고] 자동 묶음 만듦 — 종류={Origin} · report={Report} · 기준 시각={Incident} · {Detail} · 크기={Bytes}B · 기기에만{Marked}",
                 DiagnosticBundleBuilder.OriginWire(origin), reportId, Iso(builder.IncidentAt), detail, save.ZipBytes,
                 marked ? "(보내기는 카드의 [보내기] 를 누를 때만)" : " · 다음에 물을 표시를 못 써 카드가 뜨지 않는다");
-            return new DiagnosticAutoResult(origin, marked ? DiagnosticAutoDecision.Scheduled : DiagnosticAutoDecision.MarkFailed, reportId, code);
+            return new DiagnosticAutoResult(origin, marked ? DiagnosticAutoDecision.Made : DiagnosticAutoDecision.MarkFailed, reportId, code);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

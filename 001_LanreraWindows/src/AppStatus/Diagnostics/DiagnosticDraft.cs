@@ -45,7 +45,7 @@ public sealed class DiagnosticDraft
     public IReadOnlyList<DiagnosticBundleEntry> Entries { get; }
     public long UncompressedBytes => Entries.Sum(e => e.Bytes);
     public DiagnosticLogPolicy LogPolicy { get; }
-    public bool Trimmed => LogPolicy != DiagnosticLogPolicy.Full;
+    public bool Trimmed => LogPolicy != DiagnosticLogPolicy.Window;
     /// <summary>
     /// The log window is centered on the incident; with a 30-minute window and an incident at 12:00
     /// it spans 11:30 to 12:30.

@@ -9,7 +9,7 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
         private static readonly System.Collections.Generic.Dictionary<string, System.DateTime>
             LastShownAt = new();
 
-        private static readonly TimeSpan Cooldown = Lanrera.Windows.AppStatus.ErrorKit.ErrorPolicy.Dedup.ToastLifespan;
+        private static readonly TimeSpan Cooldown = Lanrera.Windows.AppStatus.ErrorPolicy.Dedup.ToastLifespan;
 
         private static readonly System.Collections.Generic.Dictionary<string, System.DateTime>
             PresentLastShown = new();
@@ -28,7 +28,7 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
                 // Content-level dedupe: any repeat of the same key within UiRouterMs is dropped,
                 // and a dropped call does not refresh the stored time, so the window counts from
                 // the last shown copy.
-                if (PresentLastShown.TryGetValue(key, out var t0) && (now - t0).TotalMilliseconds < Lanrera.Windows.AppStatus.ErrorKit.ErrorPolicy.Dedup.UiRouterMs) return false;
+                if (PresentLastShown.TryGetValue(key, out var t0) && (now - t0).TotalMilliseconds < Lanrera.Windows.AppStatus.ErrorPolicy.Dedup.UiRouterMs) return false;
                 PresentLastShown[key] = now;
                 return true;
             }
@@ -72,11 +72,11 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
         private static ErrorUISurface DecideSurface(ErrorEvent ev, AppModeDecision decision)
         {
             // Codes missing from the taxonomy table are treated as P2.
-            var priority = Lanrera.Windows.AppStatus.ErrorKit.ErrorTaxonomy.Table.TryGetValue(ev.Code, out var row)
+            var priority = Lanrera.Windows.AppStatus.ErrorTaxonomy.Table.TryGetValue(ev.Code, out var row)
             ? row.Priority
             : Priority.P2;
 
-            var rules = Lanrera.Windows.AppStatus.ErrorKit.ErrorPolicy.Delivery.ResolveRules(ev.Code, priority);
+            var rules = Lanrera.Windows.AppStatus.ErrorPolicy.Delivery.ResolveRules(ev.Code, priority);
             if (!rules.UserAlert) return ErrorUISurface.None;
 
             // Any style other than "modal" or "toast" means no surface here, whereas Route falls
@@ -103,8 +103,8 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
                     // A SessionInvalid on an onboarding screen is dropped only when the user has
                     // neither tried to sign in nor ever held a session; once either flag is set,
                     // the event falls through to the cooldown check below.
-                    var hasAttempt = Lanrera.Windows.AppStatus.ErrorKit.TelemetryRuntime.HasAttemptedSignIn;
-                    var hadSession = Lanrera.Windows.AppStatus.ErrorKit.TelemetryRuntime.EverHadSession;
+                    var hasAttempt = Lanrera.Windows.AppStatus.TelemetryRuntime.HasAttemptedSignIn;
+                    var hadSession = Lanrera.Windows.AppStatus.TelemetryRuntime.EverHadSession;
                     if (IsOnboarding(ev) && !hasAttempt && !hadSession)
                     {
                         Serilog.Log.Verbose("suppress: session-invalid (no prior session & no attempt yet)");
@@ -126,7 +126,7 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
                     // Even after the modal is dismissed, a new offline modal is held back until
                     // ModalReentry has passed since the last one opened, so a flapping connection
                     // does not reopen it repeatedly.
-                    if (_lastOfflineModalAt is DateTime tLast && (now - tLast) < Lanrera.Windows.AppStatus.ErrorKit.ErrorPolicy.Dedup.ModalReentry)
+                    if (_lastOfflineModalAt is DateTime tLast && (now - tLast) < Lanrera.Windows.AppStatus.ErrorPolicy.Dedup.ModalReentry)
                     {
                         Serilog.Log.Verbose("suppress: offline modal within reentry window");
                         return;
@@ -144,12 +144,12 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
                     if (_offlineModalVisible)
                     {
                         // Always close the modal on recovery
-                        Lanrera.Windows.AppStatus.ErrorKit.TelemetryRuntime.DismissModal?.Invoke();
+                        Lanrera.Windows.AppStatus.TelemetryRuntime.DismissModal?.Invoke();
                         _offlineModalVisible = false;
                     }
 
                     // Avoid repeated "Back online" popups in short bursts
-                    if (_lastOnlineToastAt is DateTime tOn && (now - tOn) < Lanrera.Windows.AppStatus.ErrorKit.ErrorPolicy.Dedup.ToastLifespan)
+                    if (_lastOnlineToastAt is DateTime tOn && (now - tOn) < Lanrera.Windows.AppStatus.ErrorPolicy.Dedup.ToastLifespan)
                     {
                         Serilog.Log.Verbose("suppress: back-online toast within lifespan");
                         return;
@@ -161,7 +161,7 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
                     // 2) Cooldown dedupe for non-connectivity errors
                     if (ev.Code == ErrorCode.SessionInvalid)
                     {
-                        var key = Lanrera.Windows.AppStatus.ErrorKit.ErrorCodes.Wire(ev.Code);
+                        var key = Lanrera.Windows.AppStatus.ErrorCodes.Wire(ev.Code);
                         // Only SessionInvalid is throttled here, keyed by its wire code; with a 5
                         // s cooldown, events at 0 s, 3 s and 6 s show at 0 s and 6 s only.
                         if (LastShownAt.TryGetValue(key, out var t0) && now - t0 < Cooldown)
@@ -177,7 +177,7 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
                 var surface = DecideSurface(ev, decision);
                 if (surface == ErrorUISurface.None)
                 {
-                    Serilog.Log.Verbose("suppress: {Code} no surface after policy", Lanrera.Windows.AppStatus.ErrorKit.ErrorCodes.Wire(ev.Code));
+                    Serilog.Log.Verbose("suppress: {Code} no surface after policy", Lanrera.Windows.AppStatus.ErrorCodes.Wire(ev.Code));
                     return;
                 }
 
@@ -188,7 +188,7 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
                 // overrides it.
                 model = model.Surface == surface ? model : model.WithSurface(surface);
                 // 5) Track last error code
-                Lanrera.Windows.AppStatus.ErrorKit.TelemetryRuntime.LastErrorCode = ev.Code;
+                Lanrera.Windows.AppStatus.TelemetryRuntime.LastErrorCode = ev.Code;
             }
 
             // 6) Dedup by UI content to prevent same banner spam
@@ -203,11 +203,11 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
             if (mdl.Surface == ErrorUISurface.None)
             {
                 // Uses last known error code if available; else skip.
-                var lastCode = Lanrera.Windows.AppStatus.ErrorKit.TelemetryRuntime.LastErrorCode;
+                var lastCode = Lanrera.Windows.AppStatus.TelemetryRuntime.LastErrorCode;
                 if (lastCode is not null)
                 {
-                    var p = Lanrera.Windows.AppStatus.ErrorKit.ErrorTaxonomy.Table.TryGetValue(lastCode.Value, out var row) ? row.Priority : Priority.P2;
-                    var rules = Lanrera.Windows.AppStatus.ErrorKit.ErrorPolicy.Delivery.ResolveRules(lastCode.Value, p);
+                    var p = Lanrera.Windows.AppStatus.ErrorTaxonomy.Table.TryGetValue(lastCode.Value, out var row) ? row.Priority : Priority.P2;
+                    var rules = Lanrera.Windows.AppStatus.ErrorPolicy.Delivery.ResolveRules(lastCode.Value, p);
                     if (rules.UserAlert)
                     {
                         var forced = rules.AlertStyle switch
@@ -227,7 +227,7 @@ namespace Lanrera.Windows.AppStatus.ErrorKit
             if (!ShouldPresent(key)) return;
 
             // Hand off to the UI router
-            Lanrera.Windows.AppStatus.ErrorKit.TelemetryRuntime.PresentError?.Invoke(mdl);
+            Lanrera.Windows.AppStatus.TelemetryRuntime.PresentError?.Invoke(mdl);
         }
     }
 }

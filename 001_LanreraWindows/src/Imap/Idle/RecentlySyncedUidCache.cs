@@ -49,9 +49,3 @@ internal sealed class RecentlySyncedUidCache
         }
     }
 }
-
-internal static class ObservableExtensions
-{
-    public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext)
-        => System.ObservableExtensions.Subscribe(source, onNext);
-}

@@ -168,7 +168,7 @@ public sealed class SyncHealthLedger : ILogoutResettable
     /// </remarks>
     public void ResetForLogout(LogoutResetScope scope)
     {
-        if (scope is LogoutResetScope.UserLogout or LogoutResetScope.KingdomDissolved) { Clear(); }
+        if (scope is LogoutResetScope.Hard or LogoutResetScope.Delete) { Clear(); }
     }
 
     /// <summary>테스트 전용 초기화.</summary>

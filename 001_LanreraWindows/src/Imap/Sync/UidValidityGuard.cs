@@ -2,6 +2,7 @@ using System.Threading;
 using Serilog;
 using Lanrera.Windows.AppStatus;
 using Lanrera.Windows.Core;
+using Lanrera.Windows.Data;
 using Lanrera.Windows.Imap;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Logger;
@@ -108,11 +109,11 @@ public static class UidValidityGuard
 		{
 			SensorHub.Escalate(ErrorCode.UidValidityChanged,
 				new ErrorContext(
-					Module: nameof(UidValidityGuard),
-					FunctionName: nameof(CheckAsync),
-					AccountHash: Lanrera.Windows.AppStatus.PIIRedactor.TelemetryAccountHash(email)),
+					module: nameof(UidValidityGuard),
+					function: nameof(CheckAsync),
+					accountIdHash: Lanrera.Windows.AppStatus.PIIRedactor.TelemetryAccountHash(email)),
 				ErrorLevel.Warning,
-				extras: new Dictionary<string, string>
+				tags: new Dictionary<string, string>
 				{
 					["folder"] = stateFolder,
 					["scope"] = scope.ToString(),
@@ -165,12 +166,12 @@ public static class UidValidityGuard
 
 			WorkflowAlarmCenter.Shared.Show(
 				title: InsightLocalizer.L("wf.alarm.uidValidityResync.title"),
-				message: InsightLocalizer.L("wf.alarm.uidValidityResync.body", email),
+				body: InsightLocalizer.L("wf.alarm.uidValidityResync.body", email),
 				icon: "arrow.triangle.2.circlepath",
 				group: WorkflowEngine.Models.AlarmGroup.Mail,
 				titleKey: "wf.alarm.uidValidityResync.title",
-				messageKey: "wf.alarm.uidValidityResync.body",
-				messageArgs: new[] { email });
+				bodyKey: "wf.alarm.uidValidityResync.body",
+				bodyArgs: new[] { email });
 		}
 		catch (Exception ex)
 		{

@@ -58,6 +58,9 @@ public enum DataExportOutcome
     WriteFailed,
     Failed,
     Offline,
+    Sent,
+    RateLimited,
+    Unknown,
 }
 
 /// <summary>
@@ -130,6 +133,7 @@ public enum MailCredentialFailure
     Authentication,
     Connection,
     Unknown,
+    Canceled,
 }
 
 public enum MailCredentialStage

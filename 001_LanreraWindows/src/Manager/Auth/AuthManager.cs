@@ -190,14 +190,14 @@ public sealed class AuthManager
     private static readonly TimeSpan LogoutRotationWait = TimeSpan.FromSeconds(3);
 
     /// <summary>
-    /// Maps 401 to SessionExpired and 429 to Busy. Retry-After is kept only when it is positive
+    /// Maps 401 to SessionExpired and 429 to RateLimited. Retry-After is kept only when it is positive
     /// (e.g. 0 or -3 become null). Any other status is treated as a Server failure.
     /// </summary>
     internal static (LoginUrlFailure failure, double? retryAfter) ClassifyLoginStatus(int status, double? retryAfterSeconds)
         => status switch
         {
             401 => (LoginUrlFailure.SessionExpired, null),
-            429 => (LoginUrlFailure.Busy, retryAfterSeconds is double d && d > 0 ? d : null),
+            429 => (LoginUrlFailure.RateLimited, retryAfterSeconds is double d && d > 0 ? d : null),
             _ => (LoginUrlFailure.Server, null)
         };
 
@@ -1008,7 +1008,7 @@ public sealed class AuthManager
             // Hard logout always records the reason as user_action, whatever the caller passed.
             if (!preserve)
                 reason = "user_action";
-            var teardownSource = preserve ? AuthSessionSensor.LogoutSource.SessionExpired : AuthSessionSensor.LogoutSource.UserAction;
+            var teardownSource = preserve ? AuthSessionSensor.LogoutSource.TokenExpired : AuthSessionSensor.LogoutSource.UserAction;
             try { AuthSessionSensor.LogoutStarted(null, teardownSource); AuthLifecycleTracker.Shared.RecordLogout(teardownSource); }
             catch (Exception ex) { _log.Warn(ex, "Teardown step failed — {Step} (mode={Mode})", "telemetry.LogoutStarted", mode.ToString()); }
 
@@ -1316,7 +1316,7 @@ public sealed class AuthManager
                 verdict.ToString(), basis, rows.Count, wrote ? "씀" : "실패");
             // AccountSwitched is returned when a cleanup ran or the old socket was stopped, so the
             // caller reloads its state.
-            return cleanupRan || socketStopped ? LoginOwnerOutcome.AccountSwitched : LoginOwnerOutcome.Continue;
+            return cleanupRan || socketStopped ? LoginOwnerOutcome.Switched : LoginOwnerOutcome.Continue;
         }
         catch (Exception ex) { _log.Warn(ex, "Teardown step failed — {Step} (mode={Mode}, cleanupRan={CleanupRan})", "EnsureDeviceOwner", "account_switch", cleanupRan); return LoginOwnerOutcome.Hold; }
         finally { _ownerGate.Release(); }

@@ -444,6 +444,29 @@ public sealed partial class DataExportClient
 	}
 
 	/// <summary>
+	/// 코드 요청의 응답을 결과로 옮긴다 — 2xx 면 보냄(받는 주소·유효 초·재발송 대기 초), 아니면 <see cref="Classify"/>.
+	/// </summary>
+	internal static DataExportCodeResult ParseCode(int status, string body)
+	{
+		if (status is < 200 or >= 300) return new DataExportCodeResult(Classify(status, body));
+		try
+		{
+			using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
+			var root = doc.RootElement;
+			if (root.ValueKind != JsonValueKind.Object) return new DataExportCodeResult(DataExportOutcome.Sent);
+			string? sentTo = root.TryGetProperty("sent_to", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : null;
+			int expires = root.TryGetProperty("expires_in", out var e) && e.TryGetInt32(out var ei) ? ei : 0;
+			int resend = root.TryGetProperty("resend_after", out var r) && r.TryGetInt32(out var ri) ? ri : 0;
+			return new DataExportCodeResult(DataExportOutcome.Sent, sentTo, expires, resend);
+		}
+		catch (JsonException)
+		{
+			Log.Debug("[내려받기] 코드 응답 본문이 JSON 이 아님 — 보냄으로만 본다");
+			return new DataExportCodeResult(DataExportOutcome.Sent);
+		}
+	}
+
+	/// <summary>
 	/// 오류 본문의 코드를 받기 결과로 옮긴다 — 모르는 코드는 429 면 RateLimited, 아니면 Unknown.
 	/// </summary>
 	internal static DataExportOutcome Classify(int status, string body) => ErrorCode(body) switch

@@ -42,7 +42,7 @@ public sealed class ContactDirectory : IDisposable, ISentRecipientHistory, Core.
         // after the last event.
         _syncSub = bus.On<InitialImapSyncCompleted>()
             .Throttle(RebuildCoalesce)
-            .Subscribe(_ => _ = RebuildAsync(force: true));
+            .Subscribe(_ => RebuildAsync(force: true));
         RuntimeStateRegistry.Shared.Register(this); // 로그아웃 전환 때 비움(#84)
         // The first build runs off the constructor thread; force is false so it is skipped if
         // another build already completed.
@@ -258,7 +258,7 @@ public sealed class ContactDirectory : IDisposable, ISentRecipientHistory, Core.
             // For an initial-consonant query the name must fall in the ordinal range [lo, hi)
             // rather than contain the text.
             if (range is { } r)
-                return string.CompareOrdinal(name, r.lo) >= 0 && string.CompareOrdinal(name, r.hi) < 0;
+                return string.CompareOrdinal(name, r.Low) >= 0 && string.CompareOrdinal(name, r.High) < 0;
             return name.ToLowerInvariant().Contains(q, StringComparison.Ordinal);
         }
 
@@ -329,8 +329,6 @@ public sealed class ContactDirectory : IDisposable, ISentRecipientHistory, Core.
     /// 구축 중 낡은 결과는 세대 비교로 버립니다.</summary>
     public void ResetForLogout(LogoutResetScope scope)
     {
-        // None leaves the cache untouched; every other scope clears it fully.
-        if (scope == LogoutResetScope.None) return;
         int count;
         lock (_lock)
         {

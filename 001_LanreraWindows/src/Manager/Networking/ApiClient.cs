@@ -24,6 +24,22 @@ public sealed class ApiClient
     /// <summary>Named HttpClient.</summary>
     public HttpClient CreateClient() => _factory.CreateClient("lanrera-api");
 
+    private HttpClient? _http;
+
+    /// <summary>One long-lived "lanrera-api" client for callers that send their own requests.</summary>
+    public HttpClient Http => LazyInitializer.EnsureInitialized(ref _http, CreateClient);
+
+    /// <summary>The signed-in user's session token (null when signed out).</summary>
+    public string? AccessToken => AppServices.Get<Lanrera.Windows.Manager.Auth.SessionTokenManager>()?.CurrentToken;
+
+    /// <summary>Where the server is.</summary>
+    public ApiConfig Config { get; } = new();
+
+    public sealed class ApiConfig
+    {
+        public string BaseUrl => ResolveBaseUrl();
+    }
+
     public async Task<T?> GetJsonAsync<T>(string path, CancellationToken ct = default) where T : class
     {
         try

@@ -10,8 +10,9 @@ public sealed class VolumeData
 {
     [JsonPropertyName("received")] public int Received { get; set; }
     [JsonPropertyName("sent")] public int Sent { get; set; }
-    [JsonPropertyName("prevReceived")] public int PrevReceived { get; set; }
-    [JsonPropertyName("prevSent")] public int PrevSent { get; set; }
+    /// <summary>Null when there was no baseline, so "none" is not read as zero mail.</summary>
+    [JsonPropertyName("prevReceived")] public int? PrevReceived { get; set; }
+    [JsonPropertyName("prevSent")] public int? PrevSent { get; set; }
     /// <summary>Change against the previous period (0.1 = +10%); null when the previous period had none.</summary>
     [JsonPropertyName("deltaReceived")] public double? DeltaReceived { get; set; }
     [JsonPropertyName("deltaSent")] public double? DeltaSent { get; set; }
@@ -22,8 +23,8 @@ public sealed class VolumeData
         [JsonPropertyName("email")] public string Email { get; set; } = string.Empty;
         [JsonPropertyName("received")] public int Received { get; set; }
         [JsonPropertyName("sent")] public int Sent { get; set; }
-        [JsonPropertyName("prevReceived")] public int PrevReceived { get; set; }
-        [JsonPropertyName("prevSent")] public int PrevSent { get; set; }
+        [JsonPropertyName("prevReceived")] public int? PrevReceived { get; set; }
+        [JsonPropertyName("prevSent")] public int? PrevSent { get; set; }
         [JsonPropertyName("deltaReceived")] public double? DeltaReceived { get; set; }
         [JsonPropertyName("deltaSent")] public double? DeltaSent { get; set; }
     }
@@ -205,5 +206,17 @@ public sealed class NetworkGroupRecommendationData
         [JsonPropertyName("reason")] public string Reason { get; set; } = string.Empty;
         [JsonPropertyName("relatedSubject")] public string? RelatedSubject { get; set; }
         [JsonPropertyName("count")] public int Count { get; set; }
+    }
+}
+
+public sealed class CategoryBreakdownData
+{
+    [JsonPropertyName("items")] public List<CategoryItem> Items { get; set; } = [];
+
+    public sealed class CategoryItem
+    {
+        [JsonPropertyName("name")] public string Name { get; set; } = string.Empty;
+        /// <summary>Share of the period's mail (0..1).</summary>
+        [JsonPropertyName("ratio")] public double Ratio { get; set; }
     }
 }

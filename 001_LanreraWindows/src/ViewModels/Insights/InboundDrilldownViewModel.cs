@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Lanrera.Windows.Insights;
+using Lanrera.Windows.Views.Insights;
 using Lanrera.Windows.Views.Insights.Charts;
 
 namespace Lanrera.Windows.ViewModels.Insights;
@@ -65,7 +66,7 @@ public partial class InboundDrilldownViewModel : ObservableObject
             var cross = await _service.ComputeCrossTableAsync(_accounts, _period);
             // The all-accounts group is added first and flagged so it sits above the per-account
             // tables.
-            CrossTables.Add(new CrossTableGroup(InsightDrilldownViewModel.L("insight.cross.allAccounts"), cross.All, isAll: true));
+            CrossTables.Add(new CrossTableGroup(InsightDrilldownViewModel.L("insight.cross.allAccounts"), cross.All, isAllAccounts: true));
             foreach ((string account, CrossTableData data) in cross.PerAccount)
                 CrossTables.Add(new CrossTableGroup(account, data));
         }

@@ -123,7 +123,7 @@ namespace Lanrera.Windows.Views.Calendar
             var account = FirstMissingCalendarAccount(accounts);
             if (account == null) return; // 권한이 빠진 계정이 없다 — 묻지 않는다
             await gate.RequestAsync(account, Manager.Auth.AccountFeature.Calendar, source,
-                onGranted: () => RefreshCalendarsAndSyncAsync(forceCalendarReload: true));
+                retry: () => RefreshCalendarsAndSyncAsync(forceCalendarReload: true));
         }
 
         internal static string? FirstMissingCalendarAccount(IEnumerable<string> accounts) =>

@@ -349,8 +349,23 @@ public partial class EventEditorViewModel : ObservableObject
         bool allowRecurrence,
         IReadOnlyList<SidebarCalendarItem>? writableCalendars,
         SidebarCalendarItem? preferredCalendar)
-        : this(existing, recurrenceRule, allowRecurrence, writableCalendars, preferredCalendar, null)
     {
+        AllowRecurrence = allowRecurrence;
+        if (existing is not null)
+        {
+            EventId = existing.Id;
+            Title = existing.Title ?? "";
+            Description = existing.Description;
+            Location = existing.Location;
+            TitleOrNotes = string.IsNullOrEmpty(existing.Description) ? Title : Title + "\n" + existing.Description;
+            IsAllDay = existing.IsAllDay;
+            if (existing.StartAt is { } start) SetStartParts(start);
+            // An all-day end is stored exclusive (next midnight); the picker shows the last day.
+            if (existing.EndAt is { } end) SetEndParts(existing.IsAllDay && end > (existing.StartAt ?? end) ? end.AddDays(-1) : end);
+        }
+        if (allowRecurrence) SeedRecurrence(recurrenceRule);
+        SeedCalendars(writableCalendars, preferredCalendar);
+        ApplyAccent(ArgbColor.FromHex(preferredCalendar?.ColorHex ?? SelectedCalendarItem?.ColorHex));
     }
 
     partial void OnStartDateChanged(System.DateTime? value) => NotifyStartDateTime();

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Lanrera.Windows.Calendar;
-using Lanrera.Windows.Services;
 using Lanrera.Windows.ViewModels;
 using System;
 using System.ComponentModel;

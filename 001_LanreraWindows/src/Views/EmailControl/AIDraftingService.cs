@@ -42,7 +42,7 @@ public static class OriginalMessageQuote
         string subject = Escape(CleanSubject(email.Subject ?? email.Body?.Subject ?? "(no subject)"));
         // A missing timestamp falls back to the current local time, so the Sent line always shows
         // a value.
-        string date = Escape(MailQuoteTool.FormatQuoteDate(email.Timestamp ?? DateTime.Now, Insights.InsightLocalizer.Culture));
+        string date = Escape(MailQuoteTool.FormatQuoteDate(email.Timestamp ?? DateTime.Now, Lanrera.Windows.Insights.InsightLocalizer.Culture));
         // 원본 HTML body가 있으면 사용, 없으면 plain text
         string body = email.Body?.ImapHtmlBody is { } html && !string.IsNullOrWhiteSpace(html)
             ? html

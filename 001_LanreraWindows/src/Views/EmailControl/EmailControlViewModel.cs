@@ -153,7 +153,7 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
         if (WorkspaceMode == WorkspaceMode.Compose) return;
         if (e.PropertyName == nameof(MainUIViewModel.SelectedEmail))
         {
-            if (_main.SelectedEmail is { } email) Enter(email);
+            if (_main.SelectedEmail is { } email) Browse(email);
         }
     }
 
@@ -255,7 +255,7 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
                     ?? _main.Emails.FirstOrDefault();
         if (seed != null)
         {
-            Enter(seed);
+            Browse(seed);
             return;
         }
     }
@@ -549,7 +549,7 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
         // and its index would be lost.
         var next = NeighborOf(e);
         await _main.TrashCommand.ExecuteAsync(e);
-        if (next != null) Enter(next);
+        if (next != null) Browse(next);
     }
 
     private async Task ArchiveAsync()
@@ -631,7 +631,7 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
         try
         {
             // No cancellation is passed, so the fetch runs to completion.
-            var fetched = await _emails.GetEmailsAsync(me, folderKey: "sent", offset: 0, limit: SampleSize, default);
+            var fetched = await _emails.GetEmailsAsync(me, folderRole: "sent", skip: 0, take: SampleSize, default);
 
             var seen = new HashSet<string>(StringComparer.Ordinal);
             // seen.Add skips mails with no Id and repeated Ids, so at most 25 distinct samples are
@@ -648,9 +648,9 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
                     return new SentMailSample(
                         e.Id,
                         Subject: subject.Length == 0 ? InsightLocalizer.L("common.noSubject") : subject,
-                        Snippet: body.Prefix(600),
-                        SentAt: e.Timestamp ?? DateTime.Now,
-                        Body: $"Subject: {subject}\nBody:\n{body.Prefix(2000)}",
+                        Preview: body.Prefix(600),
+                        Date: e.Timestamp ?? DateTime.Now,
+                        FullText: $"Subject: {subject}\nBody:\n{body.Prefix(2000)}",
                         AttachmentCount: e.Body?.Attachments?.Count ?? e.Body?.AttachmentsCount ?? 0);
                 })
                 .ToList());

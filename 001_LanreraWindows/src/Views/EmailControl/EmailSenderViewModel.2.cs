@@ -168,9 +168,9 @@ public partial class EmailSenderViewModel : ObservableObject
         CcRecipients.CollectionChanged += (_, _) => RebuildRecipientChips();
         BccRecipients.CollectionChanged += (_, _) => RebuildRecipientChips();
         Suggestions.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasSuggestions));
-        Attachments.CollectionChanged += (_, _) => NotifyAttachmentCountChanged();
+        Attachments.CollectionChanged += (_, _) => NotifyAttachmentCountsChanged();
         Attachments.CollectionChanged += (_, _) => SyncAttachmentSnapshots();
-        CarriedAttachments.CollectionChanged += (_, _) => NotifyAttachmentCountChanged();
+        CarriedAttachments.CollectionChanged += (_, _) => NotifyAttachmentCountsChanged();
 
         PurgeStaleOutgoingAttachmentsOnce();
 

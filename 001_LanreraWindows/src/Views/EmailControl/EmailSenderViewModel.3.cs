@@ -275,12 +275,13 @@ public partial class EmailSenderViewModel : ObservableObject
     {
         Int32 ok = UserPrompt.Ask(
             PersonaLoc.L("compose.resetConfirm"),
-            actions: new[]
+            message: null,
+            choices: new[]
             {
                 new PromptChoice(PersonaLoc.L("common.ok"), PromptRole.Destructive),
                 new PromptChoice(PersonaLoc.L("common.cancel"), PromptRole.Cancel)
             },
-            emphasized: 1
+            defaultIndex: 1
         );
 
         // 0 is the destructive OK; -1 means the prompt closed without a choice, and anything else

@@ -212,8 +212,8 @@ public partial class EmailSenderViewModel : ObservableObject
 
         Lanrera.Windows.ViewModels.UserPrompt.Notify(
             AttachmentWarning,
-            title: null,
-            dismissLabel: PersonaLoc.L("common.ok"));
+            message: null,
+            okLabel: PersonaLoc.L("common.ok"));
     }
 
     /// <summary>이 창 바깥에서 첨부 거부를 알린다.
@@ -638,7 +638,7 @@ public partial class EmailSenderViewModel : ObservableObject
             account!,
             AccountFeature.Files,
             "reply_attachment",
-            onApproved: async () =>
+            retry: async () =>
             {
                 // The gate is refreshed after approval so the re-add sees the newly granted
                 // limits.

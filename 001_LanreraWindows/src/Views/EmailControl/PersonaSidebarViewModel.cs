@@ -172,7 +172,7 @@ public partial class PersonaSidebarViewModel : ObservableObject
     public string FieldToken => "[" + PersonaLoc.L("template.fieldDefault") + "]";
 
     /// <summary>슬래시 메뉴의 채움란 행 — 직접 적을 칸.</summary>
-    public PersonaTokenOption FieldRowOption => new(string.Empty, FieldToken, PersonaLoc.L("template.addFieldRow"), "square.dashed", isField: true);
+    public PersonaTokenOption FieldRowOption => new(string.Empty, FieldToken, PersonaLoc.L("template.addFieldRow"), "square.dashed", IsField: true);
 
     /// <summary>슬래시 메뉴에 표시할 자동 데이터 목록 — 검색어로 라벨·내부값을 필터링한다.</summary>
     public IReadOnlyList<PersonaTokenOption> SlashDataNodes(string? query)
@@ -186,7 +186,7 @@ public partial class PersonaSidebarViewModel : ObservableObject
     }
 
     private static PersonaTokenOption DataNode(string id, string labelKey, string symbol)
-        => new(id, "{{" + id + "}}", PersonaLoc.L(labelKey), symbol, isField: false);
+        => new(id, "{{" + id + "}}", PersonaLoc.L(labelKey), symbol, IsField: false);
 
     public IRelayCommand<ReplyTemplate> InsertCommand { get; }      // 본문에 넣기
     public IRelayCommand<ReplyTemplate> EditCommand { get; }        // 편집
@@ -535,9 +535,9 @@ public partial class PersonaSidebarViewModel : ObservableObject
             EmailEntitySnapshot entity = new() { AccountEmail = accountEmail };
             LlmCallOutcome call = await ai.SendAgentTextRequestOutcomeAsync(
                 prompt,
-                agentType: "reply_template",
-                entity: entity,
-                agentInstruction: registerInstruction);
+                action: "reply_template",
+                emailContext: entity,
+                extraSystemPrompt: registerInstruction);
 
             draft = call.TextOrEmpty.Trim();
         }

@@ -202,6 +202,6 @@ namespace Lanrera.Windows.Views.EmailControl
 
         private static string? FirstLine(string text) => text.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l));
         private static string? LastMeaningfulLine(string text) => text.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0);
-        private static string Prefix(string? s, int n) => TextClip.Prefix(s, n);
+        private static string Prefix(string? s, int n) => Lanrera.Windows.Utilities.TextClip.Prefix(s, n);
     }
 }

@@ -6,6 +6,7 @@ using Serilog;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Utilities;
 using Lanrera.Windows.ViewModels;
+using Lanrera.Windows.ViewModels.Insights;
 using SysMath = System.Math;
 
 namespace Lanrera.Windows.Views.Insights;
@@ -184,7 +185,7 @@ public class InsightDrilldownViewModel : ObservableObject
     // ARGB composite helpers (불투명·반투명)
     internal static uint Alpha(uint argb, double a) => ((uint)(SysMath.Clamp(a, 0, 1) * 255) << 24) | (argb & 0x00FFFFFFu);
     internal static uint Rgb(uint rgb) => 0xFF000000u | rgb;
-    internal static uint SecondaryTint(double f)
+    internal static uint SecondaryTint(double f = 1.0)
     {
         var baseArgb = Tok("LanreraSystemSecondaryLabelBrush", 0x80000000);
         // This scales the token's own alpha, not full opacity. With the fallback 0x80 (128) and f

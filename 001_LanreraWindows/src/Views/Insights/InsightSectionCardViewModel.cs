@@ -497,8 +497,8 @@ public partial class InsightSectionCardViewModel : ObservableObject
                     HeadlineCaption = L("insight.card.autoMailRatio");
                     Row(L("insight.card.autoMailCount"), FmtCount(auto.AutomatedCount));
                     Row(L("insight.card.totalReceived"), FmtCount(auto.TotalReceived));
-                    foreach (AutomatedSenderData.SenderItem s in auto.TopAutoSenders.Take(5))
-                        Item(s.Name ?? s.Email, s.Name == null ? null : s.Email, FmtCount(s.Count));
+                    foreach (AutomatedSenderData.SenderItem sender in auto.TopAutoSenders.Take(5))
+                        Item(sender.Name ?? sender.Email, sender.Name == null ? null : sender.Email, FmtCount(sender.Count));
                 }
 
                 break;

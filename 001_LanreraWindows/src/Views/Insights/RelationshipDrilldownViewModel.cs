@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Models.Insights;
+using Lanrera.Windows.ViewModels.Insights;
 
 namespace Lanrera.Windows.Views.Insights;
 
@@ -103,15 +104,15 @@ public partial class RelationshipDrilldownViewModel : ObservableObject
         var recipients = document.Sections.FirstOrDefault(s => s.TypeOrNull() == InsightSectionType.TopRecipients);
         var recipientsData = recipients?.GetData<ContactListData>();
         // Recipient rows are built without the source tag that sender rows show.
-        TopRecipients = new ExpandableList<ContactRankRowVm>((recipientsData?.Contacts ?? new()).Select((c, i) => new ContactRankRowVm(i + 1, c, showSourceTag: false)));
+        TopRecipients = new ExpandableList<ContactRankRowVm>((recipientsData?.Contacts ?? new()).Select((c, i) => new ContactRankRowVm(i + 1, c, senderRole: false)));
         var oneWay = document.Sections.FirstOrDefault(s => s.TypeOrNull() == InsightSectionType.OneWayRelationship);
         var oneWayData = oneWay?.GetData<OneWayRelationshipData>();
         OneWayReceive = new ExpandableList<SummaryRowVm>((oneWayData?.ReceiveOnly ?? new()).Select(c => new SummaryRowVm(c.Name, c.Email, c.Count)));
         OneWaySend = new ExpandableList<SummaryRowVm>((oneWayData?.SendOnly ?? new()).Select(c => new SummaryRowVm(c.Name, c.Email, c.Count)));
         var newContacts = document.Sections.FirstOrDefault(s => s.TypeOrNull() == InsightSectionType.NewContacts);
         var newData = newContacts?.GetData<NewContactsData>();
-        NewReceived = new ExpandableList<NewContactRowVm>((newData?.Received ?? new()).Select(c => new NewContactRowVm(c, isReceived: true)));
-        NewSent = new ExpandableList<NewContactRowVm>((newData?.Sent ?? new()).Select(c => new NewContactRowVm(c, isReceived: false)));
+        NewReceived = new ExpandableList<NewContactRowVm>((newData?.Received ?? new()).Select(c => new NewContactRowVm(c, showSubject: true)));
+        NewSent = new ExpandableList<NewContactRowVm>((newData?.Sent ?? new()).Select(c => new NewContactRowVm(c, showSubject: false)));
         var trend = document.Sections.FirstOrDefault(s => s.TypeOrNull() == InsightSectionType.RelationshipTrend);
         var trendData = trend?.GetData<RelationshipTrendData>();
         TrendRows = new ExpandableList<TrendRowVm>((trendData?.Contacts ?? new()).Select(c => new TrendRowVm(c)));
@@ -123,8 +124,8 @@ public partial class RelationshipDrilldownViewModel : ObservableObject
         // Forwarded lists are used only when the section's totals are above zero. Items are
         // ignored otherwise, so both lists stay empty and the forward share block hides.
         var hasForward = forwardData is not null && forwardData.TotalForwardedSent + forwardData.TotalForwardedReceived > 0;
-        ForwardReceived = new ExpandableList<ForwardRowVm>((hasForward ? forwardData!.ReceivedItems : new()).Select(i => new ForwardRowVm(i, isSent: false)));
-        ForwardSent = new ExpandableList<ForwardRowVm>((hasForward ? forwardData!.SentItems : new()).Select(i => new ForwardRowVm(i, isSent: true)));
+        ForwardReceived = new ExpandableList<ForwardRowVm>((hasForward ? forwardData!.ReceivedItems : new()).Select(i => new ForwardRowVm(i, sent: false)));
+        ForwardSent = new ExpandableList<ForwardRowVm>((hasForward ? forwardData!.SentItems : new()).Select(i => new ForwardRowVm(i, sent: true)));
     }
 
     public async Task LoadAsync()

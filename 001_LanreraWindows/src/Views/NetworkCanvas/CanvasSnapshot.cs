@@ -1,13 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Lanrera.Windows.Core.NetworkCanvas;
-using Lanrera.Windows.HeaderAnalysis.Models;
-using Lanrera.Windows.HeaderAnalysis.Services;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.NetworkCanvas;
 using Lanrera.Windows.NetworkCanvas.Models;
-using Lanrera.Windows.NetworkCanvas.Services;
-using Lanrera.Windows.NetworkCanvas.Services.ClusterNaming;
 
 namespace Lanrera.Windows.Views.NetworkCanvas;
 

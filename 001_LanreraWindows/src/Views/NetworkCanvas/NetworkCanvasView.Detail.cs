@@ -8,12 +8,9 @@ using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Lanrera.Core.AI;
-using Lanrera.Windows.Converters;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.NetworkCanvas;
 using Lanrera.Windows.NetworkCanvas.Models;
-using Lanrera.Windows.Services.Vectors;
 using Lanrera.Windows.Utilities;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.MainUI.ColorPicker;
@@ -252,12 +249,12 @@ public sealed class OrgDetailModel : ObservableObject
         // duplicate in the prompt check.
         var others = _vm.OrganizationNodes.Where(o => o.Id != OrgId).Select(o => o.Name).ToList();
         var answer = UserPrompt.AskText(
-            _vm.L("network.rename"), prompt: null,
+            _vm.L("network.rename"), message: null,
             new TextPromptField(Name, _vm.L("network.orgName")),
-            isValid: v => NetworkCanvasViewModel.DuplicateOrgName(v ?? string.Empty, others) is null,
+            validate: v => NetworkCanvasViewModel.DuplicateOrgName(v ?? string.Empty, others) is null,
             invalidMessage: _vm.L("network.orgDupMessage"),
-            primaryText: _vm.L("network.change"),
-            cancelText: _vm.L("common.cancel"));
+            okLabel: _vm.L("network.change"),
+            cancelLabel: _vm.L("common.cancel"));
         if (answer is null) { Log.Debug("[NetworkCanvas] 조직 이름 변경 취소(창) org={Org}", OrgId); return; }
         await ApplyRenameAsync(answer);
     }

@@ -5,8 +5,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Lanrera.Windows.Resources;
-using Lanrera.Windows.Views.Controls;
 
 namespace Lanrera.Windows.Views.NetworkCanvas;
 

@@ -203,18 +203,18 @@ namespace Lanrera.Windows.Views.NetworkCanvas
             // Every other field is sent as zero, null or empty.
             return contactNodes.Select(c =>
                 new ContactPayload(
-                    email: c.Email,
-                    displayName: c.DisplayName,
-                    senderEmail: c.Email,
-                    domain: Domain(c.Email),
-                    emailCount: c.EmailCount,
-                    recentEmailCount: 0,
-                    firstSeenMs: 0,
-                    lastSeenMs: 0,
-                    subCount: 0,
-                    subMinMs: null,
-                    subMaxMs: null,
-                    relatedAccounts: c.RelatedAccounts.ToList(),
+                    Email: c.Email,
+                    DisplayName: c.DisplayName,
+                    DisplayEmail: c.Email,
+                    Domain: Domain(c.Email) ?? string.Empty,
+                    TotalCount: c.EmailCount,
+                    InboundCount: 0,
+                    OutboundCount: 0,
+                    ThreadCount: 0,
+                    AttachmentCount: 0,
+                    FirstSeenDaysAgo: null,
+                    LastSeenDaysAgo: null,
+                    RelatedAccounts: c.RelatedAccounts.ToList(),
                     0d, 0d, 0d, 0d, false, 0d, 0d, 0d,
                     Array.Empty<string>()
                  )).ToList();
@@ -284,7 +284,7 @@ namespace Lanrera.Windows.Views.NetworkCanvas
                 }
             }
             // 수락으로 들어온 조직·멤버를 화면에 반영한다.
-            await LoadDataAsync(includeVisualizations: true);
+            await LoadDataAsync(true);
             NotifyMembersNotAdded(notAdded);
         }
 
@@ -318,7 +318,7 @@ namespace Lanrera.Windows.Views.NetworkCanvas
                     // A rejected request and an exception are both recorded as an AI outcome with
                     // the elapsed time.
                     ObserveOrgAi("org_recommend", AiOutcome.InfraHttp((int)resp.StatusCode), sw.ElapsedMilliseconds,
-                        userPrompt, $"연락처 {contactCount}개", "-", "접수 거절");
+                        userPrompt, $"연락처 {contactCount}개", "-", "접수 거절", null);
                     return false;
                 }
                 // True only means the server accepted the request. The suggestions themselves
@@ -328,7 +328,7 @@ namespace Lanrera.Windows.Views.NetworkCanvas
             catch (Exception ex)
             {
                 Log.Warning(ex, "[NetworkCanvas] /api/network/recommend_organizations 예외");
-                ObserveOrgAi("org_recommend", AiOutcome.FromException(ex), sw.ElapsedMilliseconds,
+                ObserveOrgAi("org_recommend", AiOutcome.FromException(ex, false), sw.ElapsedMilliseconds,
                     userPrompt, $"연락처 {contactCount}개", "-", "접수 예외", ex);
                 return false;
             }
@@ -349,7 +349,7 @@ namespace Lanrera.Windows.Views.NetworkCanvas
         {
             Log.Information("[NetworkCanvas] 조직 추천 거절 — 멤버 {N}명 [{Sample}]", CountForLog(memberEmails), MaskFirst5ForLog(memberEmails));
             // AI 판단을 거절한 반응을 기록한다 — 새 조직(org_group)과 멤버 추가(org_place)를 나눈다.
-            if (isAiDecision) AiObservation.Reaction(isAddition ? "org_place" : "org_group", "rejected", detail: $"멤버 {CountForLog(memberEmails)}명");
+            if (isAiDecision) AiObservation.Reaction(isAddition ? "org_place" : "org_group", "rejected", null, note: $"멤버 {CountForLog(memberEmails)}명");
             // 로컬 거절 기록에는 localSets(없으면 멤버 묶음 하나)를 남긴다.
             foreach (var set in (localSets is { Count: > 0 } ? localSets : new IReadOnlyList<string>[] { memberEmails }))
                 OrgRecommendationDismissStore.Shared.Remember(_session.CurrentUserEmail ?? string.Empty, set);

@@ -501,7 +501,7 @@ public partial class NetworkCanvasViewModel : ObservableObject, IMailCellHost
         // spellings of the same address match.
         var contact = AllContactNodes.FirstOrDefault(c =>
             string.Equals(NetworkCanvasStore.NormalizeEmail(c.Email), NetworkCanvasStore.NormalizeEmail(email), StringComparison.OrdinalIgnoreCase));
-        return contact?.OrganizationIds.ToList() ?? System.Array.Empty<string>();
+        return contact?.OrganizationIds.ToList() ?? new List<string>();
     }
 
     public string CanvasSummary

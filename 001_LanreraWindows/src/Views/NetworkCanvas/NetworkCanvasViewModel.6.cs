@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.NetworkCanvas;
 using Lanrera.Windows.NetworkCanvas.Models;
-using Lanrera.Windows.Services;
 using Lanrera.Windows.ViewModels;
 using Serilog;
 

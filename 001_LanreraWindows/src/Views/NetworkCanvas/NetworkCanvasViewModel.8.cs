@@ -34,6 +34,29 @@ public partial class NetworkCanvasViewModel : ObservableObject, IMailCellHost
         return merged.OrderByDescending(e => e.Timestamp ?? DateTime.MinValue).ToList();
     }
 
+    // ── 휴지통 이동 — 로컬에 먼저 옮기고 목록에서 빼고, 서버는 출발 폴더별로 백그라운드에서 반영 ──
+    private async Task TrashOnCanvasAsync(string account, IReadOnlyList<EmailEntity> mails)
+    {
+        var batch = mails.Select(m => (Mail: m, PrevFolderRole: m.FolderRole, PrevInboxType: m.InboxType, PrevArchived: m.IsArchived)).ToList();
+        if (batch.Count == 0) return;
+        RecentlyMovedRegistry.Shared.MarkMovedToTrashOrSpam(batch.Select(m => m.Mail.Id).ToArray());
+        foreach (var m in batch)
+        {
+            await _emails.ApplyLocalFolderMoveAsync(account, m.Mail.Id, "trash", "Trash", false);
+            m.Mail.FolderRole = "trash";
+            m.Mail.InboxType = "Trash";
+            m.Mail.IsArchived = false;
+            RelatedEmails.Remove(m.Mail);
+            RecentEmails.Remove(m.Mail);
+        }
+        foreach (var group in batch.GroupBy(m => m.PrevFolderRole ?? "inbox"))
+        {
+            var part = group.ToList();
+            var descriptors = part.Select(m => new EmailOperationsManager.MailDeletionDescriptor((uint)m.Mail.Uid, m.Mail.Id, m.Mail.RfcMessageID, null, false)).ToArray();
+            _ = Task.Run(() => PushTrashToServerAsync(account, descriptors, group.Key, part));
+        }
+    }
+
     // ── 휴지통 이동 서버 반영 — 실패하면 로컬 원복 + 알림 ──
     private async Task PushTrashToServerAsync(
         string account,
@@ -101,7 +124,7 @@ public partial class NetworkCanvasViewModel : ObservableObject, IMailCellHost
     }
 
     // ── 제안 조직 찾기 — 같은 이름의 로컬 조직 id, 없으면 null ──
-    private async Task<string?> FindLocalOrganizationIdAsync(string? orgName)
+    internal async Task<string?> FindLocalOrganizationIdAsync(string? orgName)
     {
         var target = (orgName ?? "").Trim();
         if (target.Length == 0)
@@ -126,7 +149,7 @@ public partial class NetworkCanvasViewModel : ObservableObject, IMailCellHost
     }
 
     // ── 계정 라벨 — 계정·메인 UI가 없거나 실패하면 빈 목록 ──
-    private async Task<IReadOnlyList<string>> LoadAccountLabelsAsync(string? account)
+    public async Task<IReadOnlyList<string>> LabelCatalogForAccountAsync(string? account)
     {
         // A null account falls back to the session user. A blank result gives an empty list.
         var resolved = (account ?? _session.CurrentUserEmail)?.Trim();
@@ -146,7 +169,7 @@ public partial class NetworkCanvasViewModel : ObservableObject, IMailCellHost
     }
 
     // ── 메일 행 동작 — 발신 계정별 묶음, 한 묶음 실패는 나머지를 막지 않음. 첫 오류 문구를 돌려준다 ──
-    private async Task<string?> RunMailRowActionAsync(IReadOnlyList<EmailEntity> targets, MailRowAction action)
+    public async Task<string?> PerformMailActionAsync(MailRowAction action, IReadOnlyList<EmailEntity> targets)
     {
         if (targets.Count == 0)
             return null;

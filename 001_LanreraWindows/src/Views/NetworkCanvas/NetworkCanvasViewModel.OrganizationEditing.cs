@@ -92,14 +92,9 @@ public partial class NetworkCanvasViewModel
             // No organization has that name, so there is nothing to be a member of and the
             // membership list is not read.
             if (orgIds.Count == 0) return false;
-            if ((await _store.ListMembershipsAsync(account)).Any(m => orgIds.Contains(m.OrgId)
-                    && m.ContactUrn == Lanrera.Windows.WorkflowEngine.Core.Urn.ContactGlobal(targetEmail)))
-                return true;
-
-            // The organization metadata is checked only when the membership list has no match.
-            var traces = await _store.LoadOrganizationMetaAsync(account);
-            return traces.Any(t => NetworkCanvasStore.OrgNameKey(t.Name) == NetworkCanvasStore.OrgNameKey(targetName)
-                && t.MemberUrns.Contains(Lanrera.Windows.WorkflowEngine.Core.Urn.ContactGlobal(targetEmail)));
+            var target = NetworkCanvasStore.NormalizeEmail(targetEmail);
+            return (await _store.ListMembershipsAsync(account)).Any(m => orgIds.Contains(m.OrganizationId)
+                    && NetworkCanvasStore.NormalizeEmail(m.Contact?.PrimaryEmail ?? string.Empty) == target);
         }
         catch (Exception ex)
         {
@@ -114,8 +109,7 @@ public partial class NetworkCanvasViewModel
     /// <summary>관계 제안을 채택해 그 연락처를 멤버로 하는 새 조직을 만든다. 만들었으면 캔버스를 다시 읽는다.</summary>
     public async Task<bool> CreateOrganizationFromMembershipSuggestionAsync(string orgName, string email)
     {
-        var created = await CreateOrganizationAsync(orgName, [email], reason: null,
-            correspondence: null, reasoning: null, classificationTrace: "full_accepted");
+        var created = await CreateOrganizationAsync(orgName, [email], origin: "full_accepted");
         if (created is null) return false;
         // The canvas is reloaded only if something was already on it. An empty canvas is left for
         // its own first load.
@@ -235,7 +229,7 @@ public partial class NetworkCanvasViewModel
             // 36-character id is logged as its first 8 characters, and shorter ids are logged
             // whole.
             var tag = organizationId.Length > 8 ? organizationId[..8] : organizationId;
-            WorkflowEngine.Core.AiObservation.Reaction("org_group", "reclassified", reasonCode: $"{what} org={tag}");
+            WorkflowEngine.Core.AiObservation.Reaction("org_group", "reclassified", null, note: $"{what} org={tag}");
         }
         catch (Exception ex) { Serilog.Log.Debug("[NetworkCanvas] 분류 수정 반응 줄 실패 — {Error}", ex.GetType().Name); }
     }
@@ -311,7 +305,7 @@ public partial class NetworkCanvasViewModel
         Serilog.Log.Information("[NetworkCanvas] 조직 삭제 결과 — org={Org} synced={Synced}",
             organizationId, synced);
         // After a single delete, contacts keep their positions.
-        await LoadDataAsync(reanchorContacts: false);
+        await LoadDataAsync(forceRebuild: false);
         // Null means fully done. The text is shown only while the delete has not yet synced.
         return synced ? null : L("network.deleteOrgPendingSync");
     }
@@ -332,7 +326,7 @@ public partial class NetworkCanvasViewModel
         Serilog.Log.Information("[NetworkCanvas] 조직 전부 삭제 결과 — {Result}", result.ToString());
         // After deleting everything, contacts are re-anchored because every card they sat in is
         // gone.
-        await LoadDataAsync(reanchorContacts: true);
+        await LoadDataAsync(forceRebuild: true);
         return result.CleanlyPurged
             ? L("network.deleteAllOrgsDone", result.LocalDeleted)
             : L("network.deleteAllOrgsRevivalRisk", result.LocalDeleted);
@@ -434,6 +428,28 @@ public partial class NetworkCanvasViewModel
             .Select(NetworkCanvasStore.NormalizeEmail)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         return LoadRelatedAsync(e => members.Any(m => MatchesContact(e, m)));
+    }
+
+    /// <summary>계정마다 캔버스에 보일 메일 중 조건에 맞는 것을 모아 관련 메일 목록을 채운다(최신순).</summary>
+    private async Task LoadRelatedAsync(Func<EmailEntity, bool> predicate)
+    {
+        IsRelatedEmailsLoading = true;
+        try
+        {
+            var accounts = await ResolveAccountEmailsAsync(CancellationToken.None);
+            var related = accounts.Count == 0
+                ? new List<EmailEntity>()
+                : await Task.Run(() => CollectCanvasMailsAsync(accounts, predicate));
+            RelatedEmails.ReplaceAll(related);
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Warning("[NetworkCanvas] 관련 메일 읽기 실패 — {Kind}", ex.GetType().Name);
+        }
+        finally
+        {
+            IsRelatedEmailsLoading = false;
+        }
     }
 
     private void ApplyDemoRelatedEmails(IReadOnlyList<EmailEntity> demo)

@@ -84,6 +84,26 @@ public partial class NetworkCanvasViewModel
         _relatedEmailsCollectionChanged = OnRelatedEmailsCollectionChanged;
         // Any add, remove or reset of the mail list only schedules a refresh, so a burst of
         // changes can be handled together.
-        wm.MailboxView.Emails.CollectionChanged += OnRelatedEmailsCollectionChanged;
+        RelatedEmails.CollectionChanged += OnRelatedEmailsCollectionChanged;
+    }
+
+    private NetworkWorkspaceModel? _workspaceSub;
+    private PropertyChangedEventHandler? _workspacePropertyChanged;
+    private PropertyChangedEventHandler? _viewModelPropertyChanged;
+    private NotifyCollectionChangedEventHandler? _relatedEmailsCollectionChanged;
+
+    /// <summary>앞서 붙인 조직 상세 구독을 뗀다(저장해 둔 바로 그 대리자로).</summary>
+    private void UnsubscribeOrgDetailWorkspace()
+    {
+        if (_workspaceSub is { } wm && _workspacePropertyChanged is { } onWorkspace)
+            wm.PropertyChanged -= onWorkspace;
+        if (_viewModelPropertyChanged is { } onViewModel)
+            PropertyChanged -= onViewModel;
+        if (_relatedEmailsCollectionChanged is { } onEmails)
+            RelatedEmails.CollectionChanged -= onEmails;
+        _workspaceSub = null;
+        _workspacePropertyChanged = null;
+        _viewModelPropertyChanged = null;
+        _relatedEmailsCollectionChanged = null;
     }
 }

@@ -296,8 +296,8 @@ public partial class NetworkCanvasViewModel(
             {
                 Id = id,
                 Name = entity.Name,
-                Position = meta == null ? new PointD(0, 0) : new PointD(meta.PositionX, meta.PositionY),
-                Size = meta == null ? new SizeD(220, OrganizationCardLayout.RequiredHeight(members.Count)) : new SizeD(meta.Width, meta.Height),
+                Position = meta == null ? new PointD(0, 0) : new PointD(meta.PositionX ?? 0, meta.PositionY ?? 0),
+                Size = meta == null ? new SizeD(220, OrganizationCardLayout.RequiredHeight(members.Count)) : new SizeD(meta.Width ?? 220, meta.Height ?? OrganizationCardLayout.RequiredHeight(members.Count)),
                 MemberEmails = members,
                 ColorHex = meta?.ColorHex,
                 DescriptionText = meta?.DescriptionText,
@@ -444,11 +444,11 @@ public partial class NetworkCanvasViewModel(
     }
 
     // 조직 만들기 — 저장소에 조직을 만들고 결과를 돌려준다(쓸 계정이 없으면 null)
-    public async Task<OrganizationResult?> CreateOrganizationAsync(
+    public async Task<NetworkCanvasStore.CreatedOrganization?> CreateOrganizationAsync(
         string name,
         IReadOnlyList<string> memberEmails,
-        string descriptionText,
-        string categorizationReason,
+        string? descriptionText = null,
+        string? categorizationReason = null,
         string? colorHex = null,
         string origin = "manual")
     {

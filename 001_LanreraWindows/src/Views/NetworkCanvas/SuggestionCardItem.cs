@@ -137,7 +137,7 @@ public sealed partial class SuggestionCardItem : ObservableObject
             var fraction = Math.Max(total > 0 ? (double)excluded / total : 0, renamed ? 0.5 : 0);
             var area = original.IsAddition ? "org_place" : "org_group";
             AiObservation.Reaction(area, "approved", fraction,
-                detail: $"suggestion={id} renamed={(renamed ? 1 : 0)} 뺌 {excluded}/{total} basis={original.PlacementBasis ?? "ai"}");
+                note: $"suggestion={id} renamed={(renamed ? 1 : 0)} 뺌 {excluded}/{total} basis={original.PlacementBasis ?? "ai"}");
         }
         catch (Exception ex) { Log.Debug("[NetworkCanvas] 제안 수락 반응 줄 실패 — {Error}", ex.GetType().Name); }
     }

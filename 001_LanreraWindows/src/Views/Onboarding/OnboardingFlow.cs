@@ -256,7 +256,7 @@ public static class OnboardingFlow
     /// Notifies that the device check succeeded, as a first or an existing device.
     /// </summary>
     public static void NotifyDeviceChecked(bool isFirstDevice) =>
-        Notify(isFirstDevice ? AuthFlowEvent.DidCheckFirstDevice : AuthFlowEvent.DidCheckExistingDevice);
+        Notify(isFirstDevice ? AuthFlowEvent.DidCheckDeviceFirst : AuthFlowEvent.DidCheckDeviceReturning);
 
     /// <summary>Subtitle after the device check succeeds (first vs existing).</summary>
     public static string DeviceCheckSuccessSubtitle(bool? isFirst) =>
@@ -424,10 +424,10 @@ public static class OnboardingFlow
         var emails = Service<IEmailRepository>();
         return new AdditionalAccountSyncTracker(
             email,
-            isHeaderSyncComplete: sync is null
+            headerDone: sync is null
                 ? _ => false
                 : e => sync.HasAllMailHeaderSyncCompleted(e),
-            countMessages: emails is null
+            count: emails is null
                 ? (_, _) => Task.FromResult<int?>(null)
                 : async (e, ct) => await emails.CountForAccountAsync(e, ct)
         );
@@ -462,7 +462,7 @@ public static class OnboardingFlow
             bool coordDone = DidCompleteInitialSync() == true;
             return coordDone || await AllHeaderSyncCompletedAsync();
         },
-        accountCount: async ct =>
+        linkedCount: async ct =>
         {
             // null count = unknown (user gone / lookup failed) = isComplete decides, not wait.
             if (Service<UserManager>() is not { } users) return null;

@@ -255,7 +255,7 @@ public static class ShareComposer
                 ? InsightLocalizer.L("compose.invalidRecipient", new object[]{bad})
                 : InsightLocalizer.L("compose.invalidEmail")),
         // 자격 증명 실패 → 재인증으로 안내. 그 외는 사유 없이 "잠시 후". 어떤 경우도 에러 원문은 화면에 보내지 않는다.
-        _ => error.Kind == AiProposal.Services.ShareManager.ShareErrorKind.Auth
+        _ => error.Kind == AiProposal.Services.ShareManager.ShareErrorKind.MissingToken
             ? InsightLocalizer.L("mail.sendFail.reasonReauth") : RetryLaterMessage(),
     };
 

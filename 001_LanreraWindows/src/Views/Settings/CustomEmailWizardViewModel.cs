@@ -949,7 +949,6 @@ public sealed partial class CustomEmailWizardViewModel : ObservableObject
     private static void LogAction(string action) =>
         Lanrera.Windows.AppStatus.Sensors.ActionSensor.Log(
             action: action,
-            sourceType: "Settings",
-            sourceName: nameof(Lanrera.Windows.Views.Settings.CustomEmailWizardView),
-            message: action);
+            screen: "Settings",
+            module: "CustomEmailWizardView");
 }

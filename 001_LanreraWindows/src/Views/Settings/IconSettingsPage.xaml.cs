@@ -1,14 +1,12 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.Utilities;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
 
 namespace Lanrera.Windows.Views.Settings;
 
 public sealed record LanguageOption(string Code, string DisplayName);
 
-public sealed class AccentSwatch : ObservableObject
+public sealed partial class AccentSwatch : ObservableObject
 {
     public AccentSwatch(string hex)
     {

@@ -142,7 +142,7 @@ public sealed partial class LoggedInDevicesViewModel : ObservableObject
             var result = await client.RevokeAsync(row.Id);
             switch (result.Outcome)
             {
-                case DeviceRevokeOutcome.Ok:
+                case DeviceRevokeOutcome.Done:
                     break;
                 case DeviceRevokeOutcome.NotFound:
                     NoticeText = L("devices.alreadyGone");
@@ -179,7 +179,7 @@ public sealed partial class LoggedInDevicesViewModel : ObservableObject
         try
         {
             var result = await client.RevokeOthersAsync();
-            if (result.Outcome == DeviceRevokeOutcome.Ok)
+            if (result.Outcome == DeviceRevokeOutcome.Done)
                 NoticeText = L("devices.logoutOthersDone", result.Revoked);
             else
                 ErrorText = RevokeFailureText(result.Outcome);

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.Data;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Services;
 
 namespace Lanrera.Windows.Views.Settings;
 

@@ -322,6 +322,7 @@ public sealed partial class OrganizationSectionViewModel : ObservableObject
     public string OwnerDeletionNoticeText => OwnerDeletionPendingUntil is { } until
         ? L("wf.org.ownerDeletionPending", AccountDeletionPendingPrompt.DateText(until, LocalizationManager.CurrentCultureFor(Loc)))
         : string.Empty;
+    public bool HasOwnerDeletionNotice => OwnerDeletionPendingUntil is not null;
     public string InviteButtonText => L("wf.org.inviteButton");
     public string MyInviteTitleText => L("wf.org.myInviteTitle");
     public string AcceptInviteText => L("wf.org.acceptInvite");

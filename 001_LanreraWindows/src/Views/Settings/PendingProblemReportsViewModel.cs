@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.AppStatus.Diagnostics;
-using Lanrera.Windows.Services;
 using Lanrera.Windows.Utilities;
 using Lanrera.Windows.ViewModels;
 using Serilog;
@@ -350,7 +349,7 @@ namespace Lanrera.Windows.Views.Settings
                     var item = batch[idx];
                     var r = await _store.ResendAsync(item, uploader, CancellationToken.None)
                         .ConfigureAwait(true);
-                    if (r.Status == DiagnosticUploadStatus.Sent)
+                    if (r.Status == DiagnosticUploadStatus.Stored)
                     {
                         sent++;
                         continue;

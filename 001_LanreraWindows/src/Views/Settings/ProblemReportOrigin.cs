@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Lanrera.Windows.Core.Diagnostics;
-using Lanrera.Windows.Services;
 using Lanrera.Windows.Core;
 
 namespace Lanrera.Windows.Views.Settings;

@@ -514,7 +514,7 @@ public sealed partial class ProblemReportViewModel : ObservableObject
         // Null or empty content adds no header either.
         if (bytes is not { Length: > 0 })
             return;
-        rows.Add(new ProblemReportValueRow(header, string.Empty, isHeader: true));
+        rows.Add(new ProblemReportValueRow(header, string.Empty, IsHeader: true));
         JsonNode? root;
         try
         {
@@ -525,14 +525,14 @@ public sealed partial class ProblemReportViewModel : ObservableObject
         catch (Exception ex)
         {
             Log.Warning("[문제 보고] 미리보기 값 해석 실패 — report={Report} · {Bytes}B · {Error}", reportId, bytes.Length, ex.GetType().Name);
-            rows.Add(new ProblemReportValueRow("-", L("problemReport.previewFailed"), isHeader: false));
+            rows.Add(new ProblemReportValueRow("-", L("problemReport.previewFailed"), IsHeader: false));
             return;
         }
         if (root is JsonObject obj)
             foreach (var (key, node) in obj)
-                rows.Add(new(key, FormatValue(node, 0), isHeader: false));
+                rows.Add(new(key, FormatValue(node, 0), IsHeader: false));
         else
-            rows.Add(new("-", FormatValue(root, 0), isHeader: false));
+            rows.Add(new("-", FormatValue(root, 0), IsHeader: false));
     }
 
     /// <summary>
@@ -680,7 +680,7 @@ public sealed partial class ProblemReportViewModel : ObservableObject
             // The server's ID is shown when given. Otherwise the local report ID is shown.
             ReportIdText = result.ServerReportId ?? draft.ReportId;
             SavedPathText = saved.ZipPath;
-            if (result.Status == DiagnosticUploadStatus.Ok)
+            if (result.Status == DiagnosticUploadStatus.Stored)
             {
                 _pending?.Clear(draft.ReportId);
                 // Delete uses the shown ID, which may be the server's.

@@ -557,7 +557,7 @@ public partial class SettingsViewModel : ObservableObject, IDisposable, IOrgSect
 
     // GuardedJsonFile이 ai-settings.json 읽기·쓰기를 맡는다.
     private GuardedJsonFile<AiSettingsDto>? _aiPrefFile;
-    private GuardedJsonFile<AiSettingsDto> AiPrefFile => _aiPrefFile ??= new(() => AiPrefPath, LogTag: "[Settings] ai-settings");
+    private GuardedJsonFile<AiSettingsDto> AiPrefFile => _aiPrefFile ??= new(() => AiPrefPath, tag: "[Settings] ai-settings");
 
     private void SaveAiSettings()
     {
@@ -635,7 +635,7 @@ public partial class SettingsViewModel : ObservableObject, IDisposable, IOrgSect
         // 조직 화면은 OrganizationSectionViewModel이 맡고, 이 뷰모델은 그 호스트가 된다.
         Org = new OrganizationSectionViewModel(
             org,
-            hostingResolver: () => AppServices.Get<Lanrera.Windows.Manager.Auth.HostingApiClient>(),
+            hosting: () => AppServices.Get<Lanrera.Windows.Manager.Auth.HostingApiClient>(),
             host: this);
         Devices = new LoggedInDevicesViewModel(() => AppServices.Get<Lanrera.Windows.Manager.Auth.DeviceSessionsClient>());
 
@@ -795,7 +795,7 @@ public partial class SettingsViewModel : ObservableObject, IDisposable, IOrgSect
             ShowAddAccountOptions = false;
             WizardSlot.RunAfterChooserCloses(() => AddCustomWizardCommand.Execute(null), clearSearch: true);
         });
-        ApplyThemeCommand = new RelayCommand(() => Lanrera.Windows.Theme.Customization.LanreraThemeManager.Shared.ApplyMode(UseDarkMode ? Lanrera.Windows.Theme.Customization.LanreraThemeMode.LanreraDark : Lanrera.Windows.Theme.Customization.LanreraThemeMode.LanreraDay));
+        ApplyThemeCommand = new RelayCommand(() => Lanrera.Windows.Theme.Customization.LanreraThemeManager.Shared.ApplyMode(UseDarkMode ? Lanrera.Windows.Theme.Customization.LanreraThemeMode.Dark : Lanrera.Windows.Theme.Customization.LanreraThemeMode.Light));
 
         // 카테고리 선택 커맨드
         SelectCategoryCommand = new RelayCommand<SettingsCategory>(ChooseCategory);
@@ -933,9 +933,9 @@ public partial class SettingsViewModel : ObservableObject, IDisposable, IOrgSect
             try { AuthSessionSensor.LoginAttempt("LinkedEmailView", "Settings/LinkedEmail"); }
             catch (Exception ex) { Serilog.Log.Debug(ex, "[Settings] 로그인 시도 센서 기록 실패 — 무시"); }
 
-            // redirectLike true and a non-null targetEmail make this a reconnect for that address.
+            // forEmailLinking true and a non-null targetEmail make this a reconnect for that address.
             // For a new account targetEmail is null.
-            var result = await _auth.StartLoginDetailedAsync(provider, redirectLike: true, targetEmail: targetEmail);
+            var result = await _auth.StartLoginDetailedAsync(provider, forEmailLinking: true, targetEmail: targetEmail);
             if (!result.Started)
             {
                 // A failed start with no reason given is reported as a browser-open failure.

@@ -220,7 +220,7 @@ public static class NodeComponentGuide
             // returns false.
             case WorkflowNodeType.ActionComposeMail when page is PageComposeAi or PageComposeManual:
             {
-                var m = page == PageComposeAi ? ComposeMailMode.AI : ComposeMailMode.Manual;
+                var m = page == PageComposeAi ? ComposeMailMode.Ai : ComposeMailMode.Manual;
                 // An unset mode compares as the enum's default value, so asking for the page of
                 // that default mode on an unset node reports no change and leaves the field null.
                 if (c.ComposeMailMode.GetValueOrDefault() == m) return false;
@@ -245,8 +245,8 @@ public static class NodeComponentGuide
             case WorkflowNodeType.ActionHumanApproval when page is PageApprovalDraft or PageApprovalProposal:
             {
                 var m = page == PageApprovalDraft
-                    ? HumanApprovalMode.DirectFix
-                    : HumanApprovalMode.OneClickSend;
+                    ? HumanApprovalMode.DraftReview
+                    : HumanApprovalMode.AiProposal;
                 // Same rule as the compose mode: an unset approval mode counts as the enum
                 // default.
                 if (c.ApprovalMode.GetValueOrDefault() == m) return false;
@@ -318,28 +318,28 @@ public static class NodeTutorialSteps
 
         list.Add(new TourStep(id++, "workflowTutorialCard", icon,
             $"wf.nodeType.{camel}.name", baseKey + ".role", false,
-            NodeId: nodeId));
+            FocusNodeId: nodeId));
 
         if (SplitPairKey(type) is { } split)
             list.Add(new TourStep(id++, "workflowTutorialCard", "LanreraIcon.Point3ConnectedTriangle",
                 $"workflowTutorial.split.{split}.title",
-                $"workflowTutorial.split.{split}.body", false, NodeId: nodeId));
+                $"workflowTutorial.split.{split}.body", false, FocusNodeId: nodeId));
 
         // Parts whose body or title doesn't resolve to real text are dropped. Ids are only
         // consumed by steps that are added, so they stay consecutive.
         var ui = NodeComponentGuide.For(type).Where(p => HasText(p.BodyKey) && HasText(p.TitleKey)).ToList();
         foreach (var part in ui)
             list.Add(new TourStep(id++, "wfPart." + part.Part, icon,
-                part.TitleKey, part.BodyKey, false, NodeId: nodeId, Page: part.Page));
+                part.TitleKey, part.BodyKey, false, FocusNodeId: nodeId, FocusPage: part.Page));
         // The generic setup card appears only when no UI part survived the filter.
         if (ui.Count == 0 && HasText(baseKey + ".setup"))
             list.Add(new TourStep(id++, "workflowTutorialCard", "LanreraIcon.Checklist",
-                "workflowTour.nodeTutorial.setup.title", baseKey + ".setup", false, NodeId: nodeId));
+                "workflowTour.nodeTutorial.setup.title", baseKey + ".setup", false, FocusNodeId: nodeId));
 
         if (HasText(baseKey + ".connect"))
             list.Add(new TourStep(id++, "workflowTutorialCard", "LanreraIcon.Point3ConnectedTriangle",
                 "workflowTour.nodeTutorial.connect.title",
-                baseKey + ".connect", false, NodeId: nodeId));
+                baseKey + ".connect", false, FocusNodeId: nodeId));
         return list;
     }
 

@@ -79,8 +79,8 @@ public sealed partial class WorkflowViewModel : ObservableObject, ILogoutResetta
     {
         SelectedWorkflow = null;
         ValidationIssues = new List<ValidationIssue>();
-        // A workspace switch keeps the execution total; only a full logout resets it to 0.
-        if (scope == LogoutResetScope.WorkspaceSwitch) return;
+        // A soft logout (user data kept) keeps the execution total; only a full logout resets it to 0.
+        if (scope == LogoutResetScope.Soft) return;
         TotalExecutionCount = 0;
     }
 
@@ -382,7 +382,7 @@ public sealed partial class WorkflowViewModel : ObservableObject, ILogoutResetta
     {
         if (workflow is null) { Log.Debug("[WorkflowSidebar] 활성화 토글 무시 — 대상 없음"); return; }
         var goingOn = !workflow.IsEnabled;
-        var result = WorkflowActivation.SetEnabled(workflow, goingOn, w => _store.Update(w), via: "sidebar");
+        var result = WorkflowActivation.SetEnabled(workflow, goingOn, w => _store.Update(w), origin: "sidebar");
         // A blocked activation leaves ValidationIssues holding the reasons; any other outcome
         // clears them, even when the save then fails.
         if (result.Outcome == WorkflowActivationOutcome.Blocked)

@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Lanrera.Windows.WorkflowEngine.Models.Memory;
 
 namespace Lanrera.Windows.WorkflowEngine.Config;
 

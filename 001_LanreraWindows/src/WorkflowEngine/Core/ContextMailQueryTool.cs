@@ -68,8 +68,8 @@ public static class ContextMailQueryTool
             var entry = new WorkflowAIContextProvider.MailOverviewEntry(
                 r.Id, Prefix(subject, 80), r.SenderEmail ?? string.Empty, r.SenderName,
                 // Folder is left empty rather than reconstructed.
-                Folder: string.Empty,
-                Bucket: ExtractAiSummary(r.AiSummary), r.IsRead, r.HasAttachments, r.AttachmentCount, r.Timestamp);
+                Inbox: string.Empty,
+                AiSummary: ExtractAiSummary(r.AiSummary), r.IsRead, r.HasAttachments, r.AttachmentCount, r.Timestamp);
             // Rows without a timestamp rank as DateTime.MinValue, so they sort last. The sort is
             // stable, so rows with equal times keep their input order.
             ranked.Add((r.Timestamp ?? DateTime.MinValue, entry));
@@ -122,7 +122,7 @@ public static class ContextMailQueryTool
                 Subject: Prefix(subject, 80),
                 SenderEmail: r.SenderEmail ?? string.Empty,
                 BodySnippet: BodySnippet(r.PlainBody),
-                When: r.Timestamp);
+                Timestamp: r.Timestamp);
             // Missing timestamps sort last, as in the overview.
             found.Add((r.Timestamp ?? DateTime.MinValue, entry));
         }

@@ -7,7 +7,6 @@ using Lanrera.Windows.Utilities;
 using Lanrera.Windows.Views.Workflow.SettingsPanels;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
-using Lanrera.Windows.WorkflowEngine.Model;
 
 namespace Lanrera.Windows.WorkflowEngine.Core;
 
@@ -78,7 +77,7 @@ public static class DataNodeLoaderTool
 
     /// <summary>최신순(Date desc) 정렬 후 상위 limit개(동률 순서는 보존). Date null 은 최소 취급 — 어떤 시각보다 앞선다
     /// (LoadEmailSummaries 의 최신순 가정 의존 제거; 미확인 발송 자동화에서 가장 오래된 건 의존 해소).</summary>
-    public static List<MailboxArchiveLoaderTool.EmailSummary> TakeMostRecent(IEnumerable<MailboxArchiveLoaderTool.EmailSummary>? emails, int limit)
+    public static List<MailboxArchiveLoaderTool.EmailSummary> TakeMostRecent(IEnumerable<MailboxArchiveLoaderTool.EmailSummary>? emails, int limit = 10)
     {
         if (emails is null || limit <= 0) return [];
         // OrderByDescending is a stable sort, so items with equal dates keep their input order.
@@ -98,7 +97,7 @@ public static class DataNodeLoaderTool
 
     /// <summary>메일 목록 포맷. brief=true (제목만 -> 용), false (제목+발신자).
     /// 날짜표기 UI 로캘(EmailLocale) — 사람이 읽는 리포트.</summary>
-    public static string FormatEmailList(IReadOnlyList<MailboxArchiveLoaderTool.EmailSummary>? emails, bool brief)
+    public static string FormatEmailList(IReadOnlyList<MailboxArchiveLoaderTool.EmailSummary>? emails, bool brief = true)
     {
         // An empty or null list yields the placeholder instead of an empty string, so the report
         // line is never blank.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Lanrera.Windows.WorkflowEngine.Config;
-using Lanrera.Windows.WorkflowEngine.Model;
 
 namespace Lanrera.Windows.WorkflowEngine.Core;
 

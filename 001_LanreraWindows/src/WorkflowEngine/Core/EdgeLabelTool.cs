@@ -25,8 +25,8 @@ public static class EdgeLabelTool
     /// Determines the label directly from the node settings object.
     public static string? ForFilter(Lanrera.Windows.WorkflowEngine.Config.WorkflowNodeConfig config, int branchIndex)
     {
-        // Anything other than IfElse, and an unset mode counts as IfElse, is treated as a loop.
-        var mode = (int)(config.FilterMode ?? FilterMode.IfElse) == (int)FilterMode.IfElse ? Mode.If : Mode.For;
+        // Anything other than If, and an unset mode counts as If, is treated as a loop.
+        var mode = (int)(config.FilterMode ?? FilterMode.If) == (int)FilterMode.If ? Mode.If : Mode.For;
         // Any repeat kind other than Condition, including unset, falls back to a count repeat.
         var kind = config.FilterRepeatKind == FilterRepeatKind.Condition ? RepeatKind.Condition : RepeatKind.Count;
         return Label(mode, kind, branchIndex, config.FilterLoopCount);

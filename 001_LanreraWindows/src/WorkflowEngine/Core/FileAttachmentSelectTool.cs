@@ -66,7 +66,7 @@ public static class FileAttachmentSelectTool
             """;
 
         LlmCallOutcome result;
-        using (AiObservation.Use("file_pick", operation: "file.attach.select", systemPrompt: selectSystemPrompt))
+        using (AiObservation.Use("file_pick", guideId: "file.attach.select", guideText: selectSystemPrompt))
         {
             result = await send(prompt, "workflow_ask", EmailEntitySnapshot.Empty, selectSystemPrompt, ct).ConfigureAwait(false);
         }

@@ -37,7 +37,7 @@ public static class FileSearchKeywordTool
                   "Instruction: " + Prefix(safePrompt, 300);
 
         LlmCallOutcome result;
-        using (AiObservation.Use("file_pick", operation: "file.keyword", systemPrompt: KeywordSystemPrompt))
+        using (AiObservation.Use("file_pick", guideId: "file.keyword", guideText: KeywordSystemPrompt))
         {
             result = await send(ph, "workflow_ask", EmailEntitySnapshot.Empty, KeywordSystemPrompt, ct).ConfigureAwait(false);
         }
@@ -82,7 +82,7 @@ public static class FileSearchKeywordTool
             """;
 
         LlmCallOutcome result;
-        using (AiObservation.Use("file_pick", operation: "file.pick", systemPrompt: NumberSystemPrompt))
+        using (AiObservation.Use("file_pick", guideId: "file.pick", guideText: NumberSystemPrompt))
         {
             result = await send(ph, "workflow_ask", EmailEntitySnapshot.Empty, NumberSystemPrompt, ct).ConfigureAwait(false);
         }
@@ -124,7 +124,7 @@ public static class FileSearchKeywordTool
                   "Description: " + Prefix(prompt ?? string.Empty, 300);
 
         LlmCallOutcome result;
-        using (AiObservation.Use("file_pick", operation: "file.reformulate", systemPrompt: ReformulateSystemPrompt))
+        using (AiObservation.Use("file_pick", guideId: "file.reformulate", guideText: ReformulateSystemPrompt))
         {
             result = await send(ph, "workflow_ask", EmailEntitySnapshot.Empty, ReformulateSystemPrompt, ct).ConfigureAwait(false);
         }

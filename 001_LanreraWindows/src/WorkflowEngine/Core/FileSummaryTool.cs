@@ -44,7 +44,7 @@ public static class FileSummaryTool
         string fileContent = $"{prompt}\n\n{ContentLabel}\n{truncated}";
 
         string summary;
-        using (AiObservation.Use("file_summary", truncated: fullContent.Length > maxChars, iterationCount: 1))
+        using (AiObservation.Use("file_summary", truncated: fullContent.Length > maxChars))
         {
             summary = await LLMRequestTool.RequestCompositionAsync(send, fileContent, emailContext, ReplyForwardIntent.None, ct).ConfigureAwait(false);
         }

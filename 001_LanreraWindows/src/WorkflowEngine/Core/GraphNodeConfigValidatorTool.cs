@@ -75,6 +75,122 @@ public static class GraphNodeConfigValidatorTool
         return new List<ValidationIssue> { Issue(node, severity, message, field, messageKey, acceptable, messageArgs) };
     }
 
+    /// <summary>
+    /// Checks one node's own fields against the schema rules of its type. A required field that
+    /// is empty is an Error naming the field (with the <see cref="Rx"/> suggestions as acceptable
+    /// fixes); a retired node type is an Error without a field; a missing downstream sink is a
+    /// Warning.
+    /// </summary>
+    public static List<ValidationIssue> Validate(WorkflowNode node, WorkflowDefinition workflow)
+    {
+        var c = node.Config;
+        const ValidationIssue.SeverityLevel E = ValidationIssue.SeverityLevel.Error;
+        const ValidationIssue.SeverityLevel W = ValidationIssue.SeverityLevel.Warning;
+        var issues = new List<ValidationIssue>();
+        bool hasOut = workflow.Connections.Any(x => x.FromNodeId == node.Id);
+        bool hasIn = workflow.Connections.Any(x => x.ToNodeId == node.Id);
+        static bool Empty(string? v) => string.IsNullOrWhiteSpace(v);
+        static bool None<T>(IReadOnlyCollection<T>? v) => v is null || v.Count == 0;
+
+        switch (node.NodeType)
+        {
+            case WorkflowNodeType.TriggerSchedule when Empty(c.TriggerScheduleFrequency):
+                issues.AddRange(One(node, E, "Schedule frequency is not set.", "triggerScheduleFrequency", acceptable: Rx.TriggerSchedule));
+                break;
+            case WorkflowNodeType.TriggerEmailAddress when None(c.TargetEmails?.Where(e => !Empty(e)).ToList()):
+                issues.AddRange(One(node, E, "No target email address is set.", "targetEmails", acceptable: Rx.TriggerEmailAddress));
+                break;
+            case WorkflowNodeType.TriggerOrganization when None(c.TargetOrganizationIds) && Empty(c.TargetOrganizationId):
+                issues.AddRange(One(node, E, "No target organization is set.", "targetOrganizationIds", acceptable: Rx.TriggerOrganization));
+                break;
+            case WorkflowNodeType.TriggerAIInbox:
+                issues.Add(Issue(node, E, "The AI inbox trigger is retired; replace this node.", acceptable: Rx.TriggerAiInboxRetired));
+                break;
+            case WorkflowNodeType.TriggerManual when c.TriggerAttachMode == true && Empty(node.AttachedToNodeId):
+                issues.AddRange(One(node, E, "The attached trigger has no host node.", "attachedToNodeId", acceptable: Rx.TriggerAttach));
+                break;
+            case WorkflowNodeType.ActionComposeMail:
+                if ((c.ComposeMailMode ?? ComposeMailMode.Ai) == ComposeMailMode.Ai)
+                {
+                    if (Empty(c.AiPrompt))
+                        issues.AddRange(One(node, E, "The AI prompt for the mail is empty.", "aiPrompt", acceptable: Rx.ComposeAiPrompt));
+                }
+                else
+                {
+                    if (Empty(c.EmailSubjectTemplate))
+                        issues.AddRange(One(node, E, "The mail subject is empty.", "emailSubjectTemplate", acceptable: Rx.ComposeSubject));
+                    if (Empty(c.EmailBodyTemplate))
+                        issues.AddRange(One(node, E, "The mail body is empty.", "emailBodyTemplate", acceptable: Rx.ComposeBody));
+                }
+                if (!hasOut)
+                    issues.Add(Issue(node, W, "The composed mail goes nowhere; connect a review or send node.", acceptable: Rx.ComposeDownstream));
+                break;
+            case WorkflowNodeType.ActionFilter
+                when Empty(c.FilterAiPrompt) && Empty(c.FilterCondition) && !(c.FilterRules?.Any(r => r.IsEnabled) ?? false):
+                issues.AddRange(One(node, E, "The filter has no condition.", "filterAiPrompt", acceptable: Rx.Filter));
+                break;
+            case WorkflowNodeType.ActionRecipientSuggestion:
+                if ((c.RecipientSuggestionType ?? RecipientSuggestionType.History) != RecipientSuggestionType.History && Empty(c.RecipientSuggestionPrompt))
+                    issues.AddRange(One(node, E, "The recipient prompt is empty.", "recipientSuggestionPrompt", acceptable: Rx.RecipientPrompt));
+                if (!hasOut)
+                    issues.Add(Issue(node, W, "The suggested recipients are not used; connect a compose node.", acceptable: Rx.RecipientDownstream));
+                break;
+            case WorkflowNodeType.ActionAPIRequest:
+                issues.Add(Issue(node, E, "The API request node is retired and cannot run.", acceptable: Rx.ApiNodeRetired));
+                break;
+            case WorkflowNodeType.ActionWebCrawl:
+                if (c.WebCrawlMode == WebCrawlMode.Search)
+                {
+                    if (Empty(c.WebCrawlSearchQuery) && Empty(c.WebCrawlAiPrompt))
+                        issues.AddRange(One(node, E, "The web search query is empty.", "webCrawlSearchQuery", acceptable: Rx.WebCrawlQuery));
+                }
+                else if (None(c.WebCrawlUrls?.Where(u => !Empty(u)).ToList()))
+                {
+                    issues.AddRange(One(node, E, "No URL to read is set.", "webCrawlURLs", acceptable: Rx.WebCrawlUrls));
+                }
+                if (!hasOut)
+                    issues.Add(Issue(node, W, "The crawl result goes nowhere; connect a document or data sheet node.", acceptable: Rx.WebCrawlSink));
+                break;
+            case WorkflowNodeType.ActionDocument:
+                if (c.DocumentAiGenerate == true ? Empty(c.DocumentAiPrompt) : Empty(c.DocumentContentTemplate))
+                    issues.AddRange(One(node, E, "The document has no content.",
+                        c.DocumentAiGenerate == true ? "documentAIPrompt" : "documentContentTemplate", acceptable: Rx.Document));
+                break;
+            case WorkflowNodeType.ActionDataSheet or WorkflowNodeType.ActionLoopDataSheet or WorkflowNodeType.ActionBindingDataSheet
+                when Empty(c.DataSheetId) && c.DataSheetCreateNewSheet != true && Empty(c.DataSheetImportPath):
+                issues.AddRange(One(node, E, "No data sheet is chosen.", "dataSheetId", acceptable: Rx.DataSheetTarget));
+                break;
+            case WorkflowNodeType.ActionHumanApproval
+                when (c.ApprovalMode ?? HumanApprovalMode.DraftReview) == HumanApprovalMode.DraftReview && !hasIn:
+                issues.Add(Issue(node, E, "Draft review has no composed mail to review.", acceptable: Rx.ApprovalUpstream));
+                break;
+            case WorkflowNodeType.ActionAttachment:
+                if (c.AttachmentCondition == AttachmentCondition.SizeRange && c.AttachmentMinSize is null && c.AttachmentMaxSize is null)
+                    issues.AddRange(One(node, E, "The size range is empty.", "attachmentMinSize", acceptable: Rx.AttachmentSize));
+                if (c.AttachmentCondition == AttachmentCondition.AiJudge && Empty(c.AttachmentAiPrompt))
+                    issues.AddRange(One(node, E, "The AI prompt for attachments is empty.", "attachmentAIPrompt", acceptable: Rx.AttachmentAiPrompt));
+                break;
+            case WorkflowNodeType.ActionFile:
+                if (c.FileAiEnabled == true && Empty(c.FileAiPrompt))
+                    issues.AddRange(One(node, E, "The AI prompt for the file is empty.", "fileAIPrompt", acceptable: Rx.FileAiPrompt));
+                if (!hasOut)
+                    issues.Add(Issue(node, W, "The found file is not used; connect a compose node.", acceptable: Rx.FileDownstream));
+                break;
+            case WorkflowNodeType.ActionCalendar:
+                if (c.CalendarBusyBasedSchedule == true && c.CalendarAllowModifyExisting == true)
+                    issues.AddRange(One(node, E, "Busyness scheduling and modifying existing events cannot both be on.", "calendarAllowModifyExisting", acceptable: Rx.CalendarToggleExclusive));
+                if (c.CalendarBusyBasedSchedule == true && None(c.CalendarBusynessReferenceCalendars) && None(c.CalendarSelectedCalendars))
+                    issues.AddRange(One(node, E, "No calendar to read busyness from.", "calendarBusynessReferenceCalendars", acceptable: Rx.CalendarBusynessReference));
+                if (c.CalendarAllowModifyExisting == true && None(c.CalendarModifyReferenceCalendars))
+                    issues.AddRange(One(node, E, "No calendar whose events may be modified.", "calendarModifyReferenceCalendars", acceptable: Rx.CalendarModifyReference));
+                if ((c.CalendarActionType ?? CalendarActionType.CreateEvent) == CalendarActionType.CreateEvent
+                    && None(c.CalendarSelectedCalendars) && Empty(c.CalendarCreateTargetCalendar))
+                    issues.AddRange(One(node, E, "No target calendar is set.", "calendarSelectedCalendars", acceptable: Rx.CalendarCreateTarget));
+                break;
+        }
+        return issues;
+    }
+
     // -------------------------------------------------------- rx constants
     // Acceptable-value suggestions for the per-node schema rules, addressable by
     // name instead of as scattered anonymous array literals. Grouped by the node

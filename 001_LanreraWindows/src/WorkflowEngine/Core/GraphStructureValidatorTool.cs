@@ -319,7 +319,7 @@ public static class GraphStructureValidatorTool
             // A query sheet counts as a row loop only when for-each-row is on and its mode
             // resolves to Read. The mode resolution takes into account an input wired into port 1,
             // a connection out of port 1, and the legacy action.
-            case DataSheetNodeRole.Query when node.Config.DataSheetForEachRow == true:
+            case DataSheetNodeRole.Standard when node.Config.DataSheetForEachRow == true:
                 var wired = workflow.Connections.Any(c => c.ToNodeId == node.Id && c.ToInputIndex == 1);
                 var hasDownstream = workflow.Connections.Any(c => c.FromNodeId == node.Id && c.FromOutputIndex == 1);
                 return SheetModeTool.ResolveMode(node.Config.DataSheetMode, wired, hasDownstream, SheetModeTool.LegacyMode(node.Config.DataSheetAction)) == DataSheetMode.Read;
@@ -593,7 +593,7 @@ public static class GraphStructureValidatorTool
                 // 발신자 축은 내용이 아니라 보낸사람을 직접 식별한다.
                 case FilterField.SenderEmail:
                 case FilterField.SenderDomain:
-                case FilterField.SenderAny:
+                case FilterField.SenderName:
                     return true;
 
                 // 제목의 광고 라벨은 발신자 조건 없이도 확신 있는 신호로 받아들인다.

@@ -1,4 +1,3 @@
-using Lanrera.Windows.WorkflowEngine.Core.Workflow;
 
 namespace Lanrera.Windows.WorkflowEngine.Core;
 

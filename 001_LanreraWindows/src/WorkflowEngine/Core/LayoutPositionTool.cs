@@ -480,7 +480,7 @@ public static class LayoutPositionTool
                 }
             }
 
-            var final = LayoutGridTool.NearestAvailableCompactPosition(preferred, occupied, allowOperatorBoundary: true);
+            var final = LayoutGridTool.NearestAvailableCompactPosition(preferred, occupied);
             finalPositions[id] = final;
             // Each placed cell joins the occupied list, so later nodes cannot land on it. Earlier
             // nodes therefore win contested cells.

@@ -7,6 +7,10 @@ namespace Lanrera.Windows.WorkflowEngine.Core;
 public sealed class MailSummaryReport
 {
     public string Summary { get; set; } = string.Empty;
+    public string? ReceivedDate { get; set; }
+    public IReadOnlyList<System.Text.Json.JsonElement> Attachments { get; set; } = Array.Empty<System.Text.Json.JsonElement>();
+    public IReadOnlyList<System.Text.Json.JsonElement> ReplyRequests { get; set; } = Array.Empty<System.Text.Json.JsonElement>();
+    public IReadOnlyList<System.Text.Json.JsonElement> ActionItems { get; set; } = Array.Empty<System.Text.Json.JsonElement>();
     public ReportEntities Entities { get; set; } = new();
     public IReadOnlyList<Schedule> Schedules { get; set; } = Array.Empty<Schedule>();
     public IReadOnlyList<RecipientHint> RecipientHints { get; set; } = Array.Empty<RecipientHint>();

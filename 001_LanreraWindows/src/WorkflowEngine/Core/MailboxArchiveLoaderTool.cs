@@ -33,7 +33,7 @@ public static class MailboxArchiveLoaderTool
 
     /// <summary>해당 계정이 보낸(발신) 메일 쿼리. <paramref name="since"/> 가 주어지면
     /// 보낸 시각(Timestamp)이 그 이후인 것만 남긴다.</summary>
-    public static IQueryable<EmailEntity> SentQuery(EmailDbContext ctx, string account, DateTime? since)
+    public static IQueryable<EmailEntity> SentQuery(EmailDbContext ctx, string account, DateTime? since = null)
     {
         // Sent mail is matched either by a "sent" folder role in any case or by the outgoing flag,
         // so both storage conventions are included.
@@ -73,7 +73,7 @@ public static class MailboxArchiveLoaderTool
 
     /// <summary>최근 답장(Re:) 요약 목록 — 휴지통/스팸 제외.</summary>
     public static async Task<List<EmailSummary>> FetchRecentRepliesAsync(
-        EmailDbContext ctx, string account, int limit, CancellationToken ct = default)
+        EmailDbContext ctx, string account, int limit = 10, CancellationToken ct = default)
     {
         // Ordering newest first happens before Take, so the limit keeps the most recent replies
         // rather than an arbitrary subset.
@@ -89,7 +89,7 @@ public static class MailboxArchiveLoaderTool
 
     /// <summary>보낸 메일 요약 목록 — 휴지통/스팸 제외.</summary>
     public static async Task<List<EmailSummary>> FetchRecentSentAsync(
-        EmailDbContext ctx, string account, int limit, CancellationToken ct = default)
+        EmailDbContext ctx, string account, int limit = 10, CancellationToken ct = default)
     {
         var entities = await ExcludeTrashSpam(SentQuery(ctx, account, since: null))
             .OrderByDescending(e => e.Timestamp)

@@ -143,9 +143,9 @@ public sealed class NotificationManager
             "nsuser",
             NotificationCategory.WorkflowApproval);
         var now = NowIso();
-        // Any outcome other than Send, including Reject, returns a suppressed result here instead
+        // Any outcome other than Deliver, including Reject, returns a suppressed result here instead
         // of throwing, so callers of the approval path never see UnknownChannel from the gate.
-        if (decision.Outcome != NotifyDispatchOutcome.Send)
+        if (decision.Outcome != NotifyDispatchOutcome.Deliver)
         {
             // 발송 판정이 아니면(suppress·Reject 모두) 발송·인박스 없이 suppressed 결과를 돌려준다.
             return Task.FromResult(new NotificationDispatchResult

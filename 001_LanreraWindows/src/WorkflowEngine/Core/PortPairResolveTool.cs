@@ -1,4 +1,3 @@
-using Lanrera.Windows.Facades;
 using Lanrera.Windows.Views.Workflow.Model;
 
 

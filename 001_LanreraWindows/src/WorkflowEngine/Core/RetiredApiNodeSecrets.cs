@@ -109,7 +109,7 @@ public static class RetiredApiNodeSecrets
     private static int Scrub(WorkflowNodeConfig c, bool write, bool refsToo)
     {
         int count = 0;
-        var lanreraAuth = c.ApiAuthType is ApiAuthType.Lanrera or ApiAuthType.LanreraDelegated;
+        var lanreraAuth = c.ApiAuthType is ApiAuthType.LanreraSession or ApiAuthType.LanreraMailAccess;
 
         void S(string? value, Action clear)
         {

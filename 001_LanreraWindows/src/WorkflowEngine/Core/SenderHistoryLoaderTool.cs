@@ -8,7 +8,7 @@ public static class SenderHistoryLoaderTool
         EmailDbContext ctx,
         string senderEmail,
         string account,
-        int limit,
+        int limit = 20,
         CancellationToken ct = default)
     {
         // Newest first, so the limit keeps the most recent messages from this sender.

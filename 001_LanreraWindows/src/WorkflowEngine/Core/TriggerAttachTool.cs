@@ -54,5 +54,18 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                && node.NodeType == WorkflowNodeType.ActionCalendar
                && node.Config.CalendarTriggerLeadMinutes is { Count: > 0 };
 
+        /// <summary>
+        /// Lead minutes a Calendar host gets when the start trigger is attached: the requested list when
+        /// one is given (kept to <see cref="AllowedLeadMinutes"/>, an empty list stays empty), else the
+        /// host's current allowed leads, else <see cref="DefaultLeadMinutes"/>.
+        /// </summary>
+        public static List<int> LeadsOnAttach(IReadOnlyList<int>? requested, List<int>? current)
+        {
+            static List<int> Allowed(IEnumerable<int> leads) =>
+                leads.Where(AllowedLeadMinutes.Contains).Distinct().OrderBy(m => m).ToList();
+            if (requested != null) return Allowed(requested);
+            var kept = Allowed(current ?? new List<int>());
+            return kept.Count > 0 ? kept : DefaultLeadMinutes.ToList();
+        }
     }
 }

@@ -61,12 +61,12 @@ public sealed class TriggerManager : INodeToolManager, IAsyncDisposable, INodeTo
   public bool MatchesOrganizationByDomain(
       System.Collections.Generic.IReadOnlyList<string> memberEmails,
       System.Collections.Generic.IReadOnlyList<string> orgNames, string? senderDomain)
-      => TriggerOrganizationMatchTool.MatchesByDomain(memberEmails, orgNames, senderDomain, raw: false);
+      => TriggerOrganizationMatchTool.MatchesByDomain(memberEmails, orgNames, senderDomain, matchEmptyOrgName: false);
 
   public bool MatchesOrganizationDomainRaw(
       System.Collections.Generic.IReadOnlyList<string> memberEmails,
       System.Collections.Generic.IReadOnlyList<string> orgNames, string? senderDomain)
-      => TriggerOrganizationMatchTool.MatchesByDomain(memberEmails, orgNames, senderDomain, raw: true);
+      => TriggerOrganizationMatchTool.MatchesByDomain(memberEmails, orgNames, senderDomain, matchEmptyOrgName: true);
 
   public string NormalizeWait(string? value) => TriggerWaitMailMatchTool.Normalize(value);
 

@@ -92,7 +92,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
         }
 
         private static string DeriveImapHost(string? provider)
-            => MailProviderPolicy.ResolveHosts(provider).Imap;
+            => MailProviderPolicy.ResolveHosts(provider).ImapHost;
 
         private static readonly TimeSpan CacheTtl = TimeSpan.FromMinutes(5);
     }

@@ -12,9 +12,9 @@ namespace Lanrera.Windows.WorkflowEngine.Core
         IReadOnlyList<ValidationIssue> Issues)
     {
         /// <summary>
-        /// Only AlreadyActive and Migrated count as success; every other outcome is a failure
+        /// Only Unchanged and Changed count as success; every other outcome is a failure
         /// whatever the issues list holds.
         /// </summary>
-        public bool Succeeded => Outcome is WorkflowActivationOutcome.AlreadyActive or WorkflowActivationOutcome.Migrated;
+        public bool Succeeded => Outcome is WorkflowActivationOutcome.Unchanged or WorkflowActivationOutcome.Changed;
     }
 }

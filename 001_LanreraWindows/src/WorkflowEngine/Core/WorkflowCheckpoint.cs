@@ -395,11 +395,11 @@ internal sealed class WorkflowDataValueJsonConverter : JsonConverter<WorkflowDat
         if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("kind", out var kindEl))
             return WorkflowDataValue.From(ElementToObject(root));
 
-        // An unknown or missing kind string falls back to Raw, which the switch below maps to
+        // An unknown or missing kind string falls back to Null, which the switch below maps to
         // Null.
         var kind = Enum.TryParse<WorkflowDataValueKind>(kindEl.GetString(), out var k)
             ? k
-            : WorkflowDataValueKind.Raw;
+            : WorkflowDataValueKind.Null;
 
         // A kind with no "value" property reads as Null, whatever the kind.
         if (!root.TryGetProperty("value", out var valEl))

@@ -57,7 +57,7 @@ public sealed class WorkflowDataNodeLoader
                     var threadEmails = await ThreadHistoryLoaderTool.FetchAsync(
                         primaryCtx, email.ThreadId, email.AccountEmail, ct: ct);
                     context.Store("스레드기록", DataNodeLoaderTool.FormatEmailList(threadEmails));
-                    context.Store("스레드전체", DataNodeLoaderTool.FormatEmailList(threadEmails, compact: false));
+                    context.Store("스레드전체", DataNodeLoaderTool.FormatEmailList(threadEmails, brief: false));
                 }
 
                 if (!string.IsNullOrEmpty(email.Email))

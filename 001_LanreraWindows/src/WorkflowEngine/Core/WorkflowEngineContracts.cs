@@ -18,7 +18,7 @@ public interface IWorkflowMailActionRowWriter
 
 public interface IWorkflowMailEndpointResolver
 {
-    (string, int)? ImapEndpoint(string accountEmail);
+    (string Host, int Port)? ImapEndpoint(string accountEmail);
 
     string DisplayName(string accountEmail);
 }

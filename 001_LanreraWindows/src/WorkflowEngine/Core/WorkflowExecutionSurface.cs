@@ -59,7 +59,7 @@ public static class WorkflowExecutionSurface
     /// 나타나는 모든 표면을 칸에 넣어 **stale 승인·신뢰로 새는 경로를 없앤다**
     /// (통합 설계서 4-1 §3.2 — 의도적 경계 보수화).</summary>
     private static bool InSurface(WorkflowNode node) =>
-        node.NodeType.Category() == NodeCategory.Activation || IsActing(node.NodeType)
+        node.NodeType.Category() == WorkflowNodeCategory.Trigger || IsActing(node.NodeType)
         || node.NodeType is WorkflowNodeType.ActionRecipientSuggestion or WorkflowNodeType.ActionHumanApproval;
 
     /// <summary>실행 칸 지문 — 표시 정의/로컬 수신본이 일치하는지 비교</summary>

@@ -7,7 +7,6 @@ using Serilog;
 using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using Lanrera.Windows.WorkflowEngine.Compat;
 
 namespace Lanrera.Windows.WorkflowEngine.Core;
 

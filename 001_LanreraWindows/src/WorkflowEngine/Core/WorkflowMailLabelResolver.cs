@@ -44,7 +44,7 @@ public sealed class WorkflowMailLabelResolver
         {
             // Only the first 500 headers returned are scanned, so labels used only on other
             // messages are not found.
-            var derived = (await _emails.GetEmailHeadersAsync(account, folderName: null, skip: 0, take: 500, ct))
+            var derived = (await _emails.GetEmailHeadersAsync(account, folderRole: null, skip: 0, take: 500, ct))
                 .SelectMany(m => m.LabelList)
                 .ToList();
             Match(derived, requested, result, keepRequestedSpelling: true);

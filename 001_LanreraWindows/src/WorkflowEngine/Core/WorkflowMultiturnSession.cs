@@ -214,8 +214,8 @@ public sealed class WorkflowMultiturnSession
         var obsRun = obs.Run;
         var headers = AiHeaders.Build("multiturn", guideTag,
             AiObservation.UserTagAscii(lastUser, lastUser != null),
-            guide: AiGuideRules.For("multiturn"),
-            runShort: obsRun == null ? null : WorkflowRunTrace.RunShort(obsRun), node: obs.Node);
+            rules: AiGuideRules.For("multiturn"),
+            run: obsRun == null ? null : WorkflowRunTrace.RunShort(obsRun), node: obs.Node);
 
         var sw = Stopwatch.StartNew();
         try

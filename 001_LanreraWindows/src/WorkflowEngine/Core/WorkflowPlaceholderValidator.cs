@@ -293,4 +293,30 @@ public static partial class WorkflowPlaceholderValidator
     }
 
     private readonly record struct PlaceholderOccurrence(string Key, string FieldLabel);
+
+    /// <summary>
+    /// Whether a synthetic trigger snapshot (a schedule or manual run, no real mail) can fill the key:
+    /// clock keys always, mail keys only when the snapshot holds that value. A key that is not a
+    /// trigger key is left to the upstream check.
+    /// </summary>
+    private static bool SyntheticSnapshotCarries(EmailEntitySnapshot snapshot, string key)
+    {
+        if (!WorkflowTriggerKeys.KeyToField.TryGetValue(key, out var field)) return true;
+        static bool Has(string? v) => !string.IsNullOrWhiteSpace(v);
+        return field switch
+        {
+            WorkflowTriggerField.Today or WorkflowTriggerField.CurrentTime or WorkflowTriggerField.CurrentDateTime => true,
+            WorkflowTriggerField.MyEmail or WorkflowTriggerField.MyName => Has(snapshot.AccountEmail),
+            WorkflowTriggerField.Subject or WorkflowTriggerField.CleanSubject => Has(snapshot.Subject),
+            WorkflowTriggerField.FullMail or WorkflowTriggerField.Body or WorkflowTriggerField.BodyText =>
+                Has(snapshot.BodyPlainText) || Has(snapshot.BodyHtml),
+            WorkflowTriggerField.Summary => Has(snapshot.AiSummary),
+            WorkflowTriggerField.ReceivedDate or WorkflowTriggerField.ReceivedTime => snapshot.Timestamp.HasValue,
+            WorkflowTriggerField.SenderEmail or WorkflowTriggerField.SenderDomain => Has(snapshot.Email),
+            WorkflowTriggerField.SenderName or WorkflowTriggerField.SenderDisplay => Has(snapshot.Sender) || Has(snapshot.Email),
+            WorkflowTriggerField.RecipientEmail or WorkflowTriggerField.AllRecipients => Has(snapshot.ToRecipients),
+            WorkflowTriggerField.AttachmentNames => snapshot.AttachmentNames.Count > 0,
+            _ => false,
+        };
+    }
 }

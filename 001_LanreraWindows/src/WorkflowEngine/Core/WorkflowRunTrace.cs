@@ -109,9 +109,8 @@ public static class WorkflowRunTrace
     /// <summary>실패 한 줄 — 코드와 메시지, 안쪽 예외.</summary>
     public static string DescribeFailure(Exception ex)
     {
-        // Plain cancellations read as 취소됨. A WorkflowExecutionException that also derives from
-        // OperationCanceledException still reports its code.
-        if (ex is OperationCanceledException and not WorkflowExecutionException)
+        // Plain cancellations read as 취소됨.
+        if (ex is OperationCanceledException)
         {
             return "취소됨";
         }
@@ -360,23 +359,23 @@ public static class WorkflowRunTrace
             : m.ToRecipients.Split(',', ';').Count(static x => x.Trim().Length > 0);
         var bodyChars = Math.Max(m.BodyPlainText?.Length ?? 0, m.BodyHtml?.Length ?? 0);
         return new TriggerMailShape(
-            Tag: LogPrivacy.MailTag(m.Id),
-            Origin: m.IsSyntheticTrigger ? "schedule" : "mail",
-            Account: string.IsNullOrWhiteSpace(m.AccountEmail) ? null : LogPrivacy.Pseudonym(m.AccountEmail),
-            Role: RoleWord(m.FolderRole ?? m.InboxType),
-            ReceivedAt: m.Timestamp is { } t ? new DateTime(t.Ticks - t.Ticks % TimeSpan.TicksPerMinute, t.Kind) : null,
-            BodyBucket: !m.HasBodyRow && bodyChars == 0 ? "no_body_row" : SizeBucket(bodyChars),
-            AttachmentCount: count,
-            AttachmentShape: attachmentNames.Count > 0 ? LogPrivacy.ShapeFiles(attachmentNames) : $"{count}개",
-            SubjectShape: LogPrivacy.Shape(m.Subject),
-            Sender: string.IsNullOrWhiteSpace(m.Email) ? null : LogPrivacy.Pseudonym(m.Email),
-            Recipients: recipients,
-            Read: m.IsRead,
-            Flagged: m.IsFlagged,
-            Outgoing: m.IsOutgoing,
+            IdTag: LogPrivacy.MailTag(m.Id),
+            Kind: m.IsSyntheticTrigger ? "schedule" : "mail",
+            AccountTag: string.IsNullOrWhiteSpace(m.AccountEmail) ? null : LogPrivacy.Pseudonym(m.AccountEmail),
+            FolderRole: RoleWord(m.FolderRole ?? m.InboxType),
+            ReceivedAtMinute: m.Timestamp is { } t ? new DateTime(t.Ticks - t.Ticks % TimeSpan.TicksPerMinute, t.Kind) : null,
+            SizeBucket: !m.HasBodyRow && bodyChars == 0 ? "no_body_row" : SizeBucket(bodyChars),
+            Attachments: count,
+            AttachmentKinds: attachmentNames.Count > 0 ? LogPrivacy.ShapeFiles(attachmentNames) : $"{count}개",
+            Subject: LogPrivacy.Shape(m.Subject),
+            SenderTag: string.IsNullOrWhiteSpace(m.Email) ? null : LogPrivacy.Pseudonym(m.Email),
+            ToCount: recipients,
+            IsRead: m.IsRead,
+            IsFlagged: m.IsFlagged,
+            IsOutgoing: m.IsOutgoing,
             HasBodyRow: m.HasBodyRow,
-            Threaded: !string.IsNullOrEmpty(m.InReplyToMessageId),
-            HasSummary: !string.IsNullOrEmpty(m.AiSummary));
+            IsReply: !string.IsNullOrEmpty(m.InReplyToMessageId),
+            HasAiSummary: !string.IsNullOrEmpty(m.AiSummary));
     }
 
     /// <summary>폴더 역할 값 → 표준일 때만 그 단어, 아니면 형상(LogPrivacy.ShapeTagged).</summary>

@@ -8,7 +8,6 @@ using Serilog;
 using Serilog.Events;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.WorkflowEngine.Config;
-using Lanrera.Windows.WorkflowEngine.Services;
 using Lanrera.Windows.WorkflowEngine.Store;
 
 namespace Lanrera.Windows.WorkflowEngine.Core

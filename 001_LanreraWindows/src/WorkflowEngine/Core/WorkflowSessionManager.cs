@@ -69,11 +69,11 @@ public sealed class WorkflowSessionManager
         AccountDataFolder.Subscribe(this, s => s.ReloadForAccount());
 
         _dedupFile = new Lanrera.Windows.EmailControl.GuardedJsonFile<Dictionary<string, double>>(
-            () => _persistenceUrl, "[WorkflowSession] 중복 방지", note: LedgerLossNote);
+            () => _persistenceUrl, "[WorkflowSession] 중복 방지", lossNote: LedgerLossNote);
         _baselineFile = new Lanrera.Windows.EmailControl.GuardedJsonFile<Dictionary<string, BaselineEntry>>(
-            () => _baselineUrl, "[WorkflowSession] baseline UID", note: LedgerLossNote);
+            () => _baselineUrl, "[WorkflowSession] baseline UID", lossNote: LedgerLossNote);
         _sentIdsFile = new Lanrera.Windows.EmailControl.GuardedJsonFile<Dictionary<string, DateTime>>(
-            () => _sentIdsUrl, "[WorkflowSession] 자기 발송", note: LedgerLossNote);
+            () => _sentIdsUrl, "[WorkflowSession] 자기 발송", lossNote: LedgerLossNote);
     }
 
     // --- 워크플로우 중복 방지 ---
@@ -192,9 +192,9 @@ public sealed class WorkflowSessionManager
         try
         {
             _dedupFile.Save(
-                build: () => _recentRuns.ToDictionary(
+                snapshot: () => _recentRuns.ToDictionary(
                     kv => kv.Key, kv => new DateTimeOffset(kv.Value, TimeSpan.Zero).ToUnixTimeMilliseconds() / 1000.0),
-                mergeWithDisk: disk => MergeDedup(disk));
+                onRecovered: disk => MergeDedup(disk));
         }
         catch (Exception ex) { LogLedgerSaveFailed("중복 방지", _recentRuns.Count, ex); }
     }
@@ -315,8 +315,8 @@ public sealed class WorkflowSessionManager
         try
         {
             _baselineFile.Save(
-                build: () => _baselines,
-                mergeWithDisk: MergeBaselines);
+                snapshot: () => _baselines,
+                onRecovered: MergeBaselines);
         }
         catch (Exception ex) { LogLedgerSaveFailed("baseline UID", _baselines.Count, ex); }
     }
@@ -422,8 +422,8 @@ public sealed class WorkflowSessionManager
         try
         {
             _sentIdsFile.Save(
-                build: () => _sentMessageIds,
-                mergeWithDisk: MergeSentIds);
+                snapshot: () => _sentMessageIds,
+                onRecovered: MergeSentIds);
         }
         catch (Exception ex) { LogLedgerSaveFailed("자기 발송", _sentMessageIds.Count, ex); }
     }

@@ -4,7 +4,6 @@ using Lanrera.Windows.Data;
 using Lanrera.Windows.Imap;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Plugin.Abstractions;
 using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Windows.WorkflowEngine.Core;

@@ -35,6 +35,7 @@ public enum RecipientPlaceholderOrigin
     Other,
     Trigger,
     Ai,
+    Summary,
     UpstreamRecipients,
     External,
 }

@@ -1,7 +1,5 @@
-using Lanrera.Core;
 using Lanrera.Windows.Utilities;
 using Lanrera.Windows.WorkflowEngine.Config;
-using Lanrera.Windows.WorkflowEngine.Graphs;
 using Serilog;
 
 namespace Lanrera.Windows.WorkflowEngine.Core;

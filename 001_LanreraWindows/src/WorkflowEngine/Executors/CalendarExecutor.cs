@@ -43,7 +43,7 @@ namespace Lanrera.Windows.WorkflowEngine.Executors
 			}
 
 			var actionType = config.CalendarActionType.GetValueOrDefault();
-			using var _obs = AiObservation.Use("calendar_extract", config.CalendarAiPrompt, runId: context.RunId);
+			using var _obs = AiObservation.Use("calendar_extract", config.CalendarAiPrompt, run: context.RunId);
 
 			var linkedAccounts = await LinkedAccountsAsync(ct);
 			var accountEmail = context.ResolvedSenderEmail(config.ScheduleAccountEmail, () => linkedAccounts) ?? string.Empty;
@@ -546,7 +546,7 @@ namespace Lanrera.Windows.WorkflowEngine.Executors
 				Log.Warning("[CalendarExecutor] AI 일정 추출({Path}) 응답 해석 실패 — 기본값 유지: {Fallback} 응답={Resp} mail={MailId} (run {Run})",
 					path, fallback, LogPrivacy.Shape(raw), LogPrivacy.MailTag(context.TriggerEmail.Id), run);
 				AiObservation.CheckFailed("calendar_extract", "json.schema",
-					"{title,date,start_time…}", AiObservation.JsonShapeOf(raw), runId: context.RunId);
+					"{title,date,start_time…}", AiObservation.JsonShapeOf(raw), run: context.RunId);
 				if (AiObservation.DetailOn)
 					Log.Debug("[CalendarExecutor] 해석 못 한 일정 응답 상세 {Resp} (run {Run})", AiObservation.Peek(raw, 300), run);
 				return;

@@ -76,7 +76,7 @@ namespace Lanrera.Windows.WorkflowEngine.Executors
                 using var _obs = AiObservation.Use(
                     intent == ReplyForwardIntent.None ? "compose" : "reply_draft",
                     mode == ComposeMailMode.Ai ? config.AiPrompt ?? string.Empty : null,
-                    runId: context.RunId);
+                    run: context.RunId);
 
                 // 시작 로그 1줄 — 작성 모드·의도·수신자·트리거 메일.
                 Serilog.Log.Debug(

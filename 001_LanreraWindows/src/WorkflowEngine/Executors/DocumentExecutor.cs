@@ -60,7 +60,7 @@ public sealed class DocumentExecutor : INodeExecutor
         // The prompt is recorded for observation only when AI composition is enabled; otherwise
         // null is passed.
         using var _ = AiObservation.Use("document", config.DocumentAiGenerate == true ? (config.DocumentAiPrompt ?? string.Empty) : null,
-            runId: context.RunId);
+            run: context.RunId);
 
         var title = context.ResolveTemplate(string.IsNullOrWhiteSpace(config.DocumentTitle) ? WorkflowLocalizer.L("wf.document.defaultTitle") : config.DocumentTitle);
 
@@ -264,7 +264,7 @@ public sealed class DocumentExecutor : INodeExecutor
             {
                 Log.Error("[DocumentExecutor] 문서함 저장 실패 — 노드를 실패로 끝낸다 node={NodeId} reason={Kind} (run {Run})",
                     node.Id, ex.GetType().Name, WorkflowRunTrace.RunShort(context.RunId));
-                WorkflowSensor.ExecutionFailed(nameof(DocumentExecutor), "document_save_failed", details: new Dictionary<string, string> { ["node"] = node.Id });
+                WorkflowSensor.ExecutionFailed(nameof(DocumentExecutor), "document_save_failed", extraTags: new Dictionary<string, string> { ["node"] = node.Id });
                 throw WorkflowExecutionException.InvalidConfiguration(node.Id, WorkflowLocalizer.L("wf.document.error.saveFailed"));
             }
             context.Store("document_id", documentId);
@@ -326,8 +326,8 @@ public sealed class DocumentExecutor : INodeExecutor
         var scheduleTriggered = context.TriggerEmail.Id?.StartsWith("schedule-", StringComparison.Ordinal) ?? false;
         // The trigger mail summary is passed only if the gate admitted it; otherwise mailContent
         // is null.
-        return manager.BuildAiPrompt(goal, scheduleTriggered, rawPrompt, subject: context.TriggerEmail.Subject,
-            mailContent: included.Contains(MailSummarySource) ? mailSummary : null);
+        return manager.BuildAiPrompt(goal, scheduleTriggered, rawPrompt, mailSubject: context.TriggerEmail.Subject,
+            mailBody: included.Contains(MailSummarySource) ? mailSummary : null);
     }
 
     /// <summary>Decides which candidate sources reach the document — the ones not named "unrelated to the
@@ -353,7 +353,7 @@ public sealed class DocumentExecutor : INodeExecutor
 
         var prompt = SourceGatePrompt(goal, candidates);
         LlmCallOutcome outcome;
-        using (AiObservation.Use("document", null, "document.source.gate", SourceGateGuide, candidates: candidates.Count))
+        using (AiObservation.Use("document", null, "document.source.gate", SourceGateGuide, sources: candidates.Count))
             outcome = await _ai.RequestExtractionOutcomeAsync(prompt, EmailEntitySnapshot.Empty, ct);
 
         // Fail-open: a failed or cancelled gate call keeps every source, so filtering can never

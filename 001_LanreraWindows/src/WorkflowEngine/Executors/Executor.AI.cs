@@ -20,7 +20,7 @@ public sealed class RecipientSuggestionExecutor : INodeExecutor
     public RecipientSuggestionExecutor(IWorkflowAiClient ai, IRecipientResolver? resolver = null, Lanrera.Windows.WorkflowEngine.Mcp.IMcpContactService? contacts = null) { _ai = ai; _resolver = resolver; _contacts = contacts; }
     public async Task<NodeExecutionResult> ExecuteAsync(WorkflowNode node, WorkflowExecutionContext context, CancellationToken ct = default)
     {
-        using var _obs = AiObservation.Use("recipient", node.Config.RecipientSuggestionPrompt, runId: context.RunId);
+        using var _obs = AiObservation.Use("recipient", node.Config.RecipientSuggestionPrompt, run: context.RunId);
         using var manager = new RecipientSuggestionManager();
         _ = _ai;
         var config = node.Config;

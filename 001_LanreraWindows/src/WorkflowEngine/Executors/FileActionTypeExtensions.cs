@@ -7,10 +7,9 @@ namespace Lanrera.Windows.WorkflowEngine.Executors;
 internal static class FileActionTypeExtensions
 {
     /// <summary>
-    /// Only these five action types count as writes; any other FileActionType returns false, so a
+    /// Only these action types count as writes; any other FileActionType returns false, so a
     /// new writing type has to be added here.
     /// </summary>
-    public static bool NeedsWrite(this FileActionType a) => a is FileActionType.ConvertPdfToImage
-        or FileActionType.CopyToFolder or FileActionType.MoveToFolder
-        or FileActionType.RenameWithPattern or FileActionType.RenameWithTemplate;
+    public static bool NeedsWrite(this FileActionType a) => a is FileActionType.Copy
+        or FileActionType.Move or FileActionType.Rename;
 }

@@ -35,7 +35,7 @@ namespace Lanrera.Windows.WorkflowEngine.Executors
         {
             // Disposing the observation scope at method end ties every AI call and language check
             // below to this run.
-            using var _obs = AiObservation.Use("mail_summary", runId: context.RunId);
+            using var _obs = AiObservation.Use("mail_summary", run: context.RunId);
             var email = context.PrivilegedTriggerEmail(WorkflowNodeType.ActionMailSummary);
             var emailId = email.Id;
             if (string.IsNullOrEmpty(emailId))

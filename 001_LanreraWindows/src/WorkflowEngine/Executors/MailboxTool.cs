@@ -25,9 +25,9 @@ public static class MailboxTool
             await commands.ApplyAsync(emailId, action, ct).ConfigureAwait(false);
         }
 
-        // Reads are recorded only for MarkAsRead and only when the tracker, tracking id and
+        // Reads are recorded only for MarkRead and only when the tracker, tracking id and
         // account are all given; otherwise recording is skipped silently.
-        if (action == MailEditActionType.MarkAsRead
+        if (action == MailEditActionType.MarkRead
             && readTracking != null
             && !string.IsNullOrEmpty(readTrackingId)
             && !string.IsNullOrEmpty(accountEmail))

@@ -45,10 +45,10 @@ namespace Lanrera.Windows.WorkflowEngine.Executors
             var bulkMailExec = new BulkMailExecutor(
                 services.MailSend,
                 services.AiClient,
-                gates: services.AttachmentGates is { } gates
+                attachmentGate: services.AttachmentGates is { } gates
                     ? (account, cancellationToken) => gates.ResolveAsync(account, cancellationToken)
                     : null,
-                sentHistoryProvider: () => services.SentHistory);
+                sentHistory: () => services.SentHistory);
             var webCrawlExec = new WebCrawlExecutor(services.AiClient, services.DataSheetStore);
             var mailQueryExec = new MailQueryExecutor(services.MailQuery);
             var mailAggregateExec = new MailAggregateExecutor();

@@ -781,7 +781,7 @@ public sealed class WebCrawlExecutor : INodeExecutor
         var status = context.Retrieve("web_status") as string;
         // A non-success result overrides any earlier ok status with partial. An existing reason is
         // never overwritten, so an earlier specific reason such as no_content is kept.
-        if (agg.Result != NodeAggregateResult.Success)
+        if (agg.Result != NodeAggregate.Outcome.Success)
         {
             context.Store("web_status", "partial");
             var existingReason = context.Retrieve("web_status_reason") as string;

@@ -99,7 +99,7 @@ internal sealed class WebCrawlManager : IAsyncDisposable
         TimeSpan llmReserve,
         TimeSpan downstreamReserve,
         int failOpenTopK,
-        Action<string, object> store,
+        Action<string, WorkflowDataValue> store,
         CancellationToken ct)
     {
         using var capCts = CancellationTokenSource.CreateLinkedTokenSource(ct);

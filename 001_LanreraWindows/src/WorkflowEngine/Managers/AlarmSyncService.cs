@@ -227,7 +227,7 @@ public sealed class AlarmSyncService : IAlarmSyncSink
             : "alarm.sync.push.upsert";
         var queueOp = method == HttpMethod.Delete
             ? AlarmSyncQueue.Op.Delete
-            : AlarmSyncQueue.Op.UpsertOrUnknown;
+            : AlarmSyncQueue.Op.Upsert;
 
         // A missing token is treated like a failed send. The id is queued so that a later retry
         // after login can deliver it.
@@ -950,7 +950,7 @@ public sealed class AlarmSyncService : IAlarmSyncSink
             CreatedAt = created,
             UpdatedAt = d.UpdatedAt is { } ua ? FromAppleSeconds(ua) : created,
             Read = d.Read ?? false,
-            Group = Enum.TryParse<AlarmGroup>(d.Group, ignoreCase: true, out var g) ? g : AlarmGroup.General,
+            Group = Enum.TryParse<AlarmGroup>(d.Group, ignoreCase: true, out var g) ? g : AlarmGroup.Workflow,
             ApprovalRunId = d.ApprovalRunId,
             TitleKey = d.TitleKey,
             TitleArgs = d.TitleArgs,

@@ -7,7 +7,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core;
 /// </summary>
 public interface IWorkflowAttachmentSource
 {
-    Task<IReadOnlyList<(string Id, byte[] Bytes)>> FetchAttachmentsAsync(
+    Task<IReadOnlyList<(string FileName, byte[] Bytes)>> FetchAttachmentsAsync(
         EmailEntitySnapshot email, bool includeInline, CancellationToken ct = default);
 
     /// <summary>주어진 메일 ID들의 스냅샷을 돌려준다. 기본 구현은 빈 목록.</summary>

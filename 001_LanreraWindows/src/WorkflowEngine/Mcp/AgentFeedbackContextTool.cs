@@ -81,7 +81,7 @@ public static class AgentFeedbackContextTool
             .Where(IsConversationTurn)
             .Select(m => new AgentFeedbackTurn(
                 m.Role == ChatRole.User ? "user" : "assistant",
-                m.Content.PrefixUtf16(MaxText)))
+                Utilities.TextClip.PrefixUtf16(m.Content, MaxText)))
             .ToList();
         // Keeps the last MaxTurns turns; e.g. 15 turns become turns 4 to 15.
         if (turns.Count > MaxTurns) turns = turns.Skip(turns.Count - MaxTurns).ToList();

@@ -77,7 +77,7 @@ public sealed class McpAskUserRequest
         DefaultValue = defaultValue;
     }
 
-    public sealed record Choice(string Id, string Label, string? Description, string? Icon);
+    public sealed record Choice(string Id, string Label, string? Description, string? Icon = null);
 }
 
 public sealed class AskUserCompletedInfo

@@ -66,16 +66,16 @@ public sealed record MailConfirmCard
     public IReadOnlyList<MailCardSample> Samples { get; init; } = Array.Empty<MailCardSample>();
 
     /// <summary>검색/처리가 붙는 MCP 계정(§9.5 그대로 보여 준다).</summary>
-    public string? SenderAccount { get; init; }
+    public string? SenderAccount { get; set; }
 
     /// <summary>실행 단계가 MCP 쪽에 보낼 본문. 없으면 <see cref="Body"/>를 쓴다.</summary>
-    public string? ExecBody { get; init; }
+    public string? ExecBody { get; set; }
 
     /// <summary>실행 단계가 쓸 대상(Send). 보내는 메일의 승인 범위(<see cref="ApprovalScope"/>)가 된다.</summary>
-    public string? ExecTarget { get; init; }
+    public string? ExecTarget { get; set; }
 
     /// <summary>첨부 내용 해시(<see cref="DigestAttachmentsAsync"/>). 첨부가 있는데 비어 있으면 승인을 묶지 않는다.</summary>
-    public string? AttachmentDigest { get; init; }
+    public string? AttachmentDigest { get; set; }
 
     /// <summary>실행 단계가 명령에 쓸 대상 ID(Manage). 필터 매칭과 개수는 다른 개념이다
     /// ("검색 N건"과 "처리 N건"은 같은 수가 아니다) — 카드도 실제 실행에 넘길 ID를 따로 계산한다.</summary>

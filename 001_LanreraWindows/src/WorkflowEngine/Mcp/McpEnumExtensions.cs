@@ -23,7 +23,7 @@ public static partial class McpEnumExtensions
     /// Null, unknown or differently cased codes all fall back to Text, so parsing never throws;
     /// "text" needs no case of its own.
     /// </summary>
-    public static DataSheetColumnType ParseColumnType(string? raw) => raw switch
+    public static DataSheetColumnType ParseColumnType(this string? raw) => raw switch
     {
         "email" => DataSheetColumnType.Email,
         "status" => DataSheetColumnType.Status,
@@ -32,6 +32,10 @@ public static partial class McpEnumExtensions
         "url" => DataSheetColumnType.Url,
         _ => DataSheetColumnType.Text
     };
+
+    /// <summary>Wire code of a column's value shape (analyze_sheet_columns): the lower-case name.</summary>
+    public static string RawValue(this Lanrera.Windows.WorkflowEngine.Core.SheetColumnAffinityTool.ValueShape s) =>
+        s.ToString().ToLowerInvariant();
 
     /// <summary>
     /// Values without a case show their enum name rather than a localized string, so new statuses

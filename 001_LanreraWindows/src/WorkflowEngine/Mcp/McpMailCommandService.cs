@@ -414,7 +414,7 @@ public sealed class McpMailCommandService : IMcpMailCommandService
             body,
             num1 != 0,
             num2,
-            attachments: (e.Body?.Attachments ?? new List<EmailAttachmentEntity>()).Select<EmailAttachmentEntity, McpAttachment>((Func<EmailAttachmentEntity, McpAttachment>)(a =>
+            Attachments: (e.Body?.Attachments ?? new List<EmailAttachmentEntity>()).Select<EmailAttachmentEntity, McpAttachment>((Func<EmailAttachmentEntity, McpAttachment>)(a =>
             {
                 string filename = a.Filename ?? "unknown";
                 string mimeType = a.MimeType ?? "application/octet-stream";
@@ -426,7 +426,7 @@ public sealed class McpMailCommandService : IMcpMailCommandService
                 // "application/octet-stream".
                 return new McpAttachment(filename, mimeType, size, inline, (data != null && data.Length > 0) || !string.IsNullOrEmpty(a.LocalPath), a.PartID, a.LocalPath);
             })).ToList<McpAttachment>(),
-            referencesMessageIds: EmailEntityInsightExtensions.ReferencesMessageIDs(e));
+            References: EmailEntityInsightExtensions.ReferencesMessageIDs(e));
     }
 
     private enum ServerOutcome

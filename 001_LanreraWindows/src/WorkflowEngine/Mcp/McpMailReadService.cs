@@ -40,12 +40,12 @@ public sealed class McpMailReadService : IMcpMailReadService
         // also look inside bodies. Subject and sender filters alone stay shallow.
         var rows = await _data.SearchAsync(
             query,
-            deep: query.BodyQuery is not null || query.FulltextQuery is not null
+            includeBody: query.BodyQuery is not null || query.FulltextQuery is not null
                   || query.BroadQuery is not null,   // 광역 검색도 본문까지 → deep
             ct);
         // Snapshots never carry body text, even when the search was deep.
         return rows.Select(e => new McpEmailSnapshot(
-                e.Id, e.Subject, e.Email, e.Sender, BodyText: null, e.Timestamp, e.IsRead, e.AccountEmail))
+                e.Id, e.Subject, e.Email, e.Sender, Inbox: null, e.Timestamp, e.IsRead, e.AccountEmail))
             .ToList();
     }
 
@@ -59,7 +59,7 @@ public sealed class McpMailReadService : IMcpMailReadService
     {
         // Incoming mail is preferred and the list is not limited to rows that have a sender
         // address. The attachment flag counts only when the hint is explicitly true.
-        var rows = await _data.RecentAcrossAccountsAsync(limit, preferIncoming: true, onlySenderEmail: false, ct);
+        var rows = await _data.RecentAcrossAccountsAsync(limit, includeBody: true, receivedOnly: false, ct);
         return rows.Select(e => new McpMailOverviewEntry(
                 e.Id,
                 e.Subject ?? string.Empty,
@@ -103,7 +103,7 @@ public sealed class McpMailReadService : IMcpMailReadService
     {
         if (_canonical is not null)
             return (await _canonical.FetchRecentMailDetailsAsync(limit, ct)).Select(ToMcp).ToList();
-        var rows = await _data.RecentAcrossAccountsAsync(limit, preferIncoming: true, onlySenderEmail: false, ct);
+        var rows = await _data.RecentAcrossAccountsAsync(limit, includeBody: true, receivedOnly: false, ct);
         return rows.Select(ToDetail).ToList();
     }
 
@@ -113,7 +113,7 @@ public sealed class McpMailReadService : IMcpMailReadService
             return await _canonical.FetchSenderStatisticsPublicAsync(ct);
         // Statistics are computed over at most 5000 recent rows, not the whole mailbox. Counts are
         // per sender within that window.
-        var rows = await _data.RecentAcrossAccountsAsync(5000, preferIncoming: false, onlySenderEmail: true, ct);
+        var rows = await _data.RecentAcrossAccountsAsync(5000, includeBody: false, receivedOnly: true, ct);
         return rows.Where(e => !string.IsNullOrEmpty(e.Email))
             .GroupBy(e => e.Email!.Trim().ToLowerInvariant())
             .Select(g => new McpSenderStat(
@@ -281,12 +281,12 @@ public sealed class McpMailReadService : IMcpMailReadService
             subjectKeyword, filenameKeyword, extensionFilter, sender, limit, ct);
         return hits.Select(h => new Dictionary<string, object?>
         {
-            ["email_id"] = h.Email.Id,
-            ["subject"] = h.Email.Subject ?? string.Empty,
-            ["sender"] = h.Email.Email ?? string.Empty,
-            ["account"] = h.Email.AccountEmail,
-            ["date"] = h.Email.Timestamp,
-            ["attachments"] = h.Attachments.Select(a => new Dictionary<string, object?>
+            ["email_id"] = h.Mail.Id,
+            ["subject"] = h.Mail.Subject ?? string.Empty,
+            ["sender"] = h.Mail.Email ?? string.Empty,
+            ["account"] = h.Mail.AccountEmail,
+            ["date"] = h.Mail.Timestamp,
+            ["attachments"] = h.Matched.Select(a => new Dictionary<string, object?>
             {
                 ["filename"] = a.Filename ?? "unknown",
                 ["mime_type"] = a.MimeType ?? "application/octet-stream",

@@ -149,7 +149,7 @@ public sealed record WorkflowOutwardSummary
                 // Only file actions that change something on disk are listed. Both the source path
                 // and the destination are recorded, so a Move or Copy adds up to two entries.
                 case WorkflowNodeType.ActionFile when
-                    cfg.FileAction is FileActionType.WriteText or FileActionType.Copy or FileActionType.Move
+                    cfg.FileAction is FileActionType.Copy or FileActionType.Move
                         or FileActionType.Delete or FileActionType.Rename:
                     AddFile(cfg.FilePath, ref files);
                     AddFile(cfg.FileDestination, ref files);

@@ -78,8 +78,6 @@ public sealed partial class WorkflowConversationStore : ObservableObject, ILogou
 
     public void ResetForLogout(LogoutResetScope scope)
     {
-        // The None scope leaves the store untouched.
-        if (scope == LogoutResetScope.None) return;
         if (scope == LogoutResetScope.Hard)
         {
             // 하드 로그아웃 — 대화를 지우지 않고 표시에서만 뺀다. 대화 파일에는 남으니 재로그인 때

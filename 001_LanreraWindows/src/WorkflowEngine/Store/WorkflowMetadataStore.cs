@@ -50,7 +50,7 @@ public sealed class WorkflowMetadataStore : Lanrera.Windows.WorkflowEngine.Mcp.I
             .ConfigureAwait(false);
         // Metadata is touched only after activation succeeds; any other outcome returns without
         // writing the local row.
-        if (result.Outcome != WorkflowActivationOutcome.Activated)
+        if (result.Outcome != WorkflowActivationOutcome.Changed)
         {
             return result;
         }

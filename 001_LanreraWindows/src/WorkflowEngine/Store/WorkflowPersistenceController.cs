@@ -122,6 +122,11 @@ public sealed class WorkflowPersistenceController
         return hosts.Where(w => w.IsEnabled).ToList();
     }
 
+    /// <summary>주어진 종류의 트리거 노드를 가진 켜진 워크플로 — 트리거 디스패처가 메일마다 대조할 후보.</summary>
+    public Task<IReadOnlyList<WorkflowDefinition>> FetchEnabledWorkflowsAsync(
+        IEnumerable<WorkflowNodeType> triggerTypes, CancellationToken ct = default) =>
+        FetchEnabledWorkflowsByHostAsync(triggerTypes, ct);
+
     /// <summary>같은 id 가 이미 있거나 저장되지 않으면 false.</summary>
     public async Task<bool> CreateWorkflowAsync(WorkflowDefinition workflow, CancellationToken ct = default)
     {

@@ -44,6 +44,8 @@ public sealed class WorkflowMetadataEntity
 {
     public string WorkflowId { get; set; } = string.Empty;
     public string MetadataJson { get; set; } = "{}";
+    public bool IsEnabled { get; set; }
+    public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
 }
 
 public sealed class WorkflowVersionEntity

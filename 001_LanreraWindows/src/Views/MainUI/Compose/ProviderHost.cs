@@ -9,7 +9,7 @@ internal static class ProviderHost
     /// Both methods resolve the host pair from scratch on every call and return only one half of
     /// it.
     /// </summary>
-    public static string Imap(string provider) => MailProviderPolicy.ResolveHosts(provider).imap;
+    public static string Imap(string provider) => MailProviderPolicy.ResolveHosts(provider).ImapHost;
 
-    public static string Smtp(string provider) => MailProviderPolicy.ResolveHosts(provider).smtp;
+    public static string Smtp(string provider) => MailProviderPolicy.ResolveHosts(provider).SmtpHost;
 }

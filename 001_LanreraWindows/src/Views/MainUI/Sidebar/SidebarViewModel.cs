@@ -899,7 +899,7 @@ public partial class SidebarViewModel : ObservableObject
                 LabelNameConflict = NameTakenMessage(trimmed);
                 return;
             }
-            if (outcome == RemoteNameCreateOutcome.Succeeded)
+            if (outcome == RemoteNameCreateOutcome.Created)
             {
                 Log.Information("[사이드바/라벨] 생성 완료 name={Name} account={Account}", SidebarViewModel.NameForLog(name), LogPrivacy.MaskEmails(Email));
                 NewLabelName = string.Empty;
@@ -1043,7 +1043,7 @@ public partial class SidebarViewModel : ObservableObject
                 CategoryNameConflict = NameTakenMessage(name);
                 return;
             }
-            if (outcome == RemoteNameCreateOutcome.Succeeded)
+            if (outcome == RemoteNameCreateOutcome.Created)
             {
                 Log.Information("[사이드바/범주] 생성 완료 name={Name} account={Account}", SidebarViewModel.NameForLog(name), LogPrivacy.MaskEmails(Email));
                 NewCategoryName = string.Empty;

@@ -23,9 +23,9 @@ public sealed record FeedbackInput(
     bool Confirmed = false);
 
 /// <summary>
-/// A message shown to the user after a feedback attempt, and whether the sheet should close.
+/// A message shown to the user after a feedback attempt, and whether the attempt succeeded.
 /// </summary>
-public sealed record FeedbackNotice(string Title, string Message, bool CloseSheet);
+public sealed record FeedbackNotice(string Title, string Message, bool IsSuccess);
 
 /// <summary>
 /// A diagnostic file attached to feedback: its display name and a handle that opens it as a stream.

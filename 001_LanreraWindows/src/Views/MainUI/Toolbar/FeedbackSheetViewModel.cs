@@ -248,7 +248,7 @@ public sealed class FeedbackSheetViewModel
             var images = _attachments
                 .Select(a => new { a.Data, Signature = FeedbackUploader.SniffImage(a.Data) })
                 .Where(x => x.Signature.HasValue)
-                .Select(x => new FeedbackImage(x.Data, x.Signature!.Value.MimeType, x.Signature.Value.Extension))
+                .Select(x => new FeedbackImage(x.Data, x.Signature!.Value.ContentType, x.Signature.Value.Extension))
                 .ToList();
 
             var payload = new FeedbackPayload(summary, quickWins, longTerm, notes, replyTo, images);

@@ -159,8 +159,8 @@ public sealed class NotificationPreferences
             }
             // 디스크에만 있는 항목은 메모리 값을 덮지 않고 합친다.
             var saved = File_.Save(
-                pending: () => new PersistShape { Enabled = new Dictionary<string, bool>(_enabled), MailOrgIds = _mailOrgIds.ToList() },
-                mergeDisk: disk =>
+                snapshot: () => new PersistShape { Enabled = new Dictionary<string, bool>(_enabled), MailOrgIds = _mailOrgIds.ToList() },
+                onRecovered: disk =>
                 {
                     foreach (var pair in disk.Enabled)
                     {

@@ -185,10 +185,10 @@ public sealed class WorkflowAlarmCenter
                 RunId: string.Empty,           // 인박스 발행 알림에는 실행 식별자가 없다
                 Title: title,
                 Body: alarm.LocalizedBody,
-                AlarmId: alarm.Id.ToString(),
+                WorkflowName: string.Empty,
                 ApprovalRunId: alarm.ApprovalRunId,
-                RouteMailId: routeMailId,
-                RouteMailAccount: routeMailAccount));
+                MailId: routeMailId,
+                MailAccount: routeMailAccount));
         }
         catch (Exception ex)
         {
@@ -319,7 +319,7 @@ public sealed class WorkflowAlarmCenter
                 RunId: string.Empty,
                 Title: t,
                 Body: body,
-                AlarmId: string.Empty));
+                WorkflowName: string.Empty));
             Log.Information("[WorkflowAlarmCenter] 일시 통지 발행 — title={Title} (인박스 비적재)", t);
         }
         catch (Exception ex)

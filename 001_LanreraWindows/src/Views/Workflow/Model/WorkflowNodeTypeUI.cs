@@ -132,11 +132,11 @@ public static class WorkflowNodeTypeUI
     public static NodePaletteItem PaletteItem(this WorkflowNodeType type) => new(
         Key: type.ToString(),
         Name: type.DisplayName(),
-        CategoryName: type.Category().DisplayName(),
+        Category: type.Category().DisplayName(),
         ColorHex: type.ColorHex(),
-        GlyphData: NodeIconGlyph.GlyphFor(type),
+        Glyph: NodeIconGlyph.GlyphFor(type),
         Description: type.Description(),
-        LineIcon: NodeIconGlyph.SymbolFor(type))
+        Symbol: NodeIconGlyph.SymbolFor(type))
     {
         HasTutorial = NodeTutorialSteps.Has(type.ToString()),
         TutorialLabel = NodeTutorialSteps.Has(type.ToString()) ? TourCopy.L("workflowTour.nodeTutorial.play") : string.Empty,
@@ -150,10 +150,10 @@ public static class WorkflowNodeTypeUI
     public static IReadOnlyList<NodePaletteGroup> PaletteGroups =>
         PaletteSections.Where(s => s.Nodes.Count > 0).Select(s => new NodePaletteGroup(
             Title: WorkflowLocalizer.L(s.TitleKey),
-            SymbolKey: NodeIconGlyph.Glyph(s.Icon),
+            IconGlyph: NodeIconGlyph.Glyph(s.Icon),
             ColorHex: s.ColorHex,
-            Nodes: s.Nodes.Select(PaletteEntry).ToList(),
-            LineIcon: s.Icon)).ToList();
+            Items: s.Nodes.Select(PaletteEntry).ToList(),
+            IconSymbol: s.Icon)).ToList();
 
     /// <summary>
     /// Only the grouped palette swaps ActionDataSheet's description for the data-sheet help text.

@@ -1,4 +1,3 @@
-using Lanrera.Workflow.Settings;
 
 namespace Lanrera.Windows.Views.Workflow.SettingsPanels;
 

@@ -48,9 +48,8 @@ public static partial class NodeSettingsAssist
     static void ApplyWriteMode(WorkflowNodeConfig c, DataSheetWriteMode wm)
     {
         c.DataSheetWriteMode = wm;
-        // Every write mode except PasteFormatted maps to WriteToSheet, so the action stays
-        // consistent with the write mode.
-        c.DataSheetAction = wm == DataSheetWriteMode.PasteFormatted ? DataSheetAction.SaveAsFormattedPaste : DataSheetAction.WriteToSheet;
+        // Every write mode maps to SaveToSheet, so the action stays consistent with the write mode.
+        c.DataSheetAction = DataSheetAction.SaveToSheet;
     }
 
     /// <summary>
@@ -153,14 +152,13 @@ public static partial class NodeSettingsAssist
 
     internal static IReadOnlyList<NodeOption> CalendarActions(NodeEditContext ctx)
     {
-        // Only CreateEvent and CheckAvailability can be picked; other actions are listed but not
-        // selectable.
+        // Only CreateEvent and CheckAvailability can be picked; other actions are not listed.
         return Project(NormalizedCalendarAction(ctx), static v => WorkflowConfigEnumUI.DisplayName(v), v =>
         {
             ctx.Commit(cfg => cfg.CalendarActionType = v);
             ctx.Rebuild?.Invoke();
         }, v => WorkflowConfigEnumUI.IconName(v),
-            isSelectable: v => v == CalendarActionType.CreateEvent || v == CalendarActionType.CheckAvailability);
+            visible: v => v == CalendarActionType.CreateEvent || v == CalendarActionType.CheckAvailability);
     }
 
     static CalendarActionType NormalizedCalendarAction(NodeEditContext ctx)

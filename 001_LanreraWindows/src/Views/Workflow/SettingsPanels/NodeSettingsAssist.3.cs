@@ -73,8 +73,8 @@ public static partial class NodeSettingsAssist
         var color = WorkflowNodeTypeUI.ColorHex(ctx.Node.NodeType);
         return new[]
         {
-            new NodeOption("if", "IF", "arrow.triangle.branch", string.Empty, color, visible: cur == "if",
-                onSelect: () => ctx.Commit(cfg =>
+            new NodeOption("if", "IF", "arrow.triangle.branch", string.Empty, color, IsSelected: cur == "if",
+                Apply: () => ctx.Commit(cfg =>
                 {
                     cfg.FilterMode = WorkflowEngine.Config.FilterMode.If;
                     // The If mode drops the repeat kind so a later switch back to repeat mode
@@ -82,13 +82,13 @@ public static partial class NodeSettingsAssist
                     cfg.FilterRepeatKind = null;
                 })),
             new NodeOption("repeatCondition", WorkflowLocalizer.L("wf.module.filter.repeatMode"),
-                "arrow.triangle.2.circlepath", string.Empty, color, visible: cur == "repeatCondition", onSelect: () => ctx.Commit(cfg =>
+                "arrow.triangle.2.circlepath", string.Empty, color, IsSelected: cur == "repeatCondition", Apply: () => ctx.Commit(cfg =>
                 {
                     cfg.FilterMode = WorkflowEngine.Config.FilterMode.For;
                     cfg.FilterRepeatKind = FilterRepeatKind.Condition;
                 })),
             new NodeOption("repeatCount", WorkflowLocalizer.L("wf.module.filter.repeatCountMode"),
-                "arrow.triangle.2.circlepath", "N", color, visible: cur == "repeatCount", onSelect: () => ctx.Commit(cfg =>
+                "arrow.triangle.2.circlepath", "N", color, IsSelected: cur == "repeatCount", Apply: () => ctx.Commit(cfg =>
                 {
                     cfg.FilterMode = WorkflowEngine.Config.FilterMode.For;
                     cfg.FilterRepeatKind = FilterRepeatKind.Count;
@@ -177,8 +177,8 @@ public static partial class NodeSettingsAssist
         new("custom", WorkflowLocalizer.L("wf.module.action.attachment.customLocation"),
             WorkflowConfigEnumUI.IconName(FileSearchDir.Custom), string.Empty,
             WorkflowNodeTypeUI.ColorHex(ctx.Node.NodeType),
-            visible: (ctx.Node.Config.AttachmentSaveDir ?? FileSearchDir.Downloads) == FileSearchDir.Custom,
-            onSelect: () =>
+            IsSelected: (ctx.Node.Config.AttachmentSaveDir ?? FileSearchDir.Downloads) == FileSearchDir.Custom,
+            Apply: () =>
             {
                 ctx.Commit(cfg => cfg.AttachmentSaveDir = FileSearchDir.Custom);
                 ctx.Rebuild?.Invoke();
@@ -264,12 +264,15 @@ public static partial class NodeSettingsAssist
         var organize = IsFileOrganize(ctx);
         return new[]
         {
-            new NodeOption("find", WorkflowLocalizer.L("wf.module.action.file.modeFind"), visible: !organize,
-                onSelect: () => SetFileOrganizeMode(ctx, false)),
-            new NodeOption("organize", WorkflowLocalizer.L("wf.module.action.file.modeOrganize"), visible: organize,
-                onSelect: () => SetFileOrganizeMode(ctx, true))
+            new NodeOption("find", WorkflowLocalizer.L("wf.module.action.file.modeFind"), string.Empty, string.Empty, string.Empty, IsSelected: !organize,
+                Apply: () => SetFileOrganizeMode(ctx, false)),
+            new NodeOption("organize", WorkflowLocalizer.L("wf.module.action.file.modeOrganize"), string.Empty, string.Empty, string.Empty, IsSelected: organize,
+                Apply: () => SetFileOrganizeMode(ctx, true))
         };
     }
+
+    /// <summary>Organize mode holds a file action; find mode leaves it unset.</summary>
+    internal static bool IsFileOrganize(NodeEditContext ctx) => ctx.Node.Config.FileAction is not null;
 
     internal static void SetFileOrganizeMode(NodeEditContext ctx, bool organize)
     {

@@ -28,6 +28,9 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
                 v => WorkflowConfigEnumUI.IconName(v));
         }
 
+        /// <summary>The destination an action takes: a folder for Copy and Move, none for the rest.</summary>
+        private static string FileActionKind(FileActionType type) => IsCopyOrMove(type) ? "folder" : "none";
+
         private static void SelectFileAction(NodeEditContext ctx, FileActionType next)
         {
             // An unset action counts as Move, the same default the cards show. Picking Move on a
@@ -63,8 +66,6 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
             // the action cards show Move for that state.
             return ctx.Node.Config.FileAction switch
             {
-                FileActionType.Local or FileActionType.NetworkShare
-                    => WorkflowLocalizer.L("wf.settings.file.sourcePath"),
                 FileActionType.Move or FileActionType.Copy
                     => WorkflowLocalizer.L("wf.settings.file.folderPath"),
                 _ => WorkflowLocalizer.L("wf.settings.file.filePath"),

@@ -1,5 +1,4 @@
 using Lanrera.Windows.ViewModels;
-using Lanrera.Windows.ViewModels.Workflow;
 using Lanrera.Windows.Views.Workflow.Model;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Executors;
@@ -281,7 +280,7 @@ public static partial class NodeSettingsAssist
                 "",
                 "",
                 IsSelected: cond.Equals(rule.Condition),
-                Commit: () =>
+                Apply: () =>
                 {
                     ctx.Commit(cfg =>
                     {
@@ -292,14 +291,14 @@ public static partial class NodeSettingsAssist
                 })).ToList();
         return new FilterRuleRowView(
             fields, conditions,
-            ShowValueBox: WorkflowConfigEnumUI.RequiresValue(rule.Condition),
+            RequiresValue: WorkflowConfigEnumUI.RequiresValue(rule.Condition),
             Value: rule.Value,
-            OnValueChanged: text => ctx.Commit(cfg =>
+            SetValue: text => ctx.Commit(cfg =>
             {
                 var ls = cfg.FilterRules;
                 if (ls is not null && index < ls.Count) ls[index].Value = text;
             }),
-            OnDelete: () =>
+            Delete: () =>
             {
                 ctx.Commit(cfg =>
                 {
@@ -311,7 +310,7 @@ public static partial class NodeSettingsAssist
                 ctx.Rebuild?.Invoke();
             },
             IsEnabled: rule.IsEnabled,
-            OnEnableToggled: () => ctx.Commit(cfg =>
+            ToggleEnabled: () => ctx.Commit(cfg =>
             {
                 var ls = cfg.FilterRules;
                 // This flips the committed value instead of setting it from the snapshot, so two

@@ -21,27 +21,27 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
             switch (ctx.Node.Config.ApiAuthType ?? ApiAuthType.None)
             {
                 case ApiAuthType.BearerToken:
-                    return new(ApiKey: true, Basic: false, OAuth: false, KeyHint: null,
+                    return new(ShowToken: true, ShowUsernamePassword: false, ShowOAuth2: false, HintKey: null,
                                TokenLabel: "Token", TokenPlaceholder: "Bearer token");
                 case ApiAuthType.BasicAuth:
-                    return new(ApiKey: false, Basic: true, OAuth: false, KeyHint: null,
+                    return new(ShowToken: false, ShowUsernamePassword: true, ShowOAuth2: false, HintKey: null,
                                TokenLabel: "Token", TokenPlaceholder: "Bearer token");
                 case ApiAuthType.ApiKey:
-                    return new(ApiKey: true, Basic: false, OAuth: false, KeyHint: "wf.module.api.apiKeyHint",
+                    return new(ShowToken: true, ShowUsernamePassword: false, ShowOAuth2: false, HintKey: "wf.module.api.apiKeyHint",
                                TokenLabel: "API Key", TokenPlaceholder: "API Key");
                 case ApiAuthType.OAuth2:
-                    return new(ApiKey: true, Basic: false, OAuth: true, KeyHint: null,
+                    return new(ShowToken: true, ShowUsernamePassword: false, ShowOAuth2: true, HintKey: null,
                                TokenLabel: "Access Token", TokenPlaceholder: "Access Token");
                 case ApiAuthType.LanreraSession:
-                    return new(ApiKey: false, Basic: false, OAuth: false,
-                               KeyHint: "wf.settings.apiRequest.lanreraSessionHint",
+                    return new(ShowToken: false, ShowUsernamePassword: false, ShowOAuth2: false,
+                               HintKey: "wf.settings.apiRequest.lanreraSessionHint",
                                TokenLabel: "Token", TokenPlaceholder: "Bearer token");
                 case ApiAuthType.LanreraMailAccess:
-                    return new(ApiKey: false, Basic: false, OAuth: false,
-                               KeyHint: "wf.settings.apiRequest.lanreraMailAccessHint",
+                    return new(ShowToken: false, ShowUsernamePassword: false, ShowOAuth2: false,
+                               HintKey: "wf.settings.apiRequest.lanreraMailAccessHint",
                                TokenLabel: "Token", TokenPlaceholder: "Bearer token");
                 default:
-                    return new(ApiKey: false, Basic: false, OAuth: false, KeyHint: null,
+                    return new(ShowToken: false, ShowUsernamePassword: false, ShowOAuth2: false, HintKey: null,
                                TokenLabel: "Token", TokenPlaceholder: "Bearer token");
             }
         }
@@ -67,14 +67,14 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
             {
                 case ApiBodyType.Json:
                 case ApiBodyType.Raw:
-                    return new(ShowCode: true, ShowForm: false, ShowFile: false);
+                    return new(ShowRawMultiline: true, ShowFormItems: false, ShowBinaryPath: false);
                 case ApiBodyType.FormData:
                 case ApiBodyType.FormUrlEncoded:
-                    return new(ShowCode: false, ShowForm: true, ShowFile: false);
+                    return new(ShowRawMultiline: false, ShowFormItems: true, ShowBinaryPath: false);
                 case ApiBodyType.Binary:
-                    return new(ShowCode: false, ShowForm: false, ShowFile: true);
+                    return new(ShowRawMultiline: false, ShowFormItems: false, ShowBinaryPath: true);
                 default:
-                    return new(ShowCode: false, ShowForm: false, ShowFile: false);
+                    return new(ShowRawMultiline: false, ShowFormItems: false, ShowBinaryPath: false);
             }
         }
 
@@ -127,7 +127,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
                 rows.Add(new KeyValueRowView(
                     Key: getKey(src[idx]),
                     Value: getValue(src[idx]),
-                    onKeyChanged: v =>
+                    SetKey: v =>
                     {
                         // Edits go into a fresh copy of the list that is then committed whole, so
                         // the list the row was built from is never reassigned. The items
@@ -137,13 +137,13 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
                         setKey(l[idx], v);
                         commitList(l);
                     },
-                    onValueChanged: v =>
+                    SetValue: v =>
                     {
                         var l = getList()!.ToList();
                         setValue(l[idx], v);
                         commitList(l);
                     },
-                    onDelete: () =>
+                    Delete: () =>
                     {
                         // Delete allows a null or shorter list: a stale index is skipped and the
                         // list is committed unchanged, where the key and value editors would
@@ -152,8 +152,8 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
                         if (idx < l.Count) l.RemoveAt(idx);
                         commitList(l);
                     },
-                    isEnabled: getEnabled?.Invoke(src[idx]) ?? true,
-                    onToggle: () =>
+                    IsEnabled: getEnabled?.Invoke(src[idx]) ?? true,
+                    ToggleEnabled: () =>
                     {
                         // Rows built without getEnabled and setEnabled show as enabled and ignore
                         // the toggle.
@@ -245,19 +245,19 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
                     VariableName: m.VariableName,
                     JsonPath: m.JsonPath,
                     TypeOptions: typeOptions,
-                    onVariableNameChanged: v =>
+                    SetVariableName: v =>
                     {
                         var l = ctx.Node.Config.ApiResponseParsing!.ToList();
                         l[idx].VariableName = v;
                         ctx.Commit(cfg => cfg.ApiResponseParsing = l);
                     },
-                    onJsonPathChanged: v =>
+                    SetJsonPath: v =>
                     {
                         var l = ctx.Node.Config.ApiResponseParsing!.ToList();
                         l[idx].JsonPath = v;
                         ctx.Commit(cfg => cfg.ApiResponseParsing = l);
                     },
-                    onDelete: () =>
+                    Delete: () =>
                     {
                         var l = ctx.Node.Config.ApiResponseParsing?.ToList() ?? new List<ApiResponseMapping>();
                         if (idx < l.Count) l.RemoveAt(idx);

@@ -2,16 +2,9 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
-using Lanrera.Windows.Core.Mail;
-using Lanrera.Windows.Models.Settings;
-using Lanrera.Windows.Services.Settings;
 using Lanrera.Windows.Views.Calendar;
-using Lanrera.Windows.Services.Automation;
-using Lanrera.Windows.Services;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Workflow.Model;
-using Lanrera.Windows.Views.Workflow.NodeEditorModel;
-using UiMail = Lanrera.Windows.Models.Mail;
 
 namespace Lanrera.Windows.Views.Workflow.SettingsPanels;
 
@@ -54,7 +47,7 @@ public static partial class NodeSettingsAssist
     internal static void SetComposeAiMode(NodeEditContext ctx, bool ai)
         => ctx.Commit(cfg => cfg.ComposeMailMode = ai
             ? ComposeMailMode.Ai
-            : ComposeMailMode.Canned);
+            : ComposeMailMode.Manual);
 
     /// <summary>
     /// When ApprovalMode is unset, the selection shown falls back to the enum's default value;

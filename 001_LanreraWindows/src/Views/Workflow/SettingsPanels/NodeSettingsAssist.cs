@@ -22,15 +22,15 @@ public static partial class NodeSettingsAssist
 
     /// <summary>타입 있는 enum 을 <see cref="NodeOption"/> 카드로 — enum 이름이 곧 값.</summary>
     private static IReadOnlyList<NodeOption> Project<T>(
-        T current, Func<T, string> label, Action<T> apply,
-        Func<T, string>? icon = null, Func<T, string>? desc = null, Func<T, string>? color = null,
-        Func<T, bool>? include = null)
+        T current, Func<T, string> getLabel, Action<T> setValue,
+        Func<T, string>? getIcon = null, Func<T, string>? desc = null, Func<T, string>? color = null,
+        Func<T, bool>? visible = null)
         where T : struct, Enum =>
         Enum.GetValues<T>()
-            .Where(v => include is null || include(v))
-            .Select(v => new NodeOption(v.ToString(), label(v), icon?.Invoke(v) ?? string.Empty,
+            .Where(v => visible is null || visible(v))
+            .Select(v => new NodeOption(v.ToString(), getLabel(v), getIcon?.Invoke(v) ?? string.Empty,
                 desc?.Invoke(v) ?? string.Empty, color?.Invoke(v) ?? string.Empty,
-                v.Equals(current), () => apply(v))).ToList();
+                v.Equals(current), () => setValue(v))).ToList();
 
     /// <summary>플래그 토글 — 클릭하면 선택 여부를 뒤집는다.</summary>
     private static IReadOnlyList<NodeOption> ProjectToggles<T>(
@@ -142,7 +142,7 @@ public static partial class NodeSettingsAssist
             if (!path.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)) return new HeaderRead(new List<string>(), "unsupported", "ext");
             var decoded = CSVTableTool.DecodeWithEncoding(File.ReadAllBytes(path));
             if (decoded is null) return new HeaderRead(new List<string>(), HeaderReadFailed, "encoding");
-            var raw = CSVTableTool.Parse(decoded.Value.Content).Headers
+            var raw = CSVTableTool.Parse(decoded.Value.Text).Headers
                 .Select(h => h.Trim()).Where(h => h.Length > 0).ToList();
             return new HeaderRead(raw, raw.Count == 0 ? "empty" : HeaderReadOk, "-");
         }
@@ -330,6 +330,7 @@ public static partial class NodeSettingsAssist
     internal static string? SuggestTemplate(string header)
     {
         var h = header.ToLowerInvariant();
+        bool Has(params string[] words) => words.Any(h.Contains);
         // Order matters because the first match wins. For example "메일주소" hits the email rule
         // before the name rule, and "company name" maps to the domain rule because that rule comes
         // before the name rule.
@@ -402,7 +403,7 @@ public static partial class NodeSettingsAssist
     /// 자유 형식(다중 턴) 지원 대상 — AI 작성 계열·일정·문서 노드.
     /// </summary>
     internal static bool SupportsMultiturn(NodeEditContext ctx) => ctx.Node.NodeType is
-        WorkflowNodeType.ActionAiCompose or WorkflowNodeType.ActionAiReply or WorkflowNodeType.ActionAiSummary
+        WorkflowNodeType.ActionComposeMail or WorkflowNodeType.ActionMailSummary
         or WorkflowNodeType.ActionCalendar or WorkflowNodeType.ActionDocument;
 
     /// <summary>노드의 확정된 DB 역할이 Loop(루프)인지.</summary>

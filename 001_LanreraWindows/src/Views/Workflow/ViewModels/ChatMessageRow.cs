@@ -1,4 +1,3 @@
-using Lanrera.Core.Services.Ai;
 
 namespace Lanrera.Windows.Views.Workflow.ViewModels;
 

@@ -159,7 +159,7 @@ public sealed partial class WorkflowAIChatViewModel : ObservableObject, ILogoutR
         _pendingAskUserByConversation.Clear();
         McpCurrentTool = null;
         _analysisAsk = null;
-        if (scope == LogoutResetScope.RuntimeOnly) return;
+        if (scope == LogoutResetScope.Soft) return;
         Messages.Clear();
         CurrentConversationId = null;
         InputText = "";
@@ -1447,7 +1447,7 @@ public sealed partial class WorkflowAIChatViewModel : ObservableObject, ILogoutR
         return new ChatMessageRow(
             Id: m.Id,
             Content: m.Content,
-            DisplayContent: isStreaming ? StreamingDisplayText : null,
+            StreamingDisplayText: isStreaming ? StreamingDisplayText : null,
             IsStreaming: isStreaming,
             IsUser: m.Role == ChatRole.User,
             IsAssistant: m.Role == ChatRole.Assistant,
@@ -1456,18 +1456,18 @@ public sealed partial class WorkflowAIChatViewModel : ObservableObject, ILogoutR
             IsGreeting: m.IsGreeting ?? false,
             IsToolProgress: m.IsToolProgress ?? false,
             McpError: m.McpError,
-            ToolCalls: cards,
-            FailText: FailTextOf(cards),
-            AutoCorrectedText: AutoCorrectedTextOf(cards),
+            ToolCards: cards,
+            ToolCallsFailText: FailTextOf(cards),
+            ToolCallsAutoCorrectedText: AutoCorrectedTextOf(cards),
             Diagnosis: m.Diagnosis is { ShowsCard: true } d ? DiagnosisRowOf(d) : null,
             ConversationRefs: m.ConversationReferences?.Select(ConversationRefRowOf).ToList() ?? (IReadOnlyList<ChatConversationRefRow>)Array.Empty<ChatConversationRefRow>(),
-            Ask: m.AskUserResult is { } ar ? AskResultRowOf(ar) : null,
+            AskUserResult: m.AskUserResult is { } ar ? AskResultRowOf(ar) : null,
             ShowsFeedback: m.Role == ChatRole.Assistant && !(m.IsThinking ?? false) && !(m.IsGreeting ?? false) && !isStreaming,
-            Liked: m.UserFeedback == MessageFeedback.Like,
-            Disliked: m.UserFeedback == MessageFeedback.Dislike,
-            FeedbackInFlight: FeedbackInFlight.Contains(m.Id),
-            TurnEnded: TurnEndedOf(m, isStreaming, cards.Count),
-            Notice: _feedbackNoticeFor.Contains(m.Id) ? L(FeedbackNoticeKey) : null,
+            IsLiked: m.UserFeedback == MessageFeedback.Like,
+            IsDisliked: m.UserFeedback == MessageFeedback.Dislike,
+            FeedbackSubmitting: FeedbackInFlight.Contains(m.Id),
+            ShowsTurnEnded: TurnEndedOf(m, isStreaming, cards.Count),
+            FeedbackNoticeText: _feedbackNoticeFor.Contains(m.Id) ? L(FeedbackNoticeKey) : null,
             AnalysisAsk: _analysisAsk is { } ask && ask.MessageId == m.Id
                 ? AnalysisAskRowOf(ask)
                 : null);
@@ -1502,10 +1502,10 @@ public sealed partial class WorkflowAIChatViewModel : ObservableObject, ILogoutR
             _ => "warning",
         };
         return new ChatDiagnosisRow(
-            Status: status,
-            Reason: L(d.ReasonKey),
-            Advice: L(d.AdviceKey),
-            Progress: DiagnosisProgressLine(d),
+            SeverityKey: status,
+            ReasonText: L(d.ReasonKey),
+            AdviceText: L(d.AdviceKey),
+            ProgressLine: DiagnosisProgressLine(d),
             Steps: d.Steps.Select(DiagStepRowOf).ToList());
     }
 
@@ -1563,23 +1563,23 @@ public sealed partial class WorkflowAIChatViewModel : ObservableObject, ILogoutR
         var outward = OutwardLines(r.Outward);
         return new ChatAskRequestRow(
             Id: r.Id,
-            Type: r.Type switch {
+            Kind: r.Type switch {
                 McpAskUserType.Confirm => "confirm",
                 McpAskUserType.TextInput => "textInput",
                 McpAskUserType.MultiSelect => "multiSelect",
                 _ => "singleSelect"
             },
             Question: mail?.Question ?? (outward is { Length: > 0 } ? r.Question + "\n\n" + outward : r.Question),
-            StepLabel: r.Step is { } step ? L("wfc.stepFormat", step) : null,
+            StepText: r.Step is { } step ? L("wfc.stepFormat", step) : null,
             DefaultValue: r.Type == McpAskUserType.TextInput ? r.DefaultValue ?? "" : "",
             Choices: r.Choices.Select(c => new ChatAskChoiceRow(c.Id, c.Label, c.Description, c.Icon, IsCustomInputLabel(c.Label))).ToList(),
             Placeholder: AskPlaceholderOf(r.Type, r.Placeholder),
             // 승인 보정 줄 먼저, 그다음이 메일 카드 줄.
-            Lines: hintLines.Count != 0
+            CardLines: hintLines.Count != 0
                 ? hintLines.Concat(mail?.Lines ?? Array.Empty<ChatCardLineRow>()).ToList()
                 : mail?.Lines,
-            FullText: mail?.FullText,
-            FailureMessage: mail?.FullText == null ? "" : L(""));
+            CardFullText: mail?.FullText,
+            CardFullLabel: mail?.FullText == null ? "" : L(""));
     }
 
     internal static IReadOnlyList<ChatCardLineRow> ApprovalHintLines(ApprovalCardHint? hint)

@@ -1903,7 +1903,7 @@ namespace Lanrera.Windows.Views.Workflow.ViewModels
                         // A data sheet shows as linked when one of its outgoing links uses output
                         // 1 or goes into input 1 or 2.
                         var linked = Connections.Any(c => c.FromNodeId == node.Id && (c.FromOutputIndex == 1 || c.ToInputIndex == 2 || c.ToInputIndex == 1));
-                        dots.Add(new ExpandedPortDot(DotDataSheetTop, ExpandedPortEdge.Top, null, linked ? ExpandedPortLook.DataSheetLinked : ExpandedPortLook.DataSheet, hex, false, false));
+                        dots.Add(new ExpandedPortDot(DotDataSheetTop, ExpandedPortEdge.Top, null, linked ? ExpandedPortLook.DataSheetConnected : ExpandedPortLook.DataSheet, hex, false, false));
                     }
                     else
                     {

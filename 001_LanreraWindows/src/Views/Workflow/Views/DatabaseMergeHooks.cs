@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Lang = Lanrera.Windows.Resources.Localization.Strings;
 
 namespace Lanrera.Windows.Views.Workflow.Views;
 

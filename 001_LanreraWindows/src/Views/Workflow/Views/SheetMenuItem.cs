@@ -2,8 +2,6 @@ using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Material.Icons;
-using Lanrera.Windows.WorkflowEngine.Core.ValueTypes;
-using Lang = Lanrera.Windows.Resources.Localization.Strings;
 
 namespace Lanrera.Windows.Views.Workflow.Views;
 

@@ -1,5 +1,4 @@
 using Lanrera.Windows.WorkflowEngine.Core;
-using Lang = Lanrera.Windows.Resources.Localization.Strings;
 
 namespace Lanrera.Windows.Views.Workflow.Views;
 

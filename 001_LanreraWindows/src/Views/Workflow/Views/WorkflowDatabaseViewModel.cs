@@ -192,7 +192,7 @@ public sealed class WorkflowDatabaseViewModel
                 s.Id, s.Name,
                 WorkflowLocalizer.L("wf.db.sheetRowColumnFormat", s.RowCount, s.ColumnCount),
                 s.Id == _selectedSheetId,
-                OwnedByOther: !_currentOnly && s.WorkflowId != _workflowId,
+                IsOtherWorkflow: !_currentOnly && s.WorkflowId != _workflowId,
                 OwnerTooltip: OwnerTooltip(s.WorkflowId)))
             .ToList();
 
@@ -210,9 +210,9 @@ public sealed class WorkflowDatabaseViewModel
             WidthOf(c),
             _sortColumnId == c.Id ? (_sortAscending ? "▲" : "▼") : "⇅",
             // 정렬 방향을 색이 아닌 도형으로도 (task_74)
-            TypeSymbol: iconName,
+            Symbol: iconName,
             SortSymbol: _sortColumnId == c.Id ? (_sortAscending ? "chevron.up" : "chevron.down") : "arrow.up.arrow.down",
-            SortGlyph: _sortColumnId == c.Id ? (_sortAscending ? "chevron.up" : "chevron.down") : "",
+            SortedChevron: _sortColumnId == c.Id ? (_sortAscending ? "chevron.up" : "chevron.down") : "",
             ColorKey: WorkflowConfigEnumUI.ColorKey(c.Type));
     }).ToList() ?? new();
 
@@ -274,9 +274,9 @@ public sealed class WorkflowDatabaseViewModel
             look,
             empty ? "—" : val,
             empty,
-            StatusColor: statusColor,
+            StatusColorHex: statusColor,
             LinkTarget: look == SheetCellLook.Url && !empty ? LinkTargetOf(val) : null,
-            ForegroundColorKey: ForegroundKey(c.Type),
+            ForegroundKey: ForegroundKey(c.Type),
             StatusColorKey: statusColorKey);
     }
 
@@ -883,7 +883,7 @@ public sealed class WorkflowDatabaseViewModel
             .Select(s => new SheetOption(s.Id, s.Name,
                 WorkflowLocalizer.L("wf.db.sheetRowColumnFormat", s.RowCount, s.ColumnCount),
                 false,
-                OwnedByOther: s.WorkflowId != source.WorkflowId, OwnerTooltip: OwnerTooltip(s.WorkflowId)))
+                IsOtherWorkflow: s.WorkflowId != source.WorkflowId, OwnerTooltip: OwnerTooltip(s.WorkflowId)))
             .ToList();
     }
 

@@ -235,7 +235,7 @@ public sealed class SuggestMeetingTimesTool : McpToolBase
         var busy = filtered
             .Where(e => CalendarBusyTool.BlocksTime(e.Status, e.Transparency))
             .OrderBy(e => e.Start)
-            .Select(e => new BusyInterval(e.Start.ToLocalTime(), e.End.ToLocalTime(), e.IsAllDay, null, e.Title))
+            .Select(e => new BusyInterval(e.Start.ToLocalTime(), e.End.ToLocalTime(), e.IsAllDay, null, e.Title, Array.Empty<string>()))
             .ToList();
 
         // 쿼리 경계를 로컬 시각으로 변환(ToLocalWallClock) — 바쁜 구간과 같은 로컬 기준으로 슬롯을 찾는다.

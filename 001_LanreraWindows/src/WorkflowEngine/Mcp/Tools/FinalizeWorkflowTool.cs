@@ -10,7 +10,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
     private readonly McpResolve _resolve;
     public FinalizeWorkflowTool(IMcpServices s, McpResolve resolve) { _s = s; _resolve = resolve; }
     public Task<WorkflowOutwardSummary> PreviewOutwardAsync(IReadOnlyDictionary<string, object> p)
-        => OutwardPreview.ForWorkflowAsync(_s, p, hasSend: false);
+        => OutwardPreview.ForWorkflowAsync(_s, p);
 
     public override string Name => "finalize_workflow";
     public override McpToolPermissionLevel PermissionLevel => McpToolPermissionLevel.Write;

@@ -35,7 +35,7 @@ public sealed class ReExecuteWorkflowTool : McpToolBase, IMcpOutwardPreview
     public ReExecuteWorkflowTool(IMcpServices s) => _s = s;
 
     public Task<WorkflowOutwardSummary> PreviewOutwardAsync(IReadOnlyDictionary<string, object?> p)
-        => OutwardPreview.ForWorkflowAsync(_s, p, alreadyRunning: false);
+        => OutwardPreview.ForWorkflowAsync(_s, p);
 
     public override string Name => "re_execute_workflow";
     public override McpToolPermissionLevel PermissionLevel => McpToolPermissionLevel.Destructive;

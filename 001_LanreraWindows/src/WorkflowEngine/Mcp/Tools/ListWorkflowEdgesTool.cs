@@ -18,7 +18,7 @@ public sealed class ListWorkflowEdgesTool : McpToolBase
     public override IReadOnlyDictionary<string, McpParamDef> ParameterSchema =>
         new Dictionary<string, McpParamDef>
         {
-            ["workflow_id"] = new(McpParamType.String, "Workflow ID (UUID) or name", required: true),
+            ["workflow_id"] = new(McpParamType.String, "Workflow ID (UUID) or name", Required: true),
         };
 
     private readonly IMcpServices _s;

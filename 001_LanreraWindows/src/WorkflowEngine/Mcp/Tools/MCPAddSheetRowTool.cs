@@ -38,9 +38,9 @@ public sealed class MCPAddSheetRowTool(IMcpServices s, McpResolve resolve) : Mcp
         if (wf == null)
             return await McpResolve.WorkflowNotFoundAsync(s, workflowIdRaw);
 
-        var sheet = await s.DataSheets.LoadSheetByIdOrNameAsync(wf.Value.workflowId, sheetIdRaw);
+        var sheet = await s.DataSheets.LoadSheetByIdOrNameAsync(wf.Value.Id, sheetIdRaw);
         if (sheet == null)
-            return await McpResolve.SheetNotFoundAsync(s, wf.Value.workflowId, sheetIdRaw);
+            return await McpResolve.SheetNotFoundAsync(s, wf.Value.Id, sheetIdRaw);
 
         // Parameter names that are never treated as column values. Both snake_case and camelCase
         // spellings are listed, so neither is written into a cell.
@@ -57,7 +57,7 @@ public sealed class MCPAddSheetRowTool(IMcpServices s, McpResolve resolve) : Mcp
         if (error != null) return McpToolResult.Fail(error);
 
         // A null row means the store no longer found the sheet, although it was loaded just above.
-        var row = await s.DataSheets.AddRowAsync(wf.Value.workflowId, sheet.Id, cells);
+        var row = await s.DataSheets.AddRowAsync(wf.Value.Id, sheet.Id, cells);
         if (row == null)
             return McpToolResult.Fail("Failed to add the row — sheet not found: " + sheet.Id);
 
@@ -65,7 +65,7 @@ public sealed class MCPAddSheetRowTool(IMcpServices s, McpResolve resolve) : Mcp
         // write happened between the load and the insert.
         return McpToolResult.Ok(new Dictionary<string, object?>
         {
-            ["workflow_id"]      = wf.Value.workflowId,
+            ["workflow_id"]      = wf.Value.Id,
             ["sheet_id"]         = sheet.Id,
             ["row_id"]           = row.Id,
             ["applied_columns"]  = cells.Count,

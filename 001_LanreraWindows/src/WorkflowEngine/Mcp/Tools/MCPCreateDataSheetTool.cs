@@ -52,7 +52,7 @@ public sealed class MCPCreateDataSheetTool(IMcpServices s, McpResolve resolve) :
 
         // COLLISION GUARD: a case-insensitive name hit returns the existing
         // schema with a concrete next step instead of creating a duplicate.
-        var existing = await s.DataSheets.LoadAllSheetsAsync(wf.Value.workflowId);
+        var existing = await s.DataSheets.LoadAllSheetsAsync(wf.Value.Id);
         // Trimmed and lowercased on both sides, so " Leads" and "leads" count as the same name.
         var normalized = name.Trim().ToLowerInvariant();
         var dup = existing.FirstOrDefault(s2 => s2.Name.Trim().ToLowerInvariant() == normalized);
@@ -105,11 +105,11 @@ public sealed class MCPCreateDataSheetTool(IMcpServices s, McpResolve resolve) :
             finalName = $"{name} ({k})";
         }
 
-        var sheet = await s.DataSheets.CreateSheetAsync(wf.Value.workflowId, finalName, columns);
+        var sheet = await s.DataSheets.CreateSheetAsync(wf.Value.Id, finalName, columns);
 
         var createdResult = new Dictionary<string, object?>
         {
-            ["workflow_id"] = wf.Value.workflowId,
+            ["workflow_id"] = wf.Value.Id,
             ["sheet_id"]    = sheet.Id,
             ["name"]        = sheet.Name,
             ["column_count"] = sheet.Columns.Count,

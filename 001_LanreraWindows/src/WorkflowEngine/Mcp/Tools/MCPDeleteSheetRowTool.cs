@@ -70,10 +70,10 @@ public sealed class MCPDeleteSheetRowTool : McpToolBase
         var wf = await _resolve.WorkflowAsync(workflowIdRaw);
         if (wf is null) return await McpResolve.WorkflowNotFoundAsync(_s, workflowIdRaw);
         // The sheet is resolved inside the resolved workflow ID, not the raw workflow input.
-        var sh = await _resolve.SheetAsync(wf.Value.ResolvedId, sheetIdRaw);
-        if (sh is null) return await McpResolve.SheetNotFoundAsync(_s, wf.Value.ResolvedId, sheetIdRaw);
+        var sh = await _resolve.SheetAsync(wf.Value.Id, sheetIdRaw);
+        if (sh is null) return await McpResolve.SheetNotFoundAsync(_s, wf.Value.Id, sheetIdRaw);
 
-        var sheet = await _s.DataSheets.LoadSheetAsync(wf.Value.ResolvedId, sh.Value.ResolvedId);
+        var sheet = await _s.DataSheets.LoadSheetAsync(wf.Value.Id, sh.Value.Id);
         if (sheet is null) return McpToolResult.Fail("Could not load data sheet: " + sheetIdRaw);
 
         var requestedIds = ExtractRequestedRowIds(p);
@@ -88,7 +88,7 @@ public sealed class MCPDeleteSheetRowTool : McpToolBase
 
         // Fails without deleting when none of the requested rows exist.
         if (deletableIds.Count == 0) return McpToolResult.Fail("No rows found to delete");
-        await _s.DataSheets.DeleteRowsAsync(wf.Value.ResolvedId, sh.Value.ResolvedId, deletableIds);
+        await _s.DataSheets.DeleteRowsAsync(wf.Value.Id, sh.Value.Id, deletableIds);
 
         // requested equals deleted plus not_found. For example, requesting a, b, c against rows a,
         // b gives deleted 2 and not_found 1.
@@ -98,8 +98,8 @@ public sealed class MCPDeleteSheetRowTool : McpToolBase
 
         return McpToolResult.Ok(new Dictionary<string, object?>
         {
-            ["workflow_id"] = wf.Value.ResolvedId,
-            ["sheet_id"] = sh.Value.ResolvedId,
+            ["workflow_id"] = wf.Value.Id,
+            ["sheet_id"] = sh.Value.Id,
             ["requested"] = requestedIds.Count,
             ["deleted"] = deletableIds.Count,
             ["not_found"] = notFound,

@@ -58,7 +58,7 @@ public sealed class MCPDeleteSheetTool : McpToolBase
             return McpToolResult.Fail("Could not load workflows to check which nodes reference this data sheet. " +
                 "Refusing to delete it — deleting without that check could silently orphan node bindings. " +
                 "Retry once the workflows are loadable.");
-        var referencing = SheetIntegrityTool.ReferencingNodesInAll(scan, sh.Value.SheetId);
+        var referencing = SheetIntegrityTool.ReferencingNodesInAll(scan, sh.Value.Id);
         if (referencing.Count > 0)
         {
             // Bindings in the named workflow show only the node index; bindings in other workflows
@@ -90,12 +90,12 @@ public sealed class MCPDeleteSheetTool : McpToolBase
         // The reference check runs before this point, so a refused call never reaches the store.
         try
         {
-            await _s.DataSheets.DeleteSheetAsync(wf.Value.Id, sh.Value.SheetId);
+            await _s.DataSheets.DeleteSheetAsync(wf.Value.Id, sh.Value.Id);
         }
         catch (Exception ex)
         {
             // Surface the real I/O cause instead of claiming success or a bare "could not delete".
-            Serilog.Log.Error(ex, "[DeleteSheet] 시트 삭제 실패 -> {SheetId}", sh.Value.SheetId);
+            Serilog.Log.Error(ex, "[DeleteSheet] 시트 삭제 실패 -> {SheetId}", sh.Value.Id);
             // The exception message goes back to the caller so the real cause is visible, and the
             // reply says nothing was removed.
             return McpToolResult.Fail("Data sheet was NOT deleted: " + ex.Message + ". Nothing was removed.");

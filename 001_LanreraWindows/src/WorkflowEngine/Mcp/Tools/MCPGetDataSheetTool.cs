@@ -37,9 +37,9 @@ public sealed class MCPGetDataSheetTool(IMcpServices s, McpResolve resolve) : Mc
 
         // The sheet argument may be an id or an exact name; it is resolved within the given
         // workflow only.
-        var sheet = await s.DataSheets.LoadSheetByIdOrNameAsync(wf.Value.workflowId, sheetIdRaw);
+        var sheet = await s.DataSheets.LoadSheetByIdOrNameAsync(wf.Value.Id, sheetIdRaw);
         if (sheet == null)
-            return await McpResolve.SheetNotFoundAsync(s, wf.Value.workflowId, sheetIdRaw);
+            return await McpResolve.SheetNotFoundAsync(s, wf.Value.Id, sheetIdRaw);
 
         var columns = sheet.Columns.Select(c => new Dictionary<string, object?>
         {
@@ -70,7 +70,7 @@ public sealed class MCPGetDataSheetTool(IMcpServices s, McpResolve resolve) : Mc
         // truncated.
         return McpToolResult.Ok(new Dictionary<string, object?>
         {
-            ["workflow_id"] = wf.Value.workflowId,
+            ["workflow_id"] = wf.Value.Id,
             // The id actually resolved, which may differ from what the caller
             // passed - echo it so callers can reconcile.
             ["sheet_id"]    = sheet.Id,

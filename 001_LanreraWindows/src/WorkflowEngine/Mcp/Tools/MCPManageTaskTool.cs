@@ -230,7 +230,7 @@ public sealed class MCPManageTaskTool : McpToolBase
         return node.NodeType switch
         {
             WorkflowNodeType.TriggerManual => "manual",
-            WorkflowNodeType.TriggerOnNewMail => "on_new_mail",
+            WorkflowNodeType.TriggerEmailAddress or WorkflowNodeType.TriggerOrganization or WorkflowNodeType.TriggerAIInbox => "on_new_mail",
             WorkflowNodeType.TriggerSchedule => "schedule",
             _ => "manual",
         };

@@ -62,7 +62,7 @@ public sealed class MCPQuerySheetTool : McpToolBase
         // Only a single equality condition is built, so no other comparator can be requested
         // through this tool.
         var matches = SheetQueryTool.FilterRows(sheet.Rows, new SheetQueryTool.Condition(
-                ColumnId: column.Id, Comparator: SheetQueryTool.Comparator.Equals, Value: value))
+                columnId: column.Id, comparator: SheetQueryTool.Comparator.Equals, value: value))
             .Select(row =>
             {
                 // The row id is written first, so a column literally named "id" overwrites it in

@@ -29,11 +29,11 @@ public sealed class MCPReadResourceTool : McpToolBase
     public override IReadOnlyDictionary<string, McpParamDef> ParameterSchema =>
         new Dictionary<string, McpParamDef>
         {
-            ["uri"] = new McpParamDef(McpParamType.String, "Resource URI (e.g. lanrera://emails/recent)", required: true),
+            ["uri"] = new McpParamDef(McpParamType.String, "Resource URI (e.g. lanrera://emails/recent)", Required: true),
             ["params"] = new McpParamDef(
                 McpParamType.Object,
                 "Optional per-resource parameters (e.g. {\"limit\": 20})",
-                required: false)
+                Required: false)
         };
 
     public override async Task<McpToolResult> ExecuteAsync(IReadOnlyDictionary<string, object> p)

@@ -43,9 +43,9 @@ public sealed class MCPUpdateSheetRowTool(IMcpServices s, McpResolve resolve) : 
         if (wf == null)
             return await McpResolve.WorkflowNotFoundAsync(s, workflowIdRaw);
 
-        var sheet = await s.DataSheets.LoadSheetByIdOrNameAsync(wf.Value.workflowId, sheetIdRaw);
+        var sheet = await s.DataSheets.LoadSheetByIdOrNameAsync(wf.Value.Id, sheetIdRaw);
         if (sheet == null)
-            return await McpResolve.SheetNotFoundAsync(s, wf.Value.workflowId, sheetIdRaw);
+            return await McpResolve.SheetNotFoundAsync(s, wf.Value.Id, sheetIdRaw);
 
         // Must stay the same as the reserved set in MCPAddSheetRowTool, or the two tools would
         // accept different fields.
@@ -70,13 +70,13 @@ public sealed class MCPUpdateSheetRowTool(IMcpServices s, McpResolve resolve) : 
 
         // The row check above uses the sheet as loaded, so a row removed after that load is still
         // reported as updated.
-        await s.DataSheets.UpdateRowAsync(wf.Value.workflowId, sheet.Id, rowId, cells);
+        await s.DataSheets.UpdateRowAsync(wf.Value.Id, sheet.Id, rowId, cells);
 
         // Only the extracted cells are sent; columns not in the payload keep their values as far
         // as this tool is concerned.
         return McpToolResult.Ok(new Dictionary<string, object?>
         {
-            ["workflow_id"]      = wf.Value.workflowId,
+            ["workflow_id"]      = wf.Value.Id,
             ["sheet_id"]         = sheet.Id,
             ["row_id"]           = rowId,
             ["applied_columns"]  = cells.Count,

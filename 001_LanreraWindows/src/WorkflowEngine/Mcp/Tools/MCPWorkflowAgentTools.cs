@@ -226,8 +226,8 @@ public sealed class MCPMergeDataSheetsTool : McpToolBase
             var result = await SheetLifecycleTool.MergeAsync(
                 source.Value.Id, sourceWf.Value.Id, target.Value.Id, targetWf.Value.Id,
                 store,
-                load: ct => workflows.FetchAllAsync(ct),
-                save: (wfDef, ct) => workflows.UpdateAsync(wfDef, ct),
+                fetchAllWorkflows: ct => workflows.FetchAllAsync(ct),
+                persistWorkflow: (wfDef, ct) => workflows.UpdateAsync(wfDef, ct),
                 deleteSheet: (wfId, sheetId) => store.DeleteSheet(wfId, sheetId));
 
             // The workflow list is refreshed only after a successful merge. A thrown merge skips

@@ -120,7 +120,7 @@ public sealed class MCPImportWorkflowTool : McpToolBase, IMcpOutwardPreview, IMc
         var (json, error) = await ReadJsonAsync(p);
         if (error is not null || json is null) return WorkflowOutwardSummary.UnavailableSummary;
         var workflow = await _s.WorkflowArchive.ImportFromJsonAsync(json, McpParams.String(p, "name"));
-        return workflow is null ? WorkflowOutwardSummary.UnavailableSummary : WorkflowOutwardSummary.From(workflow, chain: true);
+        return workflow is null ? WorkflowOutwardSummary.UnavailableSummary : WorkflowOutwardSummary.From(workflow, savedDisabled: !workflow.IsEnabled);
     }
 
     /// <summary>

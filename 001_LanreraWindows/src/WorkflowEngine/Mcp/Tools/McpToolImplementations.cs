@@ -50,7 +50,7 @@ public sealed class MCPCloneWorkflowTool : McpToolBase, IMcpOutwardPreview
     public MCPCloneWorkflowTool(IMcpServices s, McpResolve resolve) { _s = s; _resolve = resolve; }
 
     public Task<WorkflowOutwardSummary?> PreviewOutwardAsync(IReadOnlyDictionary<string, object?> p) =>
-        OutwardPreview.ForWorkflowAsync(_s, p, clone: true);
+        OutwardPreview.ForWorkflowAsync(_s, p, savedDisabled: true);
 
     public override string Name => "clone_workflow";
     public override string Description => "Clones an existing workflow into a new one. The node layout and settings are copied as-is.";

@@ -22,8 +22,8 @@ public sealed class RemoveWorkflowNodeTool : McpToolBase
     public override IReadOnlyDictionary<string, McpParamDef> ParameterSchema =>
         new Dictionary<string, McpParamDef>
         {
-            ["workflow_id"] = new(McpParamType.String, "Workflow ID (UUID) or name", required: true),
-            ["node"] = new(McpParamType.String, "Node to delete (ID/index/name)", required: true),
+            ["workflow_id"] = new(McpParamType.String, "Workflow ID (UUID) or name", Required: true),
+            ["node"] = new(McpParamType.String, "Node to delete (ID/index/name)", Required: true),
             ["reconnect"] = new(McpParamType.Bool, "Automatically reconnect the deleted node's predecessor and successor along the main flow (default false)"),
             ["force"] = new(McpParamType.Bool,
                 "Delete anyway even though other nodes depend on this one (default false). Only use this after this exact call has already been rejected once with [BLOCKED: removal_breaks_dependents], AND the user explicitly asked for this node to be gone. Never add it pre-emptively: on a first call it is ignored, and using it to silence a rejection is how one edit cascades into a broken workflow."),
@@ -47,7 +47,7 @@ public sealed class RemoveWorkflowNodeTool : McpToolBase
         if (target is null) return McpToolResult.Fail($"Node not found: {p.String("node") ?? "nil"}");
 
         var category = target.NodeType.Category();
-        if (category == WorkflowNodeCategory.Start)
+        if (category == WorkflowNodeCategory.Trigger)
             return McpToolResult.Fail(
                 $"The start (trigger) node cannot be deleted: {target.Name}[{target.NodeType.RawValue()}]. The start point is preserved.");
         if (category == WorkflowNodeCategory.End)
@@ -129,8 +129,8 @@ public sealed class RemoveWorkflowNodeTool : McpToolBase
                 _s.AgentGraphState?.MarkRippleBlocked(loopKey);
                 return McpToolResult.Fail(
                     BlockedMessage(target, before2, impact, forceIgnored: forced),
-                    "wf.mcp.err.removeBreaksDependentsNamed", recoverable: true,
-                    args: new[] { target.Name ?? string.Empty, impact.BlockingErrors.Count.ToString(CultureInfo.InvariantCulture) });
+                    "wf.mcp.err.removeBreaksDependentsNamed",
+                    messageArgs: new[] { target.Name ?? string.Empty, impact.BlockingErrors.Count.ToString(CultureInfo.InvariantCulture) });
             }
             Serilog.Log.Warning("[#2017 파급 가드] force 우회 — 노드 {Node} 삭제로 {Count}개 노드가 깨짐. finalize 실패 예상.",
                 WorkflowRunTrace.NodeLabel(target), impact.BlockingErrors.Count);

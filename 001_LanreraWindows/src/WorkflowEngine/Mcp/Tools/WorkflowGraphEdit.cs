@@ -300,7 +300,7 @@ internal static class WorkflowGraphEdit
             if (beforeKeys.Contains(DiffKey(issue))) continue;
 
             var reference = new GraphEditImpact.IssueRef(issue.NodeId, issue.NodeName, issue.Message, issue.Acceptable);
-            if (issue.Severity == ValidationSeverity.Error)
+            if (issue.Severity == ValidationIssue.SeverityLevel.Error)
             {
                 // An error without a node id cannot be pinned to a node, so it goes to the
                 // graph-level list instead of blocking.

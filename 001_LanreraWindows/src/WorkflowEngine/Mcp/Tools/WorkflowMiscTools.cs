@@ -14,7 +14,7 @@ public sealed class ToggleWorkflowTool : McpToolBase, IMcpOutwardPreview
     public ToggleWorkflowTool(IMcpServices s, McpResolve resolve) { _s = s; _resolve = resolve; }
 
     public Task<WorkflowOutwardSummary> PreviewOutwardAsync(IReadOnlyDictionary<string, object?> p)
-        => OutwardPreview.ForWorkflowAsync(_s, p, alreadyRunning: false);
+        => OutwardPreview.ForWorkflowAsync(_s, p);
 
     public override string Name => "toggle_workflow";
     public override McpToolPermissionLevel PermissionLevel => McpToolPermissionLevel.Write;
@@ -67,7 +67,7 @@ public sealed class ToggleWorkflowTool : McpToolBase, IMcpOutwardPreview
         var result = _s.WorkflowMetadata is { } md
             ? await md.SetEnabledAsync(wf, enabled)
             : await Lanrera.Windows.WorkflowEngine.Core.WorkflowActivation.SetEnabledAsync(wf, enabled,
-                async (w, ct) => { await _s.Workflows.UpdateAsync(w, ct); return true; }, actor: "agent");
+                async (w, ct) => { await _s.Workflows.UpdateAsync(w, ct); return true; }, origin: "agent");
 
         if (result.Outcome == Lanrera.Windows.WorkflowEngine.Core.WorkflowActivationOutcome.Blocked)
             return McpToolResult.Fail(ActivationBlockedMessage(result.Issues));
@@ -94,7 +94,7 @@ public sealed class ExecuteWorkflowTool : McpToolBase, IMcpOutwardPreview
     public ExecuteWorkflowTool(IMcpServices s) => _s = s;
 
     public Task<WorkflowOutwardSummary> PreviewOutwardAsync(IReadOnlyDictionary<string, object?> p)
-        => OutwardPreview.ForWorkflowAsync(_s, p, alreadyRunning: false);
+        => OutwardPreview.ForWorkflowAsync(_s, p);
 
     public override string Name => "execute_workflow";
     public override McpToolPermissionLevel PermissionLevel => McpToolPermissionLevel.Destructive;

@@ -175,7 +175,7 @@ public sealed class ConnectWorkflowNodesTool : McpToolBase
                 // output 0 with none.
                 var label = fromNode.NodeType == WorkflowNodeType.ActionFilter ? _s.GraphSupport?.BranchLabelForOutputIndex(branchIdx) : null;
                 var err1 = WorkflowGraphEdit.ApplyConnection(workflow.Connections, fromNode, toNode, branchIdx, 0, label, workflow.Nodes);
-                if (err1 is not null) return McpToolResult.Fail(err1, hintKey: "wf.mcp.sum.selfCorrectionHint", hintIsKey: true);
+                if (err1 is not null) return McpToolResult.Fail(err1, "wf.mcp.sum.selfCorrectionHint", selfCorrectionHint: true);
                 await WorkflowGraphEdit.PersistWithLayoutAsync(_s, _resolve, workflow);
                 var mainData = new Dictionary<string, object?> { ["workflow_id"] = workflow.Id, ["connection_type"] = "main", ["from"] = fromNode.Id, ["to"] = toNode.Id, ["branch"] = branchIdx, ["connection_count"] = workflow.Connections.Count };
                 if (label is not null) mainData["label"] = label;
@@ -187,7 +187,7 @@ public sealed class ConnectWorkflowNodesTool : McpToolBase
                 var displaced = WorkflowGraphEdit.DbChannelDisplacements(workflow.Connections, fromNode, toNode, 1, 1,
                     id => workflow.Nodes.FirstOrDefault(n => n.Id == id)?.Name ?? id);
                 var err2 = WorkflowGraphEdit.ApplyConnection(workflow.Connections, fromNode, toNode, 1, 1, null, workflow.Nodes);
-                if (err2 is not null) return McpToolResult.Fail(err2 + " — A DB channel requires exactly one database-family node on one side and a connectable action node on the other.", hintKey: "wf.mcp.sum.selfCorrectionHint", hintIsKey: true);   // e.g. ≥2 DB nodes on one side
+                if (err2 is not null) return McpToolResult.Fail(err2 + " — A DB channel requires exactly one database-family node on one side and a connectable action node on the other.", "wf.mcp.sum.selfCorrectionHint", selfCorrectionHint: true);   // e.g. ≥2 DB nodes on one side
                 await WorkflowGraphEdit.PersistWithLayoutAsync(_s, _resolve, workflow);
                 var data = new Dictionary<string, object?> { ["workflow_id"] = workflow.Id, ["connection_type"] = "database", ["db_mode"] = mode, ["from"] = fromNode.Id, ["to"] = toNode.Id, ["connection_count"] = workflow.Connections.Count };
                 if (displaced.Count > 0)
@@ -210,7 +210,7 @@ public sealed class ConnectWorkflowNodesTool : McpToolBase
                 // The first error wins; the reverse-direction error is reported only when the
                 // forward one succeeded.
                 err3 ??= errBack;
-                if (err3 is not null) return McpToolResult.Fail(err3, hintKey: "wf.mcp.sum.selfCorrectionHint", hintIsKey: true);
+                if (err3 is not null) return McpToolResult.Fail(err3, "wf.mcp.sum.selfCorrectionHint", selfCorrectionHint: true);
                 await WorkflowGraphEdit.PersistWithLayoutAsync(_s, _resolve, workflow);
                 return McpToolResult.Ok(new Dictionary<string, object?> { ["workflow_id"] = workflow.Id, ["connection_type"] = "database_both", ["datasheet"] = ds.Id, ["host"] = host.Id, ["modes"] = new List<object?> { "db_read", "db_write" }, ["connection_count"] = workflow.Connections.Count });
             default:
@@ -302,7 +302,7 @@ public sealed class DisconnectWorkflowNodesTool : McpToolBase
                     + "\n\nA connection is what satisfies those nodes' requirements — removing it does not simplify the graph, it invalidates it. "
                     + "If you are rerouting, ADD the replacement connection first with connect_workflow_nodes; the block clears by itself once the requirement is satisfied again.";
                 if (force) msg += "\n\nNOTE: force=true was ignored on this first attempt — by design. Repeat the exact same call with force=true only if the user explicitly asked for this edge to be removed.";
-                return McpToolResult.Fail(msg, hintKey: "wf.mcp.err.disconnectBreaksDependentsCount", hintIsKey: true, hintArgs: new[] { impact.BlockingErrors.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                return McpToolResult.Fail(msg, "wf.mcp.err.disconnectBreaksDependentsCount", messageArgs: new[] { impact.BlockingErrors.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) });
             }
             Serilog.Log.Warning("[#2017 파급 가드] force 우회 — 엣지 절단으로 {Count}개 노드가 깨짐. finalize 실패 예상.", impact.BlockingErrors.Count);
         }

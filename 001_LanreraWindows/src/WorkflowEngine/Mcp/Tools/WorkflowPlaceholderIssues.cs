@@ -22,7 +22,7 @@ internal static class WorkflowPlaceholderIssues
         {
             // Only these kinds carry their own sheet through dataSheetId; other kinds reach sheets
             // only through SheetReferences below.
-            if (n.NodeType is WorkflowNodeType.ActionBindingExport or WorkflowNodeType.ActionDataSheet or WorkflowNodeType.ActionBindingDataSheet)
+            if (n.NodeType is WorkflowNodeType.ActionDataSheet or WorkflowNodeType.ActionBindingDataSheet)
             {
                 if (!string.IsNullOrEmpty(n.Config.DataSheetId))
                 {

@@ -70,7 +70,7 @@ public sealed class CreateWorkflowSkeletonTool : McpToolBase, IMcpOutwardPreview
                     $"nodeType of node {i} is invalid: {nodeTypeRaw ?? "nil"}. Available: {string.Join(", ", AgentNodeTypeGate.AllowedRawValues)}");
             // A missing name falls back to the node type's rawValue, so every node has a name.
             var nm = McpParams.AsString(McpParams.GetValueOrDefault(nodeObj, "name")) ?? nodeType.Value.RawValue();
-            var node = _s.GraphSupport.CreateNode(nodeType.Value);
+            var node = _s.GraphSupport.CreateNode(nodeType.Value, 0, 0);
             node.Name = nm;
             nodes.Add(node);
         }

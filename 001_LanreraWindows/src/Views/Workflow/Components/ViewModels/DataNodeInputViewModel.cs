@@ -45,16 +45,16 @@ public static class DataNodeInputViewModel
             .Select(c => (category: c, types: matched.Where(t => t.Category == c).ToList()))
             .Where(g => g.types.Count > 0)
             .Select(g => new DataNodeMenuGroup(
-                Id: g.category.ToString(),
-                Title: DataNodeCategoryMeta.DisplayName(g.category),
+                Key: g.category.ToString(),
+                Name: DataNodeCategoryMeta.DisplayName(g.category),
                 IconName: DataNodeCategoryMeta.IconName(g.category),
                 ColorHex: DataNodeCategoryMeta.ColorHex(g.category),
                 Items: g.types.Select(t => new DataNodeMenuItem(
-                    Id: t.RawValue,
-                    Label: t.DisplayName,
+                    Key: t.RawValue,
+                    Name: t.DisplayName,
                     Description: t.Description,
                     Placeholder: t.Placeholder,
-                    InsertText: t.Placeholder.Replace("{{", string.Empty).Replace("}}", string.Empty),
+                    ChipText: t.Placeholder.Replace("{{", string.Empty).Replace("}}", string.Empty),
                     IconName: t.IconName,
                     ColorHex: DataNodeCategoryMeta.ColorHex(t.Category))).ToList()))
             .ToList();

@@ -142,10 +142,10 @@ internal sealed class DataSheetCardViewModel
     private void ApplyMode(DataSheetMode m) => _scope.Commit(cfg =>
     {
         cfg.DataSheetMode = m;
-        // A switch to write mode keeps the write mode already stored. Overwrite maps to
-        // WriteOverwrite, and anything else, including an unset value, maps to WriteUpdate.
-        cfg.DataSheetAction = m == DataSheetMode.Read ? DataSheetAction.Query
-            : cfg.DataSheetWriteMode.GetValueOrDefault() == DataSheetWriteMode.Overwrite ? DataSheetAction.WriteOverwrite : DataSheetAction.WriteUpdate;
+        // A switch to write mode keeps the write mode already stored; every write mode maps to
+        // SaveToSheet.
+        cfg.DataSheetAction = m == DataSheetMode.Read ? DataSheetAction.ReadFromSheet
+            : DataSheetAction.SaveToSheet;
     });
 
     // ─── 바인딩 대상 시트 + 연결 파일 (읽기/쓰기 공용) ───

@@ -199,7 +199,7 @@ internal static class ModuleOutputSpec
                 var role = node.ResolvedDataSheetRole.GetValueOrDefault();
                 // An unset mode is treated as Reader, so a node with no mode chosen previews the
                 // Reader fields rather than the result/field count/row ID set.
-                var mode = node.Config.DataSheetMode ?? DataSheetMode.Reader;
+                var mode = node.Config.DataSheetMode ?? DataSheetMode.Read;
                 // Role is checked before mode: a Loop node always shows row/data/column/status
                 // whatever its mode, and the mode only decides between Reader and the remaining
                 // modes for other roles.
@@ -210,7 +210,7 @@ internal static class ModuleOutputSpec
                         ("list.bullet", L("wf.actionOutputField.column")),
                         ("checkmark", L("wf.actionOutputField.status")),
                     };
-                if (mode == DataSheetMode.Reader)
+                if (mode == DataSheetMode.Read)
                     return new[]
                     {
                         ("tablecells", L("wf.actionOutputField.data")), ("number", L("wf.actionOutputField.rowCount")),

@@ -1,0 +1,51 @@
+using System.Net.Http;
+using Lanrera.Windows.AppStatus.Trace;
+
+namespace Lanrera.Windows.Manager.Networking;
+
+/// <summary>
+/// 서버 API 호출 한 번 = <c>http.{method}</c> span 하나. <c>traceparent</c> 를 싣고, 경로·상태·
+/// 호출부가 정한 시간 상한(<see cref="NoteTimeLimit"/>)·재시도 횟수(<see cref="NoteRetry"/>)를 span 에 남긴다.
+/// </summary>
+public sealed class ApiTraceHandler : DelegatingHandler
+{
+    private static readonly HttpRequestOptionsKey<TimeSpan> TimeLimitKey = new("lanrera.time_limit");
+    private static readonly HttpRequestOptionsKey<int> RetryKey = new("lanrera.retry");
+
+    /// <summary>이 요청에 호출부가 둔 시간 상한을 적는다(기본 30초와 다를 때).</summary>
+    public static void NoteTimeLimit(HttpRequestMessage request, TimeSpan limit) => request.Options.Set(TimeLimitKey, limit);
+
+    /// <summary>재시도 정책이 이 요청을 몇 번째 다시 보내는지 적는다.</summary>
+    public static void NoteRetry(HttpRequestMessage request, int attempt) => request.Options.Set(RetryKey, attempt);
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        using var span = LanreraTrace.Begin("http." + request.Method.Method.ToLowerInvariant());
+        span.Set("path", request.RequestUri?.IsAbsoluteUri == true ? request.RequestUri.AbsolutePath : request.RequestUri?.OriginalString);
+        if (request.Options.TryGetValue(TimeLimitKey, out var limit))
+            span.Set("time_limit_ms", (long)limit.TotalMilliseconds);
+        request.Headers.Remove("traceparent");
+        request.Headers.TryAddWithoutValidation("traceparent", LanreraTrace.HeaderValue(span));
+        try
+        {
+            var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            span.Set("status", (int)response.StatusCode);
+            if (!response.IsSuccessStatusCode) span.Fail("http_" + (int)response.StatusCode);
+            return response;
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            span.SetStatus(TraceStatus.Cancelled);
+            throw;
+        }
+        catch (Exception ex)
+        {
+            span.Fail(ex.GetType().Name);
+            throw;
+        }
+        finally
+        {
+            if (request.Options.TryGetValue(RetryKey, out var attempt)) span.Set("retries", attempt);
+        }
+    }
+}
