@@ -541,7 +541,7 @@ namespace Lanrera.Avalonia
                 _appIsActive = true;
                 SensorRegistry.HandleScenePhase(ScenePhase.Active);
                 // Not awaited. Foreground recovery runs in the background of this handler.
-                ForegroundRecovery.HandleBecameActiveAsync(Services, BecameActiveTrigger.WindowActivated);
+                ForegroundRecovery.HandleBecameActiveAsync(Services, BecameActiveTrigger.ScenePhase);
                 VerifyForegroundSessionIfNeeded("복귀");
                 StartForegroundSessionPollingIfNeeded();
             };

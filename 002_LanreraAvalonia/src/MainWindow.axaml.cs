@@ -324,7 +324,7 @@ namespace Lanrera.Avalonia
             try
             {
                 _toastSub = AppSignals.OnToastAlert(code =>
-                    ProblemReportDialog.Present(this, code, ProblemReportOrigin.Toast));
+                    ProblemReportDialog.Present(this, code, ProblemReportOrigin.ErrorBanner));
             }
             catch (Exception ex) { Log.Warning(ex, "[MainWindow] 배너 구독 실패 — 알림 배너 없이 진행"); }
         }

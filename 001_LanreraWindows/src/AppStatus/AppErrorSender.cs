@@ -6,17 +6,17 @@ using Serilog;
 namespace Lanrera.Windows.AppStatus;
 
 /// <summary>
-/// 텔레메트리 송신 큐 — 오류 행은 곧바로 /appstatus 로, 이벤트 행은 모아서 /appstatus/bulk 로,
-/// span·기기 로그는 모아서 /api/telemetry/spans·logs 로 보낸다.
+/// 텔레메트리 송신 큐 — T1 행(<see cref="ErrorPolicy.GetTier"/>)은 곧바로 /appstatus 로, 보내지 못한 T1 과
+/// T2 행은 영구 버퍼(<see cref="BufferSink"/>)에 쌓았다가 /appstatus/bulk 로, span·기기 로그는 모아서
+/// /api/telemetry/spans·logs 로 보낸다.
 /// 동의가 없거나 로그아웃 중이거나 401 로 잠겼거나 429 대기 중이면 보내지 않고 쌓아 둔다.
 /// 로그아웃 게이트(<see cref="IsLoggingOut"/>)와 세션 세대(<see cref="SessionGeneration"/>)도 여기서 든다.
 /// </summary>
 public static class AppErrorSender
 {
-    private const int MaxQueuedEvents = 500;
     private const int MaxPromptRows = 50;
-    private const int MaxQueuedSpans = 2000;
-    private const int MaxQueuedLogs = 2000;
+    private static readonly int MaxQueuedSpans = LogSendPolicy.MaxQueueSize;
+    private static readonly int MaxQueuedLogs = LogSendPolicy.MaxQueueSize;
     private const int BulkBatch = 100;
     private const int SpanBatch = 200;
     private const int LogBatch = 200;
@@ -24,8 +24,7 @@ public static class AppErrorSender
 
     private static readonly object Gate = new();
     private static readonly Lazy<HttpEventsTransport> Transport = new(() => new HttpEventsTransport());
-    private static readonly List<Dictionary<string, object?>> Events = new();
-    private static readonly List<Dictionary<string, object?>> PromptRows = new();
+    private static readonly List<Dictionary<string, object>> PromptRows = new();
     private static readonly List<TraceSpanRecord> Spans = new();
     private static readonly List<DeviceLogLine> Logs = new();
 
@@ -36,6 +35,8 @@ public static class AppErrorSender
     private static string? _cachedToken;
     private static Timer? _timer;
     private static int _started;
+    private static int _eventsInFlight;
+    private static int _bufferedSinceFlush;
 
     private sealed record DeviceLogLine(DateTimeOffset Ts, string Level, string Message);
 
@@ -75,27 +76,44 @@ public static class AppErrorSender
             if (!isError) return;
             lock (Gate)
             {
-                PromptRows.Add(row);
+                PromptRows.Add(jsonl);
                 if (PromptRows.Count > MaxPromptRows) PromptRows.RemoveAt(0);
             }
             TelemetryConsentAlert.RequestOneTimeSend(ErrorCodes.Wire(ev.Code),
                 new List<Dictionary<string, object>> { jsonl });
             return;
         }
-        if (isError && CanFlush())
+        // 같은 오류의 되풀이는 10분 칸마다 몇 건만 보내고, 닫힌 칸의 요약 줄은 묶음으로 보낸다.
+        var admitted = ErrorRepeatCap.Shared.Admit(jsonl, DateTime.UtcNow, out var summaries);
+        QueueRows(summaries);
+        if (!admitted) return;
+        var tier = ErrorPolicy.GetTier(ev.Code, ev.Level, ev.Stage);
+        if (tier == ErrorPolicy.Tier.T1 && CanFlush())
         {
             var gen = SessionGeneration;
-            Transport.Value.SendRow(row, TokenProvider, _ => { }, () => !IsLoggingOut && SessionGeneration == gen);
+            // 429 는 전송부가 보관하지 않고 기다림만 넘긴다 — 그 행은 버퍼에 두었다가 기다림이 끝나면 묶음으로 보낸다.
+            Transport.Value.SendRow(row, TokenProvider, ok => { if (!ok && IsRateLimited()) Buffer(jsonl, tier); },
+                () => !IsLoggingOut && SessionGeneration == gen);
             return;
         }
-        bool flush;
-        lock (Gate)
-        {
-            Events.Add(row);
-            if (Events.Count > MaxQueuedEvents) Events.RemoveRange(0, Events.Count - MaxQueuedEvents);
-            flush = Events.Count >= BulkBatch;
-        }
-        if (flush) FlushEvents();
+        Buffer(jsonl, tier);
+        // 한 묶음만큼 쌓이면 주기를 기다리지 않고 보낸다.
+        if (Interlocked.Increment(ref _bufferedSinceFlush) >= BulkBatch)
+            FlushEvents();
+    }
+
+    /// <summary>버퍼 파일의 계정 칸 — 계정 해시(앞 16자), 로그인 전이면 "anonymous".</summary>
+    private static string BufferAccount => TelemetryRuntime.AccountIdHash is { Length: > 0 } h ? h : "anonymous";
+
+    private static void Buffer(Dictionary<string, object> row, ErrorPolicy.Tier tier)
+    {
+        if (BufferSink.Shared.Append(row, tier, BufferAccount, out var failure) is null)
+            Log.Debug("[Telemetry] 버퍼에 못 씀 — {Failure}", failure ?? "-");
+    }
+
+    private static void QueueRows(List<Dictionary<string, object>> rows)
+    {
+        foreach (var r in rows) Buffer(r, ErrorPolicy.Tier.T1);
     }
 
     /// <summary>같은 코드가 성공으로 끝났으면 그 코드의 1회 발송 안내 대기 행을 거둔다.</summary>
@@ -220,6 +238,8 @@ public static class AppErrorSender
     public static void PrepareForTermination()
     {
         Interlocked.Exchange(ref _timer, null)?.Dispose();
+        QueueRows(ErrorRepeatCap.Shared.DrainAll());
+        FlushEvents();
         PersistSpansForExit(TraceSpanBuffer.AppExitCode, 1000);
         PersistDeviceLogsForExit(1000);
     }
@@ -230,11 +250,12 @@ public static class AppErrorSender
         int n;
         lock (Gate)
         {
-            n = Events.Count + PromptRows.Count;
-            Events.Clear();
+            n = PromptRows.Count;
             PromptRows.Clear();
         }
         n += AppErrorObservability.PurgeBuffers();
+        BufferSink.Shared.PurgeAll();
+        ErrorRepeatCap.Shared.Clear();
         PurgeSpans();
         PurgeDeviceLogs();
         Log.Information("[Telemetry] 버퍼 폐기 — 이벤트 {Count}건", n);
@@ -261,6 +282,11 @@ public static class AppErrorSender
         return token;
     }
 
+    private static bool IsRateLimited()
+    {
+        lock (Gate) return DateTime.UtcNow < _rateLimitedUntil;
+    }
+
     private static bool CanFlush()
     {
         if (IsLoggingOut || _flushLocked || !TelemetryRuntime.TelemetryConsentGranted) return false;
@@ -271,7 +297,17 @@ public static class AppErrorSender
     private static void EnsureStarted()
     {
         if (Interlocked.Exchange(ref _started, 1) != 0) return;
-        _timer = new Timer(_ => { try { FlushImmediately(); } catch { } }, null, FlushInterval, FlushInterval);
+        _timer = new Timer(_ =>
+        {
+            try
+            {
+                QueueRows(ErrorRepeatCap.Shared.DrainEnded(DateTime.UtcNow));
+                BufferSink.Shared.PurgeExpiredT2();
+                BufferSink.Shared.PurgeOverflow(BufferAccount);
+                FlushImmediately();
+            }
+            catch { /* 다음 주기에 다시 */ }
+        }, null, FlushInterval, FlushInterval);
         TelemetryRuntime.ConsentChanged += OnConsentChanged;
         _ = Task.Run(LoadSpool);
     }
@@ -280,33 +316,57 @@ public static class AppErrorSender
     private static void OnConsentChanged(bool granted)
     {
         if (!granted) return;
-        List<Dictionary<string, object?>> rows;
+        List<Dictionary<string, object>> rows;
         lock (Gate)
         {
             rows = PromptRows.ToList();
             PromptRows.Clear();
-            Events.AddRange(rows);
-            if (Events.Count > MaxQueuedEvents) Events.RemoveRange(0, Events.Count - MaxQueuedEvents);
         }
+        QueueRows(rows);
         if (rows.Count > 0) FlushEvents();
     }
 
+    /// <summary>버퍼의 T1 먼저, 남는 자리에 T2 를 한 묶음 보낸다 — 보냈으면 ack, 못 보냈으면 버퍼에 남는다.</summary>
     private static void FlushEvents()
     {
         if (!CanFlush()) return;
-        List<Dictionary<string, object?>> batch;
-        lock (Gate)
+        // 한 번에 한 묶음만 — 아직 ack 되지 않은 같은 행을 두 번 읽어 보내지 않게.
+        if (Interlocked.Exchange(ref _eventsInFlight, 1) != 0) return;
+        Volatile.Write(ref _bufferedSinceFlush, 0);
+        var sink = BufferSink.Shared;
+        var hold = sink.HoldCoordinates();
+        var sending = false;
+        try
         {
-            if (Events.Count == 0) return;
-            batch = Events.Take(BulkBatch).ToList();
-            Events.RemoveRange(0, batch.Count);
+            var batch = sink.FetchBatch(ErrorPolicy.Tier.T1, BulkBatch);
+            if (batch.Count < BulkBatch) batch.AddRange(sink.FetchBatch(ErrorPolicy.Tier.T2, BulkBatch - batch.Count));
+            if (batch.Count == 0) return;
+            // 묶음 전송은 거르지 않으므로 여기서 허용 필드만 남긴다(버퍼의 tier 칸도 빠진다).
+            var rows = batch.Select(b => HttpEventsTransport.ApplyFieldWhitelist(b.Row.ToDictionary(kv => kv.Key, kv => (object?)kv.Value))).ToList();
+            sending = true;
+            Transport.Value.SendBulk(rows, TokenProvider, (ok, retryAfter) =>
+            {
+                try
+                {
+                    if (ok) sink.Ack(batch);
+                    else if (retryAfter is { } wait) ScheduleRateLimitRetry(wait);
+                }
+                finally
+                {
+                    sink.ReleaseCoordinates(hold);
+                    Volatile.Write(ref _eventsInFlight, 0);
+                    sink.CompactIfNeeded();
+                }
+            });
         }
-        Transport.Value.SendBulk(batch, TokenProvider, (ok, retryAfter) =>
+        finally
         {
-            if (ok) return;
-            Requeue(Events, batch, MaxQueuedEvents);
-            if (retryAfter is { } wait) ScheduleRateLimitRetry(wait);
-        });
+            if (!sending)
+            {
+                sink.ReleaseCoordinates(hold);
+                Volatile.Write(ref _eventsInFlight, 0);
+            }
+        }
     }
 
     private static void FlushSpans()

@@ -111,15 +111,15 @@ internal static partial class HostBuilderFactory
                 WorkflowNodeType.TriggerAIInbox
             }),
             resolveSnapshots: mailIds => snapshots.FetchSnapshotsAsync(mailIds),
-            linkedAccountsProvider: () => LinkedEmailsSync(userRepo),
-            uidValidityProvider: account => uidValidity.Get(account),
-            cachedBaselineFolderRole: account => uidValidity.BaselineFolderRole(account),
-            resolveOrganizationScope: (orgIds, ct) =>
+            linkedAccounts: () => LinkedEmailsSync(userRepo),
+            getUidValidity: account => uidValidity.Get(account),
+            getBaselineFolderRole: account => uidValidity.BaselineFolderRole(account),
+            loadOrganizationScope: (orgIds, ct) =>
                 sp.GetRequiredService<NetworkCanvasStore>()
                     .LoadOrganizationTriggerScopeAsync(LinkedEmailsSync(userRepo), orgIds, ct),
-            senderAuthEnricher: (mail, ct) =>
+            getSenderAuth: (mail, ct) =>
                 sp.GetRequiredService<GraphMailSyncManager>().LookupSenderAuthAsync(mail.AccountEmail, mail.Id, mail.RfcMessageId, ct),
-            resolveOrganizationScopeDetailed: (orgIds, ct) =>
+            loadOrganizationScopeDetailed: (orgIds, ct) =>
                 sp.GetRequiredService<NetworkCanvasStore>()
                     .LoadOrganizationTriggerScopeDetailedAsync(LinkedEmailsSync(userRepo), orgIds, ct));
     }

@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using Lanrera.Windows.Utilities;
 using Lanrera.Windows.ViewModels;
 using Serilog;
 
@@ -16,6 +18,8 @@ public sealed class AppPaths
 {
     private const string EmailStorePrefix = "EmailModel-";
     private const string WorkflowStorePrefix = "WorkflowStore-";
+    /// <summary>The entries a wipe could not delete, for the next start to delete (JSON array of paths).</summary>
+    internal const string PendingWipeMarkerName = "pending-wipe.json";
     private static readonly string[] SqliteSidecars = { "", "-wal", "-shm" };
 
     public AppPaths() : this(AppDataFolder.Root) { }
@@ -35,6 +39,7 @@ public sealed class AppPaths
     public string SecretsDir => Path.Combine(RootDir, "secrets");
     private string AttachmentsRoot => Path.Combine(RootDir, "attachments");
     private string ExportsDir => Path.Combine(RootDir, "exports");
+    private string PendingWipeMarkerPath => Path.Combine(RootDir, PendingWipeMarkerName);
 
     /// <summary>True when the last wipe left items behind that no later start will retry.</summary>
     public bool WipeRetryLost { get; private set; }
@@ -120,10 +125,11 @@ public sealed class AppPaths
     /// <summary>Deletes everything under the data root. Returns entries deleted and entries that survived.</summary>
     public (int deleted, int failed) WipeAllLocalState()
     {
-        var result = DeleteChildren(RootDir, _ => true);
-        var temp = SweepTempCopies(null, "wipe_all");
+        var survivors = new List<string>();
+        var result = DeleteChildren(RootDir, p => !IsWipeMarker(p), survivors);
+        var temp = SweepTempCopies(null, "wipe_all", survivors);
         var total = (result.deleted + temp.deleted, result.failed + temp.failed);
-        WipeRetryLost = total.Item2 > 0;
+        NoteWipeLeftovers(survivors);
         Log.Information("[AppPaths] 전체 지움 — 지움 {Deleted} · 실패 {Failed}", total.Item1, total.Item2);
         return total;
     }
@@ -131,23 +137,62 @@ public sealed class AppPaths
     /// <summary>A second pass over what a full wipe left (files released late by other processes).</summary>
     public (int deleted, int failed) SweepAfterWipe()
     {
-        var result = DeleteChildren(RootDir, _ => true);
-        WipeRetryLost = result.failed > 0;
-        return result;
+        var pending = ReadWipeMarker();
+        var survivors = new List<string>();
+        var result = DeleteChildren(RootDir, p => !IsWipeMarker(p), survivors);
+        // Leftovers outside the root (temporary copies) are listed in the marker only.
+        var rest = DeletePaths(pending.Where(p => !string.Equals(Path.GetDirectoryName(p), RootDir, StringComparison.Ordinal)), survivors);
+        NoteWipeLeftovers(survivors);
+        return (result.deleted + rest.deleted, result.failed + rest.failed);
+    }
+
+    /// <summary>
+    /// At start: deletes once more what the last wipe could not (the entries its marker lists), then
+    /// drops the marker — one retry, so an entry this process holds open is not retried at every start.
+    /// </summary>
+    public void RetryPendingWipeAtBoot()
+    {
+        var pending = ReadWipeMarker();
+        if (pending.Count == 0 && !File.Exists(PendingWipeMarkerPath)
+            && PendingMarkerFallback.TryRead(RootDir, PendingWipeMarkerName) is null) return;
+        var result = DeletePaths(pending, null);
+        NoteWipeLeftovers(new List<string>());
+        if (result.failed > 0)
+            Log.Warning("[AppPaths] 지난 지움의 잔재 다시 지움 — 지움 {Deleted} · 또 실패 {Failed}(더 다시 하지 않는다)", result.deleted, result.failed);
+        else
+            Log.Information("[AppPaths] 지난 지움의 잔재 다시 지움 — 지움 {Deleted}", result.deleted);
     }
 
     /// <summary>Deletes the temporary copies under <see cref="AppDataFolder.TempRoot"/>; with an account, only its own.</summary>
-    public (int deleted, int failed) SweepTempCopies(string? accountEmail, string? reason)
+    public (int deleted, int failed) SweepTempCopies(string? accountEmail, string? reason) =>
+        SweepTempCopies(accountEmail, reason, null);
+
+    /// <summary>Deletes the temporary copies last written longer ago than <paramref name="olderThan"/>.</summary>
+    public (int deleted, int failed) SweepTempCopies(TimeSpan olderThan, string? reason)
+    {
+        var cutoff = DateTime.UtcNow - olderThan;
+        return SweepTempMatching(p => LastWriteUtc(p) < cutoff, reason, null);
+    }
+
+    private (int deleted, int failed) SweepTempCopies(string? accountEmail, string? reason, List<string>? survivors)
+    {
+        var safe = string.IsNullOrWhiteSpace(accountEmail) ? null : SafeEmailFileName(NormalizeAccountKey(accountEmail));
+        return SweepTempMatching(p => safe is null || Path.GetFileName(p).Contains(safe, StringComparison.OrdinalIgnoreCase), reason, survivors);
+    }
+
+    private static (int deleted, int failed) SweepTempMatching(Func<string, bool> match, string? reason, List<string>? survivors)
     {
         string temp;
         try { temp = AppDataFolder.TempRoot; }
         catch (Exception ex) { Log.Warning("[AppPaths] 임시 폴더를 못 정함 kind={Kind}", ex.GetType().Name); return (0, 0); }
-        var safe = string.IsNullOrWhiteSpace(accountEmail) ? null : SafeEmailFileName(NormalizeAccountKey(accountEmail));
-        var result = DeleteChildren(temp, p => safe is null || Path.GetFileName(p).Contains(safe, StringComparison.OrdinalIgnoreCase));
+        var result = DeleteChildren(temp, match, survivors);
         if (result.deleted + result.failed > 0)
             Log.Information("[AppPaths] 임시 사본 지움 reason={Reason} — 지움 {Deleted} · 실패 {Failed}", reason ?? "-", result.deleted, result.failed);
         return result;
     }
+
+    private static DateTime LastWriteUtc(string path) =>
+        Directory.Exists(path) ? Directory.GetLastWriteTimeUtc(path) : File.GetLastWriteTimeUtc(path);
 
     /// <summary>Deletes exported data files.</summary>
     public (int deleted, int failed) PurgeDataExports(string reason)
@@ -187,20 +232,26 @@ public sealed class AppPaths
     }
 
     /// <summary>Deletes the files and folders directly under <paramref name="dir"/> that match; a survivor counts as failed.</summary>
-    private static (int deleted, int failed) DeleteChildren(string dir, Func<string, bool> match)
+    private static (int deleted, int failed) DeleteChildren(string dir, Func<string, bool> match, List<string>? survivors = null)
     {
-        int deleted = 0, failed = 0;
         if (!Directory.Exists(dir)) return (0, 0);
         string[] entries;
         try { entries = Directory.GetFileSystemEntries(dir); }
         catch (Exception ex)
         {
             Log.Warning("[AppPaths] 폴더를 못 읽음 kind={Kind}", ex.GetType().Name);
+            survivors?.Add(dir);
             return (0, 1);
         }
-        foreach (var entry in entries)
+        return DeletePaths(entries.Where(match), survivors);
+    }
+
+    /// <summary>Deletes each file or folder; one that is still there afterwards counts as failed.</summary>
+    private static (int deleted, int failed) DeletePaths(IEnumerable<string> paths, List<string>? survivors)
+    {
+        int deleted = 0, failed = 0;
+        foreach (var entry in paths)
         {
-            if (!match(entry)) continue;
             try
             {
                 if (Directory.Exists(entry)) Directory.Delete(entry, recursive: true);
@@ -210,8 +261,66 @@ public sealed class AppPaths
             {
                 Log.Debug("[AppPaths] 지우기 실패 kind={Kind}", ex.GetType().Name);
             }
-            if (File.Exists(entry) || Directory.Exists(entry)) failed++; else deleted++;
+            if (File.Exists(entry) || Directory.Exists(entry)) { failed++; survivors?.Add(entry); }
+            else deleted++;
         }
         return (deleted, failed);
+    }
+
+    private bool IsWipeMarker(string path) => string.Equals(path, PendingWipeMarkerPath, StringComparison.Ordinal);
+
+    /// <summary>
+    /// Records what a wipe left for the next start (beside the stores, else in the fallback place), or
+    /// clears the record when nothing is left. <see cref="WipeRetryLost"/> is set when neither place
+    /// could be written.
+    /// </summary>
+    private void NoteWipeLeftovers(List<string> survivors)
+    {
+        if (survivors.Count == 0)
+        {
+            try { if (File.Exists(PendingWipeMarkerPath)) File.Delete(PendingWipeMarkerPath); }
+            catch (Exception ex) { Log.Warning("[AppPaths] 지움 표식을 못 지움 kind={Kind}", ex.GetType().Name); }
+            PendingMarkerFallback.Delete(RootDir, PendingWipeMarkerName);
+            WipeRetryLost = false;
+            return;
+        }
+        var json = JsonSerializer.Serialize(survivors.Distinct(StringComparer.Ordinal).ToList());
+        try
+        {
+            Directory.CreateDirectory(RootDir);
+            AtomicFile.WriteAllText(PendingWipeMarkerPath, json);
+            PendingMarkerFallback.Delete(RootDir, PendingWipeMarkerName);
+            WipeRetryLost = false;
+        }
+        catch (Exception ex)
+        {
+            Log.Warning("[AppPaths] 지움 표식을 못 씀 — 둘째 자리로 kind={Kind}", ex.GetType().Name);
+            WipeRetryLost = !PendingMarkerFallback.Write(RootDir, PendingWipeMarkerName, json);
+        }
+    }
+
+    /// <summary>The entries the last wipe left (empty when there is no record or it cannot be read).</summary>
+    private List<string> ReadWipeMarker()
+    {
+        string? json = null;
+        try { if (File.Exists(PendingWipeMarkerPath)) json = File.ReadAllText(PendingWipeMarkerPath); }
+        catch (Exception ex) { Log.Warning("[AppPaths] 지움 표식을 못 읽음 kind={Kind}", ex.GetType().Name); }
+        json ??= PendingMarkerFallback.TryRead(RootDir, PendingWipeMarkerName);
+        if (string.IsNullOrWhiteSpace(json)) return new List<string>();
+        try
+        {
+            // Only entries under the data root or its temporary folder are taken.
+            string temp = AppDataFolder.TempRoot;
+            return (JsonSerializer.Deserialize<List<string>>(json) ?? new List<string>())
+                .Where(p => !string.IsNullOrEmpty(p)
+                            && (p.StartsWith(RootDir + Path.DirectorySeparatorChar, StringComparison.Ordinal)
+                                || p.StartsWith(temp + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
+                .ToList();
+        }
+        catch (Exception ex)
+        {
+            Log.Warning("[AppPaths] 지움 표식이 깨짐 — 무시 kind={Kind}", ex.GetType().Name);
+            return new List<string>();
+        }
     }
 }

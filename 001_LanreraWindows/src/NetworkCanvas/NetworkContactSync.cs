@@ -101,8 +101,8 @@ public sealed class NetworkContactSync
         if (forceRebuild)
         {
             var ids = contacts.Select(c => c.Id).ToList();
-            db.NetworkContactMetrics.RemoveRange(db.NetworkContactMetrics.Where(m => ids.Contains(m.ContactId)));
-            db.NetworkInteractions.RemoveRange(db.NetworkInteractions.Where(i => i.AccountEmail == account));
+            await db.NetworkContactMetrics.Where(m => ids.Contains(m.ContactId)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
+            await db.NetworkInteractions.Where(i => i.AccountEmail == account).ExecuteDeleteAsync(ct).ConfigureAwait(false);
             checkpoint.LastProcessedAt = null;
         }
 

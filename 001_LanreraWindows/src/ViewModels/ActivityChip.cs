@@ -31,7 +31,7 @@ public sealed record ActivityChipDisplay(
 {
     /// <summary>The hidden display — nothing in flight.</summary>
     public static readonly ActivityChipDisplay None =
-        new(ActivityChipKind.Hidden, string.Empty, string.Empty, string.Empty, false);
+        new(ActivityChipKind.Nothing, string.Empty, string.Empty, string.Empty, false);
 }
 
 /// <summary>

@@ -3,7 +3,7 @@ namespace Lanrera.Windows.ViewModels;
 /// <summary>What the activity chip shows.</summary>
 public enum ActivityChipKind
 {
-    Hidden,
+    Nothing,
     Sending,
     Sent,
     Failed,

@@ -251,8 +251,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
             var account = group.First().account;
             var groupMails = group.Select(u => u.mail).ToList();
             var items = groupMails.Select(m => new MailboxItemRef(m.Id, m.Uid, m.FolderRole ?? "inbox", m.RfcMessageID)).ToList();
-            _ = Task.Run(async () => { try { await (await _backends.BackendForAsync(account)).SetReadManyAsync(items, true, account); }
-            catch (Exception ex) { Serilog.Log.Warning(ex, "[MainUI] 읽음 훅 실패 일괄 {Action} n={N}", ReadMarkHook.Describe(true), items.Count); } });
+            _ = Task.Run(() => PushReadStateToServerAsync(account, items, groupMails));
         }
     }
 
@@ -393,8 +392,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
 
         // 서버 반영은 UI 스레드에서 await 하지 않는다.
         var item = new MailboxItemRef(e.Id, e.Uid, e.FolderRole ?? "inbox", e.RfcMessageID);
-        _ = Task.Run(async () => { try { await (await _backends.BackendForAsync(account)).SetFlaggedAsync(item, newFlagged, account); }
-            catch (Exception ex) { Serilog.Log.Warning(ex, "[MainUI] 별표 서버 반영 실패 {Action} {Mail}", StarMarkHook.Describe(newFlagged), LogPrivacy.MailTag(e.Id)); } });
+        _ = Task.Run(() => PushFlaggedStateToServerAsync(account, item, newFlagged, e));
     }
 
     // 내가 방금 바꾼 읽음·별표의 메일 ID 와 시각을 기록한다 — 같은 ID 의 변경 알림이 돌아오면

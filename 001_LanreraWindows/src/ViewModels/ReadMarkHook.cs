@@ -5,9 +5,3 @@ internal static class ReadMarkHook
 {
     public static string Describe(bool isRead) => isRead ? "mark_read" : "mark_unread";
 }
-
-/// <summary>The log name of a star (flag) change sent to the server.</summary>
-internal static class StarMarkHook
-{
-    public static string Describe(bool flagged) => flagged ? "star" : "unstar";
-}

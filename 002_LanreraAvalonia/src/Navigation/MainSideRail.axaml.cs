@@ -12,6 +12,9 @@ namespace Lanrera.Avalonia.Navigation;
 
 public partial class MainSideRail : UserControl
 {
+    /// <summary>Top gap of the native navigation column; the active glow blurs by the same radius.</summary>
+    private const double NativeNavTopGap = 12;
+
     /// <summary>
     /// The rail dictionary is merged only after the XAML has loaded, so only lookups that resolve
     /// after this point, such as DynamicResource, can find these keys.

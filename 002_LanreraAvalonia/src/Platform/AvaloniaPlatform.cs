@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lanrera.Avalonia.Platform.Linux;
 using Lanrera.Avalonia.Platform.Mac;
-using Lanrera.Avalonia.Platform.Windows;
 using Lanrera.Avalonia.Views.Common;
 using Lanrera.Avalonia.Views.Tray;
 using Lanrera.Windows.ViewModels;
@@ -80,11 +79,10 @@ public static class AvaloniaPlatform
     }
 
     /// <summary>
-    /// The OS is detected once, lazily. Platforms other than Windows, macOS and Linux get the
-    /// default adapters.
+    /// The OS is detected once, lazily. Platforms other than macOS and Linux get the
+    /// default adapters (the Windows bundle names Windows classes that this build does not hold).
     /// </summary>
     private static readonly Lazy<PlatformAdapters> Os = new(static () =>
-        OperatingSystem.IsWindows() ? WindowsAdapters.Create() :
         OperatingSystem.IsMacOS() ? MacAdapters.Create() :
         OperatingSystem.IsLinux() ? LinuxAdapters.Create() :
         PlatformAdapters.CreateDefault());

@@ -23,8 +23,8 @@ public sealed class NoOpWindowOverlayStyle : IWindowOverlayStyle
 
     public void Apply(TopLevel window, OverlayBehavior behavior)
     {
-        // NotActivating is the only behavior that passes silently.
-        if (behavior != OverlayBehavior.NotActivating)
+        // None is the only behavior that passes silently.
+        if (behavior != OverlayBehavior.None)
         {
             Tell(behavior.ToString());
         }

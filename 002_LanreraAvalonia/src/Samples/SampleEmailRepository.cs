@@ -34,10 +34,19 @@ public sealed class SampleEmailRepository : IEmailRepository
     public Task<EmailEntity?> GetByIdAsync(string accountEmail, string emailId, CancellationToken ct = default)
         => Task.FromResult<EmailEntity?>(null);
 
-    public Task<IReadOnlyDictionary<string, (string Html, string Text)>> GetBodyTextsAsync(string accountEmail,
+    public Task<IReadOnlyDictionary<string, (string? TextBody, string? HtmlBody)>> GetBodyTextsAsync(string accountEmail,
         IReadOnlyCollection<string> emailIds, CancellationToken ct = default)
-        => Task.FromResult<IReadOnlyDictionary<string, (string Html, string Text)>>(
-            new Dictionary<string, (string Html, string Text)>());
+        => Task.FromResult<IReadOnlyDictionary<string, (string? TextBody, string? HtmlBody)>>(
+            new Dictionary<string, (string? TextBody, string? HtmlBody)>());
+
+    public Task<IReadOnlyList<string>> GetLocalScopeFolderRolesAsync(string accountEmail, CancellationToken ct = default)
+        => Task.FromResult<IReadOnlyList<string>>(Array.Empty<string>());
+
+    public Task<IReadOnlyList<EmailEntity>> GetEmailsForScopedFolderAsync(string accountEmail, string folderRole,
+        CancellationToken ct = default) => Task.FromResult(Empty);
+
+    public Task<IReadOnlyList<EmailEntity>> GetEmailsForLocalFolderAsync(string accountEmail, string folderScope,
+        int take = 500, CancellationToken ct = default) => Task.FromResult(Empty);
 
     public Task<IReadOnlyDictionary<string, IReadOnlyList<EmailAIDataEntity>>> GetAiDataEntriesAsync(
         string accountEmail, IReadOnlyCollection<string> emailIds, CancellationToken ct = default)

@@ -11,8 +11,9 @@ public static class EmailHtmlRenderer
 {
     public static string Render(string html, RenderContext context) => context switch
     {
-        RenderContext.ViewerContext viewer =>
-            HtmlDocumentBuilder.InjectStyle(InlineCidResolver.ResolveToDataUri(html ?? string.Empty, viewer.AttachmentMap), viewer.ExtraStyle),
+        RenderContext.ViewerContext viewer => EmailContentCache.Shared.GetOrAdd(
+            string.Join("\0", html ?? string.Empty, viewer.ExtraStyle, string.Join(",", viewer.AttachmentMap.Keys)),
+            () => HtmlDocumentBuilder.InjectStyle(InlineCidResolver.ResolveToDataUri(html ?? string.Empty, viewer.AttachmentMap), viewer.ExtraStyle)),
         RenderContext.SendContext => InlineCidResolver.RewriteToMailCid(html ?? string.Empty),
         _ => html ?? string.Empty,
     };

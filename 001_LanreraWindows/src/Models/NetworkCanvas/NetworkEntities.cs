@@ -106,7 +106,7 @@ public class NetworkInteractionEntity
     [MaxLength(128)]
     public string? EmailId { get; set; }
 
-    /// <summary>"in" (received from the contact) or "out" (sent to the contact).</summary>
+    /// <summary>"inbound" (received from the contact) or "outbound" (sent to the contact).</summary>
     [MaxLength(8)]
     public string Direction { get; set; } = string.Empty;
 

@@ -131,6 +131,9 @@ public sealed class WorkflowApprovalManager
     {
         _checkpoints.CleanupExpiredSuspensions();
         var wanted = new HashSet<string>(accounts ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+        // The queue shows these accounts' holds only: cards of an account no longer signed in leave it.
+        foreach (var stale in _pending.Values.Where(p => p.AccountEmail.Length > 0 && !wanted.Contains(p.AccountEmail)).ToList())
+            Remove(stale.Id);
         var restored = 0;
         foreach (var checkpoint in _checkpoints.LoadAllSuspended())
         {
@@ -182,9 +185,24 @@ public sealed class WorkflowApprovalManager
                 : await _fetchTriggerEmail(checkpoint.TriggerEmailId, checkpoint.TriggerAccountEmail, ct)
                   ?? new EmailEntitySnapshot { Id = checkpoint.TriggerEmailId, AccountEmail = checkpoint.TriggerAccountEmail };
 
+            var data = checkpoint.DataStore;
+            var draftRow = Text(checkpoint, HumanApprovalManager.DraftRowKey);
+            if (approved && !string.IsNullOrEmpty(draftId))
+            {
+                // #2204 — the approved draft is read again (in its own account) so the run goes on
+                // with what the user approved; a draft that cannot be read is not sent.
+                var draft = await _fetchTriggerEmail(draftRow ?? draftId, draftAccount, ct)
+                    ?? throw new ApprovalDraftUnavailableException("draft_unreadable");
+                data = new Dictionary<string, WorkflowDataValue>(data, StringComparer.Ordinal)
+                {
+                    ["draft_subject"] = WorkflowDataValue.String(draft.Subject ?? string.Empty),
+                    ["draft_body"] = WorkflowDataValue.String(draft.BodyHtml ?? draft.BodyPlainText ?? string.Empty),
+                };
+            }
+
             Remove(runId);
             Log.Information("[WorkflowApproval] {Verb} → 재개 runId={RunId} wf={WorkflowId}", approved ? "승인" : "거부", runId, checkpoint.WorkflowId);
-            var result = await _orchestrator.ResumeRunAsync(workflow, runId, approved, checkpoint.DataStore, nodeId, trigger, ct);
+            var result = await _orchestrator.ResumeRunAsync(workflow, runId, approved, data, nodeId, trigger, ct);
 
             // The resumed run may pause at the next approval node; that hold is queued like any other.
             var again = _checkpoints.LoadSuspended(runId);
@@ -258,13 +276,6 @@ public sealed class WorkflowApprovalManager
             _checkpoints.MarkFailed(p.Id);
             Remove(p.Id);
         }
-    }
-
-    /// <summary>Sign-out: the in-memory queue is dropped (checkpoints are cleared by the checkpoint manager).</summary>
-    public void ClearAllForLogout()
-    {
-        foreach (var runId in _pending.Keys.ToList()) Remove(runId);
-        _feedbackLoop?.ClearAllForLogout();
     }
 
     private async Task OnSuspendedAsync(string runId)
@@ -342,4 +353,12 @@ public sealed class WorkflowApprovalManager
 
     private static IReadOnlyList<string>? Strings(WorkflowCheckpoint c, string key) =>
         c.DataStore.TryGetValue(key, out var v) && v.AsStringArray is { Count: > 0 } list ? list : null;
+}
+
+/// <summary>An approval that cannot go ahead because the approved draft could not be read: nothing is sent and the hold stays.</summary>
+public sealed class ApprovalDraftUnavailableException : Exception
+{
+    public string Reason { get; }
+
+    public ApprovalDraftUnavailableException(string reason) : base("approved draft unavailable: " + reason) => Reason = reason;
 }

@@ -32,6 +32,9 @@ public sealed class WorkflowTriggerDispatcher
 
     private readonly object _gate = new();
     private readonly ConcurrentDictionary<Task, byte> _inFlight = new();
+    /// <summary>Mail ids admitted above the baseline, kept for <see cref="AdmittedFor"/>.</summary>
+    private readonly ConcurrentDictionary<string, DateTime> _admitted = new(StringComparer.Ordinal);
+    private static readonly TimeSpan AdmittedFor = TimeSpan.FromHours(6);
     private IDisposable? _subscription;
     private CancellationTokenSource _runs = new();
     private DateTime _listeningSince = DateTime.UtcNow;
@@ -60,8 +63,6 @@ public sealed class WorkflowTriggerDispatcher
         _getSenderAuth = getSenderAuth;
     }
 
-    public bool IsListening { get { lock (_gate) return _subscription is not null; } }
-
     /// <summary>Starts listening to arriving mail (a second call while listening does nothing).</summary>
     public void StartListening(EventBus bus)
     {
@@ -89,6 +90,7 @@ public sealed class WorkflowTriggerDispatcher
     {
         StopListening();
         lock (_gate) _runs.Cancel();
+        _admitted.Clear();
     }
 
     /// <summary>Sign-out: cancels the dispatched runs and waits for them to wind down.</summary>
@@ -155,7 +157,13 @@ public sealed class WorkflowTriggerDispatcher
             _sessions.SetBaseline(account, maxUid, v);
             return new List<EmailEntitySnapshot>();
         }
-        var fresh = mails.Where(m => m.Uid > baseline.Uid).ToList();
+        // Mail admitted as new stays admitted, so its later body / AI updates (an AI-inbox trigger
+        // matches only once the AI category is set) still reach the triggers after the baseline moved.
+        var fresh = mails.Where(m => m.Uid > baseline.Uid || _admitted.ContainsKey(m.Id)).ToList();
+        var now = DateTime.UtcNow;
+        foreach (var m in fresh) _admitted[m.Id] = now;
+        foreach (var old in _admitted.Where(kv => now - kv.Value > AdmittedFor).Select(kv => kv.Key).ToList())
+            _admitted.TryRemove(old, out _);
         if (maxUid > baseline.Uid) _sessions.AdvanceBaseline(account, maxUid, v);
         return fresh;
     }

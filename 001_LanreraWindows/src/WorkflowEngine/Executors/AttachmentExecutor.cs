@@ -18,6 +18,10 @@ public sealed class AttachmentExecutor : INodeExecutor
     private static readonly ConcurrentDictionary<string, (long Length, DateTime WriteUtc)> Written =
         new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>본문 링크 내려받기 상한 — 한 메일에서 이만큼만 따라간다.</summary>
+    private const int MaxLinkDownloads = 10;
+    private static readonly HttpClient LinkHttp = new() { Timeout = TimeSpan.FromSeconds(60) };
+
     private readonly IWorkflowAiClient? _ai;
     private readonly IWorkflowAttachmentSource? _source;
     private readonly AttachmentNodeManager _manager = new();
@@ -139,12 +143,65 @@ public sealed class AttachmentExecutor : INodeExecutor
             }
         }
 
+        // 본문의 신뢰 도메인 링크(클라우드 공유 등)도 파일로 내려받는다.
+        var linkCount = 0;
+        if (config.AttachmentDownloadLinks == true)
+        {
+            foreach (var link in _manager.ExtractTrustedLinks(email.BodyHtml).Take(MaxLinkDownloads))
+            {
+                var saved1 = await DownloadLinkAsync(link, dir, config, minSize, maxSize, ct).ConfigureAwait(false);
+                if (saved1 is null) continue;
+                saved.Add(saved1);
+                linkCount++;
+            }
+        }
+
         context.Store("attachment_saved_files", (IReadOnlyList<Dictionary<string, string>>)saved);
+        context.Store("attachment_link_download_count", linkCount);
         context.Store("attachment_saved_count", saved.Count);
         context.Store("attachment_save_dir", dir);
         context.Store("attachment_failed_count", failed);
         Log.Information("[AttachmentExecutor] 첨부 {Total}개 중 저장 {Saved} · 걸러짐 {Filtered} · 실패 {Failed} 폴더 {Dir} (run {Run})",
             files.Count, saved.Count, filtered, failed, AiObservation.FileTag(dir), runTag);
         return NodeExecutionResult.ContinueResult;
+    }
+
+    /// <summary>링크 하나를 내려받아 저장한다. 받을 수 없는 응답(오류·HTML 안내 페이지·크기 밖)이면 null.</summary>
+    private async Task<Dictionary<string, string>?> DownloadLinkAsync(Uri link, string dir, WorkflowNodeConfig config,
+        int minSize, int maxSize, CancellationToken ct)
+    {
+        var url = _manager.DirectDownloadUrl(link);
+        try
+        {
+            using var resp = await LinkHttp.GetAsync(url, ct).ConfigureAwait(false);
+            var bytes = await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
+            var verdict = _manager.ClassifyResponse((int)resp.StatusCode, bytes.Length, resp.Content.Headers.ContentType?.MediaType, minSize, maxSize);
+            if (!verdict.Accepted)
+            {
+                Log.Information("[AttachmentExecutor] 링크 내려받기 건너뜀 {Url} 사유={Reason}", LogPrivacy.SafeUrl(url.ToString()), verdict.Reason);
+                return null;
+            }
+            var headers = resp.Content.Headers.Concat(resp.Headers)
+                .GroupBy(h => h.Key, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => string.Join(", ", g.First().Value), StringComparer.OrdinalIgnoreCase);
+            var name = _manager.DownloadFilename(headers, url);
+            var outcome = await _manager.SaveAttachmentAsync(bytes, name, dir, config.AttachmentOverwrite == true,
+                config.AttachmentExtFilter, minSize, maxSize, ct).ConfigureAwait(false);
+            if (!outcome.IsSaved || outcome.Path is not { } path) return null;
+            var full = Path.GetFullPath(path);
+            var info = new FileInfo(full);
+            Written[full] = (info.Length, info.LastWriteTimeUtc);
+            return new Dictionary<string, string>
+            {
+                ["name"] = Path.GetFileName(full),
+                ["path"] = full,
+                ["size"] = bytes.Length.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            };
+        }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException && !ct.IsCancellationRequested)
+        {
+            Log.Warning("[AttachmentExecutor] 링크 내려받기 실패 {Url} kind={Kind}", LogPrivacy.SafeUrl(url.ToString()), ex.GetType().Name);
+            return null;
+        }
     }
 }

@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Security;
 using System.Text;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.WorkflowEngine.Config;
@@ -9,7 +7,7 @@ namespace Lanrera.Windows.WorkflowEngine.Executors;
 
 /// <summary>
 /// 문서를 파일로 내보낸다 — 마크다운·텍스트는 UTF-8 그대로, PDF 는 <see cref="DocumentPDFRenderTool"/>
-/// (MigraDocCore, 글꼴 원천 필요), Word(.docx)는 단락만 담은 최소 OOXML 꾸러미로 쓴다.
+/// (MigraDocCore, 글꼴 원천 필요), Word(.docx)는 <see cref="DocumentDOCXRenderTool"/> 로 쓴다.
 /// 형식은 설정이 정하거나 경로의 확장자가 정한다.
 /// </summary>
 public static class DocumentExportTool
@@ -86,7 +84,7 @@ public static class DocumentExportTool
             case WorkflowDocumentExportFormat.Docx:
             {
                 var full = Prepare(path);
-                var bytes = Docx(title, text);
+                var bytes = DocumentDOCXRenderTool.Render(text, title);
                 await File.WriteAllBytesAsync(full, bytes).ConfigureAwait(false);
                 Log.Debug("[DocumentExport] DOCX 내보내기 node={Node} {Bytes}B", nodeId, bytes.Length);
                 return full;
@@ -102,44 +100,5 @@ public static class DocumentExportTool
         var dir = Path.GetDirectoryName(full);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         return full;
-    }
-
-    /// <summary>제목(있으면)과 줄마다 한 단락을 담은 .docx 꾸러미.</summary>
-    internal static byte[] Docx(string? title, string content)
-    {
-        var body = new StringBuilder();
-        if (!string.IsNullOrWhiteSpace(title))
-            body.Append("<w:p><w:pPr><w:pStyle w:val=\"Title\"/></w:pPr><w:r><w:rPr><w:b/><w:sz w:val=\"32\"/></w:rPr><w:t xml:space=\"preserve\">")
-                .Append(SecurityElement.Escape(title)).Append("</w:t></w:r></w:p>");
-        foreach (var line in content.Replace("\r\n", "\n").Split('\n'))
-            body.Append("<w:p><w:r><w:t xml:space=\"preserve\">").Append(SecurityElement.Escape(line)).Append("</w:t></w:r></w:p>");
-
-        using var ms = new MemoryStream();
-        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, leaveOpen: true))
-        {
-            Entry(zip, "[Content_Types].xml",
-                "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
-                "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">" +
-                "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>" +
-                "<Default Extension=\"xml\" ContentType=\"application/xml\"/>" +
-                "<Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/>" +
-                "</Types>");
-            Entry(zip, "_rels/.rels",
-                "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
-                "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
-                "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/>" +
-                "</Relationships>");
-            Entry(zip, "word/document.xml",
-                "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
-                "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>" +
-                body + "</w:body></w:document>");
-        }
-        return ms.ToArray();
-
-        static void Entry(ZipArchive zip, string name, string xml)
-        {
-            using var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
-            writer.Write(xml);
-        }
     }
 }

@@ -230,6 +230,8 @@ public sealed class McpClient
         ctx.LastUserMessageExplicitlyRequestsDraftSave = DraftSaveIntentTool.ContainsDraftSaveIntent(text);
         _graphState.SetActiveSession(session);
         session.History.Add(new Dictionary<string, object> { ["role"] = "user", ["content"] = text });
+        MCPAgentSensor.UserMessageSent(text.Length, UserMessageFeatures.Detect(text, _ownMailboxes()));
+        var turnWatch = Stopwatch.StartNew();
 
         using var stream = _incoming?.Subscribe(env => ForwardStreamEvent(env, convId, onEvent));
         var turnCalls = new List<McpToolCallDisplay>();
@@ -262,7 +264,7 @@ public sealed class McpClient
                     && !string.Equals(replyConv, convId, StringComparison.Ordinal))
                     throw McpClientException.ConversationMismatch();
 
-                var message = McpParams.AsDict(McpParams.GetValueOrDefault(response, "message"));
+                var message = McpParams.AsDict(McpParams.GetValueOrDefault(response, "message")) ?? new Dictionary<string, object>();
                 var content = McpParams.AsString(McpParams.GetValueOrDefault(message, "content"))
                     ?? McpParams.AsString(McpParams.GetValueOrDefault(response, "content")) ?? string.Empty;
                 var toolCalls = McpParams.AsDictArray(McpParams.GetValueOrDefault(message, "tool_calls"))
@@ -304,7 +306,7 @@ public sealed class McpClient
 
                 foreach (var call in toolCalls)
                 {
-                    var function = McpParams.AsDict(McpParams.GetValueOrDefault(call, "function"));
+                    var function = McpParams.AsDict(McpParams.GetValueOrDefault(call, "function")) ?? new Dictionary<string, object>();
                     var name = McpParams.AsString(McpParams.GetValueOrDefault(function, "name"))
                         ?? McpParams.AsString(McpParams.GetValueOrDefault(call, "name")) ?? string.Empty;
                     var callId = McpParams.AsString(McpParams.GetValueOrDefault(call, "id")) ?? Guid.NewGuid().ToString();
@@ -355,10 +357,15 @@ public sealed class McpClient
         catch (McpClientException ex)
         {
             Log.Warning("[MCPClient] 턴 실패 conv={Conv} kind={Kind}", convId, ex.ErrorKind);
+            if (ex.ErrorKind == McpClientException.Kind.Cancelled)
+                MCPAgentSensor.UserCancelled(ChatPath, autoRetries, (int)turnWatch.ElapsedMilliseconds);
+            else
+                MCPAgentSensor.RequestFailed(ChatPath, ex.HttpStatusCode, ex.ErrorKind.ToString(), (int)turnWatch.ElapsedMilliseconds);
             onEvent(new McpStreamEvent.Error(ex));
         }
         catch (OperationCanceledException)
         {
+            MCPAgentSensor.UserCancelled(ChatPath, autoRetries, (int)turnWatch.ElapsedMilliseconds);
             onEvent(new McpStreamEvent.Error(McpClientException.Cancelled()));
         }
         finally
@@ -455,6 +462,13 @@ public sealed class McpClient
             var refused = McpToolResult.Fail(McpWebAddressGate.LlmMessage(name, verdict));
             return (refused, McpToolCallDisplay.From(new McpToolCallRecord(name, refused)));
         }
+        if (tool is IMcpNodeWebAddressSource nodeSource
+            && McpWebAddressGate.JudgeNodeAddresses(await nodeSource.NodeWebAddressesAsync(args!).ConfigureAwait(false),
+                session.WebAddresses, userTexts) is { } nodeVerdict)
+        {
+            var refused = McpToolResult.Fail(McpWebAddressGate.LlmMessage(name, nodeVerdict));
+            return (refused, McpToolCallDisplay.From(new McpToolCallRecord(name, refused)));
+        }
 
         // 바깥 작용이 있는 도구는 사용자 확인을 받는다.
         bool? confirmed = null;
@@ -503,7 +517,11 @@ public sealed class McpClient
         _ = _audit.RecordAsync(name, tool.PermissionLevel, args, result, ConversationId);
         ToolMemoryDigestTool.UpdateMemory(name, result, session.ToolMemory!);
         ToolResultContextCaptureTool.Capture(name, args, result, session, ctx);
-        if (result.Success) session.WebAddresses.NoteRead(result.Data);
+        if (result.Success)
+        {
+            session.WebAddresses.NoteRead(result.Data);
+            MCPAgentSensor.DetectAndRecordResourceCreated(name, McpParams.AsDict(result.Data));
+        }
 
         return (result, McpToolCallDisplay.From(new McpToolCallRecord(name, result), elapsed, confirmed));
     }
@@ -571,14 +589,14 @@ public sealed class McpClient
     // MARK: - 피드백
 
     /// <summary>답 하나에 대한 사용자 평가(좋아요·싫어요)를 보낸다.</summary>
-    public async Task SendAgentFeedbackAsync(string messageId, string conversationId, string feedback,
+    public async Task SendAgentFeedbackAsync(string messageId, string conversationId, Models.MessageFeedback feedback,
         IReadOnlyList<string> toolNames, string queryText, AgentFeedbackContext? bundle, CancellationToken ct)
     {
         var payload = new Dictionary<string, object?>
         {
             ["message_id"] = messageId,
             ["conversation_id"] = conversationId,
-            ["feedback"] = feedback,
+            ["feedback"] = feedback.ToString().ToLowerInvariant(),
             ["tool_names"] = toolNames,
             ["query_text"] = queryText,
         };

@@ -80,6 +80,13 @@ public sealed class WorkflowPersistenceController
         Log.Information("[WorkflowStore] 계정 저장소 준비 완료 — 워크플로 {Count}개", VisibleWorkflowIds().Count);
     }
 
+    /// <summary>기동 때 옛 공용 워크플로 파일이 남아 있으면 그 건수를 로그로 보고한다.</summary>
+    public void ReportLegacyStoreAtBoot()
+    {
+        if (_factory is AccountWorkflowDbFactory accounts)
+            LegacyWorkflowStoreMigration.ReportLeftoverAtBoot(accounts.RootDir);
+    }
+
     public async Task<IReadOnlyList<WorkflowDefinition>> FetchAllWorkflowsAsync(CancellationToken ct = default)
     {
         await using var ctx = _factory.CreateDbContext();

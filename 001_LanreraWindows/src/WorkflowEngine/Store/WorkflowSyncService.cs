@@ -17,6 +17,9 @@ public sealed class WorkflowSyncService
         return serializer.Serialize(workflow);
     }
 
+    /// <summary>Start-up: there is no server to connect to, so nothing is started.</summary>
+    public void EnsureStarted() => Log.Debug("[WorkflowSync] no workflow server in this build — sync not started");
+
     public Task RetryPendingAsync()
     {
         Log.Debug("[WorkflowSync] no workflow server in this build — pending uploads stay local");

@@ -44,15 +44,15 @@ public partial class CalendarView : UserControl
         // leaves the knobs untouched.
         if (!_loadedOnce) return;
 
-        UpdateScopeKnob(animated: false);
-        UpdateFilterKnob(animated: false);
+        UpdateScopeKnob(animate: false);
+        UpdateFilterKnob(animate: false);
     }
 
     private void OnFilterSwitcherGridSizeChanged(object sender, SizeChangedEventArgs e)
     {
         if (_loadedOnce)
         {
-            UpdateFilterKnob(animated: false);
+            UpdateFilterKnob(animate: false);
         }
     }
 

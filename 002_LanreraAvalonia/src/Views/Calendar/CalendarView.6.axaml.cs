@@ -98,7 +98,7 @@ public partial class CalendarView : global::Avalonia.Controls.UserControl
     private IDataTemplate CreateMonthCellTemplate()
     {
         // The cell argument is ignored; the cell binds to its data through its data context.
-        return new FuncDataTemplate<MonthCellViewModel>((cell, nameScope) => BuildMonthCell(nameScope));
+        return new FuncDataTemplate<MonthCellViewModel>((cell, nameScope) => BuildMonthCell());
     }
 }
 }

@@ -742,7 +742,7 @@ namespace Lanrera.Avalonia.Views.Common
 
         private static PromptRole ToPromptRole(LanreraChoiceRole role) => role switch
         {
-            LanreraChoiceRole.Prominent => PromptRole.Primary,
+            LanreraChoiceRole.Prominent => PromptRole.Prominent,
             LanreraChoiceRole.Cancel => PromptRole.Cancel,
             LanreraChoiceRole.Destructive => PromptRole.Destructive,
             _ => PromptRole.Normal
@@ -759,7 +759,7 @@ namespace Lanrera.Avalonia.Views.Common
             };
             switch (fill)
             {
-                case AlertButtonFill.Prominent: button.Classes.Add("macProminent"); button.Classes.Add("large"); break;
+                case AlertButtonFill.Default: button.Classes.Add("macProminent"); button.Classes.Add("large"); break;
                 case AlertButtonFill.Destructive: button.Classes.Add("macBordered"); button.Classes.Add("large"); button.Classes.Add("alertDestructive"); break;
                 default: button.Classes.Add("macBordered"); button.Classes.Add("large"); break;
             }

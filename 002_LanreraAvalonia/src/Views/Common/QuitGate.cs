@@ -49,13 +49,13 @@ internal static class QuitGate
         }
         try
         {
-            // Outcomes other than AllowSilently and Block fall through to the one-time question
+            // Outcomes other than QuitConfirmed and CancelClose fall through to the one-time question
             // below. So does a guard failure, because the catch only logs.
             switch (OutboxQuitGuard.Evaluate())
             {
-                case OutboxQuitDecision.AllowSilently:
+                case OutboxQuitDecision.QuitConfirmed:
                     return Allow("전송 중 메일 경고에서 종료");
-                case OutboxQuitDecision.Block:
+                case OutboxQuitDecision.CancelClose:
                     Log.Information("[quit] 취소 — 전송 중 메일 경고");
                     return false;
             }

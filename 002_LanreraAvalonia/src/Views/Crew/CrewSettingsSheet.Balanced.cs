@@ -3,8 +3,6 @@ using Avalonia.Media;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using global::Avalonia.Controls.ApplicationLifetimes;
-using global::Lanrera.Avalonia.ViewModels.Settings;
-using Lanrera.Windows.Controls;
 using Lanrera.Windows.Services;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Crew;
@@ -61,26 +59,23 @@ public static class CrewSettingsOptions
         MailFilterType.Sender,
         MailFilterType.Subject,
         MailFilterType.Keyword,
-        MailFilterType.Regex
+        MailFilterType.Domain,
+        MailFilterType.Label
     };
 
     public static MonitoringAction[] Actions { get; } =
     {
-        MonitoringAction.MarkRead,
-        MonitoringAction.Move,
-        MonitoringAction.Star,
-        MonitoringAction.Reply,
-        MonitoringAction.Translate,
-        MonitoringAction.Cleanup,
-        MonitoringAction.ReportOnly
+        MonitoringAction.CollectData,
+        MonitoringAction.SuggestWorkflow,
+        MonitoringAction.AutoProcess,
+        MonitoringAction.NotifyUser
     };
 
     public static ReportFrequency[] Frequencies { get; } =
     {
+        ReportFrequency.Realtime,
         ReportFrequency.Daily,
-        ReportFrequency.Weekdays,
-        ReportFrequency.Weekly,
-        ReportFrequency.Monthly
+        ReportFrequency.Weekly
     };
 
     /// <summary>
@@ -93,11 +88,10 @@ public static class CrewSettingsOptions
     /// </summary>
     public static CrewAutomationLevel[] AutomationLevels { get; } =
     {
-        CrewAutomationLevel.SuggestOnly,
-        CrewAutomationLevel.AutoDraft,
-        CrewAutomationLevel.MarkReadOnly,
-        CrewAutomationLevel.Organize,
-        CrewAutomationLevel.Full
+        CrewAutomationLevel.Observe,
+        CrewAutomationLevel.Suggest,
+        CrewAutomationLevel.SemiAuto,
+        CrewAutomationLevel.FullAuto
     };
 }
 

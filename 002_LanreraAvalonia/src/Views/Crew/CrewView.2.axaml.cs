@@ -8,7 +8,7 @@ public partial class CrewView : UserControl
     private async void OnAddAccount(object? sender, RoutedEventArgs e)
     {
         // Without the crew view model bound, nothing is opened.
-        if (DataContext is not ViewModels.Crew.CrewViewModel vm) return;
+        if (DataContext is not Lanrera.Windows.Views.Crew.CrewViewModel vm) return;
         // Host may not be a Window, so the dialog can get a null owner.
         var win = TopLevel.GetTopLevel(this) as Window;
         var r = await AccountDialog.ShowAsync(win);

@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Lanrera.Services;
 using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Avalonia.Views.EmailControl

@@ -168,12 +168,12 @@ public partial class EmailControlInfoView : UserControl
     {
         // A missing or non-brush resource falls back to gray instead of throwing, so an absent
         // theme key shows up as gray.
-        if (TryFindResource(key, ActualThemeVariant, out var res) && res is IBrush b) return b;
+        if (this.TryFindResource(key, ActualThemeVariant, out var res) && res is IBrush b) return b;
         return Brushes.Gray;
     }
 
     private Geometry? Geo(string key)
-        => TryFindResource(key, ActualThemeVariant, out var res) ? res as Geometry : null;
+        => this.TryFindResource(key, ActualThemeVariant, out var res) ? res as Geometry : null;
 
     private static string L(string key) => InfoLoc.L(key);
     private static string L(string key, params object[] args) => InfoLoc.L(key, args);
@@ -304,7 +304,7 @@ public partial class EmailControlInfoView : UserControl
         headerGrid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(1, GridUnitType.Star)));
         headerGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         // 작성 모드의 보낸 메일 섹션은 "내 보낸 메일" 제목을 쓴다.
-        string sectionTitle = _vm.IsComposeMode && section == InfoSection.Sent
+        string sectionTitle = _vm.IsComposeMode && section == InfoSection.SentToSender
             ? L("info.mySentEmails")
             : InfoSectionMeta.DisplayTitle(section);
         var title = new TextBlock { Text = sectionTitle, FontSize = 16, FontWeight = FontWeight.SemiBold, Foreground = B("LanreraTextBrush"), VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center };
@@ -1090,14 +1090,14 @@ public partial class EmailControlInfoView : UserControl
     // ─── 값 해석: 리소스 토큰이 없으면 C# 폴백 ───
 
     private CornerRadius Radius(string key, double fallback)
-        => TryFindResource(key, ActualThemeVariant, out var res) && res is CornerRadius c
+        => this.TryFindResource(key, ActualThemeVariant, out var res) && res is CornerRadius c
             ? c : new CornerRadius(fallback);
 
     /// <summary>
     /// Resource tokens may be missing, so a code fallback keeps sizes defined.
     /// </summary>
     private double Size(string key, double fallback)
-        => TryFindResource(key, ActualThemeVariant, out var res) && res is double d ? d : fallback;
+        => this.TryFindResource(key, ActualThemeVariant, out var res) && res is double d ? d : fallback;
 
     /// <summary>메일 신원 = AnchorURI → RFC Message-ID → Id.</summary>
     private static string Identifier(IMailRow mail)

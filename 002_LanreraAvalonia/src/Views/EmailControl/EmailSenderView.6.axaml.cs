@@ -13,7 +13,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Lanrera.Avalonia.ViewModels.EmailControl;
 
 namespace Lanrera.Avalonia.Views.EmailControl
 {

@@ -13,12 +13,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Lanrera.Avalonia;
 using Lanrera.Avalonia.Platform;
-using Lanrera.Core.Logging;
-using Lanrera.Models;
-using Lanrera.Services;
 using Lanrera.Windows.ViewModels;
-using Lanrera.Windows.Events;
-using Lanrera.Windows.Logging;
 using Lanrera.Windows.Theme;
 using Lanrera.Windows.Theme.Customization;
 using Lanrera.Windows.Views.EmailControl;
@@ -28,13 +23,6 @@ namespace Lanrera.Avalonia.Views.EmailControl
 {
     public partial class EmailSenderView : UserControl
     {
-        public EmailSenderView()
-        {
-            // Added before InitializeComponent so styles scoped to this class apply while the XAML
-            // loads.
-            Classes.Add("lanreraProductThemeScope");
-            InitializeComponent();
-        }
     }
 
     // ── IValueConverter classes (WPF DataTriggers / Converters) ─────────────

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -7,9 +8,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Models;
-using Lanrera.Services;
-using Lanrera.ViewModels.Dialogs;
 using Lanrera.Windows.Views.EmailControl;
 using Serilog;
 using System.ComponentModel;
@@ -45,6 +43,9 @@ namespace Lanrera.Avalonia.Views.EmailControl
 
         public EmailSenderView()
         {
+            // Added before InitializeComponent so styles scoped to this class apply while the XAML
+            // loads.
+            Classes.Add("lanreraProductThemeScope");
             InitializeComponent();
             Editor = new HtmlViewHost();
             EditorHost.Content = Editor;

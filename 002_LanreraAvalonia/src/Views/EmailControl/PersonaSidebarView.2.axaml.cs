@@ -12,10 +12,6 @@ using AvaloniaColor = Avalonia.Media.Color;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using Lanrera.Avalonia.Styles;
-using Lanrera.Core;
-using Lanrera.Core.Email;
-using Lanrera.Core.Tools;
 
 namespace Lanrera.Avalonia.Views.EmailControl;
 
@@ -29,7 +25,7 @@ public partial class PersonaSidebarView : UserControl
     private static readonly IValueConverter TemplateHasFields = new TemplateHasFieldsConverter();
     private static readonly IValueConverter InverseBoolean = new InverseBooleanConverter();
     private static readonly IValueConverter StringNotEmpty = new StringNotEmptyConverter();
-    private static readonly IValueConverter NameOrFallback = new NameOrFallbackConverter();
+    private static readonly IMultiValueConverter NameOrFallback = new NameOrFallbackConverter();
 
     /// <summary>
     /// Registering each part by name in the scope lets it be found by that name within the

@@ -20,10 +20,10 @@ public partial class PersonaSidebarView : UserControl
     {
         var row = new Button();
         row.Classes.Add("personaRow");
-        row.Bind(ToolTip.TipProperty, FromAncestor(typeof(ItemsControl), "InsertTemplateLabel"));
+        row.Bind(ToolTip.TipProperty, FromAncestor(typeof(ItemsControl), "ApplyToComposeText"));
         // The row looks up the ItemsControl's DataContext, while the menu items below look up
         // PersonaSidebarView's, so both must expose the same insert command and label.
-        row.Bind(Button.CommandProperty, FromAncestor(typeof(ItemsControl), "InsertTemplateCommand"));
+        row.Bind(Button.CommandProperty, FromAncestor(typeof(ItemsControl), "InsertCommand"));
         // An empty Binding passes the row's own snippet item as the command parameter, so each
         // command gets the snippet it acts on.
         row.Bind(Button.CommandParameterProperty, new Binding());
@@ -35,14 +35,14 @@ public partial class PersonaSidebarView : UserControl
         menu.Items.Add(insertItem);
         // The menu items resolve through PersonaSidebarView rather than the ItemsControl, so that
         // view's DataContext must carry the insert, edit and delete members.
-        insertItem.Bind(MenuItem.HeaderProperty, FromAncestor(typeof(PersonaSidebarView), "InsertTemplateLabel"));
-        insertItem.Bind(MenuItem.CommandProperty, FromAncestor(typeof(PersonaSidebarView), "InsertTemplateCommand"));
+        insertItem.Bind(MenuItem.HeaderProperty, FromAncestor(typeof(PersonaSidebarView), "ApplyToComposeText"));
+        insertItem.Bind(MenuItem.CommandProperty, FromAncestor(typeof(PersonaSidebarView), "InsertCommand"));
         insertItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
         var editItem = new MenuItem();
         menu.Items.Add(editItem);
-        editItem.Bind(MenuItem.HeaderProperty, FromAncestor(typeof(PersonaSidebarView), "EditTemplateLabel"));
-        editItem.Bind(MenuItem.CommandProperty, FromAncestor(typeof(PersonaSidebarView), "EditTemplateCommand"));
+        editItem.Bind(MenuItem.HeaderProperty, FromAncestor(typeof(PersonaSidebarView), "ContextEditText"));
+        editItem.Bind(MenuItem.CommandProperty, FromAncestor(typeof(PersonaSidebarView), "EditCommand"));
         editItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
         // The separator keeps the destructive delete item apart from insert and edit.
@@ -51,8 +51,8 @@ public partial class PersonaSidebarView : UserControl
         var deleteItem = new MenuItem();
         menu.Items.Add(deleteItem);
         deleteItem.Classes.Add("destructive");
-        deleteItem.Bind(MenuItem.HeaderProperty, FromAncestor(typeof(PersonaSidebarView), "DeleteTemplateLabel"));
-        deleteItem.Bind(MenuItem.CommandProperty, FromAncestor(typeof(PersonaSidebarView), "DeleteTemplateCommand"));
+        deleteItem.Bind(MenuItem.HeaderProperty, FromAncestor(typeof(PersonaSidebarView), "DeleteText"));
+        deleteItem.Bind(MenuItem.CommandProperty, FromAncestor(typeof(PersonaSidebarView), "DeleteCommand"));
         deleteItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
         // The fixed 16-unit first column holds the icon, so every row's text lines up no matter
@@ -111,7 +111,7 @@ public partial class PersonaSidebarView : UserControl
             Bindings =
             {
                 new Binding("Name"),
-                FromAncestor(typeof(ItemsControl), "UntitledLabel"),
+                FromAncestor(typeof(ItemsControl), "NoSubjectText"),
             },
         });
 

@@ -5,6 +5,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -31,11 +32,11 @@ public partial class PersonaSidebarView : UserControl
 
         BindResource(this, TemplatedControl.BackgroundProperty, "LanreraWorkspaceChromeBrush");
 
-        Resources.Add("FieldBadgeConv", CreateFieldBadgeConverter());
-        Resources.Add("HasFieldsConv", CreateHasFieldsConverter());
-        Resources.Add("InvBoolConv", CreateInvertBoolConverter());
-        Resources.Add("NotEmptyConv", CreateNotEmptyConverter());
-        Resources.Add("NameOrFallbackConv", CreateNameOrFallbackConverter());
+        Resources.Add("FieldBadgeConv", TemplateFieldBadge);
+        Resources.Add("HasFieldsConv", TemplateHasFields);
+        Resources.Add("InvBoolConv", InverseBoolean);
+        Resources.Add("NotEmptyConv", StringNotEmpty);
+        Resources.Add("NameOrFallbackConv", NameOrFallback);
 
         AddStyles();
 
@@ -66,7 +67,7 @@ public partial class PersonaSidebarView : UserControl
                 new Setter(Layoutable.HeightProperty, 28d),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
                 new Setter(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("LanreraWorkspaceControlFillBrush")),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>(BuildPlusButtonChrome)),
+                new Setter(TemplatedControl.TemplateProperty, PlusTemplate),
             }
         });
 
@@ -78,7 +79,7 @@ public partial class PersonaSidebarView : UserControl
                 new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)),
                 new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch),
                 new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>(BuildMenuRowChrome)),
+                new Setter(TemplatedControl.TemplateProperty, MenuRowTemplate),
             }
         });
 
@@ -88,7 +89,7 @@ public partial class PersonaSidebarView : UserControl
             {
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(14, 8)),
                 new Setter(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("LanreraAccentTint15Brush")),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>(BuildCapsuleChrome)),
+                new Setter(TemplatedControl.TemplateProperty, CapsuleTemplate),
             }
         });
 
@@ -103,7 +104,7 @@ public partial class PersonaSidebarView : UserControl
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
                 new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch),
                 new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>(BuildPersonaRowChrome)),
+                new Setter(TemplatedControl.TemplateProperty, RowTemplate),
             }
         });
 
@@ -147,13 +148,13 @@ public partial class PersonaSidebarView : UserControl
         };
         Grid.SetColumn(titles, 1);
 
-        var title = CreateText<TextBlock>("HeaderTitle", 13, "LanreraNavTextBrush");
+        var title = CreateText<TextBlock>("SidebarTitleText", 13, "LanreraNavTextBrush");
         title.FontWeight = FontWeight.SemiBold;
         title.LineHeight = 16;
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         titles.Children.Add(title);
 
-        var subtitle = CreateText<TextBlock>("HeaderSubtitle", 11, "LanreraNavSecondaryTextBrush");
+        var subtitle = CreateText<TextBlock>("SidebarSubtitleText", 11, "LanreraNavSecondaryTextBrush");
         subtitle.LineHeight = 13;
         subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
         titles.Children.Add(subtitle);
@@ -170,7 +171,7 @@ public partial class PersonaSidebarView : UserControl
         nameScope.Register("AddButton", AddButton);
         Grid.SetColumn(AddButton, 2);
         AddButton.Classes.Add("personaPlus");
-        AddButton.Bind(ToolTip.TipProperty, new Binding("AddButtonToolTip"));
+        AddButton.Bind(ToolTip.TipProperty, new Binding("AddHelpText"));
         AddButton.Flyout = CreateAddMenu();
         AddButton.Content = CreateIcon("plus", 13, SymbolWeight.Semibold, "LanreraNavTextBrush", "LanreraIcon.Plus", 14);
         header.Children.Add(AddButton);
@@ -188,7 +189,7 @@ public partial class PersonaSidebarView : UserControl
         };
 
         menu.Children.Add(CreateMenuRow("square.and.pencil", "LanreraNavTextBrush", "LanreraIcon.Pencil",
-            "AddTemplateCommand", "AddTemplateTitle", "AddTemplateDescription"));
+            "NewTemplateCommand", "AddManualText", "AddManualSubText"));
 
         var separator = new Border
         {
@@ -198,12 +199,12 @@ public partial class PersonaSidebarView : UserControl
         BindResource(separator, Border.BackgroundProperty, "LanreraWorkspaceSeparatorBrush");
         // The separator and the generate row bind to the same IsAiAvailable flag. When AI is off,
         // the menu holds only the manual row and no dangling divider.
-        separator.Bind(IsVisibleProperty, new Binding("IsAiAvailable"));
+        separator.Bind(IsVisibleProperty, new Binding("AiAvailable"));
         menu.Children.Add(separator);
 
         var generateRow = CreateMenuRow("sparkles", "LanreraAccentColorBrush", "LanreraIcon.Sparkles",
-            "GenerateTemplateCommand", "GenerateTemplateTitle", "GenerateTemplateDescription");
-        generateRow.Bind(IsVisibleProperty, new Binding("IsAiAvailable"));
+            "OpenAIBuilderCommand", "AddAIText", "AddAISubText");
+        generateRow.Bind(IsVisibleProperty, new Binding("AiAvailable"));
         menu.Children.Add(generateRow);
 
         var chrome = new MacPopoverChrome
@@ -260,6 +261,9 @@ public partial class PersonaSidebarView : UserControl
         return row;
     }
 
+    /// <summary>A menu row ran its command: the add menu closes.</summary>
+    private void OnAddMenuRowClick(object? sender, RoutedEventArgs e) => AddButton.Flyout?.Hide();
+
     private StackPanel CreateEmptyState()
     {
         // The converter is fetched from Resources, so InitializeComponent must add InvBoolConv
@@ -293,23 +297,23 @@ public partial class PersonaSidebarView : UserControl
         // The sparkles and document icons sit in the same Panel with opposite IsAiAvailable
         // bindings, so exactly one shows over the circle.
         var sparkles = CreateIcon("sparkles", 22, SymbolWeight.Medium, "LanreraAccentColorBrush", "LanreraIcon.Sparkles", 24);
-        sparkles.Bind(IsVisibleProperty, new Binding("IsAiAvailable"));
+        sparkles.Bind(IsVisibleProperty, new Binding("AiAvailable"));
         emblem.Children.Add(sparkles);
 
         var document = CreateIcon("doc.text", 22, SymbolWeight.Medium, "LanreraAccentColorBrush", "LanreraIcon.Document", 24);
-        document.Bind(IsVisibleProperty, new Binding("IsAiAvailable") { Converter = invertBool });
+        document.Bind(IsVisibleProperty, new Binding("AiAvailable") { Converter = invertBool });
         emblem.Children.Add(document);
 
         emptyState.Children.Add(emblem);
 
         var texts = new StackPanel { Spacing = 4 };
 
-        var title = CreateText<TextBlock>("EmptyTitle", 12.5, "LanreraNavTextBrush");
+        var title = CreateText<TextBlock>("EmptyTitleText", 12.5, "LanreraNavTextBrush");
         title.FontWeight = FontWeight.SemiBold;
         title.HorizontalAlignment = HorizontalAlignment.Center;
         texts.Children.Add(title);
 
-        var description = CreateText<KoreanTextBlock>("EmptyDescription", 11, "LanreraNavSecondaryTextBrush");
+        var description = CreateText<KoreanTextBlock>("EmptyDescText", 11, "LanreraNavSecondaryTextBrush");
         description.TextWrapping = TextWrapping.Wrap;
         description.TextAlignment = TextAlignment.Center;
         description.HorizontalAlignment = HorizontalAlignment.Center;
@@ -323,10 +327,10 @@ public partial class PersonaSidebarView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         capsule.Classes.Add("personaCapsule");
-        capsule.Bind(Button.CommandProperty, new Binding("GenerateTemplateCommand"));
+        capsule.Bind(Button.CommandProperty, new Binding("OpenAIBuilderCommand"));
         // The generate capsule shows only when AI is available; without it, the empty state offers
         // no button.
-        capsule.Bind(IsVisibleProperty, new Binding("IsAiAvailable"));
+        capsule.Bind(IsVisibleProperty, new Binding("AiAvailable"));
 
         var capsuleContent = new StackPanel
         {
@@ -335,7 +339,7 @@ public partial class PersonaSidebarView : UserControl
         };
         capsuleContent.Children.Add(CreateIcon("sparkles", 12, SymbolWeight.Semibold, "LanreraAccentColorBrush", "LanreraIcon.Sparkles", 13, centerHorizontally: false));
 
-        var capsuleText = CreateText<TextBlock>("GenerateButtonText", 12, "LanreraAccentColorBrush");
+        var capsuleText = CreateText<TextBlock>("MakeWithAIText", 12, "LanreraAccentColorBrush");
         capsuleText.FontWeight = FontWeight.SemiBold;
         capsuleText.VerticalAlignment = VerticalAlignment.Center;
         capsuleContent.Children.Add(capsuleText);
@@ -359,8 +363,8 @@ public partial class PersonaSidebarView : UserControl
         var items = new ItemsControl
         {
             Padding = new Thickness(12),
-            ItemsPanel = new FuncTemplate<Panel>(BuildTemplateListPanel),
-            ItemTemplate = new FuncDataTemplate<ReplyTemplate>(BuildReplyTemplateItem),
+            ItemsPanel = SpacedItemsPanel,
+            ItemTemplate = new FuncDataTemplate<ReplyTemplate>((_, _) => BuildTemplateRow()),
         };
         items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Templates"));
 

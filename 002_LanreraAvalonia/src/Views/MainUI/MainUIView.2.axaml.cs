@@ -630,7 +630,7 @@ public partial class MainUIView
     void OnUndoSnackbarHostWindowResized(object? sender, WindowResizedEventArgs e)
         => RepositionUndoSnackbar();
 
-    T Res<T>(string key, T fallback)
+    T Res<T>(string key, T fallback = default!)
         => this.TryFindResource(key, ActualThemeVariant, out var value) && value is T typed
             ? typed
             : fallback;

@@ -9,8 +9,6 @@ using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Avalonia.Views.MainUI.Toolbar;
 using Lanrera.Avalonia.Views.Tour;
-using Lanrera.Core.ViewModels.MainUI;
-using Lanrera.Core.ViewModels.Tour;
 
 namespace Lanrera.Avalonia.Views.MainUI;
 

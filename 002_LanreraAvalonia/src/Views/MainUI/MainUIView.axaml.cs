@@ -179,6 +179,11 @@ public partial class MainUIView : UserControl
                 _vm.ActionPanelTargetsRequested += OnActionPanelRequested;
                 _vm.ComposeAccountConfirmed += OnComposeAccountConfirmed;
                 UpdateArchiveButton();
+                if (!ReferenceEquals(_initializedVm, vm))
+                {
+                    _initializedVm = vm;
+                    await vm.InitializeAsync();
+                }
             }
         };
 

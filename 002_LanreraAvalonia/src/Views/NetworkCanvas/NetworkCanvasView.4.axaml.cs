@@ -29,7 +29,7 @@ public partial class NetworkCanvasView : UserControl
         // Zoom with scroll wheel
         var zoomDelta = e.Delta.Y > 0 ? 0.1 : -0.1;
         // The wheel does nothing unless the DataContext is a NetworkCanvasViewModel.
-        if (DataContext is ViewModels.NetworkCanvas.NetworkCanvasViewModel vm)
+        if (DataContext is Lanrera.Windows.Views.NetworkCanvas.NetworkCanvasViewModel vm)
         {
             // Each wheel event changes zoom by a fixed 0.1 whatever the delta size, kept within
             // 20% to 300%. For example, 2.95 plus one step gives 3.0, not 3.05.

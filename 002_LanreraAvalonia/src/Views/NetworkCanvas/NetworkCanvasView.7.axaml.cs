@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Models;
 
 namespace Lanrera.Avalonia.Views.NetworkCanvas;
 

@@ -328,10 +328,4 @@ public partial class NetworkCanvasView : UserControl
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         };
 
-    /// <summary>
-    /// Follows the resource through an observable, so theme changes restyle existing cards without
-    /// rebuilding them.
-    /// </summary>
-    private static void BindResource(Control target, AvaloniaProperty property, string key) =>
-        target.Bind(property, target.GetResourceObservable(key));
 }

@@ -15,8 +15,6 @@ namespace Lanrera.Avalonia.Views.NetworkCanvas {
     using global::Avalonia.Animation;
     using global::Avalonia.Controls.Shapes;
     using global::Avalonia.Input.GestureRecognizers;
-    using Lanrera.Modules.Graph;
-    using Lanrera.Modules.Prediction;
     
     public partial class NetworkCanvasView : UserControl {
         

@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Lanrera.Windows.Services.Authentication;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Onboarding;
 using Serilog;

@@ -70,7 +70,7 @@ public partial class InitialSyncView : UserControl
         // Signals can arrive off the UI thread, so handlers are posted to the dispatcher before
         // touching the card or the waiter.
         _subDone = AppSignals.OnInitialSyncCompleted(_ =>
-            Dispatcher.UIThread.Post(() => _ = OnSignal()));
+            Dispatcher.UIThread.Post(() => OnSignal()));
         _subFail = AppSignals.OnInitialSyncAllFailed(n =>
             Dispatcher.UIThread.Post(() => OnAllFailed(n)));
 
@@ -117,7 +117,7 @@ public partial class InitialSyncView : UserControl
 
         // Polling starts only while the waiter is still active; an outcome already settled by
         // BeginAsync needs no timer.
-        if (_waiter.State == InitialSyncOutcome.Active)
+        if (_waiter.State == InitialSyncOutcome.Waiting)
         {
             // Retry calls BeginAsync again, so any previous timer is stopped before a new one
             // replaces it.
@@ -187,11 +187,11 @@ public partial class InitialSyncView : UserControl
                 _poll?.Stop();
                 _ = RunSuccessAsync();
                 break;
-            case InitialSyncOutcome.TimedOut:
+            case InitialSyncOutcome.Failed:
                 _poll?.Stop();
                 Card.ShowFailed(AppCopy.L("sync.timeout.title"), AppCopy.L("sync.timeout.message"));
                 break;
-            case InitialSyncOutcome.NoSyncNeeded:
+            case InitialSyncOutcome.Skipped:
                 _poll?.Stop();
                 Finish();
                 break;

@@ -441,8 +441,8 @@ public partial class IntegrationPopUp : UserControl
         {
             // isSelectAccount: true → 항상 실제 로그인 화면으로.
             // 완료는 계정 변경 신호로 받아 LoadLinkedEmailsAsync가 목록을 갱신한다.
-            var outcome = await OnboardingFlow.StartLoginDetailedAsync(provider, isSelectAccount: true,
-                logTag: "IntegrationPopUp", page: "Onboarding/Integration");
+            var outcome = await OnboardingFlow.StartLoginDetailedAsync(provider, forEmailLinking: true,
+                module: "IntegrationPopUp", screen: "Onboarding/Integration", reportFailure: true);
             if (!outcome.Started)
                 ShowBanner(outcome.Message ?? AppCopy.L("onboard.signInFailed"));
         }

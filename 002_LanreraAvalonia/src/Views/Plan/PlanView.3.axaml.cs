@@ -5,14 +5,12 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Lanrera.Avalonia.ViewModels.Plan;
+using Lanrera.Windows.Views.Plan;
 
 namespace Lanrera.Avalonia.Views.Plan;
 
 public partial class PlanView : UserControl
 {
-    public PlanView() => InitializeComponent();
-
     /// <summary>
     /// Applies only the first double assigned to Tag as the bar's Width; later Tag changes are
     /// ignored, and non-double values leave the handler attached.

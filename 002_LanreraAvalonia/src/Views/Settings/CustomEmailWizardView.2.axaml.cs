@@ -43,8 +43,6 @@ public partial class CustomEmailWizardView : UserControl
         top.RequestAnimationFrame(OnFrame);
     }
 
-    private int _fadeSeq;
-
     /// <summary>
     /// Crossfades the body (live content + a snapshot of the outgoing step), frame by frame, along the
     /// step easing curve. A newer fade makes this one stop.

@@ -7,9 +7,6 @@ using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using Lanrera.Avalonia.Resources;
-using Lanrera.Avalonia.ViewModels;
-using Lanrera.Avalonia.Views.Theme;
 
 namespace Lanrera.Avalonia.Views.Settings;
 

@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Lanrera.Core;
 using Lanrera.Avalonia.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SymbolIcon = Lanrera.Avalonia.Controls.SymbolIcon;

@@ -10,13 +10,6 @@ namespace Lanrera.Avalonia.Views.Settings;
 
 public partial class OrganizationInlineSection : UserControl
 {
-    public OrganizationInlineSection() => InitializeComponent();
-
-    public void InitializeComponent()
-    {
-        global::Avalonia.Markup.Xaml.XamlLoader.Load(this);
-    }
-
     /// <summary>
     /// The data template accepts any item type and ignores both of its arguments. Every row is
     /// built the same way, and what it shows depends entirely on bindings against the item's
@@ -210,29 +203,5 @@ public partial class OrganizationInlineSection : UserControl
         BindResource(secondary, TextBlock.ForegroundProperty, "LanreraSystemSecondaryLabelBrush");
 
         return row;
-    }
-
-    /// <summary>
-    /// Row templates have the item as their DataContext, so list-wide commands and labels have to
-    /// be found on the nearest ItemsControl ancestor's DataContext. These bindings resolve only
-    /// once the row is attached inside an ItemsControl. Until then they yield no value.
-    /// </summary>
-    private static Binding SectionBinding(string path) =>
-        new($"DataContext.{path}")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-            {
-                AncestorType = typeof(ItemsControl)
-            }
-        };
-
-    /// <summary>
-    /// The brush comes from GetResourceObservable rather than a one-time lookup, so it follows
-    /// resource changes such as a theme switch. The lookup starts at this control and walks up the
-    /// logical tree. The key therefore has to be reachable from where the row ends up hosted.
-    /// </summary>
-    private static void BindResource(Control control, AvaloniaProperty property, string key)
-    {
-        control.Bind(property, control.GetResourceObservable(key));
     }
 }

@@ -2,11 +2,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using Lanrera.Avalonia.Controls.Fields;
-using Lanrera.Avalonia.Controls.UiExtensions;
-using Lanrera.Core.Configuration;
-using Lanrera.Avalonia.ViewModels.Common;
-using Lanrera.Avalonia.ViewModels.Settings;
 
 namespace Lanrera.Avalonia.Views.Settings;
 

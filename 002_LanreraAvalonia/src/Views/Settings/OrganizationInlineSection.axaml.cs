@@ -5,11 +5,6 @@ namespace Lanrera.Avalonia.Views.Settings;
 
 public partial class OrganizationInlineSection : UserControl
 {
-    public OrganizationInlineSection()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Color.FromUInt32 reads 0xAARRGGBB, so the high byte is alpha: 0x08 is about 3% opacity and
     /// 0x66 is 40%. Index order is the contract; each slot matches its counterpart in the dark

@@ -21,8 +21,6 @@ public partial class SettingsView : UserControl
     private static readonly RelativeSource ItemsHost = new(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) };
     private static readonly RelativeSource ButtonHost = new(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Button) };
 
-    public SettingsView() => InitializeComponent();
-
     /// <summary>Row template for one connected mail account.</summary>
     internal IDataTemplate AccountRowTemplate => new FuncDataTemplate<object>((_, _) => BuildAccountRow());
 

@@ -2,11 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Lanrera.Avalonia.Bridge;
-using Lanrera.Avalonia.Coordinator;
-using Lanrera.Avalonia.Windows;
-using Lanrera.Services;
-using Lanrera.Views.Settings;
+using Lanrera.Avalonia.Navigation;
 using Lanrera.Windows.Views.Settings;
 
 namespace Lanrera.Avalonia.Views.Settings;

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -517,8 +518,8 @@ public partial class TourOverlay : UserControl
 
         var motion = ResolveAndPlace(force: true, stepChange: cardWasOpen);
 
-        AnimateStepChange(cardWasOpen ? motion : TourStepMotion.Instant, ghost, previousHeight, cardHeightTarget, progressWidth);
-        AnimateFooter(cardWasOpen ? motion : TourStepMotion.Instant, footerBefore);
+        AnimateStepChange(cardWasOpen ? motion : TourStepMotion.None, ghost, previousHeight, cardHeightTarget, progressWidth);
+        AnimateFooter(cardWasOpen ? motion : TourStepMotion.None, footerBefore);
 
         Dispatcher.UIThread.Post(() =>
         {
@@ -584,7 +585,7 @@ public partial class TourOverlay : UserControl
         double fromHeight, double? toHeight, double progressWidth)
     {
         var token = ++_stepAnimGeneration;
-        if (motion == TourStepMotion.Instant || ghost is null || toHeight is null)
+        if (motion == TourStepMotion.None || ghost is null || toHeight is null)
         {
             ResetStepAnimation();
             _progressFill.Width = progressWidth;
@@ -725,7 +726,7 @@ public partial class TourOverlay : UserControl
     {
         var gen = ++_footerGeneration;
         ResetFooterMotion();
-        if (motion == TourStepMotion.Instant || before is null) return;
+        if (motion == TourStepMotion.None || before is null) return;
 
         var spring = motion == TourStepMotion.Spring;
         var duration = spring ? CardSpring.Settling : StepEaseInOutDuration;
@@ -1069,11 +1070,11 @@ public partial class TourOverlay : UserControl
     {
         // This stops re-entry. Changing offsets and the dim path raises LayoutUpdated, which calls
         // back into this method.
-        if (_placing) return TourStepMotion.Instant;
+        if (_placing) return TourStepMotion.None;
         var state = _state;
-        if (state is not { IsVisible: true }) return TourStepMotion.Instant;
+        if (state is not { IsVisible: true }) return TourStepMotion.None;
         var size = Bounds.Size;
-        if (size.Width <= 0 || size.Height <= 0) return TourStepMotion.Instant;
+        if (size.Width <= 0 || size.Height <= 0) return TourStepMotion.None;
 
         _placing = true;
         try
@@ -1112,7 +1113,7 @@ public partial class TourOverlay : UserControl
                               || _lastCardTopLeft is not { } lt
                               || Math.Abs(desiredTopLeft.X - lt.X) > 0.5
                               || Math.Abs(desiredTopLeft.Y - lt.Y) > 0.5;
-            if (!cutoutChanged && !cardChanged) return TourStepMotion.Instant;
+            if (!cutoutChanged && !cardChanged) return TourStepMotion.None;
 
             // 처음 자리를 잡을 때와 움직임 줄이기가 켜졌을 때는 바로 옮긴다.
             var snap = _snapNextPlacement || state.ReduceMotion;
@@ -1120,14 +1121,14 @@ public partial class TourOverlay : UserControl
             // _lastCutout before ApplyCutout overwrites that value.
             var motion = stepChange
                 ? TourCardMotion.ForStepChange(!RectNearlyEquals(cutout, _lastCutout), state.ReduceMotion)
-                : TourStepMotion.Instant;
+                : TourStepMotion.None;
 
             if (cutoutChanged) ApplyCutout(size, cutout);
             if (cardChanged) ApplyCardPosition(desiredTopLeft, snap, motion);
             // While the popup is closed, the next placement snaps again. This keeps a reopened
             // card from sliding in from a stale offset.
             _snapNextPlacement = !_cardPopup.IsOpen;
-            return snap ? TourStepMotion.Instant : motion;
+            return snap ? TourStepMotion.None : motion;
         }
         finally
         {
@@ -1168,7 +1169,7 @@ public partial class TourOverlay : UserControl
     /// <summary>
     /// 카드 팝업을 옮긴다 — 바로 옮기거나, 주어진 움직임으로 미끄러지게 한다.
     /// </summary>
-    private void ApplyCardPosition(Point topLeft, bool snap, TourStepMotion motion = TourStepMotion.Instant)
+    private void ApplyCardPosition(Point topLeft, bool snap, TourStepMotion motion = TourStepMotion.None)
     {
         // The popup content starts with the CardHost margin of 32,32, so the offset is moved back
         // by that margin to put the Border itself at topLeft.

@@ -499,7 +499,7 @@ public sealed partial class WorkflowCanvasControl : Control
             var node = st.Scene.Nodes[i];
             // Badges are hit only while the node has no run state, matching when they are shown.
             if (node.BadgeSymbol is null
-                || node.RunState != NodeRunState.None) continue;
+                || node.RunState != NodeRunState.Idle) continue;
             // The warning triangle is a little wider than tall; other badges
             // use the whole 16pt square.
             var (xr, yb) = node.BadgeSymbol == "exclamationmark.triangle.fill"
@@ -595,14 +595,14 @@ public sealed partial class WorkflowCanvasControl : Control
         // Run state beats selection for the ring color.
         var ringColor = s.RunState switch
         {
-            NodeRunState.Running => RunningColor,
-            NodeRunState.Success => RunSuccessColor,
-            NodeRunState.Failure => RunFailureColor,
+            NodeRunState.Started => RunningColor,
+            NodeRunState.Completed => RunSuccessColor,
+            NodeRunState.Failed => RunFailureColor,
             _ => s.IsSelected ? accent : Tinted(accent, 0.5),
         };
         // Stroke width follows the same priority as the color: run state 3, selection 2.5,
         // unattached 2, otherwise 1.
-        var sw = s.RunState != NodeRunState.None ? 3.0 : s.IsSelected ? 2.5 : s.IsUnattached ? 2.0 : 1.0;
+        var sw = s.RunState != NodeRunState.Idle ? 3.0 : s.IsSelected ? 2.5 : s.IsUnattached ? 2.0 : 1.0;
         // The corner radius never exceeds half the short side, so a small sliver turns into a pill
         // rather than an invalid rounded rect.
         var r = Math.Min(16, Math.Min(w, h) / 2);

@@ -15,18 +15,14 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Services;
 using Lanrera.Avalonia.Theme;
 using Lanrera.Avalonia.Views;
-using Lanrera.Avalonia.Views.Workflow.Panels;
 using Lanrera.Windows.Insights;
-using Lanrera.Windows.Resources;
 using Lanrera.Windows.Services;
 using Lanrera.Windows.NetworkCanvas;
 using Lanrera.Windows.Utilities;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.WorkflowEngine.Mcp;
-using WfMcpServer = Lanrera.Windows.WorkflowEngine.Mcp.McpServer;
 using Lanrera.Windows.Views.Workflow;
 using Lanrera.Windows.Views.Workflow.Model;
 using Lanrera.Windows.Views.Workflow.ViewModels;
@@ -584,7 +580,7 @@ public partial class WorkflowContainerView : UserControl
             _rename.Draft = box.Text ?? string.Empty;
             var outcome = _rename.Commit(name => Host?.RenameSelectedWorkflow(name) == true);
             CloseNameEditor(box);
-            if (outcome == RenameOutcome.Renamed)
+            if (outcome == RenameOutcome.Saved)
             {
                 RebuildWorkflows();
                 UpdateTopBar();

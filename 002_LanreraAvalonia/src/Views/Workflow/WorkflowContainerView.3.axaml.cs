@@ -11,23 +11,9 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Infrastructure;
-using Lanrera.Avalonia.Services;
-using Lanrera.Avalonia.ViewModels;
-using Lanrera.Avalonia.Views.Canvas;
-using Lanrera.Avalonia.Views.Dashboard;
-using Lanrera.Avalonia.Views.Database;
-using Lanrera.Avalonia.Views.Documents;
 using Lanrera.Avalonia.Views.Settings;
 using Lanrera.Avalonia.Views.Workflow.ChatUI;
-using Lanrera.Core.Chat;
-using Lanrera.Core.Chat.Llm;
-using Lanrera.Core.Database;
-using Lanrera.Core.Database.Entities;
-using Lanrera.Core.Database.Repositories;
 using Lanrera.Windows.Insights;
-using WorkflowDefinition = Lanrera.Core.Agent.Model.WorkflowDefinition;
-using WorkflowRun = Lanrera.Core.Agent.Model.WorkflowRun;
 
 namespace Lanrera.Avalonia.Views.Workflow;
 

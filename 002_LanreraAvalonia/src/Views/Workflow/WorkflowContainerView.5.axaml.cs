@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Presentation.Workflow;
 using Lanrera.Avalonia.Platform;
 
 namespace Lanrera.Avalonia.Views.Workflow;

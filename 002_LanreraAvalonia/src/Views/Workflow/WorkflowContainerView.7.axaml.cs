@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Platform;
-using Lanrera.Core.Contracts;
 
 namespace Lanrera.Avalonia.Views.Workflow;
 

@@ -7,9 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Lanrera.Avalonia.Resources;
 using Lanrera.Avalonia.Views.Workflow.Views;
-using Lanrera.Windows.Native.Behaviors;
 using Lanrera.Windows.Views.Workflow;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 

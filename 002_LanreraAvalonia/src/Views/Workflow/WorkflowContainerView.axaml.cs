@@ -64,11 +64,6 @@ public partial class WorkflowContainerView : UserControl
     private Lanrera.Windows.Views.Workflow.WorkflowContainerViewModel? _vm;
 
     private DispatcherTimer? _bannerTimer;
-    /// <summary>
-    /// Static, so the flag is shared by every instance of this view rather than held per view.
-    /// </summary>
-    private static volatile bool _agentIntroPending;
-    private bool _homeRefreshQueued;
 
     /// <summary>홈 대시보드 콘텐츠 최소 폭.</summary>
     private const double HomeMinContentWidth = 660;
@@ -76,25 +71,14 @@ public partial class WorkflowContainerView : UserControl
     private McpAgentScreenState? _agentScreenState;
     private McpAgentScreen? _renderedAgentScreen;
     /// <summary>
-    /// A static cache shared across instances; it maps each agent screen to the control built for
-    /// it.
-    /// </summary>
-    private static readonly Dictionary<McpAgentScreen, UserControl> AgentScreenViews = new();
-    /// <summary>
     /// Static, and shared across instances with the view cache above.
     /// </summary>
     private static McpAgentScreenState? _agentScreenCacheOwner;
 
-    private static readonly SwiftUISpring SidebarSpring = new(dampingRatio: 0.84, response: 0.42);
     private int _sidebarFadeSeq;
 
-    private static readonly SwiftUISpring ChatSpring;
     private int _chatAnimSeq;
     private bool _chatAnimating;
-    private static readonly string? ChatWidthPath;
-
-    /// <summary>현재 채팅 사이드바 폭.</summary>
-    private double _chatWidth = DefaultChatWidth;
 
     private readonly WorkflowRenameSession _rename = new WorkflowRenameSession();
 

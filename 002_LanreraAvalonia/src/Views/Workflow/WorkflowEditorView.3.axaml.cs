@@ -6,10 +6,8 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Rendering.Composition;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Services;
 using Lanrera.Windows.Services;
 using Lanrera.Windows.Views.Workflow;
-using Lanrera.Workflow;
 
 namespace Lanrera.Avalonia.Views.Workflow;
 

@@ -29,11 +29,11 @@ public partial class WorkflowEditorView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             FallbackSize = 13
         };
-        icon.Bind(SymbolIcon.SymbolProperty, new Binding("Icon"));
+        icon.Bind(SymbolIcon.SymbolProperty, new Binding("IconSymbol"));
         // The same Icon value is bound twice, with the converter producing fallback data for when
         // the symbol itself cannot be shown.
-        icon.Bind(SymbolIcon.FallbackDataProperty, new Binding("Icon") { Converter = FindConverter("SymbolFallbackConv") });
-        icon.Bind(SymbolIcon.BrushProperty, new Binding("Color") { Converter = FindConverter("HexBrushConv") });
+        icon.Bind(SymbolIcon.FallbackDataProperty, new Binding("IconSymbol") { Converter = FindConverter("SymbolFallbackConv") });
+        icon.Bind(SymbolIcon.BrushProperty, new Binding("ColorHex") { Converter = FindConverter("HexBrushConv") });
 
         var title = new TextBlock
         {
@@ -50,7 +50,7 @@ public partial class WorkflowEditorView : UserControl
         {
             Margin = new Thickness(12, 4, 0, 0),
             ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 2 }),
-            ItemTemplate = new FuncDataTemplate<NodePaletteItem>((item, _) => CreatePaletteItem(item))
+            ItemTemplate = new FuncDataTemplate<NodePaletteItem>((item, _) => BuildPaletteItem())
         };
         items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
 
@@ -72,10 +72,4 @@ public partial class WorkflowEditorView : UserControl
             }
         };
     }
-
-    /// <summary>
-    /// The cast throws if the resource exists but is not a converter; a missing key yields null,
-    /// leaving the binding unconverted.
-    /// </summary>
-    private IValueConverter? FindConverter(string key) => (IValueConverter?)this.FindResource(key);
 }

@@ -35,7 +35,7 @@ public partial class WorkflowEditorView : UserControl
         var item = new Border();
         item.Classes.Add("paletteItem");
         item.Bind(Control.TagProperty, new Binding("Key"));
-        item.Bind(TourFrameRegistry.FrameKeyProperty, new Binding("FrameKey"));
+        item.Bind(TourFrameRegistry.FrameKeyProperty, new Binding("TourKey"));
         item.AddHandler(InputElement.PointerPressedEvent, OnPaletteItemPointerPressed, PaletteRouting);
         item.AddHandler(InputElement.PointerMovedEvent, OnPaletteItemPointerMoved, PaletteRouting);
         // Release is the click, so press, move and release must all reach this item for a press
@@ -97,7 +97,7 @@ public partial class WorkflowEditorView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("LanreraSystemLabelBrush"));
         row.Children.Add(title);
 

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -10,17 +11,7 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Controls.WorkflowCanvas;
-using Lanrera.Avalonia.NetworkCanvas;
-using Lanrera.Avalonia.Theming;
-using Lanrera.Avalonia.ViewModels.Dialogs;
-using Lanrera.Avalonia.ViewModels.Dialogs.Workflow;
-using Lanrera.Avalonia.Views.Dialogs;
-using Lanrera.Avalonia.Views.Dialogs.Workflow;
 using Lanrera.Avalonia.Views.Tour;
-using Lanrera.Core.Models;
-using Lanrera.Core.Services.Network;
-using Lanrera.Core.Services.Notifications;
 using Lanrera.Windows.NetworkCanvas.Models;
 using Lanrera.Windows.Services;
 using Lanrera.Windows.Views.Tour;
@@ -129,6 +120,7 @@ public partial class WorkflowEditorView : UserControl {
 
     // 构建左侧节点面板：绑定分组数据源
     private void BuildPalette() {
+        PaletteItems.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePaletteGroup());
         PaletteItems.ItemsSource = WorkflowNodeTypeUI.PaletteGroups;
     }
 

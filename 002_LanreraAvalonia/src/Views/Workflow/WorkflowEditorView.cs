@@ -42,7 +42,6 @@ public partial class WorkflowEditorView : UserControl
     private bool _portDragging;
     private Point _portDragLastPoint;
     private bool _releasing;
-    private CancellationTokenSource? _connectRejectHideCts;
     private bool _didDrag;
     private bool _panning;
     private Point _lastPanPoint;

@@ -7,7 +7,6 @@ using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Lanrera.Avalonia.Resources;
 using Lanrera.Avalonia.Theme.Controls;
 
 namespace Lanrera.Avalonia.Views.MainUI.Components;

@@ -320,7 +320,7 @@ namespace Lanrera.Avalonia.Views.MainUI.Compose
                 // The view model gets the discard decision, and then the screen closes.
                 case ComposeConfirmKind.Exit:
                     // Discard: close without sending and without keeping the draft.
-                    _vm?.CloseComposeAsync(ComposeCloseDecision.DiscardDraft);
+                    _vm?.CloseComposeAsync(ComposeCloseDecision.Discard);
                     RaiseCloseRequested();
                     break;
                 case ComposeConfirmKind.Reset:

@@ -139,10 +139,4 @@ public partial class ComposeView : UserControl
         return chip;
     }
 
-    /// <summary>
-    /// Binds to the resource as an observable, so the value follows later resource or theme changes
-    /// and resolves once the control joins a tree that holds the key.
-    /// </summary>
-    private static void BindResource(Control target, AvaloniaProperty property, string key)
-        => target.Bind(property, target.GetResourceObservable(key));
 }

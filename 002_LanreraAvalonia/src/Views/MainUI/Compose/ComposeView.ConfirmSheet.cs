@@ -3,9 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Lanrera.Avalonia.Resources;
 using Lanrera.Avalonia.Views.Common;
-using Lanrera.Avalonia.Views.Common.Abilities;
 
 namespace Lanrera.Avalonia.Views.MainUI.Compose;
 

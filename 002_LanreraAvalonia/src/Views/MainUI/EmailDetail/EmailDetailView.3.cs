@@ -782,7 +782,7 @@ public partial class EmailDetailView : UserControl
             hostActive = true;
         }
         PageMessageVerdict pageMessageVerdict = _pageTrust.Judge(type, action, text, num, hostActive);
-        if (pageMessageVerdict == PageMessageVerdict.Proceed)
+        if (pageMessageVerdict == PageMessageVerdict.Accept)
         {
             return true;
         }

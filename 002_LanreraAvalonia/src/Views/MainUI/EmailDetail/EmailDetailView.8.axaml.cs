@@ -11,7 +11,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
-using Lanrera.Core;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Services;
 

@@ -15,7 +15,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Avalonia.Theme;
-using Lanrera.Core.Models;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.MainUI.EmailDetail;
 using Lanrera.Windows.WorkflowEngine.Core;

@@ -20,14 +20,8 @@ using MailKit.Net.Imap;
 using Lanrera.Avalonia.Services.Mail;
 using Lanrera.Avalonia.Views.MainUI.EmailList;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Services.Mail;
-using Lanrera.Windows.Services.Search;
-using Lanrera.Windows.Services.UI.MailViews;
 using Lanrera.Windows.Views.MainUI.EmailDetail;
-using Lanrera.Windows.Services.UI;
-using Lanrera.Windows.Shared;
 using Lanrera.Windows.ViewModels;
-using Lanrera.Windows.Views.Homepage;
 using Serilog;
 
 namespace Lanrera.Avalonia.Views.MainUI.EmailDetail;

@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Lanrera.Avalonia.Services;
-using Lanrera.Core.Interfaces;
 using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Avalonia.Views.MainUI.EmailDetail;

@@ -9,13 +9,9 @@ using Avalonia.Input;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Lanrera.Avalonia.Theme;
-using Lanrera.Windows.Tour;
-using Lanrera.Avalonia.ViewModels.Common;
 using Lanrera.Avalonia.Views.Common;
 using Lanrera.Avalonia.Views.MainUI.EmailDetail;
-using Lanrera.Core.Interop;
 using Lanrera.Windows.ViewModels;
-using Lanrera.Windows.ViewModels.Common;
 using Lanrera.Windows.Views.MainUI.EmailDetail;
 using Serilog;
 using WindowRelativeMouseMoveArgs =

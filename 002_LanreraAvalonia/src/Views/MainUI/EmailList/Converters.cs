@@ -9,10 +9,45 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Theme.Customization;
+using Lanrera.Windows.Utilities;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.MainUI.Sidebar;
 
 namespace Lanrera.Avalonia.Views.MainUI.EmailList;
+
+/// <summary>The time of day of a row's timestamp (rows sit under their date header).</summary>
+public sealed class TimeOnlyConverter : IValueConverter
+{
+  public object Convert( object value, Type targetType, object parameter, CultureInfo culture ) =>
+    value is DateTime t ? EmailLocale.FormatApp( t, "HH:mm" ) : string.Empty;
+
+  public object ConvertBack( object value, Type targetType, object parameter, CultureInfo culture ) =>
+      BindingOperations.DoNothing;
+}
+
+/// <summary>The label of a date header: the long date and its weekday, in the app culture.</summary>
+public sealed class SectionDateLabelConverter : IValueConverter
+{
+  public object Convert( object value, Type targetType, object parameter, CultureInfo culture )
+  {
+    if( value is not DateTime d )
+      return string.Empty;
+    var c = EmailLocale.AppCulture;
+    return EmailLocale.AppleLongDate( d, c ) + " " + d.ToString( "ddd", c );
+  }
+
+  public object ConvertBack( object value, Type targetType, object parameter, CultureInfo culture ) =>
+      BindingOperations.DoNothing;
+}
+
+public sealed class SubjectTitleConverter : IValueConverter
+{
+  public object Convert( object value, Type targetType, object parameter, CultureInfo culture ) =>
+    MailRowDisplay.SplitSubject( value as string ).Title;
+
+  public object ConvertBack( object value, Type targetType, object parameter, CultureInfo culture ) =>
+      BindingOperations.DoNothing;
+}
 
 public sealed class SubjectSnippetConverter : IValueConverter
 {

@@ -682,7 +682,7 @@ public partial class EmailListView : UserControl
         }
 
         // 읽기 페이지에 들어가 있으면 위/아래는 본문 스크롤, 왼쪽은 페이지에서 나온다.
-        if (vm.IsReadingPageEntered && vm.FocusedPane is not MainUIViewModel.KeyboardPane.Page &&
+        if (vm.IsReadingPageEntered && vm.FocusedPane is not MainUIViewModel.KeyboardPane.ReadingPane &&
             ((int)e.KeyModifiers & 0b1011) == 0)
         {
             switch (e.Key)
@@ -693,7 +693,7 @@ public partial class EmailListView : UserControl
                     return;
                 case Key.Left when (e.KeyModifiers & KeyModifiers.Shift) == 0:
                     vm.LeaveReadingPage();
-                    vm.FocusedPane = MainUIViewModel.KeyboardPane.Results;
+                    vm.FocusedPane = MainUIViewModel.KeyboardPane.MailList;
                     ScrollSelectionIntoView(vm);
                     e.Handled = true;
                     return;
@@ -705,7 +705,7 @@ public partial class EmailListView : UserControl
             case MainUIViewModel.KeyboardPane.Navigator:
                 HandleNavigatorKey(vm, e);
                 break;
-            case MainUIViewModel.KeyboardPane.Page:
+            case MainUIViewModel.KeyboardPane.ReadingPane:
                 HandleReadingPaneKey(vm, e);
                 break;
             default:
@@ -952,13 +952,13 @@ public partial class EmailListView : UserControl
                 if ((e.KeyModifiers & KeyModifiers.Shift) != 0)
                 {
                     vm.IsNavigatorOpen = false;
-                    vm.FocusedPane = MainUIViewModel.KeyboardPane.Results;
+                    vm.FocusedPane = MainUIViewModel.KeyboardPane.MailList;
                 }
 
                 e.Handled = true;
                 break;
             case Key.Enter or Key.Right:
-                vm.FocusedPane = MainUIViewModel.KeyboardPane.Results;
+                vm.FocusedPane = MainUIViewModel.KeyboardPane.MailList;
                 // Entering the list with nothing selected picks the first email. This is null on
                 // an empty list.
                 vm.SelectedEmail ??= vm.Emails.FirstOrDefault();
@@ -987,7 +987,7 @@ public partial class EmailListView : UserControl
                 break;
             case Key.Left:
                 vm.LeaveReadingPage();
-                vm.FocusedPane = MainUIViewModel.KeyboardPane.Results;
+                vm.FocusedPane = MainUIViewModel.KeyboardPane.MailList;
                 ScrollSelectionIntoView(vm);
                 e.Handled = true;
                 break;
@@ -1126,13 +1126,13 @@ public partial class EmailListView : UserControl
 
                         break;
                     case 's':
-                        vm.RequestKeyboardActionPanel(MainUIViewModel.MailActionPanel.Schedule);
+                        vm.RequestKeyboardActionPanel(MainUIViewModel.MailActionPanel.Share);
                         break;
                     case 'r':
-                        vm.RequestKeyboardActionPanel(MainUIViewModel.MailActionPanel.Reminder);
+                        vm.RequestKeyboardActionPanel(MainUIViewModel.MailActionPanel.Remind);
                         break;
                     case 'v':
-                        vm.RequestKeyboardActionPanel(MainUIViewModel.MailActionPanel.Deadline);
+                        vm.RequestKeyboardActionPanel(MainUIViewModel.MailActionPanel.Label);
                         break;
                 }
 
@@ -1200,7 +1200,7 @@ public partial class EmailListView : UserControl
                 {
                     // Opening the reading page with nothing selected picks the first row.
                     vm.SelectedEmail ??= vm.Emails.FirstOrDefault();
-                    vm.FocusedPane = MainUIViewModel.KeyboardPane.Page;
+                    vm.FocusedPane = MainUIViewModel.KeyboardPane.ReadingPane;
                 }
 
                 e.Handled = true;

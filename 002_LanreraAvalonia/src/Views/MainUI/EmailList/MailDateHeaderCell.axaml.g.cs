@@ -4,10 +4,7 @@
 
 namespace Lanrera.Avalonia.Views.MainUI.EmailList {
     
-    public class MailDateHeaderCell : global::Avalonia.Controls.UserControl {
-        
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-        internal global::Avalonia.Controls.Border WeekdayHoverLayer;
+    public partial class MailDateHeaderCell : global::Avalonia.Controls.UserControl {
         
         public static readonly global::Avalonia.Interactivity.RoutedEvent<MailDateHeaderClickedEventArgs> ClickedEvent =
             global::Avalonia.Interactivity.RoutedEvent.Register<MailDateHeaderCell, MailDateHeaderClickedEventArgs>("Clicked", global::Avalonia.Interactivity.RoutingStrategies.Bubble);
@@ -21,16 +18,6 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailList {
             var args = new MailDateHeaderClickedEventArgs(ClickedEvent, section);
             RaiseEvent(args);
             if (args.Handled) e.Handled = true;
-        }
-        
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute()]
-        public void InitializeComponent(bool loadXaml = true) {
-            if (loadXaml) {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
-            var nameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-            WeekdayHoverLayer = nameScope != null ? global::Avalonia.Controls.NameScopeExtensions.Find<global::Avalonia.Controls.Border>(nameScope, "WeekdayHoverLayer") : null;
         }
     }
 }

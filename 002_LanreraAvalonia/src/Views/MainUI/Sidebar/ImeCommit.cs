@@ -49,7 +49,8 @@ public static class ImeCommit
             return;
         }
 
-        // Clearing focus ends IME composition, which commits the pending text.
-        TopLevel.GetTopLevel(tb)?.FocusManager?.ClearFocus();
+        // Clearing focus ends IME composition, which commits the pending text (Avalonia 12 has no
+        // ClearFocus; focusing nothing clears it).
+        TopLevel.GetTopLevel(tb)?.FocusManager?.Focus(null);
     }
 }

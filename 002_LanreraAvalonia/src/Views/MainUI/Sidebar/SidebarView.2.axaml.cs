@@ -312,13 +312,6 @@ public partial class SidebarView : UserControl
     }
 
     /// <summary>
-    /// Binding to the resource observable tracks later changes to the resource, such as a theme
-    /// switch, unlike a one-time lookup.
-    /// </summary>
-    private static void BindResource(Control target, AvaloniaProperty property, string key) =>
-        target.Bind(property, target.GetResourceObservable(key));
-
-    /// <summary>
     /// Ancestor level 0 means the nearest Button up the tree.
     /// </summary>
     private static CompiledBindingExtension AncestorButtonBinding(AvaloniaProperty property) =>

@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Lanrera.Avalonia.Converters;
 using Lanrera.Avalonia.Services.Theming;
 using Lanrera.Windows.Views.MainUI.Sidebar;
-using Lanrera.Core.Features.Onboarding;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Lanrera.Avalonia.Views.MainUI.Sidebar

@@ -197,7 +197,4 @@ public partial class SidebarView : UserControl
     private IValueConverter? FindConverter(string key) => this.FindResource(key) as IValueConverter;
 
     private IMultiValueConverter? FindMultiConverter(string key) => this.FindResource(key) as IMultiValueConverter;
-
-    private static void BindResource(Control target, AvaloniaProperty property, string key) =>
-        target.Bind(property, target.GetResourceObservable(key));
 }

@@ -1,18 +1,12 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Markup.Xaml;
 using Lanrera.Windows.Views.MainUI.Sidebar;
 
 namespace Lanrera.Avalonia.Views.MainUI.Sidebar;
 
 public partial class SidebarView : UserControl
 {
-    public SidebarView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static ITemplate<Panel?> CreateFolderItemsPanel() =>
         new FuncTemplate<Panel?>(() =>
         {

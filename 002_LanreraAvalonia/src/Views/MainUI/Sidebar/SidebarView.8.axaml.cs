@@ -13,16 +13,11 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Lanrera.Windows.Converters;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Core.UI;
 using Lanrera.Avalonia.Services;
 using Lanrera.Avalonia.Theme.Customization;
 using Lanrera.Avalonia.Views.MainUI.EmailList;
-using Lanrera.Core.Color;
-using Lanrera.Windows.Database;
 using Lanrera.Windows.Models;
-using Lanrera.Windows.Settings.Settings;
 using Lanrera.Windows.Views.MainUI.Sidebar;
 
 namespace Lanrera.Avalonia.Views.MainUI.Sidebar;

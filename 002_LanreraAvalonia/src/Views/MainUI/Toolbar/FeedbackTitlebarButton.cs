@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Lanrera.Avalonia.Platform;
-using Lanrera.Avalonia.ViewModels.MainUI.Toolbar;
 
 namespace Lanrera.Avalonia.Views.MainUI.Toolbar;
 

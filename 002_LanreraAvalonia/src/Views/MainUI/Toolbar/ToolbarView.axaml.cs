@@ -248,7 +248,7 @@ public partial class ToolbarView : UserControl
         ApplySearchWidth(active);
 
         if (DataContext is MainUIViewModel vm)
-            _scopeLabel.Text = vm.SearchScope == MainUIViewModel.EmailSearchScope.AllMailboxes
+            _scopeLabel.Text = vm.SearchScope == MainUIViewModel.EmailSearchScope.AllMail
                 ? L("search.scope.all")
                 : L("search.scope.current");
 
@@ -394,13 +394,13 @@ public partial class ToolbarView : UserControl
         SetScope(MainUIViewModel.EmailSearchScope.CurrentMailbox);
 
     private void OnScopeAll(object? sender, RoutedEventArgs e) =>
-        SetScope(MainUIViewModel.EmailSearchScope.AllMailboxes);
+        SetScope(MainUIViewModel.EmailSearchScope.AllMail);
 
     private void SetScope(MainUIViewModel.EmailSearchScope scope)
     {
         if (DataContext is not MainUIViewModel vm) return;
         vm.SearchScope = scope;
-        _scopeLabel.Text = scope == MainUIViewModel.EmailSearchScope.AllMailboxes
+        _scopeLabel.Text = scope == MainUIViewModel.EmailSearchScope.AllMail
             ? L("search.scope.all")
             : L("search.scope.current");
 

@@ -141,8 +141,8 @@ public sealed class WinSlashMenuView : UserControl
         _lane = new StackPanel { Orientation = Orientation.Vertical, Spacing = 2, Margin = new Thickness(10, 8) };
         _scroll = new ScrollViewer
         {
-            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            VerticalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             Content = _lane,
         };
 
@@ -648,7 +648,7 @@ public sealed class WinSlashMenuView : UserControl
     /// System blue (light #007AFF / dark #0A84FF), chosen by the app's
     /// current theme variant.
     private static Color SystemBlue()
-        => Avalonia.Application.Current?.ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark
+        => global::Avalonia.Application.Current?.ActualThemeVariant == global::Avalonia.Styling.ThemeVariant.Dark
             ? Color.FromRgb(10, 132, 255)
             : Color.FromRgb(0, 122, 255);
 }

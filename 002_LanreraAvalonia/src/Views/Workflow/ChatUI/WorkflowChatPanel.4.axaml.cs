@@ -10,9 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.CoreServices;
 using Lanrera.Avalonia.Platform;
-using Lanrera.Avalonia.Services;
 using System;
 
 namespace Lanrera.Avalonia.Views.Workflow.ChatUI;

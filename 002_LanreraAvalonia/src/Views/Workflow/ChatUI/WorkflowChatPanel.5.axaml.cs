@@ -3,14 +3,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using Lanrera.Avalonia.ViewModels;
-using Lanrera.Avalonia.Views.Workflow.Controls;
-using Lanrera.Core.Models.ChatUI;
-using Lanrera.Core.Services;
-using Lanrera.Core.Services.ChatUI;
-using Lanrera.Core.Workflow.Execution;
-using Lanrera.Core.Workflow.Models;
-using Lanrera.Core.Workflow.Runtime;
 
 namespace Lanrera.Avalonia.Views.Workflow.ChatUI;
 

@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Avalonia.Theme;
-using Lanrera.Core.Infrastructure.Wfm;
 using Lanrera.Windows.Views.Workflow;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 

@@ -13,9 +13,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Theme;
-using Lanrera.Windows.Views.Workflow.Models;
 using Lanrera.Windows.Views.Workflow.ViewModels;
-using ThemeTokens = Lanrera.Avalonia.Theme.Theme;
 using Brushes = Avalonia.Media.Brushes;
 
 namespace Lanrera.Avalonia.Views.Workflow.ChatUI;

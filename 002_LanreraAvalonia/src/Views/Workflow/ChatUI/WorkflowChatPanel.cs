@@ -19,7 +19,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Core.Runtime.Conversations;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Utilities;
 using Lanrera.Windows.Views.Workflow.Components.ViewModels;

@@ -21,14 +21,14 @@ namespace Lanrera.Avalonia.Views.Workflow.Components;
 public static class DataNodeInput
 {
     /// <summary>입력칸 하나에 이름칩 동작을 단다.</summary>
-    public static TextBox Attach(TextBox box, bool singleLine)
+    public static TextBox Attach(TextBox box, bool? singleLine = null)
     {
         // 이름칩 입력칸 틀이 있으면 입힌다 — 없으면 기본 틀은 건드리지 않는다.
         var template = DataNodeTextBoxTemplate.Shared;
         if (template != null) box.Template = template;
         // The session is not stored anywhere; it lives on through the handlers it subscribes on
         // the box, so it lasts as long as the box does.
-        new Session(box, singleLine);
+        new Session(box, singleLine ?? !box.AcceptsReturn);
         return box;
     }
 

@@ -87,7 +87,7 @@ public sealed class WinDataNodeMenu : UserControl
             Padding = new Thickness(0, 4, 0, 8),
         };
         var stack = new StackPanel();
-        foreach (var group in DataNodeInputViewModel.Groups())
+        foreach (var group in DataNodeInputViewModel.Groups(string.Empty))
             stack.Children.Add(BuildCategorySection(group));
         sv.Content = stack;
         // Added last and left undocked so that LastChildFill gives it the rest of the space.

@@ -6,8 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Fluent;
-using Lanrera.Avalonia.Utils;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.WorkflowEngine.Store;
 

@@ -10,6 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Theme;
+using Lanrera.Windows.Views.Workflow.NodeUI.ModuleViews;
 using Lanrera.Windows.Views.Workflow.SettingsPanels;
 
 namespace Lanrera.Avalonia.Views.Workflow.SettingsPanels;
@@ -1056,4 +1057,39 @@ public static class NodeSettingsBuilder
 
     /// <summary>공백 텍스트 → null(IsNullOrWhiteSpace 기준 — WinUI NullIfEmpty 대응).</summary>
     public static string? NullIfEmpty(string text) => string.IsNullOrWhiteSpace(text) ? null : text;
+
+    /// <summary>
+    /// Fills the host with one swatch per proposal-button colour; the current colour is ringed.
+    /// A tap commits the colour and redraws the row so the ring follows the choice.
+    /// </summary>
+    public static void ColorSwatches(StackPanel host, NodeEditContext ctx, string? current, Action<string?> commit)
+    {
+        host.Children.Clear();
+        var row = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
+        var selected = current ?? ModuleEditScope.ProposalButtonColors[0];
+        foreach (var hex in ModuleEditScope.ProposalButtonColors)
+        {
+            var isOn = string.Equals(hex, selected, StringComparison.OrdinalIgnoreCase);
+            var swatch = new Border
+            {
+                Width = 22,
+                Height = 22,
+                CornerRadius = new CornerRadius(11),
+                Background = HexBrush(hex),
+                BorderBrush = isOn ? Brush("LanreraSystemLabelBrush") : Brushes.Transparent,
+                BorderThickness = new Thickness(2),
+                Cursor = Hand,
+            };
+            var value = hex;
+            swatch.PointerPressed += (_, e) =>
+            {
+                if (!e.GetCurrentPoint(swatch).Properties.IsLeftButtonPressed) return;
+                e.Handled = true;
+                commit(value);
+                ColorSwatches(host, ctx, value, commit);
+            };
+            row.Children.Add(swatch);
+        }
+        host.Children.Add(row);
+    }
 }

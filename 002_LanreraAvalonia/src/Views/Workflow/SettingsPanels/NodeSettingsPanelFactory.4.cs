@@ -60,8 +60,8 @@ public static partial class NodeSettingsPanelFactory
             StackPanel? colorHost = null;
             // The swatches read the starting colour from c, the config captured when the panel was
             // built.
-            void RenderColors() => NodeSettingsBuilder.ColorSwatches(colorHost!, ctx, c.ProposalButtonBackgroundHex,
-                v => ctx.Commit(cfg => cfg.ProposalButtonBackgroundHex = v));
+            void RenderColors() => NodeSettingsBuilder.ColorSwatches(colorHost!, ctx, c.ProposalButtonColor,
+                v => ctx.Commit(cfg => cfg.ProposalButtonColor = v));
             colorHost = new StackPanel();
             body.Children.Add(colorHost);
             RenderColors();

@@ -130,13 +130,13 @@ public static partial class NodeSettingsPanelFactory
         body.Children.Add(NodeSettingsBuilder.SectionLabel(WorkflowLocalizer.L("wf.senderAccount")));
         body.Children.Add(NodeSettingsBuilder.Caption(WorkflowLocalizer.L("wf.senderAccountDesc")));
         // With two or more accounts a real picker is needed. The picker gets its own host panel,
-        // so it can rebuild only its own part, and ManagerRebuildBody is passed in for changes
+        // so it can rebuild only its own part, and the context's Rebuild is passed in for changes
         // that need the whole body redrawn.
         if (ctx.Vm.AvailableEmails.Count > 1)
         {
             var listHost = new StackPanel();
             body.Children.Add(listHost);
-            MailSenderAccountPicker.Build(listHost, ctx.Node, ctx.Vm, ctx.Commit, () => ManagerRebuildBody(ctx));
+            MailSenderAccountPicker.Build(listHost, ctx.Node, ctx.Vm, ctx.Commit, () => ctx.Rebuild?.Invoke());
         }
         else
         {

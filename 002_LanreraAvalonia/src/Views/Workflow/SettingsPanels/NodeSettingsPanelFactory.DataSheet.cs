@@ -87,7 +87,7 @@ public static partial class NodeSettingsPanelFactory
                 BuildRetiredNode(body, ctx);
                 return;
             case "file":
-                BuildFileAction(body, ctx);
+                BuildFileSearch(body, ctx);
                 return;
             case "dataSheet":
                 // Only the plain data-sheet node shows the role picker. The loop and binding
@@ -263,7 +263,7 @@ public static partial class NodeSettingsPanelFactory
         section.Children.Add(NodeSettingsBuilder.Caption(WorkflowLocalizer.L("wf.settings.h48")));
         section.Children.Add(NodeSettingsBuilder.SingleCommit(wfCfg.DataSheetNewSheetName ?? "",
             t => ctx.Commit(cfg => cfg.DataSheetNewSheetName = NodeSettingsBuilder.NullIfEmpty(t)),
-            WorkflowLocalizer.L("wf.settings.h49"), multiline: false));
+            WorkflowLocalizer.L("wf.settings.h49")));
 
         section.Children.Add(NodeSettingsBuilder.Caption(WorkflowLocalizer.L("wf.settings.h50")));
         if (importing)
@@ -293,7 +293,7 @@ public static partial class NodeSettingsPanelFactory
         row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
 
-        var nameBox = NodeSettingsBuilder.TextInput();
+        var nameBox = NodeSettingsBuilder.TextInput("");
         nameBox.FontSize = 11;
         nameBox.Margin = new Thickness(0, 0, 4, 0);
         PlaceholderHelper.Attach(nameBox, WorkflowLocalizer.L("wf.settings.h51"));
@@ -391,7 +391,7 @@ public static partial class NodeSettingsPanelFactory
         };
         StackPanel label = new StackPanel{Orientation = Orientation.Horizontal};
         label.Children.Add(NodeSettingsBuilder.GlyphText(
-            creating ? "arrow.uturn.backward" : "plus.circle", 10, margin: new Thickness(0, 0, 5, 0)));
+            creating ? "arrow.uturn.backward" : "plus.circle", 10, NodeSettingsBuilder.HexBrush(DsAccent), margin: new Thickness(0, 0, 5, 0)));
         label.Children.Add(new TextBlock
         {
             Text = WorkflowLocalizer.L(creating ? "wf.settings.ds.switchToExisting" : "wf.settings.ds.createNew"),

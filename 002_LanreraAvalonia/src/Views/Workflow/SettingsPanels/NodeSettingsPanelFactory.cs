@@ -125,7 +125,7 @@ public static partial class NodeSettingsPanelFactory
             panel.Children.Add(NodeSettingsBuilder.MultilineCommit(
                 cfg.DataSheetAiWritePrompt ?? "",
                 text => ctx.Commit(c => c.DataSheetAiWritePrompt = NodeSettingsBuilder.NullIfEmpty(text)),
-                min: 64, placeholder: WorkflowLocalizer.L("wf.settings.ds.aiWritePromptPlaceholder")));
+                minHeight: 64, placeholder: WorkflowLocalizer.L("wf.settings.ds.aiWritePromptPlaceholder")));
         }
         var cols = NodeSettingsAssist.EffectiveColumnRows(ctx);
         panel.Children.Add(NodeSettingsBuilder.Divider());

@@ -39,7 +39,7 @@ public sealed class DocumentMarkdownView : UserControl
         {
             case Windows.Views.Workflow.Views.DocBlockKind.Heading:
                 return Heading(block.Level, block.Content);
-            case Windows.Views.Workflow.Views.DocBlockKind.Rule:
+            case Windows.Views.Workflow.Views.DocBlockKind.Divider:
                 return new Border
                 {
                     Height = 1,
@@ -49,15 +49,15 @@ public sealed class DocumentMarkdownView : UserControl
             case Windows.Views.Workflow.Views.DocBlockKind.Bullet:
                 // 홀수 단계는 속이 빈 점으로 구분한다.
                 return ListRow(block.Indent % 2 == 1 ? "◦" : "•", block.Content, false, block.Indent);
-            case Windows.Views.Workflow.Views.DocBlockKind.Number:
+            case Windows.Views.Workflow.Views.DocBlockKind.Numbered:
                 // Numbered markers use the monospace font, right-aligned, so "9." and "10." end at
                 // the same edge.
                 return ListRow(block.Number + ".", block.Content, true, block.Indent);
-            case Windows.Views.Workflow.Views.DocBlockKind.Quote:
+            case Windows.Views.Workflow.Views.DocBlockKind.Blockquote:
                 return Blockquote(block.Content);
-            case Windows.Views.Workflow.Views.DocBlockKind.Code:
+            case Windows.Views.Workflow.Views.DocBlockKind.CodeBlock:
                 return CodeBlock(block.Content);
-            case Windows.Views.Workflow.Views.DocBlockKind.BlankLine:
+            case Windows.Views.Workflow.Views.DocBlockKind.Blank:
                 return new Border { Height = 8 };
             case Windows.Views.Workflow.Views.DocBlockKind.Checkbox:
                 return CheckboxRow(block.Checked, block.Content, block.Indent);
@@ -295,7 +295,7 @@ public sealed class DocumentMarkdownView : UserControl
                     return new Run(text) { FontStyle = FontStyle.Italic };
                 case Windows.Views.Workflow.Views.DocInlineKind.Code:
                     return new Run(text) { FontFamily = AppFonts.MonoWithUiFallback };
-                case Windows.Views.Workflow.Views.DocInlineKind.Strikethrough:
+                case Windows.Views.Workflow.Views.DocInlineKind.Strike:
                     return new Run(text) { TextDecorations = TextDecorations.Strikethrough };
                 // A link with a null Target falls through to a plain Run, so only links that have
                 // a Uri become clickable.

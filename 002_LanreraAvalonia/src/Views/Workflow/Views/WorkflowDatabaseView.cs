@@ -523,7 +523,7 @@ public sealed class WorkflowDatabaseView : UserControl
             rowBox.Children.Add(row);
             rowBox.Children.Add(new Border { Height = 1, Background = rowLine, Opacity = 0.3 });
             return rowBox;
-        }), true);
+        }));
         list.ItemsSource = dataRows;
         // The body is sized to exactly columns × 176 and at least 1, so the horizontal scroll
         // viewer sees the full table width.
@@ -967,7 +967,7 @@ public sealed class WorkflowDatabaseView : UserControl
         DockPanel.SetDock(headerDivider, Dock.Top);
         var dataRows = rows.Select((r, i) => (index: i, row: r)).ToList();
         // 보이는 행만 빚는 가상 스크롤.
-        var list = WorkflowViewsUi.VirtualizedRows(new FuncDataTemplate<(int index, SheetRowView row)>((item, _) => BuildDataRow(item.index, item.row, columns, hasMail)), false);
+        var list = WorkflowViewsUi.VirtualizedRows(new FuncDataTemplate<(int index, SheetRowView row)>((item, _) => BuildDataRow(item.index, item.row, columns, hasMail)));
         list.Styles.Add(new Style(x => x.OfType<ListBoxItem>())
         {
             Setters =

@@ -113,7 +113,7 @@ public sealed class WorkflowProposalPopupView : UserControl
                 Foreground = WorkflowViewsUi.Brush("LanreraTextSecondaryBrush")
             });
             summary.Children.Add(summaryHeader);
-            summary.Children.Add(new ChatMarkdownView(approval.ProcessSummary));
+            summary.Children.Add(new DocumentMarkdownView(approval.ProcessSummary));
 
             root.Children.Add(new Border
             {

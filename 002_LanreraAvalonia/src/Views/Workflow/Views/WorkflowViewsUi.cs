@@ -12,10 +12,6 @@ using Avalonia.Input;
 using Avalonia.Styling;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Platform;
-using Lanrera.Avalonia.ViewModels;
-using Lanrera.Core;
-using Lanrera.Core.Workflow;
-using Lanrera.Core.Workflow.Models;
 
 namespace Lanrera.Avalonia.Views.Workflow.Views;
 

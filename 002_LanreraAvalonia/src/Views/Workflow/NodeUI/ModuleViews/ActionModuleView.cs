@@ -9,7 +9,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Controls.MacControls;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Avalonia.Views.Workflow.Components;
 using Lanrera.Avalonia.Views.Workflow.SettingsPanels;

@@ -6,7 +6,6 @@ using Lanrera.Avalonia.Views.Workflow.Components;
 using Lanrera.Avalonia.Views.Workflow.SettingsPanels;
 using Lanrera.Windows.Views.Workflow.NodeUI.ModuleViews;
 using Lanrera.Windows.Views.Workflow.SettingsPanels;
-using Lanrera.Windows.Views.Workflow.Tabs;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 
 namespace Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews;

@@ -83,7 +83,7 @@ internal static class AttachmentModuleView
             var prompt = ModuleCardBits.FillEditor(
                 NodeSettingsBuilder.MultilineCommit(
                     ctx.AttachmentAiPrompt, ctx.SetAttachmentAiPrompt, 38,
-                    WorkflowLocalizer.L("wf.module.action.attachment.aiJudgePlaceholder"), grow: false),
+                    WorkflowLocalizer.L("wf.module.action.attachment.aiJudgePlaceholder")),
                 10, 4, 4,
                 new SolidColorBrush(Color.FromArgb(15, color.R, color.G, color.B), 1.0), // accent.opacity(0.06)
                 (10.0, 8.0, 8.0, 0.4));
@@ -200,7 +200,7 @@ internal static class AttachmentModuleView
         var name = ModuleCardBits.PlainField(
             NodeSettingsBuilder.SingleCommit(
                 ctx.AttachmentNamePattern, ctx.SetAttachmentNamePattern,
-                "{{발신자이름}}_{{제목}}_원본이름", grow: false),
+                "{{발신자이름}}_{{제목}}_원본이름"),
             10, 12, 5, 5, 5,
             new SolidColorBrush(Color.FromArgb(15, color.R, color.G, color.B), 1.0), multiline: false);
         section.Children.Add(name);
@@ -277,7 +277,7 @@ internal static class AttachmentModuleView
     {
         var color = NodeSettingsBuilder.HexBrush(accent).Color;
         var box = ModuleCardBits.PlainField(
-            NodeSettingsBuilder.SingleCommit(text, commit, "KB", grow: false),
+            NodeSettingsBuilder.SingleCommit(text, commit, "KB"),
             10, 12, 3, 3, 4,
             new SolidColorBrush(Color.FromArgb(15, color.R, color.G, color.B), 1.0), multiline: false);
         // Fixed width keeps both KB boxes the same size inside the horizontal range row.

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Avalonia.Views.Workflow.SettingsPanels;
+using Lanrera.Windows.Views.Workflow.SettingsPanels;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 
 namespace Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews;

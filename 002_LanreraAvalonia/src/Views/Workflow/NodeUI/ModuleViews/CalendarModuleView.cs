@@ -5,18 +5,14 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Platform;
-using Lanrera.Avalonia.Svg;
 using Lanrera.Avalonia.Views.Workflow.Components;
 using Lanrera.Avalonia.Views.Workflow.SettingsPanels;
-using Lanrera.Avalonia.Views.Workflow.SettingsPanels.Calendar;
 using Lanrera.Windows.Views.Workflow.NodeUI.ModuleViews;
 using Lanrera.Windows.Views.Workflow.SettingsPanels;
-using Lanrera.Windows.Views.Workflow.SettingsPanels.Calendar;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 using Lanrera.Windows.WorkflowEngine.Core;
 using static Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews.ModuleCardBits;
 using static Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews.ModuleCardChrome;
-using static Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews.ModuleSectionComponents;
 using static Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews.ModuleHost;
 
 namespace Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews;

@@ -130,7 +130,7 @@ internal static class DocumentModuleView
         wrap.Children.Add(head);
         var editor = DataNodeInput.Attach(ModuleCardBits.DataNodeEditor(
             NodeSettingsBuilder.MultilineCommit(ctx.DocumentPrompt, ctx.SetDocumentPrompt, 48,
-                WorkflowLocalizer.L("wf.module.action.documentPromptPlaceholder")), fillWidth: false), fillWidth: false);
+                WorkflowLocalizer.L("wf.module.action.documentPromptPlaceholder")), fillWidth: false));
         wrap.Children.Add(editor);
         return wrap;
     }

@@ -190,8 +190,7 @@ internal static class FilterModuleView
             aiSection.Children.Add(DataNodeInput.Attach(
                 ModuleCardBits.DataNodeEditor(
                     NodeSettingsBuilder.MultilineCommit(config.FilterAiPrompt ?? "", text => ctx.Commit(cfg => cfg.FilterAiPrompt = NodeSettingsBuilder.NullIfEmpty(text)), 50, placeholder: WorkflowLocalizer.L("wf.module.filter.aiPromptPlaceholder")),
-                    lineHeight: 12),
-                container: false));
+                    lineHeight: 12)));
             // 提示词建议：可横向滚动的建议按钮行
             var chipRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
             void AddSuggestionChip(string label, string prompt) =>

@@ -5,6 +5,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Views.Workflow.SettingsPanels;
+using Lanrera.Windows.Views.Workflow.SettingsPanels;
 using Lanrera.Windows.Views.Workflow.NodeUI.ModuleViews;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 

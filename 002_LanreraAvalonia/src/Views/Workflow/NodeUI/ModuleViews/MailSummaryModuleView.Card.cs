@@ -6,7 +6,7 @@ using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Views.Workflow.SettingsPanels;
 using Lanrera.Windows.Views.Workflow.NodeUI.ModuleViews;
 using Lanrera.Windows.Views.Workflow.SettingsPanels;
-using Lanrera.Windows.Views.Workflow.SettingsPanels.NodeSettingsAssist;
+using static Lanrera.Windows.Views.Workflow.SettingsPanels.NodeSettingsAssist;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 
 namespace Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews;

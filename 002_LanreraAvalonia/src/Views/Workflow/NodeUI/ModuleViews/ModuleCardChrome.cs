@@ -18,6 +18,7 @@ using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Views.Workflow.SettingsPanels;
 using Lanrera.Windows.Views.Workflow.NodeUI.ModuleViews;
 using Lanrera.Windows.Views.Workflow.SettingsPanels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews;
 
@@ -80,7 +81,8 @@ internal static class ModuleCardChrome
     /// optional drop shadow. The body docks header / fixed top / output around
     /// a scroll area whose height follows the stored size override.</summary>
     public static Control Card(string accentHex, bool isSelected, Control header, Control scrollBody, Control output,
-        string? sizeKey = null, bool headerDivider = true, Control? fixedTop = null, bool dropShadow = false)
+        string? sizeKey = null, bool headerDivider = true, Control? fixedTop = null, bool dropShadow = false,
+        bool enableResize = true)
     {
         const double shadowScale = 0.88;
         var accent = NodeSettingsBuilder.HexBrush(accentHex).Color;
@@ -222,7 +224,7 @@ internal static class ModuleCardChrome
 
         // Without a key there is nothing to persist, so no resize strip and no store subscription
         // are added.
-        if (sizeKey is null) return card;
+        if (sizeKey is null || !enableResize) return card;
 
         void OnSizeChanged(string _, double v) => scroll.Height = ModuleSize + v;
         scroll.AttachedToVisualTree += (_, _) =>
@@ -443,7 +445,7 @@ internal static class ModuleCardChrome
 
     /// <summary>Subtle header: the practical strip every module uses.</summary>
     public static Control HeaderSubtle(string accentHex, string sfSymbol, string title,
-        Control? rightAccessory, Control? belowRow)
+        Control? rightAccessory, Control? belowRow = null)
     {
         var grad = new LinearGradientBrush
         {

@@ -144,7 +144,7 @@ internal static class RecipientSuggestionModuleView
         section.Children.Add(DataNodeInput.Attach(ModuleCardBits.DataNodeEditor(
             NodeSettingsBuilder.MultilineCommit(cfg.RecipientSuggestionPrompt ?? "",
                 text => ctx.Commit(cfg => cfg.RecipientSuggestionPrompt = NodeSettingsBuilder.NullIfEmpty(text)), 50,
-                WinWorkflowLocalizer.L("wf.module.recipient.promptPlaceholder"), withDataButton: false),
+                WinWorkflowLocalizer.L("wf.module.recipient.promptPlaceholder")),
             fontSize: 12)));
 
         // Preset chips: one tap fills the prompt.

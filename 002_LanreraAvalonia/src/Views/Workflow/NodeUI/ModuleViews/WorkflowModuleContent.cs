@@ -7,7 +7,6 @@ using Lanrera.Avalonia.Views.Workflow.Components;
 using Lanrera.Avalonia.Views.Workflow.NodeUI;
 using Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews;
 using Lanrera.Avalonia.Views.Workflow.SettingsPanels;
-using Lanrera.Avalonia.Views.Workflow.Tokenized;
 using Lanrera.Windows.Views.Workflow.NodeUI;
 using Lanrera.Windows.Views.Workflow.SettingsPanels;
 using Lanrera.Windows.Views.Workflow.ViewModels;
