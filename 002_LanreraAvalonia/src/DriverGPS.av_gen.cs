@@ -352,6 +352,7 @@ namespace Lanrera.Avalonia
             TelemetryRuntime.EverHadSessionProvider = () => appStateVM.EverHadSession;
             TelemetryRuntime.CurrentLoginAttemptIdProvider = () => appStateVM.CurrentLoginAttemptId;
             TelemetryRuntime.PresentError = presentation => UiThread.Post(() => appStateVM.Present(presentation));
+            TelemetryRuntime.DismissModal = () => UiThread.Post(() => appStateVM.DismissModalCommand.Execute(null));
 
             // Legacy consent is migrated before the consent provider is installed, so the provider
             // never reads the old format.

@@ -54,6 +54,21 @@ namespace Lanrera.Avalonia
         private double _probeStartHeight;
         private DispatcherTimer? _probeFlush;
 
+        public MainWindow()
+        {
+            InitializeComponent();
+            ApplyTitleBar();
+            WireTitlebarFeedbackVisibility();
+            Opened += OnOpenedApplyDwm;
+            Loaded += OnLoadedSubscribeBanners;
+            Closing += OnClosingConfirm;
+            Closed += OnClosedUnsubscribe;
+            ActualThemeVariantChanged += OnActualThemeVariantChanged;
+            PropertyChanged += OnWindowPropertyChanged;
+            // Presses that no control took (the empty caption band) move the window.
+            PointerPressed += OnCaptionDrag;
+        }
+
         private static IWindowTitleBar TitleBar => WindowTitleBar.Current;
 
         private static double CaptionHeight => TitleBar.CaptionDragHeight;

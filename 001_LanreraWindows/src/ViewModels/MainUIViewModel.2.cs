@@ -202,6 +202,10 @@ namespace Lanrera.Windows.ViewModels
             "archive",
             StringComparison.OrdinalIgnoreCase);
 
+        /// <summary>Toolbar switch between the delete/archive and the restore/delete-forever groups.</summary>
+        public bool IsTrashView =>
+            (Navigator.SelectedInboxType ?? string.Empty).ToLowerInvariant().Contains("trash");
+
         /// <summary>Toolbar-visibility predicate: the inclusive "any archive
         /// mailbox" test, looser than <see cref="IsArchiveView"/>'s exact match.</summary>
         public bool IsArchiveToolbarMode =>
@@ -256,6 +260,7 @@ namespace Lanrera.Windows.ViewModels
             ResetArchiveFold();
             OnPropertyChanged(nameof(IsRestorableInbox));
             OnPropertyChanged(nameof(IsArchiveView));
+            OnPropertyChanged(nameof(IsTrashView));
             OnPropertyChanged(nameof(IsArchiveToolbarMode));
             OnPropertyChanged(nameof(ListHeaderSummary));
             OnPropertyChanged(nameof(ShowMailboxChips));

@@ -140,6 +140,23 @@ namespace Lanrera.Avalonia.Controls {
                 ScheduleAim();
         }
 
+        /// <summary>Raised (bubbling) when Escape is pressed inside the popover; the owner closes its popovers.</summary>
+        public static readonly global::Avalonia.Interactivity.RoutedEvent<global::Avalonia.Interactivity.RoutedEventArgs> DismissRequestedEvent =
+            global::Avalonia.Interactivity.RoutedEvent.Register<MacPopoverChrome, global::Avalonia.Interactivity.RoutedEventArgs>("DismissRequested", global::Avalonia.Interactivity.RoutingStrategies.Bubble);
+
+        /// <summary>Closes every open popup that belongs to <paramref name="top"/>.</summary>
+        public static void ClosePopovers(TopLevel top) {
+            foreach (var popup in top.GetLogicalDescendants().OfType<Popup>().Where(p => p.IsOpen).ToList())
+                popup.IsOpen = false;
+        }
+
+        protected override void OnKeyDown(KeyEventArgs e) {
+            base.OnKeyDown(e);
+            if (e.Key != Key.Escape || e.Handled) return;
+            RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(DismissRequestedEvent, this));
+            e.Handled = true;
+        }
+
         protected override void OnPointerPressed(PointerPressedEventArgs e) {
             base.OnPointerPressed(e);
             // Presses in the shadow room outside the body and arrow dismiss a light-dismiss host popup.

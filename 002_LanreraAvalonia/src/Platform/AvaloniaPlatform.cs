@@ -100,5 +100,7 @@ public static class AvaloniaPlatform
         services.AddSingleton<TrayResidencyController>();
         // PDF 글꼴 자원이다(Pretendard·Noto Sans JP)
         services.AddSingleton<IPdfFontSource>(static _ => new AvaloniaPdfFontSource());
+        // 뷰가 칠하는 라이트/다크 상태(LanreraThemeManager를 따른다)
+        services.AddSingleton<Lanrera.Avalonia.Services.Theming.IThemeService, Lanrera.Avalonia.Services.Theming.ThemeService>();
     }
 }

@@ -31,6 +31,7 @@ public sealed partial class CalendarViewModel : ObservableObject
         _engine = engine;
         _repository = repository;
         _linkedEmails = linkedEmails;
+        _bus = bus;
         PrevCommand = new RelayCommand(() => ShiftBy(-1));
         NextCommand = new RelayCommand(() => ShiftBy(1));
         TodayCommand = new RelayCommand(() => AnchorDate = DateOnly.FromDateTime(DateTime.Today));

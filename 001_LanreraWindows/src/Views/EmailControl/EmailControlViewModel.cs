@@ -137,6 +137,7 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
     {
         OnPropertyChanged(nameof(IsComposeMode));
         OnPropertyChanged(nameof(MailActionsEnabled));
+        OnPropertyChanged(nameof(IsDraftOnly));
     }
 
     partial void OnSenderAccountChanged(string value)
@@ -806,6 +807,7 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
         // so both must be released here.
         _composeSub?.Dispose();
         _main.PropertyChanged -= OnMainPropertyChanged;
+        _detail?.Detach();
     }
 
     internal sealed record TemplateDataContext(

@@ -190,6 +190,17 @@ public sealed class ForwardRowVm
         Subject = DrilldownLabels.ExtractTitle(item.Subject ?? string.Empty);
         Account = item.AccountEmail ?? string.Empty;
     }
+
+    // Row text as the drill-down row view shows it: who, what was forwarded from whom, and the account.
+    public string Name => Col1Name;
+    public bool HasName => !string.IsNullOrEmpty(Name);
+    public string ForwardSummary => string.IsNullOrEmpty(Subject) ? Col2Name : $"{Col2Name} · {Subject}";
+    public bool HasForward => !string.IsNullOrEmpty(ForwardSummary);
+    public string MetaSummary => Account;
+    public bool HasMeta => !string.IsNullOrEmpty(Account);
+    /// <summary>Text colours as "#AARRGGBB" (the view binds them straight to Foreground).</summary>
+    public string PrimaryForeground => $"#{InsightDrilldownViewModel.Tok("LanreraSystemLabelBrush", 0xFF000000):X8}";
+    public string SecondaryForeground => $"#{InsightDrilldownViewModel.Tok("LanreraSystemSecondaryLabelBrush", 0x80000000):X8}";
 }
 
 public sealed class AfterHoursTableVm

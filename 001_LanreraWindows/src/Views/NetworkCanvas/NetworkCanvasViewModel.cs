@@ -44,6 +44,8 @@ public partial class NetworkCanvasViewModel(
     [ObservableProperty] private bool _isLoading;
     [ObservableProperty] private bool _isRelatedEmailsLoading;
     [ObservableProperty] private bool _isLoadingRecent;
+    /// <summary>Canvas zoom factor (1 = 100%); the view changes it with the mouse wheel within 0.2–3.0.</summary>
+    [ObservableProperty] private double _zoom = 1.0;
     [ObservableProperty] private bool _isLoadingSubscriptions;
 
     internal const int MaxRecommendContacts = 2000;

@@ -235,7 +235,10 @@ public sealed class WorkflowContainerViewModel
         var wf = Host.FreshForRun(id);
         if (wf is null) return new RunOnceOutcome(false, L("wfc.run.notFound"));
         Log.Information("[WorkflowContainer] 1회 실행 wf={Id}", id);
-        var result = await _orchestrator.ExecuteOnceAsync(wf, "manual");
+        Host.IsRunning = true;
+        WorkflowRunResult result;
+        try { result = await _orchestrator.ExecuteOnceAsync(wf, "manual"); }
+        finally { Host.IsRunning = false; }
         switch (result)
         {
             case WorkflowRunResult.Success s:

@@ -30,6 +30,8 @@ public sealed partial class WorkflowViewModel : ObservableObject, ILogoutResetta
     public ReplaceableCollection<WorkflowDefinition> Workflows { get; } = new();
 
     [ObservableProperty] private bool _isLoading;
+    /// <summary>True while a one-off run of the selected workflow is in progress.</summary>
+    [ObservableProperty] private bool _isRunning;
     [ObservableProperty] private int _totalExecutionCount;
     [ObservableProperty] private WorkflowEditorViewModel? _activeEditor;
     private readonly IUserRepository _users;

@@ -73,7 +73,7 @@ public partial class CalendarView : UserControl
                 new GradientStop(Color.FromUInt32(0xFF8040D9), 1),
             },
         };
-        Resources["ArgbBrushConverter"] = new ArgbBrushConverter();
+        Resources["ArgbBrushConv"] = new ArgbBrushConverter();
         Resources["ArgbGradientConverter"] = new ArgbGradientConverter();
         Resources["ArgbShadowConverter"] = new ArgbShadowConverter();
         Resources["IntNotZeroConverter"] = new IntNotZeroConverter();

@@ -82,6 +82,7 @@ public partial class CalendarView : UserControl
     public CalendarView()
     {
         InitializeComponent();
+        AddPageResources();
         ApplyTitleBand();
         Loaded += OnLoaded;
         DataContextChanged += OnDataContextChanged;
@@ -471,7 +472,7 @@ public partial class CalendarView : UserControl
         e.Handled = true;
         // The commit is posted rather than run inline, so it happens after this key event has
         // finished routing.
-        Dispatcher.UIThread.Post(CommitInspectorEditDeferred);
+        Dispatcher.UIThread.Post(SaveInspectorEditAsync);
     }
 
     /// <summary>

@@ -12,6 +12,9 @@ public partial class CrewView : UserControl
         // Host may not be a Window, so the dialog can get a null owner.
         var win = TopLevel.GetTopLevel(this) as Window;
         var r = await AccountDialog.ShowAsync(win);
+        // AddAccount reads the address from NewAccountEmail; a cancelled dialog adds nothing.
+        if (r is null) return;
+        vm.NewAccountEmail = r;
         vm.AddAccountCommand.Execute(r);
     }
 }

@@ -83,7 +83,7 @@ public partial class BusinessCardEditorSheet : UserControl
 
         var name = new TextBlock();
         row.Children.Add(name);
-        name.Bind(TextBlock.TextProperty, new Binding("Card")
+        name.Bind(TextBlock.TextProperty, new Binding("Card.Name")
         {
             Converter = this.FindResource("CardNameConv") as IValueConverter
         });

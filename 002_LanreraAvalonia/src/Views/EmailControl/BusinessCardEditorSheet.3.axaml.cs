@@ -9,7 +9,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Lanrera.Avalonia.Services;
 
 namespace Lanrera.Avalonia.Views.EmailControl
 {

@@ -14,7 +14,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Serilog;
 
-using Lanrera.Avalonia.Controls;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.EmailControl;
 using Sys = System;

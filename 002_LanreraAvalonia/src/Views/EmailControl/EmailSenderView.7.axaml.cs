@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using System;
-using System.Windows.Input;
 using SymbolIcon = Lanrera.Avalonia.Controls.SymbolIcon;
 
 namespace Lanrera.Avalonia.Views.EmailControl;

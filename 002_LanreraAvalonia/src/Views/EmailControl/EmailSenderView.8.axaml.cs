@@ -11,7 +11,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Lanrera.Avalonia;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Theme;

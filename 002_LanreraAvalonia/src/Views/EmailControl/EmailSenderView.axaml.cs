@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Lanrera.Avalonia.Controls;
 using Lanrera.Windows.Views.EmailControl;
 using Serilog;
 using System.ComponentModel;

@@ -10,18 +10,11 @@ using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Lanrera.Avalonia.ViewModels.Insights;
-using Lanrera.Core.Contracts.Insights;
 
 namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class AccountColorBreakdownView : UserControl
 {
-    public AccountColorBreakdownView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private Control BuildBreakdownSection()
     {
         var root = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
@@ -124,4 +117,10 @@ public class ArgbBrushConverter : IValueConverter
     /// </summary>
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo? culture)
         => throw new NotSupportedException();
+}
+
+/// <summary>ARGB text of a breakdown item ("#AARRGGBB" or "#RRGGBB").</summary>
+public static class AccountBreakdownItem
+{
+    public static bool TryParseArgb(string argb, out Color color) => Color.TryParse(argb, out color);
 }

@@ -8,10 +8,6 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class AccountColorBreakdownView : global::Avalonia.Controls.UserControl
 {
-    public AccountColorBreakdownView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 }
 
 // Templates an InsightCardRow by Kind. Falls through to the

@@ -8,11 +8,4 @@ namespace Lanrera.Avalonia.Views.Insights;
 /// </summary>
 public partial class AccountColorBreakdownView : UserControl
 {
-    /// <summary>
-    /// Loads the XAML markup; bindings resolve against whatever DataContext the host assigns.
-    /// </summary>
-    public AccountColorBreakdownView()
-    {
-        InitializeComponent();
-    }
 }

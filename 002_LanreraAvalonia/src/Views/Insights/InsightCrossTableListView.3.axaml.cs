@@ -5,4 +5,4 @@ namespace Lanrera.Avalonia.Views.Insights;
 /// <summary>
 /// Code-behind is empty; all cells bind reflectively to Data.Entity in the XAML.
 /// </summary>
-public class InsightCrossTableListView : UserControl;
+public partial class InsightCrossTableListView : UserControl;

@@ -6,15 +6,6 @@ using Avalonia.Markup.Xaml;
 namespace Lanrera.Avalonia.Views.Insights;
 public partial class InsightCrossTableListView : UserControl
 {
-    public InsightCrossTableListView()
-    {
-        this.InitializeComponent();
-    }
-    private void InitializeComponent()
-    {
-        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
-
     private static Panel BuildGroupsPanel()
     {
         return new StackPanel { Spacing = 20 };

@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Lanrera.Avalonia.ViewModels.Insights;
 
 namespace Lanrera.Avalonia.Views.Insights;
 

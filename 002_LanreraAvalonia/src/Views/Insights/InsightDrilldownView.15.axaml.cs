@@ -11,11 +11,6 @@ namespace Lanrera.Avalonia.Views.Insights;
 public partial class InsightDrilldownView : UserControl
 {
 
-    public InsightDrilldownView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a row bound to the current DataContext, which must expose Title, Subtitle, ValueText,
     /// DeltaText and DeltaColor.

@@ -15,11 +15,6 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightDrilldownView : UserControl
 {
-    public InsightDrilldownView()
-    {
-        this.InitializeComponent();
-    }
-
     private static Control CreateContentPresenter()
     {
         var presenter = new ContentPresenter();
@@ -48,7 +43,7 @@ public partial class InsightDrilldownView : UserControl
 
     private static ArgbBrushConverter CreateArgbBrushConverter() => new ArgbBrushConverter();
 
-    private static ArgbColorConverter CreateArgbColorConverter() => new ArgbColorConverter();
+    private static Charts.ArgbColorConverter CreateArgbColorConverter() => new Charts.ArgbColorConverter();
 
     private static IDataTemplate CreateDrilldownControlsTemplate() =>
         new FuncDataTemplate<object>((_, _) => CreateDrilldownControls());
@@ -96,7 +91,4 @@ public partial class InsightDrilldownView : UserControl
         text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("LanreraLinkBlueBrush"));
         return button;
     }
-
-    private static IDataTemplate CreateActivityRowTemplate() =>
-        new FuncDataTemplate<ActivityTableRow>((_, _) => CreateActivityRowContent());
 }

@@ -11,13 +11,6 @@ using Avalonia.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Theming;
-using Lanrera.Core;
-using Lanrera.Core.Brick;
-using Lanrera.Core.Brick.Insight;
-using Lanrera.Core.GiftCert;
-using Lanrera.Core.Offers;
-using Lanrera.Core.Subscription;
 
 namespace Lanrera.Avalonia.Views.Insights
 {

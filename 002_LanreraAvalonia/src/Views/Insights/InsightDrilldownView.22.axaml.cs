@@ -12,10 +12,5 @@ public partial class InsightDrilldownView : UserControl
 {
     #region Constructor
 
-    /// <summary>
-    /// Initializes the control from its axaml layout.
-    /// </summary>
-    public InsightDrilldownView() => InitializeComponent();
-
     #endregion
 }

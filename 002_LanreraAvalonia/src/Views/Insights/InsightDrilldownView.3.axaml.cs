@@ -8,29 +8,6 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightDrilldownView : UserControl
 {
-    public InsightDrilldownView()
-    {
-        InitializeComponent();
-    }
-
-    private static Grid BuildSummaryRow()
-    {
-        // The value columns are fixed at 55 and only the label column stretches, so numbers line
-        // up across rows whatever the label length.
-        var grid = new Grid
-        {
-            Margin = new Thickness(0, 3, 0, 3),
-            ColumnDefinitions = new ColumnDefinitions("*,55,55,55")
-        };
-
-        grid.Children.Add(CreateLabelCell("Name"));
-        grid.Children.Add(CreateValueCell(1, "Received"));
-        grid.Children.Add(CreateValueCell(2, "Sent"));
-        grid.Children.Add(CreateValueCell(3, "Unread"));
-
-        return grid;
-    }
-
     private static IDataTemplate CreateActivityRowTemplate()
     {
         // The item argument is ignored: each row is built blank and its bindings resolve against

@@ -13,8 +13,6 @@ namespace Lanrera.Avalonia.Views.Insights;
 /// </summary>
 public partial class InsightDrilldownView : UserControl
 {
-    public InsightDrilldownView() => InitializeComponent();
-
     // One drilldown row: label, figures, colour-coded score, trailing value.
     private Grid BuildDrillRow()
     {

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Interactivity;
@@ -10,6 +11,8 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightDrilldownView : UserControl
 {
+    private Panel? _chart;
+
     static InsightDrilldownView()
     {
         // Registered once for the class, so every instance clears its chart whenever its Template

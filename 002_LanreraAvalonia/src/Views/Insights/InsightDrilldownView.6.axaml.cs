@@ -20,8 +20,6 @@ public partial class InsightDrilldownView : UserControl
 	private static readonly IDataTemplate SummaryRowTemplate =
 		new FuncDataTemplate<SummaryRowVm>((_, _) => BuildSummaryRow());
 
-	public InsightDrilldownView() => InitializeComponent();
-
 	private static Button BuildRelationshipRow()
 	{
 		var row = new Button();
@@ -114,10 +112,4 @@ public partial class InsightDrilldownView : UserControl
 		stack.Children.Add(subtitle);
 		return stack;
 	}
-
-	/// <summary>
-	/// A resource observable, rather than a one-off lookup, lets the brush follow theme changes.
-	/// </summary>
-	private static void BindForeground(TextBlock textBlock, string resourceKey) =>
-		textBlock.Bind(TextBlock.ForegroundProperty, textBlock.GetResourceObservable(resourceKey));
 }

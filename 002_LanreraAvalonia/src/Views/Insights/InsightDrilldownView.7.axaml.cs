@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Lanrera.Core.Services;
-using Lanrera.Core.Services.Insights;
 using Lanrera.Windows.Views.Insights;
 
 namespace Lanrera.Avalonia.Views.Insights;
@@ -40,9 +38,7 @@ public partial class InsightDrilldownView : UserControl
                     },
                     FontSize = 11,
                     FontWeight = global::Avalonia.Media.FontWeight.Medium,
-                    [!TextBlock.ForegroundProperty] = new global::Avalonia.Data.Binding(
-                        nameof(ForwardRowVm.PrimaryForeground),
-                        global::Avalonia.Data.BindingMode.OneTime),
+                    [!TextBlock.ForegroundProperty] = new global::Avalonia.Data.Binding(nameof(ForwardRowVm.PrimaryForeground)) { Mode = global::Avalonia.Data.BindingMode.OneTime },
                     TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis
                 },
                 new TextBlock
@@ -57,9 +53,7 @@ public partial class InsightDrilldownView : UserControl
                         Mode = global::Avalonia.Data.BindingMode.OneTime
                     },
                     FontSize = 11,
-                    [!TextBlock.ForegroundProperty] = new global::Avalonia.Data.Binding(
-                        nameof(ForwardRowVm.SecondaryForeground),
-                        global::Avalonia.Data.BindingMode.OneTime),
+                    [!TextBlock.ForegroundProperty] = new global::Avalonia.Data.Binding(nameof(ForwardRowVm.SecondaryForeground)) { Mode = global::Avalonia.Data.BindingMode.OneTime },
                     TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis
                 },
                 new TextBlock
@@ -74,9 +68,7 @@ public partial class InsightDrilldownView : UserControl
                         Mode = global::Avalonia.Data.BindingMode.OneTime
                     },
                     FontSize = 11,
-                    [!TextBlock.ForegroundProperty] = new global::Avalonia.Data.Binding(
-                        nameof(ForwardRowVm.SecondaryForeground),
-                        global::Avalonia.Data.BindingMode.OneTime),
+                    [!TextBlock.ForegroundProperty] = new global::Avalonia.Data.Binding(nameof(ForwardRowVm.SecondaryForeground)) { Mode = global::Avalonia.Data.BindingMode.OneTime },
                     TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis
                 }
             }
@@ -87,6 +79,6 @@ public partial class InsightDrilldownView : UserControl
     {
         // FuncDataTemplate<ForwardRowVm> matches only ForwardRowVm items. It builds a fresh
         // control tree for each row, and the bindings read from the row through its DataContext.
-        return new FuncDataTemplate<ForwardRowVm>((row, _) => BuildForwardRowContent());
+        return new FuncDataTemplate<ForwardRowVm>((row, _) => BuildRowContent());
     }
 }

@@ -10,19 +10,11 @@ using Avalonia.Threading;
 using Avalonia.Platform;
 using AvaloniaControl = Avalonia.Controls.Control;
 using Lanrera.Avalonia.Services;
-using Lanrera.Avalonia.ViewModels;
-using Lanrera.Core.Models;
-using Lanrera.Core.Services;
 
 namespace Lanrera.Avalonia.Views.Insights
 {
     public partial class InsightDrilldownView : UserControl
     {
-        public InsightDrilldownView()
-        {
-            InitializeComponent();
-        }
-
         private static AvaloniaControl BuildPagingButtons()
         {
             var panel = new StackPanel

@@ -10,9 +10,4 @@ namespace Lanrera.Avalonia.Views.Insights;
         /// <summary>
         /// Code-behind only loads the XAML; all card content comes from bindings.
         /// </summary>
-        public InsightSectionCardView()
-        {
-            // Builds the chart, total and legend declared in the XAML.
-            InitializeComponent();
-        }
     }

@@ -33,8 +33,7 @@ public partial class InsightSectionCardView : UserControl
                 FontSize = 28d,
                 FontWeight = FontWeight.Bold
             };
-            // nameof keeps this path in step if the property is renamed.
-            title.Bind(TextBlock.TextProperty, new Binding(nameof(InsightSectionCardView.Title)));
+            title.Bind(TextBlock.TextProperty, new Binding("Title"));
             // A resource observable keeps the brush in step when the theme changes at runtime.
             title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("LanreraSystemLabelBrush"));
             panel.Children.Add(title);
@@ -43,7 +42,7 @@ public partial class InsightSectionCardView : UserControl
             {
                 FontSize = 11d
             };
-            subtitle.Bind(TextBlock.TextProperty, new Binding(nameof(InsightSectionCardView.Subtitle)));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
             subtitle.Bind(TextBlock.ForegroundProperty, subtitle.GetResourceObservable("LanreraSystemSecondaryLabelBrush"));
             panel.Children.Add(subtitle);
 

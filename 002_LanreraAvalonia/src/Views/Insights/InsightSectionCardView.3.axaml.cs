@@ -5,8 +5,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Lanrera.Avalonia.Converters;
 using Lanrera.Avalonia.Views.Insights.Charts;
-using Lanrera.Services;
-using Lanrera.Services.Images;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Insights;
 using Avalonia.Layout;
@@ -22,11 +20,11 @@ public partial class InsightSectionCardView : UserControl
     private void AddCardResources()
     {
         Resources.Add("ArgbBrushConverter", new ArgbBrushConverter());
-        Resources.Add("ArgbColorConverter", new ArgbColorConverter());
+        Resources.Add("ArgbColorConverter", new Charts.ArgbColorConverter());
         Resources.Add("OptionalArgbBrushConverter", new OptionalArgbBrushConverter());
         Resources.Add("CardLayoutConverter", new CardLayoutConverter());
         Resources.Add("CardWeightConverter", new CardWeightConverter());
         // Matches only CardText items and ignores the name scope argument.
-        Resources.Add("CardTextTemplate", new FuncDataTemplate<CardText>((text, _) => BuildCardTextContent(text)));
+        Resources.Add("CardTextTemplate", new FuncDataTemplate<CardText>((_, _) => BuildSectionTitle()));
     }
 }

@@ -17,8 +17,6 @@ namespace Lanrera.Avalonia.Views.Insights
     /// </summary>
     public partial class InsightSectionCardView : UserControl
     {
-        public InsightSectionCardView() => InitializeComponent();
-
         /// <summary>
         /// Builds the dot-then-badge heading; every property is bound, so the same tree serves any
         /// item placed in the DataContext.

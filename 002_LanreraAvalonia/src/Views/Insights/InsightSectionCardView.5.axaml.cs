@@ -11,8 +11,6 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightSectionCardView : UserControl
 {
-    public InsightSectionCardView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Builds each line's text pieces in a CardLinePanel whose spacing, baseline and alignment are
     /// bound to the line item, so each line can lay out differently.

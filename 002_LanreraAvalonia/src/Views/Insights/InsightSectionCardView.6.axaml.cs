@@ -6,7 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Reactive;
 using Lanrera.Avalonia.Views.Insights.Charts;
-using Lanrera.Dto.Dashboard;
+using Lanrera.Windows.Models.Insights;
 
 namespace Lanrera.Avalonia.Views.Insights;
 
@@ -16,12 +16,12 @@ public partial class InsightSectionCardView : UserControl
     /// Carries the container kind with the item, so one handler can tell which section an aggregate
     /// toggle came from.
     /// </summary>
-    public event EventHandler<(InsightContainerKind kind, InsightItem item)>?
+    public event EventHandler<(InsightSectionType kind, InsightSection item)>?
         AggregateToggleRequested;
 
     /// <summary>
     /// Uses the same (kind, item) payload as the aggregate toggle request.
     /// </summary>
-    public event EventHandler<(InsightContainerKind kind, InsightItem item)>?
+    public event EventHandler<(InsightSectionType kind, InsightSection item)>?
         InsightOpenRequested;
 }

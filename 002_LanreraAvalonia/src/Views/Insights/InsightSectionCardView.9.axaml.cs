@@ -9,11 +9,6 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightSectionCardView : UserControl
 {
-    public InsightSectionCardView()
-    {
-        InitializeComponent();
-    }
-
     private Control BuildSectionCard()
     {
         var card = new Border();

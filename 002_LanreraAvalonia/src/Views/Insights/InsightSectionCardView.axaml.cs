@@ -33,6 +33,9 @@ public partial class InsightSectionCardView : UserControl
     public InsightSectionCardView()
     {
         InitializeComponent();
+        // The card (title, accent line, blocks, AI comment panel) is built in code; it names
+        // "AiCommentHost" in its own name scope.
+        BuildLayout();
         _host = this.FindControl<ContentControl>("AiCommentHost");
         // Rebuild the VM's blocks when the theme variant changes so theme colors follow.
         ActualThemeVariantChanged += OnThemeVariantChanged;

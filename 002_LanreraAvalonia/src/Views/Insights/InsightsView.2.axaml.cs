@@ -10,16 +10,6 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightsView : UserControl
 {
-    public InsightsView()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static ToUpperCaseConverter CreateUpperCaseConverter()
     {
         return new ToUpperCaseConverter();

@@ -7,9 +7,4 @@ public partial class InsightsView : UserControl
     /// <summary>
     /// Markup is bound to InsightsViewModel; the DataContext must be that type.
     /// </summary>
-    public InsightsView()
-    {
-        // Loads the XAML tree; named elements are unavailable before this call.
-        InitializeComponent();
-    }
 }

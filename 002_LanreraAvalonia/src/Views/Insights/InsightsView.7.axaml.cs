@@ -1,12 +1,11 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Avalonia.Controls;
-using Lanrera.Avalonia.Helpers;
 using Lanrera.Avalonia.Services;
-using Lanrera.Avalonia.ViewModels.Insights;
 
 namespace Lanrera.Avalonia.Views.Insights
 {
@@ -20,7 +19,7 @@ namespace Lanrera.Avalonia.Views.Insights
             // Registered on the view, so clicks bubbling from any descendant button reach this
             // handler.
             AddHandler(Button.ClickEvent, OnLanreraSoftLinkClick);
-            AddHandler(ContextMenu.OpeningEvent, OnContextMenuOpening);
+            AddHandler(ContextRequestedEvent, OnContextMenuOpening);
         }
 
         private void OnDismissRequested(object? sender, RoutedEventArgs e)
@@ -40,17 +39,17 @@ namespace Lanrera.Avalonia.Views.Insights
                 command.Execute(unitName);
         }
 
-        private void OnContextMenuOpening(object? sender, CancelRoutedEventArgs e)
+        private void OnContextMenuOpening(object? sender, ContextRequestedEventArgs e)
         {
             // A handler earlier in the route may already have cancelled the menu; keep that
             // decision.
-            if (e.Cancel)
+            if (e.Handled)
                 return;
 
             IEnumerable<string> segmentTexts = InsightSelectionCopyService.SelectedSegmentTexts(this);
             string contextKey = InsightSelectionCopyService.ContextKey(sender, e.Source);
             // The menu opening is cancelled whenever the helper returns false.
-            e.Cancel = !InsightsContextMenuHelper.ShowLedgerContextMenu(
+            e.Handled = !InsightsContextMenuHelper.ShowLedgerContextMenu(
                 this, contextKey, segmentTexts, e.Source);
         }
     }

@@ -9,10 +9,5 @@ namespace Lanrera.Avalonia.Views.Insights
         /// <summary>
         /// Code-behind for the insights screen; the layout comes from the paired markup file.
         /// </summary>
-        public InsightsView()
-        {
-            // Loads the markup layout; named controls are null until this runs.
-            InitializeComponent();
-        }
     }
 }

@@ -9,6 +9,7 @@ using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Avalonia.Views.MainUI.Toolbar;
 using Lanrera.Avalonia.Views.Tour;
+using Lanrera.Windows.Views.Tour;
 
 namespace Lanrera.Avalonia.Views.MainUI;
 
@@ -21,7 +22,7 @@ public partial class MainUIView : UserControl
     /// </summary>
     private IDisposable? _topBarToggleHoverSubscription;
     private Control? _subscribedTopBarToggle;
-    private TourSession? _topBarHoverTourSession;
+    private TourState? _topBarHoverTourSession;
     /// <summary>
     /// Null means no hover state has been recorded yet, unlike an explicit false.
     /// </summary>

@@ -103,7 +103,7 @@ public partial class NetworkCanvasView : UserControl
         if (ids.Length == 0) return;
 
         // Assignment acts on the current selection, so the dragged IDs replace it first.
-        vm.Workspace.Select(ids);
+        vm.Workspace.Select(ids, additive: false);
         try
         {
             await vm.Workspace.AssignSelectionToOrganizationAsync(cardItem.Id).ConfigureAwait(true);
@@ -144,7 +144,7 @@ public partial class NetworkCanvasView : UserControl
             new SolidColorBrush(Color.FromUInt32(0xBFFFFFFF)),
             new SolidColorBrush(Color.FromUInt32(0x36FFFFFF)),
             new ArgbBrushConverter(),
-            new HexBrushConverter(),
+            new Workflow.HexBrushConverter(),
             new IconKeyGeometryConverter(),
             CreateAccentBrush(host, 0.1),
             CreateAccentBrush(host, 0.5),

@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Lanrera.Avalonia.Controls;
+using Lanrera.Windows.Views.NetworkCanvas;
 
 namespace Lanrera.Avalonia.Views.NetworkCanvas;
 
@@ -15,9 +16,9 @@ public partial class NetworkCanvasView : UserControl
         var pill = new Button();
         pill.Classes.Add("canvasPill");
         // Bindings have no explicit source, so they resolve against the pill's DataContext,
-        // expected to be a CanvasWorkspaceItem.
-        pill.BindClass("on", new Binding(nameof(CanvasWorkspaceItem.IsOn)), null);
-        pill.Bind(Button.CommandProperty, new Binding(nameof(CanvasWorkspaceItem.ToggleCommand)));
+        // expected to be a CanvasPillItem.
+        pill.BindClass("on", new Binding(nameof(CanvasPillItem.IsOn)), null);
+        pill.Bind(Button.CommandProperty, new Binding(nameof(CanvasPillItem.SelectCommand)));
 
         var content = new StackPanel
         {
@@ -32,11 +33,9 @@ public partial class NetworkCanvasView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         content.Children.Add(icon);
-        // IsVisible binds straight to Glyph, a non-boolean value, so whether the icon shows
-        // depends on how that value converts to bool; an item without a glyph is meant to show
-        // only its label.
-        icon.Bind(Visual.IsVisibleProperty, new Binding(nameof(CanvasWorkspaceItem.Glyph)));
-        icon.Bind(LanreraIcon.DataProperty, new Binding(nameof(CanvasWorkspaceItem.Glyph))
+        // An item without an icon key shows only its label.
+        icon.Bind(Visual.IsVisibleProperty, new Binding(nameof(CanvasPillItem.HasIcon)));
+        icon.Bind(LanreraIcon.DataProperty, new Binding(nameof(CanvasPillItem.IconKey))
         {
             Converter = this.FindResource("IconKeyConv") as IValueConverter
         });
@@ -56,7 +55,7 @@ public partial class NetworkCanvasView : UserControl
             LineHeight = 16
         };
         content.Children.Add(label);
-        label.Bind(TextBlock.TextProperty, new Binding(nameof(CanvasWorkspaceItem.Label)));
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(CanvasPillItem.Title)));
 
         return pill;
     }

@@ -49,7 +49,7 @@ public partial class NetworkCanvasView
                         ?? Array.Empty<string>();
             // An empty sweep still goes to Select, which replaces the selection with nothing, so a
             // lasso over empty canvas clears it.
-            Vm?.Workspace.Select(swept);
+            Vm?.Workspace.Select(swept, additive: false);
             // The mail tab opens only when at least one person was caught; an empty lasso leaves
             // the right tab as it was.
             if (swept.Count > 0 && Vm is { } singlePersonVm)
@@ -70,7 +70,7 @@ public partial class NetworkCanvasView
                 }
                 else
                 {
-                    vm.Workspace.Select([email]);
+                    vm.Workspace.Select([email], additive: false);
                 }
                 vm.RightTabMail = true;
             }
@@ -174,7 +174,7 @@ public partial class NetworkCanvasView
         // every move.
         card.AddHandler(DragDrop.DragOverEvent, OnOrgCardDragEnter, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         card.AddHandler(DragDrop.DragLeaveEvent, OnOrgCardDragLeave, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        card.AddHandler(DragDrop.DropEvent, OnOrgCardDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        card.AddHandler(DragDrop.DropEvent, OnWorldCardDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
     }
 
     // 조직 카드 클릭 = 조직 컨텍스트 열기
@@ -440,7 +440,7 @@ public partial class NetworkCanvasView
                 vm.RightTabMail = true;
                 // The selection is replaced with the tour person only when one was found; a null
                 // or empty email leaves it cleared.
-                if (_tourPersonEmail is { Length: > 0 } email) ws.Select([email]);
+                if (_tourPersonEmail is { Length: > 0 } email) ws.Select([email], additive: false);
                 break;
             case (int)NetworkTourStep.OrgFilterMenu:
                 ws.ClearSelection();

@@ -12,6 +12,9 @@ public partial class NetworkOrgDetailView : UserControl
   public NetworkOrgDetailView()
   {
     InitializeComponent();
+    // The detail screen (header, colour panel, summary cards, flow, members) is built in code
+    // and replaces the markup's summary; its named elements are looked up from its name scope.
+    BuildLayout();
     LocalizeStatic();
     DataContextChanged += OnDataContextChanged;
   }

@@ -61,8 +61,7 @@ public partial class DeviceCheckView : UserControl
 
         Card.ShowSuccess(
             AppCopy.L("device.verifyComplete"),
-            OnboardingFlow.DeviceCheckSuccessSubtitle(isFirst),
-            showCheck: true);
+            OnboardingFlow.DeviceCheckSuccessSubtitle(isFirst));
         // Leaves the success state visible briefly before the fade.
         await Task.Delay(800);
         await Card.FadeOutAsync();

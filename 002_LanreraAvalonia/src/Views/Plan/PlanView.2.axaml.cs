@@ -306,7 +306,7 @@ namespace Lanrera.Avalonia.Views.Plan
             {
                 ClipToBounds = false,
                 ItemsPanel = new FuncTemplate<Panel?>(() => BuildTierCardsPanel()),
-                ItemTemplate = new FuncDataTemplate<PlanTierVm>((_, _) => BuildTierCard())
+                ItemTemplate = new FuncDataTemplate<PlanTierVm>((_, _) => BuildPlanCard())
             };
             tiers.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tiers"));
             mainPanel.Children.Add(tiers);

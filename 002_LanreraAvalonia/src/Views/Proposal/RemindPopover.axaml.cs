@@ -269,7 +269,7 @@ public partial class RemindPopover : UserControl
             }
             // Interpolates from the start offset with the spring's progress, which may pass 1 and
             // overshoot before settling.
-            sv.Offset = new Vector(sv.Offset.X, from + (to - from) * RevealSpring.ProgressAt(t));
+            sv.Offset = new Vector(sv.Offset.X, from + (to - from) * RevealSpring.Value(t));
             top.RequestAnimationFrame(Sample);
         }
     }

@@ -6,15 +6,10 @@ namespace Lanrera.Avalonia.Views.Settings;
 /// <summary>
 /// Markup only; all bindings resolve against the inherited DataContext.
 /// </summary>
-public class DataExportSection : UserControl
+public partial class DataExportSection : UserControl
 {
     public DataExportSection()
     {
         InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
     }
 }

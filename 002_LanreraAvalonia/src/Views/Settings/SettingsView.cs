@@ -50,6 +50,7 @@ namespace Lanrera.Avalonia.Views.Settings
             };
 
             AccountsList.ContainerPrepared += OnAccountRowPrepared;
+            AccountsList.ItemTemplate = AccountRowTemplate;
         }
 
         bool   _subscribed;

@@ -10,8 +10,6 @@ namespace Lanrera.Avalonia.Views.Workflow;
 /// </summary>
 public class MaterialBackdrop : Border
 {
-    protected override Type StyleKeyOverride => typeof(Border);
-
     /// <summary>Repaints the backdrop for the canvas frame drawn behind it.</summary>
     public void Refresh() => InvalidateVisual();
 }

@@ -90,7 +90,7 @@ public partial class WorkflowContainerView : UserControl
         // Writing it here needs `animate: false`: an animated collapse would first *open*
         // the column and then close it, a visible flash on every conversation switch.
         _chatWidth = LoadStoredChatWidth();
-        SetChatOpen(opened: Chat?.CurrentConversationId != null, animate: false);
+        SetChatOpen(open: Chat?.CurrentConversationId != null, animate: false);
 
         // The column width depends on this view's own width, known only once the
         // visual tree is built, i.e. here (see ReclampChatColumn).
@@ -243,6 +243,31 @@ public partial class WorkflowContainerView : UserControl
 
     private void AddDebugPanelButton()
     {
+        // The top bar gets one button that opens the workflow debug log window; a reload finds it
+        // already there.
+        if (TopBar.Child is not DockPanel bar || bar.Children.OfType<Button>().Any(b => Equals(b.Tag, "debugPanel"))) return;
+        var button = new Button
+        {
+            Tag = "debugPanel",
+            Classes = { "plainBtn" },
+            Margin = new Thickness(8, 0, 0, 0),
+            Content = new SymbolIcon
+            {
+                Symbol = "ladybug",
+                PointSize = 11,
+                FallbackSize = 13,
+                Brush = ResourceKeyBrushConverter.Lookup("LanreraNavSecondaryTextBrush"),
+            },
+        };
+        ToolTip.SetTip(button, InsightLocalizer.L("wf.debug.title"));
+        button.Click += (_, _) =>
+        {
+            var panel = new Editor.WorkflowDebugPanel();
+            if (TopLevel.GetTopLevel(this) is Window owner) panel.Show(owner);
+            else panel.Show();
+        };
+        DockPanel.SetDock(button, Dock.Right);
+        bar.Children.Insert(0, button);
     }
 
     // ----- view model --------------------------------------------------------

@@ -12,15 +12,15 @@ public partial class WorkflowContainerView : UserControl
     /// Supplies a template that applies only to conversation entries, so other item types in the
     /// same list fall through to other templates.
     /// </summary>
-    private static DataTemplate CreateConversationEntryTemplate()
+    private DataTemplate CreateConversationEntryTemplate()
     {
-        // Each use calls BuildConversationEntryContent again with a new NameScope, so entries
+        // Each use calls BuildConversationRow again with a new NameScope, so entries
         // never share controls or element names.
         return new DataTemplate
         {
             DataType = typeof(WorkflowContainerViewModel.ConversationEntry),
             Content = new Func<IServiceProvider?, object?>(provider =>
-                new TemplateResult<Control>(BuildConversationEntryContent(provider), new NameScope()))
+                new TemplateResult<Control>(BuildConversationRow(), new NameScope()))
         };
     }
 }

@@ -16,11 +16,11 @@ namespace Lanrera.Avalonia.Views.Workflow;
 public partial class WorkflowContainerView : UserControl
 {
     /// <summary>
-    /// Builds one conversation row; every binding is by path, so the row takes its values from
+    /// Builds one archived conversation row (its menu reopens the conversation); every binding is by path, so the row takes its values from
     /// whatever data context it is placed under, and each control in it resolves Id, Title and the
     /// rest from that same item.
     /// </summary>
-    private Button BuildConversationRow()
+    private Button BuildArchivedConversationRow()
     {
         var button = new Button
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -96,6 +97,11 @@ public partial class WorkflowContainerView : UserControl
     public WorkflowContainerView()
     {
         InitializeComponent();
+        // The sidebar lists draw their rows with the row builders.
+        WorkflowsListPanel.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildWorkflowRow());
+        WorkflowConvList.ItemTemplate = CreateConversationEntryTemplate();
+        IndependentList.ItemTemplate = CreateConversationEntryTemplate();
+        ArchivedList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildArchivedConversationRow());
         LocalizeStaticStrings();
         DataContextChanged += OnDataContextChanged;
         Loaded += OnLoaded;

@@ -17,7 +17,7 @@ public partial class ComposeView : UserControl
     {
         /// <summary>
         /// Builds one recipient item: a panel holding both the chip and the "more" button, with
-        /// IsOverflowChip choosing which one is visible, so exactly one shows per item.
+        /// IsMore choosing which one is visible, so exactly one shows per item.
         /// </summary>
         public static object Build_6(IServiceProvider serviceProvider)
         {
@@ -39,7 +39,7 @@ public partial class ComposeView : UserControl
             chip.Bind(Border.BackgroundProperty, chip.GetResourceObservable("LanreraFillQuaternaryBrush"));
             // Inverse of the "more" button's binding below; if one changes, the other must change
             // too, or both or neither will show.
-            chip.Bind(Visual.IsVisibleProperty, new Binding("!IsOverflowChip"));
+            chip.Bind(Visual.IsVisibleProperty, new Binding("!IsMore"));
 
             var chipRow = new StackPanel
             {
@@ -105,7 +105,7 @@ public partial class ComposeView : UserControl
             };
             root.Children.Add(moreButton);
             moreButton.Classes.Add("chipMore");
-            moreButton.Bind(Visual.IsVisibleProperty, new Binding("IsOverflowChip"));
+            moreButton.Bind(Visual.IsVisibleProperty, new Binding("IsMore"));
             // Expanding is handled by the view, which owns the recipient list; this item only
             // raises the click.
             moreButton.Click += view.OnExpandRecipients;
@@ -125,7 +125,7 @@ public partial class ComposeView : UserControl
                 FontWeight = FontWeight.Medium
             };
             moreBorder.Child = moreText;
-            moreText.Bind(TextBlock.TextProperty, new Binding("OverflowText"));
+            moreText.Bind(TextBlock.TextProperty, new Binding("MoreLabel"));
             moreText.Bind(TextBlock.ForegroundProperty, moreText.GetResourceObservable("LanreraTextSecondaryBrush"));
 
             return root;

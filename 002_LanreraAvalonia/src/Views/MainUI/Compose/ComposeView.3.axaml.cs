@@ -88,7 +88,7 @@ public partial class ComposeView : UserControl
         BindResource(nameText, TextBlock.ForegroundProperty, "LanreraTextBrush");
 
         var sizeText = new TextBlock();
-        sizeText.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+        sizeText.Bind(TextBlock.TextProperty, new Binding("SizeLabel"));
         sizeText.Classes.Add("footnote");
 
         var textStack = new StackPanel
@@ -135,7 +135,7 @@ public partial class ComposeView : UserControl
         chip.Classes.Add("rowTap");
         chip.Click += OnAttachmentChipClick;
         // The tooltip shows the full path, which the trimmed name cannot fit.
-        chip.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        chip.Bind(ToolTip.TipProperty, new Binding("Path"));
         return chip;
     }
 

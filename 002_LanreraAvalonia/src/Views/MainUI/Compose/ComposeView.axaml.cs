@@ -124,6 +124,7 @@ namespace Lanrera.Avalonia.Views.MainUI.Compose
         public ComposeView()
         {
             InitializeComponent();
+            ApplyItemTemplates();
             Editor = new HtmlViewHost();
             EditorHost.Content = Editor;
 

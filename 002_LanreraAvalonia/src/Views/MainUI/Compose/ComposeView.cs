@@ -341,7 +341,7 @@ public partial class ComposeView : UserControl
         if (EditorHostFrame == null) return;
         // The editor host stays hidden while a confirmation is showing or the fold animation is
         // playing.
-        EditorHostFrame.IsVisible = _confirmKind == ConfirmKind.None
+        EditorHostFrame.IsVisible = _confirmKind == ComposeConfirmKind.None
                                     && !_foldAndFlyPlaying;
     }
 
@@ -599,7 +599,7 @@ public partial class ComposeView : UserControl
         }
 
         // Exit confirm pending: Esc cancels it and returns to editing.
-        if (_confirmKind != ConfirmKind.None)
+        if (_confirmKind != ComposeConfirmKind.None)
         {
             CancelConfirm();
             return;

@@ -737,7 +737,7 @@ public partial class EmailDetailView : UserControl
         // data.
         void OnDone()
         {
-            gate.End(busyMid);
+            gate.End(busyMid, idx);
             if (!hasData)
             {
                 PostAttachmentBusy(busyMid, idx, false);

@@ -59,7 +59,7 @@ public partial class EmailDetailView : UserControl
     internal static string RenderOverviewMain(string value) =>
         RedactedSummary.ChipHtml(Regex.Replace(EncodeForOverviewMain(value), "\\*\\*(.+?)\\*\\*", "<b>$1</b>"));
 
-    internal static string HtmlEncode(string value) =>
+    internal static string HtmlEscape(string value) =>
         System.Net.WebUtility.HtmlEncode(value ?? string.Empty);
 
     internal static string EncodeForTitle(string value) =>

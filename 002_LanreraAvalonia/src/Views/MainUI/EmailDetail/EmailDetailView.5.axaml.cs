@@ -42,7 +42,7 @@ public partial class EmailDetailView : UserControl
         DispatcherTimer Timer,
         bool Html);
 
-    private async Task RejectWithReasonAsync(string runId, string chipKey)
+    private async Task FinishRejectAsync(string runId, string? chipKey)
     {
         // Removing the strip first makes a second call for the same runId (a late chip click or
         // the timer firing) a logged no-op, so the run is decided at most once.

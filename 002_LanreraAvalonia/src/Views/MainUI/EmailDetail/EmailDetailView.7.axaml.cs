@@ -109,7 +109,7 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
                 // ExpandToggle. collapseButton runs the same command to go the other way.
                 var headerButton = new Button { Padding = new Thickness(18, 12, 18, 12) };
                 headerButton.Classes.Add("bare");
-                headerButton.Bind(ToolTip.TipProperty, new Binding("ClickHint"));
+                headerButton.Bind(ToolTip.TipProperty, new Binding("ExpandHelp"));
                 headerButton.Bind(Button.CommandProperty, ListCommand("ExpandToggle"));
                 headerButton.Bind(Button.CommandParameterProperty, new Binding());
                 headerButton.Bind(Visual.IsVisibleProperty, new Binding("!IsExpanded"));
@@ -173,7 +173,7 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
                 starButton.Classes.Add("bare");
                 starButton.Bind(Button.CommandProperty, ListCommand("StarToggle"));
                 starButton.Bind(Button.CommandParameterProperty, new Binding());
-                starButton.Bind(ToolTip.TipProperty, new Binding("StarHint"));
+                starButton.Bind(ToolTip.TipProperty, new Binding("FlagToolTip"));
                 var starIcon = new LanreraIcon { Size = 15 };
                 starIcon.Bind(LanreraIcon.DataProperty, WithConverter("IsStarred", "StarIconConv"));
                 starIcon.Bind(LanreraIcon.BrushProperty, WithConverter("IsStarred", "StarBrushConv"));
@@ -218,7 +218,7 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
 
                 var collapseButton = new Button { MinHeight = 24 };
                 collapseButton.Classes.Add("bare");
-                collapseButton.Bind(ToolTip.TipProperty, new Binding("CollapseHint"));
+                collapseButton.Bind(ToolTip.TipProperty, new Binding("CollapseHelp"));
                 collapseButton.Bind(Button.CommandProperty, ListCommand("ExpandToggle"));
                 collapseButton.Bind(Button.CommandParameterProperty, new Binding());
                 // A CornerRadius of 12 is half the 24 width and height, which makes the background
@@ -250,7 +250,7 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
                 recipientChevron.VerticalAlignment = VerticalAlignment.Center;
                 // Chevron and recipient text share HasRecipients, so the separator never shows
                 // without a summary after it.
-                recipientChevron.Bind(Visual.IsVisibleProperty, new Binding("HasRecipients"));
+                recipientChevron.Bind(Visual.IsVisibleProperty, new Binding("HasRecipientDisplay"));
                 participants.Children.Add(recipientChevron);
 
                 var recipients = new TextBlock {
@@ -258,20 +258,20 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                recipients.Bind(TextBlock.TextProperty, new Binding("RecipientSummary"));
+                recipients.Bind(TextBlock.TextProperty, new Binding("RecipientDisplay"));
                 recipients.Classes.Add("subheadline");
-                recipients.Bind(Visual.IsVisibleProperty, new Binding("HasRecipients"));
+                recipients.Bind(Visual.IsVisibleProperty, new Binding("HasRecipientDisplay"));
                 participants.Children.Add(recipients);
 
                 var detailsToggle = new ToggleButton { Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
                 detailsToggle.Classes.Add("bare");
                 // This is TwoWay, so the toggle writes IsDetailsOpen back. The details icon and
                 // the details panel follow the same property.
-                detailsToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDetailsOpen") { Mode = BindingMode.TwoWay });
-                detailsToggle.Bind(ToolTip.TipProperty, new Binding("DetailsHint"));
+                detailsToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowDetails") { Mode = BindingMode.TwoWay });
+                detailsToggle.Bind(ToolTip.TipProperty, new Binding("MailDetailsHelp"));
                 var detailsIcon = new LanreraIcon { Size = 13 };
-                detailsIcon.Bind(LanreraIcon.DataProperty, WithConverter("IsDetailsOpen", "InfoIconConv"));
-                detailsIcon.Bind(LanreraIcon.BrushProperty, WithConverter("IsDetailsOpen", "InfoBrushConv"));
+                detailsIcon.Bind(LanreraIcon.DataProperty, WithConverter("ShowDetails", "InfoIconConv"));
+                detailsIcon.Bind(LanreraIcon.BrushProperty, WithConverter("ShowDetails", "InfoBrushConv"));
                 detailsToggle.Content = detailsIcon;
                 participants.Children.Add(detailsToggle);
 
@@ -282,7 +282,7 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
                 };
                 details.Classes.Add("fadeIn");
                 BindResource(details, Border.BackgroundProperty, "LanreraPrimaryTonalBrush");
-                details.Bind(Visual.IsVisibleProperty, new Binding("IsDetailsOpen"));
+                details.Bind(Visual.IsVisibleProperty, new Binding("ShowDetails"));
                 body.Children.Add(details);
 
                 var detailRows = new StackPanel();
@@ -341,12 +341,12 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
                     FontSize = 12,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                attachmentSummary.Bind(TextBlock.TextProperty, new Binding("AttachmentSummary"));
+                attachmentSummary.Bind(TextBlock.TextProperty, new Binding("AttachmentCountText"));
                 BindResource(attachmentSummary, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
                 attachmentHeader.Children.Add(attachmentSummary);
 
                 var attachmentList = new ItemsControl();
-                attachmentList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Attachments"));
+                attachmentList.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleAttachments"));
                 // Each attachment row is built lazily by Build_14 from the same service provider,
                 // so it sees the same root object and name scope as this card.
                 attachmentList.ItemTemplate = new DataTemplate {

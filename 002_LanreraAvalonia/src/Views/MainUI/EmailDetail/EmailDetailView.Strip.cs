@@ -17,7 +17,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using MailKit.Net.Imap;
-using Lanrera.Avalonia.Services.Mail;
 using Lanrera.Avalonia.Views.MainUI.EmailList;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.Views.MainUI.EmailDetail;

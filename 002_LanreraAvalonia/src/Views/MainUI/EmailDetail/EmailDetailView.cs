@@ -14,8 +14,6 @@ using Lanrera.Avalonia.Views.MainUI.EmailDetail;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.MainUI.EmailDetail;
 using Serilog;
-using WindowRelativeMouseMoveArgs =
-    Lanrera.Avalonia.Views.Common.WindowlessNativeMouseBridge.WindowRelativeMouseMoveArgs;
 
 namespace Lanrera.Avalonia.Views.MainUI.EmailDetail;
 
@@ -50,7 +48,7 @@ public partial class EmailDetailView : UserControl
             // Until the shell has finished navigating for this host, nothing can be posted to it;
             // the flag defers a full render until the shell reports ready.
             if (!_shellReadyNav.ContainsKey(host)) { _stripNeedsRender = true; return; }
-            RenderFocusPage(openBodyStateDoc: false);
+            RenderFocusPage(slide: false);
             return;
         }
         // Same readiness gate as above, but here the section already exists, so only the deferred

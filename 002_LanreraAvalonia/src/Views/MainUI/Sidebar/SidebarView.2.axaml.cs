@@ -222,14 +222,14 @@ public partial class SidebarView : UserControl
         var chevronDown = new LanreraIcon { Size = 17.5, StrokeThickness = 1.51 };
         BindResource(chevronDown, LanreraIcon.DataProperty, "LanreraIcon.ChevronDown");
         BindResource(chevronDown, LanreraIcon.BrushProperty, "LanreraNavSecondaryTextBrush");
-        chevronDown.Bind(IsVisibleProperty, new Binding("IsFavoritesExpanded"));
+        chevronDown.Bind(IsVisibleProperty, new Binding("IsAggregateExpanded"));
 
         var chevronRight = new LanreraIcon { Size = 17.5, StrokeThickness = 1.51 };
         BindResource(chevronRight, LanreraIcon.DataProperty, "LanreraIcon.ChevronRight");
         BindResource(chevronRight, LanreraIcon.BrushProperty, "LanreraNavSecondaryTextBrush");
         // The "!" prefix negates the bound boolean, so this chevron shows exactly when the down
         // chevron is hidden.
-        chevronRight.Bind(IsVisibleProperty, new Binding("!IsFavoritesExpanded"));
+        chevronRight.Bind(IsVisibleProperty, new Binding("!IsAggregateExpanded"));
 
         var chevronPanel = new Panel
         {
@@ -249,7 +249,7 @@ public partial class SidebarView : UserControl
             TextTrimming = MiddleEllipsisTrimming.Instance,
             VerticalAlignment = VerticalAlignment.Center
         };
-        title.Bind(TextBlock.TextProperty, new Binding("FavoritesTitle"));
+        title.Bind(TextBlock.TextProperty, new Binding("AllMailHeader"));
         BindResource(title, TextBlock.ForegroundProperty, "LanreraNavTextBrush");
 
         // The favourites header is a navRow plus sectionHeader. It picks up the 29 height and the
@@ -260,7 +260,7 @@ public partial class SidebarView : UserControl
         };
         header.Classes.Add("navRow");
         header.Classes.Add("sectionHeader");
-        header.Bind(Button.CommandProperty, new Binding("ToggleFavoritesCommand"));
+        header.Bind(Button.CommandProperty, new Binding("ToggleAggregateExpandedCommand"));
 
         var favoritesList = new ItemsControl
         {
@@ -268,9 +268,9 @@ public partial class SidebarView : UserControl
             ItemsPanel = new FuncTemplate<Panel>(CreateFavoritesItemsPanel),
             ItemTemplate = new FuncDataTemplate<FolderNode>(CreateFavoriteFolderItem)
         };
-        favoritesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Favorites"));
+        favoritesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("AggregateFolders"));
         // Only the list collapses; the header stays visible so the section can be expanded again.
-        favoritesList.Bind(IsVisibleProperty, new Binding("IsFavoritesExpanded"));
+        favoritesList.Bind(IsVisibleProperty, new Binding("IsAggregateExpanded"));
 
         var favoritesSection = new StackPanel
         {
@@ -279,7 +279,7 @@ public partial class SidebarView : UserControl
             Children = { header, favoritesList }
         };
         // ShowFavorites hides the whole section, header included, unlike IsFavoritesExpanded.
-        favoritesSection.Bind(IsVisibleProperty, new Binding("ShowFavorites"));
+        favoritesSection.Bind(IsVisibleProperty, new Binding("ShowAggregateSection"));
 
         var accountsList = new ItemsControl
         {

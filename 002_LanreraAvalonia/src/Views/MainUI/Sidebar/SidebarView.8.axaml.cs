@@ -135,13 +135,13 @@ public partial class SidebarView : UserControl
             Background = Brushes.Transparent
         };
         DockPanel.SetDock(badge, Dock.Right);
-        badge.Bind(ToolTip.TipProperty, new Binding("ProviderTooltip"));
+        badge.Bind(ToolTip.TipProperty, new Binding("ProviderMarkTip"));
         // The badge takes up its 12x12 slot only for Google or Microsoft accounts; otherwise it is
         // hidden and the title gains that width.
         badge.Bind(IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.Or,
-            Bindings = { new Binding("IsGoogle"), new Binding("IsMicrosoft") }
+            Bindings = { new Binding("ShowsGoogleMark"), new Binding("ShowsMicrosoftMark") }
         });
 
         var googleLogo = new Image
@@ -158,14 +158,14 @@ public partial class SidebarView : UserControl
         var googleCanvas = new Canvas { Width = 24, Height = 24 };
         googleCanvas.Children.Add(googleLogo);
         var googleBox = new Viewbox { Stretch = Stretch.Uniform, Child = googleCanvas };
-        googleBox.Bind(IsVisibleProperty, new Binding("IsGoogle"));
+        googleBox.Bind(IsVisibleProperty, new Binding("ShowsGoogleMark"));
 
         var microsoftLogo = new Image
         {
             Source = this.FindResource("MicrosoftLogo") as IImage,
             Stretch = Stretch.Uniform
         };
-        microsoftLogo.Bind(IsVisibleProperty, new Binding("IsMicrosoft"));
+        microsoftLogo.Bind(IsVisibleProperty, new Binding("ShowsMicrosoftMark"));
 
         badge.Children.Add(googleBox);
         badge.Children.Add(microsoftLogo);
@@ -232,7 +232,7 @@ public partial class SidebarView : UserControl
         // Both folder lists are always built. The IMAP list shows only when IsImap is true, while
         // the standard Folders list has no visibility binding.
         var imapFolders = new ItemsControl { ItemsPanel = new FuncTemplate<Panel>(BuildImapFolderItemsPanel) };
-        imapFolders.Bind(ItemsControl.ItemsSourceProperty, new Binding("ImapFolders"));
+        imapFolders.Bind(ItemsControl.ItemsSourceProperty, new Binding("FolderTree"));
         BindResource(imapFolders, ItemsControl.ItemTemplateProperty, "ImapFolderNodeTemplate");
         imapFolders.Bind(IsVisibleProperty, new Binding("IsImap"));
         body.Children.Add(imapFolders);
@@ -245,7 +245,7 @@ public partial class SidebarView : UserControl
     private StackPanel BuildLabelsSection(INameScope scope)
     {
         var labelsSection = new StackPanel { Spacing = 1 };
-        labelsSection.Bind(IsVisibleProperty, new Binding("IsGmail"));
+        labelsSection.Bind(IsVisibleProperty, new Binding("IsGoogleAccount"));
 
         // Labels use a plain Button whose Click handler opens the popover, while categories use a
         // ToggleButton bound two-way to IsCreateCategoryOpen. Both popups bind IsOpen two-way to
@@ -253,7 +253,7 @@ public partial class SidebarView : UserControl
         var createLabelToggle = new Button { Name = "CreateLabelToggle", VerticalAlignment = VerticalAlignment.Center };
         scope.Register("CreateLabelToggle", createLabelToggle);
         createLabelToggle.Classes.Add("plusIcon");
-        createLabelToggle.Bind(ToolTip.TipProperty, new Binding("CreateLabelTooltip"));
+        createLabelToggle.Bind(ToolTip.TipProperty, new Binding("CreateLabelHelp"));
         createLabelToggle.Click += OnCreateLabelClick;
 
         var header = new Panel();
@@ -267,16 +267,16 @@ public partial class SidebarView : UserControl
             hasSubtitlePath: "HasCreateLabelSubtitle",
             inputName: "NewLabelInput",
             textPath: "NewLabelName",
-            placeholderPath: "NewLabelPlaceholder",
+            placeholderPath: "NewLabelHint",
             commandPath: "CreateLabelCommand",
             errorPath: "CreateLabelError",
             hasErrorPath: "HasCreateLabelError",
             cancelCommandPath: "CancelCreateLabelCommand",
-            createTextPath: "CreateLabelButtonText"));
+            createTextPath: "CreateLabel"));
         labelsSection.Children.Add(header);
 
         labelsSection.Children.Add(BuildTagList("GmailLabelNodeTemplate", BuildLabelItemsPanel));
-        labelsSection.Children.Add(BuildEmptyHint("NoLabelsText"));
+        labelsSection.Children.Add(BuildEmptyHint("NoLabelsLabel"));
         return labelsSection;
     }
 
@@ -285,12 +285,12 @@ public partial class SidebarView : UserControl
         var categoriesSection = new StackPanel { Spacing = 1 };
         // Exactly one of the labels and categories sections is visible, because they bind to
         // IsGmail and !IsGmail.
-        categoriesSection.Bind(IsVisibleProperty, new Binding("!IsGmail"));
+        categoriesSection.Bind(IsVisibleProperty, new Binding("!IsGoogleAccount"));
 
         var createCategoryToggle = new ToggleButton { Name = "CreateCategoryToggle", VerticalAlignment = VerticalAlignment.Center };
         scope.Register("CreateCategoryToggle", createCategoryToggle);
         createCategoryToggle.Classes.Add("plusIcon");
-        createCategoryToggle.Bind(ToolTip.TipProperty, new Binding("CreateCategoryTitle"));
+        createCategoryToggle.Bind(ToolTip.TipProperty, new Binding("CreateCategoryHelp"));
         createCategoryToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsCreateCategoryOpen") { Mode = BindingMode.TwoWay });
 
         var header = new Panel();
@@ -299,21 +299,21 @@ public partial class SidebarView : UserControl
             scope,
             createCategoryToggle,
             isOpenPath: "IsCreateCategoryOpen",
-            titlePath: "CreateCategoryTitle",
+            titlePath: "CreateCategoryHelp",
             subtitlePath: null,
             hasSubtitlePath: null,
             inputName: "NewCategoryInput",
             textPath: "NewCategoryName",
-            placeholderPath: "NewCategoryPlaceholder",
+            placeholderPath: "NewCategoryHint",
             commandPath: "CreateCategoryCommand",
             errorPath: "CreateCategoryError",
             hasErrorPath: "HasCreateCategoryError",
             cancelCommandPath: "CancelCreateCategoryCommand",
-            createTextPath: "CreateCategoryButtonText"));
+            createTextPath: "CreateCategory"));
         categoriesSection.Children.Add(header);
 
         categoriesSection.Children.Add(BuildTagList("CategoryNodeTemplate", BuildCategoryItemsPanel));
-        categoriesSection.Children.Add(BuildEmptyHint("NoCategoriesText"));
+        categoriesSection.Children.Add(BuildEmptyHint("NoCategoriesLabel"));
         return categoriesSection;
     }
 
@@ -409,7 +409,7 @@ public partial class SidebarView : UserControl
         form.Children.Add(error);
 
         var cancelButton = new Button();
-        cancelButton.Bind(ContentControl.ContentProperty, new Binding("CancelText"));
+        cancelButton.Bind(ContentControl.ContentProperty, new Binding("CancelLabel"));
         cancelButton.Classes.Add("macBordered");
         cancelButton.Bind(Button.CommandProperty, new Binding(cancelCommandPath));
 

@@ -5,6 +5,8 @@ using Lanrera.Avalonia.Theme.Customization;
 using Avalonia.Controls.Primitives;
 using System;
 using Lanrera.Windows.Views.MainUI.Sidebar;
+using Lanrera.Avalonia.Services.Theming;
+using Microsoft.Extensions.DependencyInjection;
 using AccountSectionVM = Lanrera.Windows.Views.MainUI.Sidebar.SidebarViewModel.AccountSectionVM;
 
 namespace Lanrera.Avalonia.Views.MainUI.Sidebar;
@@ -14,9 +16,29 @@ public partial class SidebarView : UserControl
     private static readonly ConditionalWeakTable<LanreraColorSwatchPopover, object> s_wiredSwatches
         = new();
 
+    /// <summary>
+    /// Builds the sidebar and keeps its background in step with the light or dark theme.
+    /// </summary>
     public SidebarView()
     {
+        // Converters must be in Resources before InitializeComponent, because the XAML looks
+        // them up by key while it loads and would not find keys added afterwards.
+        AddConverterResources();
         InitializeComponent();
+        var theme = App.Services.GetRequiredService<IThemeService>();
+        // The handler is never removed, so the theme service keeps this view alive for as long
+        // as the service lives.
+        theme.ActiveThemeChanged += (_, isDark) =>
+        {
+            Background = isDark
+                ? new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#050505"))
+                : new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#f7f7f9"));
+        };
+        // Sets the starting background because ActiveThemeChanged only fires on later
+        // switches. Keep these colours the same as in the handler above.
+        Background = theme.IsDarkTheme
+            ? new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#050505"))
+            : new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#f7f7f9"));
         try
         {
             // The view model is optional; without a service provider or a registration the view is

@@ -68,6 +68,8 @@ public partial class WorkflowChatPanel : UserControl
 
     public WorkflowChatPanel()
     {
+        // The converters and the tool-card template the markup uses are registered first.
+        AddChatResources();
         InitializeComponent(loadXaml: true);
 
         MessageList.ItemsSource = _shownRows;

@@ -365,7 +365,7 @@ namespace Lanrera.Avalonia.Views.Workflow.ChatUI
             if (row is null)
             {
                 // Clearing the tokens means the next request's text box gets focus again.
-                SpringPresence.Hide(AskUserHost, AskSpring, directional: true);
+                SpringPresence.Hide(AskUserHost, AskSpring, fromBottom: true);
                 _askStateRequestId = null;
                 _askAutoFocusedToken = null;
                 return;
@@ -419,7 +419,7 @@ namespace Lanrera.Avalonia.Views.Workflow.ChatUI
             AskConfirmButton.IsVisible = !isConfirm;
             SetAskConfirmEnabled(CanConfirmAsk(row));
 
-            SpringPresence.Show(AskUserHost, AskSpring, directional: true);
+            SpringPresence.Show(AskUserHost, AskSpring, fromBottom: true);
             // The ":custom" suffix gives inline custom input its own token, so picking the custom
             // choice focuses the box again even if the same request was focused before.
             if (AskTextBox.IsVisible) AutoFocusOnce(row.Id + (isInlineCustom ? ":custom" : ""));

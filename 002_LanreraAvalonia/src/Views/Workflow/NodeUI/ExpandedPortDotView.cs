@@ -116,7 +116,7 @@ internal sealed class ExpandedPortDotView : Control, ICustomHitTest
         double dx = point.X - HitRadius, dy = point.Y - HitRadius;
         // Source looks use a square test of 15 each way, a 30×30 region that sits inside the 40×40
         // control; other looks use the full 20pt circle.
-        if (Dot.Look is ExpandedPortLook.SourceMarker or ExpandedPortLook.SourceTail)
+        if (Dot.Look is ExpandedPortLook.DataSheet or ExpandedPortLook.DataSheetConnected)
             return Math.Abs(dx) <= 15 && Math.Abs(dy) <= 15;
         return dx * dx + dy * dy <= HitRadius * HitRadius;
     }
@@ -137,7 +137,7 @@ internal sealed class ExpandedPortDotView : Control, ICustomHitTest
             // PortDotView (non-draggable): white → tint fill, gray → tint ring,
             // 1.15× on highlight, 1.3× while body-dragging. A drop-target dot
             // takes the hover fill and the tint ring.
-            case ExpandedPortLook.Tint:
+            case ExpandedPortLook.Flow:
             {
                 double tFill = Math.Max(wH, wR);
                 var fill = Lerp(Lerp(bg, WithAlpha(tint, 0.5), tFill), tint, wD);
@@ -150,7 +150,7 @@ internal sealed class ExpandedPortDotView : Control, ICustomHitTest
 
             // Hover-only dot: header-coloured fill with a tint ring, full tint
             // while dragged.
-            case ExpandedPortLook.HoverOnly:
+            case ExpandedPortLook.Aux:
             {
                 var fill = Lerp(Lerp(Brush("LanreraMailDateHeaderBrush", Colors.White),
                     WithAlpha(tint, 0.55), wH), tint, wD);
@@ -160,7 +160,7 @@ internal sealed class ExpandedPortDotView : Control, ICustomHitTest
             }
 
             // SourceMarkerView: a softer 25%-alpha version of the port's tint.
-            case ExpandedPortLook.SourceMarker:
+            case ExpandedPortLook.DataSheet:
             {
                 // Scales the tint's own alpha, so an opaque tint (A 255) becomes A 64 and an
                 // already translucent one becomes fainter still.
@@ -174,7 +174,7 @@ internal sealed class ExpandedPortDotView : Control, ICustomHitTest
             }
 
             // SourceTailView: the lower-half semicircle, brush at fixed 0.25.
-            case ExpandedPortLook.SourceTail:
+            case ExpandedPortLook.DataSheetConnected:
             {
                 var soft = Color.FromArgb((byte)Math.Round(tint.A * 0.25), tint.R, tint.G, tint.B);
                 DrawSemicircleDown(context, center, ScaleOf(DragLevel, HoverLevel),

@@ -144,16 +144,22 @@ internal static class ModuleCardBits
     }
 
     /// <summary>Sizes a control to its content (no stretching), never narrower than minWidth.</summary>
-    public static Control SwiftUiBox(Control content, double minWidth = 0)
+    public static T SwiftUiBox<T>(T content, double minWidth = 0) where T : Control
     {
         content.HorizontalAlignment = HorizontalAlignment.Left;
-        return new Border
-        {
-            MinWidth = minWidth,
-            HorizontalAlignment = HorizontalAlignment.Left,
-            VerticalAlignment = VerticalAlignment.Center,
-            Child = content,
-        };
+        content.VerticalAlignment = VerticalAlignment.Center;
+        content.MinWidth = minWidth;
+        return content;
+    }
+
+    // The option's icon goes before its label when an icon size is asked for.
+    private static Control SegmentContent(NodeOption option, double iconSize, TextBlock label)
+    {
+        if (iconSize <= 0 || string.IsNullOrEmpty(option.Icon)) return label;
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        row.Children.Add(new SymbolIcon { Symbol = option.Icon, PointSize = iconSize, FallbackSize = iconSize, Brush = label.Foreground, VerticalAlignment = VerticalAlignment.Center });
+        row.Children.Add(label);
+        return row;
     }
 
     public static Control MiniBadge(string text, string accentHex) => new Border
@@ -376,6 +382,9 @@ internal static class ModuleCardBits
         => PlainField(box, fontSize, fontSize + 3, 8, 6, 6);
 
     /// <summary>A field that takes data-node chips: plain look, wrapped text.</summary>
+    public static TextBox DataNodeEditor(TextBox box, double fontSize, bool fillWidth) =>
+        DataNodeEditor(box, fontSize, double.NaN, fillWidth);
+
     public static TextBox DataNodeEditor(TextBox box, double fontSize = 12, double lineHeight = double.NaN,
         bool fillWidth = true)
     {
@@ -444,7 +453,7 @@ internal static class ModuleCardBits
 
     /// <summary>A segmented picker: one equal segment per option, the selected one raised.</summary>
     public static Control Segmented(IReadOnlyList<NodeOption> options, string accentHex,
-        double height = 24, double fontSize = 10, double radius = 6, double width = double.NaN)
+        double height = 24, double fontSize = 10, double radius = 6, double width = double.NaN, double iconSize = 0)
     {
         var grid = new UniformGrid { Rows = 1, Columns = Math.Max(1, options.Count) };
         foreach (var option in options)
@@ -460,7 +469,7 @@ internal static class ModuleCardBits
                     ? new BoxShadows(new BoxShadow { OffsetY = 1, Blur = 2, Color = Color.FromArgb(30, 0, 0, 0) })
                     : default,
                 Cursor = new Cursor(StandardCursorType.Hand),
-                Child = new TextBlock
+                Child = SegmentContent(option, iconSize, new TextBlock
                 {
                     Text = option.Label,
                     FontSize = fontSize,
@@ -471,7 +480,7 @@ internal static class ModuleCardBits
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis,
-                },
+                }),
             };
             var apply = option.Apply;
             segment.PointerPressed += (_, e) =>

@@ -80,15 +80,29 @@ internal static class ModuleCardChrome
     /// <summary>The card: squircle silhouette, clipped body, accent stroke and
     /// optional drop shadow. The body docks header / fixed top / output around
     /// a scroll area whose height follows the stored size override.</summary>
+    /// <summary>The standard card of a node: its type header with delete and issues, the content, no output block.</summary>
+    internal static Control Card(ModuleEditScope ctx, bool isSelected, Control content) =>
+        Card(ctx.AccentHex, isSelected,
+            HeaderStrong(ctx.TypeSymbol, ctx.TypeName, ctx.AccentHex, null, () => ctx.Vm.DeleteNode(ctx.NodeId),
+                ctx.Vm.IssuesForNode(ctx.NodeId).Select(i => i.LocalizedMessage).ToList(), ctx.Vm.HasErrors(ctx.NodeId)),
+            content, new Panel(), SizeKey(ctx.Vm.Workflow.Id, ctx.NodeId));
+
     public static Control Card(string accentHex, bool isSelected, Control header, Control scrollBody, Control output,
         string? sizeKey = null, bool headerDivider = true, Control? fixedTop = null, bool dropShadow = false,
-        bool enableResize = true)
+        bool enableResize = true, Control? sticky = null, bool frameMaxWidth = false, bool resizable = true,
+        Control? extraHeader = null, bool moduleHeaderStyle = true)
     {
+        // The sticky part and an extra header both stay fixed above the scroll area; a module-style
+        // header draws its divider, a card that isn't resizable keeps its size.
+        fixedTop ??= sticky ?? extraHeader;
+        headerDivider &= moduleHeaderStyle;
+        enableResize &= resizable;
         const double shadowScale = 0.88;
         var accent = NodeSettingsBuilder.HexBrush(accentHex).Color;
         var border = new Border
         {
-            Width = ModuleSize,
+            Width = frameMaxWidth ? double.NaN : ModuleSize,
+            MaxWidth = ModuleSize,
             VerticalAlignment = VerticalAlignment.Top,
             Background = Brushes.Transparent,
             ClipToBounds = false
@@ -288,9 +302,11 @@ internal static class ModuleCardChrome
     // MARK: - Headers
 
     public static Control HeaderStrong(string typeSymbol, string typeName, string accentHex, string? subtitle,
-        Action? onDelete, IReadOnlyList<string>? validationMessages = null, bool hasError = false,
-        bool keepEmptySubtitleLine = false)
+        Action? onDelete, IReadOnlyList<string>? validationIssues = null, bool hasError = false,
+        bool keepEmptySubtitleLine = false, bool deletable = true)
     {
+        // A node that can't be deleted shows no delete button.
+        if (!deletable) onDelete = null;
         var grad = new LinearGradientBrush
         {
             StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -386,7 +402,7 @@ internal static class ModuleCardChrome
 
         // Validation indicator — only rendered when there is at least one
         // message; the full text rides the tooltip.
-        if (validationMessages is { Count: > 0 } messages)
+        if (validationIssues is { Count: > 0 } messages)
         {
             var indicatorSymbol = hasError ? "exclamationmark.triangle.fill" : "exclamationmark.circle.fill";
             // The indexer throws if the frame table has no entry for this symbol at size 14; the

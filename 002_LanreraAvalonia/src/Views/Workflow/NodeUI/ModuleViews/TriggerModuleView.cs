@@ -643,7 +643,7 @@ internal static class TriggerModuleView
                 });
                 var intervalRow = new StackPanel { Orientation = Orientation.Horizontal };
                 intervalRow.Children.Add(HourMinuteCombo([1, 2, 3, 5, 10, 15, 30], config.ScheduleIntervalMinutes ?? 5,
-                    v => { var s = NodeSettingsAssist.ScheduleNow(ctx.Inner); NodeSettingsAssist.CommitSchedule(ctx.Inner, "everyMinutes", s.hr, s.min, null, v); }, pad: false));
+                    v => { var s = NodeSettingsAssist.ScheduleNow(ctx.Inner); NodeSettingsAssist.CommitSchedule(ctx.Inner, "everyMinutes", s.Hour, s.Minute, null, v); }, pad: false));
                 intervalRow.Children.Add(new TextBlock
                 {
                     Text = WorkflowLocalizer.L("wf.module.trigger.everyMinutesUnit"), FontSize = 11,
@@ -687,7 +687,7 @@ internal static class TriggerModuleView
                 });
                 var timeRow = new StackPanel { Orientation = Orientation.Horizontal };
                 timeRow.Children.Add(HourMinuteCombo(Enumerable.Range(0, 24).ToArray(), config.TriggerScheduleHour ?? 9,
-                    h => { var s = NodeSettingsAssist.ScheduleNow(ctx.Inner); NodeSettingsAssist.CommitSchedule(ctx.Inner, "daily", h, s.min, null, 5); }));
+                    h => { var s = NodeSettingsAssist.ScheduleNow(ctx.Inner); NodeSettingsAssist.CommitSchedule(ctx.Inner, "daily", h, s.Minute, null, 5); }));
                 timeRow.Children.Add(new TextBlock
                 {
                     Text = ":", FontSize = 12, FontWeight = FontWeight.Medium,
@@ -696,7 +696,7 @@ internal static class TriggerModuleView
                     Foreground = NodeSettingsBuilder.Brush("LanreraSystemSecondaryLabelBrush", null),
                 });
                 timeRow.Children.Add(HourMinuteCombo([0, 15, 30, 45], config.TriggerScheduleMinute ?? 0,
-                    m => { var s = NodeSettingsAssist.ScheduleNow(ctx.Inner); NodeSettingsAssist.CommitSchedule(ctx.Inner, "daily", s.hr, m, null, 5); }));
+                    m => { var s = NodeSettingsAssist.ScheduleNow(ctx.Inner); NodeSettingsAssist.CommitSchedule(ctx.Inner, "daily", s.Hour, m, null, 5); }));
                 inner.Children.Add(timeRow);
 
                 return Boxed(inner);
@@ -758,7 +758,7 @@ internal static class TriggerModuleView
                 if (current.Contains(d)) { if (current.Count > 1) current.Remove(d); }
                 else current.Add(d);
                 var s = NodeSettingsAssist.ScheduleNow(ctx.Inner);
-                NodeSettingsAssist.CommitSchedule(ctx.Inner, "weekly", s.hr, s.min, current.OrderBy(x => x).ToList(), 5);
+                NodeSettingsAssist.CommitSchedule(ctx.Inner, "weekly", s.Hour, s.Minute, current.OrderBy(x => x).ToList(), 5);
             };
             grid.Children.Add(cell);
         }
