@@ -18,17 +18,14 @@ public sealed class ApiTraceHandler : DelegatingHandler
     /// <summary>재시도 정책이 이 요청을 몇 번째 다시 보내는지 적는다.</summary>
     public static void NoteRetry(HttpRequestMessage request, int attempt) => request.Options.Set(RetryKey, attempt);
 
-    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    /// <summary>Sends through <paramref name="send"/> and records the outcome on <paramref name="span"/>:
+    /// the status, a failure for a non-success status or an exception, cancelled when the caller cancelled.</summary>
+    internal static async Task<HttpResponseMessage> SendTracedAsync(TraceScope span, Func<Task<HttpResponseMessage>> send,
+        CancellationToken cancellationToken, Action<Exception>? onFailure = null)
     {
-        using var span = LanreraTrace.Begin("http." + request.Method.Method.ToLowerInvariant());
-        span.Set("path", request.RequestUri?.IsAbsoluteUri == true ? request.RequestUri.AbsolutePath : request.RequestUri?.OriginalString);
-        if (request.Options.TryGetValue(TimeLimitKey, out var limit))
-            span.Set("time_limit_ms", (long)limit.TotalMilliseconds);
-        request.Headers.Remove("traceparent");
-        request.Headers.TryAddWithoutValidation("traceparent", LanreraTrace.HeaderValue(span));
         try
         {
-            var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            var response = await send().ConfigureAwait(false);
             span.Set("status", (int)response.StatusCode);
             if (!response.IsSuccessStatusCode) span.Fail("http_" + (int)response.StatusCode);
             return response;
@@ -41,7 +38,22 @@ public sealed class ApiTraceHandler : DelegatingHandler
         catch (Exception ex)
         {
             span.Fail(ex.GetType().Name);
+            onFailure?.Invoke(ex);
             throw;
+        }
+    }
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        using var span = LanreraTrace.Begin("http." + request.Method.Method.ToLowerInvariant());
+        span.Set("path", request.RequestUri?.IsAbsoluteUri == true ? request.RequestUri.AbsolutePath : request.RequestUri?.OriginalString);
+        if (request.Options.TryGetValue(TimeLimitKey, out var limit))
+            span.Set("time_limit_ms", (long)limit.TotalMilliseconds);
+        request.Headers.Remove("traceparent");
+        request.Headers.TryAddWithoutValidation("traceparent", LanreraTrace.HeaderValue(span));
+        try
+        {
+            return await SendTracedAsync(span, () => base.SendAsync(request, cancellationToken), cancellationToken).ConfigureAwait(false);
         }
         finally
         {

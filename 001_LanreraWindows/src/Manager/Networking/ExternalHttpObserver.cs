@@ -22,24 +22,11 @@ public sealed class ExternalHttpObserver : DelegatingHandler
         using var span = LanreraTrace.Begin("ext.http");
         span.Set("host", request.RequestUri?.IsAbsoluteUri == true ? request.RequestUri.Host : "-");
         span.Set("method", request.Method.Method);
-        try
-        {
-            var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
-            span.Set("status", (int)response.StatusCode);
-            if (!response.IsSuccessStatusCode) span.Fail("http_" + (int)response.StatusCode);
-            return response;
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
-            span.SetStatus(TraceStatus.Cancelled);
-            throw;
-        }
-        catch (Exception ex)
-        {
-            span.Fail(ex.GetType().Name);
-            if (ApiClient.IsNoResponseNetworkFailure(ex))
-                NetworkStatusSensor.Shared.NoteRequestFailure("external_api");
-            throw;
-        }
+        return await ApiTraceHandler.SendTracedAsync(span, () => base.SendAsync(request, cancellationToken), cancellationToken,
+            ex =>
+            {
+                if (ApiClient.IsNoResponseNetworkFailure(ex))
+                    NetworkStatusSensor.Shared.NoteRequestFailure("external_api");
+            }).ConfigureAwait(false);
     }
 }

@@ -80,12 +80,9 @@ internal static class ModuleCardChrome
     /// <summary>The card: squircle silhouette, clipped body, accent stroke and
     /// optional drop shadow. The body docks header / fixed top / output around
     /// a scroll area whose height follows the stored size override.</summary>
-    /// <summary>The standard card of a node: its type header with delete and issues, the content, no output block.</summary>
+    /// <summary>The standard card of a node; the same as <see cref="ModuleCardBits.Shell"/>.</summary>
     internal static Control Card(ModuleEditScope ctx, bool isSelected, Control content) =>
-        Card(ctx.AccentHex, isSelected,
-            HeaderStrong(ctx.TypeSymbol, ctx.TypeName, ctx.AccentHex, null, () => ctx.Vm.DeleteNode(ctx.NodeId),
-                ctx.Vm.IssuesForNode(ctx.NodeId).Select(i => i.LocalizedMessage).ToList(), ctx.Vm.HasErrors(ctx.NodeId)),
-            content, new Panel(), SizeKey(ctx.Vm.Workflow.Id, ctx.NodeId));
+        ModuleCardBits.Shell(ctx, isSelected, content);
 
     public static Control Card(string accentHex, bool isSelected, Control header, Control scrollBody, Control output,
         string? sizeKey = null, bool headerDivider = true, Control? fixedTop = null, bool dropShadow = false,
