@@ -105,11 +105,11 @@ namespace Lanrera.Avalonia
                 IServiceProvider services = _host?.Services;
                 if (services != null)
                 {
-                    WireObservability(services);
-                    WireDeepLinks(services);
                     // Blocks the UI thread until boot maintenance finishes, so stores are migrated
                     // before any window or service touches them.
                     MigrateStores(services);
+                    WireObservability(services);
+                    WireDeepLinks(services);
                     try
                     {
                         // Failure here is logged and skipped. Startup continues without the

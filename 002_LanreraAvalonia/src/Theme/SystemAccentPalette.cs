@@ -68,7 +68,10 @@ static partial class SystemAccentPalette
         if (_attached) return;
         var app = Application.Current;
         if (app is null) return;
-        _colors = FindColors(app.Resources);
+        // The colour dictionary is App.axaml's StyleInclude of Theme/Colors.axaml, so its style
+        // resources are searched after the app's own resources.
+        _colors = FindColors(app.Resources) ?? app.Styles.OfType<StyleInclude>().Select(s => s.Loaded)
+            .OfType<Styles>().Select(s => FindColors(s.Resources)).FirstOrDefault(c => c is not null);
         if (_colors is null)
         {
             Log.Warning("[테마/강조색] 색 사전을 못 찾았다 — 시스템 강조색을 따라가지 않는다(기본 파랑 그대로)");

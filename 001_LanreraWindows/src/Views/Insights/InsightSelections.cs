@@ -12,8 +12,13 @@ public partial class InsightSectionSelection : ObservableObject
     public string DisplayName => Type.DisplayName();
 
     [ObservableProperty] private bool _isSelected;
+    /// <summary>The item's description while disclosed (info icon tapped), null while closed.</summary>
+    [ObservableProperty] private string? _tooltip;
 
     public InsightSectionSelection(InsightSectionType type) => Type = type;
+
+    /// <summary>Opens or closes the item's description.</summary>
+    public void ToggleDescription() => Tooltip = Tooltip is null ? Type.Description() : null;
 }
 
 /// <summary>분석 항목 묶음(카테고리) — 제목과 그 안의 항목들.</summary>
@@ -22,6 +27,7 @@ public partial class InsightCategorySelection : ObservableObject
     public string Title { get; }
     public IReadOnlyList<InsightSectionSelection> Items { get; }
     public int SelectedCount => Items.Count(i => i.IsSelected);
+    public bool AreAllSelected => Items.All(i => i.IsSelected);
 
     public InsightCategorySelection(string title, IReadOnlyList<InsightSectionSelection> items)
     {
@@ -30,7 +36,11 @@ public partial class InsightCategorySelection : ObservableObject
     }
 
     /// <summary>항목 선택이 바뀌면 부른다 — 묶음의 선택 수를 다시 알린다.</summary>
-    public void NotifySelectionChanged() => OnPropertyChanged(nameof(SelectedCount));
+    public void NotifySelectionChanged()
+    {
+        OnPropertyChanged(nameof(SelectedCount));
+        OnPropertyChanged(nameof(AreAllSelected));
+    }
 }
 
 /// <summary>인사이트 대상 계정 칩 하나 — 누르면 소유 뷰 모델의 토글 규칙을 따른다.</summary>

@@ -43,6 +43,8 @@ public partial class InsightsViewModel : ObservableObject
     [ObservableProperty]
     private bool _isAccountsCollapsed;
     [ObservableProperty]
+    private bool _isSectionsCollapsed;
+    [ObservableProperty]
     private string _creationTitle = "";
     [ObservableProperty]
     private bool _isCreationOpen;
@@ -75,6 +77,15 @@ public partial class InsightsViewModel : ObservableObject
     public int SelectedSectionCount =>
         Categories.SelectMany(c => c.Items).Count(i => i.IsSelected);
     public string AnalysisItemsLabel => InsightLocalizer.L("insight.analysisItems");
+    /// <summary>Every analysis item ticked — the same Phase2 comparison as SelectAllLabel.</summary>
+    public bool SectionsAllSelected => SelectedSectionCount == InsightSectionTypeExtensions.Phase2.Count;
+    public string SectionsCountLabel => SectionsAllSelected
+        ? InsightLocalizer.L("insight.allSelected")
+        : InsightLocalizer.L("insight.selectedCount", SelectedSectionCount, Categories.Sum(c => c.Items.Count));
+    public IRelayCommand ToggleSectionsCollapseCommand { get; }
+    /// <summary>One category's select-all-or-none: all ticked → all cleared, otherwise all ticked.</summary>
+    public IRelayCommand<InsightCategorySelection?> ToggleCategoryCommand { get; }
+    public IRelayCommand<InsightSectionSelection?> ToggleSectionCommand { get; }
     public string NewInsightLabel => InsightLocalizer.L("insight.new");
     public string EmptyLabel => InsightLocalizer.L("insight.empty");
     public string EmptyHintLabel => InsightLocalizer.L("insight.emptyHint");
@@ -126,6 +137,14 @@ public partial class InsightsViewModel : ObservableObject
         TogglePeriodCommand = new RelayCommand(() => IsPeriodCollapsed = !IsPeriodCollapsed);
         ToggleAccountsCollapseCommand = new RelayCommand(() => IsAccountsCollapsed = !IsAccountsCollapsed);
         ToggleAllAccountsCommand = new RelayCommand(ToggleAllAccounts);
+        ToggleSectionsCollapseCommand = new RelayCommand(() => IsSectionsCollapsed = !IsSectionsCollapsed);
+        ToggleCategoryCommand = new RelayCommand<InsightCategorySelection?>(c =>
+        {
+            if (c is null) return;
+            var allSelected = c.AreAllSelected;
+            foreach (var item in c.Items) item.IsSelected = !allSelected;
+        });
+        ToggleSectionCommand = new RelayCommand<InsightSectionSelection?>(i => { if (i is not null) i.IsSelected = !i.IsSelected; });
         foreach (var r in TimeRanges)
             TimeRangeOptions.Add(new InsightTimeRangeOption(r, DisplayName(r), r == SelectedTimeRange));
         BuildCategories();
@@ -208,6 +227,8 @@ public partial class InsightsViewModel : ObservableObject
                     OnPropertyChanged(nameof(SelectAllLabel));
                     OnPropertyChanged(nameof(CreateLabel));
                     OnPropertyChanged(nameof(HasSelectedSections));
+                    OnPropertyChanged(nameof(SectionsAllSelected));
+                    OnPropertyChanged(nameof(SectionsCountLabel));
                 };
             Categories.Add(sel);
         }

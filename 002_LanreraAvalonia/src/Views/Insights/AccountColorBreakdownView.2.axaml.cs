@@ -14,7 +14,7 @@ public partial class AccountColorBreakdownView : UserControl
     private static ArgbBrushConverter CreateArgbBrushConverter() => new ArgbBrushConverter();
 
     /// <summary>
-    /// Row template for one category: name, automated count, manual count and ratio, laid out on
+    /// Row template for one category: name, automated count, total count and ratio, laid out on
     /// the same four columns as the account header so the values line up under it.
     /// </summary>
     private FuncDataTemplate<AutoRatioRowVm> CreateRatioRowTemplate()
@@ -24,7 +24,7 @@ public partial class AccountColorBreakdownView : UserControl
             var label = new TextBlock
             {
                 [Grid.ColumnProperty] = 0,
-                [!TextBlock.TextProperty] = new Binding("Name"),
+                [!TextBlock.TextProperty] = new Binding("Label"),
                 FontSize = 11,
             };
             // Bound as a resource observable so the label follows a later change of
@@ -41,23 +41,23 @@ public partial class AccountColorBreakdownView : UserControl
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 1,
-                        [!TextBlock.TextProperty] = new Binding("Auto"),
+                        [!TextBlock.TextProperty] = new Binding("AutoText"),
                         Classes = { "acbCell" },
                         FontWeight = FontWeight.Medium,
                     },
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 2,
-                        [!TextBlock.TextProperty] = new Binding("Manual"),
+                        [!TextBlock.TextProperty] = new Binding("TotalText"),
                         Classes = { "acbCell" },
                     },
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 3,
-                        [!TextBlock.TextProperty] = new Binding("Ratio"),
+                        [!TextBlock.TextProperty] = new Binding("RatioText"),
                         FontSize = 11,
                         FontWeight = FontWeight.Bold,
-                        [!TextBlock.ForegroundProperty] = new Binding("Brush")
+                        [!TextBlock.ForegroundProperty] = new Binding("RatioArgb")
                         {
                             Converter = this.FindResource("ArgbBrushConv") as IValueConverter,
                         },
@@ -81,19 +81,19 @@ public partial class AccountColorBreakdownView : UserControl
                     // Column 0 is left empty so the headers sit above the count and ratio columns,
                     // not above the category name.
                     [Grid.ColumnProperty] = 1,
-                    [!TextBlock.TextProperty] = new Binding("AutoLabel"),
+                    [!TextBlock.TextProperty] = new Binding("ColAutoMailLabel"),
                     Classes = { "acbColHeader" },
                 },
                 new TextBlock
                 {
                     [Grid.ColumnProperty] = 2,
-                    [!TextBlock.TextProperty] = new Binding("ManualLabel"),
+                    [!TextBlock.TextProperty] = new Binding("ColTotalLabel"),
                     Classes = { "acbColHeader" },
                 },
                 new TextBlock
                 {
                     [Grid.ColumnProperty] = 3,
-                    [!TextBlock.TextProperty] = new Binding("RatioLabel"),
+                    [!TextBlock.TextProperty] = new Binding("ColRatioLabel"),
                     Classes = { "acbColHeader" },
                 },
             },

@@ -26,13 +26,13 @@ public partial class AccountColorBreakdownView : UserControl
             Height = 6,
             VerticalAlignment = VerticalAlignment.Center
         };
-        marker.Bind(Shape.FillProperty, new Binding("ColorArgb")
+        marker.Bind(Shape.FillProperty, new Binding("DotArgb")
         {
             Converter = this.FindResource("ArgbBrushConv") as IValueConverter
         });
         // The marker is hidden when the item has no colour, so the grey fallback brush from the
         // converter is not shown as if it were a real account colour.
-        marker.Bind(Visual.IsVisibleProperty, new Binding("HasColor"));
+        marker.Bind(Visual.IsVisibleProperty, new Binding("DotArgb") { Converter = ObjectConverters.IsNotNull });
         header.Children.Add(marker);
 
         var title = new TextBlock();
@@ -47,7 +47,7 @@ public partial class AccountColorBreakdownView : UserControl
         root.Children.Add(header);
 
         var subtitle = new TextBlock();
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Description"));
         subtitle.FontSize = 11;
         subtitle.Bind(TextBlock.ForegroundProperty, subtitle.GetResourceObservable("LanreraSystemSecondaryLabelBrush"));
         subtitle.Margin = new Thickness(0, 2, 0, 4);
@@ -63,7 +63,7 @@ public partial class AccountColorBreakdownView : UserControl
         DockPanel.SetDock(labelSpacer, Dock.Left);
         headerDock.Children.Add(labelSpacer);
         var columnHeaders = new ItemsControl();
-        columnHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColumnHeaders"));
+        columnHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("HeaderCells"));
         // A single-row UniformGrid gives every column header an equal share of the width, the same
         // split the row cells are expected to use.
         columnHeaders.ItemsPanel = new FuncTemplate<Panel?>(() => new UniformGrid { Rows = 1 });
@@ -90,7 +90,7 @@ public partial class AccountColorBreakdownView : UserControl
         totalBorder.Bind(Border.BackgroundProperty, totalBorder.GetResourceObservable("LanreraSurfaceBrush"));
         totalBorder.Padding = new Thickness(8, 4, 8, 4);
         var totalRow = new ContentControl();
-        totalRow.Bind(ContentControl.ContentProperty, new Binding("TotalRow"));
+        totalRow.Bind(ContentControl.ContentProperty, new Binding("Footer"));
         totalRow.ContentTemplate = this.FindResource("AcbGridRowTemplate") as IDataTemplate;
         totalBorder.Child = totalRow;
         root.Children.Add(totalBorder);

@@ -35,7 +35,7 @@ public partial class AccountColorBreakdownView : UserControl
         // The caption is added first and docked right. The colour panel, added last, fills what
         // remains, because a DockPanel stretches its last child by default.
         DockPanel.SetDock(caption, Dock.Right);
-        caption.Bind(TextBlock.TextProperty, new Binding("AccountLabel"));
+        caption.Bind(TextBlock.TextProperty, new Binding("HeaderRatioText"));
         BindResource(caption, TextBlock.ForegroundProperty, "LanreraSystemSecondaryLabelBrush");
         titleRow.Children.Add(caption);
 
@@ -49,7 +49,7 @@ public partial class AccountColorBreakdownView : UserControl
         };
         // The converter is looked up each time a column is built, so ArgbBrushConv must be
         // reachable from this view.
-        dot.Bind(Shape.FillProperty, new Binding("ColorArgb")
+        dot.Bind(Shape.FillProperty, new Binding("DotArgb")
         {
             Converter = (IValueConverter)this.FindResource("ArgbBrushConv")!
         });
@@ -61,7 +61,7 @@ public partial class AccountColorBreakdownView : UserControl
             FontWeight = FontWeight.SemiBold,
             Margin = new Thickness(4, 0, 0, 0)
         };
-        colorName.Bind(TextBlock.TextProperty, new Binding("ColorName"));
+        colorName.Bind(TextBlock.TextProperty, new Binding("Email"));
         BindResource(colorName, TextBlock.ForegroundProperty, "LanreraTextBrush");
         colorPanel.Children.Add(colorName);
 
@@ -86,11 +86,11 @@ public partial class AccountColorBreakdownView : UserControl
 
         // Only the first list gets vertical padding. The other two sit directly under their
         // subtitles.
-        column.Children.Add(BuildRowList("UtilityRows", new Thickness(10, 2, 10, 2)));
-        column.Children.Add(BuildSubTitle("EnvironmentTitle"));
-        column.Children.Add(BuildRowList("EnvironmentRows", new Thickness(10, 0, 10, 0)));
-        column.Children.Add(BuildSubTitle("TransportationTitle"));
-        column.Children.Add(BuildRowList("TransportationRows", new Thickness(10, 0, 10, 0)));
+        column.Children.Add(BuildRowList("InboxRows", new Thickness(10, 2, 10, 2)));
+        column.Children.Add(BuildSubTitle("WeekdayReceivedLabel"));
+        column.Children.Add(BuildRowList("WeekdayRows", new Thickness(10, 0, 10, 0)));
+        column.Children.Add(BuildSubTitle("HourReceivedLabel"));
+        column.Children.Add(BuildRowList("HourRows", new Thickness(10, 0, 10, 0)));
 
         return column;
     }

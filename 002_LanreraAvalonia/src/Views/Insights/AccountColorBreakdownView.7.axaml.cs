@@ -18,7 +18,7 @@ public partial class AccountColorBreakdownView : UserControl
 {
     /// <summary>
     /// Builds one section. Every binding is relative to the section's data context, which must
-    /// supply Title, AccentArgb, HasAccent, the four column headers, Rows and Total.
+    /// supply Title, DotArgb, the five column labels, Rows and Footer.
     /// </summary>
     private Control BuildAccountSection()
     {
@@ -30,8 +30,8 @@ public partial class AccountColorBreakdownView : UserControl
 
         var titleRow = new StackPanel { Orientation = Orientation.Horizontal };
         var dot = new Ellipse { Width = 6, Height = 6, VerticalAlignment = VerticalAlignment.Center };
-        dot.Bind(Shape.FillProperty, new Binding("AccentArgb") { Converter = argbBrushConverter });
-        dot.Bind(Visual.IsVisibleProperty, new Binding("HasAccent"));
+        dot.Bind(Shape.FillProperty, new Binding("DotArgb") { Converter = argbBrushConverter });
+        dot.Bind(Visual.IsVisibleProperty, new Binding("DotArgb") { Converter = ObjectConverters.IsNotNull });
         titleRow.Children.Add(dot);
 
         var titleText = new TextBlock
@@ -51,13 +51,13 @@ public partial class AccountColorBreakdownView : UserControl
         header.Bind(Border.BackgroundProperty, header.GetResourceObservable("LanreraSurfaceBrush"));
         // Header, row and total grids must share this column layout or the columns stop lining up.
         var headerGrid = new Grid { ColumnDefinitions = CreateColumns() };
-        var accountHeader = CreateHeaderCell(0, "AccountHeader");
+        var accountHeader = CreateHeaderCell(0, "ColInboxCategoryLabel");
         accountHeader.TextAlignment = TextAlignment.Left;
         headerGrid.Children.Add(accountHeader);
-        headerGrid.Children.Add(CreateHeaderCell(1, "Column1Header"));
-        headerGrid.Children.Add(CreateHeaderCell(2, "Column2Header"));
-        headerGrid.Children.Add(CreateHeaderCell(3, "Column3Header"));
-        headerGrid.Children.Add(CreateHeaderCell(4, "Column4Header"));
+        headerGrid.Children.Add(CreateHeaderCell(1, "ColWorkHoursLabel"));
+        headerGrid.Children.Add(CreateHeaderCell(2, "ColAfterHoursLabel"));
+        headerGrid.Children.Add(CreateHeaderCell(3, "ColTotalLabel"));
+        headerGrid.Children.Add(CreateHeaderCell(4, "ColAfterHoursRatioLabel"));
         header.Child = headerGrid;
         section.Children.Add(header);
 
@@ -72,9 +72,9 @@ public partial class AccountColorBreakdownView : UserControl
         var footer = new Border { Padding = new Thickness(8, 4, 8, 4) };
         footer.Bind(Border.BackgroundProperty, footer.GetResourceObservable("LanreraSurfaceBrush"));
         var totalGrid = new Grid { ColumnDefinitions = CreateColumns() };
-        // Rebinding the grid's data context to Total makes every path below resolve against the
+        // Rebinding the grid's data context to Footer makes every path below resolve against the
         // total object, not the section.
-        totalGrid.Bind(StyledElement.DataContextProperty, new Binding("Total"));
+        totalGrid.Bind(StyledElement.DataContextProperty, new Binding("Footer"));
 
         var totalLabel = new TextBlock { FontSize = 12, FontWeight = FontWeight.Bold };
         Grid.SetColumn(totalLabel, 0);
@@ -82,9 +82,9 @@ public partial class AccountColorBreakdownView : UserControl
         totalLabel.Bind(TextBlock.ForegroundProperty, totalLabel.GetResourceObservable("LanreraTextBrush"));
         totalGrid.Children.Add(totalLabel);
 
-        totalGrid.Children.Add(CreateTotalCell(1, "Column1"));
-        totalGrid.Children.Add(CreateTotalCell(2, "Column2"));
-        totalGrid.Children.Add(CreateTotalCell(3, "Column3"));
+        totalGrid.Children.Add(CreateTotalCell(1, "WorkText"));
+        totalGrid.Children.Add(CreateTotalCell(2, "AfterText"));
+        totalGrid.Children.Add(CreateTotalCell(3, "TotalText"));
 
         var totalLast = new TextBlock
         {
@@ -93,10 +93,10 @@ public partial class AccountColorBreakdownView : UserControl
             TextAlignment = TextAlignment.Right
         };
         Grid.SetColumn(totalLast, 4);
-        totalLast.Bind(TextBlock.TextProperty, new Binding("Column4"));
+        totalLast.Bind(TextBlock.TextProperty, new Binding("RatioText"));
         // Only the last total cell takes its colour from the data. The other totals keep their
         // styled colour.
-        totalLast.Bind(TextBlock.ForegroundProperty, new Binding("Column4Argb") { Converter = argbBrushConverter });
+        totalLast.Bind(TextBlock.ForegroundProperty, new Binding("RatioArgb") { Converter = argbBrushConverter });
         totalGrid.Children.Add(totalLast);
 
         footer.Child = totalGrid;

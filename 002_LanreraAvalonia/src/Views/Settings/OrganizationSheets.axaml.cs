@@ -11,17 +11,4 @@ public partial class OrganizationSheets : UserControl
     {
         InitializeComponent();
     }
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = this.FindNameScope();
-        InviteEmailBox = nameScope != null ? nameScope.Find<TextBox>("InviteEmailBox") : null;
-    }
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal global::Avalonia.Controls.TextBox InviteEmailBox;
 }
