@@ -105,9 +105,9 @@ public sealed class NetworkStatusSensor
         return MapVerdict(level);
     }
 
-    /// <summary>구체 레벨 → 경로 판정. Internet/LocalAccess 만 연결됨으로 보고, 그 외(포털 제한 등)는 불통 쪽.</summary>
+    /// <summary>구체 레벨 → 경로 판정. Internet/LocalAccess 와 탐침 없는 링크 가용(ReachableNoProbe)을 연결됨으로 보고, 그 외(포털 제한 등)는 불통 쪽.</summary>
     internal static bool MapVerdict(NetworkReach level) =>
-        level == NetworkReach.Internet || level == NetworkReach.LocalAccess;
+        level == NetworkReach.Internet || level == NetworkReach.LocalAccess || level == NetworkReach.ReachableNoProbe;
 
     /// <summary>
     /// 현재 연결성 — 순수 조회.

@@ -405,6 +405,7 @@ public partial class NetworkCanvasViewModel : ObservableObject, IMailCellHost
             }
         };
         HookOrgDetailFacade(ws);
+        SubscribeOrgDetailWorkspace(ws);
         HookMailCellColors();
         return ws;
     }

@@ -27,7 +27,7 @@ public partial class NetworkOrgDetailView : UserControl {
     // use in bindings.
     Resources["ArgbBrushConv"] = BuildArgbBrushConverter();
     Resources["HexBrushConv"] = BuildHexBrushConverter();
-    // This one converter instance is shared by every binding below that turns "Color" into a
+    // This one converter instance is shared by every binding below that turns "ColorArgb" into a
     // brush.
     var argbBrushConv = (IValueConverter)Resources["ArgbBrushConv"]!;
 
@@ -47,7 +47,7 @@ public partial class NetworkOrgDetailView : UserControl {
     nameScope.Register("BackButton", backButton);
     DockPanel.SetDock(backButton, Dock.Left);
     backButton.Classes.Add("macPlain");
-    BindPath(backButton, Button.CommandProperty, "BackCommand");
+    BindPath(backButton, Button.CommandProperty, "CloseCommand");
     var backContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
     var backIcon = new SymbolIcon {
       Symbol = "chevron.left", PointSize = 12, Weight = SymbolWeight.Semibold,
@@ -71,11 +71,11 @@ public partial class NetworkOrgDetailView : UserControl {
     DockPanel.SetDock(colorDotButton, Dock.Left);
     colorDotButton.Classes.Add("macPlain");
     // The colour dot and the menu's colour item share one command, so both open the same picker.
-    BindPath(colorDotButton, Button.CommandProperty, "EditColorCommand");
+    BindPath(colorDotButton, Button.CommandProperty, "BeginColorEditCommand");
     var colorDot = new Ellipse { Width = 11, Height = 11 };
-    // The dot's fill follows the organization's "Color" through the shared converter, so a recolor
+    // The dot's fill follows the organization's "ColorArgb" through the shared converter, so a recolor
     // updates it at once.
-    colorDot.Bind(Shape.FillProperty, new Binding("Color") { Converter = argbBrushConv });
+    colorDot.Bind(Shape.FillProperty, new Binding("ColorArgb") { Converter = argbBrushConv });
     colorDotButton.Content = colorDot;
     header.Children.Add(colorDotButton);
 
@@ -96,7 +96,7 @@ public partial class NetworkOrgDetailView : UserControl {
 
     var colorItem = new MenuItem { Name = "ColorMenuItem" };
     nameScope.Register("ColorMenuItem", colorItem);
-    BindPath(colorItem, MenuItem.CommandProperty, "EditColorCommand");
+    BindPath(colorItem, MenuItem.CommandProperty, "BeginColorEditCommand");
     var colorIcon = new SymbolIcon { Symbol = "paintpalette", PointSize = 13, FallbackSize = 13 };
     BindResource(colorIcon, SymbolIcon.BrushProperty, "LanreraSystemLabelBrush");
     BindResource(colorIcon, SymbolIcon.FallbackDataProperty, "LanreraIcon.Paintpalette");
@@ -164,8 +164,8 @@ public partial class NetworkOrgDetailView : UserControl {
     var colorPanel = new Border { Margin = new Thickness(0, 0, 0, 18), CornerRadius = new CornerRadius(10), Padding = new Thickness(12), BorderThickness = new Thickness(1) };
     BindResource(colorPanel, Border.BackgroundProperty, "NetPanelBrush");
     BindResource(colorPanel, Border.BorderBrushProperty, "NetDividerBrush");
-    // The colour panel occupies space only while "IsColorPickerOpen" is true.
-    BindPath(colorPanel, Visual.IsVisibleProperty, "IsColorPickerOpen");
+    // The colour panel occupies space only while "IsEditingColor" is true.
+    BindPath(colorPanel, Visual.IsVisibleProperty, "IsEditingColor");
     var colorPanelContent = new StackPanel();
     var colorPanelHeader = new DockPanel();
     var colorCancelButton = new Button { Padding = new Thickness(8, 4) };
@@ -173,7 +173,7 @@ public partial class NetworkOrgDetailView : UserControl {
     // header.
     DockPanel.SetDock(colorCancelButton, Dock.Right);
     colorCancelButton.Classes.Add("ghost");
-    BindPath(colorCancelButton, Button.CommandProperty, "CancelColorCommand");
+    BindPath(colorCancelButton, Button.CommandProperty, "CancelColorEditCommand");
     var colorCancelLabel = new TextBlock { Name = "ColorCancelLabel", FontSize = 12 };
     nameScope.Register("ColorCancelLabel", colorCancelLabel);
     BindResource(colorCancelLabel, TextBlock.ForegroundProperty, "NetSecondaryTextBrush");
@@ -242,18 +242,18 @@ public partial class NetworkOrgDetailView : UserControl {
     flowContent.Children.Add(relationFlowLabel);
 
     var flowBarSection = new StackPanel { Margin = new Thickness(0, 10, 0, 6) };
-    // The bar section appears only when "HasFlowBar" is true. The caption and bar are shown or
+    // The bar section appears only when "HasRelationFlow" is true. The caption and bar are shown or
     // hidden together.
-    BindPath(flowBarSection, Visual.IsVisibleProperty, "HasFlowBar");
+    BindPath(flowBarSection, Visual.IsVisibleProperty, "HasRelationFlow");
     var flowBarCaption = new DockPanel();
     var flowRatioText = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold };
     DockPanel.SetDock(flowRatioText, Dock.Right);
-    BindPath(flowRatioText, TextBlock.TextProperty, "FlowPercentText");
+    BindPath(flowRatioText, TextBlock.TextProperty, "FlowCountsText");
     // The ratio text uses the organization's colour to match the bar beneath it.
-    flowRatioText.Bind(TextBlock.ForegroundProperty, new Binding("Color") { Converter = argbBrushConv });
+    flowRatioText.Bind(TextBlock.ForegroundProperty, new Binding("ColorArgb") { Converter = argbBrushConv });
     flowBarCaption.Children.Add(flowRatioText);
     var flowSummaryText = new TextBlock { FontSize = 11, FontWeight = FontWeight.Medium };
-    BindPath(flowSummaryText, TextBlock.TextProperty, "FlowSummaryText");
+    BindPath(flowSummaryText, TextBlock.TextProperty, "DirectionLabel");
     BindResource(flowSummaryText, TextBlock.ForegroundProperty, "NetSecondaryTextBrush");
     flowBarCaption.Children.Add(flowSummaryText);
     flowBarSection.Children.Add(flowBarCaption);
@@ -267,42 +267,42 @@ public partial class NetworkOrgDetailView : UserControl {
     // The track uses the same colour as the inbound bar at 30% opacity. The filled share shows
     // over a faded remainder in one hue.
     var flowBarTrack = new Rectangle { Opacity = 0.3 };
-    flowBarTrack.Bind(Shape.FillProperty, new Binding("Color") { Converter = argbBrushConv });
+    flowBarTrack.Bind(Shape.FillProperty, new Binding("ColorArgb") { Converter = argbBrushConv });
     flowBarHost.Children.Add(flowBarTrack);
     // Left alignment anchors the inbound part at the start of the track, so its width reads as a
     // share of the full bar.
     var flowBarInbound = new Rectangle { Name = "FlowBarInbound", HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
     nameScope.Register("FlowBarInbound", flowBarInbound);
-    flowBarInbound.Bind(Shape.FillProperty, new Binding("Color") { Converter = argbBrushConv });
+    flowBarInbound.Bind(Shape.FillProperty, new Binding("ColorArgb") { Converter = argbBrushConv });
     flowBarHost.Children.Add(flowBarInbound);
     flowBarFrame.Child = flowBarHost;
     flowBarSection.Children.Add(flowBarFrame);
     flowContent.Children.Add(flowBarSection);
 
     var flowDescription = new KoreanTextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 2) };
-    BindPath(flowDescription, TextBlock.TextProperty, "FlowDescription");
+    BindPath(flowDescription, TextBlock.TextProperty, "FlowNarrative");
     BindResource(flowDescription, TextBlock.ForegroundProperty, "NetPrimaryTextBrush");
     // The description is hidden when the text is null or empty, so its margin leaves no blank gap.
-    flowDescription.Bind(Visual.IsVisibleProperty, new Binding("FlowDescription") { Converter = StringConverters.IsNotNullOrEmpty });
+    flowDescription.Bind(Visual.IsVisibleProperty, new Binding("FlowNarrative") { Converter = StringConverters.IsNotNullOrEmpty });
     flowContent.Children.Add(flowDescription);
 
     var flowSpinner = new MacSpinner { Width = 16, Height = 16, Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
     // Visibility and spinning follow the same flag, so the spinner never animates while hidden.
-    BindPath(flowSpinner, Visual.IsVisibleProperty, "IsLoadingFlow");
-    BindPath(flowSpinner, MacSpinner.IsSpinningProperty, "IsLoadingFlow");
+    BindPath(flowSpinner, Visual.IsVisibleProperty, "ShowFlowLoading");
+    BindPath(flowSpinner, MacSpinner.IsSpinningProperty, "ShowFlowLoading");
     flowContent.Children.Add(flowSpinner);
 
     var noFlowEmailsLabel = new TextBlock { Name = "NoFlowEmailsLabel", FontSize = 12, Margin = new Thickness(0, 10, 0, 0) };
     nameScope.Register("NoFlowEmailsLabel", noFlowEmailsLabel);
     BindResource(noFlowEmailsLabel, TextBlock.ForegroundProperty, "NetSecondaryTextBrush");
-    BindPath(noFlowEmailsLabel, Visual.IsVisibleProperty, "HasNoFlowEmails");
+    BindPath(noFlowEmailsLabel, Visual.IsVisibleProperty, "ShowFlowEmpty");
     flowContent.Children.Add(noFlowEmailsLabel);
 
     var flowEntries = new ItemsControl { Margin = new Thickness(0, 10, 0, 0) };
-    BindPath(flowEntries, ItemsControl.ItemsSourceProperty, "FlowEntries");
+    BindPath(flowEntries, ItemsControl.ItemsSourceProperty, "MonthlyFlow");
     // The entry list and "NoFlowEmailsLabel" are driven by separate flags. Keeping them mutually
     // exclusive is up to the view model.
-    BindPath(flowEntries, Visual.IsVisibleProperty, "HasFlowEntries");
+    BindPath(flowEntries, Visual.IsVisibleProperty, "ShowFlowTimeline");
     // The template calls the builder once per item, giving every row its own control tree. The
     // cast matches the template's function signature.
     flowEntries.ItemTemplate = new FuncDataTemplate<OrgFlowEntryItem>((_, _) => (Control?)BuildFlowEntryTemplate());
@@ -319,12 +319,12 @@ public partial class NetworkOrgDetailView : UserControl {
     var noMembersLabel = new TextBlock { Name = "NoMembersLabel", FontSize = 12, Margin = new Thickness(0, 22, 0, 12) };
     nameScope.Register("NoMembersLabel", noMembersLabel);
     BindResource(noMembersLabel, TextBlock.ForegroundProperty, "NetSecondaryTextBrush");
-    BindPath(noMembersLabel, Visual.IsVisibleProperty, "HasNoMembers");
+    BindPath(noMembersLabel, Visual.IsVisibleProperty, "ShowMembersEmpty");
     people.Children.Add(noMembersLabel);
     var members = new ItemsControl { Margin = new Thickness(0, 10, 0, 0) };
     BindPath(members, ItemsControl.ItemsSourceProperty, "Members");
     // The "!" negates the path, so the member list and the empty label are never shown together.
-    BindPath(members, Visual.IsVisibleProperty, "!HasNoMembers");
+    BindPath(members, Visual.IsVisibleProperty, "!ShowMembersEmpty");
     // Each member row gets a freshly built control tree, as with the flow entries.
     members.ItemTemplate = new FuncDataTemplate<OrgMemberRowItem>((_, _) => (Control?)BuildMemberRowTemplate());
     people.Children.Add(members);

@@ -11,7 +11,7 @@ public partial class SettingsView : UserControl
 {
     private void InitializeComponent()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent(loadXaml: true);
         Resources.MergedDictionaries.Add(CreateResources());
     }
 

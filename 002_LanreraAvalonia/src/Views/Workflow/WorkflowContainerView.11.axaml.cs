@@ -13,7 +13,7 @@ namespace Lanrera.Avalonia.Views.Workflow
         /// <summary>
         /// Builds the visual tree of one workflow list row in code. The returned Border gets its
         /// DataContext from the list item, and all bindings inside it resolve against that item.
-        /// Every interactive element carries the row's Definition in Tag so the shared handlers can
+        /// Every interactive element carries the row's Id in Tag so the shared handlers can
         /// tell which workflow was acted on.
         /// </summary>
         private Control BuildWorkflowRow()
@@ -35,7 +35,7 @@ namespace Lanrera.Avalonia.Views.Workflow
             // The editor starts hidden and takes the button's place during renaming.
             var rowButton = new Button();
             rowButton.Classes.Add("plain");
-            BindWorkflowRowValue(rowButton, Control.TagProperty, "Definition");
+            BindWorkflowRowValue(rowButton, Control.TagProperty, "Id");
             rowButton.Click += OnWorkflowRowClick;
             header.Children.Add(rowButton);
 
@@ -44,14 +44,14 @@ namespace Lanrera.Avalonia.Views.Workflow
 
             var toggleMenuItem = new MenuItem();
             BindWorkflowRowValue(toggleMenuItem, MenuItem.HeaderProperty, "ToggleMenuHeader");
-            BindWorkflowRowValue(toggleMenuItem, Control.TagProperty, "Definition");
+            BindWorkflowRowValue(toggleMenuItem, Control.TagProperty, "Id");
             toggleMenuItem.Click += OnWorkflowToggleMenu;
             contextMenu.Items.Add(toggleMenuItem);
 
             contextMenu.Items.Add(new Separator());
 
             var deleteMenuItem = new MenuItem();
-            BindWorkflowRowValue(deleteMenuItem, Control.TagProperty, "Definition");
+            BindWorkflowRowValue(deleteMenuItem, Control.TagProperty, "Id");
             deleteMenuItem.Click += OnWorkflowDeleteMenu;
             deleteMenuItem.Header = WorkflowCopy.Delete;
             contextMenu.Items.Add(deleteMenuItem);
@@ -87,7 +87,7 @@ namespace Lanrera.Avalonia.Views.Workflow
             };
             name.Classes.Add("wfName");
             BindWorkflowRowValue(name, TextBlock.TextProperty, "Name");
-            BindWorkflowRowValue(name, Control.TagProperty, "Definition");
+            BindWorkflowRowValue(name, Control.TagProperty, "Id");
             // Pressing on the name opens inline rename; the handler reads the target workflow from
             // Tag.
             name.PointerPressed += OnWorkflowNamePointerPressed;
@@ -104,7 +104,7 @@ namespace Lanrera.Avalonia.Views.Workflow
             nameEdit.Classes.Add("wfNameEdit");
             nameEdit.Classes.Add("plainFill");
             nameEdit.Classes.Add("macPlaceholder");
-            BindWorkflowRowValue(nameEdit, Control.TagProperty, "Definition");
+            BindWorkflowRowValue(nameEdit, Control.TagProperty, "Id");
             nameEdit.KeyDown += OnWorkflowNameEditKeyDown;
             nameEdit.TextChanged += OnWorkflowNameEditChanged;
             header.Children.Add(nameEdit);
@@ -120,7 +120,7 @@ namespace Lanrera.Avalonia.Views.Workflow
             };
             hoverDelete.Classes.Add("plain");
             hoverDelete.Classes.Add("wfHoverDelete");
-            BindWorkflowRowValue(hoverDelete, Control.TagProperty, "Definition");
+            BindWorkflowRowValue(hoverDelete, Control.TagProperty, "Id");
             hoverDelete.Click += OnWorkflowDelete;
             header.Children.Add(hoverDelete);
 
@@ -241,7 +241,7 @@ namespace Lanrera.Avalonia.Views.Workflow
             var deleteButton = new Button();
             DockPanel.SetDock(deleteButton, Dock.Right);
             deleteButton.Classes.Add("plain");
-            BindWorkflowRowValue(deleteButton, Control.TagProperty, "Definition");
+            BindWorkflowRowValue(deleteButton, Control.TagProperty, "Id");
             deleteButton.Click += OnWorkflowDelete;
             actions.Children.Add(deleteButton);
 
@@ -278,7 +278,7 @@ namespace Lanrera.Avalonia.Views.Workflow
 
             var toggleButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
             toggleButton.Classes.Add("plain");
-            BindWorkflowRowValue(toggleButton, Control.TagProperty, "Definition");
+            BindWorkflowRowValue(toggleButton, Control.TagProperty, "Id");
             toggleButton.Click += OnWorkflowToggle;
             actions.Children.Add(toggleButton);
 

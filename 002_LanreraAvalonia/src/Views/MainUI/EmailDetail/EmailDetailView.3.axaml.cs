@@ -16,10 +16,10 @@ public partial class EmailDetailView : UserControl
 
     /// <summary>
     /// Shell mode is on unless the variable is exactly "0", so an unset or empty variable also
-    /// enables it; read once per process.
+    /// enables it; read once per process. It needs a page host that runs the shell's script.
     /// </summary>
     private static readonly bool ShellModeEnabled =
-        Environment.GetEnvironmentVariable("LANRERA_RP_SHELL") != "0";
+        Environment.GetEnvironmentVariable("LANRERA_RP_SHELL") != "0" && WindowlessWebViewHost.RunsPageScript;
 
     private static readonly JsonSerializerOptions ShellJson = new()
     {

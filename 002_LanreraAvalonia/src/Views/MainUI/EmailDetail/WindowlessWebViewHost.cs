@@ -30,6 +30,9 @@ public sealed class WindowlessWebViewHost : ContentControl
 
     public bool IsReady { get; private set; }
 
+    /// <summary>Whether pages run their script: the stand-in runs none, so the reading pane takes its full-document path.</summary>
+    public static bool RunsPageScript => false;
+
     /// <summary>Whether the page content is drawn.</summary>
     public bool ContentVisible
     {

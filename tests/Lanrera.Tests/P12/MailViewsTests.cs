@@ -1,0 +1,89 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Lanrera.Avalonia;
+using Lanrera.Avalonia.Views.EmailControl;
+using Lanrera.Avalonia.Views.MainUI;
+using Lanrera.Avalonia.Views.MainUI.Compose;
+using Lanrera.Avalonia.Views.MainUI.EmailDetail;
+using Lanrera.Avalonia.Views.MainUI.EmailList;
+using Lanrera.Avalonia.Views.MainUI.Sidebar;
+using Lanrera.Avalonia.Views.MainUI.Toolbar;
+using Lanrera.Windows.Models;
+using Lanrera.Windows.ViewModels;
+using Lanrera.Windows.Views.EmailControl;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using static Lanrera.Tests.HeadlessSession;
+
+namespace Lanrera.Tests;
+
+/// <summary>The mail screens open on their view models from the app's container and show what those hold.</summary>
+public class P12MailViewsTests
+{
+    private static EmailEntity Mail(string id, string subject) => new()
+    {
+        Id = id, AccountEmail = "p12@example.com", Email = "bob@example.com", Sender = "Bob",
+        Subject = subject, Timestamp = DateTime.Now, FolderRole = "inbox", InboxType = "Received",
+    };
+
+    [AvaloniaFact]
+    public void Main_screen_shows_its_panes_and_the_mails_of_its_model()
+    {
+        var vm = Service<MainUIViewModel>();
+        var view = new MainUIView { DataContext = vm };
+        var window = Show(view);
+
+        Assert.Single(view.GetVisualDescendants().OfType<SidebarView>());
+        Assert.Single(view.GetVisualDescendants().OfType<ToolbarView>());
+        Assert.Single(view.GetVisualDescendants().OfType<EmailDetailView>());
+        var list = Assert.Single(view.GetVisualDescendants().OfType<EmailListView>());
+
+        var mail = Mail("p12-main", "Quarterly plan review");
+        mail.Body = new EmailBodyEntity { ImapPlainBody = "The numbers for the third quarter are in." };
+        vm.Emails.Add(mail);
+        Settle(window);
+        Assert.Contains(Texts(list), t => t.Contains("Quarterly plan review"));
+
+        vm.SelectedEmail = mail;
+        Settle(window);
+        var detail = view.GetVisualDescendants().OfType<EmailDetailView>().Single();
+        Assert.Contains(Texts(detail), t => t.Contains("The numbers for the third quarter are in."));
+
+        vm.SelectedEmail = null!;
+        vm.Emails.Remove(mail);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Compose_prefills_a_reply_to_the_source_mail()
+    {
+        var compose = new ComposeView();
+        var window = Show(compose);
+
+        compose.BeginSession(new ComposeRequested("p12@example.com", Mail("p12-compose", "Budget draft"), ComposeMode.Reply));
+        Settle(window);
+
+        Assert.Contains(Texts(compose), t => t.Contains("Budget draft"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Email_workspace_shows_the_sender_form_of_its_model()
+    {
+        var vm = Service<EmailControlViewModel>();
+        var view = new EmailWorkspaceView { DataContext = vm };
+        var window = Show(view);
+
+        var sender = Assert.Single(view.GetVisualDescendants().OfType<EmailSenderView>());
+        Assert.Same(vm.SenderVM, sender.DataContext);
+        Assert.Single(view.GetVisualDescendants().OfType<PersonaSidebarView>());
+
+        vm.SenderVM.Subject = "Launch checklist";
+        Assert.Contains(Texts(sender), t => t == "Launch checklist");
+        window.Close();
+    }
+}
