@@ -22,6 +22,16 @@ public class FoundationRuleTests
     }
 
     [Fact]
+    public void Retention_values_come_from_the_shipped_device_table()
+    {
+        // The fallbacks differ from the table, so a missing or unreadable table shows here.
+        Assert.Equal(TimeSpan.FromDays(7), RetentionPolicy.Keep("device.logs_main", TimeSpan.FromDays(1)));
+        Assert.Equal(31, RetentionPolicy.Count("device.logs_main", 1));
+        Assert.Equal(90, RetentionPolicy.KeepDays("device.read_tracking", 1));
+        Assert.Equal(5, RetentionPolicy.Count("device.no_such_store", 5));
+    }
+
+    [Fact]
     public void Text_clips_never_split_a_character()
     {
         Assert.Equal("ab", TextClip.Prefix("abc", 2));

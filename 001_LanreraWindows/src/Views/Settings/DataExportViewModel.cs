@@ -36,6 +36,16 @@ public sealed partial class DataExportViewModel : ObservableObject
     public bool HasError => ErrorText is not null;
     public bool HasNotice => NoticeText is not null;
 
+    public string TitleText => L("dataExport.title");
+
+    public string DescText => L("dataExport.desc");
+
+    public string RequestCodeText => L("dataExport.requestCode");
+
+    public string CodePlaceholderText => L("dataExport.codePlaceholder");
+
+    public string DownloadText => L("dataExport.download");
+
     public IAsyncRelayCommand RequestCodeCommand { get; }
     public IAsyncRelayCommand DownloadCommand { get; }
 

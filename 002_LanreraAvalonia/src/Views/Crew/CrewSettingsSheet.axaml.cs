@@ -66,13 +66,14 @@ public partial class CrewSettingsSheet : UserControl
     {
         switch (e.PropertyName)
         {
-            // A crew or expansion change rebuilds only the account cards; a tab change rebuilds
-            // both sections.
+            // A crew or expansion change rebuilds only the account cards; a tab change, or the
+            // sheet being opened for the selected crew, rebuilds both sections.
             case nameof(CrewViewModel.SelectedCrew):
             case nameof(CrewViewModel.ExpandedAccountId):
                 RebuildAccounts();
                 break;
             case nameof(CrewViewModel.SettingsTab):
+            case nameof(CrewViewModel.ShowSettings):
                 RebuildAll();
                 break;
         }

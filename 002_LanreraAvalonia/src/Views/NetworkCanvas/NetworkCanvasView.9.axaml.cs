@@ -23,7 +23,7 @@ public partial class NetworkCanvasView : UserControl
     private Border BuildOrgCard()
     {
         // May be null if the resource is missing; the colour dot and drop ring bindings then
-        // receive the raw AccentColor value unconverted.
+        // receive the raw ColorArgb value unconverted.
         IValueConverter? argbBrushConverter = this.FindResource("ArgbBrushConv") as IValueConverter;
 
         Border card = new()
@@ -52,7 +52,7 @@ public partial class NetworkCanvasView : UserControl
             Margin = new Thickness(0, 0, 7, 0),
         };
         DockPanel.SetDock(colorDot, Dock.Left);
-        colorDot.Bind(Shape.FillProperty, new Binding("AccentColor") { Converter = argbBrushConverter });
+        colorDot.Bind(Shape.FillProperty, new Binding("ColorArgb") { Converter = argbBrushConverter });
 
         SymbolIcon pencilIcon = new()
         {
@@ -76,7 +76,7 @@ public partial class NetworkCanvasView : UserControl
         editButton.Classes.Add("pencil");
         DockPanel.SetDock(editButton, Dock.Right);
         editButton.Click += OnOrgCardEditClick;
-        editButton.Bind(ToolTip.TipProperty, ViewModelBinding("EditOrgCardToolTip"));
+        editButton.Bind(ToolTip.TipProperty, ViewModelBinding("EditNameColorTip"));
 
         TextBlock nameText = new()
         {
@@ -112,7 +112,7 @@ public partial class NetworkCanvasView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        moreAvatarsText.Bind(TextBlock.TextProperty, new Binding("MoreAvatarsText"));
+        moreAvatarsText.Bind(TextBlock.TextProperty, new Binding("OverflowText"));
         BindResource(moreAvatarsText, TextBlock.ForegroundProperty, "NetSecondaryTextBrush");
 
         // The negative left margin overlaps the bubble onto the last avatar by 6 units, matching
@@ -127,7 +127,7 @@ public partial class NetworkCanvasView : UserControl
         };
         BindResource(moreAvatars, Border.BackgroundProperty, "NetNeutralBubbleBrush");
         // Shown only when the item reports more members than fit as avatars.
-        moreAvatars.Bind(IsVisibleProperty, new Binding("HasMoreAvatars"));
+        moreAvatars.Bind(IsVisibleProperty, new Binding("HasOverflow"));
 
         StackPanel avatarRow = new()
         {
@@ -156,7 +156,7 @@ public partial class NetworkCanvasView : UserControl
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        memberCountText.Bind(TextBlock.TextProperty, new Binding("MemberCountText"));
+        memberCountText.Bind(TextBlock.TextProperty, new Binding("MembersCountText"));
         BindResource(memberCountText, TextBlock.ForegroundProperty, "NetSecondaryTextBrush");
 
         StackPanel memberCount = new()
@@ -244,7 +244,7 @@ public partial class NetworkCanvasView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        summaryTitle.Bind(TextBlock.TextProperty, ViewModelBinding("SummaryTitle"));
+        summaryTitle.Bind(TextBlock.TextProperty, ViewModelBinding("AiSummaryLabel"));
         BindResource(summaryTitle, TextBlock.ForegroundProperty, "NetSecondaryTextBrush");
 
         StackPanel summaryHeader = new()
@@ -263,7 +263,7 @@ public partial class NetworkCanvasView : UserControl
             MaxLines = 5,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
         BindResource(summaryText, TextBlock.ForegroundProperty, "NetPrimaryTextBrush");
         // Exactly one of the summary and the hint is visible at any time, driven by the same
         // HasSummary flag negated below.
@@ -277,7 +277,7 @@ public partial class NetworkCanvasView : UserControl
             MaxLines = 3,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        emptySummaryText.Bind(TextBlock.TextProperty, ViewModelBinding("EmptySummaryText"));
+        emptySummaryText.Bind(TextBlock.TextProperty, ViewModelBinding("AiSummaryEmptyText"));
         BindResource(emptySummaryText, TextBlock.ForegroundProperty, "NetSecondaryTextBrush");
         // The leading "!" is Avalonia's binding negation, so this is the inverse of the summary's
         // visibility.
@@ -308,7 +308,7 @@ public partial class NetworkCanvasView : UserControl
         // The dropRing class is what styles use to show the ring during a drag; its visibility is
         // left to those styles.
         dropRing.Classes.Add("dropRing");
-        dropRing.Bind(Border.BorderBrushProperty, new Binding("AccentColor") { Converter = argbBrushConverter });
+        dropRing.Bind(Border.BorderBrushProperty, new Binding("ColorArgb") { Converter = argbBrushConverter });
 
         Panel content = new();
         content.Children.Add(layout);

@@ -174,6 +174,8 @@ public partial class NetworkCanvasView
         RemoveHandler(DragDrop.DragOverEvent, OnRootDragOver);
         AddHandler(DragDrop.DragOverEvent, OnRootDragOver);
         OrgCardList.ItemTemplate = new FuncDataTemplate<OrganizationCardItem>((_, _) => BuildOrgCard());
+        ColorModePillList.ItemTemplate = new FuncDataTemplate<CanvasPillItem>((_, _) => BuildCanvasPill());
+        RightTabPillList.ItemTemplate = new FuncDataTemplate<CanvasPillItem>((_, _) => BuildCanvasPill());
     }
 
     private void OnVmGraphChanged() => Dispatcher.UIThread.Post(() => Repack(false));

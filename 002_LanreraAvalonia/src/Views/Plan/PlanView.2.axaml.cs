@@ -81,7 +81,7 @@ namespace Lanrera.Avalonia.Views.Plan
             selectedCardStyle.Setters.Add(new Setter(Border.BorderBrushProperty,
                 new Binding("AccentArgb") { Converter = argbBrushConv }));
             selectedCardStyle.Setters.Add(new Setter(Border.BoxShadowProperty,
-                new Binding("ShadowArgb") { Converter = argbShadowConv, ConverterParameter = "0 8 68 0" }));
+                new Binding("SelectedShadowArgb") { Converter = argbShadowConv, ConverterParameter = "0 8 68 0" }));
             Styles.Add(selectedCardStyle);
 
             var root = new Grid { ColumnDefinitions = new ColumnDefinitions("260,1,*") };
@@ -98,7 +98,7 @@ namespace Lanrera.Avalonia.Views.Plan
             sidebar.Children.Add(header);
 
             var title = new TextBlock { FontSize = 18, FontWeight = FontWeight.Bold };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("TitleText"));
             header.Children.Add(title);
 
             var subtitle = new TextBlock
@@ -107,7 +107,7 @@ namespace Lanrera.Avalonia.Views.Plan
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap
             };
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("SubtitleText"));
             BindResource(subtitle, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
             header.Children.Add(subtitle);
 
@@ -135,15 +135,15 @@ namespace Lanrera.Avalonia.Views.Plan
             };
             DockPanel.SetDock(iconBox, Dock.Left);
             iconBox.Bind(Border.BackgroundProperty,
-                new Binding("CurrentTier.IconGradient") { Converter = argbGradientConv });
+                new Binding("CurrentTierVm.GradientArgb") { Converter = argbGradientConv });
             currentPlanDock.Children.Add(iconBox);
 
             var iconPanel = new Panel();
             iconBox.Child = iconPanel;
-            iconPanel.Children.Add(CreateTierIcon("PlanIcon.Leaf", "CurrentTier.IsLeafIcon"));
-            iconPanel.Children.Add(CreateTierIcon("PlanIcon.Flame", "CurrentTier.IsFlameIcon"));
-            iconPanel.Children.Add(CreateTierIcon("PlanIcon.Crown", "CurrentTier.IsCrownIcon"));
-            iconPanel.Children.Add(CreateTierIcon("PlanIcon.People3", "CurrentTier.IsTeamIcon"));
+            iconPanel.Children.Add(CreateTierIcon("PlanIcon.Leaf", "CurrentTierVm.IsFree"));
+            iconPanel.Children.Add(CreateTierIcon("PlanIcon.Flame", "CurrentTierVm.IsPro"));
+            iconPanel.Children.Add(CreateTierIcon("PlanIcon.Crown", "CurrentTierVm.IsLifetime"));
+            iconPanel.Children.Add(CreateTierIcon("PlanIcon.People3", "CurrentTierVm.IsTeam"));
 
             var badge = new Border
             {
@@ -159,7 +159,7 @@ namespace Lanrera.Avalonia.Views.Plan
             currentPlanDock.Children.Add(badge);
 
             var badgeText = new TextBlock { FontSize = 9, FontWeight = FontWeight.Bold };
-            badgeText.Bind(TextBlock.TextProperty, new Binding("CurrentPlanBadge"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("ActiveText"));
             BindResource(badgeText, TextBlock.ForegroundProperty, "LanreraSuccessBrush");
             badge.Child = badgeText;
 
@@ -171,12 +171,12 @@ namespace Lanrera.Avalonia.Views.Plan
             currentPlanDock.Children.Add(currentPlanInfo);
 
             var currentPlanLabel = new TextBlock { FontSize = 10 };
-            currentPlanLabel.Bind(TextBlock.TextProperty, new Binding("CurrentPlanLabel"));
+            currentPlanLabel.Bind(TextBlock.TextProperty, new Binding("CurrentPlanText"));
             BindResource(currentPlanLabel, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
             currentPlanInfo.Children.Add(currentPlanLabel);
 
             var currentPlanName = new TextBlock { FontSize = 15, FontWeight = FontWeight.Bold };
-            currentPlanName.Bind(TextBlock.TextProperty, new Binding("CurrentPlanName"));
+            currentPlanName.Bind(TextBlock.TextProperty, new Binding("CurrentTierName"));
             currentPlanInfo.Children.Add(currentPlanName);
 
             var sidebarSeparator = new Border
@@ -198,18 +198,18 @@ namespace Lanrera.Avalonia.Views.Plan
                 FontWeight = FontWeight.Bold,
                 Margin = new Thickness(0, 0, 0, 12)
             };
-            usageTitle.Bind(TextBlock.TextProperty, new Binding("UsageTitle"));
+            usageTitle.Bind(TextBlock.TextProperty, new Binding("UsageText"));
             BindResource(usageTitle, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
             usage.Children.Add(usageTitle);
 
-            WorkflowBar = AddUsageMeter(usage, "WorkflowUsageText", "WorkflowArgb", "WorkflowLabel",
-                "WorkflowRatio", "WorkflowGradient", new Thickness(0, 0, 0, 12),
+            WorkflowBar = AddUsageMeter(usage, "WorkflowUsageText", "WorkflowNearLimitForeground", "WorkflowsLabel",
+                "WorkflowUsageRatio", "WorkflowUsageBarGradient", new Thickness(0, 0, 0, 12),
                 argbBrushConv, ratioWidthConv, argbGradientConv);
             WorkflowBar.Name = "WorkflowBar";
             nameScope.Register("WorkflowBar", WorkflowBar);
 
-            AgentChatBar = AddUsageMeter(usage, "AgentChatUsageText", "AgentChatArgb", "AgentChatLabel",
-                "AgentChatRatio", "AgentChatGradient", new Thickness(0),
+            AgentChatBar = AddUsageMeter(usage, "AgentChatUsageText", "AgentChatNearLimitForeground", "AgentChatLabel",
+                "AgentChatUsageRatio", "AgentChatUsageBarGradient", new Thickness(0),
                 argbBrushConv, ratioWidthConv, argbGradientConv);
             AgentChatBar.Name = "AgentChatBar";
             nameScope.Register("AgentChatBar", AgentChatBar);
@@ -240,9 +240,9 @@ namespace Lanrera.Avalonia.Views.Plan
                 FontSize = 11,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            monthlyText.Bind(TextBlock.TextProperty, new Binding("MonthlyLabel"));
+            monthlyText.Bind(TextBlock.TextProperty, new Binding("MonthlyText"));
             monthlyText.Classes.Add("billing");
-            monthlyText.BindClass("on", new Binding("!IsYearly"), null);
+            monthlyText.BindClass("on", new Binding("!IsAnnual"), null);
             billingSwitch.Children.Add(monthlyText);
 
             var yearlyToggle = new ToggleButton
@@ -251,7 +251,7 @@ namespace Lanrera.Avalonia.Views.Plan
                 RenderTransform = TransformOperations.Parse("scale(0.7)")
             };
             yearlyToggle.Classes.Add("macSwitch");
-            yearlyToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsYearly") { Mode = BindingMode.TwoWay });
+            yearlyToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsAnnual") { Mode = BindingMode.TwoWay });
             billingSwitch.Children.Add(yearlyToggle);
 
             var yearlyText = new TextBlock
@@ -259,9 +259,9 @@ namespace Lanrera.Avalonia.Views.Plan
                 FontSize = 11,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            yearlyText.Bind(TextBlock.TextProperty, new Binding("YearlyLabel"));
+            yearlyText.Bind(TextBlock.TextProperty, new Binding("AnnualText"));
             yearlyText.Classes.Add("billing");
-            yearlyText.BindClass("on", new Binding("IsYearly"), null);
+            yearlyText.BindClass("on", new Binding("IsAnnual"), null);
             billingSwitch.Children.Add(yearlyText);
 
             var discountText = new TextBlock
@@ -271,10 +271,10 @@ namespace Lanrera.Avalonia.Views.Plan
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 8, 0, 0)
             };
-            discountText.Bind(TextBlock.TextProperty, new Binding("YearlyDiscountText"));
+            discountText.Bind(TextBlock.TextProperty, new Binding("AnnualDiscountText"));
             discountText.Classes.Add("planDiscount");
-            discountText.BindClass("on", new Binding("IsYearly"), null);
-            discountText.Bind(IsVisibleProperty, new Binding("IsYearly"));
+            discountText.BindClass("on", new Binding("IsAnnual"), null);
+            discountText.Bind(IsVisibleProperty, new Binding("IsAnnual"));
             BindResource(discountText, TextBlock.ForegroundProperty, "LanreraSuccessBrush");
             billingPanel.Children.Add(discountText);
 
@@ -285,7 +285,7 @@ namespace Lanrera.Avalonia.Views.Plan
                 Margin = new Thickness(0, 6, 0, 0),
                 TextWrapping = TextWrapping.Wrap
             };
-            billingNote.Bind(TextBlock.TextProperty, new Binding("BillingNote"));
+            billingNote.Bind(TextBlock.TextProperty, new Binding("BillingNoteText"));
             BindResource(billingNote, TextBlock.ForegroundProperty, "LanreraTextTertiaryBrush");
             billingPanel.Children.Add(billingNote);
 
@@ -317,7 +317,7 @@ namespace Lanrera.Avalonia.Views.Plan
                 FontWeight = FontWeight.Bold,
                 Margin = new Thickness(0, 32, 0, 16)
             };
-            comparisonTitle.Bind(TextBlock.TextProperty, new Binding("ComparisonTitle"));
+            comparisonTitle.Bind(TextBlock.TextProperty, new Binding("CompareTitleText"));
             mainPanel.Children.Add(comparisonTitle);
 
             var comparisonTable = new Border
@@ -343,14 +343,14 @@ namespace Lanrera.Avalonia.Views.Plan
                 Margin = new Thickness(16, 10, 16, 10)
             };
             Grid.SetColumn(featureHeader, 0);
-            featureHeader.Bind(TextBlock.TextProperty, new Binding("FeatureHeader"));
+            featureHeader.Bind(TextBlock.TextProperty, new Binding("FeatureLabel"));
             BindResource(featureHeader, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
             comparisonHeader.Children.Add(featureHeader);
 
-            comparisonHeader.Children.Add(CreateTierHeader(1, "TierHeader1", "TierHeader1Argb", argbBrushConv));
-            comparisonHeader.Children.Add(CreateTierHeader(2, "TierHeader2", "TierHeader2Argb", argbBrushConv));
-            comparisonHeader.Children.Add(CreateTierHeader(3, "TierHeader3", "TierHeader3Argb", argbBrushConv));
-            comparisonHeader.Children.Add(CreateTierHeader(4, "TierHeader4", "TierHeader4Argb", argbBrushConv));
+            comparisonHeader.Children.Add(CreateTierHeader(1, "FreeLabel", "FreeAccentArgb", argbBrushConv));
+            comparisonHeader.Children.Add(CreateTierHeader(2, "ProLabel", "ProAccentArgb", argbBrushConv));
+            comparisonHeader.Children.Add(CreateTierHeader(3, "LifetimeLabel", "LifetimeAccentArgb", argbBrushConv));
+            comparisonHeader.Children.Add(CreateTierHeader(4, "TeamLabel", "TeamAccentArgb", argbBrushConv));
 
             var comparisonRows = new ItemsControl
             {

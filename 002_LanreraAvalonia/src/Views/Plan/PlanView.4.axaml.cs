@@ -61,7 +61,7 @@ public partial class PlanView : UserControl
         // The icon circle and the seats bar share the AccentArgb gradient so a plan's accent
         // colour stays consistent.
         iconCircle.Bind(Border.BackgroundProperty, new Binding("AccentArgb") { Converter = FindConverter("ArgbGradientConv") });
-        iconCircle.Bind(Border.BoxShadowProperty, new Binding("GlowArgb")
+        iconCircle.Bind(Border.BoxShadowProperty, new Binding("IconShadowArgb")
         {
             Converter = FindConverter("ArgbShadowConv"),
             ConverterParameter = "0 4 33 0"
@@ -74,8 +74,8 @@ public partial class PlanView : UserControl
         // one flag is true, the icons overlap in the same panel.
         iconPanel.Children.Add(CreatePlanIcon("PlanIcon.Leaf", "IsFree"));
         iconPanel.Children.Add(CreatePlanIcon("PlanIcon.Flame", "IsPro"));
-        iconPanel.Children.Add(CreatePlanIcon("PlanIcon.Crown", "IsTeam"));
-        iconPanel.Children.Add(CreatePlanIcon("PlanIcon.People3", "IsFamily"));
+        iconPanel.Children.Add(CreatePlanIcon("PlanIcon.Crown", "IsLifetime"));
+        iconPanel.Children.Add(CreatePlanIcon("PlanIcon.People3", "IsTeam"));
 
         var nameText = new TextBlock
         {
@@ -95,7 +95,7 @@ public partial class PlanView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4, 0, 0)
         };
-        descriptionText.Bind(TextBlock.TextProperty, new Binding("Description"));
+        descriptionText.Bind(TextBlock.TextProperty, new Binding("Tagline"));
         BindResource(descriptionText, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
         header.Children.Add(descriptionText);
 
@@ -108,7 +108,7 @@ public partial class PlanView : UserControl
         header.Children.Add(pricePanel);
 
         var priceText = new TextBlock { FontWeight = FontWeight.Bold };
-        priceText.Bind(TextBlock.TextProperty, new Binding("Price"));
+        priceText.Bind(TextBlock.TextProperty, new Binding("PriceText"));
         priceText.Bind(TextBlock.FontSizeProperty, new Binding("PriceFontSize"));
         pricePanel.Children.Add(priceText);
 
@@ -118,12 +118,12 @@ public partial class PlanView : UserControl
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(3, 0, 0, 5)
         };
-        periodText.Bind(TextBlock.TextProperty, new Binding("PricePeriod"));
+        periodText.Bind(TextBlock.TextProperty, new Binding("PriceUnit"));
         BindResource(periodText, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
         pricePanel.Children.Add(periodText);
 
-        header.Children.Add(CreateBadge("HasBadge", "BadgeText", Color.Parse("#26FF9F0A"), "LanreraWarningBrush"));
-        header.Children.Add(CreateBadge("IsLifetime", "LifetimeText", Color.Parse("#26D9A61F"), "LanreraLifetimeAccentBrush"));
+        header.Children.Add(CreateBadge("ShowPopularBadge", "PopularText", Color.Parse("#26FF9F0A"), "LanreraWarningBrush"));
+        header.Children.Add(CreateBadge("IsLifetime", "LimitedText", Color.Parse("#26D9A61F"), "LanreraLifetimeAccentBrush"));
 
         // Divider
         var divider = new Border
@@ -157,12 +157,12 @@ public partial class PlanView : UserControl
             CornerRadius = new CornerRadius(10),
             Height = 40
         };
-        selectButton.Bind(InputElement.IsEnabledProperty, new Binding("CanSelect"));
-        selectButton.Bind(Button.BackgroundProperty, new Binding("ButtonBackgroundArgb") { Converter = FindConverter("ArgbBrushConv") });
-        selectButton.Bind(Button.ForegroundProperty, new Binding("ButtonForegroundArgb") { Converter = FindConverter("ArgbBrushConv") });
+        selectButton.Bind(InputElement.IsEnabledProperty, new Binding("CtaEnabled"));
+        selectButton.Bind(Button.BackgroundProperty, new Binding("CtaBackgroundArgb") { Converter = FindConverter("ArgbBrushConv") });
+        selectButton.Bind(Button.ForegroundProperty, new Binding("AccentArgb") { Converter = FindConverter("ArgbBrushConv") });
         // The command lives on the list's DataContext, while the parameter, an empty Binding, is
         // the plan item itself, so the command knows which plan was chosen.
-        selectButton.Bind(Button.CommandProperty, PlanListBinding("SelectPlanCommand"));
+        selectButton.Bind(Button.CommandProperty, PlanListBinding("SelectTierCommand"));
         selectButton.Bind(Button.CommandParameterProperty, new Binding());
         footer.Children.Add(selectButton);
 
@@ -171,12 +171,12 @@ public partial class PlanView : UserControl
             FontSize = 13,
             FontWeight = FontWeight.Bold
         };
-        buttonText.Bind(TextBlock.TextProperty, new Binding("ButtonText"));
+        buttonText.Bind(TextBlock.TextProperty, new Binding("CtaText"));
         selectButton.Content = buttonText;
 
         var seatsPanel = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
-        // Seat usage is shown only for IsTeam plans.
-        seatsPanel.Bind(Visual.IsVisibleProperty, new Binding("IsTeam"));
+        // Seat usage is shown only for the limited Lifetime plan.
+        seatsPanel.Bind(Visual.IsVisibleProperty, new Binding("IsLifetime"));
         footer.Children.Add(seatsPanel);
 
         var seatsTrack = new Border
@@ -201,7 +201,7 @@ public partial class PlanView : UserControl
         seatsBar.Bind(Border.BackgroundProperty, new Binding("AccentArgb") { Converter = FindConverter("ArgbGradientConv") });
         // Seat data comes from the enclosing ItemsControl's DataContext, not from the plan item,
         // so every card reads the same list-level values.
-        var seatsRatioBinding = PlanListBinding("SeatsRatio");
+        var seatsRatioBinding = PlanListBinding("LifetimeSeatsRatio");
         seatsRatioBinding.Converter = FindConverter("RatioWidthConv");
         // The converter turns the ratio into a width against 200, presumably giving 100 at a ratio
         // of 0.5; the result lands in Tag, not Width.
@@ -229,7 +229,7 @@ public partial class PlanView : UserControl
             FontWeight = FontWeight.Medium,
             Margin = new Thickness(0, 4, 0, 0)
         };
-        seatsText.Bind(TextBlock.TextProperty, PlanListBinding("SeatsText"));
+        seatsText.Bind(TextBlock.TextProperty, PlanListBinding("SeatsRemainingText"));
         BindResource(seatsText, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
         seatsPanel.Children.Add(seatsText);
 

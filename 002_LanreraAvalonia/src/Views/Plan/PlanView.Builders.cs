@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -15,7 +17,7 @@ namespace Lanrera.Avalonia.Views.Plan;
 public partial class PlanView
 {
     private static IValueConverter CreateArgbBrushConverter() => new ArgbBrushConverter();
-    private static IValueConverter CreateArgbGradientConverter() => new ArgbGradientConverter();
+    private static IValueConverter CreateArgbGradientConverter() => new PlanGradientConverter();
     private static IValueConverter CreateRatioWidthConverter() => new RatioWidthConverter();
     private static IValueConverter CreateArgbShadowConverter() => new ArgbShadowConverter();
 
@@ -73,5 +75,30 @@ public partial class PlanView
         text.Bind(TextBlock.TextProperty, new Binding());
         row.Children.Add(text);
         return row;
+    }
+
+    /// <summary>
+    /// The usage bars hand a (start, end) ARGB pair, "horizontal" as parameter, and get a two-stop gradient;
+    /// a single ARGB goes to the shared converter.
+    /// </summary>
+    private sealed class PlanGradientConverter : IValueConverter
+    {
+        private static readonly ArgbGradientConverter Single = new();
+
+        public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            if (value is not ValueTuple<uint, uint> (var start, var end))
+                return Single.Convert(value, targetType, parameter, culture);
+            var horizontal = parameter as string == "horizontal";
+            return new LinearGradientBrush
+            {
+                StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+                EndPoint = horizontal ? new RelativePoint(1, 0, RelativeUnit.Relative) : new RelativePoint(0, 1, RelativeUnit.Relative),
+                GradientStops = { new GradientStop(Color.FromUInt32(start), 0), new GradientStop(Color.FromUInt32(end), 1) },
+            };
+        }
+
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+            => BindingOperations.DoNothing;
     }
 }

@@ -86,20 +86,20 @@ public partial class SettingsView : UserControl
         // Sign out appears only on the primary row and remove only on the others, so one of the
         // two always takes the rightmost slot.
         signOut.Bind(Visual.IsVisibleProperty, new Binding("IsPrimary"));
-        signOut.Bind(Button.CommandProperty, Vm("SignOutCommand"));
-        signOut.Bind(ToolTip.TipProperty, Vm("SignOutTooltip"));
-        signOut.Content = CapsuleLabel(17.5, 15, "LanreraIcon.DoorArrowRight", 16, "SignOutLabel");
+        signOut.Bind(Button.CommandProperty, Vm("LogoutCommand"));
+        signOut.Bind(ToolTip.TipProperty, Vm("LogoutHelpText"));
+        signOut.Content = CapsuleLabel(17.5, 15, "LanreraIcon.DoorArrowRight", 16, "SignOutText");
         dock.Children.Add(signOut);
 
         var remove = CapsuleButton("destructiveTint");
         DockPanel.SetDock(remove, Dock.Right);
         remove.Height = 31.5;
         remove.Bind(Visual.IsVisibleProperty, new Binding("!IsPrimary"));
-        remove.Bind(Button.CommandProperty, Vm("RemoveAccountCommand"));
+        remove.Bind(Button.CommandProperty, Vm("UnlinkCommand"));
         // An empty binding passes the row's account item itself as the parameter.
         remove.Bind(Button.CommandParameterProperty, new Binding());
-        remove.Bind(ToolTip.TipProperty, Vm("RemoveAccountTooltip"));
-        remove.Content = CapsuleLabel(14, 15.5, "LanreraIcon.Trash", 14, "RemoveAccountLabel");
+        remove.Bind(ToolTip.TipProperty, Vm("RemoveHelpText"));
+        remove.Content = CapsuleLabel(14, 15.5, "LanreraIcon.Trash", 14, "UnlinkText");
         dock.Children.Add(remove);
 
         var team = CapsuleButton("semanticTint");
@@ -119,53 +119,53 @@ public partial class SettingsView : UserControl
 
         var statusAction = CapsuleButton("secondaryTint");
         DockPanel.SetDock(statusAction, Dock.Right);
-        statusAction.Bind(Visual.IsVisibleProperty, new Binding("HasStatusAction"));
-        statusAction.Bind(Button.CommandProperty, Vm("StatusActionCommand"));
+        statusAction.Bind(Visual.IsVisibleProperty, new Binding("CanToggleMailboxLogin"));
+        statusAction.Bind(Button.CommandProperty, Vm("ToggleMailboxLoginCommand"));
         statusAction.Bind(Button.CommandParameterProperty, new Binding());
-        statusAction.Bind(ToolTip.TipProperty, Vm("StatusActionTooltip"));
+        statusAction.Bind(ToolTip.TipProperty, Vm("MailboxLoginHelpText"));
         var statusLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        statusLabel.Bind(TextBlock.TextProperty, new Binding("StatusActionLabel"));
+        statusLabel.Bind(TextBlock.TextProperty, new Binding("MailboxLoginLabel"));
         statusAction.Content = statusLabel;
         dock.Children.Add(statusAction);
 
         // The visibility rules split the auth buttons by account type. An OAuth account shows
-        // exactly one of reauthorize or refresh, depending on NeedsReauth. A password account
-        // shows re-enter password only while NeedsReauth is true.
+        // exactly one of reauthorize or refresh, depending on IsReauthRequired. A password account
+        // shows re-enter password only while IsReauthRequired is true.
         var oauthActions = new Panel();
         DockPanel.SetDock(oauthActions, Dock.Right);
-        oauthActions.Bind(Visual.IsVisibleProperty, new Binding("UsesOAuth"));
+        oauthActions.Bind(Visual.IsVisibleProperty, new Binding("CanReconnect"));
 
         var reauthorize = CapsuleButton("accentTint");
-        reauthorize.Bind(Visual.IsVisibleProperty, new Binding("NeedsReauth"));
-        reauthorize.Bind(Button.CommandProperty, Vm("ReauthorizeCommand"));
+        reauthorize.Bind(Visual.IsVisibleProperty, new Binding("IsReauthRequired"));
+        reauthorize.Bind(Button.CommandProperty, Vm("ReauthCommand"));
         reauthorize.Bind(Button.CommandParameterProperty, new Binding());
-        reauthorize.Bind(ToolTip.TipProperty, Vm("ReauthRequiredTooltip"));
-        reauthorize.Content = CapsuleLabel(15, 14.5, "LanreraIcon.ArrowCirclePath", 15, "ReauthorizeLabel");
+        reauthorize.Bind(ToolTip.TipProperty, Vm("ReauthHelpText"));
+        reauthorize.Content = CapsuleLabel(15, 14.5, "LanreraIcon.ArrowCirclePath", 15, "ReauthText");
         oauthActions.Children.Add(reauthorize);
 
         var refreshAuth = CapsuleButton("secondaryTint");
-        refreshAuth.Bind(Visual.IsVisibleProperty, new Binding("!NeedsReauth"));
+        refreshAuth.Bind(Visual.IsVisibleProperty, new Binding("!IsReauthRequired"));
         // Refresh runs the same command as reauthorize. Only the tint, icon and tooltip differ, to
         // mark that sign-in is not yet required.
-        refreshAuth.Bind(Button.CommandProperty, Vm("ReauthorizeCommand"));
+        refreshAuth.Bind(Button.CommandProperty, Vm("ReauthCommand"));
         refreshAuth.Bind(Button.CommandParameterProperty, new Binding());
-        refreshAuth.Bind(ToolTip.TipProperty, Vm("RefreshAuthTooltip"));
-        refreshAuth.Content = CapsuleLabel(13.5, 14, "LanreraIcon.Sf.CheckmarkShield", 14, "RefreshAuthLabel");
+        refreshAuth.Bind(ToolTip.TipProperty, Vm("GrantPermissionHelpText"));
+        refreshAuth.Content = CapsuleLabel(13.5, 14, "LanreraIcon.Sf.CheckmarkShield", 14, "GrantPermissionText");
         oauthActions.Children.Add(refreshAuth);
         dock.Children.Add(oauthActions);
 
         var passwordActions = new Panel();
         DockPanel.SetDock(passwordActions, Dock.Right);
-        // The outer panel gates on NeedsReauth and the inner button gates on !UsesOAuth. Both must
+        // The outer panel gates on IsReauthRequired and the inner button gates on !CanReconnect. Both must
         // hold for the button to appear.
-        passwordActions.Bind(Visual.IsVisibleProperty, new Binding("NeedsReauth"));
+        passwordActions.Bind(Visual.IsVisibleProperty, new Binding("IsReauthRequired"));
 
         var reenterPassword = CapsuleButton("accentTint");
-        reenterPassword.Bind(Visual.IsVisibleProperty, new Binding("!UsesOAuth"));
-        reenterPassword.Bind(Button.CommandProperty, Vm("ReenterPasswordCommand"));
+        reenterPassword.Bind(Visual.IsVisibleProperty, new Binding("!CanReconnect"));
+        reenterPassword.Bind(Button.CommandProperty, Vm("ReconnectCustomCommand"));
         reenterPassword.Bind(Button.CommandParameterProperty, new Binding());
-        reenterPassword.Bind(ToolTip.TipProperty, Vm("ReenterPasswordTooltip"));
-        reenterPassword.Content = CapsuleLabel(15, 14.5, "LanreraIcon.ArrowCirclePath", 15, "ReenterPasswordLabel");
+        reenterPassword.Bind(ToolTip.TipProperty, Vm("ReconnectCustomHelpText"));
+        reenterPassword.Content = CapsuleLabel(15, 14.5, "LanreraIcon.ArrowCirclePath", 15, "ReconnectCustomText");
         passwordActions.Children.Add(reenterPassword);
         dock.Children.Add(passwordActions);
 
@@ -185,20 +185,20 @@ public partial class SettingsView : UserControl
         address.Bind(TextBlock.TextProperty, new MultiBinding
         {
             Converter = CoalesceConv,
-            Bindings = { new Binding("Email"), new Binding("DisplayName") },
+            Bindings = { new Binding("Email"), new Binding("Name") },
         });
         details.Children.Add(address);
 
         var meta = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
 
         var primaryLabel = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-        primaryLabel.Bind(TextBlock.TextProperty, Vm("PrimaryAccountLabel"));
+        primaryLabel.Bind(TextBlock.TextProperty, Vm("PrimaryBadgeText"));
         BindResource(primaryLabel, TextBlock.ForegroundProperty, "LanreraAccentBrush");
         primaryLabel.Bind(Visual.IsVisibleProperty, new Binding("IsPrimary"));
         meta.Children.Add(primaryLabel);
 
         var secondaryLabel = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
-        secondaryLabel.Bind(TextBlock.TextProperty, Vm("SecondaryAccountLabel"));
+        secondaryLabel.Bind(TextBlock.TextProperty, Vm("LinkedRoleText"));
         BindResource(secondaryLabel, TextBlock.ForegroundProperty, "LanreraTextSecondaryBrush");
         secondaryLabel.Bind(Visual.IsVisibleProperty, new Binding("!IsPrimary"));
         meta.Children.Add(secondaryLabel);
@@ -210,8 +210,8 @@ public partial class SettingsView : UserControl
         meta.Children.Add(ProviderBadge("Microsoft 365", "LanreraWf.Indigo", "LanreraWfIndigoTextBrush"));
 
         var reauthBadge = Badge(8);
-        reauthBadge.Bind(ToolTip.TipProperty, Vm("ReauthRequiredTooltip"));
-        reauthBadge.Bind(Visual.IsVisibleProperty, new Binding("NeedsReauth"));
+        reauthBadge.Bind(ToolTip.TipProperty, Vm("ReauthHelpText"));
+        reauthBadge.Bind(Visual.IsVisibleProperty, new Binding("IsReauthRequired"));
         reauthBadge.Background = TintBrush(reauthBadge, "LanreraWarning", 0.18);
         var reauthContent = new StackPanel { Orientation = Orientation.Horizontal };
         var warningIcon = new LanreraIcon
@@ -225,7 +225,7 @@ public partial class SettingsView : UserControl
         BindResource(warningIcon, LanreraIcon.BrushProperty, "LanreraWarningBrush");
         reauthContent.Children.Add(warningIcon);
         var warningText = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-        warningText.Bind(TextBlock.TextProperty, Vm("ReauthRequiredLabel"));
+        warningText.Bind(TextBlock.TextProperty, Vm("ReauthRequiredText"));
         ApplyCaptionSize(warningText);
         BindResource(warningText, TextBlock.ForegroundProperty, "LanreraWarningBrush");
         reauthContent.Children.Add(warningText);
@@ -236,8 +236,8 @@ public partial class SettingsView : UserControl
         // pill.
         var verifiedBadge = Badge(999);
         BindResource(verifiedBadge, Border.BackgroundProperty, "SettingsGreen14Brush");
-        verifiedBadge.Bind(ToolTip.TipProperty, Vm("VerifiedTooltip"));
-        verifiedBadge.Bind(Visual.IsVisibleProperty, new Binding("IsVerified"));
+        verifiedBadge.Bind(ToolTip.TipProperty, Vm("PermissionsGrantedHelpText"));
+        verifiedBadge.Bind(Visual.IsVisibleProperty, new Binding("ShowsPermissionsGranted"));
         var verifiedContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         // The fixed 12.5 frame keeps the badge's layout the same whether the symbol or its
         // fallback (size 11.3) is drawn.
@@ -255,7 +255,7 @@ public partial class SettingsView : UserControl
         sealFrame.Children.Add(seal);
         verifiedContent.Children.Add(sealFrame);
         var verifiedText = new TextBlock { FontSize = 10, FontWeight = FontWeight.Medium, VerticalAlignment = VerticalAlignment.Center };
-        verifiedText.Bind(TextBlock.TextProperty, Vm("VerifiedLabel"));
+        verifiedText.Bind(TextBlock.TextProperty, Vm("PermissionsGrantedText"));
         BindResource(verifiedText, TextBlock.ForegroundProperty, "LanreraSystemGreenBrush");
         verifiedContent.Children.Add(verifiedText);
         verifiedBadge.Child = verifiedContent;
@@ -270,8 +270,8 @@ public partial class SettingsView : UserControl
     private Border ProviderBadge(string kind, string tintKey, string textBrushKey)
     {
         var badge = Badge(8);
-        badge.Bind(ToolTip.TipProperty, new Binding("ProviderTooltip"));
-        badge.Bind(Visual.IsVisibleProperty, new Binding("ProviderKind")
+        badge.Bind(ToolTip.TipProperty, new Binding("AccountKindTooltip"));
+        badge.Bind(Visual.IsVisibleProperty, new Binding("AccountKindBadge")
         {
             Converter = this.FindResource("KindEqConv") as IValueConverter,
             ConverterParameter = kind,

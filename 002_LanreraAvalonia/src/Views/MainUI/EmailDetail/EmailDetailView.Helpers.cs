@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
@@ -119,8 +120,20 @@ public partial class EmailDetailView
     private static string EmptyStatePageHtml() =>
         "<!DOCTYPE html><html><head><meta charset=\"utf-8\"></head><body>" + EmptyStateFragmentHtml() + "</body></html>";
 
-    /// <summary>The full document of the focused mail for the path without the shell; a build failure shows the empty body.</summary>
-    private static string SafeFocusedPageHtml(IMailRow focus)
+    /// <summary>
+    /// The full document of the focused mail for the path without the shell: the head, AI summary and
+    /// thread overview parts the shell would patch in, at the top of the body document.
+    /// </summary>
+    private string SafeFocusedPageHtml(IMailRow focus)
+    {
+        var doc = SafeBodyPageHtml(focus);
+        var parts = HeadPartHtml(focus) + SummaryPartHtml() + HistoryPartHtml();
+        var body = Regex.Match(doc, "<body[^>]*>", RegexOptions.IgnoreCase);
+        return body.Success ? doc.Insert(body.Index + body.Length, parts) : parts + doc;
+    }
+
+    /// <summary>The body document of a mail; a build failure shows the empty body.</summary>
+    private static string SafeBodyPageHtml(IMailRow focus)
     {
         try
         {

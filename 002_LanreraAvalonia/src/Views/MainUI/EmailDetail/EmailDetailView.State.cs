@@ -178,6 +178,11 @@ public partial class EmailDetailView
     {
         if (e.PropertyName == nameof(EmailDetailViewModel.FocusEmail))
             Dispatcher.UIThread.Post(() => RenderFocusPage(slide: true));
+        // A summary, overview or AI request state that changes without a focus change (AI entries
+        // loaded, a request sent or answered) redraws the page's summary and history parts.
+        else if (e.PropertyName is nameof(EmailDetailViewModel.HasSummary) or nameof(EmailDetailViewModel.HasOverview)
+                 or nameof(EmailDetailViewModel.IsCurrentInflight))
+            Dispatcher.UIThread.Invoke(() => ScheduleInflightPageRefresh("요약 상태"));
     }
 
     /// <summary>

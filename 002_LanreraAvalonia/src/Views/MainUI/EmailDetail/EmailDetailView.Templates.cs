@@ -94,7 +94,7 @@ public partial class EmailDetailView
         slot.Content = web;
         _bodyWebViews.Add(web);
         web.PaneReady += () => _ = ApplySearchHighlightAsync(web);
-        web.NavigateToString(SafeFocusedPageHtml(row.Email));
+        web.NavigateToString(SafeBodyPageHtml(row.Email));
     }
 
     /// <summary>Configures the card's action popover for the card's message when its flyout opens.</summary>
