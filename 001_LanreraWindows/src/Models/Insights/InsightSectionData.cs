@@ -115,7 +115,7 @@ public sealed class OneWayRelationshipData
     }
 }
 
-public sealed class RelationshipTrendData
+public class RelationshipTrendData
 {
     [JsonPropertyName("contacts")] public List<TrendItem> Contacts { get; set; } = [];
 
@@ -130,20 +130,9 @@ public sealed class RelationshipTrendData
     }
 }
 
-/// <summary>The older reply-intensity payload: the per-contact trend only (see MailActivityTrendData).</summary>
-public sealed class ReplyIntensityData
-{
-    [JsonPropertyName("contacts")] public List<TrendItem> Contacts { get; set; } = [];
-
-    public sealed class TrendItem
-    {
-        [JsonPropertyName("name")] public string? Name { get; set; }
-        [JsonPropertyName("email")] public string Email { get; set; } = string.Empty;
-        [JsonPropertyName("currentCount")] public int CurrentCount { get; set; }
-        [JsonPropertyName("prevCount")] public int PrevCount { get; set; }
-        [JsonPropertyName("trend")] public string Trend { get; set; } = "stable";
-    }
-}
+/// <summary>The older reply-intensity payload: the per-contact trend only (see MailActivityTrendData), in the
+/// relationship-trend shape.</summary>
+public sealed class ReplyIntensityData : RelationshipTrendData;
 
 public sealed class DomainAnalysisData
 {

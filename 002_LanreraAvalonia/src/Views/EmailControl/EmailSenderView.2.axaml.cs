@@ -668,7 +668,7 @@ public partial class EmailSenderView : UserControl
                     Log.Warning("[Sender/Drop] 경로 경유 드롭 메시지가 왔다 — 이 엔진에는 경로가 없다. 페이지가 바이트 폴백을 안 탄 것이다");
                     break;
                 case "lanreraBodyDropBytes":
-                    HandleBodyDropBytesAsync(ReadDroppedBytes(doc.RootElement));
+                    HandleBodyDropBytesAsync(MainUI.Compose.ComposeView.ReadDroppedBytes(doc.RootElement));
                     break;
                 case "lanreraPickImage":
                     // Picking images opens UI, so it is posted to the UI thread.

@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
+using Lanrera.Avalonia.Views.MainUI.Compose;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.EmailControl;
 using Serilog;
@@ -44,33 +45,6 @@ public partial class EmailSenderView
     }
 
     /// <summary>
-    /// Splits the page's drop payload into readable items and failed names ("tooLarge" and
-    /// "failed" lists, and items without data).
-    /// </summary>
-    private static (List<(string Name, string DataUrl)> Items, List<string> Failed) ReadDroppedBytes(JsonElement root)
-    {
-        var items = new List<(string Name, string DataUrl)>();
-        var failed = new List<string>();
-        if (root.TryGetProperty("items", out var arr) && arr.ValueKind == JsonValueKind.Array)
-        {
-            foreach (var el in arr.EnumerateArray())
-            {
-                var name = el.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null;
-                var dataUrl = el.TryGetProperty("dataUrl", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null;
-                if (string.IsNullOrEmpty(dataUrl)) { failed.Add(name ?? string.Empty); continue; }
-                items.Add((name ?? string.Empty, dataUrl));
-            }
-        }
-        foreach (var key in new[] { "tooLarge", "failed" })
-        {
-            if (!root.TryGetProperty(key, out var names) || names.ValueKind != JsonValueKind.Array) continue;
-            foreach (var el in names.EnumerateArray())
-                if (el.ValueKind == JsonValueKind.String && el.GetString() is { Length: > 0 } name) failed.Add(name);
-        }
-        return (items, failed);
-    }
-
-    /// <summary>
     /// Pictures dropped on the body go into it as inline images; other files, and pictures the
     /// editor does not take, become regular attachments.
     /// </summary>
@@ -83,14 +57,14 @@ public partial class EmailSenderView
         var paths = new List<string>();
         foreach (var (name, dataUrl) in payload.Items)
         {
-            var bytes = DecodeDataUrl(dataUrl);
+            var bytes = ComposeView.DecodeDataUrl(dataUrl);
             if (bytes is not { Length: > 0 })
             {
                 Log.Warning("[Sender/Drop] data:URL 디코딩 실패 — 건너뜀: {File}", LogPrivacy.ShapeFiles(new[] { name }));
                 continue;
             }
             if (ImageMime(name) is not null && await InsertInlineImageAsync(bytes, name)) continue;
-            if (await WriteDropTempFileAsync(name, bytes) is { } path) paths.Add(path);
+            if (await ComposeView.WriteDropTempFileAsync(name, bytes) is { } path) paths.Add(path);
         }
         if (paths.Count > 0) _vm.AddAttachmentsFromPaths(paths);
     }
@@ -189,33 +163,4 @@ public partial class EmailSenderView
         ".bmp" => "image/bmp",
         _ => null,
     };
-
-    private static byte[]? DecodeDataUrl(string dataUrl)
-    {
-        var idx = dataUrl.IndexOf("base64,", StringComparison.OrdinalIgnoreCase);
-        if (idx < 0) return null;
-        try { return Convert.FromBase64String(dataUrl[(idx + "base64,".Length)..]); }
-        catch (FormatException) { return null; }
-    }
-
-    private static async Task<string?> WriteDropTempFileAsync(string name, byte[] data)
-    {
-        try
-        {
-            var safe = Path.GetFileName(name);
-            if (string.IsNullOrWhiteSpace(safe)) safe = "dropped";
-            foreach (var c in Path.GetInvalidFileNameChars()) safe = safe.Replace(c, '_');
-            // A folder per file keeps two drops of the same name apart.
-            var dir = Path.Combine(AppDataFolder.TempRoot, "BodyDrop", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            var full = Path.Combine(dir, safe);
-            await File.WriteAllBytesAsync(full, data);
-            return full;
-        }
-        catch (Exception ex)
-        {
-            Log.Warning(ex, "[Sender/Drop] 드롭 바이트 임시 파일 기록 실패: {File}", LogPrivacy.ShapeFiles(new[] { name }));
-            return null;
-        }
-    }
 }

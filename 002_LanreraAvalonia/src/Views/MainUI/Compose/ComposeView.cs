@@ -146,7 +146,7 @@ public partial class ComposeView : UserControl
     /// name. Names listed under "tooLarge" and "failed" are appended to the failed list, skipping
     /// non-string and empty entries.
     /// </summary>
-    private static (List<(string Name, string DataUrl)> Items, List<string> Failed) ReadDroppedBytes(JsonElement root)
+    internal static (List<(string Name, string DataUrl)> Items, List<string> Failed) ReadDroppedBytes(JsonElement root)
     {
         var items = new List<(string Name, string DataUrl)>();
         var failed = new List<string>();
@@ -229,7 +229,7 @@ public partial class ComposeView : UserControl
     /// the payload. A URL without the marker, or with a malformed payload, yields null rather than
     /// an exception.
     /// </summary>
-    private static byte[]? DecodeDataUrl(string dataUrl)
+    internal static byte[]? DecodeDataUrl(string dataUrl)
     {
         if (string.IsNullOrEmpty(dataUrl)) return null;
 
@@ -246,7 +246,7 @@ public partial class ComposeView : UserControl
         }
     }
 
-    private static async Task<string?> WriteDropTempFileAsync(string name, byte[] data)
+    internal static async Task<string?> WriteDropTempFileAsync(string name, byte[] data)
     {
         try
         {

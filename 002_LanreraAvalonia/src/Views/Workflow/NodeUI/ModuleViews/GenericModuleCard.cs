@@ -57,6 +57,16 @@ internal static class GenericModuleCard
         WorkflowModuleContent.FillGenericBody(body, nodeId, vm);
         if (ModuleCardText.IsCalendarPropose(node)) body.Children.Add(CalendarProposeNote(accent));
 
+        var output = OutputBlock(vm, nodeId, node, accent);
+
+        return ModuleCardChrome.Card(
+            accent, isSelected, header, body, output,
+            sizeKey: ModuleCardChrome.SizeKey(vm.Workflow.Id, node.Id));
+    }
+
+    /// <summary>The output block at the foot of a node card, redrawn in place when the graph changes.</summary>
+    internal static Control OutputBlock(WorkflowEditorViewModel vm, string nodeId, WorkflowNode node, string accent)
+    {
         // 출력란 — 모든 노드 카드의 말단에 둔다.
         var outStack = new StackPanel();
         ModuleOutputSection.FillContent(outStack, ModuleOutputSpec.Describe(node), accent);
@@ -87,10 +97,7 @@ internal static class GenericModuleCard
         // its event list and from redrawing controls no longer on screen.
         outStack.DetachedFromVisualTree += (_, _) => vm.GraphChanged -= Redraw;
         var output = ModuleCardChrome.OutputContainer(accent, outStack, new Thickness(14, 10, 14, 12));
-
-        return ModuleCardChrome.Card(
-            accent, isSelected, header, body, output,
-            sizeKey: ModuleCardChrome.SizeKey(vm.Workflow.Id, node.Id));
+        return output;
     }
 
     private static Control CalendarProposeNote(string accent)

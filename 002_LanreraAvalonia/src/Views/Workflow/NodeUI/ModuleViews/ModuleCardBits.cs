@@ -55,22 +55,7 @@ internal static class ModuleCardBits
             ctx.TypeSymbol, ctx.TypeName, accent, ctx.HeaderSubtitle,
             () => vm.DeleteNode(nodeId), ctx.ValidationMessages, vm.HasErrors(nodeId));
 
-        var outStack = new StackPanel();
-        ModuleOutputSection.FillContent(outStack, ModuleOutputSpec.Describe(ctx.Node), accent);
-        void Redraw()
-        {
-            var refreshed = vm.NodeFor(nodeId);
-            if (refreshed is null) return;
-            outStack.Children.Clear();
-            ModuleOutputSection.FillContent(outStack, ModuleOutputSpec.Describe(refreshed), accent);
-        }
-        outStack.AttachedToVisualTree += (_, _) =>
-        {
-            vm.GraphChanged -= Redraw;
-            vm.GraphChanged += Redraw;
-        };
-        outStack.DetachedFromVisualTree += (_, _) => vm.GraphChanged -= Redraw;
-        var output = ModuleCardChrome.OutputContainer(accent, outStack, new Thickness(14, 10, 14, 12));
+        var output = GenericModuleCard.OutputBlock(vm, nodeId, ctx.Node, accent);
 
         return ModuleCardChrome.Card(accent, isSelected, header, content, output,
             sizeKey: ModuleCardChrome.SizeKey(vm.Workflow.Id, nodeId));
@@ -203,12 +188,13 @@ internal static class ModuleCardBits
         return icon;
     }
 
-    public static Control IconLine(string symbol, IBrush brush, string text, double iconSize, double fontSize, double lineHeight)
+    /// <summary>A symbol beside wrapped secondary text; a NaN line height leaves both at their natural height.</summary>
+    public static DockPanel IconLine(string symbol, IBrush brush, string text, double iconSize, double fontSize, double lineHeight, double gap = 5)
     {
         var row = new DockPanel();
         var icon = Icon(symbol, iconSize, brush);
         icon.Width = lineHeight;
-        icon.Margin = new Thickness(0, 0, 5, 0);
+        icon.Margin = new Thickness(0, 0, gap, 0);
         icon.VerticalAlignment = VerticalAlignment.Top;
         DockPanel.SetDock(icon, Dock.Left);
         row.Children.Add(icon);
@@ -228,19 +214,7 @@ internal static class ModuleCardBits
         double iconSize = 11, double fontSize = 10, double alpha = 0.06)
     {
         var accent = NodeSettingsBuilder.HexBrush(accentHex);
-        var row = new DockPanel();
-        var icon = Icon(symbol, iconSize, accent);
-        icon.Margin = new Thickness(0, 0, 8, 0);
-        icon.VerticalAlignment = VerticalAlignment.Top;
-        DockPanel.SetDock(icon, Dock.Left);
-        row.Children.Add(icon);
-        row.Children.Add(new KoreanTextBlock
-        {
-            Text = text,
-            FontSize = fontSize,
-            TextWrapping = TextWrapping.Wrap,
-            Foreground = NodeSettingsBuilder.Brush("LanreraSystemSecondaryLabelBrush"),
-        });
+        var row = IconLine(symbol, accent, text, iconSize, fontSize, double.NaN, gap: 8);
         return new Border
         {
             CornerRadius = new CornerRadius(8),
@@ -253,19 +227,8 @@ internal static class ModuleCardBits
     /// <summary>A note line: accent symbol beside wrapped secondary text.</summary>
     public static Control NoteRow(string symbol, string text, string accentHex, double iconSize, double fontSize)
     {
-        var row = new DockPanel { Margin = new Thickness(12, 10) };
-        var icon = Icon(symbol, iconSize, NodeSettingsBuilder.HexBrush(accentHex));
-        icon.Margin = new Thickness(0, 0, 6, 0);
-        icon.VerticalAlignment = VerticalAlignment.Top;
-        DockPanel.SetDock(icon, Dock.Left);
-        row.Children.Add(icon);
-        row.Children.Add(new KoreanTextBlock
-        {
-            Text = text,
-            FontSize = fontSize,
-            TextWrapping = TextWrapping.Wrap,
-            Foreground = NodeSettingsBuilder.Brush("LanreraSystemSecondaryLabelBrush"),
-        });
+        var row = IconLine(symbol, NodeSettingsBuilder.HexBrush(accentHex), text, iconSize, fontSize, double.NaN, gap: 6);
+        row.Margin = new Thickness(12, 10);
         return row;
     }
 
