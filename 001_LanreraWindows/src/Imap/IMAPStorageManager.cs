@@ -395,14 +395,18 @@ public sealed class IMAPStorageManager
                     .Where(e => e.AccountEmail == userEmail && allIds.Contains(e.Id))
                     .ToDictionaryAsync(e => e.Id, ct);
 
-                // The dedupe query is skipped when no message in the batch has a client id.
+                // The dedupe query is skipped when no message in the batch has a client id. A mail
+                // sent to oneself can hold its key on two rows (Sent and INBOX copies saved by
+                // parallel workers); the non-inbox row stands for the key.
                 var existingByDedupe = allDedupeKeys.Count == 0
                     ? new Dictionary<string, EmailEntity>()
-                    : await ctx.Emails
+                    : (await ctx.Emails
                         .Where(e => e.AccountEmail == userEmail
                                     && e.DedupeKey != null
                                     && allDedupeKeys.Contains(e.DedupeKey))
-                        .ToDictionaryAsync(e => e.DedupeKey!, ct);
+                        .ToListAsync(ct))
+                        .GroupBy(e => e.DedupeKey!)
+                        .ToDictionary(g => g.Key, g => g.OrderBy(e => e.FolderRole == "inbox").First());
 
                 // 승격될 옛 draft 행이 가진 본문/첨부 — 새 procured 행으로 상속해 FETCH 로 채운 HTML 을
                 // 지우지 않는다. (workflow quick-compose 가 draft 를 먼저 저장해 두면 발송 후 SELECT Drafts 의

@@ -161,6 +161,8 @@ namespace Lanrera.Windows.Manager
                     // awaited, and OnLoginCompletedAsync catches its own exceptions.
                     _loginSub = _bus.On<LoginCompleted>().Subscribe(evt =>
                         _ = OnLoginCompletedAsync(evt.AccountEmail));
+                    // 로그인 때 계정이 없어 건너뛴 작업요청 저장소는 첫 메일 계정이 연결되면 연다.
+                    _bus.On<EmailLinkCompleted>().Subscribe(evt => _ = OpenWorkflowStoreAsync("link"));
                 }
 
                 // This is reached only when every awaited step above has completed without

@@ -783,6 +783,7 @@ public sealed class WorkflowOrchestrator
 
             var nodeOutput = scoped ? context.ExitNodeScope() : new Dictionary<string, WorkflowDataValue>();
             context.RecordNodeOutput(node.Id, nodeOutput);
+            AppendDebugEntry(node, WorkflowRunTrace.DescribeResult(result), startedTs);
 
             try
             {
@@ -844,8 +845,23 @@ public sealed class WorkflowOrchestrator
             {
                 Serilog.Log.Debug("[워크플로/노드] 실패 줄을 남기지 못함 ({Kind})", logEx.GetType().Name);
             }
+            AppendDebugEntry(node, WorkflowRunTrace.DescribeFailure(ex), startedTs);
             await BroadcastNodeStatusAsync(node, "failed", error: ex.Message);
             throw;
+        }
+    }
+
+    /// <summary>The node's visit as a line of the workflow debug panel (<see cref="WorkflowDebugLogStore"/>).</summary>
+    private static void AppendDebugEntry(WorkflowNode node, string output, long startedTs)
+    {
+        try
+        {
+            WorkflowDebugLogStore.Shared.Append(new WorkflowDebugEntry(node.Id, "toolExecution", WorkflowRunTrace.NodeLabel(node),
+                output, (int)Stopwatch.GetElapsedTime(startedTs).TotalMilliseconds, DateTime.UtcNow));
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Debug("[워크플로/노드] 디버그 줄을 남기지 못함 ({Kind})", ex.GetType().Name);
         }
     }
 

@@ -28,6 +28,8 @@ public static class HeadlessAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp()
     {
+        // The app's container reads LANRERA_SERVER_URL once, when it is built: it reaches the stand-in server.
+        _ = LocalServer.Url;
         var builder = AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
             .AfterSetup(_ => HeadlessSession.AnswerNotices());
         // AppBuilder hands its lifetime to the App before OnFrameworkInitializationCompleted; the headless

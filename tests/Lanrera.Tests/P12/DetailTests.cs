@@ -28,9 +28,9 @@ public class P12DetailTests
         vm.SelectedEmail = mail;
         Settle(window);
 
-        var texts = string.Join("\n", Texts(view));
-        Assert.Contains("The board approved the budget.", texts);
-        Assert.Contains("Minutes of the board meeting.", texts);
+        var page = P12ReadingPaneTests.Pages(view);
+        Assert.Contains("The board approved the budget.", page);
+        Assert.Contains("Minutes of the board meeting.", page);
 
         vm.SelectedEmail = null!;
         vm.Emails.Remove(mail);

@@ -51,7 +51,7 @@ public class P12MailViewsTests
         vm.SelectedEmail = mail;
         Settle(window);
         var detail = view.GetVisualDescendants().OfType<EmailDetailView>().Single();
-        Assert.Contains(Texts(detail), t => t.Contains("The numbers for the third quarter are in."));
+        Assert.Contains("The numbers for the third quarter are in.", P12ReadingPaneTests.Pages(detail));
 
         vm.SelectedEmail = null!;
         vm.Emails.Remove(mail);

@@ -134,10 +134,11 @@ internal sealed class IdleSession : IAsyncDisposable
     }
 
     /// <summary>마지막으로 저장한 UID 다음부터 UIDNEXT 앞까지 헤더를 받는다.</summary>
-    private async Task CatchUpAsync(ImapClient client, IMailFolder inbox, CancellationToken ct)
+    private async Task CatchUpAsync(ImapClient client, IMailFolder inbox, CancellationToken ct, bool countChanged = false)
     {
         var lastUid = (uint)await _syncState.GetLastUidAsync(_email, InboxRole, ct);
-        var uidNext = inbox.UidNext?.Id ?? 0;
+        // UIDNEXT is only as fresh as the SELECT: after the server reports a new count during IDLE it is stale.
+        var uidNext = countChanged ? 0 : inbox.UidNext?.Id ?? 0;
         if (uidNext != 0 && uidNext <= lastUid + 1) return;
         var count = await _headerPool.RunAsync(new HeaderFetchJob(_email, inbox, InboxRole, lastUid + 1, null,
             Ct: ct, BodyHook: (email, role, folder, uids, token) => DownloadBodiesAsync(client, email, role, folder, uids, token)));
@@ -189,7 +190,7 @@ internal sealed class IdleSession : IAsyncDisposable
                 inbox.CountChanged -= OnCountChanged;
             }
             if (changed || !supportsIdle)
-                await CatchUpAsync(client, inbox, ct);
+                await CatchUpAsync(client, inbox, ct, changed);
         }
     }
 

@@ -55,7 +55,21 @@ public sealed partial class CalendarViewModel
             base.OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(nameof(IsInspectorEditing)));
         if (e.PropertyName is nameof(Filter) or nameof(InspectorQuery) or nameof(InspectorEditor) or nameof(IsLoading) or nameof(SelectedItem))
             base.OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(nameof(InspectorItems)));
+        if (e.PropertyName is nameof(Items) or nameof(Filter) or nameof(AnchorDate) or nameof(IsWeekView) or nameof(VisibleAllDayRows))
+            foreach (var name in new[] { nameof(MonthCells), nameof(TimedLayouts), nameof(AllDayLayouts) })
+                base.OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(name));
     }
+
+    /// <summary>격자에 그리는 일정 — 사이드바에서 보이는 캘린더의 일정 중 필터에 맞는 것.</summary>
+    private List<RemindItem> GridItems() =>
+        _engine.ApplyFilter(Items.Where(i => ItemVisibilityFilter?.Invoke(i) ?? true), Filter).ToList();
+
+    /// <summary>월 격자 42칸과 칸마다 그날의 일정(<see cref="MonthDates"/> 와 같은 순서).</summary>
+    public IReadOnlyList<CalendarDayCell> MonthCells => _engine.BuildMonthGrid(AnchorDate, GridItems());
+    /// <summary>타임라인(주)의 시간 일정 배치.</summary>
+    public IReadOnlyList<TimedLayout> TimedLayouts => _engine.BuildTimedLayouts(TimelineDates, GridItems());
+    /// <summary>타임라인(주)의 종일 일정 배치.</summary>
+    public IReadOnlyList<AllDayLayout> AllDayLayouts => _engine.BuildAllDayLayouts(TimelineDates, GridItems(), VisibleAllDayRows);
 
     /// <summary>인스펙터 목록 — 사이드바에서 보이는 캘린더의 일정 중 필터와 검색어에 맞는 것.</summary>
     public IReadOnlyList<InspectorItem> InspectorItems =>

@@ -32,6 +32,7 @@ public sealed partial class CalendarViewModel : ObservableObject
         _repository = repository;
         _linkedEmails = linkedEmails;
         _bus = bus;
+        Items.CollectionChanged += (_, _) => OnPropertyChanged(nameof(Items));
         PrevCommand = new RelayCommand(() => ShiftBy(-1));
         NextCommand = new RelayCommand(() => ShiftBy(1));
         TodayCommand = new RelayCommand(() => AnchorDate = DateOnly.FromDateTime(DateTime.Today));

@@ -65,24 +65,24 @@ public sealed partial class CustomEmailWizardViewModel : ObservableObject
     };
 
     // ── 마법사 본문 입력값 ─────────────────────────────────────
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))] [NotifyCanExecuteChangedFor(nameof(ConnectGmailCommand))] [NotifyPropertyChangedFor(nameof(EffectiveLoginUsername), nameof(LoginUsernamePreview), nameof(HasLoginUsernamePreview))]
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))] [NotifyCanExecuteChangedFor(nameof(ConnectGmailCommand))] [NotifyPropertyChangedFor(nameof(EffectiveLoginUsername), nameof(LoginUsernamePreview), nameof(HasLoginUsernamePreview), nameof(CanConnectImap), nameof(CanConnectGmail))]
     private string _email = string.Empty;
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectGmailCommand))]
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectGmailCommand))] [NotifyPropertyChangedFor(nameof(CanConnectGmail))]
     private string _gmailPassword = string.Empty;
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))]
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))] [NotifyPropertyChangedFor(nameof(CanConnectImap))]
     private string _otherPassword = string.Empty;
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))]
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))] [NotifyPropertyChangedFor(nameof(CanConnectImap))]
     private string _manualPassword = string.Empty;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EffectiveLoginUsername), nameof(LoginUsernamePreview), nameof(HasLoginUsernamePreview))]
     private string _loginUsername = string.Empty;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(EffectiveLoginUsername), nameof(LoginUsernamePreview), nameof(HasLoginUsernamePreview))]
     private string _manualLoginUsername = string.Empty;
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))] [NotifyPropertyChangedFor(nameof(ShowsLoginId), nameof(EffectiveLoginUsername))]
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))] [NotifyPropertyChangedFor(nameof(ShowsLoginId), nameof(EffectiveLoginUsername), nameof(CanConnectImap))]
     private string _imapHost = string.Empty;
     [ObservableProperty]
     private string _imapPort = "993";
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))]
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(ConnectImapCommand))] [NotifyPropertyChangedFor(nameof(CanConnectImap))]
     private string _smtpHost = string.Empty;
     [ObservableProperty]
     private string _smtpPort = "587";

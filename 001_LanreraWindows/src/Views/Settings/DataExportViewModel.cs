@@ -15,6 +15,8 @@ namespace Lanrera.Windows.Views.Settings;
 public sealed partial class DataExportViewModel : ObservableObject
 {
     private readonly Func<DataExportClient?> _client;
+    /// <summary>진행 중인 코드 요청·받기를 끊는다(취소 단추).</summary>
+    private CancellationTokenSource? _cts;
 
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RequestCodeCommand), nameof(DownloadCommand))]
     private bool _busy;
@@ -46,8 +48,12 @@ public sealed partial class DataExportViewModel : ObservableObject
 
     public string DownloadText => L("dataExport.download");
 
+    public string CancelText => L("common.cancel");
+
     public IAsyncRelayCommand RequestCodeCommand { get; }
     public IAsyncRelayCommand DownloadCommand { get; }
+    /// <summary>받는 중이면 그 요청을 끊고(받던 묶음은 버려진다), 아니면 보낸 코드 상태를 비운다.</summary>
+    public IRelayCommand CancelCommand { get; }
 
     private static LocalizationManager? Loc => AppServices.Get<LocalizationManager>();
     private static string L(string key) => Loc?.L(key) ?? key;
@@ -58,6 +64,7 @@ public sealed partial class DataExportViewModel : ObservableObject
         _client = client;
         RequestCodeCommand = new AsyncRelayCommand(RequestCodeAsync, () => !Busy);
         DownloadCommand = new AsyncRelayCommand(DownloadAsync, () => !Busy && CodeSent && !string.IsNullOrWhiteSpace(Code));
+        CancelCommand = new RelayCommand(() => { if (Busy) _cts?.Cancel(); else Reset(); });
         // 자료는 로그인한 사람의 것이다 — 세션이 끝나거나 다른 로그인이 되면 진행 중인 상태를 버린다.
         bus.On<SessionEndNotice>().Subscribe(_ => UiThread.Post(Reset));
         bus.On<LoginCompleted>().Subscribe(_ => UiThread.Post(Reset));
@@ -75,9 +82,10 @@ public sealed partial class DataExportViewModel : ObservableObject
         Busy = true;
         ErrorText = null;
         NoticeText = null;
+        _cts = new CancellationTokenSource();
         try
         {
-            var result = await client.RequestCodeAsync();
+            var result = await client.RequestCodeAsync(_cts.Token);
             if (result.Outcome == DataExportOutcome.Sent)
             {
                 CodeSent = true;
@@ -92,6 +100,10 @@ public sealed partial class DataExportViewModel : ObservableObject
                 ErrorText = ErrorFor(result.Outcome);
             }
             Log.Information("[Settings] 자료 내려받기 코드 요청 → {Outcome}", result.Outcome);
+        }
+        catch (OperationCanceledException)
+        {
+            Log.Information("[Settings] 자료 내려받기 코드 요청 → 취소");
         }
         finally
         {
@@ -110,9 +122,10 @@ public sealed partial class DataExportViewModel : ObservableObject
         ErrorText = null;
         NoticeText = null;
         ReceivedBytes = 0;
+        _cts = new CancellationTokenSource();
         try
         {
-            var download = await client.DownloadAsync(Code.Trim(), bytes => UiThread.Post(() => ReceivedBytes = bytes));
+            var download = await client.DownloadAsync(Code.Trim(), bytes => UiThread.Post(() => ReceivedBytes = bytes), _cts.Token);
             if (download.Outcome != DataExportOutcome.Ok || download.TempPath is null)
             {
                 ErrorText = ErrorFor(download.Outcome);
@@ -141,6 +154,12 @@ public sealed partial class DataExportViewModel : ObservableObject
             Reset();
             NoticeText = L("dataExport.saved");
             Log.Information("[Settings] 자료 내려받기 → 저장함 bytes={Bytes}", download.Bytes);
+        }
+        catch (OperationCanceledException)
+        {
+            // 받던 임시 본은 클라이언트가 이미 지웠다 — 다시 받으려면 새 코드를 받는다.
+            Reset();
+            Log.Information("[Settings] 자료 내려받기 → 취소");
         }
         finally
         {

@@ -87,10 +87,11 @@ public static class PortPairResolveTool
     /// </summary>
     public static PortPair? Resolve(WorkflowCanvasPort a, WorkflowCanvasPort b, Func<string, WorkflowNode?> nodeById)
     {
-        var srcPort = Direction(a.Kind) == PortDirection.Source ? a : b;
+        var aIsSource = Direction(a.Kind) == PortDirection.Source;
+        var srcPort = aIsSource ? a : b;
         // srcPort is picked from a's direction only, so when CanConnect has not been checked and
         // both ports share a direction, b becomes the destination regardless of its kind.
-        var dstPort = ReferenceEquals(srcPort, a) ? b : a;
+        var dstPort = aIsSource ? b : a;
 
         var srcNode = nodeById(srcPort.NodeId);
         var dstNode = nodeById(dstPort.NodeId);

@@ -304,7 +304,10 @@ public sealed class WorkflowApprovalManager
     private async Task<string?> AccountOfAsync(WorkflowCheckpoint checkpoint)
     {
         if (!string.IsNullOrEmpty(checkpoint.TriggerAccountEmail)) return checkpoint.TriggerAccountEmail;
-        if (string.IsNullOrEmpty(checkpoint.TriggerEmailId)) return Text(checkpoint, HumanApprovalManager.DraftAccountKey) ?? string.Empty;
+        // A scheduled or one-off run's synthetic trigger (schedule-/calendar- id) names no mail to look up.
+        if (string.IsNullOrEmpty(checkpoint.TriggerEmailId)
+            || EmailEntitySnapshot.SyntheticIdPrefixes.Any(p => checkpoint.TriggerEmailId.StartsWith(p, StringComparison.Ordinal)))
+            return Text(checkpoint, HumanApprovalManager.DraftAccountKey) ?? string.Empty;
         return await _accountForEmail(checkpoint.TriggerEmailId);
     }
 

@@ -137,25 +137,27 @@ public sealed class WorkflowTriggerDispatcher
 
     /// <summary>
     /// Keeps the mail above the account's baseline UID and advances it. The first batch of an
-    /// account (or the first after a UIDVALIDITY change) only sets the baseline.
+    /// account (or the first after a UIDVALIDITY change) sets the baseline (and keeps only recent mail of an account's first).
     /// </summary>
     private List<EmailEntitySnapshot> AboveBaseline(string account, List<EmailEntitySnapshot> mails)
     {
         var validity = _getUidValidity?.Invoke(account);
-        if (validity is null or 0)
-        {
-            // UIDVALIDITY not known (yet): mail received before listening started is old mail.
-            var since = _listeningSince - NoUidGrace;
-            return mails.Where(m => m.Timestamp is null || m.Timestamp.Value.ToUniversalTime() >= since).ToList();
-        }
+        // Without a baseline, mail received before listening started is old mail.
+        var since = _listeningSince - NoUidGrace;
+        List<EmailEntitySnapshot> Recent() => mails.Where(m => m.Timestamp is null || m.Timestamp.Value.ToUniversalTime() >= since).ToList();
+        if (validity is null or 0) return Recent(); // UIDVALIDITY not known (yet)
         var v = validity.Value;
         var maxUid = mails.Count == 0 ? 0 : mails.Max(m => m.Uid);
-        if (_sessions.ResetBaselineIfValidityChanged(account, v) || _sessions.Baseline(account) is not { } baseline || baseline.Uid == 0)
+        var validityChanged = _sessions.ResetBaselineIfValidityChanged(account, v);
+        if (validityChanged || _sessions.Baseline(account) is not { } baseline || baseline.Uid == 0)
         {
-            Log.Information("[TriggerDispatcher] baseline 새로 잡음 — 이 묶음은 실행 안 함 account={Account} uid={Uid} 폴더={Role}",
+            // An account's first baseline may be taken on new mail (the first sync's batch came before the
+            // UIDVALIDITY was known): that batch runs on the mail received since listening started, as above.
+            Log.Information("[TriggerDispatcher] baseline 새로 잡음 — 이 묶음은 {Runs} account={Account} uid={Uid} 폴더={Role}",
+                validityChanged ? "실행 안 함" : "최근 메일만 실행",
                 LogPrivacy.MaskEmails(account), maxUid, _getBaselineFolderRole?.Invoke(account) ?? "-");
             _sessions.SetBaseline(account, maxUid, v);
-            return new List<EmailEntitySnapshot>();
+            return validityChanged ? new List<EmailEntitySnapshot>() : Recent();
         }
         // Mail admitted as new stays admitted, so its later body / AI updates (an AI-inbox trigger
         // matches only once the AI category is set) still reach the triggers after the baseline moved.

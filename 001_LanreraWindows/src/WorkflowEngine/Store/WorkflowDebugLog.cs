@@ -26,12 +26,16 @@ public sealed class WorkflowDebugLogStore
 
     public void Append(WorkflowDebugEntry entry)
     {
-        Entries.Add(entry);
+        // Runs append from their own threads.
+        lock (Entries)
+        {
+            Entries.Add(entry);
 
-        // Oldest entries are dropped first; a loop rather than one removal keeps the cap at 500
-        // even if it was exceeded.
-        while (Entries.Count > MaxEntries)
-            Entries.RemoveAt(0);
+            // Oldest entries are dropped first; a loop rather than one removal keeps the cap at 500
+            // even if it was exceeded.
+            while (Entries.Count > MaxEntries)
+                Entries.RemoveAt(0);
+        }
     }
 
     public void Clear()

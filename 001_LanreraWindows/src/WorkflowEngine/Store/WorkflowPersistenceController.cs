@@ -31,6 +31,9 @@ public sealed class WorkflowPersistenceController
     /// <summary>워크플로가 지워진 뒤 그 id 로 알린다.</summary>
     public event Action<string>? WorkflowDeleted;
 
+    /// <summary>워크플로가 만들어지거나 (수정 시각을 올려) 고쳐진 뒤 그 id 로 알린다.</summary>
+    public event Action<string>? WorkflowSaved;
+
     /// <summary>
     /// 저장소 스키마를 만들고, 예전 파일에 없는 스케줄 기준선 컬럼을 덧붙인다.
     /// </summary>
@@ -149,7 +152,9 @@ public sealed class WorkflowPersistenceController
             };
             Fill(entity, workflow);
             ctx.Workflows.Add(entity);
-            return await ctx.SaveChangesAsync(ct).ConfigureAwait(false) > 0;
+            if (await ctx.SaveChangesAsync(ct).ConfigureAwait(false) == 0) return false;
+            WorkflowSaved?.Invoke(workflow.Id);
+            return true;
         }
         catch (Exception ex) when (ex is DbUpdateException or SqliteException or InvalidOperationException)
         {
@@ -175,7 +180,9 @@ public sealed class WorkflowPersistenceController
             if (!noBump) workflow.UpdatedAt = DateTime.UtcNow;
             Fill(entity, workflow);
             await ctx.SaveChangesAsync(ct).ConfigureAwait(false);
-            return !ctx.IsClosedStore;
+            if (ctx.IsClosedStore) return false;
+            if (!noBump) WorkflowSaved?.Invoke(workflow.Id);
+            return true;
         }
         catch (Exception ex) when (ex is DbUpdateException or SqliteException or InvalidOperationException)
         {
@@ -207,13 +214,21 @@ public sealed class WorkflowPersistenceController
     /// <summary>실행 횟수와 성공/실패 횟수를 하나 올린다(수정 시각은 그대로).</summary>
     public async Task UpdateStatsAsync(string id, bool success)
     {
-        var workflow = await FetchWorkflowAsync(id).ConfigureAwait(false);
-        if (workflow == null) return;
-        workflow.ExecutionCount++;
-        if (success) workflow.SuccessCount++;
-        else workflow.FailureCount++;
-        await UpdateWorkflowAsync(workflow, noBump: true).ConfigureAwait(false);
+        // Runs that end together (several mails at once) count one after another, so none is lost.
+        await _statsGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            var workflow = await FetchWorkflowAsync(id).ConfigureAwait(false);
+            if (workflow == null) return;
+            workflow.ExecutionCount++;
+            if (success) workflow.SuccessCount++;
+            else workflow.FailureCount++;
+            await UpdateWorkflowAsync(workflow, noBump: true).ConfigureAwait(false);
+        }
+        finally { _statsGate.Release(); }
     }
+
+    private readonly SemaphoreSlim _statsGate = new(1, 1);
 
     /// <summary>열린 계정 파일에 있는 워크플로 id.</summary>
     public HashSet<string> VisibleWorkflowIds()

@@ -3,7 +3,7 @@ using System.Runtime.Versioning;
 namespace Lanrera.Avalonia.Platform.Linux;
 
 /// <summary>
-/// Linux 구현 묶음 — 비밀 보호와 통로 찌꺼기 치우기만 채우고, 나머지 자리는 기본 묶음과 같다.
+/// Linux 구현 묶음 — 비밀 보호, 통로 찌꺼기 치우기, URL 스킴 등록(xdg)만 채우고, 나머지 자리는 기본 묶음과 같다.
 /// </summary>
 [SupportedOSPlatform("linux")]
 public static class LinuxAdapters
@@ -12,5 +12,6 @@ public static class LinuxAdapters
     {
         SecretProtector = new LinuxFileKeySecretProtector(),
         StalePipeCleaner = new PipeFileCleaner(),
+        SchemeRegistrar = new LinuxUrlSchemeRegistrar(),
     };
 }

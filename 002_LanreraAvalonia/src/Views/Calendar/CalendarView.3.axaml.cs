@@ -156,6 +156,7 @@ public partial class CalendarView
         TimelinePartAllDay.Width = canvasW;
         TimelinePartGrid.Width = canvasW;
         TimelinePartEvents.Width = canvasW;
+        RenderTimelineEvents();
 
         // A negative selected index means no day in the window is selected. Recentering would then
         // have no target, so only the clamp is reapplied.
@@ -512,6 +513,11 @@ public partial class CalendarView
                 if (c.DataContext is EventBadgeViewModel badge)
                 {
                     hit = badge.ItemId;
+                    isSpan = false;
+                }
+                else if (c.DataContext is Lanrera.Windows.Calendar.RemindItem item)
+                {
+                    hit = item.Id;
                     isSpan = false;
                 }
                 else if (c.DataContext is MonthSpanViewModel mvm)

@@ -241,6 +241,9 @@ public partial class CalendarView : UserControl
                 var scrollDriven = _weekScrollDriven;
                 Dispatcher.UIThread.Post(() => OnTimelineSelectionChanged(scrollDriven));
                 return;
+            case "TimedLayouts":
+                Dispatcher.UIThread.Post(RenderTimelineEvents);
+                return;
             case "Filter":
                 Dispatcher.UIThread.Post(() => UpdateFilterKnob(true));
                 break;
@@ -524,6 +527,26 @@ public partial class CalendarView : UserControl
             return;
         }
         OpenEditorForItem(id);
+    }
+
+    private InspectorItem? _datePickItem;
+
+    // The date chip opens its popover on the item's start; each pick moves the start, and closing commits.
+    private void OnInspectorDateChipClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Control { DataContext: InspectorItem item, Parent: Panel row }) return;
+        var popup = row.Children.OfType<global::Avalonia.Controls.Primitives.Popup>().First();
+        var picker = (InspectorDatePopover)popup.Child!;
+        _datePickItem = item;
+        picker.ValueChanged -= OnInspectorDatePicked;
+        picker.ValueChanged += OnInspectorDatePicked;
+        picker.Show(item.DisplayStart, item.IsAllDay, null, new CalendarDateFormat(CultureInfo.CurrentCulture, AppCopy.L));
+        popup.IsOpen = true;
+    }
+
+    private void OnInspectorDatePicked(DateTime value)
+    {
+        if (_datePickItem != null) _datePickItem.DisplayStart = value;
     }
 
     private void OnInspectorDateChipClosed(object? sender, EventArgs e)

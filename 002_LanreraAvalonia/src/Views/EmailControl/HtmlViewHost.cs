@@ -1,12 +1,9 @@
-// Stand-in for the HTML view host (an OS web view: WebView2 on Windows, WKWebView on macOS).
-// The web engine is not rebuilt here: this control shows the text of the document it is given
-// in a SelectableTextBlock and runs no script. Script calls complete without effect, and the
-// evaluate calls answer false / empty, so the compose editor reports "not ready" (no Quill) and
-// the screens keep their own fallbacks. Only the members the views call are here.
-using System.Net;
-using System.Text.RegularExpressions;
+// The HTML view host: the OS web view of the Avalonia.Controls.WebView package (NativeWebView:
+// WebView2 on Windows, WKWebView on macOS, WebKitGTK on Linux) with only the members the views
+// call. Pages post to the host through the engine's invokeCSharpAction (the views' lanreraBridge
+// shim wraps it); the host runs scripts through InvokeScript. Where no web view adapter can be made
+// (a headless run), the host never becomes ready and the views take their own not-ready paths.
 using Avalonia.Controls;
-using Avalonia.Media;
 
 namespace Lanrera.Avalonia.Views.EmailControl;
 
@@ -14,6 +11,18 @@ public sealed class HtmlViewHost : ContentControl
 {
     /// <summary>The address a string document is shown under.</summary>
     const string HostDocumentUri = "about:blank";
+
+    /// <summary>How long EnsureReadyAsync waits for the engine's adapter.</summary>
+    static readonly TimeSpan ReadyTimeout = TimeSpan.FromSeconds(15);
+
+    /// <summary>
+    /// Turns the page's own drop handling on or off: while drops are not allowed, a file dropped on
+    /// the page is refused before the engine can open it as a new document.
+    /// </summary>
+    const string DropGuardScript =
+        "(function(a){window.__lanreraHostDrop=a;if(window.__lanreraDropGuard)return;window.__lanreraDropGuard=1;" +
+        "['dragover','drop'].forEach(function(t){document.addEventListener(t,function(e){" +
+        "if(!window.__lanreraHostDrop){e.preventDefault();e.stopPropagation();}},true);});})";
 
     public sealed class NavStarting
     {
@@ -29,12 +38,40 @@ public sealed class HtmlViewHost : ContentControl
         public bool Handled { get; set; }
     }
 
-    readonly SelectableTextBlock _text = new() { TextWrapping = TextWrapping.Wrap, Margin = new global::Avalonia.Thickness(12) };
+    readonly NativeWebView _web = new();
+    readonly TaskCompletionSource _adapter = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    /// <summary>The last navigation asked for: run again whenever an adapter is made (the host entering a window).</summary>
+    Action? _navigation;
+    bool _allowExternalDrop;
 
     public HtmlViewHost()
     {
         Focusable = true;
-        Content = new ScrollViewer { Content = _text };
+        Content = _web;
+        _web.AdapterCreated += (_, _) =>
+        {
+            _adapter.TrySetResult();
+            _navigation?.Invoke();
+        };
+        _web.NavigationStarted += (_, e) =>
+        {
+            var args = new NavStarting(e.Request?.OriginalString ?? string.Empty);
+            NavigationStarting?.Invoke(args);
+            e.Cancel = args.Cancel;
+        };
+        _web.NavigationCompleted += async (_, e) =>
+        {
+            if (e.IsSuccess) await WhenDocumentLoadedAsync(_web);
+            _ = ApplyDropGuardAsync();
+            NavigationCompleted?.Invoke(e.IsSuccess);
+        };
+        _web.WebMessageReceived += (_, e) => PageMessage?.Invoke(e.Body ?? string.Empty);
+        _web.NewWindowRequested += (_, e) =>
+        {
+            var args = new NewWindowRequest(e.Request?.OriginalString ?? string.Empty);
+            NewWindowRequested?.Invoke(args);
+            e.Handled = args.Handled;
+        };
     }
 
     public event Action<string>? PageMessage;
@@ -42,73 +79,76 @@ public sealed class HtmlViewHost : ContentControl
     public event Action<NavStarting>? NavigationStarting;
     public event Action<NewWindowRequest>? NewWindowRequested;
 
+    /// <summary>Whether the engine's adapter exists, so pages load and scripts run.</summary>
     public bool IsReady { get; private set; }
 
-    /// <summary>Kept for the callers; the stand-in takes no drops of its own.</summary>
-    public bool AllowExternalDrop { get; set; }
+    /// <summary>Whether a file dropped on the page is left to the page (true) or refused (false).</summary>
+    public bool AllowExternalDrop
+    {
+        get => _allowExternalDrop;
+        set
+        {
+            _allowExternalDrop = value;
+            _ = ApplyDropGuardAsync();
+        }
+    }
 
     public static bool IsHostDocument(string uri) =>
         string.Equals(uri, HostDocumentUri, StringComparison.OrdinalIgnoreCase);
 
-    public Task EnsureReadyAsync()
+    /// <summary>Waits until the engine's adapter exists (the host is in a window), at most <see cref="ReadyTimeout"/>.</summary>
+    public async Task EnsureReadyAsync()
     {
-        IsReady = true;
-        return Task.CompletedTask;
+        if (!_adapter.Task.IsCompleted)
+            await Task.WhenAny(_adapter.Task, Task.Delay(ReadyTimeout));
+        IsReady = _adapter.Task.IsCompleted;
     }
 
-    public void Navigate(string uri)
+    public void Navigate(string uri) => Run(() => _web.Navigate(new Uri(uri)));
+
+    public void NavigateToString(string html) => Run(() => _web.NavigateToString(html, null!));
+
+    public async Task ExecuteScriptAsync(string script)
     {
-        if (!Raise(uri)) return;
-        string text = uri;
-        bool ok = true;
-        try
+        if (_adapter.Task.IsCompleted) await _web.InvokeScript(script);
+    }
+
+    /// <summary>The script's value is true (false without an engine).</summary>
+    public async Task<bool> EvalBoolAsync(string script) =>
+        _adapter.Task.IsCompleted && string.Equals(await _web.InvokeScript(script), "true", StringComparison.Ordinal);
+
+    /// <summary>The script's string value (empty without an engine).</summary>
+    public async Task<string> EvalStringAsync(string script) =>
+        _adapter.Task.IsCompleted ? await _web.InvokeScript(script) ?? string.Empty : string.Empty;
+
+    public void FocusContent() => _web.Focus();
+
+    /// <summary>
+    /// Waits (at most about two seconds) until the shown document has run its scripts: the engine
+    /// can report a navigation complete before a page's own script files have run.
+    /// </summary>
+    internal static async Task WhenDocumentLoadedAsync(NativeWebView web)
+    {
+        for (var i = 0; i < 40; i++)
         {
-            if (Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.IsFile)
-                text = PlainText(File.ReadAllText(u.LocalPath));
+            try
+            {
+                if (await web.InvokeScript("document.readyState") == "complete") return;
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            await Task.Delay(50);
         }
-        catch (Exception)
-        {
-            ok = false;
-        }
-        _text.Text = text;
-        NavigationCompleted?.Invoke(ok);
     }
 
-    public void NavigateToString(string html)
+    void Run(Action navigation)
     {
-        if (!Raise(HostDocumentUri)) return;
-        _text.Text = PlainText(html);
-        NavigationCompleted?.Invoke(true);
+        _navigation = navigation;
+        if (_adapter.Task.IsCompleted) navigation();
     }
 
-    /// <summary>No script engine: the script is not run.</summary>
-    public Task ExecuteScriptAsync(string script) => Task.CompletedTask;
-
-    /// <summary>No script engine: every evaluation answers false.</summary>
-    public Task<bool> EvalBoolAsync(string script) => Task.FromResult(false);
-
-    /// <summary>No script engine: every evaluation answers an empty string.</summary>
-    public Task<string> EvalStringAsync(string script) => Task.FromResult(string.Empty);
-
-    public void FocusContent() => _text.Focus();
-
-    bool Raise(string uri)
-    {
-        var e = new NavStarting(uri);
-        NavigationStarting?.Invoke(e);
-        return !e.Cancel;
-    }
-
-    /// <summary>The readable text of an HTML document: scripts, styles and tags dropped, entities decoded.</summary>
-    internal static string PlainText(string? html)
-    {
-        if (string.IsNullOrEmpty(html)) return string.Empty;
-        var s = Regex.Replace(html, @"<(script|style)\b[^>]*>.*?</\1\s*>", string.Empty, RegexOptions.Singleline | RegexOptions.IgnoreCase);
-        s = Regex.Replace(s, @"<(br|/p|/div|/li|/tr|/h[1-6])\b[^>]*>", "\n", RegexOptions.IgnoreCase);
-        s = Regex.Replace(s, "<[^>]+>", string.Empty);
-        s = WebUtility.HtmlDecode(s);
-        s = Regex.Replace(s, @"[ \t\r\f\v]+", " ");
-        s = Regex.Replace(s, @"\n\s*\n\s*\n+", "\n\n");
-        return s.Trim();
-    }
+    Task ApplyDropGuardAsync() =>
+        ExecuteScriptAsync(DropGuardScript + "(" + (_allowExternalDrop ? "true" : "false") + ");");
 }

@@ -23,6 +23,7 @@ public sealed class GoogleLoginView : UserControl
     private readonly Button _microsoft;
     private readonly TextBlock _status;
     private bool _pending;
+    private IDisposable? _signals;
 
     public bool PreviewMode
     {
@@ -47,6 +48,16 @@ public sealed class GoogleLoginView : UserControl
             Children = { _status, _google, _microsoft },
         };
         Loaded += (_, _) => { if (!PreviewMode) OnboardingFlow.MarkOnboardingScreen("Login"); };
+        // The browser sign-in ends in the deep-link exchange: a completed login moves the flow on,
+        // a failed one shows its reason under the buttons.
+        AttachedToVisualTree += (_, _) =>
+        {
+            if (PreviewMode || _signals is not null) return;
+            _signals = new System.Reactive.Disposables.CompositeDisposable(
+                AppSignals.OnLoginCompleted(_ => OnboardingFlow.NotifyLoginCompleted()),
+                AppSignals.OnLoginFailed(reason => _status.Text = OnboardingFlow.LoginFailCardText(reason)));
+        };
+        DetachedFromVisualTree += (_, _) => { _signals?.Dispose(); _signals = null; };
     }
 
     private async Task SignInAsync(LoginProvider provider)

@@ -104,17 +104,17 @@ public partial class SettingsView : UserControl
 
         var team = CapsuleButton("semanticTint");
         DockPanel.SetDock(team, Dock.Right);
-        team.Bind(Button.CommandProperty, Vm("Team.OpenMemberCommand"));
+        team.Bind(Button.CommandProperty, Vm("Org.PromoteToOrgCommand"));
         // This button receives only the address, unlike the other row actions, which receive the
         // whole account item.
         team.Bind(Button.CommandParameterProperty, new Binding("Email"));
-        team.Bind(ToolTip.TipProperty, Vm("TeamMemberLabel"));
+        team.Bind(ToolTip.TipProperty, Vm("PromoteToOrgText"));
         team.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = EmailInSetConv,
-            Bindings = { new Binding("Email"), Vm("Team.MemberEmails") },
+            Bindings = { new Binding("Email"), Vm("Org.PromotableEmails") },
         });
-        team.Content = CapsuleLabel(25.5, 14, "LanreraIcon.Sf.Person3Fill", 22, "TeamMemberLabel");
+        team.Content = CapsuleLabel(25.5, 14, "LanreraIcon.Sf.Person3Fill", 22, "PromoteToOrgText");
         dock.Children.Add(team);
 
         var statusAction = CapsuleButton("secondaryTint");

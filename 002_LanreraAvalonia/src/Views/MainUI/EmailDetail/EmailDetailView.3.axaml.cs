@@ -16,10 +16,13 @@ public partial class EmailDetailView : UserControl
 
     /// <summary>
     /// Shell mode is on unless the variable is exactly "0", so an unset or empty variable also
-    /// enables it; read once per process. It needs a page host that runs the shell's script.
+    /// enables it; read once per process. It needs the shell page beside the app
+    /// (Resources/ReadingPane/strip.js, which ReadingPaneStrip names); without it the pane shows the
+    /// full document of the focused mail.
     /// </summary>
     private static readonly bool ShellModeEnabled =
-        Environment.GetEnvironmentVariable("LANRERA_RP_SHELL") != "0" && WindowlessWebViewHost.RunsPageScript;
+        Environment.GetEnvironmentVariable("LANRERA_RP_SHELL") != "0"
+        && File.Exists(Path.Combine(AppContext.BaseDirectory, "Resources", "ReadingPane", "strip.js"));
 
     private static readonly JsonSerializerOptions ShellJson = new()
     {

@@ -121,15 +121,73 @@ public partial class EmailDetailView
         "<!DOCTYPE html><html><head><meta charset=\"utf-8\"></head><body>" + EmptyStateFragmentHtml() + "</body></html>";
 
     /// <summary>
-    /// The full document of the focused mail for the path without the shell: the head, AI summary and
-    /// thread overview parts the shell would patch in, at the top of the body document.
+    /// The page's side of the host bridge for the full document: lanreraBridge.post hands a message
+    /// to the engine (invokeCSharpAction, or chrome.webview on WebView2) with the trust token the
+    /// host last delivered (rpTrust); the body frame's link clicks come back as rpLink messages.
+    /// </summary>
+    internal const string FullPageBridgeJs =
+        "(function(){\n" +
+        "if(window.lanreraBridge)return;\n" +
+        "var tk=null,B={};\n" +
+        "B.post=function(o){try{\n" +
+        "  if(o&&typeof o==='object'&&tk)o.tk=tk;\n" +
+        "  var s=typeof o==='string'?o:JSON.stringify(o);\n" +
+        "  if(window.invokeCSharpAction){window.invokeCSharpAction(s);return;}\n" +
+        "  if(window.chrome&&window.chrome.webview){window.chrome.webview.postMessage(s);}\n" +
+        "}catch(e){}};\n" +
+        "B.deliver=function(d){try{\n" +
+        "  var o=(typeof d==='string')?JSON.parse(d):d;\n" +
+        "  if(o&&o.type==='rpTrust')tk=o.tk;\n" +
+        "}catch(e){}};\n" +
+        "try{if(window.chrome&&window.chrome.webview){\n" +
+        "  window.chrome.webview.addEventListener('message',function(e){B.deliver(e.data);});\n" +
+        "}}catch(e){}\n" +
+        "window.lanreraBridge=B;\n" +
+        // Page keys are bound only by the shell's keys verb, so the frame's keys stay with the app.
+        "window.__lanreraRpKeys={key:function(){return false;},pane:function(){B.post({type:'rpPaneFocus'});},\n" +
+        "  link:function(h){B.post({type:'rpLink',href:h});}};\n" +
+        // The body frame takes the height of its document, so the page scrolls as one.
+        "function fit(f){try{var d=f.contentDocument;if(d&&d.documentElement)f.style.height=d.documentElement.scrollHeight+'px';}catch(e){}}\n" +
+        "document.addEventListener('DOMContentLoaded',function(){\n" +
+        "  document.querySelectorAll('iframe.rp-main-frame').forEach(function(f){\n" +
+        "    f.addEventListener('load',function(){fit(f);setTimeout(function(){fit(f);},400);\n" +
+        "      try{new ResizeObserver(function(){fit(f);}).observe(f.contentDocument.documentElement);}catch(e){}});\n" +
+        "    f.addEventListener('lanrera-docend',function(){fit(f);});});});\n" +
+        "})();";
+
+    /// <summary>The full document's own look: the parts' chips, cards and attachment rows in plain form.</summary>
+    private const string FullPageCss =
+        ":root{color-scheme:light dark}body{margin:0;padding:14px 18px;font:14px/1.45 'Pretendard',sans-serif}" +
+        "svg{width:15px;height:15px;vertical-align:-2px;fill:currentColor}" +
+        ".rp-subject{font-size:19px;font-weight:600;margin-bottom:8px}.rp-chips{display:flex;flex-wrap:wrap;gap:6px;margin-bottom:10px}" +
+        ".rp-chip{display:inline-flex;gap:4px;align-items:center;padding:3px 10px;border-radius:12px;border:1px solid rgba(127,127,127,.35);background:none;color:inherit;font:inherit}" +
+        ".rp-ask,.rp-chip-btn,.rp-att,button{cursor:pointer}" +
+        ".rp-summary,.rp-banner{border:1px solid rgba(127,127,127,.3);border-radius:10px;padding:10px 12px;margin-bottom:10px}" +
+        ".rp-skel i{display:block;height:10px;margin:7px 0;border-radius:5px;background:rgba(127,127,127,.2)}" +
+        ".rp-main-frame{display:block;width:100%;border:0}" +
+        ".rp-atts{margin-top:10px}.rp-att{display:flex;gap:8px;align-items:center;padding:6px 8px;border-radius:8px}" +
+        ".rp-att:hover{background:rgba(127,127,127,.12)}.rp-att-size{opacity:.6}.rp-att-save{margin-left:auto;min-width:26px;min-height:22px;background:none;border:1px solid rgba(127,127,127,.35);border-radius:6px;color:inherit}" +
+        ".rp-open-row{margin-top:10px}";
+
+    /// <summary>
+    /// The full document of the focused mail for the path without the shell: the head, AI summary,
+    /// thread overview and proposal parts the shell would patch in, the mail's own document in a
+    /// body frame (under its own script policy), then the attachment rows and the open row.
     /// </summary>
     private string SafeFocusedPageHtml(IMailRow focus)
     {
-        var doc = SafeBodyPageHtml(focus);
-        var parts = HeadPartHtml(focus) + SummaryPartHtml() + HistoryPartHtml();
-        var body = Regex.Match(doc, "<body[^>]*>", RegexOptions.IgnoreCase);
-        return body.Success ? doc.Insert(body.Index + body.Length, parts) : parts + doc;
+        var sb = new StringBuilder(16384);
+        sb.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><style>").Append(FullPageCss)
+          .Append("</style><script>").Append(FullPageBridgeJs).Append("</script></head><body>")
+          .Append(HeadPartHtml(focus)).Append(SummaryPartHtml()).Append(HistoryPartHtml())
+          .Append(BuildProposalBannersHtml(focus))
+          .Append(ReadingPaneStrip.BodyFrameHtml(ReadingPaneStrip.EscapeSrcdoc(SafeBodyPageHtml(focus)), 0, 1));
+        if (FocusRow() is { } row)
+        {
+            AppendAttachments(sb, row, AttachmentFetching(row));
+            AppendOpenRow(sb, row, focusCard: true);
+        }
+        return sb.Append("</body></html>").ToString();
     }
 
     /// <summary>The body document of a mail; a build failure shows the empty body.</summary>

@@ -1,0 +1,98 @@
+using Lanrera.Windows.Calendar;
+using Lanrera.Windows.Core;
+using Lanrera.Windows.Data;
+using Lanrera.Windows.EmailControl;
+using Lanrera.Windows.Views.Calendar;
+using Lanrera.Windows.Views.EmailControl;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Lanrera.Tests;
+
+/// <summary>
+/// The calendar screen's model on an account with no remote calendar (the local mail account): its events are the
+/// device's own, stored in the account's store and read back by a fresh screen, as after a restart.
+/// </summary>
+public sealed class CalendarJobTests
+{
+    private const string Account = "ann@lanrera.test";
+
+    private static CalendarViewModel Screen(PersistenceController persistence) =>
+        new(null!, new CalendarEngine(), new CalendarRepository(persistence), () => new[] { Account }, null);
+
+    [Fact]
+    public async Task Events_made_on_the_month_grid_are_stored_listed_back_edited_and_deleted()
+    {
+        var paths = new AppPaths(Path.Combine(Path.GetTempPath(), "lanrera-cal-" + Guid.NewGuid().ToString("N")));
+        await using var services = new ServiceCollection()
+            .AddDbContextFactory<UserDbContext>(o => o.UseSqlite($"Data Source={paths.UserStorePath}"))
+            .BuildServiceProvider();
+        var persistence = new PersistenceController(paths, new EventBus(), services.GetRequiredService<IDbContextFactory<UserDbContext>>());
+
+        var day = new DateOnly(2026, 3, 11);
+        var vm = Screen(persistence);
+        vm.AnchorDate = day;
+        string? opened = null;
+        vm.RequestEditItemById = id => opened = id;
+        await vm.MonthQuickCreateAsync(day);
+        var index = vm.MonthDates.ToList().IndexOf(day);
+        await vm.MonthCreateMultiDayAsync(index, index + 1);
+        Assert.NotNull(opened);
+
+        var again = Screen(persistence);
+        again.AnchorDate = day;
+        await again.RefreshAsync();
+        var timed = again.Items.Single(i => !i.IsAllDay);
+        var allDay = again.Items.Single(i => i.IsAllDay);
+        Assert.Equal((day.ToDateTime(new TimeOnly(9, 0)), day.AddDays(1)), (timed.Date, DateOnly.FromDateTime(allDay.EndDate!.Value).AddDays(-1)));
+        // The all-day end is exclusive. The month cells list each event on its days, the all-day one first.
+        Assert.Equal(new[] { allDay.Id, timed.Id }, again.MonthCells[index].Events.Select(e => e.Id));
+        Assert.Equal(allDay.Id, Assert.Single(again.MonthCells[index + 1].Events).Id);
+
+        again.BeginInspectorEdit(timed.Id);
+        again.InspectorEditor!.TitleOrNotes = "Standup\nroom 2";
+        await again.SaveInspectorEditAsync();
+        Assert.True(await again.DeleteItemAsync(allDay.Id));
+
+        var third = Screen(persistence);
+        third.AnchorDate = day;
+        await third.RefreshAsync();
+        var left = Assert.Single(third.Items);
+        Assert.Equal(("Standup", "room 2"), (left.Title, left.Note));
+    }
+
+    [Fact]
+    public async Task A_saved_template_survives_a_restart_and_goes_into_the_compose_with_its_blank_filled()
+    {
+        var name = "thanks-" + Guid.NewGuid().ToString("N");
+        var sidebar = new PersonaSidebarViewModel(new ReplyTemplateStore(), _ => Task.FromResult(default(TemplateInsertOutcome)));
+        sidebar.NewTemplateCommand.Execute(null);
+        sidebar.EditName = name;
+        sidebar.EditBody = "Hi [Name],\r\nthanks for the plan.";
+        sidebar.SaveTemplateCommand.Execute(null);
+
+        // A new store reads the saved file, as the sender workspace does after a restart.
+        var store = new ReplyTemplateStore();
+        var template = store.Templates.Single(t => t.Name == name);
+        try
+        {
+            var inserted = new List<string>();
+            var reopened = new PersonaSidebarViewModel(store, body =>
+            {
+                inserted.Add(body);
+                return Task.FromResult(new TemplateInsertOutcome(0, "Compose"));
+            });
+            reopened.InsertCommand.Execute(template);
+            Assert.Equal("Name", Assert.Single(reopened.FillFields).Label);
+            Assert.Empty(inserted);
+            reopened.FillFields[0].Value = "Ben";
+            reopened.ApplyFilledCommand.Execute(null);
+            Assert.Equal(new[] { "Hi Ben,\nthanks for the plan." }, inserted);
+        }
+        finally
+        {
+            store.Delete(template.Id);
+        }
+    }
+}

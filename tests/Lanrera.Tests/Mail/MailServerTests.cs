@@ -1,0 +1,155 @@
+using Avalonia.Headless.XUnit;
+using LanreraServer;
+using Lanrera.Windows.AiProposal.Transport;
+using Lanrera.Windows.EmailLogic;
+using Lanrera.Windows.Manager.Auth;
+using Lanrera.Windows.Repositories;
+using Lanrera.Windows.Views.Settings;
+using MailKit;
+using MailKit.Net.Imap;
+using MimeKit;
+using Xunit;
+using static Lanrera.Tests.HeadlessSession;
+
+namespace Lanrera.Tests;
+
+/// <summary>
+/// The mail jobs against the mail server on this machine (stubs/mail/start, which .ci/run starts):
+/// users ann@lanrera.test and ben@lanrera.test on IMAP localhost:993 and SMTP localhost:587.
+/// </summary>
+[CollectionDefinition("MailServer", DisableParallelization = true)]
+public class MailServerCollection { }
+
+[Collection("MailServer")]
+public class MailServerTests
+{
+    private const string Ann = "ann@lanrera.test", AnnPassword = "ann-lanrera";
+    private const string Ben = "ben@lanrera.test", BenPassword = "ben-lanrera";
+
+    private static async Task<ImapClient> OpenAsync(string user, string password)
+    {
+        var imap = new ImapClient();
+        await imap.ConnectAsync("localhost", 993, MailKit.Security.SecureSocketOptions.SslOnConnect);
+        await imap.AuthenticateAsync(user, password);
+        return imap;
+    }
+
+    private static CustomEmailWizardViewModel Wizard(string email, string password)
+    {
+        var wizard = Service<CustomEmailWizardViewModel>();
+        wizard.ChooseKindCommand.Execute("other");
+        wizard.SelectPresetCommand.Execute(wizard.Presets.Single(p => p.IsManual));
+        wizard.Email = email;
+        wizard.OtherPassword = password;
+        wizard.ImapHost = "localhost";
+        wizard.SmtpHost = "localhost";
+        return wizard;
+    }
+
+    /// <summary>Signed in on the stand-in server, ann's mailbox linked through the wizard (once for the class).</summary>
+    private static Task LinkAnnAsync() => _linked ??= LinkAsync();
+    private static Task? _linked;
+
+    private static async Task LinkAsync()
+    {
+        var token = StubStore.NewSession(StubStore.UserByEmail("mail-tests@example.com", "google"));
+        Service<SessionTokenManager>().SetToken(token, SessionTokenManager.TokenSource.Restore);
+        var wizard = Wizard(Ann, AnnPassword);
+        await wizard.ConnectImapCommand.ExecuteAsync(null);
+        Assert.Equal(WizardStep.Success, wizard.Step);
+    }
+
+    private static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe) where T : class
+    {
+        for (var i = 0; i < 120; i++)
+        {
+            if (await probe() is { } found) return found;
+            await Task.Delay(500);
+        }
+        throw new TimeoutException("not seen within a minute");
+    }
+
+    [AvaloniaFact]
+    public async Task Wizard_links_the_mailbox_and_sync_lists_a_mail_put_in_it()
+    {
+        var subject = "Sync check " + Guid.NewGuid().ToString("N")[..8];
+        using (var imap = await OpenAsync(Ann, AnnPassword))
+        {
+            var mail = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "put there by the test" } };
+            mail.From.Add(MailboxAddress.Parse(Ben));
+            mail.To.Add(MailboxAddress.Parse(Ann));
+            await imap.Inbox.AppendAsync(mail, MessageFlags.None);
+        }
+
+        await LinkAnnAsync();
+
+        var repo = Service<IEmailRepository>();
+        var synced = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(subject) == true));
+        Assert.Equal(Ben, synced.Email);
+    }
+
+    [AvaloniaFact]
+    public async Task Unsubscribe_by_mailto_on_a_synced_mail_sends_the_request_to_the_list()
+    {
+        await LinkAnnAsync();
+        var token = "unsubscribe-" + Guid.NewGuid().ToString("N")[..8];
+        using (var imap = await OpenAsync(Ann, AnnPassword))
+        {
+            var mail = new MimeMessage { Subject = "Newsletter " + token, Body = new TextPart("plain") { Text = "news" } };
+            mail.From.Add(MailboxAddress.Parse(Ben));
+            mail.To.Add(MailboxAddress.Parse(Ann));
+            mail.Headers.Add("List-Unsubscribe", $"<mailto:{Ben}?subject={token}>");
+            await imap.Inbox.AppendAsync(mail, MessageFlags.None);
+        }
+
+        var repo = Service<IEmailRepository>();
+        var synced = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(token) == true));
+        var plan = Assert.IsType<UnsubscribeService.UnsubPlan>(UnsubscribeService.BuildPlan(synced));
+        Assert.Equal(UnsubscribeService.UnsubResult.Unsubscribed, (await Service<UnsubscribeService>().PerformAsync(plan, Ann)).Result);
+
+        await FindAsync(Ben, BenPassword, imap => imap.Inbox, token);
+    }
+
+    [AvaloniaFact]
+    public async Task Sent_mail_with_an_attachment_arrives_for_the_recipient_and_in_the_sent_folder()
+    {
+        await LinkAnnAsync();
+        var subject = "Send check " + Guid.NewGuid().ToString("N")[..8];
+
+        Service<OutboxManager>().Enqueue(new MailSendRequest
+        {
+            From = Ann, To = [Ben, Ann], Subject = subject, HtmlBody = "<p>the plan</p>", PlainBody = "the plan",
+            Attachments = [new MailSendAttachment("q3 numbers"u8.ToArray(), "plan.txt")],
+        }, subject);
+
+        var arrived = await FindAsync(Ben, BenPassword, imap => imap.Inbox, subject);
+        Assert.Equal("plan.txt", Assert.Single(arrived.Attachments.OfType<MimePart>()).FileName);
+        Assert.Equal([Ben, Ann], arrived.To.Mailboxes.Select(m => m.Address));
+        await FindAsync(Ann, AnnPassword, imap => imap.Inbox, subject);
+        await FindAsync(Ann, AnnPassword, imap => imap.GetFolder(SpecialFolder.Sent), subject);
+    }
+
+    /// <summary>The mail with this subject in a user's folder, read straight off the server once it is there.</summary>
+    private static async Task<MimeMessage> FindAsync(string user, string password, Func<ImapClient, IMailFolder> folderOf, string subject)
+    {
+        using var imap = await OpenAsync(user, password);
+        var folder = folderOf(imap);
+        return await EventuallyAsync(async () =>
+        {
+            await folder.OpenAsync(FolderAccess.ReadOnly);
+            var uids = await folder.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject));
+            var found = uids.Count == 0 ? null : await folder.GetMessageAsync(uids[0]);
+            await folder.CloseAsync();
+            return found;
+        });
+    }
+
+    [AvaloniaFact]
+    public async Task Wizard_with_a_wrong_password_shows_the_login_error()
+    {
+        var wizard = Wizard(Ben, "not-" + BenPassword);
+        await wizard.ConnectImapCommand.ExecuteAsync(null);
+        Assert.Equal(WizardStep.Error, wizard.Step);
+        Assert.Equal(wizard["wf.customWizard.errorAuthFailed"], wizard.ErrorMessage);
+    }
+}
