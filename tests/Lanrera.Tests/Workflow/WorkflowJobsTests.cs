@@ -115,7 +115,7 @@ public class WorkflowJobsTests
             var second = "Workflow off " + Guid.NewGuid().ToString("N")[..8];
             await SendFromBenAsync(second);
             var emails = Service<Lanrera.Windows.Repositories.IEmailRepository>();
-            await EventuallyAsync(async () => (await emails.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject == second));
+            await EventuallyAsync(async () => (await emails.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(second) == true));
             await Task.Delay(2000);
             Assert.Single(await FindAsync(imap.Inbox, second));
         }
