@@ -18,6 +18,11 @@ public sealed class WindowOverlayHost : Panel
     private static readonly List<WindowOverlayHost> Open = new();
 
     private readonly OverlayLayer _layer;
+    /// <summary>
+    /// Web views this sheet hid: a native web view draws above the overlay layer, and no picture of it
+    /// stands in where WebViewSnapshot has no capture, so it stays hidden while a sheet is up.
+    /// </summary>
+    private readonly List<NativeWebView> _hiddenWebViews = new();
     private bool _closed;
 
     public event EventHandler? Closed;
@@ -83,6 +88,11 @@ public sealed class WindowOverlayHost : Panel
             host.Children.Add(content);
         }
 
+        foreach (var web in top.GetVisualDescendants().OfType<NativeWebView>().Where(w => w.IsVisible).ToList())
+        {
+            web.IsVisible = false;
+            host._hiddenWebViews.Add(web);
+        }
         layer.Children.Add(host);
         Open.Add(host);
         return host;
@@ -115,6 +125,9 @@ public sealed class WindowOverlayHost : Panel
         _closed = true;
         Open.Remove(this);
         _layer.Children.Remove(this);
+        // A sheet still up on the same window keeps the web views hidden until it closes too.
+        if (Open.LastOrDefault(h => ReferenceEquals(h._layer, _layer)) is { } under) under._hiddenWebViews.AddRange(_hiddenWebViews);
+        else foreach (var web in _hiddenWebViews) web.IsVisible = true;
         Closed?.Invoke(this, EventArgs.Empty);
     }
 

@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Lanrera.Avalonia.Views.MainUI.EmailDetail;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
@@ -34,6 +36,39 @@ public class P12DetailTests
 
         vm.SelectedEmail = null!;
         vm.Emails.Remove(mail);
+        window.Close();
+    }
+    [AvaloniaFact]
+    public void Selecting_another_mail_hands_the_host_that_mails_page()
+    {
+        var vm = Service<MainUIViewModel>();
+        var view = new EmailDetailView { DataContext = vm };
+        var list = new Button();
+        var window = Show(new DockPanel { Children = { list, view } });
+        EmailEntity Mail(string id, string subject) => new()
+        {
+            Id = id, AccountEmail = "p12@example.com", Email = "ann@example.com", Sender = "Ann", Subject = subject,
+            Timestamp = DateTime.Now, FolderRole = "inbox", InboxType = "Received",
+            Body = new EmailBodyEntity { ImapPlainBody = subject + " body." },
+        };
+        var first = Mail("p12-first", "Picnic plan");
+        var second = Mail("p12-second", "Roof repair");
+        vm.Emails.Add(first);
+        vm.Emails.Add(second);
+
+        vm.SelectedEmail = second;
+        Settle(window);
+        Assert.Contains("Roof repair body.", P12ReadingPaneTests.Pages(view));
+        // The user reads the page, then clicks another mail in the list: focus leaves the page.
+        view.GetVisualDescendants().OfType<WindowlessWebViewHost>().First().Focus();
+        list.Focus();
+        vm.SelectedEmail = first;
+        Settle(window);
+        Assert.Contains("Picnic plan body.", P12ReadingPaneTests.Pages(view));
+
+        vm.SelectedEmail = null!;
+        vm.Emails.Remove(first);
+        vm.Emails.Remove(second);
         window.Close();
     }
 }

@@ -6,8 +6,8 @@ using Lanrera.Windows.Views.EmailControl;
 namespace Lanrera.Avalonia.Views.EmailControl;
 
 /// <summary>
-/// Shows the template fill sheet and the AI template builder over the window while the view model
-/// has them open (IsFillOpen / IsAIBuilderOpen), and closes them when it lets go.
+/// Shows the template fill sheet, the manual template editor and the AI template builder over the window while
+/// the view model has them open (IsFillOpen / IsEditorOpen / IsAIBuilderOpen), and closes them when it lets go.
 /// </summary>
 public partial class PersonaSidebarView
 {
@@ -27,6 +27,8 @@ public partial class PersonaSidebarView
         if (_sheetVm is not { } vm) return;
         if (e.PropertyName == nameof(PersonaSidebarViewModel.IsFillOpen))
             ShowSheet(vm.IsFillOpen, () => new PersonaTemplateFillSheet(), () => vm.CancelFillCommand.Execute(null));
+        else if (e.PropertyName == nameof(PersonaSidebarViewModel.IsEditorOpen))
+            ShowSheet(vm.IsEditorOpen, () => new PersonaTemplateEditorSheet(), () => vm.CancelEditorCommand.Execute(null));
         else if (e.PropertyName == nameof(PersonaSidebarViewModel.IsAIBuilderOpen))
             ShowSheet(vm.IsAIBuilderOpen, () => new PersonaAITemplateBuilderSheet(), () => vm.CancelAIBuilderCommand.Execute(null));
     }

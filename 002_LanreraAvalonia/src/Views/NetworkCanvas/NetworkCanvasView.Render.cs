@@ -169,6 +169,8 @@ public partial class NetworkCanvasView
         vm.Workspace.SelectedContactEmails.CollectionChanged += OnSelectionChangedForMailPool;
         vm.GraphChanged -= OnVmGraphChanged;
         vm.GraphChanged += OnVmGraphChanged;
+        vm.Workspace.ExitPromptRequested -= OnExitPromptRequested;
+        vm.Workspace.ExitPromptRequested += OnExitPromptRequested;
         ApplyCanvasPalette(vm.CanvasPalette);
 
         RemoveHandler(DragDrop.DragOverEvent, OnRootDragOver);

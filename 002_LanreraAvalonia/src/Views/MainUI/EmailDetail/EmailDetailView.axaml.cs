@@ -91,8 +91,8 @@ public partial class EmailDetailView : UserControl
         };
         host.LostFocus += (_, _) =>
         {
-            if (_activeHost == host) _activeHost = null;
-            // Losing focus with no message selected starts the delayed empty-state page.
+            // The host stays the active page host (the next mail picked in the list renders into it)
+            // until another host takes focus. Losing focus with no message selected starts the delayed empty-state page.
             if (_vm?.FocusEmail == null) ScheduleClearFocusPage();
         };
 
