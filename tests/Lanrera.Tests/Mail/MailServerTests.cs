@@ -46,12 +46,10 @@ public class MailServerTests
         return wizard;
     }
 
-    /// <summary>Signed in on the stand-in server, ann's mailbox linked through the wizard (once for the class).</summary>
-    private static Task LinkAnnAsync() => _linked ??= LinkAsync();
-    private static Task? _linked;
-
-    private static async Task LinkAsync()
+    /// <summary>Signed in on the stand-in server and ann's mailbox linked through the wizard, unless an earlier test linked it.</summary>
+    internal static async Task LinkAnnAsync()
     {
+        if (Service<Lanrera.Windows.Manager.UserManager>().FetchLinkedEmails().Contains(Ann, StringComparer.OrdinalIgnoreCase)) return;
         var token = StubStore.NewSession(StubStore.UserByEmail("mail-tests@example.com", "google"));
         Service<SessionTokenManager>().SetToken(token, SessionTokenManager.TokenSource.Restore);
         var wizard = Wizard(Ann, AnnPassword);
@@ -59,7 +57,7 @@ public class MailServerTests
         Assert.Equal(WizardStep.Success, wizard.Step);
     }
 
-    private static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe) where T : class
+    internal static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe) where T : class
     {
         for (var i = 0; i < 120; i++)
         {

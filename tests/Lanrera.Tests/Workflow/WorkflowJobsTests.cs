@@ -1,7 +1,4 @@
 using Avalonia.Headless.XUnit;
-using LanreraServer;
-using Lanrera.Windows.Manager.Auth;
-using Lanrera.Windows.Views.Settings;
 using Lanrera.Windows.Views.Workflow;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
@@ -26,32 +23,9 @@ public class WorkflowJobsTests
     private const string Ann = "ann@lanrera.test", AnnPassword = "ann-lanrera";
     private const string Ben = "ben@lanrera.test", BenPassword = "ben-lanrera";
 
-    /// <summary>Signed in and ann's mailbox linked through the wizard, unless an earlier test linked it.</summary>
-    private static async Task LinkAnnAsync()
-    {
-        if (Service<Lanrera.Windows.Manager.UserManager>().FetchLinkedEmails().Contains(Ann, StringComparer.OrdinalIgnoreCase)) return;
-        var token = StubStore.NewSession(StubStore.UserByEmail("workflow-tests@example.com", "google"));
-        Service<SessionTokenManager>().SetToken(token, SessionTokenManager.TokenSource.Restore);
-        var wizard = Service<CustomEmailWizardViewModel>();
-        wizard.ChooseKindCommand.Execute("other");
-        wizard.SelectPresetCommand.Execute(wizard.Presets.Single(p => p.IsManual));
-        wizard.Email = Ann;
-        wizard.OtherPassword = AnnPassword;
-        wizard.ImapHost = "localhost";
-        wizard.SmtpHost = "localhost";
-        await wizard.ConnectImapCommand.ExecuteAsync(null);
-        Assert.Equal(WizardStep.Success, wizard.Step);
-    }
+    private static Task LinkAnnAsync() => MailServerTests.LinkAnnAsync();
 
-    private static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe) where T : class
-    {
-        for (var i = 0; i < 120; i++)
-        {
-            if (await probe() is { } found) return found;
-            await Task.Delay(500);
-        }
-        throw new TimeoutException("not seen within a minute");
-    }
+    private static Task<T> EventuallyAsync<T>(Func<Task<T?>> probe) where T : class => MailServerTests.EventuallyAsync(probe);
 
     /// <summary>A workflow of the given nodes in a chain, saved (a new workflow is on) and listed on the workflow screen.</summary>
     private static WorkflowDefinition SaveListed(string name, params WorkflowNode[] nodes)

@@ -92,7 +92,8 @@ public partial class EmailDetailView : UserControl
         host.LostFocus += (_, _) =>
         {
             // The host stays the active page host (the next mail picked in the list renders into it)
-            // until another host takes focus. Losing focus with no message selected starts the delayed empty-state page.
+            // until another host takes focus. Losing focus with no message selected starts the
+            // delayed empty-state page.
             if (_vm?.FocusEmail == null) ScheduleClearFocusPage();
         };
 
