@@ -17,6 +17,9 @@ using Xunit;
 // One App for the whole test assembly: the real App holds process-wide state (host, single-instance guard).
 [assembly: AvaloniaTestApplication(typeof(Lanrera.Tests.HeadlessAppBuilder))]
 [assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+// The tests share that one app and its signed-in session: a collection that signs in or links a mailbox must not run
+// beside one that reads the settings or the mail screen.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Lanrera.Tests;
 

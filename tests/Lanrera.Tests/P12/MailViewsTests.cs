@@ -44,7 +44,7 @@ public class P12MailViewsTests
 
         var mail = Mail("p12-main", "Quarterly plan review");
         mail.Body = new EmailBodyEntity { ImapPlainBody = "The numbers for the third quarter are in." };
-        vm.Emails.Add(mail);
+        vm.Emails.Insert(0, mail); // on top: the list draws only the rows in view
         Settle(window);
         Assert.Contains(Texts(list), t => t.Contains("Quarterly plan review"));
 

@@ -341,6 +341,9 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
             _main.SelectedEmail = email;
 
         LoadStream(email);
+        // The side pane answers the browsed mail from its own account: it starts as a reply to it (Reply/Forward switch from there).
+        if (!string.IsNullOrEmpty(email.AccountEmail)) SenderAccount = email.AccountEmail;
+        _ = _sender.ResetAndEnterReplyModeAsync(email);
     }
 
     public Task GoPreviousAsync()

@@ -141,6 +141,11 @@ public sealed class WorkflowTriggerDispatcher
     /// </summary>
     private List<EmailEntitySnapshot> AboveBaseline(string account, List<EmailEntitySnapshot> mails)
     {
+        // The baseline is a UID of the inbox (or all-mail) folder. The other folders count their own UIDs, so
+        // mail put there (moved to the trash, say) is neither compared with the baseline nor moves it.
+        mails = mails.Where(m => m.FolderRole is null
+            or Lanrera.Windows.Mail.FolderClassification.FolderRoles.Inbox
+            or Lanrera.Windows.Mail.FolderClassification.FolderRoles.AllMail).ToList();
         var validity = _getUidValidity?.Invoke(account);
         // Without a baseline, mail received before listening started is old mail.
         var since = _listeningSince - NoUidGrace;

@@ -261,8 +261,10 @@ public partial class PersonaSidebarView : UserControl
         return row;
     }
 
-    /// <summary>A menu row ran its command: the add menu closes.</summary>
-    private void OnAddMenuRowClick(object? sender, RoutedEventArgs e) => AddButton.Flyout?.Hide();
+    /// <summary>A menu row ran its command: the add menu closes. Hidden after the click, since hiding
+    /// unparents the menu and drops the row's bound command before the button runs it.</summary>
+    private void OnAddMenuRowClick(object? sender, RoutedEventArgs e) =>
+        global::Avalonia.Threading.Dispatcher.UIThread.Post(() => AddButton.Flyout?.Hide());
 
     private StackPanel CreateEmptyState()
     {
