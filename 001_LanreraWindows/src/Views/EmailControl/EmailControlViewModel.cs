@@ -270,9 +270,9 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
             Accounts.Add(new WorkspaceAccount(a.Email, a.Name ?? string.Empty));
         _sender.SetAccounts(Accounts);
 
-        // The navigator's selected account wins over the session account. An empty value leaves
-        // SenderAccount unchanged.
-        var selected = _main.Navigator.SelectedEmailAccount ?? _session.CurrentUserEmail ?? string.Empty;
+        // The navigator's selected account wins, then the open mail's account, then the session account.
+        // An empty value leaves SenderAccount unchanged.
+        var selected = _main.Navigator.SelectedEmailAccount ?? Selected?.AccountEmail ?? _session.CurrentUserEmail ?? string.Empty;
         if (!string.IsNullOrEmpty(selected))
             SenderAccount = selected;
     }
