@@ -57,11 +57,12 @@ public class MailServerTests
         Assert.Equal(WizardStep.Success, wizard.Step);
     }
 
-    internal static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe) where T : class
+    internal static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe, Func<Task>? nudge = null) where T : class
     {
         for (var i = 0; i < 120; i++)
         {
             if (await probe() is { } found) return found;
+            if (i == 20 && nudge is not null) await nudge();
             await Task.Delay(500);
         }
         throw new TimeoutException("not seen within a minute");
@@ -101,7 +102,9 @@ public class MailServerTests
         }
 
         var repo = Service<IEmailRepository>();
-        var synced = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(token) == true));
+        // A mail put in the mailbox while IDLE starts can wait for the next change; the header's "fetch all" takes it.
+        var synced = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(token) == true),
+            () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
         var plan = Assert.IsType<UnsubscribeService.UnsubPlan>(UnsubscribeService.BuildPlan(synced));
         Assert.Equal(UnsubscribeService.UnsubResult.Unsubscribed, (await Service<UnsubscribeService>().PerformAsync(plan, Ann)).Result);
 
