@@ -43,15 +43,18 @@ public class P12MailViewsTests
         var list = Assert.Single(view.GetVisualDescendants().OfType<EmailListView>());
 
         var mail = Mail("p12-main", "Quarterly plan review");
-        var others = vm.Emails.ToList(); // mail that earlier tests synced: the list draws only the rows in view
-        vm.Emails.Clear();
-        vm.Emails.Add(mail);
-        Settle(window);
+        // On top, as the list draws only the rows in view; a reload of a mailbox that an earlier test linked may
+        // replace the model's rows meanwhile, and then the mail is put back.
+        for (var i = 0; i < 20 && !Texts(list).Any(t => t.Contains("Quarterly plan review")); i++)
+        {
+            if (!vm.Emails.Contains(mail)) vm.Emails.Insert(0, mail);
+            Settle(window);
+            Thread.Sleep(50);
+        }
         Assert.Contains(Texts(list), t => t.Contains("Quarterly plan review"));
 
         vm.SelectedEmail = null!;
         vm.Emails.Remove(mail);
-        foreach (var other in others) vm.Emails.Add(other);
         window.Close();
     }
 
