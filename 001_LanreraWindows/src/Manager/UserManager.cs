@@ -90,7 +90,7 @@ namespace Lanrera.Windows.Manager
         {
             var emails = rows.Select(u => u.Email?.Trim()).Where(e => !string.IsNullOrEmpty(e))
                              .Distinct(StringComparer.OrdinalIgnoreCase).Cast<string>().ToList();
-            // The primary row wins; without one, the earliest linked account stands in.
+            // The primary row wins; without one, the earliest linked account is taken.
             var primary = rows.FirstOrDefault(u => u.IsPrimary && !string.IsNullOrWhiteSpace(u.Email))?.Email?.Trim()
                           ?? emails.FirstOrDefault();
             var providers = string.Join(",", rows.Select(u => MailProviderPolicy.NormalizeToServer(u.Provider))
