@@ -106,7 +106,7 @@ public static class HostingRoutes
             {
                 if (existing.OwnerId != me.Id) return OrgRoutes.Fail(409, "localpart_taken");
                 // Making my own mailbox again issues a new password, once the user has confirmed it.
-                if (string.IsNullOrEmpty(ctx.Request.Headers["X-Confirm-Token"])) return OrgRoutes.Fail(428, "confirm_required");
+                if (ConfirmRoutes.Check(ctx, me, "hosting_mailbox.reset") is { } unconfirmed) return unconfirmed;
                 existing.Password = NewPassword();
                 return OrgRoutes.Ok(Reply(existing, name));
             }

@@ -277,7 +277,8 @@ public static class OrgRoutes
 
     /// <summary>
     /// A POST handler that reads the JSON body and runs <paramref name="act"/> signed in. A request that repeats an
-    /// Idempotency-Key (same user and path) gets the first answer again instead of acting twice.
+    /// Idempotency-Key (same user and path) gets the first answer again instead of acting twice; a 428 did not act (it
+    /// asks for a confirmation), so the confirmed request under the same key is answered afresh.
     /// </summary>
     internal static Func<HttpContext, Task<IResult>> Keyed(Func<HttpContext, StubUser, JsonObject, IResult> act) => async ctx =>
     {
@@ -291,7 +292,7 @@ public static class OrgRoutes
             if (key.Length > 0 && Replies.TryGetValue(replyKey, out var first))
                 return Results.Content(first.Json, "application/json", statusCode: first.Status);
             var result = act(ctx, me, body);
-            if (key.Length > 0 && result is IStatusCodeHttpResult coded && result is IValueHttpResult { Value: { } value })
+            if (key.Length > 0 && result is IStatusCodeHttpResult { StatusCode: not 428 } coded && result is IValueHttpResult { Value: { } value })
                 Replies[replyKey] = (coded.StatusCode ?? 200, JsonSerializer.Serialize(value, JsonSerializerOptions.Web));
             return result;
         });

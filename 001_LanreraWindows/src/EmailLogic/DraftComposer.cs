@@ -6,6 +6,7 @@ using Lanrera.Windows.Core;
 using Lanrera.Windows.Imap;
 using Lanrera.Windows.Logger;
 using Lanrera.Windows.Manager.Auth;
+using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
 using MailKit;
 using MailKit.Net.Imap;
@@ -27,11 +28,12 @@ public sealed class DraftComposer : ObservableObject
     private readonly AccessTokenManager _tokens;
     private readonly AppPaths _paths;
     private readonly ImapLogger _log;
+    private readonly PersistenceController _persistence;
     private readonly ConcurrentDictionary<string, string> _localRows = new(StringComparer.Ordinal);
     private int _inFlight;
 
     public DraftComposer(LanreraImapClientFactory factory, SpecialFolderPathResolver resolver, GraphMailSender graph,
-        AccessTokenManager tokens, AppPaths paths, ImapLogger log)
+        AccessTokenManager tokens, AppPaths paths, ImapLogger log, PersistenceController persistence)
     {
         _factory = factory;
         _resolver = resolver;
@@ -39,6 +41,7 @@ public sealed class DraftComposer : ObservableObject
         _tokens = tokens;
         _paths = paths;
         _log = log;
+        _persistence = persistence;
     }
 
     /// <summary>저장·정리가 진행 중인지(활동 표시용).</summary>
@@ -156,7 +159,65 @@ public sealed class DraftComposer : ObservableObject
         }
         _localRows[newId] = EmailIdKeyTool.Compute(gmailId, uid.Value.Id, drafts.FullName)!;
         await client.DisconnectAsync(true, ct);
+        await InsertDraftRowAsync(account, _localRows[newId], uid.Value.Id, message, ct);
         return newId;
+    }
+
+    /// <summary>
+    /// The appended draft's local row, under the id the Drafts sync gives the same message, as a sent
+    /// mail's optimistic row reaches Sent: the Draft folder (and an approval that reads the draft)
+    /// finds it before the next sync, which then updates this row.
+    /// </summary>
+    private async Task InsertDraftRowAsync(string account, string rowId, uint uid, MimeMessage message, CancellationToken ct)
+    {
+        try
+        {
+            await using var ctx = _persistence.OpenStoreFor(account).Create();
+            if (await ctx.Emails.FindAsync(new object[] { rowId }, ct) is not null) return;
+            static string? Addresses(InternetAddressList list)
+            {
+                var all = list.Mailboxes.Select(m => m.Address).Where(a => !string.IsNullOrEmpty(a)).ToList();
+                return all.Count > 0 ? string.Join(",", all) : null;
+            }
+            var entity = new EmailEntity
+            {
+                Id = rowId,
+                AccountEmail = account,
+                Email = account,
+                Sender = message.From.Mailboxes.FirstOrDefault()?.Name,
+                Subject = BodyFetcher.ComposeSubjectWithSnippet(message.Subject, message.TextBody, message.HtmlBody) ?? message.Subject,
+                Timestamp = DateTime.UtcNow,
+                Uid = uid,
+                ThreadID = MailHeaderTool.Resolve(0, 0, message.MessageId ?? string.Empty, message.References, message.InReplyTo),
+                RfcMessageID = message.MessageId,
+                ToRecipients = Addresses(message.To),
+                FolderRole = "draft",
+                InboxType = "Draft",
+                IsDraft = true,
+                IsRead = true,
+                Body = new EmailBodyEntity
+                {
+                    Id = rowId,
+                    ImapHtmlBody = message.HtmlBody,
+                    ImapPlainBody = message.TextBody,
+                    MimeType = message.HtmlBody is not null ? "text/html" : "text/plain",
+                    HasBodyContent = true,
+                    BodyFetchStatus = "done",
+                    CcRecipients = Addresses(message.Cc),
+                    BccRecipients = Addresses(message.Bcc),
+                    HasAttachmentsHint = message.Attachments.Any(),
+                    AttachmentsCount = (short)Math.Min(message.Attachments.Count(), short.MaxValue),
+                },
+            };
+            ctx.Emails.Add(entity);
+            await ctx.SaveChangesAsync(ct);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // The draft is on the server either way; its row then comes with the next Drafts sync.
+            _log.Warn("[Draft] 초안 로컬 행 저장 실패 {Account} row={Row} code={Code}", LogPrivacy.MaskEmails(account),
+                LogPrivacy.MailTag(rowId), ex.GetType().Name);
+        }
     }
 
     /// <summary>네트워크 없이 기기에 초안을 둔다 — 자리표시 id 를 돌려준다. replaceDraftId 가 기기 초안이면 그것을 덮어쓴다.</summary>

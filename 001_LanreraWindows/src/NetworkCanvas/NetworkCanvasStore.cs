@@ -99,6 +99,7 @@ public sealed class NetworkCanvasStore
         var acct = Norm(account);
         return await ctx.NetworkOrganizationMemberships.AsNoTracking()
             .Include(m => m.Contact)
+            .Include(m => m.Organization)
             .Where(m => ctx.NetworkOrganizations.Any(o => o.Id == m.OrganizationId && o.AccountEmail == acct))
             .ToListAsync(ct);
     }

@@ -458,12 +458,13 @@ public sealed class VelopackUpdateManager : IDisposable
         var manager = _manager;
         if (manager is null) return;
 
-        // A non-installed run, such as a dev build, clears the running flag and returns without
-        // publishing any event.
+        // A non-installed run, such as a dev build, has no release to compare with: it clears the
+        // running flag and reports no update, which ends the gate's run and answers a menu check.
         if (!manager.IsInstalled)
         {
             lock (_stateLock) { _sparkleRunning = false; }
-            Trace("check: not an installed app — skip");
+            Trace("check: not an installed app — no update");
+            EmitTerminalEvent(new UpdateNotFound("notInstalled"));
             return;
         }
 

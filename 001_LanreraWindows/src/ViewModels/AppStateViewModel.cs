@@ -57,6 +57,10 @@ namespace Lanrera.Windows.ViewModels
         [NotifyPropertyChangedFor(nameof(IsRailCalendarActive))]
         [NotifyPropertyChangedFor(nameof(IsRailNetworkActive))]
         [NotifyPropertyChangedFor(nameof(IsRailSettingsActive))]
+        [NotifyPropertyChangedFor(nameof(IsRailInsightsActive))]
+        [NotifyPropertyChangedFor(nameof(IsRailPlanActive))]
+        [NotifyPropertyChangedFor(nameof(IsRailPriorityStackActive))]
+        [NotifyPropertyChangedFor(nameof(IsRailCrewActive))]
         private object? _currentScreen;
 
         [ObservableProperty] private string? _currentUserEmail;
@@ -751,11 +755,20 @@ namespace Lanrera.Windows.ViewModels
 
         public bool IsRailSettingsActive => CurrentScreen is SettingsViewModel;
 
+        public bool IsRailInsightsActive => CurrentScreen is InsightsViewModel;
+
+        public bool IsRailPlanActive => CurrentScreen is PlanViewModel;
+
+        public bool IsRailPriorityStackActive => CurrentScreen is PriorityStackViewModel;
+
+        public bool IsRailCrewActive => CurrentScreen is CrewViewModel;
+
         /// <summary>
         /// The mail rail is the fallback: it is active for every screen that does not belong to
         /// another rail, including onboarding and the workspace.
         /// </summary>
-        public bool IsRailMailActive => !IsRailSettingsActive && !IsRailAgentActive && !IsRailCalendarActive && !IsRailNetworkActive;
+        public bool IsRailMailActive => !IsRailSettingsActive && !IsRailAgentActive && !IsRailCalendarActive && !IsRailNetworkActive
+            && !IsRailInsightsActive && !IsRailPlanActive && !IsRailPriorityStackActive && !IsRailCrewActive;
 
         public AppStateViewModel(SessionManager session, EventBus bus, IServiceProvider services)
         {

@@ -21,6 +21,7 @@ public interface IMailCellHost
     bool IsHoveredRow(IMailRow row);
 
     IRelayCommand ToggleFlagCommand { get; }
+    IRelayCommand ToggleReadCommand { get; }
 
     void SetHovered(IMailRow row, bool isHovering);
     void SetMailSelected(IMailRow row, bool isSelected);

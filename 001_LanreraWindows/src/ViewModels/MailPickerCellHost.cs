@@ -50,6 +50,7 @@ public sealed class MailPickerCellHost : ObservableObject, IMailCellHost
 
     /// <summary>선택창에서는 중첩 표시를 하지 않는다.</summary>
     public IRelayCommand ToggleFlagCommand => NoOp;
+    public IRelayCommand ToggleReadCommand => NoOp;
 
     public void SetHovered(IMailRow row, bool isHovering)
     {

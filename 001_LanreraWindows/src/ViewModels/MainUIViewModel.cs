@@ -740,6 +740,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
     // Declared as Emails' per-row host — one host per
     // mail list, named for its one job, supplying what a row needs from the list above it.
     IRelayCommand IMailCellHost.ToggleFlagCommand => ToggleFlagCommand;
+    IRelayCommand IMailCellHost.ToggleReadCommand => ToggleReadCommand;
 
     // A click on a non-reading-pane row (the drafts-queue card) opens
     // the reading pane, as the per-card handler used to.

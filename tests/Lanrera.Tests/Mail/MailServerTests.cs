@@ -146,6 +146,54 @@ public class MailServerTests
     }
 
     [AvaloniaFact]
+    public async Task Marking_a_mail_read_and_unread_from_its_row_sets_the_flag_on_the_server()
+    {
+        await LinkAnnAsync();
+        var subject = "Read check " + Guid.NewGuid().ToString("N")[..8];
+        using var imap = await OpenAsync(Ann, AnnPassword);
+        var mail = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "read me" } };
+        mail.From.Add(MailboxAddress.Parse(Ben));
+        mail.To.Add(MailboxAddress.Parse(Ann));
+        await imap.Inbox.AppendAsync(mail, MessageFlags.None);
+
+        var repo = Service<IEmailRepository>();
+        var row = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(subject) == true),
+            () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
+        // The row's unread dot binds its list's ToggleReadCommand.
+        Lanrera.Windows.ViewModels.IMailCellHost list = Service<Lanrera.Windows.ViewModels.MainUIViewModel>();
+        foreach (var read in new[] { true, false })
+        {
+            list.ToggleReadCommand.Execute(row);
+            await EventuallyAsync(async () =>
+            {
+                await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
+                var uids = await imap.Inbox.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject));
+                var flags = (await imap.Inbox.FetchAsync(uids, MessageSummaryItems.Flags)).Single().Flags;
+                await imap.Inbox.CloseAsync();
+                return flags!.Value.HasFlag(MessageFlags.Seen) == read ? subject : null;
+            });
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_draft_saved_to_the_server_has_its_row_in_the_draft_folder()
+    {
+        await LinkAnnAsync();
+        var subject = "Draft check " + Guid.NewGuid().ToString("N")[..8];
+        var draft = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "to finish later" } };
+        draft.From.Add(MailboxAddress.Parse(Ann));
+        draft.To.Add(MailboxAddress.Parse(Ben));
+
+        var composer = Service<DraftComposer>();
+        var draftId = await composer.SaveDraftAsync(Ann, "localhost", 993, draft);
+
+        var row = Assert.Single(await Service<IEmailRepository>().GetEmailsAsync(Ann, "draft"), e => e.Subject?.Contains(subject) == true);
+        Assert.Equal(composer.LocalRowIdFor(draftId), row.Id);
+        Assert.Equal([Ben], row.ToRecipients!.Split(','));
+        await composer.FinalizeAfterSendAsync(Ann, "localhost", 993, draftId, toTrash: false);
+    }
+
+    [AvaloniaFact]
     public async Task Wizard_with_a_wrong_password_shows_the_login_error()
     {
         var wizard = Wizard(Ben, "not-" + BenPassword);

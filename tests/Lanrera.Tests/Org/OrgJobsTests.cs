@@ -1,5 +1,7 @@
 using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.NetworkCanvas;
+using Lanrera.Windows.ViewModels;
+using Lanrera.Windows.Views.Settings;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
@@ -103,7 +105,67 @@ public class OrgJobsTests
                 return Task.FromResult(false);
             }));
             Assert.True(asked && again.ConfirmDeclined);
+
+            // Confirmed, the server's confirm number goes with the same request and a new password comes back.
+            var reset = await hosting.CreateMailboxAsync(domain, "team", default, _ => Task.FromResult(true));
+            Assert.Equal(mailbox.Email, reset.Email);
+            Assert.NotEqual(mailbox.Password, reset.Password);
         }
         finally { End(host); }
+    }
+
+    [Fact]
+    public async Task Hosted_step_enables_next_as_the_address_is_typed_and_registers_the_domain()
+    {
+        var (host, _) = await SignedInAsync("wizard");
+        try
+        {
+            var wizard = host.Services.GetRequiredService<CustomEmailWizardViewModel>();
+            var changed = new List<string?>();
+            wizard.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+            wizard.HostDomain = $"w{Guid.NewGuid():N}"[..8] + ".example.org";
+            wizard.HostLocalpart = "team";
+            Assert.Contains(nameof(CustomEmailWizardViewModel.CanProvisionHosted), changed);
+            Assert.True(wizard.RegisterHostedDomainCommand.CanExecute(null));
+
+            await wizard.RegisterHostedDomainCommand.ExecuteAsync(null);
+            // A domain of the user's own is not verified yet: its DNS records are shown.
+            Assert.Equal(WizardStep.DnsSetup, wizard.Step);
+            Assert.Contains(wizard.DnsRecords, r => r.Purpose == "ownership");
+        }
+        finally { End(host); }
+    }
+
+    [Fact]
+    public async Task Owner_removes_a_member_from_the_organisation_section()
+    {
+        var (ownerHost, _) = await SignedInAsync("owner");
+        var (memberHost, memberEmail) = await SignedInAsync("member");
+        var previous = UserPrompt.Presenter;
+        try
+        {
+            var owner = ownerHost.Services.GetRequiredService<OrgApiClient>();
+            var member = memberHost.Services.GetRequiredService<OrgApiClient>();
+            var created = await owner.CreateAsync("Acme");
+            var invite = await owner.InviteAsync(created.Org.OrgId, memberEmail, "member");
+            await member.AcceptInviteByIdAsync(invite.InviteId);
+
+            var section = ownerHost.Services.GetRequiredService<SettingsViewModel>().Org;
+            await section.LoadAsync();
+            var row = Assert.Single(section.Members, m => m.Email == memberEmail);
+            Assert.True(row.CanRemove);
+
+            UserPrompt.Presenter = (_, _, _, _) => 0; // the user confirms the removal
+            await section.RemoveMemberCommand.ExecuteAsync(row);
+
+            Assert.Null(section.ActionError);
+            Assert.DoesNotContain(section.Members, m => m.Email == memberEmail);
+            Assert.Empty((await member.GetMineAsync()).Organizations);
+        }
+        finally
+        {
+            UserPrompt.Presenter = previous;
+            End(ownerHost, memberHost);
+        }
     }
 }

@@ -218,6 +218,40 @@ public class WorkflowJobsTests
         Assert.Equal(["approved", "refused"], rows.Select(r => r.Cells[outcome.Id]).Order());
     }
 
+    [AvaloniaFact]
+    public async Task Approving_a_draft_review_reads_the_review_draft_and_the_run_goes_on()
+    {
+        await LinkAnnAsync();
+        var sheets = Service<WorkflowDataSheetStore>();
+        var container = Service<WorkflowContainerViewModel>();
+        var outcome = new DataSheetColumn { Name = "Outcome" };
+        var review = Node(WorkflowNodeType.ActionHumanApproval, new WorkflowNodeConfig
+            { ApprovalMode = HumanApprovalMode.DraftReview, DraftAccountEmail = Ann, RecipientEmails = [Ben] });
+        var approved = Node(WorkflowNodeType.ActionDataSheet, new WorkflowNodeConfig
+        {
+            DataSheetNodeRole = DataSheetNodeRole.Standard, DataSheetMode = DataSheetMode.Write,
+            DataSheetWriteMode = DataSheetWriteMode.AddRow, DataSheetRowData = new() { [outcome.Id] = "sent on" },
+        });
+        var wf = new WorkflowDefinition { Name = "Review first", Nodes = [Node(WorkflowNodeType.TriggerManual, new WorkflowNodeConfig()), WorkflowCoreTests.ManualCompose(), review] };
+        for (var i = 0; i + 1 < wf.Nodes.Count; i++)
+            wf.Connections.Add(new WorkflowConnection { FromNodeId = wf.Nodes[i].Id, ToNodeId = wf.Nodes[i + 1].Id });
+        // The store takes writes once the sign-in has opened the account's file.
+        await EventuallyAsync(() => Task.FromResult(Service<WorkflowStore>().Create(wf) ? wf : null));
+        approved.Config.DataSheetId = sheets.CreateSheet(wf.Id, "Decisions", [outcome]).Id;
+        wf.Nodes.Add(approved);
+        wf.Connections.Add(new WorkflowConnection { FromNodeId = review.Id, ToNodeId = approved.Id, FromOutputIndex = 0 });
+        Assert.True(Service<WorkflowStore>().Update(wf));
+        container.Host.LoadWorkflows();
+        container.Host.SelectWorkflow(container.Host.Workflows.Single(w => w.Id == wf.Id));
+
+        await container.RunSelectedOnceAsync();
+        var held = Assert.Single(Service<WorkflowCheckpointManager>().LoadAllSuspended(), c => c.WorkflowId == wf.Id);
+        Assert.True((await Service<WorkflowApprovalManager>().DecideAsync(held.RunId, approved: true)).Handled);
+
+        var rows = await EventuallyAsync(() => Task.FromResult(sheets.LoadSheet(wf.Id, approved.Config.DataSheetId!)!.Rows is { Count: 1 } r ? r : null));
+        Assert.Equal("sent on", rows[0].Cells[outcome.Id]);
+    }
+
     [Fact]
     public void A_drag_from_an_output_port_to_an_input_port_connects_the_two_nodes()
     {

@@ -1158,13 +1158,14 @@ public sealed class SessionTokenManager : IDisposable
     // 세션 요청 헤더에 싣는 기기 OS 종류.
     internal static string DeviceOsKind(string osDescription)
     {
-        // Only the start of the description is tested, except for Ubuntu, which is matched
-        // anywhere in it. A null description gives "other".
+        // Only the start of the description is tested, except for Linux and Ubuntu, which are
+        // matched anywhere in it: a distribution names itself first ("Debian GNU/Linux 12").
+        // A null description gives "other".
         var d = (osDescription ?? string.Empty).Trim();
         if (d.StartsWith("Darwin", StringComparison.OrdinalIgnoreCase)
             || d.StartsWith("macOS", StringComparison.OrdinalIgnoreCase)) return "macos";
         if (d.StartsWith("Microsoft Windows", StringComparison.OrdinalIgnoreCase)) return "windows";
-        if (d.StartsWith("Linux", StringComparison.OrdinalIgnoreCase)
+        if (d.Contains("Linux", StringComparison.OrdinalIgnoreCase)
             || d.Contains("Ubuntu", StringComparison.OrdinalIgnoreCase)) return "linux";
         return "other";
     }

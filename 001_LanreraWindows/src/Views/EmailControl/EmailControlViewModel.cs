@@ -341,9 +341,10 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
             _main.SelectedEmail = email;
 
         LoadStream(email);
-        // The side pane answers the browsed mail from its own account: it starts as a reply to it (Reply/Forward switch from there).
+        // The side pane answers the browsed mail from its own account: it starts as a reply to it (Reply/Forward switch from there),
+        // and a saved draft opens in it for editing.
         if (!string.IsNullOrEmpty(email.AccountEmail)) SenderAccount = email.AccountEmail;
-        _ = _sender.ResetAndEnterReplyModeAsync(email);
+        _ = IsDraftish(email) ? _sender.EnterDraftModeAsync(email) : _sender.ResetAndEnterReplyModeAsync(email);
     }
 
     public Task GoPreviousAsync()
@@ -810,7 +811,6 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
         // so both must be released here.
         _composeSub?.Dispose();
         _main.PropertyChanged -= OnMainPropertyChanged;
-        _detail?.Detach();
     }
 
     internal sealed record TemplateDataContext(

@@ -20,7 +20,7 @@ public sealed record RowBlock(string Label, string Value) : CardBlock
 }
 
 /// <summary>
-/// 섹션의 블록 계획. 알려진 섹션 타입은 카드 뷰 모델의 행·차트가 그리므로 블록이 없다.
+/// 섹션의 블록 계획. 알려진 섹션 타입은 카드 뷰 모델이 채운 수치(FromFigures)를 "이름 — 값" 줄로 보여 준다.
 /// 타입을 모르는 섹션(새 서버 섹션 등)은 데이터의 맨 위 단일 값들을 "이름 — 값" 줄로 보여 준다.
 /// </summary>
 public static class InsightCardBlockBuilder
@@ -53,5 +53,19 @@ public static class InsightCardBlockBuilder
         {
             return Array.Empty<CardBlock>();
         }
+    }
+
+    /// <summary>
+    /// A known section's figures as "name — value" lines: the headline, the big stats, the rows and
+    /// the list items, in that order, as the card view model filled them.
+    /// </summary>
+    public static IReadOnlyList<CardBlock> FromFigures(InsightSectionCardViewModel card)
+    {
+        var lines = new List<(string Label, string Value)>();
+        if (card.Headline is { } headline) lines.Add((card.HeadlineCaption ?? card.Title, headline));
+        lines.AddRange(card.BigStats.Select(s => (s.Title, s.Value)));
+        lines.AddRange(card.Rows.Select(r => (r.Label, r.Value)));
+        lines.AddRange(card.Items.Select(i => (i.Primary, i.Trailing)));
+        return lines.Select((l, i) => (CardBlock)new RowBlock(l.Label, l.Value) { Top = i == 0 ? 0 : 2 }).ToList();
     }
 }

@@ -81,6 +81,7 @@ public partial class InsightSectionCardViewModel : ObservableObject
         // Only Blocks is rebuilt here; Rows, Items and the chart collections keep what the
         // constructor filled.
         Blocks = InsightCardBlockBuilder.Build(_section, SectionType);
+        if (Blocks.Count == 0) Blocks = InsightCardBlockBuilder.FromFigures(this);
     }
 
     /// <summary>Workflow sections show per-workflow rows — only workflow_activity has data.</summary>
@@ -154,6 +155,8 @@ public partial class InsightSectionCardViewModel : ObservableObject
         // order decides row order. The Has* flags below can only be set once both have run.
         Build(section);
         BuildCharts(section);
+        // A known section type has no block plan of its own: its figures become the card's lines.
+        if (Blocks.Count == 0) Blocks = InsightCardBlockBuilder.FromFigures(this);
 
         // These flags are set once from the final counts; later changes to the collections do not
         // update them.

@@ -354,6 +354,8 @@ public partial class NetworkCanvasViewModel : ObservableObject, IMailCellHost
 
     IRelayCommand IMailCellHost.ToggleFlagCommand => MailCellNoOp;
 
+    IRelayCommand IMailCellHost.ToggleReadCommand => MailCellNoOp;
+
     void IMailCellHost.SetHovered(IMailRow row, bool isHovering)
     {
     }

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Manager;
+using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.Repositories;
 using Lanrera.Windows.ViewModels;
@@ -21,10 +22,12 @@ public sealed record PriorityStackRow(
 public class PriorityStackViewModel : ObservableObject
 {
     /// <summary>
-    /// Rows are read only from the inbox, and only the current session account's mail is used.
+    /// Rows are read only from the inbox of one mailbox: the session account when it is a linked
+    /// mailbox, otherwise the primary linked one (see InboxAccountAsync).
     /// </summary>
     private readonly IEmailRepository _emails;
     private readonly SessionManager _session;
+    private readonly LinkedEmailManager? _linkedEmails;
 
     // 바인딩 면 — 멤버는 인터페이스로 받지 말고 구체 행 타입(면을 넓히지 않음)
     public ObservableCollection<PriorityStackRow> Stack { get; } = [];
@@ -39,10 +42,11 @@ public class PriorityStackViewModel : ObservableObject
     /// <summary>스택에서 치우기 버튼용 커맨드 — 활성 행에서 제거(수신함에는 손대지 않음).</summary>
     public IRelayCommand<PriorityStackRow?> DismissCommand { get; }
 
-    public PriorityStackViewModel(IEmailRepository emails, SessionManager session)
+    public PriorityStackViewModel(IEmailRepository emails, SessionManager session, LinkedEmailManager? linkedEmails = null)
     {
         _emails = emails;
         _session = session;
+        _linkedEmails = linkedEmails;
         RefreshCommand = new AsyncRelayCommand(RefreshAsync);
         // Dismiss only changes the in-memory collection. The next refresh reloads everything, so
         // dismissed rows come back.
@@ -62,7 +66,7 @@ public class PriorityStackViewModel : ObservableObject
     /// <summary>수신함에서 다시 뽑아 맨 위가 가장 급한 순으로 싣는다.</summary>
     public async Task RefreshAsync()
     {
-        var account = _session.CurrentUserEmail;
+        var account = await InboxAccountAsync();
         if (string.IsNullOrEmpty(account))
         {
             Serilog.Log.Information("[긴급스택] 새로고침 건너뜀 reason=no_account");
@@ -81,6 +85,19 @@ public class PriorityStackViewModel : ObservableObject
         }
         Serilog.Log.Information("[긴급스택] 새로고침 account={Account} → {N}통 flagged={Flagged} unread={Unread}",
             ActionLog.Account(account), Stack.Count, flagged, unread);
+    }
+
+    /// <summary>
+    /// The sign-in identity need not be a mailbox (a Google sign-in that links a custom IMAP
+    /// account): then the primary linked mailbox is ranked, as the mail sidebar picks it.
+    /// </summary>
+    private async Task<string?> InboxAccountAsync()
+    {
+        var account = _session.CurrentUserEmail;
+        if (_linkedEmails is null) return account;
+        var linked = await _linkedEmails.ListAsync();
+        if (linked.Any(u => string.Equals(u.Email, account, System.StringComparison.OrdinalIgnoreCase))) return account;
+        return (linked.FirstOrDefault(u => u.IsPrimary) ?? linked.FirstOrDefault())?.Email ?? account;
     }
 
     // 점수 내림차순 — 플래그 +100, 안 읽음 +30, 하루 지날 때마다 −1. 스택 맨 위가 가장 급하다.

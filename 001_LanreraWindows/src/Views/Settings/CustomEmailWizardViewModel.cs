@@ -86,9 +86,9 @@ public sealed partial class CustomEmailWizardViewModel : ObservableObject
     private string _smtpHost = string.Empty;
     [ObservableProperty]
     private string _smtpPort = "587";
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(RegisterHostedDomainCommand))] [NotifyPropertyChangedFor(nameof(HostedAddressPreview), nameof(HasHostedAddressPreview))]
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(RegisterHostedDomainCommand))] [NotifyPropertyChangedFor(nameof(HostedAddressPreview), nameof(HasHostedAddressPreview), nameof(CanProvisionHosted))]
     private string _hostDomain = string.Empty;
-    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(RegisterHostedDomainCommand))] [NotifyPropertyChangedFor(nameof(HostedAddressPreview), nameof(HasHostedAddressPreview))]
+    [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(RegisterHostedDomainCommand))] [NotifyPropertyChangedFor(nameof(HostedAddressPreview), nameof(HasHostedAddressPreview), nameof(CanProvisionHosted))]
     private string _hostLocalpart = string.Empty;
 
     // ── DNS 안내 (등록 직후 / 검증 실패 시) ────────────────────

@@ -18,14 +18,14 @@ public partial class SharePopover : UserControl
         };
         chipButton.Classes.Add("shPlain");
         chipButton.Click += OnSelectedChipTap;
-        chipButton.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
+        chipButton.Bind(ToolTip.TipProperty, new Binding("TipText"));
 
         var chip = new Border();
         chipButton.Content = chip;
         chip.Classes.Add("shSelChip");
-        // The showEmail class is toggled on chip, ring and label from the same ShowEmail value, so
+        // The showEmail class is toggled on chip, ring and label from the same ShowingEmail value, so
         // their styles switch together.
-        chip.BindClass("showEmail", new Binding("ShowEmail"), null);
+        chip.BindClass("showEmail", new Binding("ShowingEmail"), null);
 
         var chipPanel = new Panel();
         chip.Child = chipPanel;
@@ -34,7 +34,7 @@ public partial class SharePopover : UserControl
         // Added before the dock, so the ring draws underneath the content in the shared Panel.
         chipPanel.Children.Add(ring);
         ring.Classes.Add("shSelRing");
-        ring.BindClass("showEmail", new Binding("ShowEmail"), null);
+        ring.BindClass("showEmail", new Binding("ShowingEmail"), null);
 
         var dock = new DockPanel();
         chipPanel.Children.Add(dock);
@@ -95,7 +95,7 @@ public partial class SharePopover : UserControl
         // after the avatar and remove button; only then does CharacterEllipsis trim long addresses
         // instead of pushing the button out.
         dock.Children.Add(label);
-        label.Bind(TextBlock.TextProperty, new Binding("Email"));
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
         label.FontSize = 12;
         label.FontWeight = FontWeight.Medium;
         label.LineHeight = 15;
@@ -103,10 +103,10 @@ public partial class SharePopover : UserControl
         label.VerticalAlignment = VerticalAlignment.Center;
         label.TextTrimming = TextTrimming.CharacterEllipsis;
         label.Classes.Add("shSelLabel");
-        label.BindClass("showEmail", new Binding("ShowEmail"), null);
+        label.BindClass("showEmail", new Binding("ShowingEmail"), null);
 
-        // Bindings resolve against the chip's inherited DataContext, which must expose
-        // DisplayName, ShowEmail, Initial and Email.
+        // Bindings resolve against the chip's inherited DataContext, a ShareRowItem: TipText,
+        // ShowingEmail, Initial and Label.
         return chipButton;
     }
 }

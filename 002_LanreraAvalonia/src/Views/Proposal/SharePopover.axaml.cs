@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -99,6 +100,8 @@ public partial class SharePopover : UserControl
         // scrolling.
         DataContext = _state;
         _state.HighlightMoved += ScrollHighlightIntoView;
+        // A chosen recipient's chip is built in code (BuildSelectedChip).
+        SelectedList.ItemTemplate = new FuncDataTemplate<ShareRowItem>((_, _) => BuildSelectedChip());
     }
 
     private void ScrollHighlightIntoView(int index)

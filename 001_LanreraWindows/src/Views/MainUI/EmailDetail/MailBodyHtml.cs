@@ -250,7 +250,7 @@ internal static class MailBodyHtml
         // to the renderer.
         LogInlineCidResolution(email, normalized, cidMap);
         var processed = Lanrera.Windows.EmailControl.Html.EmailHtmlRenderer.Render(normalized,
-            Lanrera.Windows.EmailControl.Html.RenderContext.Viewer(cidMap, ""));
+            Lanrera.Windows.EmailControl.Html.RenderContext.Viewer(cidMap, PlainBodyCss));
 
         if (HtmlDocumentBuilder.IsFullHtmlDocument(processed))
         {
@@ -262,6 +262,9 @@ internal static class MailBodyHtml
         // Assembly must come last, because the nonce depends on the exact final content.
         return AssembleDocument(processed);
     }
+
+    /// <summary>The viewer's style for a plain-text body: its line breaks and runs of spaces are kept, long lines still wrap.</summary>
+    internal const string PlainBodyCss = ".lanrera-plain{white-space:pre-wrap;overflow-wrap:anywhere}";
 
     /// <summary>
     /// 렌더 결과 문서의 맨 앞(doctype이 있으면 그 뒤)에 nonce CSP, 프레임 브리지, 다크 대비 스크립트를 끼워 넣는다.
