@@ -136,6 +136,10 @@ namespace Lanrera.Windows.Manager
                 try { _services.GetService<ToastCoordinator>(); }
                 catch (Exception ex) { _log.Warn("ToastCoordinator start failed: {Err}", ex.Message); }
 
+                // 승인 관리자를 만들어 승인 대기 구독을 건다 — 계정을 잇기 전에 만들지 않으면 그 뒤 멈춘 실행이 카드가 되지 않는다.
+                try { _services.GetService<WorkflowApprovalManager>(); }
+                catch (Exception ex) { _log.Warn("WorkflowApprovalManager start failed: {Err}", ex.Message); }
+
                 // 캘린더 백그라운드 동기화 시작.
                 try { _services.GetService<CalendarBackgroundScheduler>()?.Start(); }
                 catch (Exception ex) { _log.Warn("CalendarBackgroundScheduler start failed: {Err}", ex.Message); }

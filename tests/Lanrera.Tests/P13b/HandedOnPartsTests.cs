@@ -69,8 +69,8 @@ public class P13bHandedOnPartsTests
             Button Promote() => view.GetVisualDescendants().OfType<Button>()
                 .Single(b => ToolTip.GetTip(b) as string == vm.PromoteToOrgText && b.CommandParameter as string == account.Email);
             Assert.False(Promote().IsVisible);
+            // No settle here: a pending promotable recount of the shared app (signed in by an earlier test) would replace the set.
             vm.Org.PromotableEmails = new HashSet<string> { account.Email };
-            Settle(window);
             Assert.True(Promote().IsVisible);
             Promote().Command!.Execute(Promote().CommandParameter);
             Assert.True(vm.Org.IsConvertSheet);

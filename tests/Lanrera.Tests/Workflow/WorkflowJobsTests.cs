@@ -246,6 +246,7 @@ public class WorkflowJobsTests
 
         await container.RunSelectedOnceAsync();
         var held = Assert.Single(Service<WorkflowCheckpointManager>().LoadAllSuspended(), c => c.WorkflowId == wf.Id);
+        await EventuallyAsync(() => Task.FromResult(Service<WorkflowApprovalManager>().PendingApprovals.FirstOrDefault(p => p.Id == held.RunId)));
         Assert.True((await Service<WorkflowApprovalManager>().DecideAsync(held.RunId, approved: true)).Handled);
 
         var rows = await EventuallyAsync(() => Task.FromResult(sheets.LoadSheet(wf.Id, approved.Config.DataSheetId!)!.Rows is { Count: 1 } r ? r : null));
