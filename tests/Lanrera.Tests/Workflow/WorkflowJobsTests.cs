@@ -81,7 +81,9 @@ public class WorkflowJobsTests
         {
             var first = "Workflow trash " + Guid.NewGuid().ToString("N")[..8];
             await SendFromBenAsync(first);
-            await EventuallyAsync(async () => (await FindAsync(trash, first)) is { Count: > 0 } found ? found : null);
+            // A mail that arrives as IDLE restarts waits for the next change; the header's "fetch all" takes it.
+            await MailServerTests.EventuallyAsync(async () => (await FindAsync(trash, first)) is { Count: > 0 } found ? found : null,
+                () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
             Assert.Empty(await FindAsync(imap.Inbox, first));
 
             // Switched off, the next mail from ben reaches the app's store and stays in the inbox.
