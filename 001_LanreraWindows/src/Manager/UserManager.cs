@@ -70,7 +70,7 @@ namespace Lanrera.Windows.Manager
 
         public string TelemetryUserIdHash => _session.CurrentUserEmail is { Length: > 0 } u ? ComputeAccountIdHash(u) : "";
 
-        /// <summary>No paid plan is sold in this build; every user is on the free tier.</summary>
+        /// <summary>The client knows no paid plan (the Plan screen's tiers are not sold from it): every user reports the free tier.</summary>
         public string TelemetryAccountTier => "free";
 
         public async Task RefreshTelemetryAccountCacheAsync(CancellationToken ct = default)
