@@ -263,34 +263,55 @@ public sealed class DraftComposer : ObservableObject
                 if (File.Exists(file)) File.Delete(file);
                 return;
             case DraftIdKind.GraphMessageId:
+                // A draft reopened from its synced row carries the row's "folder:uid" id, not the bare Drafts UID.
+                if (TryFolderScoped(draftId, out var folderPath, out uid) && !await IsGraphAccountAsync(account))
+                {
+                    await RemoveImapAsync(account, host, port, folderPath, uid, toTrash, ct);
+                    return;
+                }
                 var error = await _graph.DeleteDraftMessageAsync(account, draftId.Trim(), ct);
                 if (error != null) throw new InvalidOperationException("Graph draft delete failed: " + error);
                 _localRows.TryRemove(draftId.Trim(), out _);
                 return;
             case DraftIdKind.ImapUid:
-                using (var client = await _factory.ConnectAsync(account, host, port, ct))
-                {
-                    var path = await _resolver.ResolvePathAsync("drafts", account, client, ct)
-                        ?? throw new InvalidOperationException("Drafts folder not found for " + account);
-                    var drafts = await client.GetFolderAsync(path, ct);
-                    await drafts.OpenAsync(FolderAccess.ReadWrite, ct);
-                    var target = new[] { new UniqueId(drafts.UidValidity, uid) };
-                    if (toTrash)
-                    {
-                        var trashPath = await _resolver.ResolvePathAsync("trash", account, client, ct)
-                            ?? throw new InvalidOperationException("Trash folder not found for " + account);
-                        await drafts.MoveToAsync(target, await client.GetFolderAsync(trashPath, ct), ct);
-                    }
-                    else
-                    {
-                        await drafts.AddFlagsAsync(target, MessageFlags.Deleted, true, ct);
-                        if (client.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await drafts.ExpungeAsync(target, ct);
-                        else await drafts.ExpungeAsync(ct);
-                    }
-                    await client.DisconnectAsync(true, ct);
-                }
+                await RemoveImapAsync(account, host, port, null, uid, toTrash, ct);
                 _localRows.TryRemove(draftId.Trim(), out _);
                 return;
         }
+    }
+
+    /// <summary>Removes the draft with this UID from the folder (the Drafts folder when none is given).</summary>
+    private async Task RemoveImapAsync(string account, string host, int port, string? folderPath, uint uid, bool toTrash, CancellationToken ct)
+    {
+        using (var client = await _factory.ConnectAsync(account, host, port, ct))
+        {
+            var path = folderPath ?? await _resolver.ResolvePathAsync("drafts", account, client, ct)
+                ?? throw new InvalidOperationException("Drafts folder not found for " + account);
+            var drafts = await client.GetFolderAsync(path, ct);
+            await drafts.OpenAsync(FolderAccess.ReadWrite, ct);
+            var target = new[] { new UniqueId(drafts.UidValidity, uid) };
+            if (toTrash)
+            {
+                var trashPath = await _resolver.ResolvePathAsync("trash", account, client, ct)
+                    ?? throw new InvalidOperationException("Trash folder not found for " + account);
+                await drafts.MoveToAsync(target, await client.GetFolderAsync(trashPath, ct), ct);
+            }
+            else
+            {
+                await drafts.AddFlagsAsync(target, MessageFlags.Deleted, true, ct);
+                if (client.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await drafts.ExpungeAsync(target, ct);
+                else await drafts.ExpungeAsync(ct);
+            }
+            await client.DisconnectAsync(true, ct);
+        }
+    }
+
+    /// <summary>A synced row's id, "folder path:uid" (<see cref="EmailIdKeyTool.FolderScoped"/>).</summary>
+    private static bool TryFolderScoped(string id, out string folderPath, out uint uid)
+    {
+        var at = id.Trim().LastIndexOf(':');
+        folderPath = at > 0 ? id.Trim()[..at] : string.Empty;
+        uid = 0;
+        return at > 0 && uint.TryParse(id.Trim()[(at + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out uid) && uid > 0;
     }
 }

@@ -62,7 +62,7 @@ public class MailServerTests
         for (var i = 0; i < 120; i++)
         {
             if (await probe() is { } found) return found;
-            if (i == 20 && nudge is not null) await nudge();
+            if (i % 20 == 19 && nudge is not null) await nudge();
             await Task.Delay(500);
         }
         throw new TimeoutException("not seen within a minute");
@@ -190,7 +190,13 @@ public class MailServerTests
         var row = Assert.Single(await Service<IEmailRepository>().GetEmailsAsync(Ann, "draft"), e => e.Subject?.Contains(subject) == true);
         Assert.Equal(composer.LocalRowIdFor(draftId), row.Id);
         Assert.Equal([Ben], row.ToRecipients!.Split(','));
-        await composer.FinalizeAfterSendAsync(Ann, "localhost", 993, draftId, toTrash: false);
+
+        // Reopened from its row and sent, the draft is removed from the server's Drafts folder under the row's id.
+        await composer.FinalizeAfterSendAsync(Ann, "localhost", 993, row.Id, toTrash: false);
+        using var imap = await OpenAsync(Ann, AnnPassword);
+        var drafts = imap.GetFolder(SpecialFolder.Drafts);
+        await drafts.OpenAsync(FolderAccess.ReadOnly);
+        Assert.Empty(await drafts.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject)));
     }
 
     [AvaloniaFact]

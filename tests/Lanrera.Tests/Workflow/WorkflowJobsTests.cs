@@ -81,7 +81,7 @@ public class WorkflowJobsTests
         {
             var first = "Workflow trash " + Guid.NewGuid().ToString("N")[..8];
             await SendFromBenAsync(first);
-            // A mail that arrives as IDLE restarts waits for the next change; the header's "fetch all" takes it.
+            // The header's "fetch all" is pressed every ten seconds while the mail is not there (a sync still running turns it away).
             await MailServerTests.EventuallyAsync(async () => (await FindAsync(trash, first)) is { Count: > 0 } found ? found : null,
                 () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
             Assert.Empty(await FindAsync(imap.Inbox, first));

@@ -102,7 +102,6 @@ internal sealed class IdleSession : IAsyncDisposable
                 await RetryPendingOpsAsync(ct);
                 var inbox = client.Inbox;
                 await inbox.OpenAsync(FolderAccess.ReadOnly, ct);
-                await CatchUpAsync(client, inbox, ct);
                 await WatchAsync(client, inbox, ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -163,34 +162,48 @@ internal sealed class IdleSession : IAsyncDisposable
     private async Task WatchAsync(ImapClient client, IMailFolder inbox, CancellationToken ct)
     {
         var supportsIdle = client.Capabilities.HasFlag(ImapCapabilities.Idle);
-        while (!ct.IsCancellationRequested && client.IsConnected)
+        // A new count that the server reports with a catch-up's own answers is not reported again by the next IDLE,
+        // so the handler stays on while catching up and such a change is caught up before waiting again.
+        var changed = false;
+        CancellationTokenSource? done = null;
+        void OnCountChanged(object? s, EventArgs e)
         {
-            using var done = new CancellationTokenSource(supportsIdle ? IdleRefresh : PollInterval);
-            var changed = false;
-            void OnCountChanged(object? s, EventArgs e)
+            changed = true;
+            try { done?.Cancel(); } catch (ObjectDisposedException) { }
+        }
+        inbox.CountChanged += OnCountChanged;
+        try
+        {
+            await CatchUpAsync(client, inbox, ct);
+            while (!ct.IsCancellationRequested && client.IsConnected)
             {
-                changed = true;
-                try { done.Cancel(); } catch (ObjectDisposedException) { }
-            }
-            inbox.CountChanged += OnCountChanged;
-            try
-            {
-                if (supportsIdle)
-                    await client.IdleAsync(done.Token, ct);
-                else
+                if (!changed)
                 {
-                    using var wait = CancellationTokenSource.CreateLinkedTokenSource(done.Token, ct);
-                    try { await Task.Delay(Timeout.Infinite, wait.Token); }
-                    catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
-                    await client.NoOpAsync(ct);
+                    using (done = new CancellationTokenSource(supportsIdle ? IdleRefresh : PollInterval))
+                    {
+                        if (supportsIdle)
+                            await client.IdleAsync(done.Token, ct);
+                        else
+                        {
+                            using var wait = CancellationTokenSource.CreateLinkedTokenSource(done.Token, ct);
+                            try { await Task.Delay(Timeout.Infinite, wait.Token); }
+                            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
+                            await client.NoOpAsync(ct);
+                        }
+                    }
+                    done = null;
+                }
+                if (changed || !supportsIdle)
+                {
+                    var countChanged = changed;
+                    changed = false;
+                    await CatchUpAsync(client, inbox, ct, countChanged);
                 }
             }
-            finally
-            {
-                inbox.CountChanged -= OnCountChanged;
-            }
-            if (changed || !supportsIdle)
-                await CatchUpAsync(client, inbox, ct, changed);
+        }
+        finally
+        {
+            inbox.CountChanged -= OnCountChanged;
         }
     }
 
