@@ -267,6 +267,7 @@ public sealed class DraftComposer : ObservableObject
                 if (TryFolderScoped(draftId, out var folderPath, out uid) && !await IsGraphAccountAsync(account))
                 {
                     await RemoveImapAsync(account, host, port, folderPath, uid, toTrash, ct);
+                    await DeleteDraftRowAsync(account, draftId.Trim(), ct);
                     return;
                 }
                 var error = await _graph.DeleteDraftMessageAsync(account, draftId.Trim(), ct);
@@ -275,7 +276,8 @@ public sealed class DraftComposer : ObservableObject
                 return;
             case DraftIdKind.ImapUid:
                 await RemoveImapAsync(account, host, port, null, uid, toTrash, ct);
-                _localRows.TryRemove(draftId.Trim(), out _);
+                _localRows.TryRemove(draftId.Trim(), out var rowId);
+                await DeleteDraftRowAsync(account, rowId, ct);
                 return;
         }
     }
@@ -294,6 +296,8 @@ public sealed class DraftComposer : ObservableObject
             {
                 var trashPath = await _resolver.ResolvePathAsync("trash", account, client, ct)
                     ?? throw new InvalidOperationException("Trash folder not found for " + account);
+                // The sync lists any mail flagged \Draft under Draft, whatever its folder: the trashed copy is no draft.
+                await drafts.RemoveFlagsAsync(target, MessageFlags.Draft, true, ct);
                 await drafts.MoveToAsync(target, await client.GetFolderAsync(trashPath, ct), ct);
             }
             else
@@ -303,6 +307,25 @@ public sealed class DraftComposer : ObservableObject
                 else await drafts.ExpungeAsync(ct);
             }
             await client.DisconnectAsync(true, ct);
+        }
+    }
+
+    /// <summary>The removed draft's local row goes with it, as the next Drafts sync would take it away.</summary>
+    private async Task DeleteDraftRowAsync(string account, string? rowId, CancellationToken ct)
+    {
+        if (string.IsNullOrEmpty(rowId)) return;
+        try
+        {
+            await using var ctx = _persistence.OpenStoreFor(account).Create();
+            if (await ctx.Emails.FindAsync(new object[] { rowId }, ct) is not { } row) return;
+            ctx.Emails.Remove(row);
+            await ctx.SaveChangesAsync(ct);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // The draft is gone from the server either way; its row then goes with the next Drafts sync.
+            _log.Warn("[Draft] 초안 로컬 행 삭제 실패 {Account} row={Row} code={Code}", LogPrivacy.MaskEmails(account),
+                LogPrivacy.MailTag(rowId), ex.GetType().Name);
         }
     }
 

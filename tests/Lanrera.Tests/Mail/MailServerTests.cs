@@ -193,6 +193,7 @@ public class MailServerTests
 
         // Reopened from its row and sent, the draft is removed from the server's Drafts folder under the row's id.
         await composer.FinalizeAfterSendAsync(Ann, "localhost", 993, row.Id, toTrash: false);
+        Assert.DoesNotContain(await Service<IEmailRepository>().GetEmailsAsync(Ann, "draft"), e => e.Id == row.Id);
         using var imap = await OpenAsync(Ann, AnnPassword);
         var drafts = imap.GetFolder(SpecialFolder.Drafts);
         await drafts.OpenAsync(FolderAccess.ReadOnly);
