@@ -7,6 +7,7 @@ using Lanrera.Windows.Imap;
 using Lanrera.Windows.Logger;
 using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.Models;
+using Lanrera.Windows.Repositories;
 using Lanrera.Windows.ViewModels;
 using MailKit;
 using MailKit.Net.Imap;
@@ -29,11 +30,13 @@ public sealed class DraftComposer : ObservableObject
     private readonly AppPaths _paths;
     private readonly ImapLogger _log;
     private readonly PersistenceController _persistence;
+    private readonly IEmailRepository _emails;
     private readonly ConcurrentDictionary<string, string> _localRows = new(StringComparer.Ordinal);
     private int _inFlight;
 
     public DraftComposer(LanreraImapClientFactory factory, SpecialFolderPathResolver resolver, GraphMailSender graph,
-        AccessTokenManager tokens, AppPaths paths, ImapLogger log, PersistenceController persistence)
+        AccessTokenManager tokens, AppPaths paths, ImapLogger log, PersistenceController persistence,
+        IEmailRepository emails)
     {
         _factory = factory;
         _resolver = resolver;
@@ -42,6 +45,7 @@ public sealed class DraftComposer : ObservableObject
         _paths = paths;
         _log = log;
         _persistence = persistence;
+        _emails = emails;
     }
 
     /// <summary>저장·정리가 진행 중인지(활동 표시용).</summary>
@@ -264,7 +268,7 @@ public sealed class DraftComposer : ObservableObject
                 return;
             case DraftIdKind.GraphMessageId:
                 // A draft reopened from its synced row carries the row's "folder:uid" id, not the bare Drafts UID.
-                if (TryFolderScoped(draftId, out var folderPath, out uid) && !await IsGraphAccountAsync(account))
+                if (EmailIdKeyTool.TryParseFolderScoped(draftId.Trim(), out var folderPath, out uid) && !await IsGraphAccountAsync(account))
                 {
                     await RemoveImapAsync(account, host, port, folderPath, uid, toTrash, ct);
                     await DeleteDraftRowAsync(account, draftId.Trim(), ct);
@@ -314,27 +318,12 @@ public sealed class DraftComposer : ObservableObject
     private async Task DeleteDraftRowAsync(string account, string? rowId, CancellationToken ct)
     {
         if (string.IsNullOrEmpty(rowId)) return;
-        try
-        {
-            await using var ctx = _persistence.OpenStoreFor(account).Create();
-            if (await ctx.Emails.FindAsync(new object[] { rowId }, ct) is not { } row) return;
-            ctx.Emails.Remove(row);
-            await ctx.SaveChangesAsync(ct);
-        }
+        try { await _emails.DeleteAsync(account, rowId, ct); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // The draft is gone from the server either way; its row then goes with the next Drafts sync.
             _log.Warn("[Draft] 초안 로컬 행 삭제 실패 {Account} row={Row} code={Code}", LogPrivacy.MaskEmails(account),
                 LogPrivacy.MailTag(rowId), ex.GetType().Name);
         }
-    }
-
-    /// <summary>A synced row's id, "folder path:uid" (<see cref="EmailIdKeyTool.FolderScoped"/>).</summary>
-    private static bool TryFolderScoped(string id, out string folderPath, out uint uid)
-    {
-        var at = id.Trim().LastIndexOf(':');
-        folderPath = at > 0 ? id.Trim()[..at] : string.Empty;
-        uid = 0;
-        return at > 0 && uint.TryParse(id.Trim()[(at + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out uid) && uid > 0;
     }
 }

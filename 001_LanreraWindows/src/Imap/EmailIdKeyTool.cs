@@ -17,4 +17,13 @@ public static class EmailIdKeyTool
     /// <summary>형식 2 — "폴더 경로:uid".</summary>
     public static string FolderScoped(string folderPath, long uid)
         => folderPath + ":" + uid.ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>형식 2 읽기 — "폴더 경로:uid" 에서 경로와 uid(0 보다 큰 수)를 꺼낸다.</summary>
+    public static bool TryParseFolderScoped(string id, out string folderPath, out uint uid)
+    {
+        var colon = id.LastIndexOf(':');
+        folderPath = colon > 0 ? id[..colon] : string.Empty;
+        uid = 0;
+        return colon > 0 && uint.TryParse(id[(colon + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out uid) && uid > 0;
+    }
 }
