@@ -20,8 +20,18 @@ using Xunit;
 // The tests share that one app and its signed-in session: a collection that signs in or links a mailbox must not run
 // beside one that reads the settings or the mail screen.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// ...and in one order on every run: xunit's own collection order sorts by string hash codes, which .NET draws anew
+// for each process.
+[assembly: TestCollectionOrderer(typeof(Lanrera.Tests.CollectionsByName))]
 
 namespace Lanrera.Tests;
+
+public sealed class CollectionsByName : Xunit.v3.ITestCollectionOrderer
+{
+    public IReadOnlyCollection<TTestCollection> OrderTestCollections<TTestCollection>(IReadOnlyCollection<TTestCollection> testCollections)
+        where TTestCollection : Xunit.Sdk.ITestCollection =>
+        testCollections.OrderBy(c => c.TestCollectionDisplayName, StringComparer.Ordinal).ToArray();
+}
 
 /// <summary>
 /// Builds the real <see cref="App"/> on the headless platform with a classic desktop lifetime, so that
