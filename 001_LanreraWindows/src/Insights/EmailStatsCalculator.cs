@@ -45,6 +45,7 @@ public sealed class EmailStatsCalculator
             InsightSectionType.UnreadNewsletters => await ComputeUnreadNewslettersAsync(accounts, period, ct),
             InsightSectionType.LongestThreads => await ComputeLongestThreadsAsync(accounts, period, ct),
             InsightSectionType.AutomatedSenderRatio => await ComputeAutomatedSenderRatioAsync(accounts, period, ct),
+            InsightSectionType.CategoryBreakdown => await ComputeCategoryBreakdownAsync(accounts, period, ct),
             _ => throw InsightError.NotImplemented(type),
         };
     }
@@ -618,6 +619,24 @@ public sealed class EmailStatsCalculator
             TopAutoSenders = topAutoSenders,
             ByInbox = new List<AutomatedSenderData.InboxAutoRatio>(),
         });
+    }
+
+    #endregion
+    #region  Category Breakdown
+
+    /// <summary>
+    /// The stored mail has no AI category (see MailboxArchiveLoaderTool.FetchCategoryBreakdownAsync), so the
+    /// period's received mail is one "Uncategorized" item; a period without mail has no items.
+    /// </summary>
+    private async Task<string> ComputeCategoryBreakdownAsync(
+        IReadOnlyList<string> accounts,
+        InsightPeriod period,
+        CancellationToken ct)
+    {
+        var received = await CountAcrossStoresAsync(accounts, period, outgoing: false, ct);
+        var data = new CategoryBreakdownData();
+        if (received > 0) data.Items.Add(new CategoryBreakdownData.CategoryItem { Name = "Uncategorized", Ratio = 1.0 });
+        return InsightJson.Encode(data);
     }
 
     #endregion

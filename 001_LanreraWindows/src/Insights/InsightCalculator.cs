@@ -264,6 +264,7 @@ public sealed class InsightCalculator(
             case InsightSectionType.UnreadNewsletters:
             case InsightSectionType.LongestThreads:
             case InsightSectionType.AutomatedSenderRatio:
+            case InsightSectionType.CategoryBreakdown:
                 return emailStats.ComputeAsync(type, accounts, period, ct);
 
             case InsightSectionType.ReminderStats:

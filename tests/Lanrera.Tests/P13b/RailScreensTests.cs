@@ -76,7 +76,7 @@ public class P13bRailScreensTests
             var insights = Assert.IsType<InsightsViewModel>(state.CurrentScreen);
             Assert.True(state.IsRailInsightsActive && !state.IsRailMailActive);
             await Until(() => insights.Accounts.Any(a => a.Email == account));
-            foreach (var item in insights.Categories.SelectMany(c => c.Items)) item.IsSelected = item.Type == InsightSectionType.Volume;
+            Assert.All(insights.Categories.SelectMany(c => c.Items), item => Assert.True(item.IsSelected)); // created with every section, as it opens
             foreach (var a in insights.Accounts) a.IsSelected = a.Email == account;
             await insights.CreateCommand.ExecuteAsync(null);
             var volume = insights.SelectedDetail!.CategoryGroups.SelectMany(g => g.Cards).Single(c => c.SectionType == InsightSectionType.Volume);

@@ -68,6 +68,8 @@ public sealed partial class DataExportViewModel : ObservableObject
         // 자료는 로그인한 사람의 것이다 — 세션이 끝나거나 다른 로그인이 되면 진행 중인 상태를 버린다.
         bus.On<SessionEndNotice>().Subscribe(_ => UiThread.Post(Reset));
         bus.On<LoginCompleted>().Subscribe(_ => UiThread.Post(Reset));
+        // 언어가 바뀌면 문구를 모두 다시 읽게 한다.
+        if (Loc is { } loc) loc.LanguageDidChange += (_, _) => OnPropertyChanged(string.Empty);
     }
 
     partial void OnCodeSentChanged(bool value) => DownloadCommand.NotifyCanExecuteChanged();

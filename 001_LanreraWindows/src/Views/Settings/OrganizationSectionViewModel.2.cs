@@ -626,6 +626,7 @@ public sealed partial class OrganizationSectionViewModel : ObservableObject
         SharedLocalpart = "";
         SharedBusy = false;
         SharedError = null;
+        SharedNotice = null;
         SharedCreatedEmail = null;
         SharedCreatedPassword = null;
         MyAddrLocalpart = "";

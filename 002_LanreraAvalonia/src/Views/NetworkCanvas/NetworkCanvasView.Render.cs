@@ -44,7 +44,7 @@ public partial class NetworkCanvasView
         RenderFrame();
     }
 
-    /// <summary>Redraws every bubble (with its selection ring and label) and each organisation's name over its members.</summary>
+    /// <summary>Redraws every bubble (with its selection ring and label) and, by organisation, each organisation's name over its members.</summary>
     private void RenderFrame()
     {
         CanvasHost.Children.Clear();
@@ -85,6 +85,8 @@ public partial class NetworkCanvasView
             Canvas.SetTop(label, b.CenterY * scale + ty - label.FontSize * 0.6);
             CanvasHost.Children.Add(label);
         }
+        // Only the Organization mode packs each organisation's members together; elsewhere they are scattered.
+        if (vm.Workspace.ColorMode != Lanrera.Windows.NetworkCanvas.PeopleColorMode.Organization) return;
         foreach (var org in vm.OrganizationNodes)
         {
             var members = vm.RenderBubbles.Where(b => org.MemberEmails.Contains(b.Email, StringComparer.OrdinalIgnoreCase)).ToList();

@@ -44,16 +44,23 @@ public sealed class AlarmHistorySection : UserControl
             },
         };
         // The history can change off the UI thread (a workflow run, a calendar reminder), so the
-        // list is rebuilt through UiThread while the section is shown.
+        // list is rebuilt through UiThread while the section is shown; so it is when the language changes.
         AttachedToVisualTree += (_, _) =>
         {
             WorkflowAlarmCenter.Shared.Changed += OnChanged;
+            if (InsightLocalizer.Manager is { } loc) loc.LanguageDidChange += OnLanguageChanged;
             Rebuild();
         };
-        DetachedFromVisualTree += (_, _) => WorkflowAlarmCenter.Shared.Changed -= OnChanged;
+        DetachedFromVisualTree += (_, _) =>
+        {
+            WorkflowAlarmCenter.Shared.Changed -= OnChanged;
+            if (InsightLocalizer.Manager is { } loc) loc.LanguageDidChange -= OnLanguageChanged;
+        };
     }
 
     private void OnChanged() => UiThread.RunOrPost(Rebuild);
+
+    private void OnLanguageChanged(object? sender, EventArgs e) => OnChanged();
 
     private static void ClearAfterConfirm()
     {
