@@ -626,7 +626,7 @@ public sealed class EmailStatsCalculator
 
     /// <summary>
     /// The stored mail has no AI category (see MailboxArchiveLoaderTool.FetchCategoryBreakdownAsync), so the
-    /// period's received mail is one "Uncategorized" item; a period without mail has no items.
+    /// period's received mail is one item under its "Uncategorized" key; a period without mail has no items.
     /// </summary>
     private async Task<string> ComputeCategoryBreakdownAsync(
         IReadOnlyList<string> accounts,
@@ -635,7 +635,7 @@ public sealed class EmailStatsCalculator
     {
         var received = await CountAcrossStoresAsync(accounts, period, outgoing: false, ct);
         var data = new CategoryBreakdownData();
-        if (received > 0) data.Items.Add(new CategoryBreakdownData.CategoryItem { Name = "Uncategorized", Ratio = 1.0 });
+        if (received > 0) data.Items.Add(new CategoryBreakdownData.CategoryItem { Name = Lanrera.Windows.WorkflowEngine.Core.MailboxArchiveLoaderTool.UncategorizedKey, Ratio = 1.0 });
         return InsightJson.Encode(data);
     }
 

@@ -15,7 +15,7 @@ public static class MailboxArchiveLoaderTool
     /// Substituted only for a null subject; an empty subject is kept as is.
     /// </summary>
     private const string NoSubjectFallback = "(제목 없음)";
-    private const string UncategorizedKey = "Uncategorized";
+    internal const string UncategorizedKey = "Uncategorized";
 
     /// <summary>요약용 레코드 — 엔티티를 그대로 노출하지 않고 필요한 필드만 전달한다.</summary>
     public sealed record EmailSummary(
