@@ -83,7 +83,9 @@ public class MailServerTests
         await LinkAnnAsync();
 
         var repo = Service<IEmailRepository>();
-        var synced = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(subject) == true));
+        // Linked by an earlier test, the mailbox gets the mail over IDLE; fetch-all is pressed as for the other mails put there.
+        var synced = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(subject) == true),
+            () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
         Assert.Equal(Ben, synced.Email);
     }
 

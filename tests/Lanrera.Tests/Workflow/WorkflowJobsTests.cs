@@ -91,7 +91,8 @@ public class WorkflowJobsTests
             var second = "Workflow off " + Guid.NewGuid().ToString("N")[..8];
             await SendFromBenAsync(second);
             var emails = Service<Lanrera.Windows.Repositories.IEmailRepository>();
-            await EventuallyAsync(async () => (await emails.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(second) == true));
+            await MailServerTests.EventuallyAsync(async () => (await emails.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(second) == true),
+                () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
             await Task.Delay(2000);
             Assert.Single(await FindAsync(imap.Inbox, second));
         }
