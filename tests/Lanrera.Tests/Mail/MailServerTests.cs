@@ -57,6 +57,9 @@ public class MailServerTests
         Assert.Equal(WizardStep.Success, wizard.Step);
     }
 
+    /// <summary>The mail header's "fetch all", pressed by a wait whose mail may come only with the next IDLE change.</summary>
+    internal static Task FetchAllAsync() => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null);
+
     internal static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe, Func<Task>? nudge = null) where T : class
     {
         for (var i = 0; i < 120; i++)
@@ -85,7 +88,7 @@ public class MailServerTests
         var repo = Service<IEmailRepository>();
         // Linked by an earlier test, the mailbox gets the mail over IDLE; fetch-all is pressed as for the other mails put there.
         var synced = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(subject) == true),
-            () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
+            FetchAllAsync);
         Assert.Equal(Ben, synced.Email);
     }
 
@@ -106,7 +109,7 @@ public class MailServerTests
         var repo = Service<IEmailRepository>();
         // A mail put in the mailbox while IDLE starts can wait for the next change; the header's "fetch all" takes it.
         var synced = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(token) == true),
-            () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
+            FetchAllAsync);
         var plan = Assert.IsType<UnsubscribeService.UnsubPlan>(UnsubscribeService.BuildPlan(synced));
         Assert.Equal(UnsubscribeService.UnsubResult.Unsubscribed, (await Service<UnsubscribeService>().PerformAsync(plan, Ann)).Result);
 
@@ -160,7 +163,7 @@ public class MailServerTests
 
         var repo = Service<IEmailRepository>();
         var row = await EventuallyAsync(async () => (await repo.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(subject) == true),
-            () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
+            FetchAllAsync);
         // The row's unread dot binds its list's ToggleReadCommand.
         Lanrera.Windows.ViewModels.IMailCellHost list = Service<Lanrera.Windows.ViewModels.MainUIViewModel>();
         foreach (var read in new[] { true, false })

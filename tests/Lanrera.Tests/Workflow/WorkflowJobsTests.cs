@@ -25,7 +25,7 @@ public class WorkflowJobsTests
 
     private static Task LinkAnnAsync() => MailServerTests.LinkAnnAsync();
 
-    private static Task<T> EventuallyAsync<T>(Func<Task<T?>> probe) where T : class => MailServerTests.EventuallyAsync(probe);
+    private static Task<T> EventuallyAsync<T>(Func<Task<T?>> probe, Func<Task>? nudge = null) where T : class => MailServerTests.EventuallyAsync(probe, nudge);
 
     /// <summary>A workflow of the given nodes in a chain, saved (a new workflow is on) and listed on the workflow screen.</summary>
     private static WorkflowDefinition SaveListed(string name, params WorkflowNode[] nodes)
@@ -82,8 +82,8 @@ public class WorkflowJobsTests
             var first = "Workflow trash " + Guid.NewGuid().ToString("N")[..8];
             await SendFromBenAsync(first);
             // The header's "fetch all" is pressed every ten seconds while the mail is not there (a sync still running turns it away).
-            await MailServerTests.EventuallyAsync(async () => (await FindAsync(trash, first)) is { Count: > 0 } found ? found : null,
-                () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
+            await EventuallyAsync(async () => (await FindAsync(trash, first)) is { Count: > 0 } found ? found : null,
+                MailServerTests.FetchAllAsync);
             Assert.Empty(await FindAsync(imap.Inbox, first));
 
             // Switched off, the next mail from ben reaches the app's store and stays in the inbox.
@@ -91,8 +91,8 @@ public class WorkflowJobsTests
             var second = "Workflow off " + Guid.NewGuid().ToString("N")[..8];
             await SendFromBenAsync(second);
             var emails = Service<Lanrera.Windows.Repositories.IEmailRepository>();
-            await MailServerTests.EventuallyAsync(async () => (await emails.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(second) == true),
-                () => Service<Lanrera.Windows.ViewModels.MainUIViewModel>().SyncNowCommand.ExecuteAsync(null));
+            await EventuallyAsync(async () => (await emails.GetEmailsAsync(Ann, "inbox")).FirstOrDefault(e => e.Subject?.Contains(second) == true),
+                MailServerTests.FetchAllAsync);
             await Task.Delay(2000);
             Assert.Single(await FindAsync(imap.Inbox, second));
         }
