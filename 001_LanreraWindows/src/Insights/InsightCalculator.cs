@@ -113,11 +113,11 @@ public sealed class InsightCalculator(
             {
                 // CalcRuleOf is not translatable to SQL, so the rows are loaded first and the
                 // calculation-rule filter runs in memory; only the id and summary are fetched to
-                // keep that load small.
+                // keep that load small. A given document id is recomputed whatever its rule.
                 targets = (await ctx.InsightDocuments.AsNoTracking()
                         .Where(d => docId == null || d.Id == docId)
                         .Select(d => new { d.Id, d.SummaryJson }).ToListAsync(ct))
-                    .Where(d => CalcRuleOf(d.SummaryJson) < CurrentCalcRule)
+                    .Where(d => docId != null || CalcRuleOf(d.SummaryJson) < CurrentCalcRule)
                     .Select(d => d.Id).ToList();
             }
 
