@@ -142,7 +142,7 @@ public class P13bOtherScreensTests
         Settle(window);
         var month = view.GetVisualDescendants().OfType<ItemsControl>().Single(i => i.Name == "MonthBody");
         Assert.Equal(vm.MonthDates.Count, month.ItemCount);
-        Assert.Contains(Texts(view), t => t == vm.AnchorDate.ToString());
+        Assert.Contains(Texts(view), t => t == vm.AnchorLabel);
         var item = new Lanrera.Windows.Calendar.RemindItem { Title = "Board meeting", Date = DateTime.Today.AddHours(10), EndDate = DateTime.Today.AddHours(11) };
         vm.Items.Add(item);
         vm.InspectorQuery = "Board";

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lanrera.Windows.Calendar;
 using Lanrera.Windows.Core;
+using Lanrera.Windows.Insights;
 using Lanrera.Windows.Manager.Notifications;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
@@ -46,7 +47,7 @@ public sealed partial class CalendarViewModel
     {
         base.OnPropertyChanged(e);
         if (e.PropertyName == nameof(IsWeekView))
-            foreach (var name in new[] { "Scope", nameof(ScopeKnobIndex), nameof(IsTimelineScope), nameof(IsDayScope), nameof(TimelineDayCount) })
+            foreach (var name in new[] { "Scope", nameof(ScopeKnobIndex), nameof(IsTimelineScope), nameof(IsDayScope), nameof(TimelineDayCount), nameof(AnchorLabel) })
                 base.OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(name));
         if (e.PropertyName is nameof(IsWeekView) or nameof(AnchorDate))
             foreach (var name in new[] { nameof(TimelineSelectedIndex), nameof(NowDayIndex), nameof(ShowNowLine) })
@@ -108,6 +109,19 @@ public sealed partial class CalendarViewModel
     public string OpenLinkedEmailLabel => AppCopy.L("cal.openLinkedEmail");
     public string CtxDuplicateLabel => AppCopy.L("cal.duplicate");
     public string CtxDeleteLabel => AppCopy.L("cal.delete");
+
+    /// <summary>툴바의 오늘 단추와 기준 날짜 — 앱 언어의 문화로(월 보기는 그 문화의 해·달, 주 보기는 날짜 칩).</summary>
+    public string TodayLabel => new CalendarDateFormat(InsightLocalizer.Culture, AppCopy.L).TodayLabel;
+    public string AnchorLabel
+    {
+        get
+        {
+            var (culture, day) = (InsightLocalizer.Culture, AnchorDate.ToDateTime(TimeOnly.MinValue));
+            return IsWeekView
+                ? new CalendarDateFormat(culture, AppCopy.L).DisplayChipText(day, true)
+                : day.ToString(culture.DateTimeFormat.YearMonthPattern, culture);
+        }
+    }
 
     // ── 타임라인(주) ──
     private IReadOnlyList<DateOnly> TimelineDates => IsWeekView ? _engine.WeekDates(AnchorDate) : Array.Empty<DateOnly>();

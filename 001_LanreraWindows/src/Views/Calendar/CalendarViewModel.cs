@@ -45,7 +45,7 @@ public sealed partial class CalendarViewModel : ObservableObject
     /// <summary>보이는 범위의 일정.</summary>
     public ObservableCollection<RemindItem> Items { get; } = new();
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(MonthDates))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(MonthDates), nameof(AnchorLabel))]
     private DateOnly _anchorDate = DateOnly.FromDateTime(DateTime.Today);
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsMonthScope), nameof(IsWeekScope))]
