@@ -9,7 +9,8 @@ namespace Lanrera.Tests;
 
 /// <summary>
 /// Every language LocalizationManager speaks has a table with English's keys, and every key the code formats
-/// with arguments keeps one placeholder per argument in every table (else the value is lost or the text shows raw).
+/// with arguments keeps one placeholder per argument in every table (else the value is lost or the text shows raw), and
+/// every table's date and time patterns read in its own language.
 /// </summary>
 public class LocalizationTablesTests
 {
@@ -71,6 +72,31 @@ public class LocalizationTablesTests
                     faults.Add($"{code}.json {key} needs {string.Join(" ", Enumerable.Range(0, n).Select(i => $"{{{i}}}"))}: {text}");
         }
         Assert.True(faults.Count == 0, string.Join("\n", faults.Take(60)));
+    }
+
+    [Fact]
+    public void Every_table_formats_its_date_and_time_patterns_in_its_own_language()
+    {
+        // A Monday afternoon: a pattern left in English order reads the same as English's in that culture,
+        // and one left on the 12-hour clock shows 3:30, not 15:30.
+        var monday = new DateTime(2026, 12, 14, 15, 30, 0);
+        var english = Table("en");
+        var patterns = english.Where(p => p.Key.EndsWith("Format") && Regex.IsMatch(p.Value, @"^[dMyhm ,:t]*[dMy][dMyhm ,:t]*$")).ToList();
+        Assert.Contains(patterns, p => p.Key == "cal.chip.timedFormat");
+        var faults = new List<string>();
+        foreach (var language in Enum.GetValues<LocalizationManager.Language>().Where(l => l != LocalizationManager.Language.English))
+        {
+            var code = LocalizationManager.LanguageCode(language);
+            var culture = CultureInfo.GetCultureInfo(LocalizationManager.ServerName(language));
+            var table = Table(code);
+            foreach (var (key, pattern) in patterns)
+            {
+                var text = monday.ToString(table[key], culture);
+                if (pattern.Contains(' ') && text == monday.ToString(pattern, culture) || pattern.Contains('h') && !text.Contains("15:30"))
+                    faults.Add($"{code}.json {key} \"{table[key]}\" reads {text}");
+            }
+        }
+        Assert.True(faults.Count == 0, string.Join("\n", faults));
     }
 
     /// <summary>(key, argument count) of every call in the app's sources that formats a key with arguments.</summary>
