@@ -20,7 +20,7 @@ namespace Lanrera.Avalonia.Views.Settings;
 /// </summary>
 public sealed class AlarmHistorySection : UserControl
 {
-    private readonly TextBlock _title = new() { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+    private readonly TextBlock _title = new() { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
     private readonly Button _settingsButton = new() { Flyout = new Flyout { Content = new NotificationSettingsView() } };
     private readonly Button _markAllReadButton = new();
     private readonly Button _clearButton = new();
