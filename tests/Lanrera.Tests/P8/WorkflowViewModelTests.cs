@@ -45,6 +45,24 @@ public class WorkflowViewModelTests : IDisposable
     // ── editor graph edits ──
 
     [Fact]
+    public async Task An_edit_saved_by_the_editor_keeps_the_stored_off_switch_and_run_counts()
+    {
+        var (_, persistence) = await OpenStoreAsync();
+        var store = new WorkflowStore(persistence);
+        var wf = new WorkflowDefinition { Name = "wf", Nodes = [Node(WorkflowNodeType.TriggerManual, 392), Node(WorkflowNodeType.EndSimple, 784)] };
+        Assert.True(store.Create(wf));
+        var editor = new WorkflowEditorViewModel(store.Fetch(wf.Id)!, store);
+        // While the editor is open, the switch turns the workflow off and a run is counted.
+        Assert.Equal(WorkflowActivationOutcome.Changed, WorkflowActivation.SetEnabled(store.Fetch(wf.Id)!, false, store.Update, "sidebar").Outcome);
+        await persistence.UpdateStatsAsync(wf.Id, success: true);
+
+        editor.AddNode(WorkflowNodeType.ActionFilter, new WorkflowPoint(392, 1600));
+        Assert.True(editor.Save());
+        var stored = store.Fetch(wf.Id)!;
+        Assert.Equal((false, 1, 1, 3), (stored.IsEnabled, stored.ExecutionCount, stored.SuccessCount, stored.Nodes.Count));
+    }
+
+    [Fact]
     public async Task Editor_adds_a_node_undo_removes_it_and_a_second_end_is_refused()
     {
         var (editor, _, _, _) = await EditorAsync();
