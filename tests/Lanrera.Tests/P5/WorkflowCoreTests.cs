@@ -152,6 +152,14 @@ public class WorkflowCoreTests
         Assert.IsType<WorkflowRunResult.Failure>(refused);
     }
 
+    [Fact]
+    public void Mail_subject_field_gives_the_title_of_the_stored_list_subject()
+    {
+        var mail = new EmailEntitySnapshot { Id = "m1", Subject = "**Approval test 1** - Hello ann, please confirm", Email = "ben@x.com" };
+        var context = new WorkflowExecutionContext("run-1", new WorkflowDefinition(), mail);
+        Assert.Equal("Re: Approval test 1", context.ResolveTemplate("Re: {{subject}}"));
+    }
+
     // ── guards ──
 
     [Fact]

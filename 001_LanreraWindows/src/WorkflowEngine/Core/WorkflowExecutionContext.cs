@@ -1113,7 +1113,8 @@ public sealed class WorkflowExecutionContext
         var triggerValues = new Dictionary<WorkflowTriggerField, string?>
         {
             [WorkflowTriggerField.FullMail] = fullMailText,
-            [WorkflowTriggerField.Subject] = triggerEmail.Subject,
+            // The stored subject is the list form "**Title** - snippet"; the field gives its title, as the mail list does.
+            [WorkflowTriggerField.Subject] = triggerEmail.Subject is null ? null : MailRowDisplay.SplitSubject(triggerEmail.Subject).Title,
             [WorkflowTriggerField.Body] = triggerEmail.BodyHtml ?? triggerEmail.BodyPlainText,
             [WorkflowTriggerField.BodyText] = triggerEmail.BodyPlainText,
             [WorkflowTriggerField.Summary] = RedactedSummary.IsRedacted(triggerEmail.AiSummary) ? null : triggerEmail.AiSummary,
