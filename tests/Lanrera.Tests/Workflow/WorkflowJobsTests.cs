@@ -256,6 +256,49 @@ public class WorkflowJobsTests
         Assert.Equal("sent on", rows[0].Cells[outcome.Id]);
     }
 
+    [AvaloniaFact]
+    public async Task Approving_an_edited_review_draft_sends_the_draft_as_edited()
+    {
+        await LinkAnnAsync();
+        var container = Service<WorkflowContainerViewModel>();
+        var approvals = Service<WorkflowApprovalManager>();
+        var review = Node(WorkflowNodeType.ActionHumanApproval, new WorkflowNodeConfig
+            { ApprovalMode = HumanApprovalMode.DraftReview, DraftAccountEmail = Ann, RecipientEmails = [Ben] });
+        var wf = new WorkflowDefinition { Name = "Review then send", Nodes = [Node(WorkflowNodeType.TriggerManual, new WorkflowNodeConfig()),
+            WorkflowCoreTests.ManualCompose(), review, Node(WorkflowNodeType.ActionBulkMail, new WorkflowNodeConfig { DraftAccountEmail = Ann }), Node(WorkflowNodeType.EndSimple, new WorkflowNodeConfig())] };
+        for (var i = 0; i + 1 < wf.Nodes.Count; i++)
+            wf.Connections.Add(new WorkflowConnection { FromNodeId = wf.Nodes[i].Id, ToNodeId = wf.Nodes[i + 1].Id });
+        await EventuallyAsync(() => Task.FromResult(Service<WorkflowStore>().Create(wf) ? wf : null));
+        container.Host.LoadWorkflows();
+        container.Host.SelectWorkflow(container.Host.Workflows.Single(w => w.Id == wf.Id));
+        using var imap = new ImapClient();
+        try
+        {
+            await container.RunSelectedOnceAsync();
+            var held = Assert.Single(Service<WorkflowCheckpointManager>().LoadAllSuspended(), c => c.WorkflowId == wf.Id);
+            var card = await EventuallyAsync(() => Task.FromResult(approvals.PendingApprovals.FirstOrDefault(p => p.Id == held.RunId)));
+
+            // The user edits the review draft and saves it, as the draft editor does: the draft is saved anew and the hold follows it.
+            var subject = "Edited reply " + Guid.NewGuid().ToString("N")[..8];
+            var edited = new MimeMessage { Subject = subject, Body = new TextPart("html") { Text = "<p>Edited before approval</p>" } };
+            edited.From.Add(MailboxAddress.Parse(Ann));
+            edited.To.Add(MailboxAddress.Parse(Ben));
+            var drafts = Service<Lanrera.Windows.EmailLogic.DraftComposer>();
+            var oldId = card.DraftRow ?? card.DraftId!;
+            var newId = await drafts.SaveDraftAsync(Ann, "localhost", 993, edited, replaceDraftId: oldId);
+            approvals.FollowReviewDraft(Ann, oldId, newId, drafts.LocalRowIdFor(newId));
+            Assert.True((await approvals.DecideAsync(held.RunId, approved: true)).Handled);
+
+            await imap.ConnectAsync("localhost", 993, MailKit.Security.SecureSocketOptions.SslOnConnect);
+            await imap.AuthenticateAsync(Ben, BenPassword);
+            await EventuallyAsync(async () => (await FindAsync(imap.Inbox, subject)) is { Count: > 0 } found ? found : null);
+        }
+        finally
+        {
+            Service<WorkflowStore>().Delete(wf.Id);
+        }
+    }
+
     [Fact]
     public void A_drag_from_an_output_port_to_an_input_port_connects_the_two_nodes()
     {

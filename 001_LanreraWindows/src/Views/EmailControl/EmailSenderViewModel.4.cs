@@ -134,6 +134,9 @@ public partial class EmailSenderViewModel : ObservableObject
             }
             Log.Information("[Sender/Draft] 초안 저장 완료 account={Account} draftId={New} (이전 {Old})",
                 LogPrivacy.MaskEmails(account!), LogPrivacy.MailTag(newId), LogPrivacy.MailTag(OriginDraftID));
+            // A review draft of a waiting approval keeps its hold: the hold follows the new id.
+            if (!string.IsNullOrEmpty(OriginDraftID))
+                AppServices.Get<WorkflowEngine.Core.WorkflowApprovalManager>()?.FollowReviewDraft(account, OriginDraftID, newId, _drafts.LocalRowIdFor(newId));
             // 이어서 저장(덮어씀)을 위해, 새 초안 ID를 기록한다 — 다음 저장이 이것을 교체한다.
             OriginDraftID = newId;
             _keptInDraftId = newId;

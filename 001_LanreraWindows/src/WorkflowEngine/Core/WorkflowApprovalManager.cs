@@ -186,18 +186,13 @@ public sealed class WorkflowApprovalManager
                   ?? new EmailEntitySnapshot { Id = checkpoint.TriggerEmailId, AccountEmail = checkpoint.TriggerAccountEmail };
 
             var data = checkpoint.DataStore;
-            var draftRow = Text(checkpoint, HumanApprovalManager.DraftRowKey);
             if (approved && !string.IsNullOrEmpty(draftId))
             {
                 // #2204 — the approved draft is read again (in its own account) so the run goes on
                 // with what the user approved; a draft that cannot be read is not sent.
-                var draft = await _fetchTriggerEmail(draftRow ?? draftId, draftAccount, ct)
+                var draft = (await ResolveReviewDraftAsync(runId, draftAccount ?? string.Empty))?.Draft
                     ?? throw new ApprovalDraftUnavailableException("draft_unreadable");
-                data = new Dictionary<string, WorkflowDataValue>(data, StringComparer.Ordinal)
-                {
-                    ["draft_subject"] = WorkflowDataValue.String(draft.Subject ?? string.Empty),
-                    ["draft_body"] = WorkflowDataValue.String(draft.BodyHtml ?? draft.BodyPlainText ?? string.Empty),
-                };
+                data = ApprovedDraftData(checkpoint, draft);
             }
 
             Remove(runId);
@@ -255,6 +250,19 @@ public sealed class WorkflowApprovalManager
         }
         Log.Information("[WorkflowApproval] 검토 초안 없음 runId={RunId}", runId);
         return null;
+    }
+
+    /// <summary>
+    /// A review draft saved again under a new id (the user edited it): its hold follows the new draft,
+    /// so approving goes on with the edited draft.
+    /// </summary>
+    public void FollowReviewDraft(string? accountEmail, string oldDraftId, string newDraftId, string? newRow)
+    {
+        if (PendingReviewForDraft(accountEmail, oldDraftId, 0) is not { } p) return;
+        _checkpoints.UpdateSuspendedValue(p.Id, "draft_id", WorkflowDataValue.String(newDraftId));
+        _checkpoints.UpdateSuspendedValue(p.Id, HumanApprovalManager.DraftRowKey, WorkflowDataValue.String(newRow ?? string.Empty));
+        if (_checkpoints.LoadSuspended(p.Id) is { } c) Add(c, p.AccountEmail);
+        Log.Information("[WorkflowApproval] 검토 초안 고쳐 저장 — 대기가 새 초안을 따른다 runId={RunId} draft={Draft}", p.Id, LogPrivacy.MailTag(newDraftId));
     }
 
     /// <summary>Records why the user rejected a proposal (or that such proposals are to be suppressed).</summary>
@@ -350,6 +358,56 @@ public sealed class WorkflowApprovalManager
         if (_pending.TryRemove(runId, out var removed))
             PendingApprovalsChanged?.Invoke(new PendingApprovalChange(runId, removed.EmailId, true));
     }
+
+    /// <summary>
+    /// The run's data with the approved draft as what the send step sends: its subject, body, To, CC, BCC
+    /// (composed_*, and draft_* alike) and its files, copied into the run's approved-draft folder; the
+    /// approved_draft_* keys say that the draft is used and whether it differs from the draft the card showed.
+    /// </summary>
+    private static Dictionary<string, WorkflowDataValue> ApprovedDraftData(WorkflowCheckpoint c, EmailEntity draft)
+    {
+        static IReadOnlyList<string> Split(string? list) =>
+            (list ?? string.Empty).Split(',', ';').Select(a => a.Trim()).Where(a => a.Length > 0).ToList();
+        var subject = draft.Body?.Subject ?? MailRowDisplay.SplitSubject(draft.Subject).Title;
+        var body = Executors.StringExtensions.NonEmpty(draft.Body?.ImapHtmlBody) ?? draft.Body?.ImapPlainBody ?? string.Empty;
+        var (to, cc, bcc) = (Split(draft.ToRecipients), Split(draft.Body?.CcRecipients), Split(draft.Body?.BccRecipients));
+        var folder = Executors.BulkMailExecutor.ApprovedDraftFolder(c.RunId);
+        var files = new List<Dictionary<string, string>>();
+        foreach (var att in draft.Body?.Attachments ?? [])
+        {
+            var name = Path.GetFileName(att.Filename ?? string.Empty) is { Length: > 0 } n ? n : "attachment";
+            var path = Path.Combine(folder, files.Count + "_" + name);
+            // A file whose bytes are not at hand is still listed: the send step then refuses to go without it.
+            var bytes = att.Data is { Length: > 0 } d ? d : File.Exists(att.LocalPath) ? File.ReadAllBytes(att.LocalPath) : null;
+            if (bytes is not null) { Directory.CreateDirectory(folder); File.WriteAllBytes(path, bytes); }
+            var entry = new Dictionary<string, string> { ["path"] = path, ["name"] = name };
+            if (att.IsInline && !string.IsNullOrEmpty(att.ContentID)) entry["cid"] = att.ContentID;
+            files.Add(entry);
+        }
+        var shown = Strings(c, "approval_draft_recipients") ?? Array.Empty<string>();
+        var edited = subject != (Text(c, "approval_draft_subject") ?? string.Empty)
+            || !to.Order(StringComparer.OrdinalIgnoreCase).SequenceEqual(shown.Order(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase)
+            || cc.Count + bcc.Count > 0
+            || Words(body) != Words(Text(c, "composed_body") ?? Text(c, "draft_body"));
+        return new Dictionary<string, WorkflowDataValue>(c.DataStore, StringComparer.Ordinal)
+        {
+            ["composed_subject"] = WorkflowDataValue.String(subject),
+            ["draft_subject"] = WorkflowDataValue.String(subject),
+            ["composed_body"] = WorkflowDataValue.String(body),
+            ["draft_body"] = WorkflowDataValue.String(body),
+            ["composed_recipients"] = WorkflowDataValue.StringArray(to),
+            ["draft_recipients"] = WorkflowDataValue.StringArray(to),
+            [Executors.BulkMailExecutor.ComposedCcKey] = WorkflowDataValue.StringArray(cc),
+            [Executors.BulkMailExecutor.ComposedBccKey] = WorkflowDataValue.StringArray(bcc),
+            [Executors.BulkMailExecutor.ApprovedDraftUsedKey] = WorkflowDataValue.Bool(true),
+            [Executors.BulkMailExecutor.ApprovedDraftEditedKey] = WorkflowDataValue.Bool(edited),
+            [Executors.BulkMailExecutor.ApprovedDraftFilesKey] = WorkflowDataValue.DictArray(files),
+        };
+    }
+
+    /// <summary>A body's words, markup and spacing aside, to tell an edited draft from the one shown.</summary>
+    private static string Words(string? body) =>
+        string.Join(' ', Executors.ApprovalBodyHTMLTool.PlainText(body).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
 
     private static string? Text(WorkflowCheckpoint? c, string key) =>
         c is not null && c.DataStore.TryGetValue(key, out var v) && v.StringValue is { Length: > 0 } s ? s : null;
