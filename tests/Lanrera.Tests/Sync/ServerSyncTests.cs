@@ -96,6 +96,32 @@ public sealed class ServerSyncTests
     }
 
     [Fact]
+    public async Task With_sync_workflows_off_no_workflow_goes_to_or_comes_from_the_server()
+    {
+        var (host, email) = await SignedInAsync("nosync");
+        var settings = new Lanrera.Windows.Views.Settings.GeneralSettingsViewModel { WorkflowSyncEnabled = false };
+        try
+        {
+            var (store, sync) = await DeviceAsync(host.Services, email);
+            var wf = Workflow("Kept here");
+            Assert.True(await store.CreateWorkflowAsync(wf));
+            await sync.RetryPendingAsync();
+            Assert.True(WorkflowSyncQueue.HasPending(wf.Id, AppPaths.NormalizeAccountKey(email)));
+            Assert.Null(await sync.FetchServerAsync());
+
+            // Turned on again, what was held goes up.
+            settings.WorkflowSyncEnabled = true;
+            await sync.RetryPendingAsync();
+            Assert.Contains((await sync.FetchServerAsync())!.Value.Workflows, w => w.Id == wf.Id);
+        }
+        finally
+        {
+            settings.WorkflowSyncEnabled = true;
+            await EndAsync(host);
+        }
+    }
+
+    [Fact]
     public async Task A_problem_report_bundle_is_stored_by_the_server()
     {
         var (host, _) = await SignedInAsync("report");

@@ -787,6 +787,8 @@ public sealed partial class GeneralSettingsViewModel : CommunityToolkit.Mvvm.Com
     {
         _workflowSyncCache = value;
         if (!_loading) Save();
+        // Turned back on: what was held while it was off goes to the server now.
+        if (value && !_loading) _ = AppServices.Get<WorkflowEngine.Store.WorkflowSyncService>()?.RetryPendingAsync();
     }
 
     partial void OnSelectedAccentHexChanging(string value)

@@ -112,10 +112,15 @@ public sealed class WorkflowSyncService
     private Task<bool> SendDeleteAsync(string id, string? acct)
         => SendAsync(HttpMethod.Delete, $"/workflow/{Uri.EscapeDataString(id)}", id, null, acct);
 
-    /// <summary>토큰→HTTP→상태코드. 2xx 면 큐에서 지우고, 아니면(토큰 없음·예외·비-2xx) 큐에 남긴 채 false.</summary>
+    /// <summary>토큰→HTTP→상태코드. 2xx 면 큐에서 지우고, 아니면(동기화 꺼짐·토큰 없음·예외·비-2xx) 큐에 남긴 채 false.</summary>
     private async Task<bool> SendAsync(HttpMethod method, string path, string id, JsonObject? body, string? acct)
     {
         var op = method == HttpMethod.Delete ? "workflow.sync.push.delete" : "workflow.sync.push.upsert";
+        if (!Views.Settings.GeneralSettingsViewModel.WorkflowSyncEnabledSetting)
+        {
+            Log.Information("[WorkflowSync] 워크플로 동기화 꺼짐 — 큐에 남김 wf={Id}", Short(id));
+            return false;
+        }
         if (string.IsNullOrEmpty(_tokens.CurrentToken))
         {
             Log.Information("[WorkflowSync] 세션 토큰 없음 — 큐에 남김 wf={Id}", Short(id));
@@ -227,10 +232,10 @@ public sealed class WorkflowSyncService
     public readonly record struct ServerList(IReadOnlyList<WorkflowDefinition> Workflows,
         IReadOnlyList<(string Id, DateTime DeletedAt)> Tombstones);
 
-    /// <summary>서버 목록을 받는다. 토큰 없음·비-2xx·예외는 null.</summary>
+    /// <summary>서버 목록을 받는다. 토큰 없음·동기화 꺼짐·비-2xx·예외는 null.</summary>
     public async Task<ServerList?> FetchServerAsync()
     {
-        if (string.IsNullOrEmpty(_tokens.CurrentToken)) return null;
+        if (string.IsNullOrEmpty(_tokens.CurrentToken) || !Views.Settings.GeneralSettingsViewModel.WorkflowSyncEnabledSetting) return null;
         try
         {
             using var http = _api.CreateClient();
