@@ -248,6 +248,8 @@ public sealed class EmailOperationsManager
                     account, RoleForLog(sourceRole), RoleForLog(destinationRole), items.Count);
                 return 0;
             }
+            // The sync lists any mail flagged \Draft under Draft, whatever its folder: a trashed draft is no draft.
+            if (destinationRole == "trash") await source.RemoveFlagsAsync(uids, MessageFlags.Draft, true, ct);
             await source.MoveToAsync(uids, destination, ct);
             _log.Info("[EmailOps] {Account} 이동 {From}→{To} {Done}/{Total}",
                 account, RoleForLog(sourceRole), RoleForLog(destinationRole), uids.Count, items.Count);

@@ -666,6 +666,8 @@ public class EmailRepository : IEmailRepository
 
         row.FolderRole = folderRole;
         row.InboxType = inboxType;
+        // A trashed draft is no draft: the sync keeps any row flagged as a draft under Draft.
+        if (draftToTrash) row.IsDraft = false;
         if (isArchived.HasValue)
             row.IsArchived = isArchived.Value;
         if (processedBy != null)

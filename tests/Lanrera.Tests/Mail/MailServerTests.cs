@@ -206,6 +206,34 @@ public class MailServerTests
     }
 
     [AvaloniaFact]
+    public async Task A_draft_deleted_from_the_draft_list_lies_in_the_trash_as_no_draft()
+    {
+        await LinkAnnAsync();
+        var subject = "Draft delete " + Guid.NewGuid().ToString("N")[..8];
+        var draft = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "not wanted" } };
+        draft.From.Add(MailboxAddress.Parse(Ann));
+        draft.To.Add(MailboxAddress.Parse(Ben));
+        await Service<DraftComposer>().SaveDraftAsync(Ann, "localhost", 993, draft);
+        var repo = Service<IEmailRepository>();
+        var row = Assert.Single(await repo.GetEmailsAsync(Ann, "draft"), e => e.Subject?.Contains(subject) == true);
+
+        // The row's delete in the Draft list; the sync lists any mail flagged \Draft (or any draft row) under Draft.
+        await Service<Lanrera.Windows.ViewModels.MainUIViewModel>().TrashCommand.ExecuteAsync(row);
+        Assert.False(Assert.Single(await repo.GetEmailsAsync(Ann, "trash"), e => e.Id == row.Id).IsDraft);
+        using var imap = await OpenAsync(Ann, AnnPassword);
+        var trash = imap.GetFolder(SpecialFolder.Trash);
+        var trashed = await EventuallyAsync(async () =>
+        {
+            await trash.OpenAsync(FolderAccess.ReadOnly);
+            var uids = await trash.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject));
+            var found = uids.Count == 0 ? null : (await trash.FetchAsync(uids, MessageSummaryItems.Flags)).Single();
+            await trash.CloseAsync();
+            return found;
+        });
+        Assert.False(trashed.Flags!.Value.HasFlag(MessageFlags.Draft));
+    }
+
+    [AvaloniaFact]
     public async Task Wizard_with_a_wrong_password_shows_the_login_error()
     {
         var wizard = Wizard(Ben, "not-" + BenPassword);
