@@ -217,6 +217,13 @@ namespace Lanrera.Avalonia.Views.NetworkCanvas
                 {
                     _mailShell = new EmailWorkspaceView { DataContext = _mailShellVm };
                     MailOverlayContent.Content = _mailShell;
+                    // A render transform moves no native window: the web views in the overlay follow its slide.
+                    MailOverlayHost.PropertyChanged += (_, e) =>
+                    {
+                        if (e.Property != Visual.RenderTransformProperty) return;
+                        foreach (var web in MailOverlayHost.GetVisualDescendants().OfType<NativeControlHost>())
+                            web.TryUpdateNativeControlPosition();
+                    };
                 }
                 _mailShellVm.Enter(email);
             }
