@@ -63,6 +63,13 @@ public sealed class CalendarJobTests
     }
 
     [Fact]
+    public void The_now_line_of_the_week_sits_at_the_time_of_day()
+    {
+        var vm = new CalendarViewModel(null!, new CalendarEngine(), null!, () => new[] { Account }, null, () => new DateTime(2026, 3, 11, 9, 30, 0));
+        Assert.Equal(9.5 * CalendarMetrics.HourHeight, vm.NowLineTop);
+    }
+
+    [Fact]
     public async Task A_saved_template_survives_a_restart_and_goes_into_the_compose_with_its_blank_filled()
     {
         var name = "thanks-" + Guid.NewGuid().ToString("N");

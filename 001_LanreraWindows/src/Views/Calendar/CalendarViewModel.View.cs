@@ -120,6 +120,8 @@ public sealed partial class CalendarViewModel
     public int TimelineSelectedIndex => IndexIn(TimelineDates, AnchorDate);
     public int NowDayIndex => IndexIn(TimelineDates, DateOnly.FromDateTime(DateTime.Today));
     public bool ShowNowLine => IsTimelineScope && NowDayIndex >= 0;
+    /// <summary>지금 시각의 타임라인 세로 위치(시간당 <see cref="CalendarMetrics.HourHeight"/>).</summary>
+    public double NowLineTop => _now().TimeOfDay.TotalHours * CalendarMetrics.HourHeight;
     public void SelectTimelineDayByIndex(int index)
     {
         if (TimelineDateAt(index) is { } day) AnchorDate = DateOnly.FromDateTime(day);

@@ -19,19 +19,24 @@ public sealed partial class CalendarViewModel : ObservableObject
     private readonly CalendarEngine _engine;
     private readonly CalendarRepository _repository;
     private readonly Func<IReadOnlyList<string>> _linkedEmails;
+    private readonly Func<DateTime> _now;
+    private readonly IUiTimer _nowLineTimer;
 
     /// <summary>일정 id → 그 일정을 읽어 온 계정(일정 자체에는 계정이 없다).</summary>
     private readonly Dictionary<string, string> _accountOf = new(StringComparer.Ordinal);
     private int _loadGen;
 
     public CalendarViewModel(SessionManager session, CalendarEngine engine, CalendarRepository repository,
-        Func<IReadOnlyList<string>> linkedEmails, EventBus? bus)
+        Func<IReadOnlyList<string>> linkedEmails, EventBus? bus, Func<DateTime>? now = null)
     {
         _session = session;
         _engine = engine;
         _repository = repository;
         _linkedEmails = linkedEmails;
         _bus = bus;
+        _now = now ?? (() => DateTime.Now);
+        // 지금 선은 시간이 흐르는 대로 내려간다.
+        _nowLineTimer = UiTimer.Every(TimeSpan.FromMinutes(1), () => OnPropertyChanged(nameof(NowLineTop)));
         Items.CollectionChanged += (_, _) => OnPropertyChanged(nameof(Items));
         PrevCommand = new RelayCommand(() => ShiftBy(-1));
         NextCommand = new RelayCommand(() => ShiftBy(1));

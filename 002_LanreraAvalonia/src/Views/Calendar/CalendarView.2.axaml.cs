@@ -163,7 +163,7 @@ public partial class CalendarView : UserControl
     }
 
     /// <summary>
-    /// "지금" 선 + 원 마커 기하 — 오늘 열 배경을 깔고, 선은 스크롤 변위를 뺀 위치에서 거터~본문 폭 안으로 잘라 배치.
+    /// "지금" 선 + 원 마커 기하 — 오늘 열 배경을 깔고, 선은 뷰모델의 NowLineTop 높이에, 스크롤 변위를 뺀 위치에서 거터~본문 폭 안으로 잘라 배치.
     /// 오늘 열이 보이는 영역을 완전히 벗어나면 숨기고, 원 마커는 열 시작이 거터에 가려지면 숨긴다.
     /// </summary>
     private void UpdateNowLineGeometry()
@@ -188,9 +188,9 @@ public partial class CalendarView : UserControl
         // The right margin trims the line where the today column ends. Example: host 800, right =
         // 650 gives a margin of 150. If right passes the host edge the margin is 0.
         double lineRight = Math.Max(0, hostWidth - Math.Min(hostWidth, right));
-        NowLine.Margin = new Thickness(lineLeft, 0, lineRight, 0);
+        NowLine.Margin = new Thickness(lineLeft, vm.NowLineTop, lineRight, 0);
         // The dot is offset 4 px left and 3.25 px up from the line's start.
-        NowDot.Margin = new Thickness(lineLeft - 4, -3.25, 0, 0);
+        NowDot.Margin = new Thickness(lineLeft - 4, vm.NowLineTop - 3.25, 0, 0);
         NowDot.IsVisible = left >= CalendarMetrics.GutterWidth;
     }
 
