@@ -152,6 +152,38 @@ public sealed class GeneralSettingsTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task Add_domain_on_the_general_page_shows_the_hosted_domain_wizard()
+    {
+        var services = App.Services!;
+        var (signedIn, detail) = await ProgramSignIn.RunAsync(services, $"domain{Guid.NewGuid():N}"[..14] + "@example.com");
+        Assert.True(signedIn, detail);
+        var vm = Service<SettingsViewModel>();
+        var view = new SettingsView { DataContext = vm };
+        var window = Show(view);
+        try
+        {
+            await services.GetRequiredService<OrgApiClient>().CreateAsync("Acme");
+            await vm.Org.LoadAsync();
+            vm.SelectCategoryCommand.Execute(SettingsCategory.General);
+            Settle(window);
+            var addDomain = Find<Button>(view, b => b.Command == vm.Org.AddDomainCommand);
+            Assert.True(addDomain.IsEffectivelyVisible);
+            addDomain.Command!.Execute(null);
+            await Task.Delay(CustomEmailWizardSlot.SwapDuration * 2);
+            Settle(window);
+            var wizard = Find<CustomEmailWizardView>(view, _ => true);
+            Assert.True(wizard.IsEffectivelyVisible);
+            Assert.Equal(WizardStep.HostedInput, ((CustomEmailWizardViewModel)wizard.DataContext!).Step);
+        }
+        finally
+        {
+            vm.WizardSlot.OnScreenLeft();
+            services.GetRequiredService<SessionTokenManager>().ClearToken();
+            window.Close();
+        }
+    }
+
     [Fact]
     public void Devices_list_titles_a_linux_distribution_as_linux()
     {

@@ -1196,6 +1196,8 @@ public partial class SettingsViewModel : ObservableObject, IDisposable, IOrgSect
         // The org id is set before the jump, so the HostedInput step starts with it.
         wizVm.OrgId = orgId;
         wizVm.GoToStepCommand.Execute(WizardStep.HostedInput);
+        // The in-screen slot sits on the Account page: without a modal host, the wizard is shown there.
+        if (WizardHost == null) SelectedCategory = SettingsCategory.Account;
         OpenWizard(wizVm, () =>
         {
             wizVm.AbandonPendingWork();
