@@ -180,17 +180,22 @@ public class MailServerTests
         }
     }
 
+    /// <summary>A draft from ann to ben with this subject, saved to the server through the program's DraftComposer.</summary>
+    private static Task<string> SaveDraftAsync(string subject)
+    {
+        var draft = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "to finish later" } };
+        draft.From.Add(MailboxAddress.Parse(Ann));
+        draft.To.Add(MailboxAddress.Parse(Ben));
+        return Service<DraftComposer>().SaveDraftAsync(Ann, "localhost", 993, draft);
+    }
+
     [AvaloniaFact]
     public async Task A_draft_saved_to_the_server_has_its_row_in_the_draft_folder()
     {
         await LinkAnnAsync();
         var subject = "Draft check " + Guid.NewGuid().ToString("N")[..8];
-        var draft = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "to finish later" } };
-        draft.From.Add(MailboxAddress.Parse(Ann));
-        draft.To.Add(MailboxAddress.Parse(Ben));
-
         var composer = Service<DraftComposer>();
-        var draftId = await composer.SaveDraftAsync(Ann, "localhost", 993, draft);
+        var draftId = await SaveDraftAsync(subject);
 
         var row = Assert.Single(await Service<IEmailRepository>().GetEmailsAsync(Ann, "draft"), e => e.Subject?.Contains(subject) == true);
         Assert.Equal(composer.LocalRowIdFor(draftId), row.Id);
@@ -210,10 +215,7 @@ public class MailServerTests
     {
         await LinkAnnAsync();
         var subject = "Draft delete " + Guid.NewGuid().ToString("N")[..8];
-        var draft = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "not wanted" } };
-        draft.From.Add(MailboxAddress.Parse(Ann));
-        draft.To.Add(MailboxAddress.Parse(Ben));
-        await Service<DraftComposer>().SaveDraftAsync(Ann, "localhost", 993, draft);
+        await SaveDraftAsync(subject);
         var repo = Service<IEmailRepository>();
         var row = Assert.Single(await repo.GetEmailsAsync(Ann, "draft"), e => e.Subject?.Contains(subject) == true);
 
