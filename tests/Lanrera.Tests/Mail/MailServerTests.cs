@@ -180,17 +180,22 @@ public class MailServerTests
         }
     }
 
+    /// <summary>A draft from ann to ben with this subject, saved to the server through the program's DraftComposer.</summary>
+    private static Task<string> SaveDraftAsync(string subject)
+    {
+        var draft = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "to finish later" } };
+        draft.From.Add(MailboxAddress.Parse(Ann));
+        draft.To.Add(MailboxAddress.Parse(Ben));
+        return Service<DraftComposer>().SaveDraftAsync(Ann, "localhost", 993, draft);
+    }
+
     [AvaloniaFact]
     public async Task A_draft_saved_to_the_server_has_its_row_in_the_draft_folder()
     {
         await LinkAnnAsync();
         var subject = "Draft check " + Guid.NewGuid().ToString("N")[..8];
-        var draft = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "to finish later" } };
-        draft.From.Add(MailboxAddress.Parse(Ann));
-        draft.To.Add(MailboxAddress.Parse(Ben));
-
         var composer = Service<DraftComposer>();
-        var draftId = await composer.SaveDraftAsync(Ann, "localhost", 993, draft);
+        var draftId = await SaveDraftAsync(subject);
 
         var row = Assert.Single(await Service<IEmailRepository>().GetEmailsAsync(Ann, "draft"), e => e.Subject?.Contains(subject) == true);
         Assert.Equal(composer.LocalRowIdFor(draftId), row.Id);
@@ -203,6 +208,31 @@ public class MailServerTests
         var drafts = imap.GetFolder(SpecialFolder.Drafts);
         await drafts.OpenAsync(FolderAccess.ReadOnly);
         Assert.Empty(await drafts.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject)));
+    }
+
+    [AvaloniaFact]
+    public async Task A_draft_deleted_from_the_draft_list_lies_in_the_trash_as_no_draft()
+    {
+        await LinkAnnAsync();
+        var subject = "Draft delete " + Guid.NewGuid().ToString("N")[..8];
+        await SaveDraftAsync(subject);
+        var repo = Service<IEmailRepository>();
+        var row = Assert.Single(await repo.GetEmailsAsync(Ann, "draft"), e => e.Subject?.Contains(subject) == true);
+
+        // The row's delete in the Draft list; the sync lists any mail flagged \Draft (or any draft row) under Draft.
+        await Service<Lanrera.Windows.ViewModels.MainUIViewModel>().TrashCommand.ExecuteAsync(row);
+        Assert.False(Assert.Single(await repo.GetEmailsAsync(Ann, "trash"), e => e.Id == row.Id).IsDraft);
+        using var imap = await OpenAsync(Ann, AnnPassword);
+        var trash = imap.GetFolder(SpecialFolder.Trash);
+        var trashed = await EventuallyAsync(async () =>
+        {
+            await trash.OpenAsync(FolderAccess.ReadOnly);
+            var uids = await trash.SearchAsync(MailKit.Search.SearchQuery.SubjectContains(subject));
+            var found = uids.Count == 0 ? null : (await trash.FetchAsync(uids, MessageSummaryItems.Flags)).Single();
+            await trash.CloseAsync();
+            return found;
+        });
+        Assert.False(trashed.Flags!.Value.HasFlag(MessageFlags.Draft));
     }
 
     [AvaloniaFact]
