@@ -216,6 +216,9 @@ public partial class WorkflowEditorView
         // Clear any earlier drag flag so a new press always starts as a possible click.
         _paletteDragging = false;
         _paletteDragOrigin = e.GetPosition(item);
+        // The palette sits on the canvas: handling the press keeps the canvas from capturing the
+        // pointer for a box selection, so the release and the drag come back to this item.
+        e.Handled = true;
     }
 
     void OnPaletteItemPointerMoved(object? sender, PointerEventArgs e)
@@ -282,9 +285,9 @@ public partial class WorkflowEditorView
         // The pointer must be over the canvas itself or its content layer,
         // not over something stacked on top of it.
         var hit = this.InputHitTest(e.GetPosition(this)) as Visual;
-        // Either the canvas itself was hit or something inside its content layer; anything else
-        // over it blocks the drop.
-        if (hit != CanvasHost && (hit == null || !CanvasContentLayer.IsVisualAncestorOf(hit)))
+        // Either the canvas itself (its host or the drawn graph: a link or a step) was hit or
+        // something inside its content layer; anything else over it blocks the drop.
+        if (hit != CanvasHost && hit != GraphCanvas && (hit == null || !CanvasContentLayer.IsVisualAncestorOf(hit)))
             return null;
         var (sx, sy) = vm.ScreenToModel(ToModel(canvasPoint), _scale, ToModel(_offset));
         return (sx, sy);
