@@ -13,6 +13,7 @@ using Lanrera.Avalonia.Views.Workflow.NodeUI.ModuleViews;
 using Lanrera.Avalonia.Views.Workflow.Views;
 using Lanrera.Windows.NetworkCanvas.Models;
 using Lanrera.Windows.Views.Workflow;
+using Lanrera.Windows.Views.Workflow.ViewModels;
 using Lanrera.Windows.WorkflowEngine.Core;
 using Lanrera.Windows.WorkflowEngine.Models;
 using Lanrera.Windows.WorkflowEngine.Store;
@@ -71,15 +72,20 @@ public class P11WorkflowViewsTests
         window.Close();
     }
 
-    [AvaloniaFact]
-    public async Task Editor_draws_the_workflow_nodes_and_a_double_click_opens_a_node_card()
+    /// <summary>A new workflow opened in the editor, with the canvas that draws it.</summary>
+    private static async Task<(WorkflowContainerViewModel Vm, WorkflowEditorView Editor, WorkflowCanvasControl Canvas, Window Window)> OpenNewWorkflowEditor()
     {
         var (vm, view, window) = await OpenContainer();
         vm.Host.CreateNewWorkflow();
         Settle(window);
-
         var editor = Assert.Single(view.GetVisualDescendants().OfType<WorkflowEditorView>());
-        var canvas = Assert.Single(editor.GetVisualDescendants().OfType<WorkflowCanvasControl>());
+        return (vm, editor, Assert.Single(editor.GetVisualDescendants().OfType<WorkflowCanvasControl>()), window);
+    }
+
+    [AvaloniaFact]
+    public async Task Editor_draws_the_workflow_nodes_and_a_double_click_opens_a_node_card()
+    {
+        var (vm, editor, canvas, window) = await OpenNewWorkflowEditor();
         var frame = canvas.Frame!;
         var editorVm = vm.Host.ActiveEditor!;
         Assert.Equal(editorVm.Nodes.Select(n => n.Name).Order(), frame.Scene.Nodes.Select(n => n.Title).Order());
@@ -96,6 +102,34 @@ public class P11WorkflowViewsTests
 
         Assert.Single(editor.GetVisualDescendants().OfType<WorkflowModuleView>());
         Assert.True(editorVm.IsNodeSelected(node.Id));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_step_dragged_from_the_palette_onto_the_link_is_inserted_into_it()
+    {
+        // Opening a chat collapses the palette as a saved preference; start from the expanded palette a new user sees.
+        WorkflowEditorPrefs.PaletteCollapsed = false;
+        var (vm, editor, canvas, window) = await OpenNewWorkflowEditor();
+        var frame = canvas.Frame!;
+        var link = Assert.Single(frame.Scene.Edges);
+        var t = new CanvasTransformTool(frame.Scale, new VectorD(frame.OffsetX, frame.OffsetY));
+        var (a, b) = (t.ToScreen(new PointD(link.StartX, link.StartY)), t.ToScreen(new PointD(link.EndX, link.EndY)));
+        var to = canvas.TranslatePoint(new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2), window)!.Value;
+        var item = editor.GetVisualDescendants().OfType<Border>().First(x => Equals(x.Tag, nameof(WorkflowNodeType.ActionComposeMail)));
+        var from = item.TranslatePoint(new Point(40, item.Bounds.Height / 2), window)!.Value;
+
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(new Point(from.X + 10, from.Y), RawInputModifiers.LeftMouseButton);
+        window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(to, MouseButton.Left);
+        Settle(window);
+
+        var editorVm = vm.Host.ActiveEditor!;
+        var added = Assert.Single(editorVm.Nodes, n => n.NodeType == WorkflowNodeType.ActionComposeMail);
+        Assert.Equal(2, editorVm.Connections.Count);
+        Assert.Contains(editorVm.Connections, c => c.ToNodeId == added.Id);
+        Assert.Contains(editorVm.Connections, c => c.FromNodeId == added.Id);
         window.Close();
     }
 
