@@ -167,6 +167,8 @@ namespace Lanrera.Windows.Manager
                         _ = OnLoginCompletedAsync(evt.AccountEmail));
                     // 로그인 때 계정이 없어 건너뛴 작업요청 저장소는 첫 메일 계정이 연결되면 연다.
                     _bus.On<EmailLinkCompleted>().Subscribe(evt => _ = OpenWorkflowStoreAsync("link"));
+                    // 로그인 화면으로 돌아가면 계정 데이터 폴더를 닫는다.
+                    _bus.On<SessionExpired>().Subscribe(_ => AccountDataFolder.Close("sign_out"));
                 }
 
                 // This is reached only when every awaited step above has completed without
@@ -429,6 +431,8 @@ namespace Lanrera.Windows.Manager
                     _log.Info("Workflow store open skipped — no account yet (trigger={Trigger})", trigger);
                     return;
                 }
+                // 이 계정의 데이터 폴더도 함께 연다 — 서식·명함·크루 등 계정별 파일이 여기로 간다.
+                AccountDataFolder.Open(AppDataFolder.Root, email);
                 var ctrl = _services.GetService(typeof(WorkflowPersistenceController)) as WorkflowPersistenceController;
                 if (ctrl is null) { _log.Warn("Workflow store open skipped — store not registered (trigger={Trigger})", trigger); return; }
                 await ctrl.OpenAccountAsync(email);
