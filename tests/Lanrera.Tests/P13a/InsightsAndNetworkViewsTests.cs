@@ -1,14 +1,21 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.VisualTree;
+using Lanrera.Avalonia;
+using Lanrera.Avalonia.Controls;
 using Lanrera.Avalonia.Views.Insights;
 using Lanrera.Avalonia.Views.MainUI.EmailList;
 using Lanrera.Avalonia.Views.NetworkCanvas;
 using Lanrera.Windows.Models.Insights;
 using Lanrera.Windows.NetworkCanvas;
 using Lanrera.Windows.NetworkCanvas.Models;
+using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Insights;
 using Lanrera.Windows.Views.NetworkCanvas;
 using Xunit;
@@ -90,6 +97,43 @@ public class P13aInsightsAndNetworkViewsTests
             vm.Workspace.CloseOrganization();
             vm.DeactivateTourDemo();
             window.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public void Side_panel_mail_pill_in_the_main_window_opens_the_mail_tab()
+    {
+        var main = (MainWindow)((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;
+        AnswerNotices();
+        main.Show();
+        var state = Service<AppStateViewModel>();
+        var previous = state.CurrentScreen;
+        var vm = Service<NetworkCanvasViewModel>();
+        state.CurrentScreen = vm;
+        Settle(main);
+        try
+        {
+            // The pill sits under the title strip's feedback button unless the panel starts below the strip.
+            var pill = main.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext == vm.RightTabPills[^1]);
+            var point = pill.TranslatePoint(new Point(pill.Bounds.Width / 2, pill.Bounds.Height / 2), main)!.Value;
+            // The screen change cross-fades (200 ms); the old screen covers the new one until the fade ends.
+            for (var i = 0; i < 20; i++)
+            {
+                Thread.Sleep(20);
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            }
+            Settle(main);
+            main.MouseDown(point, MouseButton.Left);
+            main.MouseUp(point, MouseButton.Left);
+            Settle(main);
+            Assert.True(vm.RightTabMail);
+        }
+        finally
+        {
+            foreach (var host in main.GetVisualDescendants().OfType<WindowOverlayHost>().ToList()) host.CloseNow();
+            vm.RightTabOrganization = true;
+            state.CurrentScreen = previous;
+            Settle(main);
         }
     }
 
