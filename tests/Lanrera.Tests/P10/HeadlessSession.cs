@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia;
 using Microsoft.Extensions.DependencyInjection;
+using Xunit;
 
 namespace Lanrera.Tests;
 
@@ -44,6 +45,13 @@ public static class HeadlessSession
     {
         Dispatcher.UIThread.RunJobs();
         window.UpdateLayout();
+    }
+
+    /// <summary>Runs the UI jobs until the condition holds (about five seconds at most).</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        Assert.True(done());
     }
 
     public static IEnumerable<string> Texts(Visual root) =>

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia.Views.Insights;
 using Lanrera.Windows.Core;
@@ -109,12 +108,6 @@ public class P13aInsightJobsTests
             Id = $"ins-{Guid.NewGuid():N}", AccountEmail = account, FolderRole = "inbox", InboxType = "Received", Email = m.From,
             Sender = m.From, Subject = m.Subject, Timestamp = DateTime.UtcNow.AddDays(-m.DaysAgo),
         });
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 100 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
-        Assert.True(done());
-    }
 
     /// <summary>
     /// A mailbox linked in a container of its own, holding five mails of the last days from two senders, one of two months

@@ -1,6 +1,5 @@
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using Lanrera.Avalonia.Navigation;
 using Lanrera.Windows.Insights;
 using Lanrera.Windows.Core;
@@ -57,11 +56,6 @@ public class P13bRailScreensTests
         {
             shell.GetLogicalDescendants().OfType<RailNavButton>().Single(b => b.Symbol == symbol).Command!.Execute(null);
             Settle(window);
-        }
-        async Task Until(Func<bool> done)
-        {
-            for (var i = 0; i < 100 && !done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
-            Assert.True(done());
         }
         try
         {
