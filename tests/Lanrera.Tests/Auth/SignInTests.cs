@@ -85,7 +85,7 @@ public class SignInTests
         {
             // The stand-in mailbox the last sign-in linked leaves the app's account list, as the later tests found it.
             await services.GetRequiredService<AuthManager>().UnlinkEmailAsync(first);
-            services.GetRequiredService<SessionTokenManager>().ClearToken();
+            ProgramSignIn.EndAppSession(services);
             AccountDataFolder.Close("test_end");
         }
     }

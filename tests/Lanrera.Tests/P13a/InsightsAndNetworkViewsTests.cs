@@ -115,14 +115,17 @@ public class P13aInsightsAndNetworkViewsTests
         {
             // The pill sits under the title strip's feedback button unless the panel starts below the strip.
             var pill = main.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext == vm.RightTabPills[^1]);
-            var point = pill.TranslatePoint(new Point(pill.Bounds.Width / 2, pill.Bounds.Height / 2), main)!.Value;
-            // The screen change cross-fades (200 ms); the old screen covers the new one until the fade ends.
-            for (var i = 0; i < 20; i++)
+            // The screen change cross-fades (200 ms): the old screen covers the new one, and the panel's place moves,
+            // until the fade ends, so the press waits until the pill takes the hit at its own point.
+            var point = default(Point);
+            for (var i = 0; i < 100; i++)
             {
                 Thread.Sleep(20);
                 AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Settle(main);
+                point = pill.TranslatePoint(new Point(pill.Bounds.Width / 2, pill.Bounds.Height / 2), main)!.Value;
+                if ((main.InputHitTest(point) as Visual)?.FindAncestorOfType<Button>(includeSelf: true) == pill) break;
             }
-            Settle(main);
             main.MouseDown(point, MouseButton.Left);
             main.MouseUp(point, MouseButton.Left);
             Settle(main);

@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia;
+using Lanrera.Avalonia.Views.MainUI.Components;
 using Lanrera.Avalonia.Views.Settings;
 using Lanrera.Avalonia.Views.Workflow.Alarm;
 using Lanrera.Windows.AppStatus.Diagnostics;
@@ -117,6 +118,11 @@ public sealed class GeneralSettingsTests
         {
             UserPrompt.Presenter = previous;
             NotificationPreferences.Shared.Set(NotificationCategory.CalendarUpcoming, wasOn);
+            // The alert's banner in the main window is closed as the user closes it: it would cover the window's top
+            // right for the tests after this one.
+            if (NotificationBannerHost.Current?.FindControl<Popup>("BannerPopup")?.Child is { } banners)
+                foreach (var close in banners.GetVisualDescendants().OfType<Button>().Where(b => b.Tag is not null && DockPanel.GetDock(b) == Dock.Right).ToList())
+                    close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             window.Close();
         }
     }
@@ -147,7 +153,7 @@ public sealed class GeneralSettingsTests
         }
         finally
         {
-            services.GetRequiredService<SessionTokenManager>().ClearToken();
+            ProgramSignIn.EndAppSession(services);
             window.Close();
         }
     }
@@ -179,7 +185,7 @@ public sealed class GeneralSettingsTests
         finally
         {
             vm.WizardSlot.OnScreenLeft();
-            services.GetRequiredService<SessionTokenManager>().ClearToken();
+            ProgramSignIn.EndAppSession(services);
             window.Close();
         }
     }

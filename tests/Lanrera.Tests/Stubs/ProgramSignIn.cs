@@ -1,6 +1,7 @@
 using System.Net;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
+using Avalonia.Threading;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Windows.Bootstrap;
 using Lanrera.Windows.Core;
@@ -62,6 +63,18 @@ public static class ProgramSignIn
         AuthManager.Provider provider = AuthManager.Provider.Google, bool forgedCode = false)
         // Off the test's synchronization context: the program's parts post their own work as the app's do.
         => Task.Run(() => SignInAsync(services, email, provider, forgedCode));
+
+    /// <summary>
+    /// Ends a sign-in made through the app's own container (App.Services), on the UI thread: the token goes, and the
+    /// app's sign-in flow, which the login moved on (its device check, then a linked mailbox's security step, each in
+    /// its own time), goes back to the first step where the signed-out app stood before, as a sign-out takes it.
+    /// </summary>
+    public static void EndAppSession(IServiceProvider services)
+    {
+        services.GetRequiredService<SessionTokenManager>().ClearToken();
+        Dispatcher.UIThread.RunJobs(); // the login's own step, posted to the UI thread, lands before the reset
+        AuthFlowManager.Shared.HandleLogoutRequested();
+    }
 
     private static async Task<(bool SignedIn, string Detail)> SignInAsync(IServiceProvider services, string email,
         AuthManager.Provider provider, bool forgedCode)

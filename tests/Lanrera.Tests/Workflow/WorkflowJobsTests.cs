@@ -146,7 +146,8 @@ public class WorkflowJobsTests
         }
 
         Assert.Contains(Ann, await Read("lanrera://accounts"));
-        // The linked mailbox's first sync brings its mail into the store the resource reads.
+        // A mail of its own, whatever ran before: the mailbox's sync brings it into the store the resource reads.
+        await SendFromBenAsync("Listed by the resource");
         await EventuallyAsync(async () => (await Read("lanrera://emails/recent")).Contains("\"count\":0") ? null : "listed");
         var wf = SaveListed("Sheets resource", Node(WorkflowNodeType.TriggerManual, new WorkflowNodeConfig()),
             Node(WorkflowNodeType.EndSimple, new WorkflowNodeConfig()));
