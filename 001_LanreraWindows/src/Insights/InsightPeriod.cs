@@ -51,10 +51,9 @@ public readonly struct InsightPeriod
     /// <summary>비교 전/후 기간 계산용 — 같은 길이의 바로 앞 기간.</summary>
     public InsightPeriod PreviousPeriod()
     {
-        // For the "all" period Start is MinValue, so Start - duration falls below
-        // DateTime.MinValue and throws.
+        // The start stops at DateTime.MinValue, so the "all" period's previous period is empty.
         var duration = End - Start;
-        return new InsightPeriod(Start - duration, Start, Type);
+        return new InsightPeriod(Start - DateTime.MinValue < duration ? DateTime.MinValue : Start - duration, Start, Type);
     }
 }
 

@@ -69,10 +69,39 @@ public class P13aInsightJobsTests
     });
 
     [AvaloniaFact]
+    public Task An_all_time_document_is_created_on_all_the_mail() => OnMailbox(async (insights, _, _, store) =>
+    {
+        await using (var ctx = store())
+        {
+            ctx.Emails.AddRange(Mails(ctx.Emails.First().AccountEmail!, ("dev@patel.test", "Last year's plan", 400)));
+            await ctx.SaveChangesAsync();
+        }
+        insights.SelectTimeRangeCommand.Execute(InsightTimeRange.All);
+        await insights.CreateCommand.ExecuteAsync(null);
+        Assert.Null(insights.CreationError);
+        Assert.Equal(InsightPeriodType.All.DisplayName(), insights.SelectedDetail!.PeriodLabel);
+        Assert.Equal(InsightLocalizer.L("insight.unit.count", 7), Received(insights));
+    });
+
+    [AvaloniaFact]
+    public Task A_cards_details_button_opens_its_sections_drilldown() => OnMailbox(async (insights, view, window, _) =>
+    {
+        await insights.CreateCommand.ExecuteAsync(null);
+        Settle(window);
+        // A Cleanup card: its category has no drilldown button of its own.
+        var card = insights.SelectedDetail!.CategoryGroups.Single(g => g.Title == InsightLocalizer.L("insight.cat.cleanup")).Cards[0];
+        var details = view.GetVisualDescendants().OfType<InsightSectionCardView>().Single(v => v.DataContext == card)
+            .GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, card.DrilldownLabel));
+        details.Command!.Execute(null);
+        Assert.StartsWith(card.SectionType!.Value.DisplayName(), insights.SelectedDetail.SelectedDrilldown!.Title);
+    });
+
+    [AvaloniaFact]
     public Task Reopening_a_document_recomputes_it_on_the_mail_that_arrived_since() => OnMailbox(async (insights, view, window, store) =>
     {
         await insights.CreateCommand.ExecuteAsync(null);
         Assert.Equal(InsightLocalizer.L("insight.unit.count", 5), Received(insights));
+        Assert.Equal(InsightLocalizer.L("insight.unit.times", 3), TopSender(insights, "ann@stone.test"));
         await using (var ctx = store())
         {
             ctx.Emails.AddRange(Mails(ctx.Emails.First().AccountEmail!, ("ann@stone.test", "Budget, again", 0.05), ("dev@patel.test", "Visit moved", 0.04)));
@@ -81,6 +110,7 @@ public class P13aInsightJobsTests
 
         await insights.Documents.Single().SelectCommand.ExecuteAsync(null);
         Assert.Equal(InsightLocalizer.L("insight.unit.count", 7), Received(insights));
+        Assert.Equal(InsightLocalizer.L("insight.unit.times", 4), TopSender(insights, "ann@stone.test"));
     });
 
     /// <summary>What each kind's child view model holds, as its rows show it.</summary>
@@ -101,6 +131,9 @@ public class P13aInsightJobsTests
 
     private static string Received(InsightsViewModel insights) => insights.SelectedDetail!.CategoryGroups.SelectMany(g => g.Cards)
         .Single(c => c.SectionType == InsightSectionType.Volume).Blocks.OfType<RowBlock>().First().Value;
+
+    private static string TopSender(InsightsViewModel insights, string email) => insights.SelectedDetail!.CategoryGroups.SelectMany(g => g.Cards)
+        .Single(c => c.SectionType == InsightSectionType.TopSenders).Items.Single(i => i.Secondary == email).Trailing;
 
     private static IEnumerable<EmailEntity> Mails(string account, params (string From, string Subject, double DaysAgo)[] mails) =>
         mails.Select(m => new EmailEntity

@@ -9,6 +9,7 @@ using Lanrera.Windows.Insights;
 using Lanrera.Windows.Manager;
 using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.Models.Insights;
+using Lanrera.Windows.NetworkCanvas;
 using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Windows.Views.Insights;
@@ -23,6 +24,7 @@ public partial class InsightsViewModel : ObservableObject
     private readonly SessionManager _session;
     private readonly LinkedEmailManager _linkedEmails;
     private readonly InsightDetailViewModelFactory _detailFactory;
+    private readonly NetworkContactSync _contactSync;
 
     public ObservableCollection<InsightDocumentRowViewModel> Documents { get; } = new();
     public ObservableCollection<InsightCategorySelection> Categories { get; } = new();
@@ -119,13 +121,15 @@ public partial class InsightsViewModel : ObservableObject
         PersistenceController persistence,
         SessionManager session,
         LinkedEmailManager linkedEmails,
-        InsightDetailViewModelFactory detailFactory)
+        InsightDetailViewModelFactory detailFactory,
+        NetworkContactSync contactSync)
     {
         _calculator = calculator;
         _persistence = persistence;
         _session = session;
         _linkedEmails = linkedEmails;
         _detailFactory = detailFactory;
+        _contactSync = contactSync;
         ToggleCreationCommand = new RelayCommand(() => IsCreationOpen = !IsCreationOpen);
         RefreshCommand = new AsyncRelayCommand(RefreshAsync);
         // Account selection is left out of this predicate on purpose. Only sections gate creation,
@@ -341,7 +345,8 @@ public partial class InsightsViewModel : ObservableObject
         // Owlu별 독립 모드 (MAUI 대조): 인사이트 문서 오픈 = 인사이트 패널만. 생성 패널 펼침은 자동 전환 대상 아님.
         if (IsCreationOpen) IsCreationOpen = false;
         // 열기 = 재계산 (MAUI와 동일): 저장된 스냅샷이 아니라 라이브 데이터로 산정 → "마지막 편지 40일 전" 같은 노후 스냅샷 방지 (사용자 지시 5차).
-        // 연동 계정 전체를 대상으로 해당 문서만 재계산한다.
+        // 연동 계정 전체를 대상으로 해당 문서만 재계산한다. 관계 섹션이 읽는 연락처 지표에 그 사이 온 메일을 먼저 접는다(증분).
+        await Task.Run(() => _contactSync.SyncAsync(LinkedAccountEmails(), false));
         await Task.Run(() => _calculator.RecalculateOutdatedAsync(row.AccountEmail, LinkedAccountEmails(), docId: row.DocumentId));
         SelectedDetail = await _detailFactory.CreateAsync(row.AccountEmail, row.DocumentId);
     }

@@ -60,7 +60,15 @@ public partial class InsightSectionCardView : UserControl
         };
         title.Bind(TextBlock.TextProperty, new ReflectionBinding("Title"));
         BindResource(title, TextBlock.ForegroundProperty, "LanreraSystemLabelBrush");
-        body.Children.Add(title);
+        // The card's own details button ("details N") opens its section's drilldown.
+        var header = new DockPanel();
+        var drilldown = new Button { VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(drilldown, Dock.Right);
+        drilldown.Bind(ContentControl.ContentProperty, new ReflectionBinding("DrilldownLabel"));
+        drilldown.Bind(Button.CommandProperty, new ReflectionBinding("DrilldownCommand"));
+        header.Children.Add(drilldown);
+        header.Children.Add(title);
+        body.Children.Add(header);
 
         var accentLine = new Border
         {
