@@ -2,10 +2,13 @@ using Lanrera.Windows.Calendar;
 using Lanrera.Windows.Core;
 using Lanrera.Windows.Data;
 using Lanrera.Windows.EmailControl;
+using Lanrera.Windows.Logger;
+using Lanrera.Windows.Manager;
 using Lanrera.Windows.Views.Calendar;
 using Lanrera.Windows.Views.EmailControl;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Lanrera.Tests;
@@ -18,18 +21,27 @@ public sealed class CalendarJobTests
 {
     private const string Account = "ann@lanrera.test";
 
-    private static CalendarViewModel Screen(PersistenceController persistence) =>
-        new(null!, new CalendarEngine(), new CalendarRepository(persistence), () => new[] { Account }, null);
+    /// <summary>The screen as the app joins it, signed in as <paramref name="user"/> (none: not signed in).</summary>
+    private static CalendarViewModel Screen(PersistenceController persistence, string? user = null, IReadOnlyList<string>? linked = null)
+    {
+        var session = new SessionManager(null!, new EventBus(), new AuthLogger(NullLoggerFactory.Instance));
+        if (user is not null) session.SetCurrentUser(user);
+        return new(session, new CalendarEngine(), new CalendarRepository(persistence), () => linked ?? new[] { Account }, null);
+    }
+
+    private static PersistenceController Persistence()
+    {
+        var paths = new AppPaths(Path.Combine(Path.GetTempPath(), "lanrera-cal-" + Guid.NewGuid().ToString("N")));
+        var services = new ServiceCollection()
+            .AddDbContextFactory<UserDbContext>(o => o.UseSqlite($"Data Source={paths.UserStorePath}"))
+            .BuildServiceProvider();
+        return new PersistenceController(paths, new EventBus(), services.GetRequiredService<IDbContextFactory<UserDbContext>>());
+    }
 
     [Fact]
     public async Task Events_made_on_the_month_grid_are_stored_listed_back_edited_and_deleted()
     {
-        var paths = new AppPaths(Path.Combine(Path.GetTempPath(), "lanrera-cal-" + Guid.NewGuid().ToString("N")));
-        await using var services = new ServiceCollection()
-            .AddDbContextFactory<UserDbContext>(o => o.UseSqlite($"Data Source={paths.UserStorePath}"))
-            .BuildServiceProvider();
-        var persistence = new PersistenceController(paths, new EventBus(), services.GetRequiredService<IDbContextFactory<UserDbContext>>());
-
+        var persistence = Persistence();
         var day = new DateOnly(2026, 3, 11);
         var vm = Screen(persistence);
         vm.AnchorDate = day;
@@ -60,6 +72,24 @@ public sealed class CalendarJobTests
         await third.RefreshAsync();
         var left = Assert.Single(third.Items);
         Assert.Equal(("Standup", "room 2"), (left.Title, left.Note));
+    }
+
+    [Fact]
+    public async Task An_event_made_before_the_first_mailbox_link_is_still_listed_after_the_link_and_a_restart()
+    {
+        var persistence = Persistence();
+        var linked = new List<string>();
+        var day = new DateOnly(2026, 3, 11);
+        var before = Screen(persistence, "me@lanrera.test", linked);
+        before.AnchorDate = day;
+        await before.MonthQuickCreateAsync(day);
+        var made = Assert.Single(before.Items);
+
+        linked.Add(Account);
+        var after = Screen(persistence, "me@lanrera.test", linked);
+        after.AnchorDate = day;
+        await after.RefreshAsync();
+        Assert.Equal(made.Id, Assert.Single(after.Items).Id);
     }
 
     [Fact]

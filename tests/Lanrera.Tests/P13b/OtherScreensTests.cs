@@ -158,6 +158,27 @@ public class P13bOtherScreensTests
     }
 
     [AvaloniaFact]
+    public void Calendar_week_without_today_hides_the_now_line_and_the_today_tint_until_today_is_back()
+    {
+        var vm = Service<CalendarViewModel>();
+        var view = new CalendarView { DataContext = vm };
+        var window = Show(view);
+        var drawn = () => view.GetVisualDescendants().Where(c => c.Name is "NowLineHost" or "TodayColumnBg").Select(c => c.IsVisible).ToList();
+        vm.ShowWeek();
+        vm.TodayCommand.Execute(null);
+        Settle(window);
+        Assert.Equal(new[] { true, true }, drawn());
+        vm.NextCommand.Execute(null);
+        Settle(window);
+        Assert.Equal(new[] { false, false }, drawn());
+        vm.TodayCommand.Execute(null);
+        Settle(window);
+        Assert.Equal(new[] { true, true }, drawn());
+        vm.ShowMonth();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void Crew_shows_a_new_crew_and_its_documents()
     {
         var vm = Service<CrewViewModel>();

@@ -163,11 +163,12 @@ public sealed partial class CalendarViewModel : ObservableObject
         return accounts.Count == 1 ? accounts[0] : null;
     }
 
+    /// <summary>연동 계정들, 그리고 로그인 사용자 자신의 저장소(첫 연동 전에 만든 일정이 거기 남는다).</summary>
     private IReadOnlyList<string> Accounts()
     {
         var linked = _linkedEmails();
-        if (linked.Count > 0) return linked;
-        return string.IsNullOrEmpty(_session.CurrentUserEmail) ? Array.Empty<string>() : new[] { _session.CurrentUserEmail };
+        var own = _session.CurrentUserEmail;
+        return string.IsNullOrEmpty(own) || linked.Contains(own, StringComparer.OrdinalIgnoreCase) ? linked : linked.Append(own).ToList();
     }
 
     private (DateTime From, DateTime To) VisibleRange()

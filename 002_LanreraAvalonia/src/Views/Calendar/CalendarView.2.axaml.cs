@@ -168,7 +168,10 @@ public partial class CalendarView : UserControl
     /// </summary>
     private void UpdateNowLineGeometry()
     {
-        if (DataContext is not CalendarViewModel vm || !vm.ShowNowLine || vm.NowDayIndex < 0) return;
+        if (DataContext is not CalendarViewModel vm) return;
+        // 오늘이 없는 주에서는 현재선·점·오늘 열 색을 숨기고, 오늘이 돌아오면 다시 보인다.
+        TodayColumnBg.IsVisible = vm.ShowNowLine;
+        if (!TodayColumnBg.IsVisible) { NowLineHost.IsVisible = false; return; }
         double dayWidth = WeekDayWidth(vm);
         if (dayWidth <= 0 || vm.TimelineDayCount <= 0) return;
 

@@ -4,6 +4,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Lanrera.Windows.Calendar;
+using Lanrera.Windows.Insights;
 using Lanrera.Windows.Views.Calendar;
 
 namespace Lanrera.Avalonia.Views.Calendar;
@@ -33,7 +34,7 @@ public partial class CalendarView : UserControl
         for (var i = 0; i < vm.TimelineDayCount; i++)
         {
             if (vm.TimelineDateAt(i) is not { } date) continue;
-            var head = new TextBlock { Text = date.ToString("ddd d"), FontSize = 11, Width = dayW, TextAlignment = TextAlignment.Center };
+            var head = new TextBlock { Text = date.ToString("ddd d", InsightLocalizer.Culture), FontSize = 11, Width = dayW, TextAlignment = TextAlignment.Center };
             Canvas.SetLeft(head, i * dayW);
             Canvas.SetTop(head, 10);
             TimelineHeaderDays.Children.Add(head);

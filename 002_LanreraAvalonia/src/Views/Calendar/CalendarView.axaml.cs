@@ -13,6 +13,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Windows.Calendar;
+using Lanrera.Windows.Insights;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Calendar;
 using Serilog;
@@ -540,7 +541,7 @@ public partial class CalendarView : UserControl
         _datePickItem = item;
         picker.ValueChanged -= OnInspectorDatePicked;
         picker.ValueChanged += OnInspectorDatePicked;
-        picker.Show(item.DisplayStart, item.IsAllDay, null, new CalendarDateFormat(CultureInfo.CurrentCulture, AppCopy.L));
+        picker.Show(item.DisplayStart, item.IsAllDay, null, new CalendarDateFormat(InsightLocalizer.Culture, AppCopy.L));
         popup.IsOpen = true;
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
@@ -89,7 +88,7 @@ public sealed class AlarmHistorySection : UserControl
                 {
                     new TextBlock { Text = alarm.LocalizedTitle, FontWeight = alarm.Read ? FontWeight.Normal : FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
                     new KoreanTextBlock { Text = alarm.LocalizedBody, FontSize = 12, TextWrapping = TextWrapping.Wrap },
-                    new TextBlock { Text = alarm.CreatedAt.ToString("g", CultureInfo.CurrentCulture), FontSize = 11, Opacity = 0.7 },
+                    new TextBlock { Text = alarm.CreatedAt.ToString("g", InsightLocalizer.Culture), FontSize = 11, Opacity = 0.7 },
                 },
             });
         }
