@@ -97,9 +97,9 @@ public partial class EmailDetailView : UserControl
             if (_vm?.FocusEmail == null) ScheduleClearFocusPage();
         };
 
+        host.PageShown += () => Vm.DriveTransport(this);
         host.PaneReady += () =>
         {
-            Vm.DriveTransport(this);
             if (ReferenceEquals(host, _activeHost)) host.Focus();
         };
         return host;

@@ -30,8 +30,10 @@ public sealed class WindowlessWebViewHost : ContentControl
         {
             if (!e.IsSuccess) return;
             await HtmlViewHost.WhenDocumentLoadedAsync(_web);
+            var wasReady = IsReady;
             IsReady = true;
-            PaneReady?.Invoke();
+            PageShown?.Invoke();
+            if (!wasReady) PaneReady?.Invoke();
         };
         _web.WebMessageReceived += (_, e) => OnPageMessage(e.Body ?? string.Empty);
         _web.NewWindowRequested += (_, e) =>
@@ -42,8 +44,10 @@ public sealed class WindowlessWebViewHost : ContentControl
         };
     }
 
-    /// <summary>Raised when a page has been shown.</summary>
+    /// <summary>Raised when the pane becomes ready: the first page shown since the engine's adapter was made.</summary>
     public event Action? PaneReady;
+    /// <summary>Raised when a page has been shown.</summary>
+    public event Action? PageShown;
     /// <summary>Messages the page posts (JSON text).</summary>
     public event Action<string>? PageMessage;
     /// <summary>New-window requests from the page (a link with a target).</summary>
