@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -69,6 +70,34 @@ public class P12DetailTests
         vm.SelectedEmail = null!;
         vm.Emails.Remove(first);
         vm.Emails.Remove(second);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_text_box_keeps_the_focus_when_the_empty_pane_shows_its_page_again()
+    {
+        var view = new EmailDetailView { DataContext = Service<MainUIViewModel>() };
+        var box = new TextBox();
+        var window = Show(new DockPanel { Children = { box, view } });
+        var host = view.GetVisualDescendants().OfType<WindowlessWebViewHost>().First();
+        var web = host.GetVisualDescendants().OfType<NativeWebView>().Single();
+        var shown = 0;
+        host.PageShown += () => shown++;
+        // The engine reports a page shown (headless, no engine runs).
+        void Shown() => ((EventHandler<WebViewNavigationCompletedEventArgs>?)typeof(NativeWebView)
+            .GetField("_navigationCompleted", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(web))
+            ?.Invoke(web, new WebViewNavigationCompletedEventArgs { IsSuccess = true });
+
+        // With no mail selected the pane shows its empty-state page; that first page makes it ready and focused.
+        await Until(() => host.Document?.Contains("rp-empty") == true);
+        Shown();
+        await Until(() => host.IsFocused);
+        // The user clicks the box; the pane shows the empty-state page again, and the box keeps the focus.
+        box.Focus();
+        await Task.Delay(300);
+        Shown();
+        await Until(() => shown == 2);
+        Assert.True(box.IsFocused);
         window.Close();
     }
 }
