@@ -93,7 +93,7 @@ public partial class EmailDetailView
         var web = new WindowlessWebViewHost();
         slot.Content = web;
         _bodyWebViews.Add(web);
-        web.PaneReady += () => _ = ApplySearchHighlightAsync(web);
+        web.PageShown += () => _ = ApplySearchHighlightAsync(web);
         web.NavigateToString(SafeBodyPageHtml(row.Email));
     }
 

@@ -12,7 +12,7 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail;
 public sealed class WindowlessWebViewHost : ContentControl
 {
     readonly NativeWebView _web = new();
-    bool _adapterReady;
+    bool _adapterReady, _paneReadyRaised;
 
     public WindowlessWebViewHost()
     {
@@ -30,10 +30,11 @@ public sealed class WindowlessWebViewHost : ContentControl
         {
             if (!e.IsSuccess) return;
             await HtmlViewHost.WhenDocumentLoadedAsync(_web);
-            var wasReady = IsReady;
             IsReady = true;
             PageShown?.Invoke();
-            if (!wasReady) PaneReady?.Invoke();
+            if (_paneReadyRaised) return;
+            _paneReadyRaised = true;
+            PaneReady?.Invoke();
         };
         _web.WebMessageReceived += (_, e) => OnPageMessage(e.Body ?? string.Empty);
         _web.NewWindowRequested += (_, e) =>
@@ -44,7 +45,7 @@ public sealed class WindowlessWebViewHost : ContentControl
         };
     }
 
-    /// <summary>Raised when the pane becomes ready: the first page shown since the engine's adapter was made.</summary>
+    /// <summary>Raised once, when the pane becomes ready: the first page the host has shown.</summary>
     public event Action? PaneReady;
     /// <summary>Raised when a page has been shown.</summary>
     public event Action? PageShown;
