@@ -12,7 +12,7 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail;
 public sealed class WindowlessWebViewHost : ContentControl
 {
     readonly NativeWebView _web = new();
-    bool _adapterReady;
+    bool _adapterReady, _paneReadyRaised;
 
     public WindowlessWebViewHost()
     {
@@ -31,6 +31,9 @@ public sealed class WindowlessWebViewHost : ContentControl
             if (!e.IsSuccess) return;
             await HtmlViewHost.WhenDocumentLoadedAsync(_web);
             IsReady = true;
+            PageShown?.Invoke();
+            if (_paneReadyRaised) return;
+            _paneReadyRaised = true;
             PaneReady?.Invoke();
         };
         _web.WebMessageReceived += (_, e) => OnPageMessage(e.Body ?? string.Empty);
@@ -42,8 +45,10 @@ public sealed class WindowlessWebViewHost : ContentControl
         };
     }
 
-    /// <summary>Raised when a page has been shown.</summary>
+    /// <summary>Raised once, when the pane becomes ready: the first page the host has shown.</summary>
     public event Action? PaneReady;
+    /// <summary>Raised when a page has been shown.</summary>
+    public event Action? PageShown;
     /// <summary>Messages the page posts (JSON text).</summary>
     public event Action<string>? PageMessage;
     /// <summary>New-window requests from the page (a link with a target).</summary>
