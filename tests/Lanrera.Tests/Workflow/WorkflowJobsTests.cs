@@ -103,6 +103,32 @@ public class WorkflowJobsTests
     }
 
     [AvaloniaFact]
+    public async Task The_sidebar_switch_keeps_the_run_counts()
+    {
+        await LinkAnnAsync();
+        var wf = SaveListed("Counted", Node(WorkflowNodeType.TriggerManual, new WorkflowNodeConfig()),
+            Node(WorkflowNodeType.EndSimple, new WorkflowNodeConfig()));
+        var host = Service<WorkflowContainerViewModel>().Host;
+        var persistence = Service<WorkflowPersistenceController>();
+        try
+        {
+            // The sidebar's copy is taken before the runs, as when the switch is pressed on a list loaded earlier.
+            var listed = host.Workflows.Single(w => w.Id == wf.Id);
+            await persistence.UpdateStatsAsync(wf.Id, success: true);
+            await persistence.UpdateStatsAsync(wf.Id, success: false);
+            await Until(() => host.Workflows.Single(w => w.Id == wf.Id).ExecutionCount == 2);
+
+            host.ToggleWorkflowEnabled(listed);
+            var stored = Service<WorkflowStore>().Fetch(wf.Id)!;
+            Assert.Equal((false, 2, 1, 1), (stored.IsEnabled, stored.ExecutionCount, stored.SuccessCount, stored.FailureCount));
+        }
+        finally
+        {
+            Service<WorkflowStore>().Delete(wf.Id);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Run_once_adds_a_row_to_the_workflow_data_sheet()
     {
         await LinkAnnAsync();

@@ -31,7 +31,7 @@ public sealed class WorkflowPersistenceController
     /// <summary>워크플로가 지워진 뒤 그 id 로 알린다.</summary>
     public event Action<string>? WorkflowDeleted;
 
-    /// <summary>워크플로가 만들어지거나 (수정 시각을 올려) 고쳐진 뒤 그 id 로 알린다.</summary>
+    /// <summary>워크플로가 만들어지거나 (수정 시각을 올려) 고쳐진 뒤, 또 실행 횟수가 오른 뒤 그 id 로 알린다.</summary>
     public event Action<string>? WorkflowSaved;
 
     /// <summary>
@@ -166,17 +166,26 @@ public sealed class WorkflowPersistenceController
     /// <summary>
     /// 있는 행을 덮어쓴다. <paramref name="noBump"/> 이면 수정 시각을 올리지 않는다;
     /// <paramref name="saveVersion"/> 이면 덮어쓰기 전에 버전 스냅샷을 남긴다. 행이 없거나 저장되지 않으면 false.
+    /// 실행 횟수는 저장된 것을 그대로 둔다(사본의 횟수도 그것으로 맞춘다) — 그 횟수는 <see cref="UpdateStatsAsync"/> 만 올린다.
     /// </summary>
-    public async Task<bool> UpdateWorkflowAsync(WorkflowDefinition workflow, bool noBump = false,
-        CancellationToken ct = default, bool saveVersion = false)
+    public Task<bool> UpdateWorkflowAsync(WorkflowDefinition workflow, bool noBump = false,
+        CancellationToken ct = default, bool saveVersion = false) =>
+        WriteWorkflowAsync(workflow, noBump, ct, saveVersion, keepStoredCounts: true);
+
+    private async Task<bool> WriteWorkflowAsync(WorkflowDefinition workflow, bool noBump,
+        CancellationToken ct, bool saveVersion, bool keepStoredCounts)
     {
         try
         {
             await using var ctx = _factory.CreateDbContext();
             var entity = await ctx.Workflows.FirstOrDefaultAsync(w => w.Id == workflow.Id, ct).ConfigureAwait(false);
             if (entity == null) return false;
-            if (saveVersion && _versions != null && ToDefinition(entity) is { } previous)
+            var previous = ToDefinition(entity);
+            if (saveVersion && _versions != null && previous != null)
                 await _versions.SaveSnapshotAsync(previous, string.Empty, ct).ConfigureAwait(false);
+            if (keepStoredCounts && previous != null)
+                (workflow.ExecutionCount, workflow.SuccessCount, workflow.FailureCount) =
+                    (previous.ExecutionCount, previous.SuccessCount, previous.FailureCount);
             if (!noBump) workflow.UpdatedAt = DateTime.UtcNow;
             Fill(entity, workflow);
             await ctx.SaveChangesAsync(ct).ConfigureAwait(false);
@@ -223,7 +232,8 @@ public sealed class WorkflowPersistenceController
             workflow.ExecutionCount++;
             if (success) workflow.SuccessCount++;
             else workflow.FailureCount++;
-            await UpdateWorkflowAsync(workflow, noBump: true).ConfigureAwait(false);
+            if (await WriteWorkflowAsync(workflow, noBump: true, default, saveVersion: false, keepStoredCounts: false).ConfigureAwait(false))
+                WorkflowSaved?.Invoke(id);
         }
         finally { _statsGate.Release(); }
     }

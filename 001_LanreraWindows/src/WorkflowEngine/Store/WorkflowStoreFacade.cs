@@ -16,9 +16,10 @@ public sealed class WorkflowStore
         _persistence = persistence;
         _accounts = accounts;
         _persistence.WorkflowDeleted += id => Deleted?.Invoke(id);
+        _persistence.WorkflowSaved += _ => Changed?.Invoke();
     }
 
-    /// <summary>워크플로가 만들어지거나 고쳐졌다.</summary>
+    /// <summary>워크플로가 만들어지거나 고쳐졌다(실행 횟수가 오른 것도).</summary>
     public event Action? Changed;
 
     /// <summary>워크플로가 지워졌다(id).</summary>
@@ -33,14 +34,12 @@ public sealed class WorkflowStore
     public bool Create(WorkflowDefinition workflow)
     {
         var ok = _persistence.CreateWorkflowAsync(workflow).ConfigureAwait(false).GetAwaiter().GetResult();
-        if (ok) Changed?.Invoke();
         return ok;
     }
 
     public bool Update(WorkflowDefinition workflow)
     {
         var ok = _persistence.UpdateWorkflowAsync(workflow).ConfigureAwait(false).GetAwaiter().GetResult();
-        if (ok) Changed?.Invoke();
         return ok;
     }
 

@@ -516,10 +516,9 @@ namespace Lanrera.Windows.Views.Workflow.ViewModels
             // the create path; after the first successful save, the store is asked whether the
             // workflow exists.
             var action = AutoSaveDebounceTool.Resolve(_isNewWorkflow && !_persistedOnce, () => _store.Fetch(Workflow.Id) != null);
-            // The switch and the runs own the on/off state and the run counters: an edit keeps the stored ones.
+            // The switch owns the on/off state: an edit keeps the stored one (the store keeps the run counters).
             if (action == WorkflowSaveAction.Update && _store.Fetch(Workflow.Id) is { } stored)
-                (Workflow.IsEnabled, Workflow.ExecutionCount, Workflow.SuccessCount, Workflow.FailureCount) =
-                    (stored.IsEnabled, stored.ExecutionCount, stored.SuccessCount, stored.FailureCount);
+                Workflow.IsEnabled = stored.IsEnabled;
             bool saved;
             try
             {
