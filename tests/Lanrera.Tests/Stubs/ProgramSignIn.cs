@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using Lanrera.Avalonia.Platform;
 using Lanrera.Windows.Bootstrap;
 using Lanrera.Windows.Core;
+using Lanrera.Windows.Manager;
 using Lanrera.Windows.Manager.Auth;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -64,15 +65,23 @@ public static class ProgramSignIn
         // Off the test's synchronization context: the program's parts post their own work as the app's do.
         => Task.Run(() => SignInAsync(services, email, provider, forgedCode));
 
+    /// <summary>The session's user that each container had before its first sign-in here.</summary>
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IServiceProvider, string?> FoundUser = new();
+
     /// <summary>
-    /// Ends a sign-in made through the app's own container (App.Services), on the UI thread: the token goes, and the
-    /// app's sign-in flow, which the login moved on (its device check, then a linked mailbox's security step, each in
-    /// its own time), goes back to the first step where the signed-out app stood before, as a sign-out takes it.
+    /// Ends a sign-in made through the app's own container (App.Services), on the UI thread: the token goes, the
+    /// session's user is the one the first sign-in found, and the app's sign-in flow, which the login moved on (its
+    /// device check, then a linked mailbox's security step, each in its own time), goes back to the first step where
+    /// the signed-out app stood before, as a sign-out takes it.
     /// </summary>
     public static void EndAppSession(IServiceProvider services)
     {
         services.GetRequiredService<SessionTokenManager>().ClearToken();
         Dispatcher.UIThread.RunJobs(); // the login's own step, posted to the UI thread, lands before the reset
+        var session = services.GetRequiredService<SessionManager>();
+        if (FoundUser.TryGetValue(services, out var found) && found is not null) session.SetCurrentUser(found);
+        else session.ForgetSessionUserForAccountSwitch();
+        FoundUser.Remove(services);
         AuthFlowManager.Shared.HandleLogoutRequested();
     }
 
@@ -85,6 +94,7 @@ public static class ProgramSignIn
         await OneAtATime.WaitAsync();
         try
         {
+            FoundUser.TryAdd(services, services.GetRequiredService<SessionManager>().CurrentUserEmail);
             var seen = File.ReadAllLines(log).Length;
             var start = await auth.StartLoginDetailedAsync(provider);
             if (!start.Started) return (false, "start:" + start.Failure);
