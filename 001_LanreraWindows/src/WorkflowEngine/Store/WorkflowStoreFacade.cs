@@ -31,17 +31,11 @@ public sealed class WorkflowStore
     public WorkflowDefinition? Fetch(string id) =>
         _persistence.FetchWorkflowAsync(id).ConfigureAwait(false).GetAwaiter().GetResult();
 
-    public bool Create(WorkflowDefinition workflow)
-    {
-        var ok = _persistence.CreateWorkflowAsync(workflow).ConfigureAwait(false).GetAwaiter().GetResult();
-        return ok;
-    }
+    public bool Create(WorkflowDefinition workflow) =>
+        _persistence.CreateWorkflowAsync(workflow).ConfigureAwait(false).GetAwaiter().GetResult();
 
-    public bool Update(WorkflowDefinition workflow)
-    {
-        var ok = _persistence.UpdateWorkflowAsync(workflow).ConfigureAwait(false).GetAwaiter().GetResult();
-        return ok;
-    }
+    public bool Update(WorkflowDefinition workflow) =>
+        _persistence.UpdateWorkflowAsync(workflow).ConfigureAwait(false).GetAwaiter().GetResult();
 
     public bool Delete(string id) =>
         _persistence.DeleteWorkflowAsync(id).ConfigureAwait(false).GetAwaiter().GetResult();
