@@ -18,7 +18,16 @@ namespace Lanrera.Tests;
 /// users ann@lanrera.test and ben@lanrera.test on IMAP localhost:993 and SMTP localhost:587.
 /// </summary>
 [CollectionDefinition("MailServer", DisableParallelization = true)]
-public class MailServerCollection { }
+public class MailServerCollection : ICollectionFixture<MailServerCollection.AnnUnlinkedAtEnd>
+{
+    /// <summary>When the collection ends, ann's mailbox is removed as Settings removes an account: its sync stops and the app's
+    /// mail list no longer shows (or reloads) ann's mail for the tests after it.</summary>
+    public sealed class AnnUnlinkedAtEnd : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync() =>
+            await Service<Lanrera.Windows.Manager.Auth.AuthManager>().UnlinkEmailAsync("ann@lanrera.test", force: true);
+    }
+}
 
 [Collection("MailServer")]
 public class MailServerTests

@@ -79,6 +79,9 @@ public partial class InitialSyncView : UserControl
 
     private void OnUnloaded(object? sender, RoutedEventArgs e)
     {
+        // The page is made anew each time it is shown, so a page the user has left is done: a success run or a
+        // wait still under way no longer ends onboarding (which would send every screen to the mail list).
+        _finished = true;
         _poll?.Stop();
         _poll = null;
         _subDone?.Dispose();
@@ -117,7 +120,7 @@ public partial class InitialSyncView : UserControl
 
         // Polling starts only while the waiter is still active; an outcome already settled by
         // BeginAsync needs no timer.
-        if (_waiter.State == InitialSyncOutcome.Waiting)
+        if (_waiter.State == InitialSyncOutcome.Waiting && !_finished)
         {
             // Retry calls BeginAsync again, so any previous timer is stopped before a new one
             // replaces it.
