@@ -113,6 +113,20 @@ public class P13aInsightJobsTests
         Assert.Equal(InsightLocalizer.L("insight.unit.times", 4), TopSender(insights, "ann@stone.test"));
     });
 
+    [AvaloniaFact]
+    public Task A_document_created_on_one_of_two_accounts_counts_only_its_mail() => OnMailbox(async (insights, view, window, store) =>
+    {
+        string account;
+        await using (var ctx = store()) account = ctx.Emails.First().AccountEmail!;
+        var other = insights.Accounts.Single(a => a.IsSelected && a.Email != account).Email;
+        Settle(window);
+        // The second mailbox turned off in the create panel's account section: its two mails stay out of the document.
+        var choice = view.GetVisualDescendants().OfType<RadioButton>().Single(r => Equals(r.Content, other) && r.IsEffectivelyVisible);
+        choice.Command!.Execute(null);
+        await insights.CreateCommand.ExecuteAsync(null);
+        Assert.Equal(InsightLocalizer.L("insight.unit.count", 5), Received(insights));
+    }, secondMailbox: true);
+
     /// <summary>What each kind's child view model holds, as its rows show it.</summary>
     private static IEnumerable<string> Rows(InsightDrilldownViewModel d) => d.Kind switch
     {
@@ -144,14 +158,23 @@ public class P13aInsightJobsTests
 
     /// <summary>
     /// A mailbox linked in a container of its own, holding five mails of the last days from two senders, one of two months
-    /// ago, one sent reply and a calendar event, with its contacts; its Insights screen shown with only this mailbox ticked.
+    /// ago, one sent reply and a calendar event, with its contacts; its Insights screen shown with only this mailbox ticked
+    /// (and, with secondMailbox, another linked mailbox holding two mails of the last days, ticked too).
     /// </summary>
-    private static async Task OnMailbox(Func<InsightsViewModel, InsightsView, Window, Func<EmailDbContext>, Task> job)
+    private static async Task OnMailbox(Func<InsightsViewModel, InsightsView, Window, Func<EmailDbContext>, Task> job, bool secondMailbox = false)
     {
         var services = ProgramSignIn.NewHost().Services;
         var account = $"ins{Guid.NewGuid():N}"[..12] + "@lanrera.test";
+        var other = secondMailbox ? $"ins{Guid.NewGuid():N}"[..12] + "@lanrera.test" : null;
         var links = services.GetRequiredService<LinkedEmailManager>();
         await links.EnsureLinkedAsync(account, "custom");
+        if (other is not null)
+        {
+            await links.EnsureLinkedAsync(other, "custom");
+            await using var ctx = services.GetRequiredService<PersistenceController>().OpenStoreFor(other).Create();
+            ctx.Emails.AddRange(Mails(other, ("kim@lee.test", "Offer", 1), ("kim@lee.test", "Contract", 2)));
+            await ctx.SaveChangesAsync();
+        }
         EmailDbContext Store() => services.GetRequiredService<PersistenceController>().OpenStoreFor(account).Create();
         await using (var ctx = Store())
         {
@@ -171,13 +194,14 @@ public class P13aInsightJobsTests
         var window = Show(view);
         try
         {
-            await Until(() => insights.Accounts.Any(a => a.Email == account));
-            foreach (var a in insights.Accounts) a.IsSelected = a.Email == account;
+            await Until(() => insights.Accounts.Any(a => a.Email == account) && (other is null || insights.Accounts.Any(a => a.Email == other)));
+            foreach (var a in insights.Accounts) a.IsSelected = a.Email == account || a.Email == other;
             await job(insights, view, window, Store);
         }
         finally
         {
             await links.UnlinkAsync(account);
+            if (other is not null) await links.UnlinkAsync(other);
             window.Close();
         }
     }
