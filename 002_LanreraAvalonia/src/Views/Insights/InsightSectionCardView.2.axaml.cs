@@ -60,12 +60,13 @@ public partial class InsightSectionCardView : UserControl
         };
         title.Bind(TextBlock.TextProperty, new ReflectionBinding("Title"));
         BindResource(title, TextBlock.ForegroundProperty, "LanreraSystemLabelBrush");
-        // The card's own details button ("details N") opens its section's drilldown.
+        // The card's own details button ("details N") opens its section's drilldown; only a card that has one shows it.
         var header = new DockPanel();
         var drilldown = new Button { VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(drilldown, Dock.Right);
         drilldown.Bind(ContentControl.ContentProperty, new ReflectionBinding("DrilldownLabel"));
         drilldown.Bind(Button.CommandProperty, new ReflectionBinding("DrilldownCommand"));
+        drilldown.Bind(Visual.IsVisibleProperty, new ReflectionBinding("OnDrilldown") { Converter = ObjectConverters.IsNotNull });
         header.Children.Add(drilldown);
         header.Children.Add(title);
         body.Children.Add(header);
