@@ -509,8 +509,9 @@ public partial class InsightSectionCardViewModel : ObservableObject
             case InsightSectionType.LongestThreads:
                 if (section.GetData<LongestThreadsData>() is { } th2)
                 {
+                    // The stored subject is the list form "**Title** - snippet"; the row gives its title, as the mail list does.
                     foreach (var (t, i) in th2.Threads.Select((t, i) => (t, i)))
-                        Item($"{i + 1}. {t.Subject}", string.Join(", ", t.Participants.Take(3)), FmtTimes(t.MessageCount));
+                        Item($"{i + 1}. {MailRowDisplay.SplitSubject(t.Subject).Title}", string.Join(", ", t.Participants.Take(3)), FmtTimes(t.MessageCount));
                 }
                 break;
 

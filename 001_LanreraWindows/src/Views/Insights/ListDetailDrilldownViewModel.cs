@@ -117,8 +117,9 @@ public sealed class NewContactRowVm
     {
         Name = item.Name ?? InsightLocalizer.L("insight.contact.noName"); Email = item.Email;
         // A subject is shown only when requested and non-empty; otherwise it stays null so the
-        // view can hide it.
-        FirstSubject = showSubject && !string.IsNullOrEmpty(item.FirstSubject) ? item.FirstSubject : null;
+        // view can hide it. The stored list form "**Title** - snippet" shows as its title, as the mail list does.
+        FirstSubject = showSubject && !string.IsNullOrEmpty(item.FirstSubject)
+            ? Lanrera.Windows.ViewModels.MailRowDisplay.SplitSubject(item.FirstSubject).Title : null;
     }
 }
 
