@@ -70,7 +70,14 @@ public sealed class WorkflowContainerViewModel
         string NodeSummaryText,
         string ModeLabel,
         string ToggleLabel,
-        string ToggleMenuHeader);
+        string ToggleMenuHeader,
+        string RunCountText,
+        string SuccessRateText,
+        string ApprovalRateText,
+        string FailureCountText,
+        bool IsAutoMode,
+        bool IsBranchMode,
+        bool IsApprovalMode);
 
     /// <summary>The home dashboard's totals.</summary>
     public sealed record HomeStats(int Total, int Active, int TotalRuns, string SuccessRate, int Failures);
@@ -141,6 +148,10 @@ public sealed class WorkflowContainerViewModel
                 var steps = wf.Nodes.Count;
                 var warning = held.TryGetValue(wf.Id, out var reason) ? L("wfc.heldForReview", reason) : null;
                 var trigger = wf.Nodes.FirstOrDefault(n => n.NodeType.Category() == WorkflowNodeCategory.Trigger);
+                // One mode: a workflow with an approval step, else one with a two-way step (a filter), else automatic.
+                var approval = WorkflowAgentFields.AutomationLevelOf(wf) != WorkflowAutomationLevel.Full;
+                var branch = !approval && wf.Nodes.Any(n => n.NodeType.OutputCount() > 1);
+                var rate = Rate(wf.SuccessCount, wf.ExecutionCount);
                 return new WorkflowSidebarRow(
                     wf.Id, wf.Name, wf,
                     wf.Id == selectedId,
@@ -149,13 +160,33 @@ public sealed class WorkflowContainerViewModel
                     steps > 0,
                     warning,
                     warning != null,
-                    string.Join(" → ", wf.Nodes.Select(n => n.Name)),
+                    string.Join(" → ", InLinkOrder(wf).Select(n => n.Name)),
                     trigger?.Name ?? "",
                     L(wf.IsEnabled ? "wfc.toggle.on" : "wfc.toggle.off"),
-                    L(wf.IsEnabled ? "wfc.menu.disable" : "wfc.menu.enable"));
+                    L(wf.IsEnabled ? "wfc.menu.disable" : "wfc.menu.enable"),
+                    wf.ExecutionCount.ToString(),
+                    rate,
+                    rate,
+                    wf.FailureCount.ToString(),
+                    !approval && !branch,
+                    branch,
+                    approval);
             }).ToList();
         }
     }
+
+    /// <summary>The steps as they are linked: from the steps nothing links into, along the links; unlinked steps last.</summary>
+    private static IEnumerable<WorkflowNode> InLinkOrder(WorkflowDefinition wf)
+    {
+        var order = wf.Nodes.Where(n => !wf.Connections.Any(c => c.ToNodeId == n.Id)).ToList();
+        for (var i = 0; i < order.Count; i++)
+            foreach (var c in wf.Connections.Where(c => c.FromNodeId == order[i].Id).OrderBy(c => c.FromOutputIndex))
+                if (wf.Nodes.FirstOrDefault(n => n.Id == c.ToNodeId) is { } next && !order.Contains(next)) order.Add(next);
+        return order.Concat(wf.Nodes.Except(order));
+    }
+
+    /// <summary>Successes of the runs as a whole percentage, "-" before the first run.</summary>
+    private static string Rate(int successes, int runs) => runs > 0 ? $"{successes * 100 / runs}%" : "-";
 
     private WorkflowDefinition? WorkflowFor(string id) => Host.Workflows.FirstOrDefault(w => w.Id == id);
 
@@ -192,7 +223,7 @@ public sealed class WorkflowContainerViewModel
                 all.Count,
                 all.Count(w => w.IsEnabled),
                 runs,
-                runs > 0 ? $"{successes * 100 / runs}%" : "-",
+                Rate(successes, runs),
                 all.Sum(w => w.FailureCount));
         }
     }
