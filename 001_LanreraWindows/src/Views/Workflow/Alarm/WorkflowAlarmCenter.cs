@@ -92,7 +92,8 @@ public sealed class WorkflowAlarmCenter
                 if (!success && !failed) return; // canceled/pending/inProgress는 인박스 대상 아님.
                 // The handler is marshalled onto the UI thread because Raise ends in Changed,
                 // which UI listeners observe.
-                UiThread.RunOrPost(() => RaiseExecutionResult(evt.WorkflowName, evt.EmailSubject, success, evt.Partial, evt.SendUnverified));
+                // The stored subject is the list form "**Title** - snippet"; the notice names the title, as the mail list does.
+                UiThread.RunOrPost(() => RaiseExecutionResult(evt.WorkflowName, MailRowDisplay.SplitSubject(evt.EmailSubject).Title, success, evt.Partial, evt.SendUnverified));
             });
 
             _busSub = bus.On<WorkflowAlarmRaised>().Subscribe(evt =>
