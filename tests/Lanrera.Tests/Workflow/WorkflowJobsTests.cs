@@ -129,6 +129,36 @@ public class WorkflowJobsTests
     }
 
     [AvaloniaFact]
+    public async Task A_sidebar_row_shows_its_runs_rate_failures_and_mode_after_runs_and_its_steps_in_link_order()
+    {
+        await LinkAnnAsync();
+        var (trigger, approval, end) = (Node(WorkflowNodeType.TriggerManual, new WorkflowNodeConfig()),
+            Node(WorkflowNodeType.ActionHumanApproval, new WorkflowNodeConfig { ApprovalMode = HumanApprovalMode.AiProposal }),
+            Node(WorkflowNodeType.EndSimple, new WorkflowNodeConfig()));
+        // The approval step was added last, after the End it links to.
+        var wf = new WorkflowDefinition { Name = "Figures", Nodes = [trigger, end, approval], Connections =
+            [new() { FromNodeId = trigger.Id, ToNodeId = approval.Id }, new() { FromNodeId = approval.Id, ToNodeId = end.Id }] };
+        await EventuallyAsync(() => Task.FromResult(Service<WorkflowStore>().Create(wf) ? wf : null));
+        var container = Service<WorkflowContainerViewModel>();
+        container.Host.LoadWorkflows();
+        try
+        {
+            foreach (var success in new[] { true, true, false })
+                await Service<WorkflowPersistenceController>().UpdateStatsAsync(wf.Id, success);
+            await Until(() => container.SidebarRows.Single(r => r.Id == wf.Id).RunCountText == "3");
+
+            var row = container.SidebarRows.Single(r => r.Id == wf.Id);
+            Assert.Equal(("3", "66%", "1"), (row.RunCountText, row.ApprovalRateText, row.FailureCountText));
+            Assert.Equal((false, false, true), (row.IsAutoMode, row.IsBranchMode, row.IsApprovalMode));
+            Assert.Equal($"{trigger.Name} → {approval.Name} → {end.Name}", row.NodeSummaryText);
+        }
+        finally
+        {
+            Service<WorkflowStore>().Delete(wf.Id);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Run_once_adds_a_row_to_the_workflow_data_sheet()
     {
         await LinkAnnAsync();
