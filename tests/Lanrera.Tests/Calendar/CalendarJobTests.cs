@@ -59,8 +59,8 @@ public sealed class CalendarJobTests
         var allDay = again.Items.Single(i => i.IsAllDay);
         Assert.Equal((day.ToDateTime(new TimeOnly(9, 0)), day.AddDays(1)), (timed.Date, DateOnly.FromDateTime(allDay.EndDate!.Value).AddDays(-1)));
         // The all-day end is exclusive. The month cells list each event on its days, the all-day one first.
-        Assert.Equal(new[] { allDay.Id, timed.Id }, again.MonthCells[index].Events.Select(e => e.Id));
-        Assert.Equal(allDay.Id, Assert.Single(again.MonthCells[index + 1].Events).Id);
+        Assert.Equal(new[] { allDay.Id, timed.Id }, again.MonthCells[index].Badges.Select(b => b.ItemId));
+        Assert.Equal(allDay.Id, Assert.Single(again.MonthCells[index + 1].Badges).ItemId);
 
         again.BeginInspectorEdit(timed.Id);
         again.InspectorEditor!.TitleOrNotes = "Standup\nroom 2";

@@ -1,6 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia.Navigation;
@@ -154,6 +157,28 @@ public class P13bOtherScreensTests
         Settle(window);
         Assert.True(view.GetVisualDescendants().OfType<Grid>().Single(g => g.Name == "TimelineScopeRoot").IsVisible);
         vm.ShowMonth();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Calendar_month_day_tapped_is_selected()
+    {
+        var vm = Service<CalendarViewModel>();
+        var view = new CalendarView { DataContext = vm };
+        var window = Show(view);
+        vm.ShowMonth();
+        vm.TodayCommand.Execute(null);
+        Settle(window);
+        var day = vm.AnchorDate.AddDays(vm.AnchorDate.Day > 15 ? -1 : 1);
+        Panel Cell() => view.GetVisualDescendants().OfType<Panel>()
+            .Single(p => p.Classes.Contains("monthCell") && ((MonthCellViewModel)p.DataContext!).Day == day);
+        var at = Cell().TranslatePoint(new Point(Cell().Bounds.Width / 2, 24), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Settle(window);
+        Assert.Equal(day, vm.AnchorDate);
+        Assert.Contains("selected", Cell().Classes);
+        vm.TodayCommand.Execute(null);
         window.Close();
     }
 

@@ -65,8 +65,13 @@ public sealed partial class CalendarViewModel
     private List<RemindItem> GridItems() =>
         _engine.ApplyFilter(Items.Where(i => ItemVisibilityFilter?.Invoke(i) ?? true), Filter).ToList();
 
-    /// <summary>월 격자 42칸과 칸마다 그날의 일정(<see cref="MonthDates"/> 와 같은 순서).</summary>
-    public IReadOnlyList<CalendarDayCell> MonthCells => _engine.BuildMonthGrid(AnchorDate, GridItems());
+    /// <summary>월 격자 42칸과 칸마다 그날의 일정 배지(<see cref="MonthDates"/> 와 같은 순서).</summary>
+    public IReadOnlyList<MonthCellViewModel> MonthCells => _engine.BuildMonthGrid(AnchorDate, GridItems())
+        .Select(c => new MonthCellViewModel(c.Day, c.InCurrentMonth, c.IsToday, c.IsWeekend, c.Day.Day.ToString(), 0,
+            c.Events.Select(e => new EventBadgeViewModel(e, e.Title ?? "", e.IsAllDay ? "" : $"{e.Date:HH:mm}",
+                0x33855EF7, 0xFF855EF7, 0xFF1F1F24, 0xFF5C5C66)).ToList(), "",
+            IsSelectedDay(c.Day), c.Day < DateOnly.FromDateTime(_now())))
+        .ToList();
     /// <summary>타임라인(주)의 시간 일정 배치.</summary>
     public IReadOnlyList<TimedLayout> TimedLayouts => _engine.BuildTimedLayouts(TimelineDates, GridItems());
     /// <summary>타임라인(주)의 종일 일정 배치.</summary>

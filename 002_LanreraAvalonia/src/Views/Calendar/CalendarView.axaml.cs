@@ -113,6 +113,7 @@ public partial class CalendarView : UserControl
                 UpdateFilterKnob(false);
             }
         };
+        MonthBody.ItemTemplate = CreateMonthCellTemplate();
         MonthBody.SizeChanged += (_, _) => PushMonthCellHeight();
         // Tunnel routing lets these handlers see wheel input before inner scrollable children
         // consume it.

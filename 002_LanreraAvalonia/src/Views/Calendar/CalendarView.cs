@@ -23,8 +23,8 @@ public partial class CalendarView : UserControl
         cell.Classes.Add("monthCell");
         cell.BindClass("weekend", new Binding("IsWeekend"), null);
         // The class is set when the day is not in the shown month, so the binding negates
-        // IsCurrentMonth.
-        cell.BindClass("outside", new Binding("!IsCurrentMonth"), null);
+        // InCurrentMonth.
+        cell.BindClass("outside", new Binding("!InCurrentMonth"), null);
         cell.BindClass("past", new Binding("IsPast"), null);
         cell.BindClass("today", new Binding("IsToday"), null);
         cell.BindClass("selected", new Binding("IsSelected"), null);
@@ -61,21 +61,21 @@ public partial class CalendarView : UserControl
         };
         Grid.SetRow(dayNumber, 0);
         dayNumber.Classes.Add("dayNum");
-        dayNumber.Bind(TextBlock.TextProperty, new Binding("DayText"));
+        dayNumber.Bind(TextBlock.TextProperty, new Binding("DayLabel"));
         layout.Children.Add(dayNumber);
 
         var bandSpacer = new Border();
         Grid.SetRow(bandSpacer, 1);
         // The spacer's height comes from the item, reserving room between the day number and the
         // badges.
-        bandSpacer.Bind(Layoutable.HeightProperty, new Binding("BandSpacerHeight"));
+        bandSpacer.Bind(Layoutable.HeightProperty, new Binding("SpanReservedHeight"));
         layout.Children.Add(bandSpacer);
 
         var badges = new ItemsControl
         {
             Margin = new Thickness(8, 0, 8, 0),
             ClipToBounds = true,
-            ItemTemplate = this.FindResource("MonthBadgeTemplate") as IDataTemplate,
+            ItemTemplate = this.FindResource("EventBadgeTemplate") as IDataTemplate,
             ItemsPanel = new FuncTemplate<Panel?>(() => new MonthBadgePanel())
         };
         Grid.SetRow(badges, 2);
@@ -91,10 +91,10 @@ public partial class CalendarView : UserControl
         };
         Grid.SetRow(more, 3);
         more.Classes.Add("cellMore");
-        more.Bind(TextBlock.TextProperty, new Binding("MoreText"));
+        more.Bind(TextBlock.TextProperty, new Binding("MoreLabel"));
         more.Bind(TextBlock.ForegroundProperty, more.GetResourceObservable("LanreraTextSecondaryBrush"));
-        // The "more" line is hidden whenever MoreText is null or empty, so it takes no space.
-        more.Bind(Visual.IsVisibleProperty, new Binding("MoreText") { Converter = StringConverters.IsNotNullOrEmpty });
+        // The "more" line is hidden whenever MoreLabel is null or empty, so it takes no space.
+        more.Bind(Visual.IsVisibleProperty, new Binding("MoreLabel") { Converter = StringConverters.IsNotNullOrEmpty });
         layout.Children.Add(more);
 
         return cell;
