@@ -173,18 +173,19 @@ internal static partial class HostBuilderFactory
         services.AddSingleton<Calendar.CalendarEventService>();
         services.AddSingleton<Views.Calendar.CalendarSidebarViewModel>();
         services.AddSingleton<Calendar.CalendarBackgroundScheduler>();
-        // The linked-email delegate is passed rather than a list, so accounts added after startup
-        // are picked up on each call. Each call hits the repository again.
+        // The calendar's own account list (the linked emails and the signed-in user's store) is
+        // passed as a delegate rather than a list, so accounts added after startup are picked up on
+        // each call. Each call hits the repository again.
         services.AddSingleton(sp => new Calendar.CalendarUpcomingAlarmService(
             sp.GetRequiredService<Calendar.CalendarRepository>(),
-            () => LinkedEmailsSync(sp.GetRequiredService<Repositories.IUserRepository>())));
-        // Meeting-triggered workflows also read linked emails lazily and run through the shared
-        // WorkflowOrchestrator.
+            sp.GetRequiredService<Views.Calendar.CalendarViewModel>().Accounts));
+        // Meeting-triggered workflows also read the calendar's accounts lazily and run through the
+        // shared WorkflowOrchestrator.
         services.AddSingleton(sp => new Calendar.CalendarWorkflowTriggerService(
             sp.GetRequiredService<Calendar.CalendarRepository>(),
             sp.GetRequiredService<Store.WorkflowPersistenceController>(),
             sp.GetRequiredService<WorkflowOrchestrator>(),
-            () => LinkedEmailsSync(sp.GetRequiredService<Repositories.IUserRepository>()),
+            sp.GetRequiredService<Views.Calendar.CalendarViewModel>().Accounts,
             sp.GetRequiredService<Utilities.LocalizationManager>()));
     }
 

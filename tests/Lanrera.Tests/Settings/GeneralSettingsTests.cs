@@ -11,6 +11,7 @@ using Lanrera.Avalonia.Views.Settings;
 using Lanrera.Avalonia.Views.Workflow.Alarm;
 using Lanrera.Windows.AppStatus.Diagnostics;
 using Lanrera.Windows.Calendar;
+using Lanrera.Windows.Manager;
 using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.Manager.Networking;
 using Lanrera.Windows.ViewModels;
@@ -118,12 +119,47 @@ public sealed class GeneralSettingsTests
         {
             UserPrompt.Presenter = previous;
             NotificationPreferences.Shared.Set(NotificationCategory.CalendarUpcoming, wasOn);
-            // The alert's banner in the main window is closed as the user closes it: it would cover the window's top
-            // right for the tests after this one.
-            if (NotificationBannerHost.Current?.FindControl<Popup>("BannerPopup")?.Child is { } banners)
-                foreach (var close in banners.GetVisualDescendants().OfType<Button>().Where(b => b.Tag is not null && DockPanel.GetDock(b) == Dock.Right).ToList())
-                    close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            CloseBanners();
             window.Close();
+        }
+    }
+
+    /// <summary>
+    /// The alert's banner in the main window is closed as the user closes it: it would cover the window's top right for
+    /// the tests after this one.
+    /// </summary>
+    private static void CloseBanners()
+    {
+        if (NotificationBannerHost.Current?.FindControl<Popup>("BannerPopup")?.Child is { } banners)
+            foreach (var close in banners.GetVisualDescendants().OfType<Button>().Where(b => b.Tag is not null && DockPanel.GetDock(b) == Dock.Right).ToList())
+                close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    [AvaloniaFact]
+    public async Task A_calendar_event_made_before_the_first_mailbox_link_reminds()
+    {
+        var center = WorkflowAlarmCenter.Shared;
+        var wasOn = NotificationPreferences.Shared.IsEnabled(NotificationCategory.CalendarUpcoming);
+        using var host = ProgramSignIn.NewHost();
+        // Signed in with nothing linked: the event two minutes ahead sits in the user's own store, which the calendar lists.
+        var email = $"prelink{Guid.NewGuid():N}"[..14] + "@example.com";
+        host.Services.GetRequiredService<SessionManager>().SetCurrentUser(email);
+        var start = DateTime.Now.AddMinutes(2);
+        var item = await host.Services.GetRequiredService<CalendarRepository>()
+            .SaveItemAsync(new RemindItem { EmailId = email, Title = "Call " + email, Date = start, EndDate = start.AddMinutes(30) });
+        var service = host.Services.GetRequiredService<CalendarUpcomingAlarmService>();
+        try
+        {
+            NotificationPreferences.Shared.Set(NotificationCategory.CalendarUpcoming, true);
+            service.Start();
+            await Until(() => center.History.Any(a => a.LocalizedTitle == item!.Title));
+        }
+        finally
+        {
+            service.Stop();
+            NotificationPreferences.Shared.Set(NotificationCategory.CalendarUpcoming, wasOn);
+            foreach (var alarm in center.History.Where(a => a.LocalizedTitle == item!.Title).ToList()) center.Acknowledge(alarm.Id);
+            CloseBanners();
         }
     }
 

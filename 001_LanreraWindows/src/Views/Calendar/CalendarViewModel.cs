@@ -164,7 +164,7 @@ public sealed partial class CalendarViewModel : ObservableObject
     }
 
     /// <summary>연동 계정들, 그리고 로그인 사용자 자신의 저장소(첫 연동 전에 만든 일정이 거기 남는다).</summary>
-    private IReadOnlyList<string> Accounts()
+    public IReadOnlyList<string> Accounts()
     {
         var linked = _linkedEmails();
         var own = _session.CurrentUserEmail;
