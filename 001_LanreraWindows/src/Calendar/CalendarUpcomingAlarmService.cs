@@ -73,13 +73,15 @@ public sealed class CalendarUpcomingAlarmService
     {
         lock (_gate)
         {
-            _alerted.Clear();
+            // Reminders shown before the account's folder first opened (signed in, nothing linked
+            // yet) were shown to this user and stay shown; another account's are dropped.
+            if (Path.GetFileName(Path.GetDirectoryName(_path)) != AccountDataFolder.SignedOutName) _alerted.Clear();
             // Path and set switch together under the lock so a concurrent Save never writes the
             // old account's keys to the new account's file.
             _path = AccountDataFolder.PathFor(FileName);
         }
         // Load runs outside the lock because it takes the lock itself; a missing or unreadable
-        // file leaves the set empty after the Clear above.
+        // file leaves the set as it is above.
         Load();
     }
 
@@ -110,6 +112,7 @@ public sealed class CalendarUpcomingAlarmService
         {
             // First check runs immediately; PeriodicTimer would otherwise wait a full interval
             // before its first tick.
+            Log.Information("[CalendarUpcoming] 첫 점검 — 계정 폴더 {State}", AccountDataFolder.IsOpen ? "열림" : "아직 안 열림");
             await TickAsync(ct).ConfigureAwait(false);
             using var timer = new PeriodicTimer(TimeSpan.FromSeconds(CheckIntervalSeconds));
             while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
@@ -137,7 +140,15 @@ public sealed class CalendarUpcomingAlarmService
         var window = now.AddMinutes(LeadMinutes);
         var items = new List<RemindItem>();
         // Blank and repeated addresses are skipped so one account is never queried twice per tick.
-        foreach (var account in _accountEmails().Where(e => !string.IsNullOrWhiteSpace(e)).Distinct())
+        var accounts = _accountEmails().Where(e => !string.IsNullOrWhiteSpace(e)).Distinct().ToList();
+        // An account's list of reminders already shown is read when its data folder opens (after
+        // the session is restored at start); a check before then would show them again.
+        if (!AccountDataFolder.IsOpen && accounts.Any(a => Directory.Exists(AccountDataFolder.FolderFor(AppDataFolder.Root, a))))
+        {
+            Log.Debug("[CalendarUpcoming] 계정 폴더가 아직 안 열림 — 점검을 미룸");
+            return;
+        }
+        foreach (var account in accounts)
         {
             if (ct.IsCancellationRequested) return;
             try
