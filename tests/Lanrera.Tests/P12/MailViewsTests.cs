@@ -1,7 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia;
@@ -55,6 +58,61 @@ public class P12MailViewsTests
 
         vm.SelectedEmail = null!;
         vm.Emails.Remove(mail);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_recent_search_row_runs_its_search_and_its_x_removes_it()
+    {
+        var vm = Service<MainUIViewModel>();
+        var view = new ToolbarView { DataContext = vm };
+        var window = Show(view);
+        foreach (var query in new[] { "p12 zebra", "p12 picnic" })
+        {
+            vm.SearchText = query;
+            vm.SubmitSearchCommand.Execute(null);
+        }
+        vm.ExitSearchResultsCommand.Execute(null);
+        Settle(window);
+
+        // The user clicks into the empty box: the two searches show as rows.
+        void Click(Control target, bool press = true)
+        {
+            var top = TopLevel.GetTopLevel(target)!;
+            Point At() => target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), top)!.Value;
+            // The panel grows in (0.18 s): the pointer waits until the target stands still and takes the hit there.
+            var point = At();
+            for (var i = 0; i < 100; i++)
+            {
+                Thread.Sleep(20);
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Settle(window);
+                var now = At();
+                if (now == point && top.InputHitTest(now) is Visual hit && (hit == target || target.IsVisualAncestorOf(hit))) break;
+                point = now;
+            }
+            top.MouseMove(point);
+            if (press)
+            {
+                top.MouseDown(point, MouseButton.Left);
+                top.MouseUp(point, MouseButton.Left);
+            }
+            Settle(window);
+        }
+        Click(view.FindControl<Border>("SearchBox")!);
+        Button Row(string query) => view.FindControl<Popup>("RecentPopup")!.Child!.GetVisualDescendants().OfType<Button>()
+            .First(b => b.Classes.Contains("recentRow") && Equals(b.CommandParameter, query));
+
+        // The x of one row (shown while the pointer is over the row) removes it; the other row runs its search.
+        Click(Row("p12 picnic"), press: false);
+        Click(Row("p12 picnic").GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("recentDelete")));
+        Assert.DoesNotContain("p12 picnic", vm.RecentSearches);
+        Click(Row("p12 zebra"));
+        Assert.Equal("p12 zebra", vm.SearchText);
+        Assert.True(vm.IsShowingSearchResults);
+
+        vm.ExitSearchResultsCommand.Execute(null);
+        vm.RemoveRecentSearchCommand.Execute("p12 zebra");
         window.Close();
     }
 
