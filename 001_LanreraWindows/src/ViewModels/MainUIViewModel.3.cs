@@ -290,6 +290,9 @@ namespace Lanrera.Windows.ViewModels
             EndReloadSwap();
 
             Emails.Clear();
+            // The ended session's mail leaves the reading pane too, even while no pane is attached
+            // to drop the selection when the list is cleared.
+            SelectedEmail = null;
             _checkedIds.Clear();
             _removedSinceReload.Clear();
             _sortedCache = null;

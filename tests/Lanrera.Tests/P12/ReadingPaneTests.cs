@@ -8,6 +8,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia.Views.MainUI.EmailDetail;
+using Lanrera.Windows.Core;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.MainUI.EmailDetail;
@@ -71,6 +72,39 @@ public class P12ReadingPaneTests
         Assert.Equal("Budget approved.", File.ReadAllText(target));
         vm.SelectedEmail = null!;
         vm.Emails.Remove(mail);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task After_a_sign_out_the_pane_shows_no_mail_of_the_ended_session()
+    {
+        var vm = Service<MainUIViewModel>();
+        var view = new EmailDetailView { DataContext = vm };
+        var window = Show(view);
+        var mail = new EmailEntity
+        {
+            Id = "p12-signed-out", AccountEmail = "p12@example.com", Email = "hal@example.com", Sender = "Hal",
+            Subject = "Zebra invoice overdue", Timestamp = DateTime.Now, FolderRole = "inbox", InboxType = "Received",
+            Body = new EmailBodyEntity { ImapPlainBody = "Please pay the zebra invoice." },
+        };
+        // A reload of a mailbox that an earlier test linked may replace the model's rows meanwhile; then the mail is put back.
+        for (var i = 0; i < 20 && !Pages(view).Contains("Please pay the zebra invoice."); i++)
+        {
+            if (!vm.Emails.Contains(mail)) vm.Emails.Insert(0, mail);
+            vm.SelectedEmail = mail;
+            Settle(window);
+            Thread.Sleep(50);
+        }
+        Assert.Contains("Please pay the zebra invoice.", Pages(view));
+
+        // The user goes to the settings (the mail screen leaves the window) and signs out there; then signs in again.
+        window.Content = null;
+        Settle(window);
+        vm.ResetForLogout(LogoutResetScope.Hard);
+        window.Content = view;
+        Settle(window);
+        await Until(() => Pages(view).Length > 0);
+        Assert.DoesNotContain("Please pay the zebra invoice.", Pages(view));
         window.Close();
     }
 
