@@ -100,7 +100,8 @@ public partial class EmailDetailView : UserControl
         host.PageShown += () => Vm.DriveTransport(this);
         host.PaneReady += () =>
         {
-            if (ReferenceEquals(host, _activeHost)) host.Focus();
+            // A text box the user has already clicked keeps the focus (a pane made anew shows its first page late).
+            if (ReferenceEquals(host, _activeHost) && TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is not TextBox) host.Focus();
         };
         return host;
     }
