@@ -20,8 +20,8 @@ namespace Lanrera.Tests;
 [CollectionDefinition("MailServer", DisableParallelization = true)]
 public class MailServerCollection : ICollectionFixture<MailServerCollection.AnnUnlinkedAtEnd>
 {
-    /// <summary>When the collection ends, ann's mailbox is removed as Settings removes an account: its sync stops and the app's
-    /// mail list no longer shows (or reloads) ann's mail for the tests after it.</summary>
+    /// <summary>When the collection ends, ann's mailbox is removed as Settings removes an account: its sync stops, so ann's
+    /// mail no longer reloads the app's mail list under the tests after it.</summary>
     public sealed class AnnUnlinkedAtEnd : IAsyncDisposable
     {
         public async ValueTask DisposeAsync() =>

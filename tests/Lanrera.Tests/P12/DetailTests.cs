@@ -76,7 +76,11 @@ public class P12DetailTests
     [AvaloniaFact]
     public async Task A_text_box_keeps_the_focus_when_the_empty_pane_shows_its_page_again()
     {
-        var view = new EmailDetailView { DataContext = Service<MainUIViewModel>() };
+        // The pane shows its empty-state page when no mail is listed: the rows that earlier tests left are taken out for now.
+        var vm = Service<MainUIViewModel>();
+        var listed = vm.Emails.ToList();
+        vm.Emails.Clear();
+        var view = new EmailDetailView { DataContext = vm };
         var box = new TextBox();
         var window = Show(new DockPanel { Children = { box, view } });
         var host = view.GetVisualDescendants().OfType<WindowlessWebViewHost>().First();
@@ -99,5 +103,6 @@ public class P12DetailTests
         await Until(() => shown == 2);
         Assert.True(box.IsFocused);
         window.Close();
+        foreach (var mail in listed) vm.Emails.Add(mail);
     }
 }
