@@ -87,14 +87,9 @@ public class P12ReadingPaneTests
             Subject = "Zebra invoice overdue", Timestamp = DateTime.Now, FolderRole = "inbox", InboxType = "Received",
             Body = new EmailBodyEntity { ImapPlainBody = "Please pay the zebra invoice." },
         };
-        // A reload of a mailbox that an earlier test linked may replace the model's rows meanwhile; then the mail is put back.
-        for (var i = 0; i < 20 && !Pages(view).Contains("Please pay the zebra invoice."); i++)
-        {
-            if (!vm.Emails.Contains(mail)) vm.Emails.Insert(0, mail);
-            vm.SelectedEmail = mail;
-            Settle(window);
-            Thread.Sleep(50);
-        }
+        vm.Emails.Add(mail);
+        vm.SelectedEmail = mail;
+        Settle(window);
         Assert.Contains("Please pay the zebra invoice.", Pages(view));
 
         // The user goes to the settings (the mail screen leaves the window) and signs out there; then signs in again.
