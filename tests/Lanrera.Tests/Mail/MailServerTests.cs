@@ -102,6 +102,28 @@ public class MailServerTests
     }
 
     [AvaloniaFact]
+    public async Task A_mailbox_removed_and_linked_again_syncs_its_earlier_mail_once()
+    {
+        await LinkAnnAsync();
+        var subject = "Relink check " + Guid.NewGuid().ToString("N")[..8];
+        using (var imap = await OpenAsync(Ann, AnnPassword))
+            await imap.Inbox.AppendAsync(new MimeMessage([MailboxAddress.Parse(Ben)], [MailboxAddress.Parse(Ann)], subject,
+                new TextPart("plain") { Text = "there before the removal" }), MessageFlags.None);
+        var repo = Service<IEmailRepository>();
+        async Task<List<Lanrera.Windows.Models.EmailEntity>?> RowsAsync()
+        {
+            var rows = (await repo.GetEmailsAsync(Ann, "inbox")).Where(e => e.Subject?.Contains(subject) == true).ToList();
+            return rows.Count == 0 ? null : rows;
+        }
+        await EventuallyAsync(RowsAsync, FetchAllAsync);
+
+        // Removed as Settings removes it (its store goes), then linked again: the mail from before the removal comes back once.
+        Assert.Equal(UnlinkResult.Done, await Service<AuthManager>().UnlinkEmailAsync(Ann, force: true));
+        await LinkAnnAsync();
+        Assert.Single(await EventuallyAsync(RowsAsync));
+    }
+
+    [AvaloniaFact]
     public async Task Unsubscribe_by_mailto_on_a_synced_mail_sends_the_request_to_the_list()
     {
         await LinkAnnAsync();

@@ -349,6 +349,13 @@ public sealed class SyncStateManager
         await SaveAsync(ct);
     }
 
+    /// <summary>계정 분리 — 그 계정의 동기화 상태를 지워 다시 연결하면 처음부터 읽게 한다.</summary>
+    public async Task ResetAsync(string email)
+    {
+        lock (_gate) { Accounts().Remove(Key(email)); _bodyRecovery.Remove(Key(email)); }
+        await SaveAsync();
+    }
+
     /// <summary>로그아웃 — 모든 계정의 동기화 상태를 지운다.</summary>
     public void ResetAll()
     {

@@ -521,6 +521,7 @@ public sealed class AuthManager
 
             // 잠긴 파일은 pending-delete 마커로 약속되므로 약속의 성립으로 기록한다 (#2577/#2610)
             var storeCleared = _persistence.DeleteStoreFor(trimmed, "unlink");
+            if (_syncState is not null) await _syncState.ResetAsync(trimmed);
             // Plus combines the counts of both removals, so Ok holds only when the token bundle
             // and the secret were both removed.
             var unlinkCreds = _credentials.RemoveTokenBundle(trimmed).Plus(_credentials.RemoveSecret(trimmed));
