@@ -1,3 +1,5 @@
+using Lanrera.Avalonia.Platform;
+using Lanrera.Windows.Bootstrap;
 using Lanrera.Windows.Calendar;
 using Lanrera.Windows.Core;
 using Lanrera.Windows.Data;
@@ -8,6 +10,7 @@ using Lanrera.Windows.Views.Calendar;
 using Lanrera.Windows.Views.EmailControl;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -88,6 +91,32 @@ public sealed class CalendarJobTests
         linked.Add(Account);
         var after = Screen(persistence, "me@lanrera.test", linked);
         after.AnchorDate = day;
+        await after.RefreshAsync();
+        Assert.Equal(made.Id, Assert.Single(after.Items).Id);
+    }
+
+    [Fact]
+    public async Task Events_of_the_signed_in_users_own_store_are_kept_through_a_start_with_nothing_linked()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "lanrera-cal-" + Guid.NewGuid().ToString("N"));
+        var day = new DateOnly(2026, 3, 11);
+        // The app's container on its own data folder, started as the app starts (the boot migration first), signed in with nothing linked.
+        async Task<CalendarViewModel> StartAsync()
+        {
+            _ = LocalServer.Url;
+            var services = HostBuilderFactory.Create([], AvaloniaPlatform.Register)
+                .ConfigureServices(s => s.AddSingleton(new AppPaths(root))).Build().Services;
+            await services.GetRequiredService<PersistenceController>().MigrateGlobalStoreAsync();
+            services.GetRequiredService<SessionManager>().SetCurrentUser("me@lanrera.test");
+            var vm = services.GetRequiredService<CalendarViewModel>();
+            vm.AnchorDate = day;
+            return vm;
+        }
+        var before = await StartAsync();
+        await before.MonthQuickCreateAsync(day);
+        var made = Assert.Single(before.Items);
+
+        var after = await StartAsync();
         await after.RefreshAsync();
         Assert.Equal(made.Id, Assert.Single(after.Items).Id);
     }
