@@ -245,6 +245,22 @@ public class MailServerTests
     }
 
     [AvaloniaFact]
+    public async Task The_sidebar_shows_the_mailbox_section_by_its_address_with_a_folder_made_on_its_server()
+    {
+        await LinkAnnAsync();
+        var folder = "Projects-" + Guid.NewGuid().ToString("N")[..8];
+        using (var imap = await OpenAsync(Ann, AnnPassword))
+            await imap.GetFolder(imap.PersonalNamespaces[0]).CreateAsync(folder, true);
+
+        var view = new Lanrera.Avalonia.Views.MainUI.Sidebar.SidebarView();
+        var window = Show(view);
+        await Service<Lanrera.Windows.ViewModels.MainUIViewModel>().Navigator.RefreshCountsAsync();
+        await Assert.IsType<Lanrera.Windows.Views.MainUI.Sidebar.SidebarViewModel>(view.DataContext).LoadAccountsAsync();
+        await Until(() => Texts(view).Contains(Ann) && Texts(view).Contains(folder));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Wizard_with_a_wrong_password_shows_the_login_error()
     {
         var wizard = Wizard(Ben, "not-" + BenPassword);

@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using MailKit;
 using Lanrera.Windows.EmailLogic;
 using Lanrera.Windows.Imap;
+using Lanrera.Windows.Imap.Sync;
 using Lanrera.Windows.Manager;
 using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.Repositories;
+using Lanrera.Windows.Services;
 using Lanrera.Windows.ViewModels;
 using Serilog;
 
@@ -42,6 +45,8 @@ public partial class NavigatorViewModel : ObservableObject
         new Dictionary<string, IReadOnlyList<string>>();
     // account (lower-case) → user labels (Gmail) or master categories (Outlook) from the server.
     private readonly Dictionary<string, IReadOnlyList<string>> _customLabels = new(StringComparer.OrdinalIgnoreCase);
+    // account → the account's own IMAP folders ("A/B" paths) as the server last listed them.
+    private readonly Dictionary<string, IReadOnlyList<string>> _imapFolders = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _labelsLock = new();
 
     private string? _selectedEmailAccount;
@@ -240,7 +245,10 @@ public partial class NavigatorViewModel : ObservableObject
     public IReadOnlyList<InboxFolderNode> InboxFolderTree(string account)
     {
         if (IsGoogle(account)) return Array.Empty<InboxFolderNode>();
-        return _folderPaths.TryGetValue(account, out var paths) ? BuildTree(paths) : Array.Empty<InboxFolderNode>();
+        IEnumerable<string> paths = _folderPaths.TryGetValue(account, out var found) ? found : Array.Empty<string>();
+        lock (_labelsLock)
+            if (_imapFolders.TryGetValue(account, out var listed)) paths = paths.Union(listed, StringComparer.OrdinalIgnoreCase).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToList();
+        return BuildTree(paths);
     }
 
     public IReadOnlyList<InboxFolderNode> CustomLabelTree(string account) => BuildTree(CustomLabels(account));
@@ -272,13 +280,29 @@ public partial class NavigatorViewModel : ObservableObject
         StoreLabels(email, fetched.Select(c => c.DisplayName).ToList());
     }
 
-    private void StoreLabels(string email, IReadOnlyList<string> names)
+    /// <summary>Lists the account's own IMAP folders on its server: neither the inbox nor a special-use or special-named folder.</summary>
+    public async Task RefreshImapFoldersAsync(string email)
     {
+        List<string>? names = null;
+        await MailConnections.WithSessionTransientRetryAsync(email, async session =>
+        {
+            var listing = await SpecialFolderPathResolver.CollectAllAsync(ImapNamespaces.PersonalRoot(session.Client), default);
+            names = listing.Folders?
+                .Where(f => !f.Attributes.HasFlag(FolderAttributes.NoSelect) && !f.Attributes.HasFlag(FolderAttributes.Archive)
+                            && !string.Equals(f.FullName, "INBOX", StringComparison.OrdinalIgnoreCase) && FolderRoleMapper.FromMailFolder(f) == "inbox")
+                .Select(f => f.FullName.Replace(f.DirectorySeparator, '/')).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+        });
+        if (names != null) StoreLabels(email, names, _imapFolders);
+    }
+
+    private void StoreLabels(string email, IReadOnlyList<string> names, Dictionary<string, IReadOnlyList<string>>? into = null)
+    {
+        into ??= _customLabels;
         bool changed;
         lock (_labelsLock)
         {
-            changed = !_customLabels.TryGetValue(email, out var old) || !old.SequenceEqual(names, StringComparer.Ordinal);
-            _customLabels[email] = names;
+            changed = !into.TryGetValue(email, out var old) || !old.SequenceEqual(names, StringComparer.Ordinal);
+            into[email] = names;
         }
         if (changed) CountsChanged?.Invoke(this, EventArgs.Empty);
     }

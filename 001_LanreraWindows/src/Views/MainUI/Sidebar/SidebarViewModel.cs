@@ -151,7 +151,7 @@ public partial class SidebarViewModel : ObservableObject
         await RefreshAllLabelsAsync();
     }
 
-    /// <summary>각 계정의 라벨(Gmail)/범주(Outlook)를 다시 조회한다. 계정마다 직렬로 돈다.</summary>
+    /// <summary>각 계정의 라벨(Gmail)/범주(Outlook)/IMAP 폴더를 다시 조회한다. 계정마다 직렬로 돈다.</summary>
     private async Task RefreshAllLabelsAsync()
     {
         // Accounts are refreshed one at a time. A failure is logged and the loop moves on, so one
@@ -166,6 +166,7 @@ public partial class SidebarViewModel : ObservableObject
                 {
                     case "google":    await _main.Navigator.RefreshGmailLabelsAsync(email, _labels, _tokens); break;
                     case "microsoft": await _main.Navigator.RefreshOutlookCategoriesAsync(email, _categories, _tokens); break;
+                    default:          await _main.Navigator.RefreshImapFoldersAsync(email); break;
                 }
             }
             catch (Exception ex) { Log.Warning(ex, "[사이드바] 라벨/범주 재조회 실패 provider={Provider} — 다음 주기에 다시 시도", acc.Provider); }

@@ -30,7 +30,7 @@ public partial class SidebarView : UserControl
         row.Children.Add(chevron);
         Grid.SetColumn(chevron, 0);
         chevron.Classes.Add("chevron");
-        chevron.Bind(Button.CommandProperty, SectionBinding("Section.ToggleExpandCommand"));
+        chevron.Bind(Button.CommandProperty, SectionBinding("Section.ToggleLabelExpandCommand"));
         // An empty binding passes the node itself as the parameter, so the section's commands know
         // which label to act on.
         chevron.Bind(Button.CommandParameterProperty, new Binding());
@@ -66,15 +66,15 @@ public partial class SidebarView : UserControl
         labelRow.Classes.Add("navRow");
         labelRow.Classes.Add("tinted");
         labelRow.BindClass("selected", new Binding("IsSelected"), null);
-        var hoverBrush = SectionBinding("Section.HoverColor");
+        var hoverBrush = SectionBinding("Section.AccountHoverBrush");
         // The section exposes raw ARGB values, and ArgbBrushConv turns them into brushes for the
         // row's hover and selection states.
         hoverBrush.Converter = FindConverter("ArgbBrushConv");
         labelRow.Bind(NavRow.HoverBrushProperty, hoverBrush);
-        var selectionBrush = SectionBinding("Section.SelectionColor");
+        var selectionBrush = SectionBinding("Section.AccountSelectionBrush");
         selectionBrush.Converter = FindConverter("ArgbBrushConv");
         labelRow.Bind(NavRow.SelectionBrushProperty, selectionBrush);
-        labelRow.Bind(Button.CommandProperty, SectionBinding("Section.SelectNodeCommand"));
+        labelRow.Bind(Button.CommandProperty, SectionBinding("Section.SelectFolderPathCommand"));
         labelRow.Bind(Button.CommandParameterProperty, new Binding());
 
         var menu = new ContextMenu();
@@ -82,15 +82,15 @@ public partial class SidebarView : UserControl
 
         var colorItem = new MenuItem();
         menu.Items.Add(colorItem);
-        colorItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.ColorMenuHeader"));
-        // The colour submenu is built by a converter from the section and this node's Label, so
+        colorItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.LabelColorMenu"));
+        // The colour submenu is built by a converter from the section and this node's FullPath, so
         // its items depend on both.
         colorItem.Bind(ItemsControl.ItemsSourceProperty, SectionLabelBinding("GmailColorMenu"));
 
         var clearColorItem = new MenuItem();
         menu.Items.Add(clearColorItem);
-        clearColorItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.ClearColorHeader"));
-        clearColorItem.Bind(MenuItem.CommandProperty, SectionBinding("Section.ClearColorCommand"));
+        clearColorItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.NoColorMenu"));
+        clearColorItem.Bind(MenuItem.CommandProperty, SectionBinding("Section.SetLabelColorCommand"));
         clearColorItem.Bind(MenuItem.CommandParameterProperty, SectionLabelBinding("GmailNoColorParam"));
 
         menu.Items.Add(new Separator());
@@ -105,8 +105,8 @@ public partial class SidebarView : UserControl
 
         var deleteItem = new MenuItem();
         menu.Items.Add(deleteItem);
-        deleteItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.DeleteHeader"));
-        deleteItem.Bind(MenuItem.CommandProperty, SectionBinding("Section.DeleteCommand"));
+        deleteItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.DeleteLabelMenu"));
+        deleteItem.Bind(MenuItem.CommandProperty, SectionBinding("Section.DeleteLabelCommand"));
         deleteItem.Bind(MenuItem.CommandParameterProperty, new Binding());
         // Delete is offered only on leaf labels; a label with children shows no delete entry.
         deleteItem.Bind(Visual.IsVisibleProperty, new Binding("!HasChildren"));
@@ -169,23 +169,22 @@ public partial class SidebarView : UserControl
         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(AccountSectionHost) }
     };
 
-    /// <summary>Multi-binding of the owning section and this node's label, fed to the given converter.</summary>
+    /// <summary>Multi-binding of the owning section and this node's label path, fed to the given converter.</summary>
     private MultiBinding SectionLabelBinding(string converterKey)
     {
         var binding = new MultiBinding { Converter = FindMultiConverter(converterKey) };
         binding.Bindings.Add(SectionBinding("Section"));
-        binding.Bindings.Add(new Binding("Label"));
+        binding.Bindings.Add(new Binding("FullPath"));
         return binding;
     }
 
     private MultiBinding LabelColorBinding()
     {
         var binding = new MultiBinding { Converter = FindMultiConverter("GmailLabelColorBrush") };
-        binding.Bindings.Add(SectionBinding("Section.LabelColors"));
-        binding.Bindings.Add(new Binding("Label"));
+        binding.Bindings.Add(SectionBinding("Section.Email"));
+        binding.Bindings.Add(new Binding("FullPath"));
         // ColorRevision is passed only so the brush is recomputed when it changes; the converter
-        // also receives LabelColors and Label, but a change inside the LabelColors collection
-        // alone does not re-trigger the binding.
+        // reads the colour from the account's Email and the label's FullPath.
         binding.Bindings.Add(SectionBinding("Section.ColorRevision"));
         return binding;
     }

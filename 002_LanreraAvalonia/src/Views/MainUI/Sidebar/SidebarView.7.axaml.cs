@@ -73,10 +73,10 @@ namespace Lanrera.Avalonia.Views.MainUI.Sidebar
                 // The selected class is bound on both the row and the title so their styles change
                 // together.
                 rowButton.BindClass("selected", new Binding("IsSelected"), null);
-                rowButton.Bind(NavRow.HoverBrushProperty, SectionBinding("Section.HoverArgb", StaticResource<IValueConverter>(param, "ArgbBrushConv")));
-                rowButton.Bind(NavRow.SelectionBrushProperty, SectionBinding("Section.SelectionArgb", StaticResource<IValueConverter>(param, "ArgbBrushConv")));
-                rowButton.Bind(Button.CommandProperty, SectionBinding("Section.SelectCategoryCommand"));
-                // An empty binding passes the node itself, so SelectCategoryCommand receives the
+                rowButton.Bind(NavRow.HoverBrushProperty, SectionBinding("Section.AccountHoverBrush", StaticResource<IValueConverter>(param, "ArgbBrushConv")));
+                rowButton.Bind(NavRow.SelectionBrushProperty, SectionBinding("Section.AccountSelectionBrush", StaticResource<IValueConverter>(param, "ArgbBrushConv")));
+                rowButton.Bind(Button.CommandProperty, SectionBinding("Section.SelectFolderPathCommand"));
+                // An empty binding passes the node itself, so SelectFolderPathCommand receives the
                 // category, not the section.
                 rowButton.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -86,10 +86,10 @@ namespace Lanrera.Avalonia.Views.MainUI.Sidebar
 
                 var colorItem = new MenuItem();
                 contextMenu.Items.Add(colorItem);
-                colorItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.ColorMenuHeader"));
-                // The icon depends on both the section and Name, so the colour submenu reflects
-                // this category's current colour.
-                colorItem.Bind(MenuItem.IconProperty, new MultiBinding
+                colorItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.CategoryColorMenu"));
+                // The colour submenu is built by a converter from the section and this category's
+                // Name, so its entries set this category's colour.
+                colorItem.Bind(ItemsControl.ItemsSourceProperty, new MultiBinding
                 {
                     Converter = StaticResource<IMultiValueConverter>(param, "MsCategoryColorMenu"),
                     Bindings = { SectionBinding("Section"), new Binding("Name") }
@@ -97,10 +97,10 @@ namespace Lanrera.Avalonia.Views.MainUI.Sidebar
 
                 var noColorItem = new MenuItem();
                 contextMenu.Items.Add(noColorItem);
-                noColorItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.NoColorHeader"));
-                noColorItem.Bind(MenuItem.CommandProperty, SectionBinding("Section.SetCategoryColorCommand"));
+                noColorItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.NoColorMenu"));
+                noColorItem.Bind(MenuItem.CommandProperty, SectionBinding("Section.SetLabelColorCommand"));
                 // The converter pairs the section with this node's Name, giving
-                // SetCategoryColorCommand a single parameter that identifies the category and the
+                // SetLabelColorCommand a single parameter that identifies the category and the
                 // cleared colour.
                 noColorItem.Bind(MenuItem.CommandParameterProperty, new MultiBinding
                 {
@@ -112,8 +112,8 @@ namespace Lanrera.Avalonia.Views.MainUI.Sidebar
 
                 var removeItem = new MenuItem();
                 contextMenu.Items.Add(removeItem);
-                removeItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.RemoveCategoryHeader"));
-                removeItem.Bind(MenuItem.CommandProperty, SectionBinding("Section.RemoveCategoryCommand"));
+                removeItem.Bind(MenuItem.HeaderProperty, SectionBinding("Section.DeleteCategoryMenu"));
+                removeItem.Bind(MenuItem.CommandProperty, SectionBinding("Section.DeleteCategoryCommand"));
                 // The command parameter is the node itself, so removal targets this category.
                 removeItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
@@ -133,7 +133,7 @@ namespace Lanrera.Avalonia.Views.MainUI.Sidebar
                     Converter = StaticResource<IMultiValueConverter>(param, "MsCategoryColorBrush"),
                     Bindings =
                     {
-                        SectionBinding("Section.CategoryColors"),
+                        SectionBinding("Section.Email"),
                         new Binding("Name"),
                         SectionBinding("Section.ColorRevision")
                     }

@@ -87,10 +87,10 @@ public partial class SidebarView : UserControl
         scope.Register("AccountColorToggle", colorToggle);
         DockPanel.SetDock(colorToggle, Dock.Right);
         colorToggle.Classes.Add("dotToggle");
-        colorToggle.Bind(ToolTip.TipProperty, new Binding("ColorTooltip"));
+        colorToggle.Bind(ToolTip.TipProperty, new Binding("AccountColorHelp"));
 
         var dot = new Ellipse { Width = 11, Height = 11, StrokeThickness = 0.5 };
-        dot.Bind(Shape.FillProperty, new Binding("AccountColor")
+        dot.Bind(Shape.FillProperty, new Binding("AccountDotBrush")
         {
             Converter = this.FindResource("ArgbBrushConv") as IValueConverter
         });
@@ -195,7 +195,7 @@ public partial class SidebarView : UserControl
             TextTrimming = MiddleEllipsisTrimming.Instance,
             VerticalAlignment = VerticalAlignment.Center
         };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Email"));
         BindResource(title, TextBlock.ForegroundProperty, "LanreraNavTextBrush");
 
         var content = new DockPanel();
@@ -229,12 +229,12 @@ public partial class SidebarView : UserControl
         folders.Bind(ItemsControl.ItemsSourceProperty, new Binding("Folders"));
         body.Children.Add(folders);
 
-        // Both folder lists are always built. The IMAP list shows only when IsImap is true, while
-        // the standard Folders list has no visibility binding.
+        // Both folder lists are always built. The IMAP list shows only when the account has folders
+        // of its own (HasFolderTree), while the standard Folders list has no visibility binding.
         var imapFolders = new ItemsControl { ItemsPanel = new FuncTemplate<Panel>(BuildImapFolderItemsPanel) };
         imapFolders.Bind(ItemsControl.ItemsSourceProperty, new Binding("FolderTree"));
         BindResource(imapFolders, ItemsControl.ItemTemplateProperty, "ImapFolderNodeTemplate");
-        imapFolders.Bind(IsVisibleProperty, new Binding("IsImap"));
+        imapFolders.Bind(IsVisibleProperty, new Binding("HasFolderTree"));
         body.Children.Add(imapFolders);
 
         body.Children.Add(BuildLabelsSection(scope));
@@ -263,14 +263,14 @@ public partial class SidebarView : UserControl
             createLabelToggle,
             isOpenPath: "IsCreateLabelOpen",
             titlePath: "CreateLabelTitle",
-            subtitlePath: "CreateLabelSubtitle",
-            hasSubtitlePath: "HasCreateLabelSubtitle",
+            subtitlePath: "CreateParentPathText",
+            hasSubtitlePath: "HasCreateParentPath",
             inputName: "NewLabelInput",
             textPath: "NewLabelName",
             placeholderPath: "NewLabelHint",
             commandPath: "CreateLabelCommand",
-            errorPath: "CreateLabelError",
-            hasErrorPath: "HasCreateLabelError",
+            errorPath: "LabelNameConflict",
+            hasErrorPath: "HasLabelNameConflict",
             cancelCommandPath: "CancelCreateLabelCommand",
             createTextPath: "CreateLabel"));
         labelsSection.Children.Add(header);
@@ -306,8 +306,8 @@ public partial class SidebarView : UserControl
             textPath: "NewCategoryName",
             placeholderPath: "NewCategoryHint",
             commandPath: "CreateCategoryCommand",
-            errorPath: "CreateCategoryError",
-            hasErrorPath: "HasCreateCategoryError",
+            errorPath: "CategoryNameConflict",
+            hasErrorPath: "HasCategoryNameConflict",
             cancelCommandPath: "CancelCreateCategoryCommand",
             createTextPath: "CreateCategory"));
         categoriesSection.Children.Add(header);
@@ -453,11 +453,11 @@ public partial class SidebarView : UserControl
     private static ItemsControl BuildTagList(string templateKey, Func<Panel> itemsPanel)
     {
         var list = new ItemsControl { ItemsPanel = new FuncTemplate<Panel>(itemsPanel) };
-        // Both the labels and categories lists read the same "Labels" and "HasLabels" paths; only
+        // Both the labels and categories lists read the same "LabelTree" and "HasLabelTree" paths; only
         // the item template and items panel differ.
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Labels"));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding("LabelTree"));
         BindResource(list, ItemsControl.ItemTemplateProperty, templateKey);
-        list.Bind(IsVisibleProperty, new Binding("HasLabels"));
+        list.Bind(IsVisibleProperty, new Binding("HasLabelTree"));
         return list;
     }
 
@@ -473,7 +473,7 @@ public partial class SidebarView : UserControl
         BindResource(hint, TextBlock.ForegroundProperty, "LanreraNavTertiaryTextBrush");
         // The hint binds to the inverse of the list's visibility, so an empty collection shows the
         // hint and a non-empty one shows the list.
-        hint.Bind(IsVisibleProperty, new Binding("!HasLabels"));
+        hint.Bind(IsVisibleProperty, new Binding("!HasLabelTree"));
         return hint;
     }
 

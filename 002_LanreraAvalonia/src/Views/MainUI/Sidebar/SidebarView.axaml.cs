@@ -79,8 +79,8 @@ public partial class SidebarView : UserControl
         if (sender is not Popup popup) return;
         if (popup.DataContext is not AccountSectionVM account) return;
 
-        if (popup.Child is not Border border) return;
-        if (border.Child is not LanreraColorSwatchPopover swatch) return;
+        if (popup.Child is not Decorator chrome) return;
+        if (chrome.Child is not LanreraColorSwatchPopover swatch) return;
 
         swatch.Configure(account.AccountColorTitle,
                          account.CurrentAccountHex,
