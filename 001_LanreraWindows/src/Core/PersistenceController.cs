@@ -631,9 +631,12 @@ public sealed class PersistenceController
             var key = CurrentOwnerKey();
             // With nothing linked yet, a new store (the signed-in user's own) gets an empty owner record: the
             // boot migration counts it as owned, and the first link takes it as a store without an owner.
-            if (key is null && StoreOwnerKeyProvider is not null && !File.Exists(_paths.EmailStorePathFor(email)))
-                WriteOwnerTag(email, string.Empty);
-            if (key is null) return null;
+            if (key is null)
+            {
+                if (StoreOwnerKeyProvider is not null && !File.Exists(_paths.EmailStorePathFor(email)))
+                    WriteOwnerTag(email, string.Empty);
+                return null;
+            }
             var tag = AppPaths.AccountOwnerTag(key);
             try
             {

@@ -289,7 +289,7 @@ public partial class NavigatorViewModel : ObservableObject
             var listing = await SpecialFolderPathResolver.CollectAllAsync(ImapNamespaces.PersonalRoot(session.Client), default);
             names = listing.Folders?
                 .Where(f => !f.Attributes.HasFlag(FolderAttributes.NoSelect) && !f.Attributes.HasFlag(FolderAttributes.Archive)
-                            && !string.Equals(f.FullName, "INBOX", StringComparison.OrdinalIgnoreCase) && FolderRoleMapper.FromMailFolder(f) == "inbox")
+                            && !string.Equals(f.FullName, "INBOX", StringComparison.OrdinalIgnoreCase) && FolderRoleMapper.FromMailFolder(f) == Mail.FolderClassification.FolderRoles.Inbox)
                 .Select(f => f.FullName.Replace(f.DirectorySeparator, '/')).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
         });
         if (names != null) StoreLabels(email, names, _imapFolders);
