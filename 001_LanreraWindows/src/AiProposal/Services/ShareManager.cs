@@ -319,12 +319,12 @@ public sealed class ShareManager
         var permanentDropped = 0;
         string? firstDrop = null;
 
-        // When there is no HTML body, the plain body is used as the HTML source inside the
+        // When there is no HTML body, the encoded plain body is used as the HTML source inside the
         // blockquote.
         var originalPlain = email.Body?.ImapPlainBody ?? "";
         var originalHtml = !string.IsNullOrEmpty(email.Body?.ImapHtmlBody)
             ? email.Body!.ImapHtmlBody!
-            : originalPlain;
+            : System.Net.WebUtility.HtmlEncode(originalPlain).Replace("\r\n", "<br>").Replace("\n", "<br>");
         var subjectLine = email.Body?.Subject ?? email.Subject ?? "";
         // 원본 메일의 받는 사람 — 없으면 계정 주소.
         var toRecipients = string.IsNullOrEmpty(email.ToRecipients) ? email.AccountEmail ?? "" : email.ToRecipients!; // 쉼표 구분 주소 목록(받은 대로)
