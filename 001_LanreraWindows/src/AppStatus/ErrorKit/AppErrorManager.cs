@@ -216,6 +216,10 @@ public sealed class AppErrorManager
                             return ErrorCode.NetworkRequestFailed;
                     }
                 }
+            case HttpRequestException { StatusCode: { } httpStatus }:
+                return Classify((int)httpStatus);
+            case HttpRequestException:
+                return ErrorCode.NetworkRequestFailed;
             // A bare SocketException maps to offline whatever its error code, unlike the wrapped
             // case above.
             case System.Net.Sockets.SocketException:
