@@ -81,7 +81,9 @@ namespace Lanrera.Windows.AppStatus
             // A missing code or installId folds into "-", so those rows share one cell.
             var code = row.GetValueOrDefault("code") as string ?? "-";
             var installId = row.GetValueOrDefault("installId") as string ?? "-";
-            var bucket = BucketOf(row, nowUtc);
+            // A row stamped before the current clock cell is counted in the clock cell, since
+            // older cells are closed below on every call.
+            var bucket = Math.Max(BucketOf(row, nowUtc), BucketOfTime(nowUtc));
             // Unit Separator joins the two parts, so an id and code cannot run together into
             // another pair.
             var key = installId + "\u001F" + code;
