@@ -31,9 +31,9 @@ public static class InboxLoadSensor
         var filterKey = $"{accountKey}_{inboxType}";
         lock (Lk)
         {
-            // A start for the same filter as the last one sent is dropped. Only LoadFailed clears
-            // this key, so after a successful load a repeat start for that filter sends nothing,
-            // and its completion finds no entry.
+            // A start for the same filter as the last one sent is dropped. LoadCompleted and
+            // LoadFailed clear this key, so a repeat start for that filter after its load ends
+            // is sent again.
             if (filterKey == _lastLoggedFilterKey) return;
             _lastLoggedFilterKey = filterKey;
             // Recording the start time while still under the lock lets LoadCompleted and
@@ -70,6 +70,7 @@ public static class InboxLoadSensor
             // that only one completion is reported for each start.
             if (!LoadStartTimes.TryGetValue(filterKey, out startTime)) return;
             LoadStartTimes.Remove(filterKey);
+            if (_lastLoggedFilterKey == filterKey) _lastLoggedFilterKey = null;
         }
         // The cast to int truncates the fraction of a millisecond and overflows after about 24.8
         // days.
