@@ -30,12 +30,45 @@ namespace Lanrera.Windows.AppStatus.Sensors
         }
 
         // 로그인 흐름(시도 → 성공/실패)에 붙이는 corrId.
-        private static string LoginCorrelation(string module) =>
-            $"{module}#login#{Guid.NewGuid().ToString("N").Substring(0, 8)}";
+        private static readonly Dictionary<string, string> _loginCorrelations = new Dictionary<string, string>();
+
+        private static string StartLoginCorrelation(string module)
+        {
+            var c = $"{module}#login#{Guid.NewGuid().ToString("N").Substring(0, 8)}";
+            lock (Lk) { _loginCorrelations[module] = c; }
+            return c;
+        }
+
+        private static string LoginCorrelation(string module)
+        {
+            lock (Lk)
+            {
+                if (_loginCorrelations.TryGetValue(module, out var c)) return c;
+            }
+            return $"{module}#login#{Guid.NewGuid().ToString("N").Substring(0, 8)}";
+        }
 
         // 세션 검증 전용 corrId.
-        private static string SessionValidationCorrelation =>
-            $"auth.sessionValidation#{Guid.NewGuid().ToString("N").Substring(0, 8)}";
+        private static string? _sessionValidationCorrelation;
+
+        private static string StartSessionValidationCorrelation()
+        {
+            var c = $"auth.sessionValidation#{Guid.NewGuid().ToString("N").Substring(0, 8)}";
+            lock (Lk) { _sessionValidationCorrelation = c; }
+            return c;
+        }
+
+        private static string SessionValidationCorrelation
+        {
+            get
+            {
+                lock (Lk)
+                {
+                    return _sessionValidationCorrelation ??=
+                        $"auth.sessionValidation#{Guid.NewGuid().ToString("N").Substring(0, 8)}";
+                }
+            }
+        }
 
         public enum LogoutSource { UserAction, ServerForced, TokenExpired, SessionInvalid, AccountDeleted }
 
@@ -87,7 +120,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                 module: m,
                 function: nameof(LoginAttempt),
                 level: ErrorLevel.Info,
-                correlationId: LoginCorrelation(m),
+                correlationId: StartLoginCorrelation(m),
                 extraTags: new Dictionary<string, string> { { "stage", "attempt" } });
         }
 
@@ -129,7 +162,7 @@ namespace Lanrera.Windows.AppStatus.Sensors
                 module: "Auth/Session",
                 function: nameof(SessionValidationStarted),
                 level: ErrorLevel.Info,
-                correlationId: SessionValidationCorrelation,
+                correlationId: StartSessionValidationCorrelation(),
                 extraTags: new Dictionary<string, string> { { "stage", "started" } });
         }
 
