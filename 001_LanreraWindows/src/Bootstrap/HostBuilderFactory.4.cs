@@ -294,6 +294,7 @@ namespace Lanrera.Windows.Bootstrap
                     }
 
                     uint? realValidity = null;
+                    var inboxOnly = false;
                     try
                     {
                         await Lanrera.Windows.Services.MailConnections.WithSessionTransientRetryAsync(accountEmail, async session =>
@@ -307,6 +308,7 @@ namespace Lanrera.Windows.Bootstrap
                                 // FromAllMail false.
                                 await session.Client.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
                                 realValidity = session.Client.Inbox.UidValidity;
+                                inboxOnly = true;
                                 var inboxCacheState = _syncState.LoadState(accountEmail) ?? new Lanrera.Windows.Models.MailSyncState();
                                 inboxCacheState.UidValidity = realValidity;
                                 inboxCacheState.FolderRole = Lanrera.Windows.Mail.FolderClassification.FolderRoles.Inbox;
@@ -314,12 +316,11 @@ namespace Lanrera.Windows.Bootstrap
                                 return;
                             }
 
-                            // The inbox is opened before the all-mail folder. Note that
-                            // realValidity takes the inbox value, while the stored state takes the
-                            // all-mail folder's value.
+                            // The inbox is opened before the all-mail folder. Both realValidity
+                            // and the stored state take the all-mail folder's value.
                             await session.Client.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
-                            realValidity = session.Client.Inbox.UidValidity;
                             await allMailFolder.OpenAsync(MailKit.FolderAccess.ReadOnly);
+                            realValidity = allMailFolder.UidValidity;
                             var cacheState = _syncState.LoadState(accountEmail) ?? new Lanrera.Windows.Models.MailSyncState();
                             cacheState.UidValidity = allMailFolder.UidValidity;
                             cacheState.FolderRole = Lanrera.Windows.Mail.FolderClassification.FolderRoles.AllMail;
@@ -354,9 +355,9 @@ namespace Lanrera.Windows.Bootstrap
 
                     if (realValidity is > 0u and var real)
                     {
-                        // Entries from this path are marked FromAllMail, so they are never
-                        // rechecked by Get.
-                        _cache[accountEmail] = new CacheEntry(real, true, DateTime.UtcNow);
+                        // Entries from an all-mail folder are marked FromAllMail, so they are never
+                        // rechecked by Get. Inbox-only entries stay open to the recheck.
+                        _cache[accountEmail] = new CacheEntry(real, !inboxOnly, DateTime.UtcNow);
                         MigrateProvisionalBaseline(accountEmail, ProvisionalInboxUidValidity, real);
                         MigrateLegacyStubBaseline(accountEmail, real);
                         Serilog.Log.Information("[UidValidity] UIDVALIDITY 실제값 캐시 완료: {Email} → 0x{Hex:X} (decimal {Dec})", accountEmail, real, real);
