@@ -88,12 +88,11 @@ public static class CalendarRecurrenceExpander
                 continue;
             }
 
-            // 예외 행이 마스터의 externalEventId를 가리키면 마스터는 표시하지 않는다
-            // (발생은 실제 행으로 따로 들어와 있다).
-            if (!string.IsNullOrEmpty(m.ExternalEventId) && exceptionMasters.Contains(m.ExternalEventId))
-            {
-                continue;
-            }
+            // 예외 행이 마스터의 externalEventId를 가리키면 발생 판별도 그 id로 한다
+            // (편집된 발생만 실제 행으로 따로 들어와 있다).
+            var exceptionKey = !string.IsNullOrEmpty(m.ExternalEventId) && exceptionMasters.Contains(m.ExternalEventId)
+                ? m.ExternalEventId
+                : m.Id;
 
             // Only the first RRULE in Recurrence drives expansion; any further rules are ignored.
             var rule = CalendarRecurrenceRule.TryParse(CalendarRecurrenceRule.FirstRRule(m.Recurrence));
@@ -119,9 +118,9 @@ public static class CalendarRecurrenceExpander
                 // An occurrence that ends exactly at lower is treated as outside the range and
                 // skipped; it is not a break, because later ones may overlap.
                 if (occEnd <= lower) continue;
-                // The key uses m.Id, so an exception row must store the master's Id in
-                // RecurringEventId and the exact original start for this match to hit.
-                if (exceptions.Contains((m.Id, occStart))) continue; // 발생별 예외가 실제 행으로 존재
+                // The key uses m.Id or the master's ExternalEventId, so an exception row must store
+                // one of them in RecurringEventId and the exact original start for this match to hit.
+                if (exceptions.Contains((m.Id, occStart)) || exceptions.Contains((exceptionKey, occStart))) continue; // 발생별 예외가 실제 행으로 존재
 
                 // The occurrence at the series start reuses the master row itself, so edits on it
                 // go to the stored row rather than to a virtual copy.
@@ -251,6 +250,17 @@ public static class CalendarRecurrenceExpander
                     var year = start.Year + yr * rule.Interval;
                     foreach (var mo in months)
                     {
+                        if (rule.ByDays.Count > 0)
+                        {
+                            var dayBuffer = new List<DateTime>();
+                            foreach (var (ord, day) in rule.ByDays)
+                                if (NthWeekdayOfMonth(year, mo, day, ord == 0 ? 1 : ord) is { } d4)
+                                    dayBuffer.Add(d4 + timeOfDay);
+                            dayBuffer.Sort();
+                            foreach (var occ5 in dayBuffer)
+                                if (occ5 >= start) yield return occ5;
+                            continue;
+                        }
                         // Skips an impossible date such as February 29 in a non-leap year rather
                         // than moving it.
                         if (dayNum > DateTime.DaysInMonth(year, mo)) continue;
