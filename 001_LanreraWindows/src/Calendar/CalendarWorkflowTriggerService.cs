@@ -120,14 +120,25 @@ public sealed class CalendarWorkflowTriggerService {
   private async Task RunLoopAsync(CancellationToken ct) {
     try {
       // 첫 틱을 기다리지 않는다(시작 직후 바로 1회 점검)
-      await TickAsync(ct).ConfigureAwait(false);
+      await TickGuardedAsync(ct).ConfigureAwait(false);
       using var timer = new PeriodicTimer(TimeSpan.FromSeconds(CheckIntervalSeconds));
       while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
-        await TickAsync(ct).ConfigureAwait(false);
+        await TickGuardedAsync(ct).ConfigureAwait(false);
     } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
       // 정상 종료(OperationCanceledException은 TaskCanceledException의 부모라 함께 잡힌다)
     } catch (Exception ex) {
       Log.Warning(ex, "[CalendarWFTrigger] 발화 루프 종료(예외)");
+    }
+  }
+
+  /// <summary>틱 1회 실패가 폴링 루프를 끝내지 않도록 감싼다 — 다음 틱에 재시도.</summary>
+  private async Task TickGuardedAsync(CancellationToken ct) {
+    try {
+      await TickAsync(ct).ConfigureAwait(false);
+    } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
+      throw;
+    } catch (Exception ex) {
+      Log.Warning(ex, "[CalendarWFTrigger] 점검 1회 실패 — 다음 틱에 재시도");
     }
   }
 
