@@ -130,9 +130,9 @@ public sealed class RemindStore
         var entity = await ctx.CalendarEvents.FirstOrDefaultAsync(e => e.Id == id, ct);
         if (entity is null) { return; }
 
-        // May return the cached instance, so the mutation below also changes the object other
-        // readers got from the cache.
-        var item = MakeItem(entity);
+        // Decoded fresh instead of taken from the cache, so the mutation below never changes the
+        // object other readers got from the cache.
+        var item = BuildItem(entity);
         // Read before ApplyToEntity overwrites the tracked entity, otherwise old and new start
         // would always match.
         var oldStart = entity.StartAt;
