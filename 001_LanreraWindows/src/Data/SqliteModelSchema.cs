@@ -175,6 +175,8 @@ public static class SqliteModelSchema
     {
         bool b => b ? "1" : "0",
         string s => "'" + s.Replace("'", "''") + "'",
+        Enum e => ((IFormattable)Convert.ChangeType(e, Enum.GetUnderlyingType(e.GetType()), System.Globalization.CultureInfo.InvariantCulture))
+            .ToString(null, System.Globalization.CultureInfo.InvariantCulture),
         IFormattable f when v is not DateTime && v is not DateTimeOffset && v is not Guid && v is not TimeSpan
             => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture), // int·long·float·double·decimal·short
         _ => null
