@@ -44,7 +44,7 @@ public sealed class ReplyTemplateStore
     /// without rebuilding _file.
     /// </summary>
     private GuardedJsonFile<List<ReplyTemplate>> StoreFile => _file ??= new GuardedJsonFile<List<ReplyTemplate>>(
-        () => _storagePathOverride ?? _boundPath, "[ReplyTemplates/EmailControl]");
+        () => _storagePathOverride ?? (_boundPath ??= StoragePath), "[ReplyTemplates/EmailControl]");
 
     // ── Static path helpers (mirrors AppSettings) ─────────────────────────────
 
@@ -78,7 +78,7 @@ public sealed class ReplyTemplateStore
     public ObservableCollection<ReplyTemplate> Templates { get; } = new();
 
     /// <summary>The folder the store is currently bound to; only ReloadForAccount rebinds it.</summary>
-    private string _boundPath = StoragePath;
+    private string? _boundPath;
 
     public ReplyTemplateStore()
     {
