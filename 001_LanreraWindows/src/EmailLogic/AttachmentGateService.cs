@@ -89,8 +89,9 @@ public sealed class AttachmentGateService
             if (!string.IsNullOrWhiteSpace(provider))
                 _providers[account] = provider;
 
-            var graph = IsGraphProvider(provider
-                ?? MailProviderPolicy.DetectProviderFromDomain(account));
+            var graph = IsGraphProvider(string.IsNullOrWhiteSpace(provider)
+                ? MailProviderPolicy.DetectProviderFromDomain(account)
+                : provider);
             var hasDrive = !graph && _drive is not null
                 && await _drive.HasDriveScopeAsync(account, ct).ConfigureAwait(false);
             var hasOneDrive = graph && _oneDrive is not null
