@@ -333,6 +333,7 @@ public sealed class DriveAttachmentInterceptor
         const string marker = "</body>";
         // The match ignores case, so "</BODY>" is found; the block lands before the first match,
         // or at the end when there is none.
+        html ??= string.Empty;
         var idx = html.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
         return idx >= 0
             ? html.Insert(idx, linksHtml)
