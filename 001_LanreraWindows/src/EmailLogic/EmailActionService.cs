@@ -65,17 +65,25 @@ public sealed class EmailActionService
         CancellationToken ct)
     {
         var personal = ImapNamespaces.PersonalRoot(client);
-        // Only direct children of the personal root are searched; a role folder nested deeper is
-        // never matched.
-        var subs = await personal.GetSubfoldersAsync(MailKit.StatusItems.None, false, ct);
-        foreach (var folder in subs)
+        // All folders below the personal root are searched, including nested ones.
+        var pending = new Stack<MailKit.IMailFolder>();
+        pending.Push(personal);
+        while (pending.Count > 0)
         {
-            var r = FolderRoleMapper.FromMailFolder(folder);
-            if (string.Equals(r, role, StringComparison.OrdinalIgnoreCase))
-                return folder;
+            var parent = pending.Pop();
+            var subs = await parent.GetSubfoldersAsync(MailKit.StatusItems.None, false, ct);
+            foreach (var folder in subs)
+            {
+                var r = FolderRoleMapper.FromMailFolder(folder);
+                if (string.Equals(r, role, StringComparison.OrdinalIgnoreCase))
+                    return folder;
+                pending.Push(folder);
+            }
         }
-        // Any role with no matching subfolder, including a misspelled one, silently resolves to
-        // the inbox, so actions can land on the inbox instead of failing.
-        return client.Inbox; // fallback keeps moves/flags functional
+        // The inbox is returned only when its own role matches; any other unmatched role fails.
+        if (string.Equals(FolderRoleMapper.FromMailFolder(client.Inbox), role,
+                StringComparison.OrdinalIgnoreCase))
+            return client.Inbox;
+        throw new InvalidOperationException($"No folder found for role '{role}'.");
     }
 }
