@@ -38,7 +38,7 @@ public sealed class EmailParser
         var doc = new HtmlDocument();
         doc.LoadHtml(html);
 
-        foreach (var node in doc.DocumentNode.SelectNodes("//script|//object|//embed|//iframe")?.ToList() ?? Enumerable.Empty<HtmlNode>())
+        foreach (var node in doc.DocumentNode.SelectNodes("//script|//object|//embed|//iframe|//meta|//base|//form|//link")?.ToList() ?? Enumerable.Empty<HtmlNode>())
         {
             node.Remove();
         }
@@ -73,7 +73,10 @@ public sealed class EmailParser
         }
 
         var compact = new string(value.Where(c => c > ' ').ToArray());
-        return compact.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase);
+        return compact.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase)
+            || compact.StartsWith("vbscript:", StringComparison.OrdinalIgnoreCase)
+            || (compact.StartsWith("data:", StringComparison.OrdinalIgnoreCase)
+                && !compact.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase));
     }
 }
 
