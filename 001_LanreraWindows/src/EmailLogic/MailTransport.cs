@@ -95,7 +95,8 @@ public sealed class SmtpMailTransport : IMailTransport
         var sentMime = request.WithLanreraSignature().BuildMimeMessage();
         var err = await _smtp.SendAsync(request.From, _host, _port, sentMime, ct);
         if (err is null) return MailTransportResult.Delivered;
-        throw new MailTransportException(err, permanent: true) { Code = MailTransportException.CodeForSenderError(err) };
+        var code = MailTransportException.CodeForSenderError(err);
+        throw new MailTransportException(err, permanent: code is not null) { Code = code };
     }
 
     public bool IsPermanent(Exception error)
@@ -117,7 +118,8 @@ public sealed class GraphMailTransport : IMailTransport
         var err = await _graph.SendAsync(request.From, sentMime, ct);
         if (err is null) return MailTransportResult.Accepted;
         // 전혀 못 보낸 것과 보냈는지 모르는 것(Sent 확인 없음)의 분리 — 후자를 재시도/이관하면 수신자가 둘이 된다.
-        throw new MailTransportException(err, permanent: true) { Code = MailTransportException.CodeForSenderError(err) };
+        var code = MailTransportException.CodeForSenderError(err);
+        throw new MailTransportException(err, permanent: code is not null) { Code = code };
     }
 
     public bool IsPermanent(Exception error)
