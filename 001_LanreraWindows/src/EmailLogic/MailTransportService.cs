@@ -66,7 +66,7 @@ public sealed class MailTransportService
             _handlers[request.ClientId] = tcs;
             _pending.Add(request);
         }
-        _ = TriggerProcessingAsync(ct);
+        _ = TriggerProcessingAsync(CancellationToken.None);
         return tcs.Task;
     }
 
