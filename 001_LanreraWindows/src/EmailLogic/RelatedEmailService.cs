@@ -83,7 +83,7 @@ namespace Lanrera.Windows.EmailLogic
                 {
                     List<EmailEntity> threadRecords = await context.Emails
                         .AsNoTracking()
-                        .Where(e => e.ThreadID == threadId)
+                        .Where(e => e.ThreadID == threadId && e.AccountEmail == root.AccountEmail)
                         .Where(e => e.FolderRole == null || ExcludedFolderRoles.All(role => !e.FolderRole!.ToLower().Contains(role)))
                         .OrderBy(e => e.Timestamp)
                         .Take(MaxLimit)
