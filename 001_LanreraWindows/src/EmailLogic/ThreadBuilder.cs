@@ -20,7 +20,7 @@ namespace Lanrera.Windows.EmailLogic
 
             // With no header values at all the id is random, so such messages never share a
             // thread.
-            var first = tokens.FirstOrDefault() ?? messageId ?? Guid.NewGuid().ToString("N");
+            var first = tokens.FirstOrDefault() ?? (string.IsNullOrEmpty(messageId) ? null : messageId) ?? Guid.NewGuid().ToString("N");
             return StableHash(first);
         }
 
