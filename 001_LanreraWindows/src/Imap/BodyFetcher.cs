@@ -328,7 +328,7 @@ public sealed class BodyFetcher
         catch (Exception ex)
         {
             _log.Warn("FetchPart text failed (uid={Uid}, part={Pid}): {Err}", uid.Id, p.PartId, ex.Message);
-            return null;
+            throw;
         }
     }
 
