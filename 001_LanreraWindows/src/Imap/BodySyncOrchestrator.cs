@@ -104,6 +104,7 @@ public sealed class BodySyncOrchestrator
         _activeSyncs[key] = tcs.Task;
         int done = 0;
         int total = summaries.Count;
+        bool ranToEnd = false;
 
         // Persist total up front so the account header shows a stable
         // Checking… x/y counter from the moment a task is enqueued.
@@ -127,6 +128,7 @@ public sealed class BodySyncOrchestrator
                 onProgress?.Invoke(done, total);
                 _syncState?.UpdateBodySyncProgress(accountEmail, folderRole, total, done);
             }
+            ranToEnd = true;
         }
         finally
         {
@@ -138,7 +140,7 @@ public sealed class BodySyncOrchestrator
             // (priority preemption, app shutdown, refresh restart) would
             // otherwise cache a truncated total and prevent the next run
             // from re-discovering the missing UIDs.
-            if (!ct.IsCancellationRequested)
+            if (ranToEnd && !ct.IsCancellationRequested)
                 _syncState?.MarkBodySyncCompleted(accountEmail, folderRole);
         }
 
