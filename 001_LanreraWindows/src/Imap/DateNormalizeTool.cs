@@ -18,8 +18,8 @@ public static class DateNormalizeTool
 
     private static readonly string[] Patterns =
     {
-        @"ddd, dd MMM yyyy HH:mm:ss 'GMT'",
-        @"ddd, dd MMM yyyy HH:mm:ss zzz",
+        @"ddd, d MMM yyyy HH:mm:ss 'GMT'",
+        @"ddd, d MMM yyyy HH:mm:ss zzz",
         @"yyyy'-'MM'-'dd'T'HH:mm:ss",
         @"yyyy'-'MM'-'dd HH:mm:ss",
         @"yyyy'-'MM'-'dd",
