@@ -95,10 +95,10 @@ public sealed class FetchHelpers
         var uidNext = folder.UidNext?.Id ?? 0;
         // Unlike the strict variant, equality already means empty here: startUid 11 with UIDNEXT
         // 11 has no message at or above it.
-        if (uidNext <= startUid) return Array.Empty<IMessageSummary>();
+        if (uidNext <= Math.Max(1u, startUid)) return Array.Empty<IMessageSummary>();
 
         // Range startUid:uidNext-1 — inclusive of startUid.
-        var range = new UniqueIdRange(new UniqueId(startUid), new UniqueId(uidNext - 1));
+        var range = new UniqueIdRange(new UniqueId(Math.Max(1u, startUid)), new UniqueId(uidNext - 1));
         return await folder.FetchAsync(range, StandardItems, ct);
     }
 
