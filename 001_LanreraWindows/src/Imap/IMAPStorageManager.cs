@@ -603,6 +603,7 @@ public sealed class IMAPStorageManager
                         // A batch that fails twice is skipped entirely. Its read transitions are
                         // dropped, and later batches still run on the same context.
                         batchSaved = false;     // 저장 실패 배치의 읽음 전이는 기록하지 않는다
+                        ctx.ChangeTracker.Clear();
                     }
                 }
 
