@@ -102,6 +102,7 @@ public sealed class IMAPSyncCoordinator
             lock (_gate)
             {
                 _expectedAccounts.Clear();
+                _syncResults.Clear(); _syncCounts.Clear();
                 foreach (var e in loggedIn) _expectedAccounts.Add(e);
                 // The expected set is persisted before any account starts, so a restored set
                 // always matches the round that began.
