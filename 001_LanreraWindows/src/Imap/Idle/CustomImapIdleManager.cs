@@ -248,7 +248,7 @@ public sealed class CustomImapIdleManager : IAsyncDisposable
     {
         // The key comparison ignores case, so the same mailbox in different casing never gets a
         // second session. The check and the insert below are separate steps, so two concurrent
-        // starts for one address can both pass it.
+        // starts for one address can both pass it; only the first insert is kept.
         if (_sessions.ContainsKey(email)) return;
 
         var session = new IdleSession(email, host, port, _factory,
@@ -256,7 +256,11 @@ public sealed class CustomImapIdleManager : IAsyncDisposable
                                       _ops, _log, _readTracking);
         // The session is registered before its start completes, so if StartAsync throws, the entry
         // stays in the dictionary and later starts for this address return early.
-        _sessions[email] = session;
+        if (!_sessions.TryAdd(email, session))
+        {
+            await session.DisposeAsync();
+            return;
+        }
         await session.StartAsync(ct);
     }
 
