@@ -189,6 +189,7 @@ namespace Lanrera.Windows.Imap
             if (!_sessions.TryGetValue(client, out var ctx))
                 return;
 
+            CancellationToken token;
             lock (ctx)
             {
                 // The count drops even for permanent sessions, keeping Retain and Release paired.
@@ -207,11 +208,9 @@ namespace Lanrera.Windows.Imap
                 // Only the newest release's delay can still fire; any earlier pending delay is
                 // cancelled here.
                 ctx.DisconnectCts = new CancellationTokenSource();
+                // Read inside the lock, before any Retain can dispose this source or clear the field.
+                token = ctx.DisconnectCts.Token;
             }
-
-            // Read outside the lock; a Retain in between may already have disposed this source and
-            // set the field to null.
-            var token = ctx.DisconnectCts.Token;
             Task.Run(async () =>
             {
                 try
@@ -253,10 +252,11 @@ namespace Lanrera.Windows.Imap
                     _log.Debug("Session reused — disconnect cancelled");
                     return;
                 }
+
+                // 移除并断连
+                _sessions.TryRemove(client, out _);
             }
 
-            // 移除并断连
-            _sessions.TryRemove(client, out _);
             await SafeDisconnectAsync(client, "delayed disconnect");
         }
 
