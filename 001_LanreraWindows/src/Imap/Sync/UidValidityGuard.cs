@@ -102,7 +102,7 @@ public static class UidValidityGuard
 		var deleted = await sync.InvalidateFolderSyncAsync(email, stateFolder, serverUidValidity, updateBaseline: scope == FolderScope.Inbox, ct);
 		// The purge runs after the sync state has been invalidated. Even if the purge returns 0
 		// after a failure, the folder still resyncs fully.
-		var purged = await PurgeLocalEmailsAsync(email, scope, persistence, log, ct);
+		var purged = await PurgeLocalEmailsAsync(email, scope, stateFolder, persistence, log, ct);
 
 		// 텔레메트리 — 변경 자체는 서버-상태 신호(정상/희귀 경로)라 Warning 으로 1건 기록. Critical 격상 없음.
 		try
@@ -220,7 +220,7 @@ public static class UidValidityGuard
 	/// 로컬 이메일 DB 에서 해당 이메일의 WORKING SET 을 제거한다 (scope 에 따라 Trash/Spam/Inbox).
 	/// 성공 시 정리 건수, 실패 시 0.
 	/// </summary>
-	private static async Task<int> PurgeLocalEmailsAsync(string email, FolderScope scope, PersistenceController? persistence, ImapLogger? log, CancellationToken ct)
+	private static async Task<int> PurgeLocalEmailsAsync(string email, FolderScope scope, string stateFolder, PersistenceController? persistence, ImapLogger? log, CancellationToken ct)
 	{
 		var controller = persistence ?? Resolve<PersistenceController>();
 		if (controller is null)
@@ -249,7 +249,7 @@ public static class UidValidityGuard
 			// 제거 대상 필터 — UIDVALIDITY 변경 시 폐기할 로컬 작업 영역 식별.
 			//   Trash 가드 → folder_role 에 trash 가 포함되거나 inbox_type 이 trash 인 항목
 			//   Spam 가드 → folder_role 에 spam 이 포함되거나 inbox_type 이 spam 인 항목
-			//   Inbox 가드(드묾) → folder_role 이 없거나 trash/spam 이 아닌 항목
+			//   Inbox 가드(드묾) → folder_role 이 바뀐 폴더(stateFolder)인 항목, inbox 면 folder_role 이 없는 항목도
 			// uid>0 — 임시 uid(0 이하) 항목은 제외.
 			var q = db.Emails.AsNoTracking()
 				.Where(e => e.AccountEmail == email && e.Uid > 0);
@@ -268,9 +268,11 @@ public static class UidValidityGuard
 						|| (e.InboxType != null && EF.Functions.Like(e.InboxType, "spam")));
 					break;
 				default:
-					// Inbox keeps conservative scope. Do not touch All Mail here.
-					q = q.Where(e => e.FolderRole == null
-						|| (!EF.Functions.Like(e.FolderRole, "%trash%") && !EF.Functions.Like(e.FolderRole, "%spam%")));
+					// Only the changed folder is purged; its sync state is the only one reset.
+					if (stateFolder == "inbox")
+						q = q.Where(e => e.FolderRole == null || EF.Functions.Like(e.FolderRole, "inbox"));
+					else
+						q = q.Where(e => e.FolderRole != null && EF.Functions.Like(e.FolderRole, stateFolder));
 					break;
 			}
 
