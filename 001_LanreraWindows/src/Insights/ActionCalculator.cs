@@ -33,7 +33,7 @@ public sealed class ActionCalculator
     }
 
     /* ReminderStats — reminder suggestions + calendar events merged.
-       AI-reminder counts come from incoming mail whose remind_date action was completed. */
+       AI-reminder counts come from incoming mail carrying a remind_date action; completed ones are also counted apart. */
     private async Task<string> ComputeReminderStatsAsync(IReadOnlyList<string> accounts, InsightPeriod period, CancellationToken ct)
     {
         int aiSuggested = 0, aiCompleted = 0;
@@ -51,12 +51,12 @@ public sealed class ActionCalculator
             foreach (var raw in remindActions)
             {
                 var snap = ActionSnapshot.Of(raw);
-                if (snap.HasAction && snap.CompletedKeys.Contains("remind_date"))
+                if (snap.HasAction)
                 {
-                    // Both counters rise together, so suggested always equals completed: only
-                    // completed remind_date actions are counted.
+                    // Every remind_date action counts as suggested; only completed ones also
+                    // count as completed.
                     aiSuggested += 1;
-                    aiCompleted += 1;
+                    if (snap.CompletedKeys.Contains("remind_date")) aiCompleted += 1;
                 }
             }
         }, ct);
