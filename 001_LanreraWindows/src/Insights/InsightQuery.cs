@@ -45,12 +45,12 @@ public sealed class InsightQuery
 
     /// <summary>
     /// Because &amp;&amp; binds tighter than ||, this means (role is "sent") OR IsOutgoing.
-    /// Incoming only checks !IsOutgoing, so a sent-folder mail with IsOutgoing false counts as both
-    /// outgoing and incoming.
+    /// Incoming is the complement, so a sent-folder mail with IsOutgoing false counts only as
+    /// outgoing.
     /// </summary>
     public static IQueryable<EmailEntity> Outgoing(IQueryable<EmailEntity> q)
         => q.Where(e => e.FolderRole != null && e.FolderRole.ToLower() == "sent" || e.IsOutgoing);
 
     public static IQueryable<EmailEntity> Incoming(IQueryable<EmailEntity> q)
-        => q.Where(e => !e.IsOutgoing);
+        => q.Where(e => !e.IsOutgoing && (e.FolderRole == null || e.FolderRole.ToLower() != "sent"));
 }
