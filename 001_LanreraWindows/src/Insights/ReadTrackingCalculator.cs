@@ -158,7 +158,7 @@ public sealed class ReadTrackingCalculator
             ExternalReadCount = externalCount,
             UnreadCount = Math.Max(unread, 0),
             TotalReceived = receivedIds.Count,
-            SystemMarkedReadRate = attributedAll > 0 ? (double)user / attributedAll : 0,
+            SystemMarkedReadRate = attributedAll > 0 ? (double)system / attributedAll : 0,
             OverallReadRate = receivedIds.Count > 0 ? (double)attributedOverall / receivedIds.Count : 0,
             Summary = summary,
         };
