@@ -143,9 +143,9 @@ public sealed class RecipientGroupCalculator {
 
                 if (allRecipients.Count == 0) continue;
                 totalReceived++;
-                // This counter rises for every email that gets past the empty check, so it always
-                // equals totalReceived and the inbound ratio is 1 whenever anything was received.
-                multiRecipientCount++;
+                // This counter rises only for emails that still have two or more recipients
+                // after the user's own accounts are removed.
+                if (allRecipients.Count >= 2) multiRecipientCount++;
 
                 // The list is sorted before the 2+ check because both the group key and AddPairs
                 // depend on ordinal order. AddPairs relies on it so each pair always has the same
