@@ -56,7 +56,7 @@ public abstract class CategoryLogger
         // The ring buffer always records the message; it goes to the logger only in verbose mode
         // with Debug allowed for the category.
         if (LoggerManager.VerboseMode && LoggerManager.ShouldLog(Category, Lanrera.Windows.Logger.LogLevel.Debug))
-            _logger.LogDebug("[trace] {Message}", message);
+            _logger.LogDebug("[trace] {Message}", MaskValue(message));
     }
 
     private void DumpTraceOnError()
