@@ -28,6 +28,8 @@ public sealed class AccountReauthRegistry
     private readonly object _lock = new();
     // Mark()/Clear()/ClearAll() 가 바꾸는 표식 집합의 캐시본.
     private readonly HashSet<string> _marked = new(StringComparer.OrdinalIgnoreCase);
+    // Clear() 가 지금 제거 중인 주소 — 저장 중 디스크 병합에서 제외한다.
+    private string? _clearing;
     private string StorePath = string.Empty;
 
     /// <summary>
@@ -112,7 +114,12 @@ public sealed class AccountReauthRegistry
         lock (_lock)
         {
             removed = _marked.Remove(normalized);
-            if (removed) Persist();
+            if (removed)
+            {
+                _clearing = normalized;
+                Persist();
+                _clearing = null;
+            }
         }
 
         if (removed) Changed?.Invoke(normalized, false);
@@ -205,12 +212,12 @@ public sealed class AccountReauthRegistry
         {
             Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
             // The merge callback adds addresses found on disk back into the set. A mark made
-            // elsewhere survives this save, but an address removed by Clear comes back if the disk
-            // copy still holds it.
+            // elsewhere survives this save, while the address being removed by Clear is skipped so
+            // it does not come back from the disk copy.
             File_.Save(() => _marked.ToList(), disk =>
             {
                 foreach (var email in disk)
-                    if (!string.IsNullOrWhiteSpace(email))
+                    if (!string.IsNullOrWhiteSpace(email) && Normalize(email) != _clearing)
                         _marked.Add(Normalize(email));
             });
         }
