@@ -21,10 +21,10 @@ namespace Lanrera.Windows.Manager.Auth;
 public static class ProviderStatusBuilder
 {
     /// <summary>
-    /// Password accounts are recorded under "custom", which is not in ResultKeys. FormatForLog
-    /// appends it after the known keys, and "imap" keeps its default.
+    /// Password accounts are recorded under "imap", one of the ResultKeys, and merge with any
+    /// other password account there.
     /// </summary>
-    private const string CustomKey = "custom";
+    private const string CustomKey = "imap";
 
     private const string StateConnected = "connected";
     private const string StateExpired = "expired";
