@@ -148,6 +148,8 @@ public sealed class ConsentManager
         // Pending withdrawals go out before the fetch so the server state that comes back already
         // reflects them where sending succeeded.
         await SendPendingRevokesAsync(account, ct).ConfigureAwait(false);
+        Dictionary<ConsentItem, ConsentRecord> before;
+        lock (_lock) before = _records;
 
         try
         {
@@ -168,7 +170,8 @@ public sealed class ConsentManager
                 {
                     // A withdrawal still marked PendingServer overrides the server's copy, so a
                     // revoke the server has not recorded yet is not turned back on by this fetch.
-                    if (record.PendingServer == true) server[item] = record;
+                    // A record written locally while the fetch was in flight also stays.
+                    if (record.PendingServer == true || !ReferenceEquals(record, before.GetValueOrDefault(item))) server[item] = record;
                 }
                 _records = server;
                 _lastRefresh = DateTimeOffset.UtcNow;
