@@ -44,6 +44,8 @@ public sealed class WebSocketManager : IDisposable
     private Task? _receiveLoop;
     private readonly System.Reactive.Subjects.Subject<WsEnvelope> _broadcast = new();
     private readonly SemaphoreSlim _lifecycleGate = new(1, 1);
+    // 한 소켓에 동시에 하나의 송신만 흐르도록 모든 송신(ACK·auth·resume·raw)을 한 줄로 세운다.
+    private readonly SemaphoreSlim _sendGate = new(1, 1);
 
     // 재접속에 쓰는 last_sequence(replay backfill) + 서버 ACK 헤드라인.
     private long _lastSequence;
@@ -252,10 +254,18 @@ public sealed class WebSocketManager : IDisposable
         await SendTextAsync(socket, json, ct).ConfigureAwait(false);
     }
 
-    private static Task SendTextAsync(ClientWebSocket socket, string json, CancellationToken ct)
+    private async Task SendTextAsync(ClientWebSocket socket, string json, CancellationToken ct)
     {
         var bytes = Encoding.UTF8.GetBytes(json);
-        return socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, ct);
+        await _sendGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _sendGate.Release();
+        }
     }
 
     // 연결 → 인증 → resume → 수신을 반복하는 outer loop. 끊기면 백오프 뒤 다시 붙는다.
