@@ -59,6 +59,8 @@ namespace Lanrera.Windows.NetworkCanvas
         [ObservableProperty]
         private string? _activeOrgFlowNarrative;
 
+        private int _orgDetailLoadVersion;
+
         /// <summary>열린 메일 작업 시트 (라벨/공유/리마인드) — null이면 닫힘.</summary>
         [ObservableProperty]
         private MailActionSheet? _actionSheet;
@@ -162,6 +164,7 @@ namespace Lanrera.Windows.NetworkCanvas
             // never shown for the new one. They stay null if the id is not among the nodes.
             ActiveOrgRelationFlow = null;
             ActiveOrgFlowNarrative = null;
+            _orgDetailLoadVersion++;
             var org = ViewModel.OrganizationNodes.FirstOrDefault(o => o.Id == id);
             if (org == null) return;
             _ = LoadOrganizationDetailAsync(org);
@@ -171,14 +174,20 @@ namespace Lanrera.Windows.NetworkCanvas
         {
             // Related mail is fetched first because the narrative step below reads
             // ViewModel.RelatedEmails.
+            var version = ++_orgDetailLoadVersion;
             await ViewModel.FetchRelatedEmailsAsync(org);
-            ActiveOrgRelationFlow = await ViewModel.ComputeRelationFlowAsync(org.MemberEmails);
+            if (version != _orgDetailLoadVersion) return;
+            var flow = await ViewModel.ComputeRelationFlowAsync(org.MemberEmails);
+            if (version != _orgDetailLoadVersion) return;
+            ActiveOrgRelationFlow = flow;
             await ViewModel.SummarizeOrganizationIfNeededAsync(org.Id, org.Name, org.MemberEmails);
+            if (version != _orgDetailLoadVersion) return;
             // 관계 흐름 서사 — 관련 메일 전체를 넘겨 설명 문장을 만든다.
             if (ViewModel.RelatedEmails.Count > 0)
             {
                 // The narrative stays null when the organization has no related mail.
                 var narrative = await ViewModel.FetchOrganizationFlowAsync(org.Name, ViewModel.RelatedEmails.ToList());
+                if (version != _orgDetailLoadVersion) return;
                 ActiveOrgFlowNarrative = narrative;
             }
         }
@@ -188,6 +197,7 @@ namespace Lanrera.Windows.NetworkCanvas
             ActiveOrgId = null;
             ActiveOrgRelationFlow = null;
             ActiveOrgFlowNarrative = null;
+            _orgDetailLoadVersion++;
             // Only an organization scope is reset, and other scopes such as Ungrouped are kept.
             if (Scope.ScopeKind == NetworkScope.Kind.Organization)
                 Scope = NetworkScope.All;
