@@ -31,6 +31,10 @@ public sealed class PendingOrgDeleteStore
     private Dictionary<string, Dictionary<string, string>> _byAccount =
         new(StringComparer.OrdinalIgnoreCase);
     private readonly GuardedJsonFile<Dictionary<string, Dictionary<string, string>>> _file;
+    // 이번 저장 전에 Forget 된 계정+조직 — 디스크 머지에서 되살리지 않는다.
+    private readonly HashSet<string> _forgotten = new(StringComparer.OrdinalIgnoreCase);
+
+    static string ForgetKey(string account, string orgId) => account + "\n" + orgId;
 
     PendingOrgDeleteStore()
     {
@@ -90,6 +94,7 @@ public sealed class PendingOrgDeleteStore
         {
             if (!_byAccount.TryGetValue(account, out var byOrg)) return;
             if (!byOrg.Remove(orgId)) return;
+            _forgotten.Add(ForgetKey(account, orgId));
             // An account whose queue empties is removed entirely, so Pending returns the shared
             // empty array and not an empty list.
             if (byOrg.Count == 0) _byAccount.Remove(account);
@@ -129,19 +134,22 @@ public sealed class PendingOrgDeleteStore
     {
         try
         {
-            _file.Save(() => _byAccount, disk =>
+            if (_file.Save(() => _byAccount, disk =>
             {
                 // 디스크 것 → live(_byAccount)로 누락만 회수 — multi-writer 머지.
                 // 디스크에만 있는 재시도 대기는 live에 없을 때만 회수한다.
                 foreach (var (acct, byOrg) in disk)
                 {
-                    if (!_byAccount.TryGetValue(acct, out var liveByOrg))
-                        _byAccount[acct] = new Dictionary<string, string>(byOrg);
-                    else
-                        foreach (var (orgId, name) in byOrg)
-                            liveByOrg.TryAdd(orgId, name);
+                    foreach (var (orgId, name) in byOrg)
+                    {
+                        if (_forgotten.Contains(ForgetKey(acct, orgId))) continue;
+                        if (!_byAccount.TryGetValue(acct, out var liveByOrg))
+                            _byAccount[acct] = liveByOrg = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        liveByOrg.TryAdd(orgId, name);
+                    }
                 }
-            });
+            }))
+                _forgotten.Clear();
         }
         catch (Exception ex)
         {
