@@ -22,6 +22,7 @@ public sealed class OrgRecommendationDismissStore
     readonly object _gate = new();
     Dictionary<string, Dictionary<string, List<string>>> _byAccount = new(StringComparer.OrdinalIgnoreCase);
     GuardedJsonFile<Dictionary<string, Dictionary<string, List<string>>>>? _file;
+    string? _dropOnMerge;
 
     OrgRecommendationDismissStore() => Load();
 
@@ -90,7 +91,11 @@ public sealed class OrgRecommendationDismissStore
         if (key.Length == 0) return;
         lock (_gate)
             if (_byAccount.Remove(key))
+            {
+                _dropOnMerge = key;
                 Save();
+                _dropOnMerge = null;
+            }
     }
 
     public void ClearAll()
@@ -129,6 +134,7 @@ public sealed class OrgRecommendationDismissStore
     {
         foreach (var (acct, perAcct) in disk)
         {
+            if (string.Equals(acct, _dropOnMerge, StringComparison.OrdinalIgnoreCase)) continue;
             if (!_byAccount.TryGetValue(acct, out var livePer))
             {
                 // This adopts the disk map directly for an account that is not held in memory yet.
@@ -152,8 +158,8 @@ public sealed class OrgRecommendationDismissStore
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             // MergeRecovered runs inside Save, under the lock held by the caller. It can add
-            // entries that another writer left on disk, so a Clear of one account does not stop
-            // that account coming back from another writer's file.
+            // entries that another writer left on disk; during a Clear of one account, that
+            // account is skipped so it is not brought back from the file.
             File_.Save(() => _byAccount, MergeRecovered);
         }
         catch (Exception ex)
