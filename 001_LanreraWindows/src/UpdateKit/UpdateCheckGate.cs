@@ -155,6 +155,13 @@ public sealed class UpdateCheckGate
     {
         lock (_lock)
         {
+            // Another thread may have started a run after readiness passed; put the trigger back at
+            // the front so it is taken up when that run ends.
+            if (_running)
+            {
+                _pending.Insert(0, trigger);
+                return;
+            }
             _running = true;
             _activeTrigger = trigger;
         }
