@@ -354,7 +354,6 @@ public sealed partial class UpdateOrchestrator : ObservableObject
 	/// </summary>
 	private void Reset()
 	{
-		CancelTimer(ref _retryTimer);
 		CancelTimer(ref _watchdogTimer);
 		if (_startedAt.HasValue)
 			Log("update.gate.ended", ("reason", "reset"));
