@@ -34,6 +34,7 @@ public sealed class VelopackUpdateManager : IDisposable
     private UpdateManager? _manager;
     private bool _isConfigured;
     private UpdateInfo? _pendingUpdate;
+    private UpdateInfo? _foundUpdate;
     private bool _sparkleRunning;
     private bool _emittedTerminalEvent;
     private bool _suppressThisSession;
@@ -327,7 +328,8 @@ public sealed class VelopackUpdateManager : IDisposable
         }
 
         Trace("showUpdateDialog: starting interactive download+apply");
-        _ = DownloadAndPrepareAsync(_pendingUpdate, interactive: true);
+        lock (_stateLock) { _emittedTerminalEvent = false; }
+        _ = DownloadAndPrepareAsync(_foundUpdate ?? _pendingUpdate, interactive: true);
     }
 
     /// <summary>
@@ -486,9 +488,9 @@ public sealed class VelopackUpdateManager : IDisposable
             // the download has not started yet.
             lock (_stateLock) { _sparkleRunning = false; }
 
-            _pendingUpdate = info;
-            // With prompts suppressed the update is still kept as pending, so InstallNow can apply
-            // it later.
+            _foundUpdate = info;
+            // With prompts suppressed the found update is still kept, so the update dialog can
+            // download it later.
             if (_suppressThisSession)
             {
                 Trace("event.found: suppressed for this session");
@@ -550,7 +552,7 @@ public sealed class VelopackUpdateManager : IDisposable
 
     /// <summary>
     /// Only the first terminal event of a run is published; later failures are traced and dropped
-    /// until CheckNow or CheckInBackground resets the flag.
+    /// until CheckNow, CheckInBackground or ShowUpdateDialog resets the flag.
     /// </summary>
     private void EmitTerminalEvent(UpdateEvent evt)
     {
