@@ -45,7 +45,7 @@ public partial class MainUIViewModel : ObservableObject
         var deniedAccountsByAccount = await DeniedAccountsAsync(
             mails.Where(m => m.Account.Length > 0 && !IsTourDemoEmail(m.Mail)).Select(m => m.Account));
 
-        var saved = new List<(Lanrera.Windows.Models.EmailEntity Mail, string Account, IReadOnlyList<string> Labels)>();
+        var saved = new List<(Lanrera.Windows.Models.EmailEntity Mail, string Account, IReadOnlyList<string> Labels, bool Had)>();
         // The gate wraps the read, toggle and save of each mail, so an apply and a rollback cannot
         // interleave on the same mail and lose each other's change.
         await _labelGate.WaitAsync();
@@ -69,6 +69,7 @@ public partial class MainUIViewModel : ObservableObject
                 // The in-memory labels are the fallback when the local row is missing, or when the
                 // save throws and the toggle is done in memory only.
                 var fallback = (current ?? mail).LabelList;
+                var had = fallback.Contains(trimmed, StringComparer.OrdinalIgnoreCase);
                 try
                 {
                     labels = await System.Threading.Tasks.Task.Run(() =>
@@ -81,7 +82,7 @@ public partial class MainUIViewModel : ObservableObject
                     labels = ToggleLabelList(fallback, trimmed, add);
                 }
                 SetLabelsInMemory(mail, current, labels);
-                saved.Add((mail, account, labels));
+                saved.Add((mail, account, labels, had));
             }
         }
         finally
@@ -145,7 +146,7 @@ public partial class MainUIViewModel : ObservableObject
                 // Rows are matched on the mail Id through the GraphId the result returns; failed
                 // items with no match are not rolled back.
                 var failedIds = new HashSet<string>(result.Failed.Select(f => f.GraphId), StringComparer.Ordinal);
-                var rollback = batchList.Where(b => failedIds.Contains(b.Mail.Id))
+                var rollback = batchList.Where(b => failedIds.Contains(b.Mail.Id) && b.Had != add)
                     .Select(b => b.Mail).ToList();
                 // The rollback is started from the UI thread and not awaited, so it runs after
                 // this server task finishes and never holds up the chain of later batches.
