@@ -70,7 +70,9 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
             if (RecentSearches[i] == query)
                 RecentSearches.RemoveAt(i);
         }
-        PersistRecentSearches();
+        _removedRecentSearch = query;
+        try { PersistRecentSearches(); }
+        finally { _removedRecentSearch = null; }
     }
 
     private void ClearRecentSearches()
@@ -148,6 +150,8 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
                         // The cap is checked before each add, so at most 5 entries remain however
                         // long the disk list is.
                         if (RecentSearches.Count >= 5) break;
+                        // The entry the user just removed is not merged back from disk.
+                        if (q == _removedRecentSearch) continue;
                         // Contains is exact and case-sensitive, unlike the case-insensitive match
                         // in AddToRecentSearches.
                         if (!RecentSearches.Contains(q)) RecentSearches.Add(q);
@@ -159,6 +163,8 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
             Serilog.Log.Warning("[MainUI] 최근 검색 저장 실패 — 다음 실행에 이번 변경이 빠진다 n={N} · {Error}", RecentSearches.Count, ex.GetType().Name);
         }
     }
+
+    private string _removedRecentSearch;
 
     private GuardedJsonFile<List<string>> RecentSearchFile =>
         _recentSearchFile ??= new GuardedJsonFile<List<string>>(() => RecentSearchPath, "[MainUI] 최근 검색");
@@ -332,9 +338,9 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, Lanrera.Wi
             e.IsRead = true;
             await PersistRowFlagsAsync(e, read: true, processedBy: "user");
             await RecordReadTrackingAsync(e);
-            // Unlike the toggles, an empty SelectedEmailAccount is used as is here instead of
-            // falling back to the mail's account.
-            var account = Navigator.SelectedEmailAccount ?? e.AccountEmail;
+            // Like the toggles, an empty SelectedEmailAccount falls back to the mail's account.
+            var account = string.IsNullOrEmpty(Navigator.SelectedEmailAccount)
+                ? e.AccountEmail : Navigator.SelectedEmailAccount;
             if (!string.IsNullOrEmpty(account))
             {
                 var item = new MailboxItemRef(e.Id, e.Uid, e.FolderRole ?? "inbox", e.RfcMessageID);
