@@ -640,7 +640,10 @@ namespace Lanrera.Windows.Views.Calendar
             var minDate = now.AddMonths(-12);
             var maxDate = now.AddMonths(12);
             // CalendarView 와 같은 incremental 계약으로 부른다.
-            var changed = await _bridge.SyncEventsAsync(remoteCalendars, minDate, maxDate, incremental,
+            int changed;
+            try
+            {
+            changed = await _bridge.SyncEventsAsync(remoteCalendars, minDate, maxDate, incremental,
                 onCalendarState: (calendarId, state, failure, count) => ViewModels.UiThread.Post(() =>
                 {
                     var entry = SyncProgress?.Calendars.FirstOrDefault(s => s.Id == calendarId);
@@ -650,11 +653,18 @@ namespace Lanrera.Windows.Views.Calendar
                     entry.FailureMessage = failure;
                     OnPropertyChanged(nameof(SyncProgress));
                 }));
+            }
+            catch
+            {
+                IsSyncing = false;
+                SyncProgress = null;
+                throw;
+            }
             LastSyncedAt = DateTime.Now;
             _lastSyncChangedCount = changed;
             SyncRevision++;
-            // Nothing after the await runs if the bridge throws, so in that case IsSyncing and
-            // SyncProgress are left set.
+            // If the bridge throws, IsSyncing and SyncProgress are cleared before the exception
+            // propagates.
             IsSyncing = false;
             SyncProgress = null;
             // The change count feeds AdaptiveSyncPolicy, which sets the next auto-sync interval.
@@ -678,8 +688,14 @@ namespace Lanrera.Windows.Views.Calendar
                 // The timer is stopped while a tick runs, so a slow sync cannot overlap the next
                 // tick; the interval is read again after each tick.
                 _autoSyncTimer?.Stop();
-                await PerformAutoSyncTickAsync();
-                ScheduleNextAutoSync();
+                try
+                {
+                    await PerformAutoSyncTickAsync();
+                }
+                finally
+                {
+                    if (!_disposed) ScheduleNextAutoSync();
+                }
             });
         }
 
