@@ -418,9 +418,9 @@ public partial class CrewViewModel : ObservableObject
         Serilog.Log.Information("[Crew] 문서 삭제 crew={Crew} doc={Doc} type={Type} → removed={Removed}",
             Windows.ViewModels.ActionLog.Id(SelectedCrew.Id), Windows.ViewModels.ActionLog.Id(doc.Id), doc.Type, removed);
         UpdateCrew(SelectedCrew);
+        RebuildFilteredDocuments();
 
-        // FilteredDocuments is not rebuilt after the removal, so this pick can still return the
-        // removed document or another one from the old list.
+        // FilteredDocuments is rebuilt after the removal, so this pick comes from the current list.
         if (SelectedDocument?.Id == doc.Id)
         {
             SelectedDocument = FilteredDocuments.FirstOrDefault();
