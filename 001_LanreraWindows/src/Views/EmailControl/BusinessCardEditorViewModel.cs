@@ -95,9 +95,8 @@ public sealed class BusinessCardEditorViewModel : INotifyPropertyChanged
     public void LoadInitial()
     {
         // Preference order is the default card, then the selected card, then a blank personal
-        // card; the stored instance itself is used here, not a clone, so edits touch that object
-        // directly.
-        _card = BusinessCardStore.Shared.DefaultCard ?? BusinessCardStore.Shared.SelectedCard ?? new BusinessCard { Type = BusinessCardType.Personal };
+        // card; a clone is used here so edits stay off the stored card until a Save path runs.
+        _card = Clone(BusinessCardStore.Shared.DefaultCard ?? BusinessCardStore.Shared.SelectedCard ?? new BusinessCard { Type = BusinessCardType.Personal });
         // An empty property name tells bindings that every property changed, which is needed after
         // _card is replaced wholesale.
         Raise(String.Empty);
