@@ -597,7 +597,7 @@ namespace Lanrera.Windows.Views.EmailControl
             if (string.IsNullOrEmpty(senderKey)) return new List<EmailEntity>();
             return all
                 .Where(e => e.Id != excludeId)
-                .Where(e => !IsSentRole(e))
+                .Where(e => isSent || !IsSentRole(e))
                 .Where(e => NormalizeAddress(e.Email) == senderKey || NormalizeAddress(e.Sender) == senderKey)
                 .OrderByDescending(e => e.Timestamp ?? DateTime.MinValue)
                 .ToList();
