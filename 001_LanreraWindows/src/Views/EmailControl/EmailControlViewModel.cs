@@ -421,6 +421,12 @@ public partial class EmailControlViewModel : ObservableObject, IDisposable
         }
 
         _streamDraft?.Add(addList.Select(Identifier));
+        foreach (var email in addList)
+        {
+            var id = Identifier(email);
+            if (!StreamEmails.Any(s => Identifier(s) == id))
+                StreamEmails.Add(email);
+        }
     }
 
     /// <summary>스트림에서 특정 이메일 제거 (이동/삭제 후)</summary>
