@@ -229,7 +229,7 @@ namespace Lanrera.Windows.Views.EmailControl
         }
 
         /// <summary>초안 생성이 답장 프롬프트를 쓰는 모드인가.</summary>
-        public bool IsReplyModeForAI => Mode is SenderMode.Reply or SenderMode.Sender;
+        public bool IsReplyModeForAI => Mode is SenderMode.Reply or SenderMode.ReplyAll;
 
         /// <summary>본문 스레드가 있는 모드인가(답장/전체 답장/전달).</summary>
         bool IsThreadedReply => Mode is SenderMode.Reply or SenderMode.ReplyAll or SenderMode.Forward;
