@@ -522,6 +522,10 @@ namespace Lanrera.Windows.Views.MainUI.Compose
                              .Select(x => x.Trim())
                              .Where(x => x.Length > 0 && x.ToLowerInvariant() != me && seen.Add(x.ToLowerInvariant())))
                     Recipients.Add(new RecipientChipItem(addr, null));
+                CcRecipients.Clear();
+                foreach (var addr in Split(original.Body?.CcRecipients ?? string.Empty)
+                             .Where(x => x.ToLowerInvariant() != me && seen.Add(x.ToLowerInvariant())))
+                    CcRecipients.Add(new RecipientChipItem(addr, null));
                 // In reply-all the chips carry every address, so the text field is emptied to
                 // avoid a second copy being sent.
                 To = string.Empty;
