@@ -117,7 +117,8 @@ public static class AiSummaryFormat
             buffer = string.Empty;
         }
         int i = 0;
-        // A null text is not guarded here and throws on Length.
+        // A null text yields an empty run list.
+        if (text is null) return runs;
         while (i < text.Length)
         {
             if (text[i] == '*' && i + 1 < text.Length && text[i + 1] == '*')
