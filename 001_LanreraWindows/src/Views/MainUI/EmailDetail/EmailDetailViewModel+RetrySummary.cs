@@ -15,6 +15,9 @@ namespace Lanrera.Windows.Views.MainUI.EmailDetail
     {
         internal sealed record AiEntriesSnapshot(string? Legacy, IReadOnlyList<EmailAIDataEntity> Entries);
 
+        // Set while the watchdog itself re-requests a thread, so its running loop is kept.
+        bool _watchdogAutoRetry;
+
         /// <summary>
         /// 스레드 [재시도] — 펼쳐진 묶음 전체를 강제 재요청한다. 발사한 id 목록을 돌린다.
         /// </summary>
@@ -40,7 +43,9 @@ namespace Lanrera.Windows.Views.MainUI.EmailDetail
                 return enqueued;
             }
 
-            RestartRetryWatchdog(force: true);
+            if (!_watchdogAutoRetry) {
+                RestartRetryWatchdog(force: true);
+            }
             IsRetrying = true;
             // Any earlier clear loop is cancelled so only the newest retry ends the progress
             // state.
@@ -165,9 +170,16 @@ namespace Lanrera.Windows.Views.MainUI.EmailDetail
                 }
                 attempts++;
                 if (isThread) {
-                    // This rearms with force, cancelling this loop's own source; the next delay
-                    // then throws and the loop ends.
-                    RunOnUi(() => RetryThreadSummary());
+                    // The running loop and its attempt count are kept across this re-request.
+                    RunOnUi(() => {
+                        _watchdogAutoRetry = true;
+                        try {
+                            RetryThreadSummary();
+                        }
+                        finally {
+                            _watchdogAutoRetry = false;
+                        }
+                    });
                 }
                 else {
                     RunOnUi(() => RetryFocusSummary(target!));
