@@ -272,10 +272,10 @@ public static class ReadingPaneCardHtml
         _ => 18,
     };
 
-    /// <summary>AppKit <c>measuredRowHeight(for:)</c>: the name line height plus
+    /// <summary>AppKit <c>measuredRowHeight(for:)</c>: the row padding plus
     /// max(name line height, icon height).</summary>
     public static double AttachmentRowHeight(string symbol)
-        => AttachmentNameLineHeight + Math.Max(AttachmentNameLineHeight, AttachmentIconHeight(symbol));
+        => AttachmentRowPadding + Math.Max(AttachmentNameLineHeight, AttachmentIconHeight(symbol));
     #endregion
 
     #region Search-bar markup (cross-thread message search, card preamble)
