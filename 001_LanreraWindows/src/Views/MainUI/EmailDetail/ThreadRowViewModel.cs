@@ -85,11 +85,11 @@ public sealed partial class ThreadRowViewModel : ObservableObject
             var first = parts[0];
             var lt = first.IndexOf('<');
             // For "Name <addr>" the name part is kept with quotes stripped; if nothing precedes
-            // '<', the substring before it is used as is.
+            // '<', the address inside the brackets is used.
             if (lt >= 0)
             {
                 var dq = first.Substring(0, lt).Trim().Trim('"', '\'');
-                first = dq.Length > 0 ? dq : first.Substring(0, lt);
+                first = dq.Length > 0 ? dq : first.Substring(lt + 1).Trim().TrimEnd('>').Trim();
             }
             // Overflow shows the first recipient plus the remaining count, e.g. three recipients
             // gives first name and 2.
@@ -186,10 +186,11 @@ public sealed partial class ThreadRowViewModel : ObservableObject
     /// 본문에 추가된 첨부를 바인딩이 스스로 감지하지 못한다.</summary>
     public void NotifyAttachmentsChanged()
     {
-        // AttachmentCountText depends on AttachmentCount but is not raised here.
+        // AttachmentCountText depends on AttachmentCount and is raised with it.
         OnPropertyChanged(nameof(VisibleAttachments));
         OnPropertyChanged(nameof(HasAttachments));
         OnPropertyChanged(nameof(AttachmentCount));
+        OnPropertyChanged(nameof(AttachmentCountText));
     }
 
     /// <summary>
