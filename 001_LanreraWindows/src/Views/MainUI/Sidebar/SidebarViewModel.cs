@@ -572,8 +572,8 @@ public partial class SidebarViewModel : ObservableObject
 
         public void RebuildFolders()
         {
-            var expandedFolders = SidebarExpandStore.Shared.Get(Email, SidebarExpandStore.Kind.Folder);
-            var expandedLabels = SidebarExpandStore.Shared.Get(Email, SidebarExpandStore.Kind.Label);
+            var expandedFolders = FolderTree.Count > 0 ? new HashSet<string>(System.StringComparer.Ordinal) : SidebarExpandStore.Shared.Get(Email, SidebarExpandStore.Kind.Folder);
+            var expandedLabels = LabelTree.Count > 0 ? new HashSet<string>(System.StringComparer.Ordinal) : SidebarExpandStore.Shared.Get(Email, SidebarExpandStore.Kind.Label);
             // Expanded paths are captured from the current trees before they are replaced. The new
             // nodes then keep the open/closed state the user left them in.
             foreach (var t in FolderTree) CaptureExpanded(t, expandedFolders);
