@@ -156,7 +156,7 @@ public static class BubbleViewport
     /// The label's width and font size: the width follows the font size times the aspect, and
     /// when it would exceed the cap both are shrunk by the same ratio.
     /// </summary>
-    public static (double EmSize, double LineHeight) LabelBox(double fontPx, double maxWidth, double aspect)
+    public static (double Width, double EmSize) LabelBox(double fontPx, double maxWidth, double aspect)
     {
         double emSize = fontPx;
         double width = emSize * aspect;
