@@ -20,6 +20,8 @@ public sealed class WorkflowAlarmCenter
 
     private readonly List<WorkflowAlarm> _history = [];
     private readonly object _gate = new();
+    // 이 실행 중 지운 id — 디스크 병합으로 되살아나지 않게 한다.
+    private readonly HashSet<Guid> _deletedIds = [];
 
     /// <summary>
     /// The file path is supplied lazily, so the directory is created on first use rather than when
@@ -426,6 +428,7 @@ public sealed class WorkflowAlarmCenter
         lock (_gate)
         {
             removed = _history.Select(a => a.Id).ToList();
+            _deletedIds.UnionWith(removed);
             _history.Clear();
             saved = Save(); // lock(_gate) 안에서 저장 — 백그라운드 쓰레드 충돌 방지.
         }
@@ -538,6 +541,7 @@ public sealed class WorkflowAlarmCenter
                 // remote delete survives.
                 if (pendingIds.Contains(id) || deletedAt <= l.UpdatedAt) continue;
                 byId.Remove(id);
+                _deletedIds.Add(id);
                 applied++;
             }
             // If nothing changed, return before reordering and saving, so a no-op poll neither
@@ -598,12 +602,12 @@ public sealed class WorkflowAlarmCenter
     {
         try
         {
-            // 디스크에만 있는 항목은 이력에 합친 뒤 정렬·상한 정리한다.
+            // 디스크에만 있는 항목은(지운 id 제외) 이력에 합친 뒤 정렬·상한 정리한다.
             return _historyFile.Save(() => _history.ToList(), disk =>
             {
                 foreach (var a in disk.Where(f => f.HasDisplayContent))
                 {
-                    if (!_history.Any(x => x.Id == a.Id)) _history.Add(a);
+                    if (!_history.Any(x => x.Id == a.Id) && !_deletedIds.Contains(a.Id)) _history.Add(a);
                 }
                 // Re-sorting by CreatedAt after the disk merge keeps the oldest-first order. That
                 // order is what lets RemoveRange(0, …) drop the oldest entries when trimming to
