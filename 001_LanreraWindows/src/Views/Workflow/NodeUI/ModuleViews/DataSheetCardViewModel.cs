@@ -86,6 +86,8 @@ internal sealed class DataSheetCardViewModel
                 // By the time this runs, the node may have relinked to another file.
                 // EffectiveHeaders compares the cached path with the current one, so headers from
                 // a stale path are never shown.
+                var currentPath = (vm.NodeFor(nodeId)?.Config.DataSheetImportPath ?? string.Empty).Trim();
+                if (currentPath != path) return;
                 _fileHeaders[nodeId] = (path, headers);
                 if (seedConfig)
                     CommitLatest(vm, nodeId, rebuild, cfg => SeedLinkedColumns(cfg, headers));
