@@ -62,9 +62,8 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
         /// NetworkShare, a folder path for Move / Copy, a file path otherwise.</summary>
         internal static string FileSourceLabel(NodeEditContext ctx)
         {
-            // An unset action falls to the default arm and gets the file-path caption, even though
-            // the action cards show Move for that state.
-            return ctx.Node.Config.FileAction switch
+            // An unset action counts as Move, the same default the action cards show.
+            return (ctx.Node.Config.FileAction ?? FileActionType.Move) switch
             {
                 FileActionType.Move or FileActionType.Copy
                     => WorkflowLocalizer.L("wf.settings.file.folderPath"),
@@ -74,7 +73,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
 
         /// <summary>Move and Copy point at a folder.</summary>
         internal static bool IsFileSourceFolder(NodeEditContext ctx) =>
-            ctx.Node.Config.FileAction is FileActionType.Copy or FileActionType.Move;
+            (ctx.Node.Config.FileAction ?? FileActionType.Move) is FileActionType.Copy or FileActionType.Move;
 
         /// <summary>Whether the chosen action is Delete.</summary>
         internal static bool IsFileActionDelete(NodeEditContext ctx) =>
