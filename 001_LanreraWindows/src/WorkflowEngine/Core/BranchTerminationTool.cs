@@ -43,9 +43,8 @@ public static class BranchTerminationTool
     {
         var canReach = new Dictionary<string, bool>();
 
-        // Results are memoized per node. A node on a cycle may be cached false when its path back
-        // to the cycle is rejected, even though another path from an earlier node on that cycle
-        // leads to a terminator.
+        // Results are memoized per node. A false result is only cached for dead ends and at the
+        // top of a walk, where no path was cut short by a node still being visited.
         bool ReachesEnd(string nodeId, HashSet<string> visiting)
         {
             if (canReach.TryGetValue(nodeId, out var cached))
@@ -71,7 +70,8 @@ public static class BranchTerminationTool
                         return true;
                     }
                 }
-                canReach[nodeId] = false;
+                if (visiting.Count == 1)
+                    canReach[nodeId] = false;
                 return false;
             }
             finally
