@@ -270,6 +270,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             StringBuilder field = new StringBuilder();
             List<string> current = [];
             bool inQuotes = false;
+            bool sawQuote = false;
             int i = 0;
             while (i < text.Length)
             {
@@ -304,6 +305,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                     // field, e.g. a"b,c gives ab,c.
                     case '"':
                         inQuotes = true;
+                        sawQuote = true;
                         break;
                     case ',':
                         current.Add(field.ToString());
@@ -312,10 +314,15 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                     case '\r':
                         break;
                     case '\n':
-                        current.Add(field.ToString());
+                        if (field.Length > 0 || current.Count > 0 || sawQuote)
+                        {
+                            current.Add(field.ToString());
+                            records.Add(current);
+                        }
+
                         field.Clear();
-                        records.Add(current);
                         current = [];
+                        sawQuote = false;
                         break;
                     default:
                         field.Append(c);
@@ -327,14 +334,14 @@ namespace Lanrera.Windows.WorkflowEngine.Core
 
             // A final record with no trailing newline is still kept. A trailing newline does not
             // produce an extra empty record.
-            if (field.Length > 0 || current.Count > 0)
+            if (field.Length > 0 || current.Count > 0 || sawQuote)
             {
                 current.Add(field.ToString());
                 records.Add(current);
             }
 
             // 빈 줄은 버린다.
-            return records.Where((List<string> r) => r.Count != 1 || r[0].Length != 0).ToList();
+            return records;
         }
 
         // 중립화로 붙인 선도 작은따옴표를 벗긴다.
@@ -354,10 +361,10 @@ namespace Lanrera.Windows.WorkflowEngine.Core
         public static string Serialize(IReadOnlyList<string> headers, IReadOnlyList<IReadOnlyList<string>> rows)
         {
             // Header and rows are joined with CRLF, and no line ending follows the last line.
-            List<string> lines = [string.Join(",", headers.Select(Escape))];
+            List<string> lines = [headers.Count == 1 && headers[0].Length == 0 ? "\"\"" : string.Join(",", headers.Select(Escape))];
             foreach (IReadOnlyList<string> row in rows)
             {
-                lines.Add(string.Join(",", row.Select(Escape)));
+                lines.Add(row.Count == 1 && row[0].Length == 0 ? "\"\"" : string.Join(",", row.Select(Escape)));
             }
 
             return string.Join("\r\n", lines);
