@@ -11,7 +11,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
         public static string InjectAvailability(string prompt, string availabilityText)
         {
             // 부분 문자열 치환. 치환할 텍스트가 없으면 원본 프롬프트를 그대로 반환.
-            if (string.IsNullOrEmpty(availabilityText))
+            if (prompt == null || string.IsNullOrEmpty(availabilityText))
             {
                 return prompt;
             }
