@@ -49,9 +49,9 @@ public static class FileSystemTool
                         string basename = Path.GetFileName(src.TrimEnd('/', Path.DirectorySeparatorChar));
                         return Path.Combine(expanded, basename);
                     }
-                    // Returns the unexpanded value, so a literal path keeps any leading "~" as
-                    // written.
-                    return dst;
+                    // Returns the expanded value, so a literal path's leading "~" resolves to the
+                    // home folder.
+                    return expanded;
                 }
             case FileActionType.Rename:
                 // A bare name like "my foo" becomes a sibling of src; a source with no directory
