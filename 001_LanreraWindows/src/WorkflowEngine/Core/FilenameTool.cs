@@ -152,7 +152,8 @@ public static class FilenameTool
         }
 
         int last = trimmed.LastIndexOf('/');
-        return last >= 0 ? trimmed.Substring(last + 1) : trimmed;
+        string segment = last >= 0 ? trimmed.Substring(last + 1) : trimmed;
+        return url!.IsAbsoluteUri ? System.Uri.UnescapeDataString(segment) : segment;
     }
 
     /// <summary>Maps a content-type to an extension by ordered, case-sensitive substring checks; "bin" when nothing matches.</summary>
@@ -193,13 +194,13 @@ public static class FilenameTool
         return "bin";
     }
 
-    // Sanitizes a name: trims, drops "..", strips / \ : and control characters, optionally turns
+    // Sanitizes a name: trims, strips / \ : and control characters, drops "..", optionally turns
     // spaces into underscores, then clips to maxLength via TextClip.Prefix.
     public static string SanitizeName(string raw, int maxLength, bool spacesToUnderscore = false)
     {
-        // ".." is removed before per-character filtering; a name like "...." collapses to empty,
+        // ".." is removed after per-character filtering; a name like "...." collapses to empty,
         // and the result may still be empty for all-rejected input.
-        string preStripped = (raw ?? string.Empty).Trim().Replace("..", string.Empty);
+        string preStripped = (raw ?? string.Empty).Trim();
         StringBuilder stripResult = new StringBuilder(preStripped.Length);
 
         // Per-character rejection: / \ : and any control character.
@@ -216,7 +217,7 @@ public static class FilenameTool
         }
 
         // Clipping happens last, so maxLength bounds the cleaned text, not the raw input.
-        string result = TextClip.Prefix(stripResult.ToString(), maxLength);
+        string result = TextClip.Prefix(stripResult.ToString().Replace("..", string.Empty), maxLength);
         return result;
     }
 }
