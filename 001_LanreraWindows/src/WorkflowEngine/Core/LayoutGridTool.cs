@@ -308,9 +308,9 @@ public static class LayoutGridTool
     {
         var isDataSheet = fromNode.IsDataSheetFamily
             || toNode.IsDataSheetFamily;
-        // Only output 1 going into input 1 takes the vertical route; any other index pair uses the
+        // Output 1 or input 1 takes the vertical route; any other index pair uses the
         // right-to-left lanes.
-        var isFilterExitOrEntry = conn.FromOutputIndex == 1 && conn.ToInputIndex == 1;
+        var isFilterExitOrEntry = conn.FromOutputIndex == 1 || conn.ToInputIndex == 1;
 
         if (isDataSheet || isFilterExitOrEntry)
         {
