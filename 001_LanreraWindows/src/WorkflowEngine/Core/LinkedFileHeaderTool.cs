@@ -33,11 +33,19 @@ public static class LinkedFileHeaderTool
                     return new List<string>();
                 }
             case ".xlsx":
-                // Unlike the csv branch, xlsx read errors are not caught here, so an exception
-                // from ReadGrid reaches the caller.
-                var grid = XlsxHelper.ReadGrid(p);
-                // An empty grid yields an empty list; otherwise the first row is returned as-is.
-                return grid.Count > 0 ? grid[0] : new List<string>();
+                // As in the csv branch, xlsx read errors are caught here and yield an empty list.
+                try
+                {
+                    var grid = XlsxHelper.ReadGrid(p);
+                    // An empty grid yields an empty list; otherwise the first row is returned as-is.
+                    return grid.Count > 0 ? grid[0] : new List<string>();
+                }
+                catch (Exception ex)
+                {
+                    Serilog.Log.Warning("[LinkedFileHeader] xlsx 헤더 읽기 실패 — 빈 헤더로 대체 file={File} 원인={Kind}",
+                        AiObservation.FileTag(p), ex.GetType().Name);
+                    return new List<string>();
+                }
             default:
                 return new List<string>();
         }
