@@ -49,9 +49,9 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                 var subject = (m.Subject ?? string.Empty).Trim();
                 var mailSender = m.Email ?? string.Empty;
                 var body = BodyText(m.BodyPlainText);
-                // Only the text is lowercased, so keyword must already be lowercase to match.
+                // Both the text and keyword are lowercased, so the match ignores case.
                 if (!string.IsNullOrEmpty(keyword)
-                    && !(subject + " " + body).ToLowerInvariant().Contains(keyword))
+                    && !(subject + " " + body).ToLowerInvariant().Contains(keyword.ToLowerInvariant()))
                 {
                     continue;
                 }
