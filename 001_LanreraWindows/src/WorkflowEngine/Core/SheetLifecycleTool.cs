@@ -151,12 +151,19 @@ public static class SheetLifecycleTool
             foreach (var row in src.Rows)
             {
                 var remapped = new Dictionary<string, string>(StringComparer.Ordinal);
-                foreach (var (key, value) in row.Cells)
+                // A cell whose own column id is the target comes first, so it keeps that slot and
+                // the other cell is carried under its own key.
+                foreach (var (key, value) in row.Cells.OrderBy(c => columnMap.GetValueOrDefault(c.Key) == c.Key ? 0 : 1))
                 {
                     // The id-mapped cells are written first, so they win over name-based recovery.
                     // The `!remapped.ContainsKey` check below never overwrites a value already
                     // placed by id.
-                    if (columnMap.TryGetValue(key, out var newId)) remapped[newId] = value;
+                    if (columnMap.TryGetValue(key, out var newId) && !remapped.TryAdd(newId, value))
+                    {
+                        // 같은 대상 컬럼으로 모이는 두 번째 셀은 덮어쓰지 않고 원래 키 그대로 보존한다(#2047).
+                        remapped[key] = value;
+                        columnKeysCarried++;
+                    }
                 }
 
                 foreach (var (key, value) in row.Cells)
