@@ -89,7 +89,7 @@ public sealed class UserPreferencesManager : ILogoutResettable
       // This is a shallow merge. A top-level key in `fields` overwrites the cached value, and
       // cached keys that are not in `fields` are kept. Entries are not re-read from the server.
       foreach (var (k, v) in fields) _cached[k] = v;
-      _cacheExpiresAt = DateTime.UtcNow + CacheTtl;   // refresh in place — no need to wipe
+      if (DateTime.UtcNow < _cacheExpiresAt) _cacheExpiresAt = DateTime.UtcNow + CacheTtl;   // refresh a live cache in place — no need to wipe
       return new Dictionary<string, object?>(_cached);
     }
   }
@@ -174,7 +174,7 @@ public sealed class UserPreferencesManager : ILogoutResettable
   private static object? ElementToObject(JsonElement el) => el.ValueKind switch
   {
     JsonValueKind.String => el.GetString(),
-    JsonValueKind.Number => el.TryGetInt64(out var l) ? l : el.GetDouble(),
+    JsonValueKind.Number => el.TryGetInt64(out var l) ? (object)l : el.GetDouble(),
     JsonValueKind.True or JsonValueKind.False => el.GetBoolean(),
     JsonValueKind.Object => ElementToDictionary(el),
     JsonValueKind.Array => el.EnumerateArray().Select(ElementToObject).ToList(),
