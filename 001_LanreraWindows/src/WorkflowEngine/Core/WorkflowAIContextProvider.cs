@@ -77,9 +77,8 @@ public sealed class WorkflowAIContextProvider
             : Array.Empty<ContactInfo>();
 
         var senderStats = await FetchSenderStatisticsAsync(emails, orgs, ct);
-        // Each account returns at most 500 rows, and the merged list is cut to 500 in account
-        // order without re-sorting by time. With two accounts, the first account's newest mail can
-        // fill the whole cap.
+        // Each account returns at most 500 rows, and the merged list is re-sorted by time before
+        // being cut to 500, so the newest mail across all accounts is kept.
         var mailOverview = await FetchMailOverviewAsync(emails, 500, ct);
 
         var dataSheets = _dataSheets is not null
@@ -196,7 +195,7 @@ public sealed class WorkflowAIContextProvider
             all.AddRange(ContextMailQueryTool.FetchOverview(rows.Select(ContextMailQueryTool.FromEntity), limit));
         }
 
-        return all.Take(limit).ToList();
+        return all.OrderByDescending(m => m.Timestamp ?? DateTime.MinValue).Take(limit).ToList();
     }
 
     /// <summary>
