@@ -42,7 +42,7 @@ public sealed class WorkflowDataValue : IEquatable<WorkflowDataValue>
         string s => String(s),
         bool b => Bool(b),
         int i => Int(i),
-        long l => Int((int)l),
+        long l => l is >= int.MinValue and <= int.MaxValue ? Int((int)l) : String(l.ToString(CultureInfo.InvariantCulture)),
         double d => Double(d),
         float f => Double(f),
         DateTime dt => Date(dt),
