@@ -63,7 +63,7 @@ public static class WorkflowExecutionSurface
         || node.NodeType is WorkflowNodeType.ActionRecipientSuggestion or WorkflowNodeType.ActionHumanApproval;
 
     /// <summary>실행 칸 지문 — 표시 정의/로컬 수신본이 일치하는지 비교</summary>
-    public static string Fingerprint(WorkflowDefinition def) => FingerprintOf(def, def.Nodes.Where(InSurface), HasActingNodes(def));
+    public static string Fingerprint(WorkflowDefinition def) => FingerprintOf(def, def.Nodes.Where(InSurface), includeEdges: false);
 
     /// <summary>전체 정의 지문 = 실행 칸 지문 + 간선 전체.
     ///
