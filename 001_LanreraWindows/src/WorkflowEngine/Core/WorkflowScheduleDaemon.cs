@@ -78,7 +78,10 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                         {
                             // Cancelling during the delay throws and ends the loop. Cancelling
                             // during a check is seen at the next loop test.
-                            await Task.Delay(TimeSpan.FromSeconds(CheckIntervalSeconds), token);
+                            // The wait ends at the next wall-clock minute boundary, so the time a
+                            // poll takes does not push later polls past a whole minute.
+                            var intoMinute = TimeSpan.FromTicks(DateTime.Now.Ticks % TimeSpan.TicksPerMinute);
+                            await Task.Delay(TimeSpan.FromSeconds(CheckIntervalSeconds) - intoMinute, token);
                         }
                         catch (TaskCanceledException)
                         {
@@ -550,9 +553,10 @@ namespace Lanrera.Windows.WorkflowEngine.Core
 
         internal static bool IsIntervalDue(DateTime lastRun, DateTime now, int intervalMinutes)
         {
-            // Due at or after the full interval. With a 15-minute interval and a last run at
-            // 10:00:00, the run is due at 10:15:00. At 10:14:59 it is not due.
-            return (now - lastRun).TotalSeconds >= intervalMinutes * 60;
+            // Due once the full interval has passed in whole wall-clock minutes, since polls land on
+            // minute boundaries a few milliseconds apart. With a 15-minute interval and a last run
+            // at 10:00:00, the run is due at 10:15:00. At 10:14:59 it is not due.
+            return now.Ticks / TimeSpan.TicksPerMinute - lastRun.Ticks / TimeSpan.TicksPerMinute >= intervalMinutes;
         }
 
         internal static bool ShouldRunIntervalFor(DateTime? lastRun, DateTime startedAt, DateTime now, int intervalMinutes)
