@@ -1474,6 +1474,7 @@ public sealed class DataSheetExecutor : INodeExecutor
                 : auto.Rows.ToList();
             foreach (var values in filled)
             {
+                if (!values.Values.Any(v => !string.IsNullOrEmpty(v))) continue;
                 var line = Enumerable.Repeat(string.Empty, fileHeaders.Count).ToList();
                 foreach (var (key, value) in values)
                 {
