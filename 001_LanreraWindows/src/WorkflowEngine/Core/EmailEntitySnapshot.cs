@@ -44,6 +44,9 @@ public sealed class EmailEntitySnapshot
     /// <summary>Raw To header value, comma- or semicolon-separated.</summary>
     public string? ToRecipients { get; init; }
 
+    /// <summary>Raw Cc header value, comma- or semicolon-separated.</summary>
+    public string? CcRecipients { get; init; }
+
     /// <summary>Cached server threadId in the row's folder. Populated on
     /// hydrate; 0 means "unknown — compute on demand".</summary>
     public long ThreadId { get; init; }
@@ -134,6 +137,7 @@ public sealed class EmailEntitySnapshot
         IsRead = IsRead,
         IsFlagged = IsFlagged,
         ToRecipients = ToRecipients,
+        CcRecipients = CcRecipients,
         ThreadId = ThreadId,
         Uid = Uid,
         BodyPlainText = null,

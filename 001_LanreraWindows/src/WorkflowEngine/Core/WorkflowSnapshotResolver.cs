@@ -146,6 +146,7 @@ public sealed class WorkflowSnapshotResolver
             IsRead = entity.IsRead,
             IsFlagged = entity.IsFlagged,
             ToRecipients = entity.ToRecipients,
+            CcRecipients = body?.CcRecipients,
             ThreadId = entity.ThreadID,
             Uid = entity.Uid,
             BodyPlainText = body?.ImapPlainBody,

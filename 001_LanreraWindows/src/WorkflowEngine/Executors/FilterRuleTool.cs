@@ -161,7 +161,7 @@ public static class FilterRuleTool
             FilterField.SenderName => email.Sender ?? string.Empty,
             FilterField.SenderDomain => email.SenderDomain ?? string.Empty,
             FilterField.RecipientEmail => email.AccountEmail ?? string.Empty,
-            FilterField.CcEmail => email.ToRecipients ?? string.Empty,
+            FilterField.CcEmail => email.CcRecipients ?? string.Empty,
             FilterField.HasAttachment => email.HasAttachment ? "true" : "false",
             FilterField.AttachmentName => string.Join(", ", email.AttachmentNames),
             FilterField.MailDate => email.Timestamp?.ToString("o", CultureInfo.InvariantCulture) ?? string.Empty,
