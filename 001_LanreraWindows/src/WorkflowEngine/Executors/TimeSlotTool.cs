@@ -65,8 +65,8 @@ public static class TimeSlotTool
             }
             // Before 09:00 jumps to 09:00 of the same day, which is already on the grid.
             if (candidate.Hour < WorkdayStartHour) { candidate = candidate.Date.AddHours(WorkdayStartHour); continue; }
-            // The check is on the start hour only, so a slot starting at 17:45 can run past 18:00.
-            if (candidate.Hour >= WorkdayEndHour) { candidate = NextWorkdayStart(candidate); continue; }
+            // The check covers the slot's end too, so a slot starting at 17:45 that would run past 18:00 moves to the next workday.
+            if (candidate.Hour >= WorkdayEndHour || candidate.Add(duration) > candidate.Date.AddHours(WorkdayEndHour)) { candidate = NextWorkdayStart(candidate); continue; }
             DateTime end = candidate.Add(duration);
             DateTime? blockedUntil = null;
             foreach ((DateTime start, DateTime busyEnd) in sortedBusy)
