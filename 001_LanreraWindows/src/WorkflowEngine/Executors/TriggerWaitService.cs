@@ -155,8 +155,8 @@ public sealed class TriggerWaitService
 
                 // 이미 판정한 메일(발신자|제목|시각)은 AI 를 다시 부르지 않는다.
                 var messageKey = TriggerWaitMatch.MessageIdentity(mail);
-                // The key is added before the AI call, so a mail whose judgment failed is not
-                // retried on later polls.
+                // The key is added before the AI call and removed again if the judgment fails, so
+                // a mail whose judgment failed is retried on later polls.
                 if (!evaluatedMessageKeys.Add(messageKey))
                     continue;
 
@@ -184,6 +184,7 @@ public sealed class TriggerWaitService
                     AppStatus.Sensors.WorkflowSensor.TriggerFailed("TriggerExecutor", "wait_condition_judgment", ex, null);
                     // Any other AI failure counts as no match, so a broken AI keeps the wait going
                     // until the timeout.
+                    evaluatedMessageKeys.Remove(messageKey);
                     matched = false;
                 }
 
