@@ -138,7 +138,7 @@ public sealed class AgentApprovalMemory
     public ApprovalTicket? BeginAttempt(ApprovalCheck check)
     {
         if (check.Verdict != ApprovalVerdict.Hit) return null;
-        // These kinds leave the record's state as it is, and Settle ignores them too.
+        // These kinds leave the record's state as it is, and Settle ignores MailManage too.
         if (check.Kind is ApprovalKind.MailManage or ApprovalKind.RetryOnly)
             // 이 종류는 기억을 그대로 둔다.
             return new ApprovalTicket(check.Fingerprint, check.Kind);
@@ -232,9 +232,9 @@ public sealed class AgentApprovalMemory
     /// </summary>
     public void Settle(ApprovalTicket ticket, ApprovalOutcome outcome)
     {
-        // Since RetryOnly returns here, the RetryOnly removal branch below is never reached
-        // through this method.
-        if (ticket.Kind is ApprovalKind.MailManage or ApprovalKind.RetryOnly) return;
+        // MailManage returns here; RetryOnly goes on to become retry on failure or be removed on
+        // success.
+        if (ticket.Kind is ApprovalKind.MailManage) return;
         var now = _utcNow();
         Mutate(file =>
         {
