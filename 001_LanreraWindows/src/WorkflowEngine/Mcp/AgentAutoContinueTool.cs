@@ -47,31 +47,26 @@ public static class AgentAutoContinueTool
             return stepStatus == "plan_completed" && incompleteSkeleton;
         }
 
-        var hasToolCalls = turnToolCalls.Count > 0;
+        // The prose heuristics below judge every prose-only response, whether or not the turn
+        // made tool calls before it. An unfinished skeleton always triggers a retry.
+        if (incompleteSkeleton)
+            return true;
 
-        if (hasToolCalls)
+        // "다음 단계로 진행하겠습니다" 류로만 끝난 응답
+        if (LooksIncomplete(content))
+            return true;
+
+        // 본문에 선택지 JSON 만 적고 ask_user 를 부르지 않은 응답
+        if (ContainsAskUserJson(content))
+            return true;
+
+        // 마지막 ask_user 가 다단계 중간이었는데 완료 선언이 없는 응답
+        if (lastAskUserStep is { } s && lastAskUserTotalSteps is { } t
+            && s < t && !LooksComplete(content))
         {
-            // The prose heuristics below apply only when the turn made some tool call. A
-            // prose-only turn is judged by the plan counters alone.
-            if (incompleteSkeleton)
-                return true;
-
-            // "다음 단계로 진행하겠습니다" 류로만 끝난 응답
-            if (LooksIncomplete(content))
-                return true;
-
-            // 본문에 선택지 JSON 만 적고 ask_user 를 부르지 않은 응답
-            if (ContainsAskUserJson(content))
-                return true;
-
-            // 마지막 ask_user 가 다단계 중간이었는데 완료 선언이 없는 응답
-            if (lastAskUserStep is { } s && lastAskUserTotalSteps is { } t
-                && s < t && !LooksComplete(content))
-            {
-                // The ask_user step numbers belong to the last ask_user call. A step of 2 with a
-                // total of 3 means the multi-step sequence is unfinished.
-                return true;
-            }
+            // The ask_user step numbers belong to the last ask_user call. A step of 2 with a
+            // total of 3 means the multi-step sequence is unfinished.
+            return true;
         }
 
         // 계획에 단계가 더 남았으면 이어 간다.
