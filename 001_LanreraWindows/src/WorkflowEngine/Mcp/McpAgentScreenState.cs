@@ -312,7 +312,10 @@ namespace Lanrera.Windows.WorkflowEngine.Mcp
             }
 
             // A list is stored only when it is non-empty. A null or empty argument leaves the
-            // earlier value in place, which Close resets to null.
+            // value null, so the screen uses its own recipients.
+            ComposeSendTo = null;
+            ComposeSendCc = null;
+            ComposeSendBcc = null;
             if (to is { Count: > 0 })
             {
                 ComposeSendTo = to.ToList(); // copies into a new list
