@@ -46,6 +46,9 @@ public sealed class McpDraftStore : IMcpDraftStore
 
     private readonly object _lock = new();
 
+    // 이번 실행에서 지운 id — 저장 직전 디스크 합류가 이 항목을 되살리지 않게 한다.
+    private readonly HashSet<string> _removedIds = new();
+
     public McpDraftStore(AppPaths paths, IWorkflowDraftStore imapDraft = null!)
     {
         _rootDir = paths.RootDir;
@@ -211,7 +214,7 @@ public sealed class McpDraftStore : IMcpDraftStore
                 {
                     // 그사이 같은 id 로 다시 저장된 살아 있는 초안은 지우지 않는다.
                     if (_drafts.TryGetValue(t.Id, out var cur) && cur.IsTombstone)
-                    { _drafts.Remove(t.Id); Persist(); }
+                    { _drafts.Remove(t.Id); _removedIds.Add(t.Id); Persist(); }
                 }
             }
         }
@@ -298,7 +301,7 @@ public sealed class McpDraftStore : IMcpDraftStore
             removed = d;
             // The local record goes first so a concurrent send cannot load it while the server
             // copy is removed.
-            if (_drafts.Remove(draftId)) Persist();
+            if (_drafts.Remove(draftId)) { _removedIds.Add(draftId); Persist(); }
         }
         if (_imapDraft == null || string.IsNullOrWhiteSpace(removed.ServerDraftId)) return;
         // The post-send flag marks this as cleanup after sending rather than replacing.
@@ -412,7 +415,7 @@ public sealed class McpDraftStore : IMcpDraftStore
                 disk =>   // 저장 직전 디스크에만 있는 초안을 _drafts 에 합류시킨다(다른 프로세스의 초안을 덮어쓰지 않게).
                 {
                     foreach (var d in disk)
-                        if (!string.IsNullOrEmpty(d.Id)) _drafts.TryAdd(d.Id, d);
+                        if (!string.IsNullOrEmpty(d.Id) && !_removedIds.Contains(d.Id)) _drafts.TryAdd(d.Id, d);
                 });
         }
         catch (Exception ex) { Log.Verbose("[McpDraftStore] 저장 실패(무시): {Err}", ex.Message); }
