@@ -417,7 +417,7 @@ internal static class McpWebAddressGate
             if (norm != null && (allowedInText.Contains(norm) || book?.Contains(norm) == true)) continue;
             // 스킴과 끝 슬래시를 뗀 형태가 대화 글에 그대로 있으면 인정한다(쿼리가 든 주소는 제외).
             var bare = WithoutScheme(item);
-            if (bare is { Length: > 0 } && !bare.Contains('?') && conversation.Any(t => t.Contains(bare, StringComparison.OrdinalIgnoreCase))) continue;
+            if (bare is { Length: > 0 } && !bare.Contains('?') && conversation.Any(t => ContainsWhole(t, bare))) continue;
             Block(i, item, NotInConversation);
         }
         if (positions.Count == 0) return null;
@@ -430,6 +430,24 @@ internal static class McpWebAddressGate
         var i = address.IndexOf("://", StringComparison.Ordinal);
         return (i >= 0 ? address[(i + 3)..] : address).TrimEnd('/');
     }
+
+    /// <summary>글 안에 주소 전체로 적혀 있는지 — 더 긴 주소의 일부인 경우는 치지 않는다.</summary>
+    static bool ContainsWhole(string text, string bare)
+    {
+        for (var at = text.IndexOf(bare, StringComparison.OrdinalIgnoreCase); at >= 0;
+             at = text.IndexOf(bare, at + 1, StringComparison.OrdinalIgnoreCase))
+        {
+            var startOk = at == 0 || (at >= 3 && string.CompareOrdinal(text, at - 3, "://", 0, 3) == 0) || !IsAddrChar(text[at - 1]);
+            if (!startOk) continue;
+            var j = at + bare.Length;
+            if (j < text.Length && text[j] == '/') j++;
+            while (j < text.Length && ".,;:!)]}>'\"".Contains(text[j])) j++;
+            if (j == text.Length || !IsAddrChar(text[j])) return true;
+        }
+        return false;
+    }
+
+    static bool IsAddrChar(char c) => char.IsAsciiLetterOrDigit(c) || "-._~/%?&=+@:".Contains(c);
 
     /// <summary>모델에 돌려주는 막힘 안내 문구.</summary>
     internal static string LlmMessage(string toolName, McpWebAddressVerdict v)
