@@ -206,12 +206,13 @@ public sealed class McpMailDataSource
             {
                 // A value with '@' is compared as a whole address, ignoring case. Otherwise it is
                 // a partial match on the display name or the address.
+                var s = MailTextFold.Fold(q.Sender);
                 if (q.Sender.Contains('@'))
                     query = query.Where(e => e.Email != null && e.Email.ToLower() == q.Sender.ToLower());
                 else
                     query = query.Where(e =>
-                        (e.Sender != null && EF.Functions.Like(MailTextFold.Fold(e.Sender), LikeContains(q.Sender), LikeEscape)) ||
-                        (e.Email  != null && EF.Functions.Like(MailTextFold.Fold(e.Email),  LikeContains(q.Sender), LikeEscape)));
+                        (e.Sender != null && EF.Functions.Like(MailTextFold.Fold(e.Sender), LikeContains(s), LikeEscape)) ||
+                        (e.Email  != null && EF.Functions.Like(MailTextFold.Fold(e.Email),  LikeContains(s), LikeEscape)));
             }
             // Both date bounds are inclusive. Mail without a timestamp is dropped once either
             // bound is given.
