@@ -129,9 +129,9 @@ public static class ToolMemoryDigestTool
                     ["files"] = attachments.Select(a => McpParams.AsString(McpParams.GetValueOrDefault(a, "filename")))
                         .Where(f => f != null).ToList()
                 });
-                // Keeps the first 5, so once full a listing for a new email is appended and then
-                // cut off; only re-listing an existing email survives.
-                memory["attachment_listings"] = listings.Take(5).ToList();
+                // Keeps the last 5, so once full the oldest listing is dropped to make room for
+                // the newest.
+                memory["attachment_listings"] = listings.TakeLast(5).ToList();
                 break;
             }
             case "get_email_by_id":
@@ -183,9 +183,9 @@ public static class ToolMemoryDigestTool
                     details.Add(entry);
                 }
 
-                // Same first-5 cut as the listings: beyond 5 distinct emails, newly fetched ones
+                // Same last-5 cut as the listings: beyond 5 distinct emails, the oldest ones
                 // are dropped.
-                memory["email_details"] = details.Take(5).ToList();
+                memory["email_details"] = details.TakeLast(5).ToList();
                 break;
             }
         }
