@@ -192,9 +192,9 @@ public static class ToolResultContextCaptureTool
                     // A thread id of 0 or null never overwrites a thread id captured earlier.
                     if (threadId is not null and not 0) ctx.ThreadId = threadId;
                     var account = McpParams.AsString(first?.GetValueOrDefault("account"));
-                    // With no account, EmailId and ThreadId are still updated but ThreadAccount
-                    // keeps its old value, so the two can come from different messages.
-                    if (string.IsNullOrEmpty(account)) break;
+                    // With no account, EmailId and ThreadId are still updated and ThreadAccount
+                    // is cleared, so the thread is never paired with another message's account.
+                    if (string.IsNullOrEmpty(account)) { ctx.ThreadAccount = null; break; }
                     ctx.ThreadAccount = account;
                 }
                 else if (count > 1)
