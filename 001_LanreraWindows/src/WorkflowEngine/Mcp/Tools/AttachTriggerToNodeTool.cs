@@ -36,7 +36,7 @@ namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools
             ["host_node"] = new(McpParamType.String, "Host node to attach to, ID/index/name (action_calendar or action_compose_mail)", Required: true),
             ["trigger_node"] = new(McpParamType.String, "Trigger node ID/index/name (auto-selects the workflow's trigger if omitted)"),
             ["calendar_lead_minutes"] = new(McpParamType.StringArray, "Calendar host only: firing lead-time(s) in minutes. Allowed values 1/10/60 (e.g. [10, 60]). If omitted, keeps the calendar's current lead-time, or [10] if it has none."),
-            ["watch_calendars"] = new(McpParamType.StringArray, "Calendar host only: calendar IDs to watch (only events from these calendars trigger firing). Watches all calendars if omitted."),
+            ["watch_calendars"] = new(McpParamType.StringArray, "Calendar host only: calendar IDs to watch (only events from these calendars trigger firing). If omitted, keeps the calendar's current selection, or watches all calendars if it has none."),
         };
 
         public override async Task<McpToolResult> ExecuteAsync(IReadOnlyDictionary<string, object> p)
@@ -103,12 +103,12 @@ namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools
                     .Select(s => s.Trim()).Where(s => s.Length > 0).Distinct().ToList();
 
                 host.Config.CalendarTriggerLeadMinutes = leads;
-                // An empty or all-blank watch list leaves any earlier calendar selection in place,
-                // yet the result still reports "all".
+                // An empty or all-blank watch list keeps the calendar node's own selection, and the
+                // result reports the selection in effect ("all" when there is none).
                 if (cals.Count > 0) host.Config.CalendarSelectedCalendars = cals;
 
                 result["calendar_lead_minutes"] = leads;
-                result["watch_calendars"] = cals.Count == 0 ? (object)"all" : cals;
+                result["watch_calendars"] = host.Config.CalendarSelectedCalendars is { Count: > 0 } watched ? watched : (object)"all";
             }
             else if (host.NodeType == WorkflowNodeType.ActionComposeMail) // the firing side is under development; the attachment is persisted.
             {
