@@ -80,7 +80,7 @@ public sealed record WorkflowOutwardSummary
     public bool Unavailable { get; init; }
 
     /// <summary>사람 눈에 닿는 대외 행위가 있는지 — 카드에 줄을 낼지의 기준입니다.</summary>
-    public bool HasOutwardAction => SendsMail || FileTargets.Count > 0;
+    public bool HasOutwardAction => SendsMail || ComposesMail || Recipients.Count > 0 || RecipientsFromMail || Forwards || FileTargets.Count > 0;
 
 
     /// <summary>DB에서 읽은 워크플로(<see cref="WorkflowDefinition"/>) 한 건으로 만듭니다.</summary>
