@@ -40,6 +40,7 @@ public sealed partial class WorkflowConversationStore : ObservableObject, ILogou
     private readonly Action? _warmUp;
     private SaveHold _hold;
     private int _heldSaves;
+    private readonly HashSet<string> _removedKeys = new(StringComparer.Ordinal);   // 이 실행에서 삭제한 계정 키 — 보류 해제 때 디스크에서 되살리지 않는다
 
     public WorkflowConversationStore(
         AppPaths paths, UserManager? users = null, EventBus? bus = null)
@@ -118,6 +119,7 @@ public sealed partial class WorkflowConversationStore : ObservableObject, ILogou
         int removed = Conversations.Count(Mine) + _hidden.Count(Mine);
         // 보임판은 그때의 주인 기준으로 짜 두었다 — 이제 아니다. 다음 로그인 때 다시 짠다.
         _scopeKey = null;
+        _removedKeys.Add(key);
         // 이 계정 대화(보임·숨김)를 메모리·파일 양쪽에서 지운다 — 다른 계정 대화는 보존(§2.9)
         foreach (WorkflowConversation c in Conversations.Where(Mine).ToList()) Conversations.Remove(c);
         _hidden.RemoveAll(Mine);
@@ -384,7 +386,8 @@ public sealed partial class WorkflowConversationStore : ObservableObject, ILogou
                 HashSet<string> ours = new(Conversations.Concat(_hidden).Select(c => c.Id), StringComparer.Ordinal);
                 int recovered = 0;
                 foreach (WorkflowConversation c in list!)
-                    if (!ours.Contains(c.Id))
+                    if (!ours.Contains(c.Id) && !(_removedKeys.Count > 0
+                        && (c.OwnerAccountKey is null || _removedKeys.Contains(c.OwnerAccountKey))))
                     {
                         // This uses the scope key fixed by the last ApplyScope, not a fresh
                         // lookup. When no scope is fixed, ownerless conversations stay ownerless
