@@ -64,7 +64,8 @@ public sealed class WorkflowDocumentStore : IWorkflowDocumentStore
         ctx.Documents.Add(entity);
         try
         {
-            await ctx.SaveChangesAsync(ct);
+            if (await ctx.SaveChangesAsync(ct) == 0)
+                throw new InvalidOperationException("Document save wrote no rows.");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
