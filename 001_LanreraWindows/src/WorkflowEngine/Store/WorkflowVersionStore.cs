@@ -38,9 +38,10 @@ public sealed class WorkflowVersionStore
             GraphJson    = _serializer.Serialize(workflow),
         });
 
-        await SaveAsync(ctx, ct);
-        // Pruning happens after the insert so the cap of twenty includes this snapshot. If the
-        // save failed, SaveAsync only logs it, and pruning still runs on whatever rows exist.
+        if (!await SaveAsync(ctx, ct))
+            throw new InvalidOperationException("The workflow version snapshot could not be saved.");
+        // Pruning happens after the insert so the cap of twenty includes this snapshot. A failed
+        // save throws above, so callers never take an unsaved snapshot for saved.
         await CleanOldVersionsAsync(workflow.Id, ct);
 
         // The workflow name goes through LogPrivacy before logging. An empty reason is logged with
@@ -143,8 +144,7 @@ public sealed class WorkflowVersionStore
         if (rows.Count == 0) return 0;
 
         ctx.Versions.RemoveRange(rows);
-        await SaveAsync(ctx, ct);
-        return rows.Count;
+        return await SaveAsync(ctx, ct) ? rows.Count : 0;
     }
 
     public async Task ClearAllForLogoutAsync(CancellationToken ct = default)
@@ -211,13 +211,13 @@ public sealed class WorkflowVersionStore
     }
 
     /// <summary>
-    /// Failures are logged and swallowed, so callers never see a save error. Removal methods still
-    /// report or assume success even when nothing was written.
+    /// Failures are logged and reported as false. A snapshot save turns that into an error and a
+    /// delete into a count of 0; pruning and the logout clear stay best effort.
     /// </summary>
-    private static async Task SaveAsync(WorkflowDbContext ctx, CancellationToken ct)
+    private static async Task<bool> SaveAsync(WorkflowDbContext ctx, CancellationToken ct)
     {
-        try { await ctx.SaveChangesAsync(ct); }
-        catch (Exception ex) { Log.Warning(ex, "[VersionStore] 저장 실패"); }
+        try { await ctx.SaveChangesAsync(ct); return true; }
+        catch (Exception ex) { Log.Warning(ex, "[VersionStore] 저장 실패"); return false; }
     }
 
     /// <summary>
