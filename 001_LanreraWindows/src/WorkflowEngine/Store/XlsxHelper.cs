@@ -65,15 +65,24 @@ public static class XlsxHelper
             if (sheetData is null) return XlsxReadResult.Fail("no_sheetData");
 
             var grid = new List<List<string>>();
+            int firstRow = 0;
             foreach (var row in sheetData.Elements(Main + "row"))
             {
+                int rowIndex = int.TryParse((string?)row.Attribute("r"), out int rowNum) && rowNum > 0 ? rowNum - 1 : grid.Count;
+                // Blank rows between rows keep their places; blank rows above the first row are
+                // not added, so that row stays the header.
+                if (grid.Count == 0) firstRow = rowIndex;
+                while (grid.Count < rowIndex - firstRow) grid.Add(new List<string>());
                 var rowVals = new List<string>();
+                int nextCol = 0;
                 foreach (var cell in row.Elements(Main + "c"))
                 {
                     string? r = (string?)cell.Attribute("r");
-                    // A cell with no r attribute lands in column 0 and overwrites any earlier such
-                    // cell in the same row.
-                    int colIndex = ColumnLetterToIndex(CellRefColumn(r));
+                    // A cell with no column letters in its r attribute takes the column after the
+                    // previous cell in the same row.
+                    string letters = CellRefColumn(r);
+                    int colIndex = letters.Length == 0 ? nextCol : ColumnLetterToIndex(letters);
+                    nextCol = colIndex + 1;
                     while (rowVals.Count <= colIndex) rowVals.Add(string.Empty);
                     rowVals[colIndex] = CellText(cell, sharedStrings);
                 }
@@ -497,8 +506,9 @@ public static class XlsxHelper
             foreach (var si in doc.Root?.Elements(Main + "si") ?? Enumerable.Empty<XElement>())
             {
                 // All t descendants are joined, so rich-text runs read as one string; phonetic
-                // runs, if present, are included too.
-                string text = string.Concat(si.Descendants(Main + "t").Select(t => t.Value));
+                // runs, if present, are left out.
+                string text = string.Concat(si.Descendants(Main + "t")
+                    .Where(t => t.Parent?.Name != Main + "rPh").Select(t => t.Value));
                 list.Add(text);
             }
             return (list, true);
