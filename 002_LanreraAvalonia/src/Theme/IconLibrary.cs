@@ -515,6 +515,13 @@ public static class IconLibrary
     {
         var parts = new List<string>();
         var cmd = 'M';
+        var lead = true;
+        var fill = Regex.Match(d, @"^F[01]\s*");
+        if (fill.Success)
+        {
+            parts.Add(fill.Value.Trim());
+            d = d[fill.Length..];
+        }
         foreach (var raw in CmdSplit.Split(d))
         {
             if (raw.Trim().Length == 0) continue;
@@ -550,11 +557,12 @@ public static class IconLibrary
                 default:
                     // The other commands take x,y pairs, so even indices get dx and odd ones get
                     // dy. Relative (lowercase) commands are scaled but never shifted.
-                    for (var j = 0; j < nums.Count; j++) nums[j] = nums[j] * k + (abs ? (j % 2 == 0 ? dx : dy) : 0);
+                    for (var j = 0; j < nums.Count; j++) nums[j] = nums[j] * k + (abs || (lead && cmd == 'm' && j < 2) ? (j % 2 == 0 ? dx : dy) : 0);
                     break;
             }
             // Numbers are rewritten with up to four decimals, so the scaled path can differ
             // slightly from exact values.
+            lead = false;
             parts.Add(string.Join(" ", nums.Select(F4)));
         }
         return string.Join(" ", parts);
