@@ -83,11 +83,12 @@ public partial class InspectorDatePopover : UserControl
 
     private void SelectDay(DateTime day)
     {
-        // Keeps the current hour and minute when moving to another day. This path does not check
-        // the minimum time, so on the minimum's date the kept time may fall before it.
+        // Keeps the current hour and minute when moving to another day. On the minimum's date a
+        // kept time that falls before the minimum is raised to the minimum.
         var value = _isAllDay
             ? day.Date
             : day.Date.AddHours(_value.Hour).AddMinutes(_value.Minute);
+        if (!_isAllDay && _minimum is { } minimum && value < minimum) value = minimum;
         _value = value;
         ValueChanged?.Invoke(value);
         Rebuild();
