@@ -36,7 +36,10 @@ namespace Lanrera.Avalonia.Views.Insights
             // passed to both CanExecute and Execute.
             if (e.Source is LanreraLinkButton { Command: { } command, CommandParameter: null, Tag: string unitName }
                 && command.CanExecute(unitName))
+            {
                 command.Execute(unitName);
+                e.Handled = true;
+            }
         }
 
         private void OnContextMenuOpening(object? sender, ContextRequestedEventArgs e)
