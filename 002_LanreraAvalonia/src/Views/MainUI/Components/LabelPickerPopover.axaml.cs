@@ -24,6 +24,9 @@ namespace Lanrera.Avalonia.Views.MainUI.Components
 
         private readonly ObservableCollection<LabelRow> _rows = new();
 
+        // The toggle handler added by the panel overload, kept so a later call can remove it.
+        private Action<string, bool>? _panelToggle;
+
         public LabelPickerPopover()
         {
             InitializeComponent();
@@ -88,12 +91,14 @@ namespace Lanrera.Avalonia.Views.MainUI.Components
             Func<string, Color?>? swatchColor = panel.HasSwatches
                 ? name => panel.SwatchArgb(name) is { } argb ? Color.FromUInt32(argb) : (Color?)null
                 : null;
-            // Each call adds another LabelToggled handler and none is ever removed. Calling this
-            // twice on one card sends each toggle to the panel twice.
+            // Each call replaces the LabelToggled handler added by an earlier call, so a toggle
+            // reaches only the latest panel, once.
             Configure(panel.Labels, panel.CheckedLabels,
                 titleKey: panel.TitleKey, emptyKey: panel.EmptyKey, colorFor: swatchColor);
             // Fire-and-forget: the panel owns error handling.
-            LabelToggled += (name, add) => _ = panel.ToggleAsync(name, add);
+            if (_panelToggle is not null) LabelToggled -= _panelToggle;
+            _panelToggle = (name, add) => _ = panel.ToggleAsync(name, add);
+            LabelToggled += _panelToggle;
         }
 
         /// <summary>
