@@ -203,7 +203,14 @@ public partial class EmailDetailView : UserControl
         {
             // The top level is only used when it is a Window; otherwise SaveAttachment returns
             // without doing anything.
-            await SaveAttachment(selected, Window.GetTopLevel(this) as Window);
+            try
+            {
+                await SaveAttachment(selected, Window.GetTopLevel(this) as Window);
+            }
+            catch (Exception ex)
+            {
+                _ = new MessageBoxAvalonia(ex.Message, "Fehler", MessageBoxAvalonia.MessageBoxButtons.OK);
+            }
         }
     }
 }
