@@ -86,7 +86,7 @@ public partial class EmailDetailView : UserControl
             _activeHost = host;
             CancelClearFocusPage();
             // Moves the focused host to the last child, so it is drawn above the other page hosts.
-            try { FocusPageContainer.Children.Move(FocusPageContainer.Children.Count - 1, FocusPageContainer.Children.IndexOf(host)); }
+            try { FocusPageContainer.Children.Move(FocusPageContainer.Children.IndexOf(host), FocusPageContainer.Children.Count - 1); }
             catch { }
         };
         host.LostFocus += (_, _) =>
