@@ -178,6 +178,10 @@ public partial class EmailListView : UserControl
         _suppressScrollSave = true;   // 복원 끝나기 전 스크롤이 저장값을 덮지 않게
         _pendingIntro = true;
         _introIndex = 0;
+        if (_vm is { IsLoading: false })
+        {
+            Dispatcher.UIThread.Post(TryRestoreScroll, DispatcherPriority.Loaded);
+        }
     }
 
     // ===================== 키 호스트 =====================
@@ -528,6 +532,10 @@ public partial class EmailListView : UserControl
         // 범위가 바뀌면 인트로를 다시 돈다
         _pendingIntro = true;
         _introIndex = 0;
+        if (_vm is { IsLoading: false })
+        {
+            Dispatcher.UIThread.Post(TryRestoreScroll, DispatcherPriority.Loaded);
+        }
     }
 
     private void TryRestoreScroll()
