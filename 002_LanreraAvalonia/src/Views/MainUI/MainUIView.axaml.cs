@@ -168,6 +168,7 @@ public partial class MainUIView : UserControl
                 WireComposeLock(state);
             }
             this.ActualThemeVariantChanged += OnThemeVariantChanged;
+            ApplyTopBarBackground();
 
             // The view model is captured here rather than read from DataContext at unload.
             // Unloaded then detaches from the exact instance it subscribed to, even if DataContext
