@@ -27,6 +27,8 @@ public partial class NetworkCanvasView : UserControl
     private void OnPointerWheelChanged(object? sender, PointerWheelEventArgs e)
     {
         // Zoom with scroll wheel
+        if (e.Delta.Y == 0)
+            return;
         var zoomDelta = e.Delta.Y > 0 ? 0.1 : -0.1;
         // The wheel does nothing unless the DataContext is a NetworkCanvasViewModel.
         if (DataContext is Lanrera.Windows.Views.NetworkCanvas.NetworkCanvasViewModel vm)
