@@ -243,6 +243,7 @@ public partial class SharePopover : UserControl {
             _searchSeed = trimmed;
             _searchResults.Clear();
             _searchHasMore = false;
+            _searchSkip = 0;
         } else {
             _searchResults.Clear();
         }
@@ -283,7 +284,7 @@ public partial class SharePopover : UserControl {
                     // Results from a query the user has typed past are dropped here, even when the
                     // token was never cancelled, because _query is compared with the query this
                     // call was started for.
-                    if (cts.IsCancellationRequested || _query != query) return;
+                    if (cts.IsCancellationRequested || (_query ?? "").Trim() != query) return;
                     _searchResults = page;
                     _searchHasMore = outcome.HasMore;
                     if (!outcome.IsTenantWide) _searchSeed = "";
