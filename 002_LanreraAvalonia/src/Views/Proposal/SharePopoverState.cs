@@ -78,6 +78,8 @@ public sealed class SharePopoverState : INotifyPropertyChanged
         // an empty account.
         _account = groups.Count > 0 ? groups[0].Account : string.Empty;
         _selected.Clear();
+        _searchCts?.Cancel();
+        _matches = new List<ShareContact>();
         // The backing field is set directly so HandleInputChanged does not run while the popover
         // is being reset.
         _inputText = string.Empty;
@@ -114,7 +116,7 @@ public sealed class SharePopoverState : INotifyPropertyChanged
             {
                 AddFromText(token);
                 // This goes through the property setter, so HandleInputChanged runs again with
-                // empty text. That cancels any pending search and clears the matches.
+                // empty text when the field is not already empty, and clears the matches.
                 InputText = string.Empty;
                 return;
             }
@@ -250,6 +252,8 @@ public sealed class SharePopoverState : INotifyPropertyChanged
             _selected.Insert(0, contact);
         }
 
+        // The field is emptied past the setter, so a pending search is cancelled here.
+        _searchCts?.Cancel();
         _inputText = string.Empty;
         Raise(nameof(InputText));
         Raise(nameof(HasInput));
