@@ -83,11 +83,11 @@ public partial class CustomEmailWizardView : UserControl
         }
 
         /// <summary>
-        /// Items panel for the chip list, spaced like the chips' own margins.
+        /// Items panel for the chip list, spaced by the chips' own margins.
         /// </summary>
         public static object Build_9(IServiceProvider serviceProvider)
         {
-            return new StackPanel { Spacing = PresetSpacing };
+            return new WrapPanel { Orientation = Orientation.Horizontal };
         }
 
         // DNS record card: type badge, host name and the list of values.
