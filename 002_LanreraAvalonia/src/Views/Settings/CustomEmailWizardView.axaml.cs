@@ -183,7 +183,7 @@ public partial class CustomEmailWizardView : UserControl
         StepScroll.Opacity = 0;
         TimeSpan? start = null;
         DispatcherTimer.RunOnce(
-            () => { if (_fadeSeq == seq) StepSnapshot.IsVisible = false; },
+            () => { if (_fadeSeq == seq) { StepSnapshot.IsVisible = false; StepScroll.Opacity = 1; } },
             StepDuration + TimeSpan.FromMilliseconds(80));
         void Frame(TimeSpan t)
         {
