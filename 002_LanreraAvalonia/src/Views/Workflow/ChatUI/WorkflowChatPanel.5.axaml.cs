@@ -42,14 +42,19 @@ public partial class WorkflowChatPanel : UserControl
 	public void LoadFromService(WorkflowPersistentIdentity? id)
 	{
 		_workflowId = id;
+		_runtime = null;
 		var svc = App.Services.GetService<WorkflowService>();
-		// Nothing changes if the identity is null or the service has no runtime for it, but
-		// _workflowId is already stored above.
+		// If the identity is null or the service has no runtime for it, the panel is left without
+		// a runtime and only the message list is re-rendered.
 		if (id.HasValue && svc != null && svc.TryGet(id.Value, out var rt) && rt != null)
 		{
 			_runtime = rt;
 			// The tool list is reset to the single "send_response" entry on every successful load.
 			try { AvailableToolNames.Clear(); AvailableToolNames.Add("send_response"); } catch { }
+			RenderMessages();
+		}
+		else
+		{
 			RenderMessages();
 		}
 	}
@@ -102,7 +107,10 @@ public partial class WorkflowChatPanel : UserControl
 
 			var send = new Button { Content = "↩ Send", Padding = new global::Avalonia.Thickness(12, 6, 12, 6) };
 			// The handler captures this loop's message, so each button delivers its own message.
-			send.Click += async (_, __) => await DeliverAsync(m);
+			send.Click += async (_, __) =>
+			{
+				try { await DeliverAsync(m); } catch { }
+			};
 
 			panel.Children.Add(header);
 			panel.Children.Add(body);
