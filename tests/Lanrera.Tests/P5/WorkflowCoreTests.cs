@@ -1,5 +1,6 @@
 using System.Reflection;
 using Lanrera.Windows.Core;
+using Lanrera.Windows.Models;
 using Lanrera.Windows.WorkflowEngine;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
@@ -158,6 +159,17 @@ public class WorkflowCoreTests
         var mail = new EmailEntitySnapshot { Id = "m1", Subject = "**Approval test 1** - Hello ann, please confirm", Email = "ben@x.com" };
         var context = new WorkflowExecutionContext("run-1", new WorkflowDefinition(), mail);
         Assert.Equal("Re: Approval test 1", context.ResolveTemplate("Re: {{subject}}"));
+    }
+
+    [Fact]
+    public void A_cc_filter_rule_matches_the_cc_of_the_stored_mail_and_not_its_to()
+    {
+        var stored = new EmailEntity { Id = "m1", Email = "ben@x.com", ToRecipients = "me@x.com",
+            Body = new EmailBodyEntity { CcRecipients = "carol@z.com" } };
+        var mail = WorkflowSnapshotResolver.ToSnapshot(stored);
+        FilterRule Cc(string value) => new() { Field = FilterField.CcEmail, Condition = FilterCondition.Contains, Value = value };
+        Assert.True(FilterRuleTool.EvaluateRule(Cc("carol@z.com"), mail));
+        Assert.False(FilterRuleTool.EvaluateRule(Cc("me@x.com"), mail));
     }
 
     // ── guards ──
