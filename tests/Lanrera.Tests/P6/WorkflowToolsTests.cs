@@ -154,6 +154,16 @@ public class WorkflowToolsTests
     }
 
     [Fact]
+    public void Free_slot_search_moves_a_slot_that_would_run_past_the_workday_to_the_next_morning()
+    {
+        var today = DateTime.Today;
+        var monday = today.AddDays(7 + ((int)DayOfWeek.Monday - (int)today.DayOfWeek + 7) % 7);
+        var busy = new[] { new BusyInterval(monday.AddHours(9), monday.AddHours(17).AddMinutes(45), false, null, "Review", Array.Empty<string>()) };
+        var slot = TimeSlotTool.FirstFreeSlot(busy, 60, monday, monday.AddDays(2));
+        Assert.Equal(new FreeSlot(monday.AddDays(1).AddHours(9), monday.AddDays(1).AddHours(10)), slot);
+    }
+
+    [Fact]
     public void Web_crawl_aggregate_is_partial_when_some_pages_failed()
     {
         var agg = new NodeAggregate();
