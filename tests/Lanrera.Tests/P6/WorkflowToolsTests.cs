@@ -9,6 +9,7 @@ using Lanrera.Windows.WorkflowEngine.Core;
 using Lanrera.Windows.WorkflowEngine.Executors;
 using Lanrera.Windows.WorkflowEngine.Mcp;
 using Lanrera.Windows.WorkflowEngine.Mcp.Tools;
+using Lanrera.Windows.WorkflowEngine.Store;
 using Xunit;
 
 namespace Lanrera.Tests;
@@ -161,6 +162,37 @@ public class WorkflowToolsTests
         var busy = new[] { new BusyInterval(monday.AddHours(9), monday.AddHours(17).AddMinutes(45), false, null, "Review", Array.Empty<string>()) };
         var slot = TimeSlotTool.FirstFreeSlot(busy, 60, monday, monday.AddDays(2));
         Assert.Equal(new FreeSlot(monday.AddDays(1).AddHours(9), monday.AddDays(1).AddHours(10)), slot);
+    }
+
+    [Fact]
+    public void Linked_xlsx_sheet_reads_each_cell_into_its_row_and_column_without_phonetic_guides()
+    {
+        const string Ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
+        var path = Path.Combine(Path.GetTempPath(), "lanrera-p6-" + Guid.NewGuid().ToString("N") + ".xlsx");
+        try
+        {
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                void Entry(string name, string xml)
+                {
+                    using var w = new StreamWriter(zip.CreateEntry(name).Open());
+                    w.Write(xml);
+                }
+                Entry("xl/sharedStrings.xml", $"<sst {Ns}><si><t>氏名</t><rPh sb=\"0\" eb=\"2\"><t>シメイ</t></rPh></si></sst>");
+                Entry("xl/worksheets/sheet1.xml", $"<worksheet {Ns}><sheetData>"
+                    + "<row r=\"1\"><c t=\"s\"><v>0</v></c><c t=\"inlineStr\"><is><t>City</t></is></c></row>"
+                    + "<row r=\"3\"><c r=\"A3\" t=\"inlineStr\"><is><t>Kim</t></is></c><c r=\"B3\"><v>42</v></c></row>"
+                    + "</sheetData></worksheet>");
+            }
+            var grid = XlsxHelper.ReadGrid(path);
+            Assert.Equal(new[] { "氏名", "City" }, grid[0]);
+            Assert.Empty(grid[1]);
+            Assert.Equal(new[] { "Kim", "42" }, grid[2]);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 
     [Fact]
