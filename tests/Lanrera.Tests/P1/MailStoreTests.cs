@@ -83,6 +83,25 @@ public sealed class MailStoreTests : IDisposable
         Assert.Equal(1, await ctx.Emails.CountAsync(e => e.IsRead && e.IsFlagged && e.FolderRole == "inbox"));
     }
 
+    [Fact]
+    public async Task A_changed_inbox_uidvalidity_drops_the_inbox_copies_and_keeps_the_sent_mail()
+    {
+        var t0 = new DateTime(2026, 1, 1, 9, 0, 0, DateTimeKind.Utc);
+        var inbox = Mail("a", "inbox", t0);
+        var sent = Mail("c", "sent", t0.AddHours(1));
+        inbox.Uid = sent.Uid = 1;
+        await SeedAsync(inbox, sent);
+        var sync = new Lanrera.Windows.Imap.Sync.SyncStateManager(new AppPaths(_root), new EventBus(),
+            new Lanrera.Windows.Logger.ImapLogger(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance));
+        var inboxScope = Lanrera.Windows.Imap.Sync.UidValidityGuard.FolderScope.Inbox;
+
+        Assert.False(await Lanrera.Windows.Imap.Sync.UidValidityGuard.CheckAsync(Account, "inbox", inboxScope, 7, sync, _persistence));
+        Assert.True(await Lanrera.Windows.Imap.Sync.UidValidityGuard.CheckAsync(Account, "inbox", inboxScope, 8, sync, _persistence));
+
+        await using var ctx = _persistence.OpenStoreFor(Account).Create();
+        Assert.Equal(new[] { "c" }, await ctx.Emails.Select(e => e.Id).ToListAsync());
+    }
+
     public void Dispose()
     {
         _persistence.CloseAllContainers();

@@ -61,6 +61,13 @@ public class MailLogicTests
     }
 
     [Fact]
+    public void Mails_with_an_empty_message_id_and_no_references_stay_in_threads_of_their_own()
+    {
+        var tb = new ThreadBuilder();
+        Assert.NotEqual(tb.ComputeThreadId("", null, null), tb.ComputeThreadId("", null, null));
+    }
+
+    [Fact]
     public void Parsing_mime_strips_scripts_and_keeps_attachments()
     {
         var builder = new BodyBuilder

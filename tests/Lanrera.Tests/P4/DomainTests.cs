@@ -173,6 +173,22 @@ public class DomainJobTests
     }
 
     [Fact]
+    public void Insight_period_query_counts_a_sent_folder_mail_as_outgoing_only()
+    {
+        var t0 = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc);
+        var mails = new[]
+        {
+            new Lanrera.Windows.Models.EmailEntity { Id = "in", FolderRole = "inbox", Timestamp = t0.AddDays(1) },
+            new Lanrera.Windows.Models.EmailEntity { Id = "sent", FolderRole = "sent", Timestamp = t0.AddDays(1) },
+        }.AsQueryable();
+        var period = new Lanrera.Windows.Insights.InsightPeriod(t0, t0.AddMonths(1), Lanrera.Windows.Models.Insights.InsightPeriodType.Month);
+        var inPeriod = Lanrera.Windows.Insights.InsightQuery.InPeriod(mails, period);
+
+        Assert.Equal(new[] { "sent" }, Lanrera.Windows.Insights.InsightQuery.Outgoing(inPeriod).Select(e => e.Id));
+        Assert.Equal(new[] { "in" }, Lanrera.Windows.Insights.InsightQuery.Incoming(inPeriod).Select(e => e.Id));
+    }
+
+    [Fact]
     public void Proposal_store_returns_only_proposals_since_the_cutoff()
     {
         var store = new Lanrera.Windows.AiProposal.Services.ProposalStore();
