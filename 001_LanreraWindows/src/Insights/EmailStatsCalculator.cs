@@ -407,7 +407,7 @@ public sealed class EmailStatsCalculator
             foreach (var id in await ctx.Emails
                 .AsNoTracking()
                 .Where(e => sentIds.Contains(e.ThreadID))
-                .Where(e => !e.IsOutgoing)
+                .Where(e => !e.IsOutgoing && (e.FolderRole == null || e.FolderRole.ToLower() != "sent"))
                 .Where(e => e.Timestamp >= period.StartUtc && e.Timestamp < period.EndUtc)
                 .Select(e => e.ThreadID)
                 .Distinct()
