@@ -135,6 +135,29 @@ public class CalendarRecurrenceTests
         Assert.Equal(new[] { start, start.AddDays(2).AddHours(3), start.AddDays(7), start.AddDays(9) }, dates);
         Assert.All(items.Where(i => i.Date == start.AddDays(7)), i => Assert.True(CalendarRecurrenceExpander.IsVirtualInstance(i)));
     }
+
+    [Fact]
+    public void Synced_series_with_one_edited_occurrence_keeps_its_other_occurrences()
+    {
+        var start = new DateTime(2026, 1, 5, 9, 0, 0); // Monday
+        var master = new RemindItem
+        {
+            Id = "local-m", ExternalEventId = "g-series", EmailId = "me@x.com", Date = start, EndDate = start.AddHours(1),
+            Recurrence = new List<string> { "RRULE:FREQ=WEEKLY;COUNT=3" },
+        };
+        var edited = new RemindItem
+        {
+            Id = "local-e", ExternalEventId = "g-series_1", EmailId = "me@x.com", RecurringEventId = "g-series",
+            OriginalStartDate = start.AddDays(7), Date = start.AddDays(7).AddHours(2),
+        };
+
+        var items = CalendarRecurrenceExpander.ExpandForRange(new[] { master, edited }, Array.Empty<RemindItem>(),
+            start.AddDays(-1), start.AddDays(30));
+
+        Assert.Equal(new[] { start, start.AddDays(7).AddHours(2), start.AddDays(14) },
+            items.Select(i => i.Date).OrderBy(d => d).ToList());
+    }
+
 }
 
 public class DomainJobTests
