@@ -158,6 +158,16 @@ public class CalendarRecurrenceTests
             items.Select(i => i.Date).OrderBy(d => d).ToList());
     }
 
+    [Fact]
+    public void Yearly_rule_on_the_fourth_thursday_of_november_follows_the_weekday()
+    {
+        var start = new DateTime(2025, 11, 27, 12, 0, 0); // fourth Thursday of November 2025
+        var rule = CalendarRecurrenceRule.TryParse("RRULE:FREQ=YEARLY;BYMONTH=11;BYDAY=4TH;COUNT=3")!;
+
+        Assert.Equal(
+            new[] { start, new DateTime(2026, 11, 26, 12, 0, 0), new DateTime(2027, 11, 25, 12, 0, 0) },
+            CalendarRecurrenceExpander.EnumerateOccurrences(rule, start).ToList());
+    }
 }
 
 public class DomainJobTests
