@@ -376,6 +376,12 @@ public partial class EmailSenderViewModel : ObservableObject
             Recipients.Add(address);
         }
 
+        CcRecipients.Clear();
+        foreach (var address in SplitCsv(mail.Body?.CcRecipients ?? string.Empty).Where(x => x.ToLowerInvariant() != me && seen.Add(x.ToLowerInvariant())))
+        {
+            CcRecipients.Add(address);
+        }
+
         RecipientText = string.Empty;
         Subject = NormalizedReplySubject(CleanSubject(mail.Subject ?? string.Empty));
         SetSourceEmail(mail);
