@@ -6,6 +6,7 @@ using Lanrera.Avalonia.Views.MainUI.EmailDetail;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.EmailControl;
+using Lanrera.Windows.Views.MainUI.Compose;
 using Xunit;
 using static Lanrera.Tests.HeadlessSession;
 
@@ -64,4 +65,34 @@ public class ComposeAndReadingTests
         vm.Emails.Remove(mail);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void Reply_all_in_the_compose_window_keeps_the_original_cc_recipients()
+    {
+        var vm = Service<ComposeViewModel>();
+        vm.ResolveSessionAccount("me@example.com");
+        vm.PrefillReply(MailWithCc(), replyAll: true);
+
+        Assert.Equal(new[] { "ben@example.com", "ann@example.com" }, vm.Recipients.Select(r => r.Email));
+        Assert.Equal(new[] { "carl@example.com" }, vm.CcRecipients.Select(r => r.Email));
+    }
+
+    [AvaloniaFact]
+    public async Task Reply_all_in_the_side_pane_keeps_the_original_cc_recipients()
+    {
+        var vm = Service<EmailSenderViewModel>();
+        vm.UpdateAccountEmail("me@example.com");
+        await vm.EnterReplyAllModeAsync(MailWithCc());
+
+        Assert.Equal(new[] { "ben@example.com", "ann@example.com" }, vm.Recipients);
+        Assert.Equal(new[] { "carl@example.com" }, vm.CcRecipients);
+    }
+
+    private static EmailEntity MailWithCc() => new()
+    {
+        Id = "reply-all-cc", AccountEmail = "me@example.com", Email = "ben@example.com", Sender = "Ben",
+        ToRecipients = "me@example.com, ann@example.com", Subject = "Plan", Timestamp = DateTime.Now,
+        FolderRole = "inbox", InboxType = "Received",
+        Body = new EmailBodyEntity { CcRecipients = "carl@example.com, me@example.com", ImapPlainBody = "Hi", HasBodyContent = true },
+    };
 }
