@@ -233,6 +233,22 @@ public class P13bOtherScreensTests
     }
 
     [AvaloniaFact]
+    public void Crew_drops_a_deleted_document_from_its_list()
+    {
+        var vm = Service<CrewViewModel>();
+        vm.CreateNewCrew();
+        var crew = vm.Crews[0];
+        vm.SelectCrew(crew);
+        var doc = Assert.IsType<CrewDocument>(vm.SelectedDocument);
+        vm.DeleteDocument(doc);
+
+        Assert.DoesNotContain(vm.FilteredDocuments, d => d.Id == doc.Id);
+        Assert.NotEqual(doc.Id, vm.SelectedDocument?.Id);
+        vm.RequestDelete(crew);
+        vm.ConfirmDelete();
+    }
+
+    [AvaloniaFact]
     public void Priority_stack_shows_its_rows()
     {
         var vm = Service<PriorityStackViewModel>();
