@@ -149,17 +149,16 @@ public static class MailboxArchiveLoaderTool
         IReadOnlyList<string> accounts, Func<string, EmailDbContext> openStore,
         int limit = 20, CancellationToken ct = default)
     {
-        var all = new List<Dictionary<string, object>>();
+        var all = new List<EmailSummary>();
         foreach (var acct in accounts)
         {
             // Each account gets its own context, disposed before the next account is opened.
             await using var ctx = openStore(acct);
-            all.AddRange(MapForMcp(await FetchRecentSentAsync(ctx, acct, limit, ct).ConfigureAwait(false)));
+            all.AddRange(await FetchRecentSentAsync(ctx, acct, limit, ct).ConfigureAwait(false));
         }
-        // Each account returns up to limit rows, so the combined list is cut back to limit.
-        // Results are not re-sorted across accounts, so earlier accounts in the list fill the
-        // quota first.
-        return all.Take(limit).ToList();
+        // Each account returns up to limit rows, so the combined list is re-sorted by time and
+        // cut back to limit, keeping the newest mail across all accounts.
+        return MapForMcp(all.OrderByDescending(s => s.Date ?? DateTime.MinValue).Take(limit));
     }
 
     // ── 매핑 ──────────────────────────────────────────────────────────────
