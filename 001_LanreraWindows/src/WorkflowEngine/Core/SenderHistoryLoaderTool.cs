@@ -23,17 +23,19 @@ public static class SenderHistoryLoaderTool
         int limit = 20,
         CancellationToken ct = default)
     {
-        var all = new List<Dictionary<string, object?>>();
+        var all = new List<MailboxArchiveLoaderTool.EmailSummary>();
         // Each account store is opened and disposed in turn; every account may return up to limit
         // rows.
         foreach (var acct in accounts)
         {
             await using var ctx = openStore(acct);
             var rows = await FetchAsync(ctx, senderEmail, acct, limit, ct).ConfigureAwait(false);
-            all.AddRange(MailboxArchiveLoaderTool.MapForMcp(rows));
+            all.AddRange(rows);
         }
 
-        // The combined list is cut to limit again, so earlier accounts in the list fill it first.
-        return DataNodeLoaderTool.TakeLimit(all, limit);
+        // The combined list is re-sorted by time and cut to limit again, so the newest mail across
+        // all accounts is kept.
+        return DataNodeLoaderTool.TakeLimit<Dictionary<string, object?>>(
+            MailboxArchiveLoaderTool.MapForMcp(all.OrderByDescending(s => s.Date ?? DateTime.MinValue)), limit);
     }
 }
