@@ -154,6 +154,34 @@ public class WorkflowCoreTests
     }
 
     [Fact]
+    public async Task File_node_moves_a_file_to_a_tilde_destination_in_the_home_folder()
+    {
+        var ai = DispatchProxy.Create<IWorkflowAiClient, SilentAi>();
+        var orchestrator = new WorkflowOrchestrator(new NodeExecutorRegistry(new WorkflowEngineServices(ai)));
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var name = $"moved-{Guid.NewGuid():N}.txt";
+        var source = Path.Combine(home, "from-" + name);
+        await File.WriteAllTextAsync(source, "notes");
+        var move = Node(WorkflowNodeType.ActionFile, new WorkflowNodeConfig
+            { FileAction = FileActionType.Move, FilePath = source, FileDestination = "~/" + name });
+        try
+        {
+            // The file node reads after a mail summary, as the validator asks.
+            var chain = Chain(Node(WorkflowNodeType.TriggerManual), Node(WorkflowNodeType.ActionMailSummary), move,
+                Node(WorkflowNodeType.EndSimple));
+            var done = await orchestrator.ExecuteAsync(chain, EmailEntitySnapshot.Empty, "manual");
+            Assert.IsType<WorkflowRunResult.Success>(done);
+            Assert.Equal("notes", await File.ReadAllTextAsync(Path.Combine(home, name)));
+            Assert.False(File.Exists(source));
+        }
+        finally
+        {
+            File.Delete(source);
+            File.Delete(Path.Combine(home, name));
+        }
+    }
+
+    [Fact]
     public void Mail_subject_field_gives_the_title_of_the_stored_list_subject()
     {
         var mail = new EmailEntitySnapshot { Id = "m1", Subject = "**Approval test 1** - Hello ann, please confirm", Email = "ben@x.com" };
