@@ -526,6 +526,7 @@ public partial class WorkflowEditorView
         // handler (TunnelWheelIn), not here.
         if (IsFromExpandedCard(e.Source)) return; // 光标在卡片上滚轮，让列表/面板自己去滚，别顺手缩放画布。
 
+        if (e.Delta.Y == 0) return;
         var mouse = e.GetPosition(CanvasHost);
         var old = _scale;
         var step = e.Delta.Y > 0 ? 1.1 : 1.0 / 1.1;
