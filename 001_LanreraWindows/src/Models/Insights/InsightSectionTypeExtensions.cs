@@ -185,8 +185,8 @@ public static class InsightSectionTypeExtensions
         }),
     };
 
-    /// <summary>Phase 2 全集 — order 跟着 <see cref="Categorized"/>。</summary>
-    public static IReadOnlyList<InsightSectionType> Phase2 { get; } =
+    /// <summary>全集 — order 跟着 <see cref="Categorized"/>。</summary>
+    public static IReadOnlyList<InsightSectionType> CategorizedTypes { get; } =
         Categorized.SelectMany(c => c.Types).ToList();
 
     /// <summary>UI 分类 — TitleKey 是本地化 key，Types 是划归该类的 case 集合。</summary>

@@ -79,8 +79,8 @@ public partial class InsightsViewModel : ObservableObject
     public int SelectedSectionCount =>
         Categories.SelectMany(c => c.Items).Count(i => i.IsSelected);
     public string AnalysisItemsLabel => InsightLocalizer.L("insight.analysisItems");
-    /// <summary>Every analysis item ticked — the same Phase2 comparison as SelectAllLabel.</summary>
-    public bool SectionsAllSelected => SelectedSectionCount == InsightSectionTypeExtensions.Phase2.Count;
+    /// <summary>Every analysis item ticked — the same CategorizedTypes comparison as SelectAllLabel.</summary>
+    public bool SectionsAllSelected => SelectedSectionCount == InsightSectionTypeExtensions.CategorizedTypes.Count;
     public string SectionsCountLabel => SectionsAllSelected
         ? InsightLocalizer.L("insight.allSelected")
         : InsightLocalizer.L("insight.selectedCount", SelectedSectionCount, Categories.Sum(c => c.Items.Count));
@@ -103,10 +103,10 @@ public partial class InsightsViewModel : ObservableObject
     public string ContactDetailLabel => InsightLocalizer.L("insight.contactDetail");
     public string ComingSoonLabel => InsightLocalizer.L("insight.comingSoon");
     /// <summary>
-    /// The label compares the count against Phase2. It reads "deselect all" only when the ticked
-    /// count equals Phase2's size, which assumes the categories hold exactly the Phase2 types.
+    /// The label compares the count against CategorizedTypes. It reads "deselect all" only when the ticked
+    /// count equals the size of CategorizedTypes, which assumes the categories hold exactly those types.
     /// </summary>
-    public string SelectAllLabel => SelectedSectionCount == InsightSectionTypeExtensions.Phase2.Count
+    public string SelectAllLabel => SelectedSectionCount == InsightSectionTypeExtensions.CategorizedTypes.Count
         ? InsightLocalizer.L("insight.deselectAll")
         : InsightLocalizer.L("insight.selectAll");
     public IRelayCommand ToggleCreationCommand { get; }
@@ -167,9 +167,9 @@ public partial class InsightsViewModel : ObservableObject
 
     private void ToggleSelectAll()
     {
-        // This uses the same Phase2 comparison as SelectAllLabel, so the button's action always
+        // This uses the same CategorizedTypes comparison as SelectAllLabel, so the button's action always
         // matches its label. Any partial selection selects everything.
-        var allSelected = SelectedSectionCount == InsightSectionTypeExtensions.Phase2.Count;
+        var allSelected = SelectedSectionCount == InsightSectionTypeExtensions.CategorizedTypes.Count;
         foreach (var item in Categories.SelectMany(c => c.Items)) item.IsSelected = !allSelected;
     }
 
@@ -353,9 +353,9 @@ public partial class InsightsViewModel : ObservableObject
 
     private async Task CreateAsync()
     {
-        // The order follows Phase2, not the order of the category lists, so the calculator
+        // The order follows CategorizedTypes, not the order of the category lists, so the calculator
         // receives section types in one fixed sequence whatever order they were ticked.
-        var selectedTypes = InsightSectionTypeExtensions.Phase2
+        var selectedTypes = InsightSectionTypeExtensions.CategorizedTypes
             .Where(t => Categories.SelectMany(c => c.Items).Any(i => i.Type == t && i.IsSelected))
             .ToList();
         if (selectedTypes.Count == 0)
