@@ -13,7 +13,7 @@ public static class AppErrorObservability
     private static readonly object Gate = new();
     private static readonly List<ErrorEvent> OfflineBuffer = new();
     private const int OfflineBufferMax = 512;
-    // #2276: 누적 드롭 카운터 + 로그 스팸 방지. 오래된 항목부터 폐기하고 폐기 건수만 남긴다.
+    // 누적 드롭 카운터 + 로그 스팸 방지. 오래된 항목부터 폐기하고 폐기 건수만 남긴다.
     // 연결이 장시간 끊긴 상태에선 최신 512건만 보존되고 더 오래된 항목은 영구히 드롭된다.
     private static long _offlineDropSinceLastLog;
     private static long _offlineDropTotal;
@@ -34,7 +34,7 @@ public static class AppErrorObservability
     private static long NextEventSeq() => System.Threading.Interlocked.Increment(ref _eventSeqCounter);
     private static readonly List<(string Description, Action Task)> RecoveryQueue = new();
 
-    // #1061 — reason 값 sanitize
+    // reason 값 sanitize
     private static readonly Regex ReasonTokenRx = new("^[A-Za-z0-9_.:\\-]{1,64}$", RegexOptions.CultureInvariant);
     private static readonly HashSet<string> SearchActions = new() { "search_submit", "search_visible", "search_list_changed" };
     private static readonly HashSet<string> ConditionalKeys = new()
@@ -213,7 +213,7 @@ public static class AppErrorObservability
     }
 
     /// <summary>
-    /// #2276: 오래된 항목부터 폐기(oldest-drop)하되 폐기 건수를 누적 카운팅하고 로그는
+    /// 오래된 항목부터 폐기(oldest-drop)하되 폐기 건수를 누적 카운팅하고 로그는
     /// 최대 60초당 1회로 쓴다. 호출부가 lock(Gate) 안에서 호출한다.
     /// </summary>
     private static void TrimOfflineBufferLocked()

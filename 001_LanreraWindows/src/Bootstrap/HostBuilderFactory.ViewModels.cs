@@ -144,7 +144,7 @@ namespace Lanrera.Windows.Bootstrap
         ];
 
         /// <summary>
-        /// 안에서 다시 부르는 쪽이 직접 쥔 경로 — 바깥이 또 부르지 않는다(2026-11-15 #3175 M1).
+        /// 안에서 다시 부르는 쪽이 직접 쥔 경로 — 바깥이 또 부르지 않는다.
         /// </summary>
         private static readonly System.Collections.Generic.HashSet<string> OwnRetryLadderPaths = new(StringComparer.OrdinalIgnoreCase)
         {
@@ -285,7 +285,7 @@ namespace Lanrera.Windows.Bootstrap
                         // one-minute upgrade recheck.
                         var allMail = !string.IsNullOrWhiteSpace(cached.FolderRole) && Mail.FolderClassification.IsAllMail(cached.FolderRole);
                         _cache[accountEmail] = new CacheEntry(v, allMail, DateTime.UtcNow);
-                        // 캐시 경로도 no-all-mail 이면 잠정 baseline 마이그레이션(#2566)
+                        // 캐시 경로도 no-all-mail 이면 잠정 baseline 마이그레이션
                         if (!allMail) MigrateProvisionalBaseline(accountEmail, ProvisionalInboxUidValidity, v);
                         // A stored value still lets the stub baseline be upgraded, so accounts
                         // whose value comes from storage are migrated too.
@@ -364,7 +364,7 @@ namespace Lanrera.Windows.Bootstrap
                         return;
                     }
 
-                    // 실패했어도 캐시하면 wire=0 영구 고착(PR #2341 D5 및 PR #2487 cycle 34 P1 핫픽스). inbox 조회는 실제 UIDVALIDITY 를 반환 → validity 캐시.
+                    // 실패했어도 캐시하면 wire=0 영구 고착. inbox 조회는 실제 UIDVALIDITY 를 반환 → validity 캐시.
                     try
                     {
                         Lanrera.Windows.Models.MailSyncState fallbackCached = null;
@@ -423,7 +423,7 @@ namespace Lanrera.Windows.Bootstrap
                 Serilog.Log.Information("[UidValidity] 레거시 baseline 마이그레이션: {Email} validity {Old} → {New} (uid={Uid} 보존)",
                     accountEmail, bl.UidValidity, realValidity, bl.Uid);
             }
-            /// <summary>inbox 잠정 baseline 을 실제 inbox UIDVALIDITY 로 승격(#2566).</summary>
+            /// <summary>inbox 잠정 baseline 을 실제 inbox UIDVALIDITY 로 승격.</summary>
             private void MigrateProvisionalBaseline(string accountEmail, uint provisional, uint real)
             {
                 var bl = _sessions.Baseline(accountEmail);

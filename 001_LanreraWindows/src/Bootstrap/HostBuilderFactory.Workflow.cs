@@ -18,7 +18,7 @@ internal static partial class HostBuilderFactory
     /// </summary>
     private static void ConfigureWorkflow(IServiceCollection services)
     {
-        // #2116 — per-account workflow/metadata DB pool. The per-account WorkflowDbContext is
+        // per-account workflow/metadata DB pool. The per-account WorkflowDbContext is
         // resolved from this factory (DI IDbContextFactory<WorkflowDbContext>).
         services.AddSingleton<AccountWorkflowDbFactory>();
         // The factory is exposed under two keys that map to the same singleton, so code asking for
@@ -29,21 +29,21 @@ internal static partial class HostBuilderFactory
         // Registration order within this method does not matter: every factory below runs on first
         // resolve, not here, and every type is a singleton, so each lambda runs at most once per
         // container.
-        services.AddSingleton<WorkflowVersionStore>();                              // #2168 v2
+        services.AddSingleton<WorkflowVersionStore>();
         services.AddSingleton<WorkflowPersistenceController>(sp =>
         {
             // ActivatorUtilities fills the constructor from the container, so the resolver can be
             // set on the instance before anyone else receives it.
             var controller = ActivatorUtilities.CreateInstance<WorkflowPersistenceController>(sp);
-            // #2148 — the persistence controller reaches the sheet store lazily, so the store
+            // The persistence controller reaches the sheet store lazily, so the store
             // only has to be registered by the time anything persists.
             controller.SheetStoreResolver = () => sp.GetService<WorkflowDataSheetStore>();
             return controller;
         });
         services.AddSingleton<WorkflowDataSheetStore>();
-        // #2184 — the aggregated template-builder library.
+        // The aggregated template-builder library.
         services.AddSingleton<WorkflowTemplateStore>();
-        services.AddSingleton<WorkflowDocumentStore>();   // #2191 — native Draft/Version/Asset documents
+        services.AddSingleton<WorkflowDocumentStore>();   // Native Draft/Version/Asset documents
         services.AddSingleton<WorkflowMetadataStore>();
         services.AddSingleton<WorkflowCheckpointManager>();
         services.AddSingleton<WorkflowExecutionLog>();
@@ -81,11 +81,11 @@ internal static partial class HostBuilderFactory
             return new WorkflowAIContextProvider(
                 persistence,
                 () => LinkedEmailsSync(userRepo),
-                // #2002 §5 Step 2b — the most frequent contacts from the CRM directory.
+                // The most frequent contacts from the CRM directory.
                 () => Task.FromResult<IReadOnlyList<WorkflowAIContextProvider.ContactInfo>>(
                     ContextOrgContactsTool.FetchFrequentContacts(contacts.SearchContacts(string.Empty, 15), 15)),
                 null,
-                // #2002 §5 Step 2c: the DataSheet tool; read-only, no mutation.
+                // The DataSheet tool; read-only, no mutation.
                 () => ContextEnvironmentTool.FetchDataSheetsAsync(workflows, sheets),
                 null);
         });
@@ -99,7 +99,7 @@ internal static partial class HostBuilderFactory
             sp.GetRequiredService<PersistenceController>(),
             () => LinkedEmailsSync(sp.GetRequiredService<IUserRepository>())));
 
-        // Engine side ports over the product mail/calendar/AI-draft services (#1406).
+        // Engine side ports over the product mail/calendar/AI-draft services.
         services.AddSingleton(sp => new WorkflowMailLocatorResolver(
             sp.GetRequiredService<IEmailRepository>(),
             () => LinkedEmailsSync(sp.GetRequiredService<IUserRepository>())));
@@ -109,7 +109,7 @@ internal static partial class HostBuilderFactory
         services.AddSingleton(sp => new WorkflowContactRecipientResolver(
             sp.GetRequiredService<PersistenceController>(),
             () => LinkedEmailsSync(sp.GetRequiredService<IUserRepository>())));
-        // #2357 G7 — per-account IMAP UIDVALIDITY for the leasing dispatcher's cursor key.
+        // per-account IMAP UIDVALIDITY for the leasing dispatcher's cursor key.
         services.AddSingleton<WorkflowUidValidityProvider>(sp => new WorkflowUidValidityProvider(
             sp.GetRequiredService<Lanrera.Windows.Repositories.ISyncMetadataRepository>()));
         // The mail, calendar, attachment, draft and recipient adapters below take other services
@@ -128,7 +128,7 @@ internal static partial class HostBuilderFactory
         services.AddSingleton(sp => new WorkflowMailboxCommandsAdapter(
             sp.GetRequiredService<Lanrera.Windows.Imap.MailBackendResolver>(),
             sp.GetRequiredService<IWorkflowMailEndpointResolver>(),
-            // #2206 — move targets are resolved by flat email ID through the local mail store.
+            // Move targets are resolved by flat email ID through the local mail store.
             emailId => sp.GetRequiredService<WorkflowMailLocatorResolver>().LocateAsync(emailId),
             sp.GetRequiredService<WorkflowMailLabelResolver>(),
             sp.GetRequiredService<Lanrera.Windows.Imap.MailArchiveService>(),
@@ -154,7 +154,7 @@ internal static partial class HostBuilderFactory
                 () => LinkedEmailsSync(sp.GetRequiredService<IUserRepository>()))));
 
         // Every port is resolved as a required service: a missing registration fails loudly at
-        // construction instead of surfacing later as an opaque NullReferenceException (#1430).
+        // construction instead of surfacing later as an opaque NullReferenceException.
         services.AddSingleton<IWorkflowEngineServices>(sp => new WorkflowEngineServices(
             sp.GetRequiredService<IWorkflowAiClient>(),
             sp.GetRequiredService<WorkflowDataSheetStore>(),
@@ -164,18 +164,18 @@ internal static partial class HostBuilderFactory
             sp.GetRequiredService<WorkflowAttachmentSourceAdapter>(),
             sp.GetRequiredService<WorkflowDraftStoreAdapter>(),
             sp.GetRequiredService<WorkflowRecipientResolverAdapter>(),
-            sp.GetRequiredService<WorkflowDocumentStore>(),   // #2191 — native document REST
+            sp.GetRequiredService<WorkflowDocumentStore>(),   // Native document REST
             sp.GetRequiredService<WorkflowMailQuerySourceAdapter>(),
             new McpContactService(
                 sp.GetRequiredService<Lanrera.Windows.NetworkCanvas.NetworkCanvasStore>(),
                 () => LinkedEmailsSync(sp.GetRequiredService<IUserRepository>())),
-            // #2178 — read-node enrichment source: the per-email AI mailActions, resolved store-direct.
+            // read-node enrichment source: the per-email AI mailActions, resolved store-direct.
             sp.GetRequiredService<IWorkflowMailActionStore>(),
-            // #2256 — read tracking for the workflow read nodes.
+            // Read tracking for the workflow read nodes.
             sp.GetRequiredService<Lanrera.Windows.Insights.ReadTrackingRecorder>(),
-            // #2243 / v2 #2168 — staged-file gates for workflow attachments.
+            // staged-file gates for workflow attachments.
             sp.GetRequiredService<Lanrera.Windows.EmailLogic.AttachmentGateService>(),
-            // #2155 — the set of recipients this user has sent to, resolved at USE time
+            // The set of recipients this user has sent to, resolved at USE time
             // (a factory avoids a circular construction).
             () => sp.GetService<Lanrera.Windows.Manager.Contacts.ContactDirectory>() as
                 Lanrera.Windows.WorkflowEngine.Core.ISentRecipientHistory));
@@ -191,7 +191,7 @@ internal static partial class HostBuilderFactory
             var persistence = sp.GetRequiredService<WorkflowPersistenceController>();
             var userRepo = sp.GetRequiredService<IUserRepository>();
             var snapshots = sp.GetRequiredService<WorkflowSnapshotResolver>();
-            // #2302 H2 — the dispatcher's per-account UIDVALIDITY comparison reads the CACHED
+            // The dispatcher's per-account UIDVALIDITY comparison reads the CACHED
             // folder state, so a blocked IMAP call can never stall dispatch. The cache entry of an
             // account is dropped whenever a UidValidityChanged event is published for it.
             var uidValidity = new AllMailUidValidityCache(
@@ -217,21 +217,21 @@ internal static partial class HostBuilderFactory
                 () => LinkedEmailsSync(userRepo),
                 // Per-account cached UIDVALIDITY (AllMailPrefix); null when unknown — never 0.
                 getUidValidity: account => uidValidity.Get(account),
-                // #2302 H1 — the path→role map of the same cached state, queried ONLY at the
+                // The path→role map of the same cached state, queried ONLY at the
                 // baseline discriminator to separate a folder-RENAME from a genuine expunge rebuild.
                 getBaselineFolderRole: account => uidValidity.BaselineFolderRole(account),
-                // #2213 — organization trigger scope: inbox mail under a triggered org's participant
+                // Organization trigger scope: inbox mail under a triggered org's participant
                 // emails must dispatch; this supplies the CRM org↔email seed for the linked accounts.
                 loadOrganizationScope: (orgIds, ct) => sp.GetRequiredService<Lanrera.Windows.NetworkCanvas.NetworkCanvasStore>()
                     .LoadOrganizationTriggerScopeAsync(LinkedEmailsSync(userRepo), orgIds, ct),
-                // #2372 (c) — the detailed organization scope loader.
+                // The detailed organization scope loader.
                 loadOrganizationScopeDetailed: (orgIds, ct) => sp.GetRequiredService<Lanrera.Windows.NetworkCanvas.NetworkCanvasStore>()
                     .LoadOrganizationTriggerScopeDetailedAsync(LinkedEmailsSync(userRepo), orgIds, ct),
-                // #2277 — SPF/DKIM/DMARC triggers verify the sender through a Graph lookup.
+                // SPF/DKIM/DMARC triggers verify the sender through a Graph lookup.
                 getSenderAuth: (mail, ct) => sp.GetRequiredService<Lanrera.Windows.Imap.GraphMailSyncManager>()
                     .LookupSenderAuthAsync(mail.AccountEmail, mail.Id, mail.RfcMessageId, ct));
         });
-        // #2367 — the Schedule Trigger daemon. Depends only on WorkflowOrchestrator
+        // The Schedule Trigger daemon. Depends only on WorkflowOrchestrator
         // (same chain the dispatcher uses) — no cycle.
         services.AddSingleton(sp =>
         {
@@ -245,13 +245,13 @@ internal static partial class HostBuilderFactory
                 async wf =>
                 {
                     // Every cursor advance is saved with a version bump (`noBump` is FALSE).
-                    // #2353 — persist is the ONLY acceptable outcome: a failed save throws, so the
+                    // Persist is the ONLY acceptable outcome: a failed save throws, so the
                     // daemon does not treat this run's cursor advance as stored.
                     if (!await persistence.UpdateWorkflowAsync(wf, noBump: false).ConfigureAwait(false))
                         throw new System.IO.IOException("workflow_persist_failed — the schedule daemon change could not be saved to the local store.");
                 });
         });
-        // The ONE action store (#2130 step 2).
+        // The ONE action store.
         services.AddSingleton<IWorkflowMailActionStore>(sp =>
         {
             // This is the single action store; the engine services and the approval manager both
@@ -267,8 +267,8 @@ internal static partial class HostBuilderFactory
         {
             var persistence = sp.GetRequiredService<WorkflowPersistenceController>();
             var snapshots = sp.GetRequiredService<WorkflowSnapshotResolver>();
-            // The action store (#2130 step 5): mark the proposal APPLIED on Approve so the
-            // node never re-surfaces it — and record it on the per-email proposal (#1478).
+            // The action store: mark the proposal APPLIED on Approve so the
+            // node never re-surfaces it — and record it on the per-email proposal.
             var actionStore = sp.GetRequiredService<IWorkflowMailActionStore>();
             // The account-scope lambda returns null when no snapshot is found for the email ID.
             var approval = new WorkflowApprovalManager(
@@ -276,12 +276,12 @@ internal static partial class HostBuilderFactory
                     sp.GetRequiredService<WorkflowCheckpointManager>(),
                     id => persistence.FetchWorkflowAsync(id),
                     sp.GetRequiredService<Core.EventBus>(),
-                    // #1430 — account-scoped gate: resolve the holding email's account so a
+                    // account-scoped gate: resolve the holding email's account so a
                     // team member never sees (or acts on) another account's approvals.
                     async emailId => (await snapshots.FetchSnapshotsAsync(new[] { emailId }))
                         .FirstOrDefault()?.AccountEmail,
 
-                // #1700 #397 — a DECIDED hold also drops its standing Draft Studio entry.
+                // A DECIDED hold also drops its standing Draft Studio entry.
                 async (accountEmail, draftId) =>
                 {
                     // Draft Studio removal runs first and is skipped when IMcpServices is not
@@ -289,7 +289,7 @@ internal static partial class HostBuilderFactory
                     // there propagates to the caller.
                     var drafts = sp.GetService<Lanrera.Windows.WorkflowEngine.Mcp.IMcpServices>()?.Drafts;
                     if (drafts is not null) await drafts.RemoveDraftAsync(accountEmail, draftId);
-                    // v2 #2168 — completion (including a user-Rejected hold) also cleans the
+                    // completion (including a user-Rejected hold) also cleans the
                     // IMAP Drafts-folder original. Best-effort, never blocks.
                     var draftStore = sp.GetService<WorkflowDraftStoreAdapter>();
                     // GetService returns null instead of throwing when the adapter is
@@ -303,7 +303,7 @@ internal static partial class HostBuilderFactory
                             // decision.
                             var removed = await draftStore.RemoveServerDraftAsync(accountEmail, draftId);
                             if (!removed)
-                                // #2178 — warn, not debug: a leftover IMAP-Drafts original is
+                                // warn, not debug: a leftover IMAP-Drafts original is
                                 // actionable (the cleanup invariant failed), not noise.
                                 Serilog.Log.Warning("[#2178] 승인/거부 후 서버 초안 정리 실패 ({Account}) draftId={DraftId}",
                                     accountEmail, Lanrera.Windows.ViewModels.LogPrivacy.MailTag(draftId));
@@ -327,9 +327,9 @@ internal static partial class HostBuilderFactory
                     action.MarkApprovalCompleted(runId);
                     await actionStore.UpdateActionAsync(emailId, action.ToJson());
                 },
-                // #1664 — the feedback loop, when registered.
+                // The feedback loop, when registered.
                 sp.GetService<WorkflowFeedbackLoop>(),
-                // #2204 — the body-reapply seam: resolve a fresh snapshot of the email, scoped to
+                // The body-reapply seam: resolve a fresh snapshot of the email, scoped to
                 // the given account when one is passed.
                 async (emailId, accountEmail, ct) =>
                 {
@@ -348,7 +348,7 @@ internal static partial class HostBuilderFactory
                     var snaps = await resolver.FetchSnapshotsAsync(new[] { emailId }, ct);
                     return snaps.FirstOrDefault();
                 },
-                // #2252 — the linked accounts of the user manager; the account cache is refreshed
+                // The linked accounts of the user manager; the account cache is refreshed
                 // first when no primary account is known yet.
                 async () =>
                 {
@@ -366,7 +366,7 @@ internal static partial class HostBuilderFactory
             persistence.WorkflowDeleted += approval.OnWorkflowDeleted;
             return approval;
         });
-        // #2103 — workflow rows are reset on sign-out so the next account starts clean.
+        // Workflow rows are reset on sign-out so the next account starts clean.
         services.AddSingleton<WorkflowLogoutReset>();
     }
 }

@@ -167,7 +167,7 @@ internal static partial class HostBuilderFactory
                 if (draftStore is not null)
                     await draftStore.RemoveDraftAsync(accountEmail, draftId);
 
-                // [#2178] 승인/거부 뒤에도 서버쪽 초안을 치운다.
+                // 승인/거부 뒤에도 서버쪽 초안을 치운다.
                 var adapter = sp.GetService<WorkflowDraftStoreAdapter>();
                 // Without the adapter no server-side cleanup is attempted, and approval or
                 // rejection still completes.

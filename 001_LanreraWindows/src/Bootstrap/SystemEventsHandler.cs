@@ -8,7 +8,7 @@ using Serilog;
 namespace Lanrera.Windows.Bootstrap;
 
 /// <summary>
-/// 팀 3(#1566) — 슬립 신호마다 IMAP IDLE 세션을 전면 종료하고,
+/// 팀 3 — 슬립 신호마다 IMAP IDLE 세션을 전면 종료하고,
 /// 복귀 신호에는 포그라운드 복구 경로를 호출한다.
 /// </summary>
 internal static class SystemEventsHandler
@@ -40,7 +40,7 @@ internal static class SystemEventsHandler
         // The handler is kept in a field so Detach can remove the same delegate instance.
         SystemSignals.PowerChanged += _powerHandler;
 
-        // [#1568] 세션 잠금 해제/로그온을 포그라운드 복구 경로로 잇는다.
+        // 세션 잠금 해제/로그온을 포그라운드 복구 경로로 잇는다.
         _sessionHandler = change =>
         {
             switch (change)

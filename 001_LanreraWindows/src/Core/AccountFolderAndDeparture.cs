@@ -25,7 +25,7 @@ public static class AccountDataFolder
     public static bool IsOpen => CurrentKey is not null;
     // DATA(세션별) — accounts\<key>\ 아래 RootDir 상대. 로그인 전에는 "_signed-out" 자리로 간다.
     public static string PathFor(string relative) => PathUnder(AppDataFolder.Root, relative);
-    /// <summary>인스턴스 RootDir 상대 경로 — AppPaths.GetPath용(약속#18).</summary>
+    /// <summary>인스턴스 RootDir 상대 경로 — AppPaths.GetPath용.</summary>
     public static string PathUnder(string rootDir, string relative)
     {
         string accountRoot = AccountRoot(rootDir);
@@ -33,7 +33,7 @@ public static class AccountDataFolder
         EnsureDir(Path.GetDirectoryName(path));
         return path;
     }
-    /// <summary>인스턴스 RootDir 상대 폴더 — AppPaths.GetDir용(약속#18).</summary>
+    /// <summary>인스턴스 RootDir 상대 폴더 — AppPaths.GetDir용.</summary>
     public static string DirUnder(string rootDir, string relative)
     {
         string dir = System.IO.Path.Combine(AccountRoot(rootDir), relative);

@@ -45,7 +45,7 @@ namespace Lanrera.Windows.EmailLogic {
         /// <summary>Graph 토큰 없음 — 재시도해도 달라지지 않는 상태 오류. 호출부 폴백 판정 단일 기준.</summary>
         public const string TokenMissingError = "no graph access token";
 
-        /// <summary>#2305 응답 유실 시 보낸편지함에서도 못 찾은 경우 — 재시도하면 이중 발송 위험이 있어 호출부가 폴백하면 안 된다.</summary>
+        /// <summary>응답 유실 시 보낸편지함에서도 못 찾은 경우 — 재시도하면 이중 발송 위험이 있어 호출부가 폴백하면 안 된다.</summary>
         public const string SendUnverifiedError = "graph send unverified (no response · sent items check failed)";
 
         private const string ClientIdHeader = "X-Lanrera-Client-ID";
@@ -54,10 +54,10 @@ namespace Lanrera.Windows.EmailLogic {
         private readonly IHttpClientFactory _httpFactory;
         private readonly ImapLogger _log;
 
-        // 테스트에서 재시도 대기를 즉시 통과시키기 위한 주입점(#2224).
+        // 테스트에서 재시도 대기를 즉시 통과시키기 위한 주입점.
         private readonly Func<TimeSpan, CancellationToken, Task> _delay;
 
-        // #2475: 응답 못 받은 발송의 보낸편지함 첫 확인 창.
+        // 응답 못 받은 발송의 보낸편지함 첫 확인 창.
         private const int AmbiguousVerifyDelayMs = 5_000;
         // 1차 확인에서 못 찾았을 때 한 번 더 확인하기 전 대기.
         private const int AmbiguousRecheckDelayMs = 25_000;
@@ -102,14 +102,14 @@ namespace Lanrera.Windows.EmailLogic {
         // 호출부가 Graph 네이티브 실패 시 IMAP 폴백하는 계약:
         //   null  = 발송 결과 확정(성공 or 거절 확정 4xx) → 폴백 금지.
         //   TokenMissingError 등 '발송 시도 전' 상태 오류 → IMAP 폴백 안전.
-        //   SendUnverifiedError = 발송이 나갔을 수 있음 → 폴백 금지([#2224]).
+        //   SendUnverifiedError = 발송이 나갔을 수 있음 → 폴백 금지.
         public async Task<string?> SendAsync(string accountEmail, MimeMessage message, CancellationToken ct = default) {
-            // #2305: 확인 열쇠는 직렬화 전에 붙인다 — Graph 가 보낸편지함 사본에 실어 두는 표지.
+            // 확인 열쇠는 직렬화 전에 붙인다 — Graph 가 보낸편지함 사본에 실어 두는 표지.
             var clientId = EnsureClientId(message);
             byte[] rawMime;
             using (var ms = new MemoryStream()) { await message.WriteToAsync(ms, ct); rawMime = ms.ToArray(); }
 
-            // #2153: raw MIME이 한도를 넘으면 draft 분해 경로를 먼저 시도하고,
+            // raw MIME이 한도를 넘으면 draft 분해 경로를 먼저 시도하고,
             // 분리할 첨부가 없으면 기존 sendMail 로 둔다.
             if (rawMime.Length > RawMimeSendMailLimitBytes) {
                 _log.Info("[#2153] Graph 대용량 발송 경로 진입 — raw MIME {Bytes}B > {Limit}B ({Email})",
@@ -126,7 +126,7 @@ namespace Lanrera.Windows.EmailLogic {
                 _ => TrySendOnceAsync(accountEmail, base64Mime, message.Subject, ct), ct);
         }
 
-        // #2475: sendMail 과 draft send(#2153 대용량)가 함께 쓰는 재시도 경로. 한 회차라도 응답 없음(Ambiguous)으로
+        // sendMail 과 draft send(대용량)가 함께 쓰는 재시도 경로. 한 회차라도 응답 없음(Ambiguous)으로
         // 끝났으면 보낸편지함을 확인하고, 확인이 안 되면 최종 결과는 「모름」 — 앞 회차가 나갔을 수 있어 실패로 단정하지 않는다.
         // null = 발송 확정, non-null = 호출부에 돌려줄 실패 문자열.
         private async Task<string?> SendWithVerifyAsync(string op, string accountEmail, string? clientId,
@@ -249,7 +249,7 @@ namespace Lanrera.Windows.EmailLogic {
             return result;
         }
 
-        // HTTP POST 회차 1개([#2224] 재시도 판정, [#2475] 응답 유실 구분). 네트워크 예외의 판정 기준은 ExternalCreateGate 단일이다.
+        // HTTP POST 회차 1개(재시도 판정, 응답 유실 구분). 네트워크 예외의 판정 기준은 ExternalCreateGate 단일이다.
         // ambiguous404 는 draft send 전용: 같은 draft 를 두 번 보낼 수 없어 404 는 앞 회차가 나간 결과일 수 있다.
         private async Task<GraphSendAttempt> TryPostOnceAsync(string op, string url, string token,
             Func<HttpContent?> content, Func<System.Net.HttpStatusCode, bool> isSuccess, bool ambiguous404, CancellationToken ct) {
@@ -272,7 +272,7 @@ namespace Lanrera.Windows.EmailLogic {
                 // These codes are treated as definite rejections; all other failures are retried
                 // subject to the ambiguity check.
                 bool permanent = respCode is 400 or 401 or 403;
-                // #2475: 이 요청으로 발송이 나갔을 수 있는 응답뿐 — 404 는 draft 경로만 모름이다.
+                // 이 요청으로 발송이 나갔을 수 있는 응답뿐 — 404 는 draft 경로만 모름이다.
                 bool ambiguous = ExternalCreateGate.OfStatus(respCode) == Lanrera.Windows.Utilities.CreateFailure.Unknown
                     || (ambiguous404 && respCode == 404);
                 return new GraphSendAttempt(false, permanent, ambiguous, msg, $"http_{respCode}", respCode, sw.ElapsedMilliseconds, RetryAfterOf(resp));
@@ -289,7 +289,7 @@ namespace Lanrera.Windows.EmailLogic {
             }
         }
 
-        // #2475: 보낸편지함 확인 — 첫 대기 뒤 확인하고, 못 찾으면 25초 더 기다려 한 번 더 확인한다.
+        // 보낸편지함 확인 — 첫 대기 뒤 확인하고, 못 찾으면 25초 더 기다려 한 번 더 확인한다.
         private async Task<(SentLookupResult Result, string VerifiedMark)> VerifyAfterAmbiguousAsync(
             string accountEmail, string? clientId, int firstWaitMs, CancellationToken ct) {
             // The delay is injectable, so tests skip both the first wait and the 25 s recheck
@@ -308,7 +308,7 @@ namespace Lanrera.Windows.EmailLogic {
             SentLookupResult.Found => "found", SentLookupResult.NotFound => "not_found", _ => "unknown"
         };
 
-        // #2475: 실패한 회차가 이번 요청으로 나갔을 수 있는지 — 판정 기준은 ExternalCreateGate 단일.
+        // 실패한 회차가 이번 요청으로 나갔을 수 있는지 — 판정 기준은 ExternalCreateGate 단일.
         // OperationCanceledException 은 여기 두지 않는다 — 사용자 취소는 호출부가 원인을 나눈다.
         internal static bool IsAmbiguousFailure(Exception ex)
             => ExternalCreateGate.OfException(ex) == Lanrera.Windows.Utilities.CreateFailure.Unknown;
@@ -331,7 +331,7 @@ namespace Lanrera.Windows.EmailLogic {
             return null;
         }
 
-        // 확인 열쇠([#2305])를 발송할 메시지에 붙인다(이미 있으면 그 값을 돌려준다).
+        // 확인 열쇠를 발송할 메시지에 붙인다(이미 있으면 그 값을 돌려준다).
         // 붙이지 못하면 null — 응답을 못 받은 회차는 확인 없이 「확인 불가」 로 끝난다.
         private string? EnsureClientId(MimeMessage message) {
             // The header is added before serialization so that the sent-folder copy carries it; a
@@ -367,7 +367,7 @@ namespace Lanrera.Windows.EmailLogic {
                 _log, accountEmail, ct);
         }
 
-        // #2153: Graph sendMail 은 raw MIME 본문 한도가 있어 대용량 첨부는 draft 생성 → 첨부별 업로드
+        // Graph sendMail 은 raw MIME 본문 한도가 있어 대용량 첨부는 draft 생성 → 첨부별 업로드
         // (≤3MB 단일 / 초과는 업로드 세션 청크) → send 로 분해한다. 발송에 실패하면 draft 를 지운다.
         // 분리할 첨부가 없거나 MIME 재파싱이 불가한 메일은 false 를 돌려 기존 sendMail 경로를 유지한다.
         private async Task<(bool Handled, string? Error)> SendViaDraftAsync(
@@ -437,7 +437,7 @@ namespace Lanrera.Windows.EmailLogic {
                     // The clientId header travels inside the shell MIME, so the sent-folder check
                     // can still find the message after a lost send response.
                     failure = await SendWithVerifyAsync("send(draft)", accountEmail, clientId,
-                        // 404 는 앞 회차로 이미 나간 draft 일 수 있어 모름으로 본다([#2475]).
+                        // 404 는 앞 회차로 이미 나간 draft 일 수 있어 모름으로 본다.
                         _ => TryPostOnceAsync("send(draft)", $"{MessagesUrl}/{esc}/send", token,
                             // 본문 없는 빈 POST — 빈 바이트 배열을 보낸다.
                             () => new ByteArrayContent(Array.Empty<byte>()),
@@ -470,7 +470,7 @@ namespace Lanrera.Windows.EmailLogic {
             return ms.ToArray();
         }
 
-        // #2153: 본문 분해 — Multipart 아래의 첨부 파트를 collected 로 옮기고 원본 Multipart 에서 뺀다.
+        // 본문 분해 — Multipart 아래의 첨부 파트를 collected 로 옮기고 원본 Multipart 에서 뺀다.
         //   인라인 = Content-ID 와 파일 이름이 모두 있는 파트, 첨부 = Content-ID 없이 attachment 이거나 파일 이름이 있는 파트.
         //   includeInline 이 거짓이면 인라인 파트는 남긴다.
         private static void StripAttachmentParts(MimeEntity entity, List<OutgoingAttachment> collected, bool includeInline) {
@@ -517,7 +517,7 @@ namespace Lanrera.Windows.EmailLogic {
             }
         }
 
-        // #2153: MIME shell 로 draft 를 만든다 — 응답을 못 받으면 다시 만들지 않는다(중복 draft 방지).
+        // MIME shell 로 draft 를 만든다 — 응답을 못 받으면 다시 만들지 않는다(중복 draft 방지).
         private async Task<(string? Id, string? Error)> CreateDraftAsync(string token, byte[] shellMime, CancellationToken ct) {
             var b64 = Convert.ToBase64String(shellMime);
             // resendUnknown is false, so a create whose outcome is unknown is not repeated,
@@ -663,7 +663,7 @@ namespace Lanrera.Windows.EmailLogic {
             }
         }
 
-        // #2154: 초안 저장 — 기존 초안이 있으면 PATCH 로 갱신하고 첨부를 맞추며, 없거나 서버에서 사라졌으면 새로 만든다.
+        // 초안 저장 — 기존 초안이 있으면 PATCH 로 갱신하고 첨부를 맞추며, 없거나 서버에서 사라졌으면 새로 만든다.
         public async Task<(string? Id, string? Error)> UpsertDraftAsync(string accountEmail, MimeMessage message, string? existingDraftId = null, CancellationToken ct = default) {
             var token = await _graphToken(accountEmail);
             if (string.IsNullOrEmpty(token)) {

@@ -5,7 +5,7 @@ using Serilog;
 namespace Lanrera.Windows.Imap;
 
 /// <summary>
-/// #1727: IMAP 폴더 경로에서 inbox_type 파생 + 시스템 폴더 스킵 판정.
+/// IMAP 폴더 경로에서 inbox_type 파생 + 시스템 폴더 스킵 판정.
 ///
 /// 예시 시나리오:
 ///   - Folder "[Gmail]/Sent Mail"  → inbox_type "Sent mail"
@@ -42,12 +42,12 @@ public static class InboxTypeResolver
     /// 폴더 경로 + (sender_email, logged_in_account) 쌍에서 저장할 inbox_type 문자열을 결정.
     /// Gmail 하이브리드 서버(라벨 = 폴더)에서는 <c>gmailLabels</c> 가 전달되면 X-GM-LABELS 가 폴더보다 우선.
     ///
-    /// #2422: 주소 라벨 → 계정 역할 치환 제거.
+    /// 주소 라벨 → 계정 역할 치환 제거.
     ///   - Gmail 라벨: 정규화된 라벨 중 all_mail 을 뺀 나머지를 쉼표로 결합, 남는 라벨이 없으면 발신자 기준
     ///   - IMAP 시스템 폴더: 한 폴더에 보낸·받음이 섞여 폴더명으로 단일 라벨 로컬라이즈 불가 — 발신자가 계정이면 Sent, 아니면 Received
     ///   - 로그인 계정 로컬 라벨: 경로 캡처 (WOOPA 등)
     ///
-    /// #2143 Phase 1 시스템 라벨 INCLUDE 정책:
+    /// 시스템 라벨 INCLUDE 정책:
     ///   - All Mail(gmailLabels 없는 폴백 경로) → 발신자가 계정이면 Sent, 아니면 Received
     ///   - 주소 라벨로 From을 치환하지 않음
     /// </summary>
@@ -58,7 +58,7 @@ public static class InboxTypeResolver
         string[]? gmailLabels = null,
         GmailLabelNormalizer? normalizer = null)
     {
-        // #1820: 하이브리드 Gmail 라벨 경로. X-GM-LABELS 가 폴더보다 우선한다.
+        // 하이브리드 Gmail 라벨 경로. X-GM-LABELS 가 폴더보다 우선한다.
         if (gmailLabels is not null && gmailLabels.Length > 0 && normalizer is not null)
         {
             // Labels are normalized before filtering, so the "all_mail" check works on normalized
@@ -115,7 +115,7 @@ public static class InboxTypeResolver
         => !string.IsNullOrEmpty(sender) && string.Equals(sender, user, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// #1727: inbox_type 저강도 정규화 (첫 글자 대문자, 나머지 소문자).
+    /// inbox_type 저강도 정규화 (첫 글자 대문자, 나머지 소문자).
     /// SPEC §3.9.4 유지.
     /// </summary>
     private static string Capitalize(string s)

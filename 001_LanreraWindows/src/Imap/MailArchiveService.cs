@@ -17,7 +17,7 @@ public readonly record struct MailArchiveTarget(
 public readonly record struct MailArchivePlacement(string FolderRole, string InboxType, bool IsArchived);
 
 /// <summary>
-/// #2573: 메일 보관 축의 단일 적용 진입점 — 로컬 스토어 갱신과 서버 반영을 <b>한 벌</b>로 합친다.
+/// 메일 보관 축의 단일 적용 진입점 — 로컬 스토어 갱신과 서버 반영을 <b>한 벌</b>로 합친다.
 ///
 /// 로컬 갱신이 서버 반영보다 먼저(낙관적), 서버 실패는 로그만 남기고 로컬 변경은 유지한다.
 /// 그리고 <b>이미 그 상태면 아무 일도 하지 않는다</b>.
@@ -40,7 +40,7 @@ public sealed class MailArchiveService
     }
 
     /// <summary>
-    /// 보관/보관 해제의 행위 계약 — 백엔드와 무관한 순수 결정 표 (#2573).
+    /// 보관/보관 해제의 행위 계약 — 백엔드와 무관한 순수 결정 표.
     /// </summary>
     /// <param name="archive">true=보관, false=보관 해제.</param>
     /// <param name="isOutgoing">보낸 메일 여부 — 보관 해제의 복귀 칸(받은/보낸) 결정에만 쓰인다.</param>
@@ -52,7 +52,7 @@ public sealed class MailArchiveService
                 : new MailArchivePlacement("inbox", "Received", false);
 
     /// <summary>보관 함으로 옮김: 로컬 범위를 보관 칸(All Mail)으로 다시 쓰고 서버에 반영한다.</summary>
-    /// <param name="processedBy">#2574 맥락 귀속: 보관을 일으킨 화면/액션(예 "sidebar.drop"·"viewmodel.archive.single")이
+    /// <param name="processedBy">맥락 귀속: 보관을 일으킨 화면/액션(예 "sidebar.drop"·"viewmodel.archive.single")이
     /// 로컬 행 스탬프에 함께 기록된다.</param>
     public Task<MailArchiveOutcome> ArchiveAsync(MailArchiveTarget target, CancellationToken ct = default, string? processedBy = null)
         => ApplyAsync(target, archive: true, ct, processedBy);
@@ -87,7 +87,7 @@ public sealed class MailArchiveService
             return MailArchiveOutcome.NoLocalRow;
         }
 
-        // 최근 로컬 변경으로 표시한다(#2574).
+        // 최근 로컬 변경으로 표시한다.
         Imap.Sync.RecentLocalChangeRegistry.Shared.Mark([target.EmailId]);
 
         // The descriptor sent to the server carries the new folder role and archived flag, not the
@@ -139,7 +139,7 @@ public sealed class MailArchiveService
         }
         catch (Exception ex)
         {
-            // #2573: 서버 반영 실패는 경고로 남기고 로컬 변경은 유지한다.
+            // 서버 반영 실패는 경고로 남기고 로컬 변경은 유지한다.
             Serilog.Log.Warning(ex, "[MailArchive][#2573] {Op} 서버 반영 실패(로컬 축은 유지) id={Id}", op, LogPrivacy.MailTag(target.EmailId));
             // Failures are only logged here, so the caller has no rollback to perform.
             return 0;

@@ -119,7 +119,7 @@ public static class DeviceStoreCheck
         return await SqliteModelSchema.ReconcileAsync(db, "[기기 점검]", false).ConfigureAwait(false);
     }
 
-    /// <summary>계정 DB 하나의 중복군 수 — 같은 msgid·폴더 역할을 가진 메일 묶음 (P1-6).</summary>
+    /// <summary>계정 DB 하나의 중복군 수 — 같은 msgid·폴더 역할을 가진 메일 묶음.</summary>
     public static async Task<int> DuplicateMailRowsAsync(EmailDbContext ctx, CancellationToken ct)
     {
         // 중복이 있을 수 없는 메일(msgid 없음)은 대조에서 뺀다.
@@ -151,7 +151,7 @@ public static class DeviceStoreCheck
         return new { total, accounts };
     }
 
-    /// <summary>기기 상태 + 체계 어긋남 — 직접 점검·자동 수집이 공유하는 한 읽기 (Phase P1 UX-4).</summary>
+    /// <summary>기기 상태 + 체계 어긋남 — 직접 점검·자동 수집이 공유하는 한 읽기.</summary>
     public static async Task<object> ReadStateAsync(IServiceProvider services, CancellationToken ct)
     {
         var root = AppDataFolder.Root;

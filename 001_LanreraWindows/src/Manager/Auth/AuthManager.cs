@@ -39,7 +39,7 @@ public sealed class AuthManager
     // 연결(링크) 흐름을 시작한 공급자
     public string PendingLinkProvider { get; private set; }
     public void ClearPendingLinkProvider() => PendingLinkProvider = null;
-    // 로그인 흐름을 시작한 공급자(#2653)
+    // 로그인 흐름을 시작한 공급자
     public string PendingLoginProvider { get; private set; }
     public void ClearPendingLoginProvider() => PendingLoginProvider = null;
     private readonly ApiClient _api;
@@ -157,7 +157,7 @@ public sealed class AuthManager
                                               string feature = null)
         => (await StartLoginDetailedAsync(provider, forEmailLinking, targetEmail, ct, feature)).Started;
 
-    // #2653: 서버가 돌린 주소라도 https/고정 호스트가 아니면 멈춘다.
+    // 서버가 돌린 주소라도 https/고정 호스트가 아니면 멈춘다.
     internal static bool IsAllowedLoginUrl(string url)
         => Uri.TryCreate(url, UriKind.Absolute, out var uri) &&
            uri.Scheme == Uri.UriSchemeHttps &&
@@ -247,7 +247,7 @@ public sealed class AuthManager
     private static readonly TimeSpan RevokeNoticeMaxWait = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan AccountGoneNoticeMaxWait = TimeSpan.FromSeconds(30);
 
-    // #2619: account_gone 격리 사본이 만들어졌을 때 안내 문구.
+    // account_gone 격리 사본이 만들어졌을 때 안내 문구.
     internal sealed record AccountGoneNotice(string Title, string Body, string ConfirmLabel, string RevealLabel, string? Folder);
 
     /// <summary>
@@ -313,7 +313,7 @@ public sealed class AuthManager
         var folder = notice.Folder is null ? "none" : Path.GetFileName(notice.Folder);
         try
         {
-            // #2640: 안내 창은 화면이 있는 앱에서만 열린다
+            // 안내 창은 화면이 있는 앱에서만 열린다
             if (!UiThread.HasUi)
             {
                 _log.Warn("[#2619] 계정 소멸 안내 스킵 — 화면 없음(헤드리스) quarantine={Folder}", folder);
@@ -519,7 +519,7 @@ public sealed class AuthManager
             try { await _imapIdle.StopAsync(trimmed); }
             catch (Exception ex) { _log.Warn(ex, "Unlink IMAP stop failed for {Email}: {Err}", trimmed, ex.Message); }
 
-            // 잠긴 파일은 pending-delete 마커로 약속되므로 약속의 성립으로 기록한다 (#2577/#2610)
+            // 잠긴 파일은 pending-delete 마커로 약속되므로 약속의 성립으로 기록한다
             var storeCleared = _persistence.DeleteStoreFor(trimmed, "unlink");
             if (_syncState is not null) await _syncState.ResetAsync(trimmed);
             // Plus combines the counts of both removals, so Ok holds only when the token bundle
@@ -659,7 +659,7 @@ public sealed class AuthManager
 
             _log.Warn("Account deleted but provider permission not revoked server-side: {Providers} — 사용자 안내 표시", names);
 
-            // #2640: 안내 창은 화면이 있는 앱에서만 열린다
+            // 안내 창은 화면이 있는 앱에서만 열린다
             if (!UiThread.HasUi)
             {
                 _log.Warn("revoke 안내 스킵 — 화면 없음(헤드리스)");
@@ -807,7 +807,7 @@ public sealed class AuthManager
             try { _mailRetry?.Cleanup(); }
             catch (Exception ex) { _log.Warn("FailedUIDCache cleanup failed: {Err}", ex.Message); }
 
-            // #2619 account_gone 격리의 큰 스토어 이동 — wipe 가 지우기 전에 옮긴다
+            // account_gone 격리의 큰 스토어 이동 — wipe 가 지우기 전에 옮긴다
             if (quarantine is { LargeStores.Count: > 0 })
             {
                 var (moved, leftBehind) = AccountGoneQuarantine.MoveLargeStores(quarantine);
@@ -1186,7 +1186,7 @@ public sealed class AuthManager
             if (string.IsNullOrWhiteSpace(email)) continue;
             try
             {
-                // 잠긴 저장소는 pending-delete 마커로 약속된다(#2537)
+                // 잠긴 저장소는 pending-delete 마커로 약속된다
                 if (persistence.DeleteStoreFor(email, "hard_logout")) removed++;
                 else failed++;
             }
@@ -1505,7 +1505,7 @@ public sealed class AuthManager
         _log.Info("OAuth start requested op={Op} provider={Provider} linking={Linking} endpoint={Endpoint} target={Target} feature={Feature}",
             op, provider.ToString(), forEmailLinking, path, targetEmail ?? "(없음)", feature ?? "-");
 
-        // #2653: login_url을 제한 시간 안에만 받는다 — 받은 주소는 검증한 뒤 따라간다.
+        // login_url을 제한 시간 안에만 받는다 — 받은 주소는 검증한 뒤 따라간다.
         OAuthStartResponse body;
         try
         {

@@ -35,15 +35,15 @@ public sealed class DeepLinkManager
     private readonly AuthLogger _log;
 
     /// <summary>
-    /// #2101: a deep link that arrives while the user is still logged out must not be dropped.
+    /// A deep link that arrives while the user is still logged out must not be dropped.
     /// The invite query text is held here until the session token is set, then accepted once.
     /// </summary>
     private string? _pendingInviteToken;
     private IDisposable? _loginSub;
 
     /// <summary>
-    /// #3100 — 같은 딥링크의 중복 디스패치 방지용 단명 dedup. 2초 안의 같은 링크는 한 번만 처리된다.
-    /// key = URL 해시(토큰 원문 보관 금지 #3015), value = 수신 시각.
+    /// 같은 딥링크의 중복 디스패치 방지용 단명 dedup. 2초 안의 같은 링크는 한 번만 처리된다.
+    /// key = URL 해시(토큰 원문 보관 금지), value = 수신 시각.
     /// </summary>
     private readonly Dictionary<string, DateTime> _recentLinks = new(StringComparer.Ordinal);
     private static readonly TimeSpan RecentLinkTtl = TimeSpan.FromSeconds(2);
@@ -61,12 +61,12 @@ public sealed class DeepLinkManager
     {
         if (!string.Equals(uri.Scheme, SchemeName, StringComparison.OrdinalIgnoreCase))
         {
-            // #3005 — allowlist the scheme.
+            // Allowlist the scheme.
             _log.Warn("Deep link 거부 — 허용되지 않은 scheme: {Scheme}", uri.Scheme);
             return;
         }
 
-        // #2266 — Query/Fragment may carry a one-time login/link code (or a route secret), so only
+        // Query/Fragment may carry a one-time login/link code (or a route secret), so only
         // scheme+host go to the default log. Query/fragment are emitted ONLY in verbose mode, and
         // then with every code/token value redacted a second time (defense in depth — even verbose
         // must never print a live token).
@@ -91,7 +91,7 @@ public sealed class DeepLinkManager
 
         var host = uri.Host?.ToLowerInvariant();
 
-        // #3100 — 이 인스턴스에 진행 중인 흐름이 없는 결과 링크가 넘겨지면 여기서는 처리하지 않는다.
+        // 이 인스턴스에 진행 중인 흐름이 없는 결과 링크가 넘겨지면 여기서는 처리하지 않는다.
         if (ResultFlightKind(host) is { } guardedKind
             && !_services.GetRequiredService<AuthManager>().Flights.IsActive(guardedKind)
             && Lanrera.Windows.Bootstrap.DeepLinkListener.HandOffUnclaimedLink(uri.OriginalString))
@@ -105,7 +105,7 @@ public sealed class DeepLinkManager
 
         if (host == "login-error")
         {
-            // #4191 — 결과 링크는 AuthManager 흐름 플래그로 검문한다. 이 앱이 시작한 로그인이 든
+            // 결과 링크는 AuthManager 흐름 플래그로 검문한다. 이 앱이 시작한 로그인이 든
             // 상태에서만 처리한다.
             var auth = _services.GetRequiredService<AuthManager>();
             // A missing reason becomes "unknown"; it is logged through the filter but published as
@@ -127,7 +127,7 @@ public sealed class DeepLinkManager
 
         if (host == "login-complete")
         {
-            // #4191 — 일회 코드만 받고, 세션은 교환으로만 얻는다.
+            // 일회 코드만 받고, 세션은 교환으로만 얻는다.
             var auth = _services.GetRequiredService<AuthManager>();
             var code = ParseFragment(uri).GetValueOrDefault("code");
             // An empty code is rejected before the flight check, so an old-style or truncated link
@@ -138,7 +138,7 @@ public sealed class DeepLinkManager
                 _log.Warn("login-complete 무시 — 일회 코드 없음(옛 꼴 링크 · 잘린 링크)");
                 return;
             }
-            // 카운트만, code 값은 보간하지 않는다(#3015 — 코드도 토큰 아닌 일회성 값이지만 원문 로그 금지).
+            // 카운트만, code 값은 보간하지 않는다(코드도 토큰 아닌 일회성 값이지만 원문 로그 금지).
             if (!auth.Flights.IsActive(OAuthFlights.Kind.Login))
             {
                 // Only the code length is logged, never its value.
@@ -153,7 +153,7 @@ public sealed class DeepLinkManager
 
         if (host == "account-link-error")
         {
-            // #4191 — 이 앱이 시작한 연결일 때만 처리한다.
+            // 이 앱이 시작한 연결일 때만 처리한다.
             var auth = _services.GetRequiredService<AuthManager>();
             var errFrag = ParseFragment(uri);
             // An account-link-error without a reason defaults to "email_mismatch", not "unknown"
@@ -176,7 +176,7 @@ public sealed class DeepLinkManager
 
         if (host == "account-linked")
         {
-            // #4191 — 일회 코드만 받고, 이메일·provider 는 교환 결과에서 읽는다.
+            // 일회 코드만 받고, 이메일·provider 는 교환 결과에서 읽는다.
             var auth = _services.GetRequiredService<AuthManager>();
             var code = ParseFragment(uri).GetValueOrDefault("code");
             if (string.IsNullOrEmpty(code))
@@ -184,7 +184,7 @@ public sealed class DeepLinkManager
                 _log.Warn("account-linked 무시 — 일회 코드 없음(옛 꼴 링크 · 잘린 링크)");
                 return;
             }
-            // 카운트만, code 값 미보간 — 이메일/값 로깅 금지(#3015).
+            // 카운트만, code 값 미보간 — 이메일/값 로깅 금지.
             if (!auth.Flights.IsActive(OAuthFlights.Kind.Link))
             {
                 _log.Warn("account-linked 무시 — 이 앱이 시작한 연결이 없다(남이 보낸 링크 · 앱을 다시 켠 뒤) codeLen={Len}", code.Length);
@@ -209,7 +209,7 @@ public sealed class DeepLinkManager
             }
             _log.Info("org-invite deep link received (token len={Len})", token.Length);
 
-            // #2228/#3178/#4185: if not logged in yet, hold the invite code and accept once login
+            // If not logged in yet, hold the invite code and accept once login
             // completes.
             var tokenMgr = _services.GetRequiredService<SessionTokenManager>();
             if (string.IsNullOrEmpty(tokenMgr.CurrentToken))
@@ -262,7 +262,7 @@ public sealed class DeepLinkManager
     }
 
     /// <summary>
-    /// #4191 — 결과 링크(host) → 검문할 흐름 칸. null = 검문 대상 아님(org-invite 등).
+    /// 결과 링크(host) → 검문할 흐름 칸. null = 검문 대상 아님(org-invite 등).
     /// </summary>
     private static OAuthFlights.Kind? ResultFlightKind(string? host) => host switch
     {
@@ -272,7 +272,7 @@ public sealed class DeepLinkManager
     };
 
     /// <summary>
-    /// #4191 — 일회 코드를 교환하고, 결과에 따라 세션 토큰을 올리거나 실패를 알린다.
+    /// 일회 코드를 교환하고, 결과에 따라 세션 토큰을 올리거나 실패를 알린다.
     /// </summary>
     private async Task CompleteLoginAsync(AuthManager auth, string code)
     {
@@ -314,7 +314,7 @@ public sealed class DeepLinkManager
     }
 
     /// <summary>
-    /// #4191 — 계정 붙이기 결과를 확인한다. provider 는 확인 결과에서 읽는다.
+    /// 계정 붙이기 결과를 확인한다. provider 는 확인 결과에서 읽는다.
     /// </summary>
     private async Task FinishAccountLinkAsync(AuthManager auth, string code, string? pendingLink)
     {
@@ -357,12 +357,12 @@ public sealed class DeepLinkManager
         }
     }
 
-    /// <summary>#4191 — 로그에 남는 URL 조각에서 일회 코드 값을 지운다(#2266 기존 code 마스킹 확장).</summary>
+    /// <summary>로그에 남는 URL 조각에서 일회 코드 값을 지운다(기존 code 마스킹 확장).</summary>
     internal static string RedactOneTimeCode(string? text)
         => Regex.Replace(text ?? string.Empty, @"(?<=(?:^|[#?&])code=)[^&]*", "***");
 
     /// <summary>
-    /// #4191 — 로그 사유 항목의 anti-spoofing. 토큰 없는 링크는 임의 텍스트로 항목을 오염시킬 수 있어
+    /// 로그 사유 항목의 anti-spoofing. 토큰 없는 링크는 임의 텍스트로 항목을 오염시킬 수 있어
     /// 허용 철자만 통과시킨다.
     /// </summary>
     internal static string ReasonForLog(string? reason)
@@ -392,7 +392,7 @@ public sealed class DeepLinkManager
         var provider = ResolveLinkedProvider(pendingLink, serverProvider, email);
         auth.ClearPendingLinkProvider();
 
-        // 절단 이메일 복구(#2266) — 복구되면 완전한 주소로 연동을 계속한다
+        // 절단 이메일 복구 — 복구되면 완전한 주소로 연동을 계속한다
         if (!email.Contains('@'))
         {
             var truncated = email;
@@ -416,7 +416,7 @@ public sealed class DeepLinkManager
                 }
                 _log.Info("[#2266] 절단 이메일 복구 성공: '{Truncated}' → {Email} — 연동 계속",
                         truncated, recovered);
-                // 재연동 경로면 절단 주소 키의 마킹을 걷는다(#2236).
+                // 재연동 경로면 절단 주소 키의 마킹을 걷는다.
                 if (AccountReauthRegistry.Shared.IsMarked(truncated))
                     AccountReauthRegistry.Shared.Clear(truncated);
                 // 복구된 주소로 연동을 끝낸다.
@@ -456,7 +456,7 @@ public sealed class DeepLinkManager
     private async Task CompleteAccountLinkAsync(string email, string provider, bool sharedWithOther)
     {
         _log.Info("Account linked: {Email} ({Provider})", email, provider);
-        // 이 계정의 토큰 경로는 정상 — 이전 재인증 마킹을 걷는다(#2236).
+        // 이 계정의 토큰 경로는 정상 — 이전 재인증 마킹을 걷는다.
         // 비밀번호 인증 계정은 OAuth 로 복구되지 않으므로 마킹을 유지한다.
         var isCustom = AccountReauthRegistry.Shared.IsMarked(email) &&
             MailProviderPolicy.UsesPasswordAuth(await StoredProviderAsync(email));
@@ -485,7 +485,7 @@ public sealed class DeepLinkManager
         // a null owner, and the log reports owner_known=false.
         if (sharedWithOther)
         {
-            // #2321 — 경고는 Lanrera 계정당 1회다.
+            // 경고는 Lanrera 계정당 1회다.
             var gate = SharedAccountWarningGate.Shared;
             string? ownerKey = null;
             try
@@ -542,11 +542,11 @@ public sealed class DeepLinkManager
 
         bus.Publish(new EmailLinkCompleted(email, isNewAccount));
 
-        // 재연동이 완료됐으니 기능 게이트에 알린다(#2131)
+        // 재연동이 완료됐으니 기능 게이트에 알린다
         await FeaturePermissionGate.Shared.OnAccountLinkedAsync(email);
     }
 
-    /// <summary>#2236 — 계정의 저장된 provider.</summary>
+    /// <summary>계정의 저장된 provider.</summary>
     private async Task<string?> StoredProviderAsync(string email)
     {
         try
@@ -585,7 +585,7 @@ public sealed class DeepLinkManager
     }
 
     /// <summary>
-    /// Graph 자동 유도가 실패했을 때 사용자에게 실제 메일 주소를 한 번 묻는다(#2266).
+    /// Graph 자동 유도가 실패했을 때 사용자에게 실제 메일 주소를 한 번 묻는다.
     /// 입력은 <c>truncated@</c> 접두가 유지돼야만 받아들인다 — 엉뚱한 계정 바인딩 방지
     /// (<see cref="MatchesTruncatedKey"/>). 비대화/실패 시 null → 호출부가 연동 중단.
     /// </summary>
@@ -648,7 +648,7 @@ public sealed class DeepLinkManager
            (provider.Equals("outlook", StringComparison.OrdinalIgnoreCase) ||
             provider.Equals("microsoft", StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>#2228: 로그인 직후 보류해 둔 조직 초대 코드로 수락을 시도한다(최초 1회).</summary>
+    /// <summary>로그인 직후 보류해 둔 조직 초대 코드로 수락을 시도한다(최초 1회).</summary>
     private void ConsumePendingOrgInvite()
     {
         // The token is taken and cleared, and the subscription disposed, before accepting. A later
@@ -662,7 +662,7 @@ public sealed class DeepLinkManager
     }
 
     /// <summary>
-    /// #2228/#3178 — 초대 코드(owluapp://org-invite?token=X)로 수락 흐름을 띄우고 결과를 알린다.
+    /// 초대 코드(owluapp://org-invite?token=X)로 수락 흐름을 띄우고 결과를 알린다.
     /// </summary>
     private void AcceptOrgInvite(string token)
     {
@@ -736,7 +736,7 @@ public sealed class DeepLinkManager
         }
         catch
         {
-            // #2445: 딥링크 처리를 UI 알림이 추가로 막지 않는다.
+            // 딥링크 처리를 UI 알림이 추가로 막지 않는다.
         }
     }
 
@@ -762,12 +762,12 @@ public sealed class DeepLinkManager
         return DetectProviderFromDomain(email);
     }
 
-    // 도메인 기반 보정(보류 제공자 없이 링크됐을 때)은 공용 규칙으로 위임한다(#2040).
+    // 도메인 기반 보정(보류 제공자 없이 링크됐을 때)은 공용 규칙으로 위임한다.
     private static string? DetectProviderFromDomain(string email)
         => MailProviderPolicy.DetectProviderFromDomain(email);
 
     /// <summary>
-    /// #3100 — 같은 URL 재수신 판정(TTL 2초). key = URL UTF-8 SHA256 상위 16바이트(원문 저장 금지).
+    /// 같은 URL 재수신 판정(TTL 2초). key = URL UTF-8 SHA256 상위 16바이트(원문 저장 금지).
     /// 만료 항목은 이 기회에 정리한다.
     /// </summary>
     internal bool IsRecentDuplicate(Uri uri)

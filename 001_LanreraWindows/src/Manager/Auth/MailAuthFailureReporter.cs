@@ -171,7 +171,7 @@ namespace Lanrera.Windows.Manager.Auth
         }
     }
 
-    /// <summary>메일 계정 연동 직전 인증 자격 검증(#2353).</summary>
+    /// <summary>메일 계정 연동 직전 인증 자격 검증.</summary>
     public sealed record MailCredentialCheck(
         bool Ok,
         MailCredentialFailure Failure,
@@ -185,7 +185,7 @@ namespace Lanrera.Windows.Manager.Auth
         public static readonly MailCredentialCheck Success = new(true, MailCredentialFailure.None, MailCredentialStage.Imap, null);
     }
 
-    /// <summary>연동 직전 IMAP/SMTP 라운드트립 검증기(#2353).</summary>
+    /// <summary>연동 직전 IMAP/SMTP 라운드트립 검증기.</summary>
     public sealed class MailCredentialVerifier
     {
         private readonly ImapLogger _log;
@@ -236,7 +236,7 @@ namespace Lanrera.Windows.Manager.Auth
                 // The client's own Timeout caps each single network operation. The linked budget
                 // caps connect, auth and disconnect together.
                 using var client = new MailKit.Net.Imap.ImapClient { Timeout = PerLegTimeoutMs };
-#pragma warning disable SEC601 // 사용자 자격 검증은 MailTlsPolicy로 TLS를 강제한다(#2270)
+#pragma warning disable SEC601 // 사용자 자격 검증은 MailTlsPolicy로 TLS를 강제한다
                 MailTlsPolicy.Apply(client);
                 await client.ConnectAsync(host, port, imapSecure, budget.Token);
                 await client.AuthenticateAsync(username, password, budget.Token);
@@ -270,7 +270,7 @@ namespace Lanrera.Windows.Manager.Auth
             try
             {
                 using var client = new MailKit.Net.Smtp.SmtpClient { Timeout = PerLegTimeoutMs };
-#pragma warning disable SEC601 // 사용자 자격 검증은 MailTlsPolicy로 TLS를 강제한다(#2270)
+#pragma warning disable SEC601 // 사용자 자격 검증은 MailTlsPolicy로 TLS를 강제한다
                 MailTlsPolicy.Apply(client);
                 await client.ConnectAsync(host, port, smtpSecure, budget.Token);
                 await client.AuthenticateAsync(username, password, budget.Token);
@@ -396,7 +396,7 @@ namespace Lanrera.Windows.Manager.Auth
             };
         }
 
-        /// <summary>프리셋 검색(#2353): 서비스 id, IMAP/SMTP 호스트, 이메일 도메인 중 하나로 조회.</summary>
+        /// <summary>프리셋 검색: 서비스 id, IMAP/SMTP 호스트, 이메일 도메인 중 하나로 조회.</summary>
         public static MailServicePreset? ResolveServicePreset(string? hint)
         {
             var key = (hint ?? string.Empty).Trim().ToLowerInvariant();
@@ -424,7 +424,7 @@ namespace Lanrera.Windows.Manager.Auth
             return null;
         }
 
-        /// <summary>호스트/서비스 명으로 login ID 규칙을 찾아 제안값 도출(#2353).</summary>
+        /// <summary>호스트/서비스 명으로 login ID 규칙을 찾아 제안값 도출.</summary>
         public static string SuggestLoginUsername(string? hint, string email)
         {
             var fullEmail = (email ?? string.Empty).Trim();
@@ -441,7 +441,7 @@ namespace Lanrera.Windows.Manager.Auth
             return at > 0 ? fullEmail[..at] : fullEmail;
         }
 
-        /// <summary>레거시 LoginUsername 비어있음 시 email 폴백(#2353).</summary>
+        /// <summary>레거시 LoginUsername 비어있음 시 email 폴백.</summary>
         public static string ResolveLoginUsername(string? storedUsername, string email)
         {
             var candidate = (storedUsername ?? string.Empty).Trim();

@@ -8,7 +8,7 @@ using Serilog;
 namespace Lanrera.Windows.Manager.Auth;
 
 /// <summary>
-/// #2321 — 다른 Lanrera 사용자와 같이 쓰는 메일 계정 경고는 Lanrera 계정(주 계정)당 한 번.
+/// 다른 Lanrera 사용자와 같이 쓰는 메일 계정 경고는 Lanrera 계정(주 계정)당 한 번.
 /// 경고한 (주 계정, 메일) 쌍은 해시로만 <c>shared-account-warnings.json</c> 에 남긴다.
 /// 주 계정을 모르면 경고는 하되 기록하지 않는다(다음에 다시 묻는다).
 /// </summary>

@@ -20,11 +20,11 @@ public sealed class ContactDirectory : IDisposable, ISentRecipientHistory, Core.
 
     private volatile bool _hasBuiltOnce;
     private int _building;
-    // 구축 세대(#84) — 로그아웃 전환 때 증가해 구 계정 구축 결과가 새 상태를 못 덮게(ResetForLogout이 비우고, 구축이 뒤늦게 되쓰는 역방향).
+    // 구축 세대 — 로그아웃 전환 때 증가해 구 계정 구축 결과가 새 상태를 못 덮게(ResetForLogout이 비우고, 구축이 뒤늦게 되쓰는 역방향).
     private int _resetGeneration;
 
     private readonly object _lock = new();
-    // ↓ 이하, ResetForLogout가 `new`로 교체(볼 참조 교체 — snapshot 독자 경로의 참조 캡처가 늘 일관 상태를 보게)하므로 readonly가 아님(#84 — 로그아웃 비우기 대상).
+    // ↓ 이하, ResetForLogout가 `new`로 교체(볼 참조 교체 — snapshot 독자 경로의 참조 캡처가 늘 일관 상태를 보게)하므로 readonly가 아님(로그아웃 비우기 대상).
     private IReadOnlyList<ContactRecord> _byFrequency = Array.Empty<ContactRecord>();
     private Dictionary<string, string> _nameByEmail = new(StringComparer.OrdinalIgnoreCase);
     private HashSet<string> _sentTo = new(StringComparer.OrdinalIgnoreCase);
@@ -43,7 +43,7 @@ public sealed class ContactDirectory : IDisposable, ISentRecipientHistory, Core.
         _syncSub = bus.On<InitialImapSyncCompleted>()
             .Throttle(RebuildCoalesce)
             .Subscribe(_ => RebuildAsync(force: true));
-        RuntimeStateRegistry.Shared.Register(this); // 로그아웃 전환 때 비움(#84)
+        RuntimeStateRegistry.Shared.Register(this); // 로그아웃 전환 때 비움
         // The first build runs off the constructor thread; force is false so it is skipped if
         // another build already completed.
         _ = Task.Run(() => RebuildAsync(force: false));
@@ -64,7 +64,7 @@ public sealed class ContactDirectory : IDisposable, ISentRecipientHistory, Core.
             if (_hasBuiltOnce && !force)
                 return;
 
-            var generation = Volatile.Read(ref _resetGeneration); // 구축 시작 세대 — 말미에서 어긋나면 버린다(#84).
+            var generation = Volatile.Read(ref _resetGeneration); // 구축 시작 세대 — 말미에서 어긋나면 버린다.
             var accounts = await _sync.ResolveAccountEmailsAsync(ct).ConfigureAwait(false);
             // With no linked accounts nothing is published and _hasBuiltOnce stays false, so
             // EnsureBuildScheduled keeps retrying.
@@ -153,7 +153,7 @@ public sealed class ContactDirectory : IDisposable, ISentRecipientHistory, Core.
 
         var accs = new Dictionary<string, Acc>(StringComparer.OrdinalIgnoreCase);
         // 저장소 = PersistenceController(저장소별 풀) — 이미 다른 곳이 여는 계정 DB 연결도 경로 기준
-        // 공유라 도메인마다 Sqlite 명시가 필요 없다(#78·#80). 멤버 DB는 집계에 안 들어옴(#81).
+        // 공유라 도메인마다 Sqlite 명시가 필요 없다. 멤버 DB는 집계에 안 들어옴.
         foreach (var account in accounts)
         {
             await using var db = _persistence.OpenStoreFor(account).Create();
@@ -325,7 +325,7 @@ public sealed class ContactDirectory : IDisposable, ISentRecipientHistory, Core.
 
     private static ContactSuggestion ToSuggestion(ContactRecord c) => new(c.Email, c.DisplayName, c.MessageCount);
 
-    /// <summary>로그아웃: 연락처 캐시를 비움(#84 — false 사용자 존재). 구축 경로의 읽기도 `lock (_lock)`라 구분이 필요 없으니 범위 구분 없음;
+    /// <summary>로그아웃: 연락처 캐시를 비움(false 사용자 존재). 구축 경로의 읽기도 `lock (_lock)`라 구분이 필요 없으니 범위 구분 없음;
     /// 구축 중 낡은 결과는 세대 비교로 버립니다.</summary>
     public void ResetForLogout(LogoutResetScope scope)
     {
