@@ -30,12 +30,12 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
 {
     private async Task ReloadCoreAsync()
     {
-        // #46: 세션 정리 봉쇄 구간 — 방금 열린 세션의 새 리포지토리로 이전 계정 목록을
+        // 세션 정리 봉쇄 구간 — 방금 열린 세션의 새 리포지토리로 이전 계정 목록을
         // 조회하지 않는다.
         if (PersistenceTeardownGate.IsTearingDown) return;
 
         // 시작할 때의 상태 세대 — await 너머로 이 값이 바뀌어 있으면 조회하는 동안
-        // 목록이 정리됐다는 뜻이라, 그 결과로 목록을 채우지 않고 버린다 (#338).
+        // 목록이 정리됐다는 뜻이라, 그 결과로 목록을 채우지 않고 버린다.
         var generation = Volatile.Read(ref _reloadGeneration);
 
         // 계정 선택=단일 계정, 전체 계정=모든 계정.
@@ -66,12 +66,12 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
                     sorted.Count, fetchSw.ElapsedMilliseconds);
                 // A pending reload is set so the newer scope is still fetched once this one
                 // finishes, instead of the request being lost.
-                _reloadPending = true;       // 요청을 버리지 않는다 — 끝난 뒤 한 번 더 (#170)
+                _reloadPending = true;       // 요청을 버리지 않는다 — 끝난 뒤 한 번 더
                 return;
             }
             _sortedCache = sorted;
             HasLoadError = NextHasLoadError(LoadErrorEvent.FetchSucceeded);
-            // 호출 경로도 남겨 ERROR 로그 없는 전환 문제를 재구성할 수 있게 한다 (#31).
+            // 호출 경로도 남겨 ERROR 로그 없는 전환 문제를 재구성할 수 있게 한다.
             Log.Information(
                 "[MainUI] ReloadEmails account={Email} inbox={Inbox} scope={Scope} fetched={Count} 조회소요={Ms}ms 호출={From}",
                 email == null ? $"(전체 계정 {accounts.Count}개)" : MaskForLog(email),
@@ -98,7 +98,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
             // 탭이 바뀌면 이전 탭의 페이지 크기를 물려받지 않는다 — LoadMoreAsync 가 쌓아 둔 만큼이면 그대로.
             DisplayedCount = Math.Min(viewModeChanged ? Math.Max(PageSize, DisplayedCount) : PageSize, sorted.Count);
             HasMoreEmails = sorted.Count > DisplayedCount;
-            // 휴지통 뷰는 페이지 표시분에서 스레드당 최신 1개로 접는다 — 슬라이스 우선·접기 나중 (#345).
+            // 휴지통 뷰는 페이지 표시분에서 스레드당 최신 1개로 접는다 — 슬라이스 우선·접기 나중.
             // 무변화 판정은 접힌 표시분으로 돈다.
             var page = FoldTrashDuplicatesForDisplay(sorted.Take(DisplayedCount).ToList());
 
@@ -109,7 +109,7 @@ public partial class MainUIViewModel : ObservableObject, IDisposable, ILogoutRes
             IsSentView = sentViewForRows;
 
             // 페이지 무변화 — 목록 교체를 건너뛴다.
-            // 같은 대상·같은 목록이면 다시 그리지 않는다 (#87).
+            // 같은 대상·같은 목록이면 다시 그리지 않는다.
             if (PageUnchanged(page))
             {
                 Log.Debug("[MainUI] ReloadEmails — 페이지 무변화, 목록 교체 생략 rows={Rows}", page.Count);

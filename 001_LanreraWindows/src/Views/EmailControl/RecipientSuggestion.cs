@@ -7,13 +7,13 @@ using Lanrera.Windows.WorkflowEngine.Core;
 namespace Lanrera.Windows.Views.EmailControl;
 
 /// <summary>
-/// One row in the autocomplete dropdown under an address input (#23, #24, #64) —
+/// One row in the autocomplete dropdown under an address input —
 /// a contact offered while the user types in To/CC, with the number of messages
-/// they've exchanged with (#26).
+/// they've exchanged with.
 /// </summary>
 public sealed record RecipientSuggestion(string Email, string DisplayName, int MessageCount)
 {
-    /// <summary>First letter of the displayed name (or the address when nameless) for the avatar badge (#25).</summary>
+    /// <summary>First letter of the displayed name (or the address when nameless) for the avatar badge.</summary>
     public string Initial
     {
         get
@@ -29,7 +29,7 @@ public sealed record RecipientSuggestion(string Email, string DisplayName, int M
     public bool HasDisplayName => !string.IsNullOrWhiteSpace(DisplayName);
 
     /// <summary>
-    /// True when this contact is already in the field under construction (#36) — the
+    /// True when this contact is already in the field under construction — the
     /// row is shown dimmed and can't be picked and can't take the keyboard highlight.
     /// </summary>
     public bool IsAlreadyAdded { get; init; }
@@ -40,7 +40,7 @@ public sealed record RecipientSuggestion(string Email, string DisplayName, int M
     /// <summary>
     /// Finds contacts for a typed <paramref name="query"/> within one account, prefix
     /// matches first then names containing the text, ranked by how many messages
-    /// address them (#26, #31). With a populated <paramref name="contactDirectory"/>
+    /// address them. With a populated <paramref name="contactDirectory"/>
     /// the query is answered by the directory; otherwise (no directory wired, or its
     /// first build still running) it scans the recent mail, so best-effort coverage
     /// beats "no suggestions" meanwhile. The scan drops Trash/Spam mail, dedupes
@@ -108,14 +108,14 @@ public sealed record RecipientSuggestion(string Email, string DisplayName, int M
         if (q.Length == 0)
         {
             // No query yet (dropdown opened with an empty field): most frequent
-            // contacts first — a good default list of likely recipients (#26).
+            // contacts first — a good default list of likely recipients.
             return candidates.OrderByDescending(s => s.MessageCount).ThenBy(s => s.Email, StringComparer.OrdinalIgnoreCase)
                 .Take(limit).ToList();
         }
 
         // Relevance = prefix match on the display name or the address's local part,
         // then display name or address containing the text, ties broken by message
-        // frequency (#24, #26).
+        // frequency.
         return candidates
             .Where(s => (s.DisplayName?.ToLowerInvariant().Contains(q) ?? false)
                      || s.Email.ToLowerInvariant().Contains(q))
@@ -152,7 +152,7 @@ public sealed record RecipientSuggestion(string Email, string DisplayName, int M
     /// <summary>
     /// The addresses this message involves (sender and To recipients), each paired
     /// with the name it carries when there is one. The recipients field is parsed
-    /// with <see cref="EmailTool.ParseNameAddresses"/> (#23, #26).
+    /// with <see cref="EmailTool.ParseNameAddresses"/>.
     /// </summary>
     private static IEnumerable<(string Address, string Name)> ExtractContacts(EmailEntity mail)
     {
@@ -168,7 +168,7 @@ public sealed record RecipientSuggestion(string Email, string DisplayName, int M
     /// <summary>
     /// The next highlighted row index when <paramref name="delta"/> (+1 Down, -1
     /// Up) moves over <paramref name="items"/>, skipping rows that are already in
-    /// the field (#36). Down from no highlight returns the first selectable row;
+    /// the field. Down from no highlight returns the first selectable row;
     /// Up from a position with no selectable row above returns -1 (no highlight).
     /// Pure arithmetic — the whole navigation contract, unit-testable.
     /// </summary>

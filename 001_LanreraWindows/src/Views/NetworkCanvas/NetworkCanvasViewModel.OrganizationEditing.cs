@@ -24,7 +24,7 @@ public partial class NetworkCanvasViewModel
         // that disappears on the next refresh, so the screen is left as it is.
         if (!addResult.Saved)
         {
-            // 못 넣었는데 되는 것처럼 화살표를 만들면, 다음 갱신에 사라지는 "거짓 연결"이 된다(의견 #49).
+            // 못 넣었는데 되는 것처럼 화살표를 만들면, 다음 갱신에 사라지는 "거짓 연결"이 된다.
             // 저장돼 있지 않으니 화면도 그대로 둔다 + 사용자에게 알린다(의견).
             Serilog.Log.Warning(
                 "[NetworkCanvas] 멤버 추가 저장 실패 — org={Org} member={Member} (화면도 그대로 둔다)",
@@ -118,7 +118,7 @@ public partial class NetworkCanvasViewModel
         return true;
     }
 
-    /// <summary>못 붙인 멤버가 있으면 사용자에게 알린다(경로 무관한 공통, 의견 #49). 0명이면 아무 일도 없다.</summary>
+    /// <summary>못 붙인 멤버가 있으면 사용자에게 알린다(경로 무관한 공통). 0명이면 아무 일도 없다.</summary>
     public void NotifyMembersNotAdded(int count)
     {
         // Zero or a negative count shows no banner.
@@ -190,7 +190,7 @@ public partial class NetworkCanvasViewModel
     {
         var account = await StoreAccountAsync(nameof(RenameOrganizationAsync));
         // A missing account is reported as NotFound, which keeps it separate from DuplicateName.
-        if (string.IsNullOrEmpty(account)) return NetworkCanvasStore.OrgRenameResult.NotFound;   // 중복(DuplicateName)과 별개의 실패 이유(#71)
+        if (string.IsNullOrEmpty(account)) return NetworkCanvasStore.OrgRenameResult.NotFound;   // 중복(DuplicateName)과 별개의 실패 이유
         Serilog.Log.Information("[NetworkCanvas] 조직 이름 변경 요청 — org={Org} → {Name}",
             organizationId, OrgNameForLog(newName));
         var result = await _store.RenameOrganizationAsync(account, organizationId, newName);

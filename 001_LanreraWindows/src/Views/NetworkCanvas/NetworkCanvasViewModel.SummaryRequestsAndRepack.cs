@@ -399,7 +399,7 @@ public partial class NetworkCanvasViewModel : ObservableObject, IMailCellHost
         });
     }
 
-    // ---------- 조직 상세 파사드 (PR4-1, C3 — PLAN4-1-organization-detail.md §2 D3) ----------
+    // ---------- 조직 상세 파사드 ----------
 
     /// <summary>
     /// 조직 상세 구간 표시용 묶음. 활성 조직이 있으면 값이, 없으면 <c>null</c>.
