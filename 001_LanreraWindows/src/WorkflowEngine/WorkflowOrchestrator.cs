@@ -33,14 +33,14 @@ public sealed class WorkflowOrchestrator
     private readonly WorkflowPersistenceController? _persistence;
     private readonly Func<string, string, CancellationToken, Task<IReadOnlyList<string>?>>? _loadSheetColumns;
     private readonly Lanrera.Windows.WorkflowEngine.Core.LinkIntegrityTool.LinkCheckHooks? _linkCheck;
-    // 로그아웃 세대 — 드레인 기다리는 동안 새 실행이 몰래 시작하면 그 계정의 콘텐츠로 돈다(#2048 고리 D).
+    // 로그아웃 세대 — 드레인 기다리는 동안 새 실행이 몰래 시작하면 그 계정의 콘텐츠로 돈다(고리 D).
     private int _logoutGeneration;
 
     // 갈래/반복 본문 안에서 건너뛴 반복을 노드 결과 줄에 싣는 경고 키.
     internal const string LoopInsideBranchSkippedKey = "wf.datasheet.loopInsideBranchSkipped";
     internal const string NestedFilterLoopSkippedKey = "wf.filter.nestedLoopSkipped";
 
-    // 실행 중인 워크플로우: runId → context (validation, #1506)
+    // 실행 중인 워크플로우: runId → context (validation)
     private readonly ConcurrentDictionary<string, WorkflowExecutionContext> _activeRuns = new();
 
     // 실행별 추적 span — 승인 대기 때 여정 출처를 맡기는 데 쓴다.
@@ -49,7 +49,7 @@ public sealed class WorkflowOrchestrator
     // 지금 실행 중인 1회 실행(수동·예약), key = 워크플로우 ID — 중복 실행 차단용.
     private readonly ConcurrentDictionary<string, byte> _manualRunningWorkflowIds = new();
 
-    // 실행별 연동 취소 손잡이(#2048 고리 A) — runId → CTS.
+    // 실행별 연동 취소 손잡이(고리 A) — runId → CTS.
     // ClearAllForLogout/CancelRun 이 남의 CTS 를 못 닿아 예약 실행 등이 취소 안 되던 틈을 막는다.
     private readonly ConcurrentDictionary<string, CancellationTokenSource> _runCancellations = new();
 
@@ -74,7 +74,7 @@ public sealed class WorkflowOrchestrator
         _loadSheetColumns = loadSheetColumns;
         _linkCheck = linkCheck;
 
-        // WorkflowCheckpointManager 가 주입되면 미완료 실행 체크포인트를 자동 복구 (#1509)
+        // WorkflowCheckpointManager 가 주입되면 미완료 실행 체크포인트를 자동 복구
         if (_checkpoints != null)
         {
             // Restoration is started without awaiting; its failures are caught and logged inside,
@@ -100,7 +100,7 @@ public sealed class WorkflowOrchestrator
             foreach (var group in ctx.ExecutionLog.GroupBy(e => e.NodeId))
             {
                 if (string.IsNullOrEmpty(group.Key)) continue;
-                // 노드별 마지막 시도가 아직 실행 중일 때만 센다(#1716).
+                // 노드별 마지막 시도가 아직 실행 중일 때만 센다.
                 if (group.Last().Result == NodeExecutionEntry.EntryResult.Running) ids.Add(group.Key);
             }
         }
@@ -143,7 +143,7 @@ public sealed class WorkflowOrchestrator
         return list;
     }
 
-    // 트리거 메일 생김새 사진(#1807) — 만들지 못하면 칸을 비운다.
+    // 트리거 메일 생김새 사진 — 만들지 못하면 칸을 비운다.
     private static TriggerMailShape? TriggerMailShapeOf(string runId, EmailEntitySnapshot mail)
     {
         try { return WorkflowRunTrace.MailShape(mail); }
@@ -162,15 +162,15 @@ public sealed class WorkflowOrchestrator
         CancellationToken ct = default,
         IReadOnlyDictionary<string, WorkflowDataValue>? initialGlobals = null)
     {
-        // 거절된 실행도 추적 하나 — span 없이 돌리면 유령 추적으로 잡힌다(#1807).
+        // 거절된 실행도 추적 하나 — span 없이 돌리면 유령 추적으로 잡힌다.
         using var runSpan = BeginRunSpan("workflow.run", workflow, triggerSource);
-        // 취소(로그아웃 경로) 확인 지점 — 진입 시점의 로그아웃 세대(#2048).
+        // 취소(로그아웃 경로) 확인 지점 — 진입 시점의 로그아웃 세대.
         var gen0 = Volatile.Read(ref _logoutGeneration);
         // The caller's token is kept so the catch below can tell apart cancellation from this
         // engine's handle (logout or CancelRun) and cancellation by the caller.
         var ct0 = ct; // 바깥 토큰 — 로그아웃 취소와 바깥 취소를 가른다
 
-        // validation (#1506)
+        // validation
         // 폐지된 노드 종류는 레지스트리 초기화에서 등록이 막혀 있어, 폐지 판정을 별도로 한다.
         if (workflow.Nodes.FirstOrDefault(n => n.NodeType.IsRetired()) is { } retired)
         {
@@ -201,7 +201,7 @@ public sealed class WorkflowOrchestrator
                 validationErrors.Count, workflow.Id, Lanrera.Windows.ViewModels.LogPrivacy.ShapeTagged(workflow.Name), IssueCodesForLog(workflow, validationErrors));
             LogIssueDetail("유효성 검증 실패", workflow, messages);
             LogRunSnapshot("검증 실패", workflow, triggerEmail, "-", triggerSource, initialGlobals);
-            await RecordPreflightFailureAsync(workflow); // 검증 실패 — 1회(#1510)
+            await RecordPreflightFailureAsync(workflow); // 검증 실패 — 1회
             return new WorkflowRunResult.Failure(
                 "validation_failed",
                 WorkflowExecutionException.InvalidConfiguration(
@@ -209,7 +209,7 @@ public sealed class WorkflowOrchestrator
                     $"워크플로우 검증 실패:\n{messages}"));
         }
 
-        // Placeholder 검증 (#1546/#1553) — 참조된 데이터 토큰을 런타임 컨텍스트로 해석 전수 검증
+        // Placeholder 검증 — 참조된 데이터 토큰을 런타임 컨텍스트로 해석 전수 검증
         var sheetColumns = await LoadDataSheetColumnsForValidationAsync(workflow, ct);
         var placeholderIssues = WorkflowPlaceholderValidator.Validate(workflow, triggerEmail, sheetColumns);
         if (placeholderIssues.Count > 0)
@@ -227,8 +227,8 @@ public sealed class WorkflowOrchestrator
             var ctx = new WorkflowExecutionContext(runId, workflow, triggerEmail, workflow.Permissions ?? WorkflowPermissions.Standard,
                 triggerSource);
             ctx.MarkFailed(error);
-            _executionLog?.SaveLog(ctx); // 사전 검증에서 막힌 실행도 실행 기록에 남긴다(#1638)
-            await RecordPreflightFailureAsync(workflow); // 사전 검증 실패 — 1회(#1510)
+            _executionLog?.SaveLog(ctx); // 사전 검증에서 막힌 실행도 실행 기록에 남긴다
+            await RecordPreflightFailureAsync(workflow); // 사전 검증 실패 — 1회
             _metrics?.RecordRun(ctx);
             await NotifyExecutionCompletedAsync(ctx);
             return new WorkflowRunResult.Failure("placeholder_validation_failed", error);
@@ -304,9 +304,9 @@ public sealed class WorkflowOrchestrator
             // Unregistering disposes the handle after removing it from the map, so a later logout
             // never reaches a disposed source.
             UnregisterRunCancellation(runIdStr, runCts);
-            // 활동 문지기 — 들어왔으면 반드시 끝 신호. 누수 방지(#1688).
+            // 활동 문지기 — 들어왔으면 반드시 끝 신호. 누수 방지.
             Lanrera.Windows.WorkflowEngine.Core.NotificationManagerRegistry.Shared.Dispose(workflow.Id);
-            // 실행이 만든 웹크롤 매니저는 여기서 반드시 정리 → 누수 방지(#1255).
+            // 실행이 만든 웹크롤 매니저는 여기서 반드시 정리 → 누수 방지.
             try { await Lanrera.Windows.WorkflowEngine.Core.WebCrawlManagerRegistry.Shared.DisposeAsync(workflow.Id).ConfigureAwait(false); }
             catch (Exception ex) { Log.Warning(ex, "[Orchestrator] 웹크롤 매니저 정리 실패(무시): {Id}", workflow.Id); }
         }
@@ -358,7 +358,7 @@ public sealed class WorkflowOrchestrator
         }
     }
 
-    /// <summary>실행 span 을 연다 — 저장된 여정이 있으면 그 추적에 이어 단다(#1859).</summary>
+    /// <summary>실행 span 을 연다 — 저장된 여정이 있으면 그 추적에 이어 단다.</summary>
     private static TraceScope? BeginRunSpan(string name, WorkflowDefinition workflow, string source, string? traceId = null, string? parentSpanId = null)
     {
         try
@@ -431,7 +431,7 @@ public sealed class WorkflowOrchestrator
     private static string IssueCodesForLog(WorkflowDefinition workflow, IReadOnlyList<ValidationIssue> issues)
         => WorkflowActivation.IssueCodesForLog(workflow, issues);
 
-    /// <summary>실행 전 링크 점검(#2048) — 끊긴 링크를 실행 컨텍스트에 싣고 알림을 띄운다. 실패해도 실행은 계속.</summary>
+    /// <summary>실행 전 링크 점검 — 끊긴 링크를 실행 컨텍스트에 싣고 알림을 띄운다. 실패해도 실행은 계속.</summary>
     private async Task RunPreRunLinkCheckAsync(WorkflowDefinition workflow, WorkflowExecutionContext context)
     {
         var hooks = _linkCheck;
@@ -484,8 +484,8 @@ public sealed class WorkflowOrchestrator
         Serilog.Log.Debug("[WorkflowEngine] {What} 원문 wf={Id}: {Detail}", what, workflow.Id, WorkflowRunTrace.MaskEmails(combined));
     }
 
-    /// <summary>동시 실행 한도에 자리가 날 때까지 기다린 뒤 실행한다(#2049).
-    /// 기다리는 동안 로그아웃이 지나가면 실행하지 않는다(#2048).</summary>
+    /// <summary>동시 실행 한도에 자리가 날 때까지 기다린 뒤 실행한다.
+    /// 기다리는 동안 로그아웃이 지나가면 실행하지 않는다.</summary>
     public async Task<WorkflowRunResult> ExecuteQueuedAsync(
         WorkflowDefinition workflow,
         EmailEntitySnapshot triggerEmail,
@@ -497,11 +497,11 @@ public sealed class WorkflowOrchestrator
         return await ExecuteAsync(workflow, triggerEmail, triggerSource, ct).ConfigureAwait(false);
     }
 
-    /// <summary>동시 실행 상한(#2049) — CPU 2배, 4..32.</summary>
+    /// <summary>동시 실행 상한 — CPU 2배, 4..32.</summary>
     public int MaxConcurrentRuns =>
         Math.Max(4, Math.Min(Environment.ProcessorCount * 2, 32));
 
-    /// <summary>동시 실행 상한에 닿으면 자리가 날 때까지 기다린다(#2049).
+    /// <summary>동시 실행 상한에 닿으면 자리가 날 때까지 기다린다.
     /// false = 기다리는 동안 로그아웃 세대가 지나갔다(시작하지 않음).</summary>
     public async Task<bool> WaitForRunSlotAsync(WorkflowDefinition workflow, string triggerSource, CancellationToken ct = default)
     {
@@ -530,7 +530,7 @@ public sealed class WorkflowOrchestrator
 
     private static readonly TimeSpan RunSlotPoll = TimeSpan.FromMilliseconds(500);
 
-    // 1회 실행(수동·예약) 경로 — 같은 워크플로가 이미 실행 중이면 새 실행 대신 차단을 돌려준다(#2002).
+    // 1회 실행(수동·예약) 경로 — 같은 워크플로가 이미 실행 중이면 새 실행 대신 차단을 돌려준다.
     public async Task<WorkflowRunResult> ExecuteOnceAsync(
         WorkflowDefinition workflow,
         string triggerSource = "schedule",
@@ -583,7 +583,7 @@ public sealed class WorkflowOrchestrator
             // active list. The task itself finishes in the background when its nodes observe the
             // token.
             context.MarkFailed(WorkflowExecutionException.Cancelled(runId));
-            // 연동 취소 손잡이도 취소한다(#2048)
+            // 연동 취소 손잡이도 취소한다
             if (_runCancellations.TryGetValue(runId, out var linked)) TryCancel(linked);
             _activeRuns.TryRemove(runId, out _);
             Serilog.Log.Information("[WorkflowEngine] 실행 취소: {RunId}", runId);
@@ -591,7 +591,7 @@ public sealed class WorkflowOrchestrator
         }
     }
 
-    // MARK: - 취소 연동(#2048 로그아웃 고리 A/D)
+    // MARK: - 취소 연동(로그아웃 고리 A/D)
     // 실행 시작 직전에 연동 취소 손잡이를 붙이고, 로그아웃 세대 번호가 지나간 뒤에는 취소된 채 시작한다(고리 D).
 
     /// <summary>실행별 연동 손잡이를 등록한다. 로그아웃 세대가 넘어간 뒤에는 취소된 채 시작한다.</summary>
@@ -664,15 +664,15 @@ public sealed class WorkflowOrchestrator
     public void ClearAllForLogout()
     {
         SignalAllRunsCancelled();
-        // 체크포인트 지우기보다 먼저 실행을 실패 처리한다(#1786).
+        // 체크포인트 지우기보다 먼저 실행을 실패 처리한다.
         foreach (var (runId, ctx) in _activeRuns.ToArray()) ctx.MarkFailed(WorkflowExecutionException.Cancelled(runId));
         _activeRuns.Clear();
         _checkpoints?.ClearAllForLogout();
-        // 요약 집계기 캐시(#2014)
+        // 요약 집계기 캐시
         MailSummaryManagerRegistry.Shared.DisposeAll();
     }
 
-    // MARK: - State Restoration (#1509)
+    // MARK: - State Restoration
 
     /// <summary>앱 시작/재시작 시 이전 세션의 미완료 실행 체크포인트를 복구한다.
     /// 오케스트레이터는 유저 런타임에 존재하므로 이 시점에 유저 DB/WorkflowStore가 이미 준비되어 있다.</summary>
@@ -686,7 +686,7 @@ public sealed class WorkflowOrchestrator
             // constructor does not await the returned task.
             await Task.Yield(); // 생성자에서 호출 — 호출부 흐름을 막지 않도록 비동기화
 
-            // 오래된 체크포인트 정리 — 재개 대기(suspended)는 스토리지 TTL이 보관하므로 타임아웃에서 제외(#1514)
+            // 오래된 체크포인트 정리 — 재개 대기(suspended)는 스토리지 TTL이 보관하므로 타임아웃에서 제외
             _checkpoints.CleanupStale(null);
             _checkpoints.CleanupExpiredSuspensions();
 
@@ -730,19 +730,19 @@ public sealed class WorkflowOrchestrator
         var nodeLabel = WorkflowRunTrace.NodeLabel(node);
         var runShort = WorkflowRunTrace.RunShort(context.RunId);
 
-        // 실행 흐름은 노드별 요약 줄을 본류로 한다(#1579) — 입출력 본문은 진단 모드로 한정.
+        // 실행 흐름은 노드별 요약 줄을 본류로 한다 — 입출력 본문은 진단 모드로 한정.
         var startedTs = Stopwatch.GetTimestamp();
         var startedLocal = DateTime.Now;
         var outcomeBefore = context.NodeOutcomes.LastOrDefault(o => o.NodeId == node.Id);
 
-        // 볼륨 문지기(#1814) — 실행별 노드 방문 수를 세어, 4번째 방문부터는 Verbose 로 내린다.
+        // 볼륨 문지기 — 실행별 노드 방문 수를 세어, 4번째 방문부터는 Verbose 로 내린다.
         var visit = WorkflowRunTrace.Visit(context.RunId, node.Id);
         // Visits 1 to 3 of a node in one run log at normal levels, and later visits drop to
         // Verbose so that loops do not flood the log. Failures still log at Warning or Error.
         var mainLevel = visit <= 3 ? Serilog.Events.LogEventLevel.Information : Serilog.Events.LogEventLevel.Verbose;
         var detailLevel = visit <= 3 ? Serilog.Events.LogEventLevel.Debug : Serilog.Events.LogEventLevel.Verbose;
         using var nodeSpan = BeginNodeSpan(node, context, visit);
-        var aiSink = new AiNodeSink(); // 이 노드의 AI 곁실패 수집(#1707) — 성공한 노드도 기록됨
+        var aiSink = new AiNodeSink(); // 이 노드의 AI 곁실패 수집 — 성공한 노드도 기록됨
         using var aiObs = AiObservation.Node(aiSink, context.RunId, node.NodeType.RawValue(), node.Id);
         var diagnostic = false;
         try
@@ -759,7 +759,7 @@ public sealed class WorkflowOrchestrator
         }
         catch (Exception ex)
         {
-            Serilog.Log.Debug("[워크플로/노드] 시작 줄을 남기지 못함 ({Kind})", ex.GetType().Name); // 문지기는 자기 일을 드러낸다(#1793)
+            Serilog.Log.Debug("[워크플로/노드] 시작 줄을 남기지 못함 ({Kind})", ex.GetType().Name); // 문지기는 자기 일을 드러낸다
         }
 
         context.SetCurrentNode(node.Id);
@@ -787,7 +787,7 @@ public sealed class WorkflowOrchestrator
 
             try
             {
-                // 노드 방문 span 에 분기 결과를 남긴다(#1807).
+                // 노드 방문 span 에 분기 결과를 남긴다.
                 nodeSpan?.Set("result", ResultToken(result));
                 if (result is NodeExecutionResult.Suspended) nodeSpan?.SetStatus("suspended");
                 if (Serilog.Log.IsEnabled(mainLevel))
@@ -800,7 +800,7 @@ public sealed class WorkflowOrchestrator
                         nodeLabel, startedLocal,
                         (long)Stopwatch.GetElapsedTime(startedTs).TotalMilliseconds,
                         WorkflowRunTrace.DescribeResult(result),
-                        outcomeNow.Length > 0 ? " · " + outcomeNow : string.Empty, // 노드가 말한 결과(#1752/#1775)
+                        outcomeNow.Length > 0 ? " · " + outcomeNow : string.Empty, // 노드가 말한 결과
                         runShort);
                 }
                 if (diagnostic && Serilog.Log.IsEnabled(detailLevel))
@@ -821,16 +821,16 @@ public sealed class WorkflowOrchestrator
                 context.ExitNodeScope();
 
             context.LogNodeFailure(node.Id, ex);
-            // 전송은 갔지만 마무리 확인이 실패 — run 기록에 남겨 완료 뒤 후처리가 판단한다(#1913).
+            // 전송은 갔지만 마무리 확인이 실패 — run 기록에 남겨 완료 뒤 후처리가 판단한다.
             if (Lanrera.Windows.EmailLogic.MailTransportException.IsSendUnverified(ex))
                 context.MarkRunSendUnverified();
             try
             {
-                // 실패는 원인칸까지 노드 방문 span 에 남긴다(#1807).
+                // 실패는 원인칸까지 노드 방문 span 에 남긴다.
                 nodeSpan?.SetStatus(IsCancellation(ex) ? "cancelled" : "error", TraceCode(ex, aiSink));
-                MarkNodeAi(nodeSpan, aiSink, ex); // AI 곁실패/원인 칸(#1707)
+                MarkNodeAi(nodeSpan, aiSink, ex); // AI 곁실패/원인 칸
                 var elapsedMs = (long)Stopwatch.GetElapsedTime(startedTs).TotalMilliseconds;
-                // AI 실패 이유(#1805) — AI 실패면 이유를, 아니면 AI 곁실패로 붙인다.
+                // AI 실패 이유 — AI 실패면 이유를, 아니면 AI 곁실패로 붙인다.
                 var ai = aiSink.HasFailure ? $" · {(IsAiFailure(ex) ? aiSink.Describe() : $"AI곁실패 {aiSink.Describe()}")}" : string.Empty;
                 // Known workflow errors and cancellations log as warnings without a stack trace;
                 // unexpected exceptions log as errors with one.
@@ -908,7 +908,7 @@ public sealed class WorkflowOrchestrator
         }
     }
 
-    /// <summary>노드 방문 span 에 AI 칸을 붙인다(#1707) — AI 실패면 원인 칸, 본류 성공 + AI 곁실패면 표식 한 칸.</summary>
+    /// <summary>노드 방문 span 에 AI 칸을 붙인다 — AI 실패면 원인 칸, 본류 성공 + AI 곁실패면 표식 한 칸.</summary>
     internal static void MarkNodeAi(TraceScope? span, AiNodeSink sink, Exception ex)
     {
         if (span == null) return;
@@ -941,7 +941,7 @@ public sealed class WorkflowOrchestrator
         => ex is WorkflowExecutionException { Code: WorkflowExecutionException.ErrorCode.AiRequestFailed }
             or WorkflowExecutionException { AiOutcomeCode: not null };
 
-    // span 상태 칸용 코드 — AI 실패는 이유(outcome 토큰)까지(#1707)
+    // span 상태 칸용 코드 — AI 실패는 이유(outcome 토큰)까지
     private static string TraceCode(Exception ex, AiNodeSink? sink = null)
     {
         if (ex is not WorkflowExecutionException wee) return ex.GetType().Name;
@@ -984,7 +984,7 @@ public sealed class WorkflowOrchestrator
         if (node.NodeType.Category() == WorkflowNodeCategory.Action)
             await CaptureAttachedWriteBindsAsync(node, nodeOutput, context, ct);
 
-        // 노드마다 체크포인트 저장(#1911).
+        // 노드마다 체크포인트 저장.
         _checkpoints?.Save(context);
 
         // After the trigger, data nodes and linked sheets are preloaded into the global layer, so
@@ -1008,7 +1008,7 @@ public sealed class WorkflowOrchestrator
                 await _dataNodeLoader.PreloadDataNodesAsync(context, ct);
             }
 
-            // 연결된 DataSheet 노드를 트리거 직후 선적재한다(#2035).
+            // 연결된 DataSheet 노드를 트리거 직후 선적재한다.
             // scoped 모드에서는 layerStack 누수를 막기 위해 격리 스코프에서 채운 뒤 본 레이어로 승격한다.
             if (context.IsScopedMode)
             {
@@ -1038,7 +1038,7 @@ public sealed class WorkflowOrchestrator
             case NodeExecutionResult.Branch branch:
             {
                 var branchNodes = context.AllNextNodes(node, branch.OutputIndex);
-                // Filter 노드의 출력은 후속 노드에 넘기지 않는다 — 후속 노드 데이터와 충돌할 수 있다(#1634).
+                // Filter 노드의 출력은 후속 노드에 넘기지 않는다 — 후속 노드 데이터와 충돌할 수 있다.
                 var branchPredecessor = node.NodeType == WorkflowNodeType.ActionFilter
                     ? new Dictionary<string, WorkflowDataValue>()
                     : nodeOutput;
@@ -1060,7 +1060,7 @@ public sealed class WorkflowOrchestrator
                 // output. All merges back happen in the finally block, even for failed paths.
                 await Task.WhenAll(parallel.Paths.Select(async pathNode =>
                 {
-                    // 격리 복사본으로 실행한 뒤 결과를 본 컨텍스트에 합류한다(#779).
+                    // 격리 복사본으로 실행한 뒤 결과를 본 컨텍스트에 합류한다.
                     var pathCtx = context.IsolatedPathCopy(nodeOutput);
                     try
                     {
@@ -1087,7 +1087,7 @@ public sealed class WorkflowOrchestrator
                 {
                     Serilog.Log.Error("[WorkflowEngine] 병렬 분기 전체 실패 ({Count}건): {Name} (run {Run})",
                         errors.Count, WfName(context.Workflow), WorkflowRunTrace.RunShort(context.RunId));
-                    // 원본 예외를 그대로 던진다 — 감싸면 진짜 실패 사유가 가려진다(#1688).
+                    // 원본 예외를 그대로 던진다 — 감싸면 진짜 실패 사유가 가려진다.
                     throw errors.First();
                 }
 
@@ -1156,7 +1156,7 @@ public sealed class WorkflowOrchestrator
         _checkpoints?.SaveSuspended(context, detail);
         context.MarkSuspended();
 
-        // 재개 때 같은 추적에 이어 달도록 여정 출처를 맡긴다(#1859).
+        // 재개 때 같은 추적에 이어 달도록 여정 출처를 맡긴다.
         if (_runSpans.TryGetValue(context.RunId, out var suspendSpan))
             RunTraceMap.Remember(context.RunId, suspendSpan.TraceId, suspendSpan.SpanId);
 
@@ -1169,7 +1169,7 @@ public sealed class WorkflowOrchestrator
             WfName(context.Workflow), checkpointId, WorkflowRunTrace.RunShort(context.RunId));
     }
 
-    /// <summary>승인 대기 노드가 승인/거절된 결과로 재개 (#1511)</summary>
+    /// <summary>승인 대기 노드가 승인/거절된 결과로 재개</summary>
     public async Task<WorkflowRunResult> ResumeRunAsync(
         WorkflowDefinition workflow,
         string runId,
@@ -1179,10 +1179,10 @@ public sealed class WorkflowOrchestrator
         EmailEntitySnapshot triggerEmail,
         CancellationToken ct = default)
     {
-        // 재개 실행도 연동 손잡이(#2048 고리 A/D) — 진입 시점의 로그아웃 세대
+        // 재개 실행도 연동 손잡이(고리 A/D) — 진입 시점의 로그아웃 세대
         var genAtResume = Volatile.Read(ref _logoutGeneration);
         var ct0 = ct; // 바깥 토큰 — 로그아웃 취소와 바깥 취소를 가른다
-        // 재개는 첫 실행의 추적에 이어 단다(#1859).
+        // 재개는 첫 실행의 추적에 이어 단다.
         var traced = RunTraceMap.TryGet(runId, out var rTrace, out var rSpan);
         using var resumeSpan = BeginRunSpan("workflow.resume", workflow, "resume",
             traceId: traced ? rTrace : null, parentSpanId: traced ? rSpan : null);
@@ -1196,7 +1196,7 @@ public sealed class WorkflowOrchestrator
             Serilog.Log.Warning("[WorkflowEngine] 재개 불가 — 멈춘 노드가 워크플로에 없다: {Name} (runId: {RunId}) · 노드 {NodeId}",
                 WfName(workflow), runId, suspendedNodeId);
             resumeSpan?.Fail("suspended_node_missing");
-            RunTraceMap.Forget(runId); // 이어 달 추적이 없다(#1859)
+            RunTraceMap.Forget(runId); // 이어 달 추적이 없다
             return new WorkflowRunResult.Failure(runId, new InvalidOperationException("중지된 노드를 찾을 수 없습니다"));
         }
 
@@ -1274,9 +1274,9 @@ public sealed class WorkflowOrchestrator
             if (resumeSpan != null) _runSpans.TryRemove(
                 new KeyValuePair<string, TraceScope>(runId, resumeSpan));
             UnregisterRunCancellation(runId, runCts);
-            // 재개 실행도 활동 문지기 — 들어왔으면 반드시 끝(#1688)
+            // 재개 실행도 활동 문지기 — 들어왔으면 반드시 끝
             Lanrera.Windows.WorkflowEngine.Core.NotificationManagerRegistry.Shared.Dispose(workflow.Id);
-            // 재개 경로도 웹크롤 매니저 정리(누수 방지, #1255)
+            // 재개 경로도 웹크롤 매니저 정리(누수 방지)
             try { await Lanrera.Windows.WorkflowEngine.Core.WebCrawlManagerRegistry.Shared.DisposeAsync(workflow.Id).ConfigureAwait(false); }
             catch (Exception ex) { Log.Warning(ex, "[Orchestrator] 웹크롤 매니저 정리 실패(무시): {Id}", workflow.Id); }
         }
@@ -1329,7 +1329,7 @@ public sealed class WorkflowOrchestrator
         {
             Serilog.Log.Error("[WorkflowEngine] {Label} 모든 경로 실패 ({Count}건) — fan-in 건너뜀: {Name} (run {Run})",
                 label, errors.Count, WfName(context.Workflow), WorkflowRunTrace.RunShort(context.RunId));
-            throw errors.First(); // 감싸지 않고 원본 예외를 던진다(#1688)
+            throw errors.First(); // 감싸지 않고 원본 예외를 던진다
         }
 
         if (!errors.IsEmpty)
@@ -1369,7 +1369,7 @@ public sealed class WorkflowOrchestrator
         }
     }
 
-    /// <summary>Fan-out 경로 하나를 합류점 직전까지 순환으로 걷는다(#1753, #1759).
+    /// <summary>Fan-out 경로 하나를 합류점 직전까지 순환으로 걷는다.
     /// 갈래 안 ForEachRow/Parallel/Loop 는 단일 선형 경로로 따라갈 수 없다 — 예외를 던지지 않고
     /// 경고를 남기고 갈래만 끝낸다. 호출부는 지금까지 한 것만 머지한다.</summary>
     private async Task<Dictionary<string, WorkflowDataValue>> ExecuteFanOutPathAsync(
@@ -1382,7 +1382,7 @@ public sealed class WorkflowOrchestrator
         {
             var node = cur;
             if (context.IsCancelled) throw WorkflowExecutionException.Cancelled(context.RunId);
-            // 모두를 기다리는 합류점에 닿으면 갈래를 멈춘다 — 합류는 호출부가 한 번 실행한다(#1759)
+            // 모두를 기다리는 합류점에 닿으면 갈래를 멈춘다 — 합류는 호출부가 한 번 실행한다
             if (stopBeforeIds.Contains(node.Id) && WaitsForAll(node)) return currentPredecessor;
             // After a suspension the branch returns what it has so far; the caller's merge step
             // keeps it.
@@ -1436,7 +1436,7 @@ public sealed class WorkflowOrchestrator
     }
 
 
-    // 건너뛴 반복을 노드 결과 줄에 경고로 싣는다(#1752) — 기존 결과가 있으면 그 필드 뒤에 붙인다.
+    // 건너뛴 반복을 노드 결과 줄에 경고로 싣는다 — 기존 결과가 있으면 그 필드 뒤에 붙인다.
     private static void EmitBranchSkipWarning(WorkflowNode node, WorkflowExecutionContext context, string messageKey)
     {
         try
@@ -1478,7 +1478,7 @@ public sealed class WorkflowOrchestrator
             }
         }
         var multiVisited = nodeId2Depth.Where(kv => kv.Value >= 2).Select(kv => kv.Key).ToHashSet();
-        // 모두를 기다리는 합류점만 남기고(#1711), 그중 다른 합류점 하류에 있는 것은 뺀다.
+        // 모두를 기다리는 합류점만 남기고, 그중 다른 합류점 하류에 있는 것은 뺀다.
         var waitAllCandidates = multiVisited.Where(id =>
         {
             var node = context.Workflow.Nodes.FirstOrDefault(n => n.Id == id);
@@ -1492,7 +1492,7 @@ public sealed class WorkflowOrchestrator
             !waitAllCandidates.Any(o => o != m && Reaches(o, m, context))).ToHashSet();
     }
 
-    /// <summary>이 합류점이 모든 갈래를 기다리는지(#1759) — End 는 항상 wait_all, 그 외는 MergeMode(기본 wait_all).</summary>
+    /// <summary>이 합류점이 모든 갈래를 기다리는지 — End 는 항상 wait_all, 그 외는 MergeMode(기본 wait_all).</summary>
     private static bool WaitsForAll(WorkflowNode node)
     {
         if (node.NodeType.Category() == WorkflowNodeCategory.End) return true;
@@ -1571,20 +1571,20 @@ public sealed class WorkflowOrchestrator
                 var rowCtx = context.IsolatedCopy(baseSnapshot, rowLayer);
                 // The row context is a separate object. Linking its cancel state to the parent
                 // lets a logout that marks the parent failed stop the rows too.
-                rowCtx.SetCancelParent(context); // 로그아웃 취소가 행 컨텍스트에도 닿게(#2048)
+                rowCtx.SetCancelParent(context); // 로그아웃 취소가 행 컨텍스트에도 닿게
                 try
                 {
-                    // 행 본문을 순환으로 걷는다(#1753/#1759)
+                    // 행 본문을 순환으로 걷는다
                     var firstBody = context.NextNode(node);
                     if (firstBody != null)
                         await ExecuteLoopBodyAsync(firstBody, rowCtx, loopBodyIds, nodeOutput, ct);
-                    // 행 본문 안 승인 대기로 멈췄으면 남은 행은 돌지 않는다(#1779).
+                    // 행 본문 안 승인 대기로 멈췄으면 남은 행은 돌지 않는다.
                     if (rowCtx.IsSuspended)
                     {
                         Serilog.Log.Warning("[WorkflowEngine] 행별 반복 [{Index}/{Total}] 본문 안 승인 대기 — 이 행에서 실행 전체를 멈춘다(남은 {Remaining}행은 돌지 않고, 승인하면 이 행만 이어 간다) · {Name} (run {Run})",
                             index + 1, forEach.Rows.Count, forEach.Rows.Count - index - 1, WfName(context.Workflow), WorkflowRunTrace.RunShort(context.RunId));
                     }
-                    // 행 본문의 노드 출력을 모아 두었다가 반복이 끝나면 본 컨텍스트에 머지한다(#1703).
+                    // 행 본문의 노드 출력을 모아 두었다가 반복이 끝나면 본 컨텍스트에 머지한다.
                     foreach (var (nodeId, nodeOut) in rowCtx.NodeOutputsSnapshot())
                         pendingOutputs[nodeId] = nodeOut;
                 }
@@ -1612,7 +1612,7 @@ public sealed class WorkflowOrchestrator
         if (forEach.Rows.Count > 0 && errors.Count == forEach.Rows.Count)
         {
             Serilog.Log.Error("[WorkflowEngine] 행별 반복 전체 실패 ({Count}건): {Name} (run {Run})", errors.Count, WfName(context.Workflow), WorkflowRunTrace.RunShort(context.RunId));
-            throw errors.First(); // 원본 예외를 던진다(#1794, fan-out 과 동일 계약)
+            throw errors.First(); // 원본 예외를 던진다(fan-out 과 동일 계약)
         }
 
         if (rejoinNode != null && !context.IsSuspended)
@@ -1633,14 +1633,14 @@ public sealed class WorkflowOrchestrator
         // the exit instead of running it every iteration.
         if (exitTarget != null) loopBodyIds.Remove(exitTarget.Id);
 
-        // 본문 첫 노드 — 다음 노드가 본문 안일 때만(#1758).
+        // 본문 첫 노드 — 다음 노드가 본문 안일 때만.
         var firstNode = context.NextNode(node);
         // If the node after the loop node is outside the body, there is no body to run. Iterations
         // still count, but they execute nothing.
         var firstBody = (firstNode != null && loopBodyIds.Contains(firstNode.Id)) ? firstNode : null;
         var errors = new List<Exception>();
 
-        // 횟수 반복 — 회차마다 격리 컨텍스트에서 본문을 순차 실행한다(#1668)
+        // 횟수 반복 — 회차마다 격리 컨텍스트에서 본문을 순차 실행한다
         if (kind is WorkflowLoopKind.Count count)
         {
             // Negative counts are treated as zero iterations; the loop then goes straight to the
@@ -1666,7 +1666,7 @@ public sealed class WorkflowOrchestrator
                     };
 
                     var iterCtx = context.IsolatedCopy(baseSnapshot, iterationLayer);
-                    iterCtx.SetCancelParent(context); // 로그아웃 취소가 회차 컨텍스트에도 닿게(#2048)
+                    iterCtx.SetCancelParent(context); // 로그아웃 취소가 회차 컨텍스트에도 닿게
                     try
                     {
                         if (firstBody != null)
@@ -1697,15 +1697,15 @@ public sealed class WorkflowOrchestrator
             if (iterations > 0 && errors.Count == iterations)
             {
                 Serilog.Log.Error("[WorkflowEngine] 횟수 반복 전체 실패 ({Count}건): {Name} (run {Run})", errors.Count, WfName(context.Workflow), WorkflowRunTrace.RunShort(context.RunId));
-                throw errors.First(); // 행별 반복 전체 실패(#1794)와 같은 계약
+                throw errors.First(); // 행별 반복 전체 실패와 같은 계약
             }
-            // 반복이 끝나면 exitTarget 으로 나간다(#1763/#1758).
+            // 반복이 끝나면 exitTarget 으로 나간다.
             if (exitTarget != null && !context.IsSuspended)
                 await ExecuteNodeAsync(exitTarget, context, nodeOutput, ct);
             return;
         }
 
-        // 조건 반복 — 판정이 참인 동안 본문을 돈다. 끝나거나 상한에 닿으면 exitTarget 으로 나간다(#1758).
+        // 조건 반복 — 판정이 참인 동안 본문을 돈다. 끝나거나 상한에 닿으면 exitTarget 으로 나간다.
         if (kind is WorkflowLoopKind.Condition condition)
         {
             // The cap is at least 1, so the condition is evaluated once even when MaxIterations is
@@ -1772,7 +1772,7 @@ public sealed class WorkflowOrchestrator
     private static List<WorkflowNode> CollectLoopBodyNodes(WorkflowNode node, WorkflowExecutionContext context)
     {
         var nodes = new List<WorkflowNode>();
-        // 방문 ID 세트 — 본문이 이미 모은 노드로 되돌아오면(순환, #1753) 멈춘다
+        // 방문 ID 세트 — 본문이 이미 모은 노드로 되돌아오면(순환) 멈춘다
         var visited = new HashSet<string>(StringComparer.Ordinal) { node.Id };
         var nextNode = context.NextNode(node);
         while (nextNode != null)
@@ -1787,7 +1787,7 @@ public sealed class WorkflowOrchestrator
         return nodes;
     }
 
-    /// <summary>반복 본문 순환(#1753/#1759) — ExecuteFanOutPathAsync 와 같은 선형 걷기다.
+    /// <summary>반복 본문 순환 — ExecuteFanOutPathAsync 와 같은 선형 걷기다.
     /// startNode 에서 출발해 loopBodyIds 밖 노드에 닿으면 멈춘다. Branch 는 대상이 본문 안이면 계속, 밖이면 멈춘다.
     /// Suspended → SuspendRunAsync 후 중단. 본문 안 Loop 는 경고를 남기고 이 회차를 끝낸다;
     /// ForEachRow/Parallel/Stop 은 이 회차를 그냥 끝낸다.</summary>
@@ -1805,7 +1805,7 @@ public sealed class WorkflowOrchestrator
             // or rejoin point.
             if (!loopBodyIds.Contains(cur.Id)) break;
             if (context.IsCancelled) throw WorkflowExecutionException.Cancelled(context.RunId);
-            // 한 회차 안 두 번째 방문 — 숨은 순환 안전망(#1753)
+            // 한 회차 안 두 번째 방문 — 숨은 순환 안전망
             if (!visitedThisPass.Add(cur.Id))
             {
                 Serilog.Log.Warning("[WorkflowEngine] 반복 본문이 {Node} 로 되돌아왔다 — 이 회차 본문을 끝낸다(사이클) · {Name} (run {Run})",
@@ -1839,17 +1839,17 @@ public sealed class WorkflowOrchestrator
                     {
                         node = target;
                         currentPredecessor = cur.NodeType == WorkflowNodeType.ActionFilter
-                            ? new() : output; // Filter 출력은 넘기지 않는다(#1634)
+                            ? new() : output; // Filter 출력은 넘기지 않는다
                     }
                     break;
                 }
                 case NodeExecutionResult.Suspended suspended:
-                    // 본문 안 승인 대기(#1770)
+                    // 본문 안 승인 대기
                     await SuspendRunAsync(cur, context, suspended.CheckpointId);
                     node = null;
                     break;
                 case NodeExecutionResult.Loop:
-                    // 본문 안 반복은 지원하지 않는다 — 결과 줄에 건너뜀 경고를 싣는다(#1759).
+                    // 본문 안 반복은 지원하지 않는다 — 결과 줄에 건너뜀 경고를 싣는다.
                     Serilog.Log.Warning("[워크플로/노드] {Node} 반복 본문 안의 반복은 지원하지 않는다 — 건너뛰고 이 회차 본문을 끝낸다 · {Name} (run {Run})",
                         WorkflowRunTrace.NodeLabel(cur), WfName(context.Workflow), WorkflowRunTrace.RunShort(context.RunId));
                     EmitBranchSkipWarning(cur, context, NestedFilterLoopSkippedKey);
@@ -2047,7 +2047,7 @@ public sealed class WorkflowOrchestrator
                 throw WorkflowExecutionException.Cancelled(context.RunId);
             }
             cts.Cancel();
-            // #2004: 워크플로우 하드 타임아웃 — 취소에 반응하지 않는 노드의 Task 는 방치될 수 있다.
+            // 워크플로우 하드 타임아웃 — 취소에 반응하지 않는 노드의 Task 는 방치될 수 있다.
             Serilog.Log.Warning("[WorkflowEngine][#2004] 워크플로우 타임아웃({Timeout}s) 발동·반환 — '{Name}'. 취소 미반응 노드는 Task 가 방치될 수 있음. workflowId={WfId}",
                 timeoutSeconds, WfName(workflow), workflow.Id);
 
@@ -2072,12 +2072,12 @@ public sealed class WorkflowOrchestrator
         WorkflowExecutionContext context,
         int timeoutSeconds,
         CancellationToken ct,
-        // AI 곁실패 수집(#1707) — 타임아웃 때 AI 응답 대기 중이었는지 판정한다.
+        // AI 곁실패 수집 — 타임아웃 때 AI 응답 대기 중이었는지 판정한다.
         AiNodeSink? aiSink = null)
     {
         context.SetExecutingNodeType(node.NodeType);
 
-        // 노드 마감 시각을 세운다(#1511) — 끝나면 바깥 예산으로 되돌린다(#1724).
+        // 노드 마감 시각을 세운다 — 끝나면 바깥 예산으로 되돌린다.
         var previousDeadline = context.RemainingBudget is { } remaining
             ? DateTime.UtcNow + remaining
             : (DateTime?)null;
@@ -2103,12 +2103,12 @@ public sealed class WorkflowOrchestrator
                 if (ct.IsCancellationRequested)
                 {
                     cts.Cancel();
-                    context.Aggregate(static (ref NodeAggregate a) => a.AbandonRemaining("cancelled")); // #1757
-                    ObserveAbandoned(execTask, node, context.RunId, "cancelled"); // 버려진 건 반드시 본다(#1794)
+                    context.Aggregate(static (ref NodeAggregate a) => a.AbandonRemaining("cancelled"));
+                    ObserveAbandoned(execTask, node, context.RunId, "cancelled"); // 버려진 건 반드시 본다
                     throw WorkflowExecutionException.Cancelled(context.RunId);
                 }
 
-                // AI 응답 대기 중 타임아웃인지(#1724)
+                // AI 응답 대기 중 타임아웃인지
                 var aiTimeout = aiSink is { InFlight: > 0 };
                 cts.Cancel();
                 Serilog.Log.Warning("[WorkflowEngine][#2004] 노드 타임아웃({Timeout}s) 발동·반환 — {Node} · AI 응답 대기={WaitingAi}. 취소 미반응 노드는 Task 가 방치(누수)될 수 있음. nodeId={NodeId} runId={RunId}",
@@ -2117,9 +2117,9 @@ public sealed class WorkflowOrchestrator
                 ObserveAbandoned(execTask, node, context.RunId, aiTimeout ? "ai_timeout" : "node_timeout");
                 // Unfinished ledger items are closed as abandoned before the throw, so the catch
                 // below publishes a settled aggregate.
-                context.Aggregate(static (ref NodeAggregate a) => a.AbandonRemaining("node_timeout")); // #1757
+                context.Aggregate(static (ref NodeAggregate a) => a.AbandonRemaining("node_timeout"));
                 throw aiTimeout
-                    ? WorkflowExecutionException.AiTimeout(node.Id, timeoutSeconds) // #1749
+                    ? WorkflowExecutionException.AiTimeout(node.Id, timeoutSeconds)
                     : WorkflowExecutionException.Timeout(node.Id, timeoutSeconds);
             }
 
@@ -2128,18 +2128,18 @@ public sealed class WorkflowOrchestrator
         }
         catch (Exception ex)
         {
-            // 실패한 노드의 집계 마감(#1745)
+            // 실패한 노드의 집계 마감
             SettleAggregateOnFailure(node, context, ex);
             throw;
         }
         finally
         {
-            // 다음 노드가 즉시 만료되지 않게 마감 시각을 되돌린다(#1724)
+            // 다음 노드가 즉시 만료되지 않게 마감 시각을 되돌린다
             context.SetNodeDeadline(previousDeadline ?? DateTime.MinValue);
         }
     }
 
-    /// <summary>실패·취소로 끝난 노드의 집계 마감(#1745) — 집계를 발행하고, 진행분이 있으면 결과 줄을 남긴다.</summary>
+    /// <summary>실패·취소로 끝난 노드의 집계 마감 — 집계를 발행하고, 진행분이 있으면 결과 줄을 남긴다.</summary>
     private static void SettleAggregateOnFailure(WorkflowNode node, WorkflowExecutionContext context, Exception ex)
     {
         try
@@ -2162,14 +2162,14 @@ public sealed class WorkflowOrchestrator
                     new("wf.outcome.progress.reason", new NodeOutcomeValue.LocalizedKey(agg.Reason == "cancelled" ? "wf.webcrawl.partial.reason.cancelled" : "wf.webcrawl.partial.reason.timeout")),
                 ]);
         }
-        catch (Exception logEx) // 마감 기록 실패는 실행 실패를 가리지 않는다(#1793)
+        catch (Exception logEx) // 마감 기록 실패는 실행 실패를 가리지 않는다
         {
             Serilog.Log.Debug("[WorkflowEngine] 실패 노드 원장 마감을 끝내지 못함 — {Kind} (run {Run})",
                 logEx.GetType().Name, WorkflowRunTrace.RunShort(context.RunId));
         }
     }
 
-    /// <summary>타임아웃·취소로 버려진 execTask 의 뒤늦은 실패를 관측해 경고로 남긴다(#1794).
+    /// <summary>타임아웃·취소로 버려진 execTask 의 뒤늦은 실패를 관측해 경고로 남긴다.
     /// 취소 계열의 메아리는 남기지 않는다. 실행 결과는 바꾸지 않는다.</summary>
     private static void ObserveAbandoned(Task<NodeExecutionResult> execTask, WorkflowNode node, string runId, string why)
     {
@@ -2214,7 +2214,7 @@ public sealed class WorkflowOrchestrator
            || late is WorkflowExecutionException { Code: WorkflowExecutionException.ErrorCode.AiRequestFailed, AiOutcomeCode: "cancelled" }
                or WorkflowExecutionException { Code: WorkflowExecutionException.ErrorCode.AiRequestFailed, InnerException: LlmCallError { Reason: "cancelled" } or OperationCanceledException };
 
-    /// <summary>노드 집계를 한 번만 봉인·발행한다(#1745) — 상태 칸을 저장하고 실패/부분 성취를 로그로 남긴다.</summary>
+    /// <summary>노드 집계를 한 번만 봉인·발행한다 — 상태 칸을 저장하고 실패/부분 성취를 로그로 남긴다.</summary>
     internal static NodeAggregate.Outcome? PublishAggregate(WorkflowExecutionContext context, string module, string op)
     {
         var agg = context.AggregateSnapshot;
@@ -2244,7 +2244,7 @@ public sealed class WorkflowOrchestrator
         return outcome;
     }
 
-    // MARK: - 활동 문지기 브로드캐스트(#1058)
+    // MARK: - 활동 문지기 브로드캐스트
 
     private Task BroadcastNodeStatusAsync(WorkflowNode node, string status, string? error = null)
     {
@@ -2268,7 +2268,7 @@ public sealed class WorkflowOrchestrator
             runStatus.ToString().ToLowerInvariant(),
             context.TriggerEmail.Id ?? string.Empty,
             context.TriggerEmail.Subject,
-            // 부분 성취 라벨과 발송 확인 불가 라벨은 한 묶음으로 나간다(#1913).
+            // 부분 성취 라벨과 발송 확인 불가 라벨은 한 묶음으로 나간다.
             runStatus == WorkflowExecutionContext.ExecutionStatus.Completed && context.RunHadPartial,
             success && context.RunHadSendUnverified));
 
@@ -2281,7 +2281,7 @@ public sealed class WorkflowOrchestrator
         return Task.CompletedTask;
     }
 
-    // MARK: - Placeholder 검증 헬퍼 (#1546)
+    // MARK: - Placeholder 검증 헬퍼
 
     /// <summary>DataSheet 컬럼 검증용 조회 — 참조된 시트의 컬럼을 불러와 검증기가 placeholder 컬럼을 해석하게 한다.</summary>
     private async Task<Dictionary<string, List<string>>?> LoadDataSheetColumnsForValidationAsync(

@@ -5,18 +5,18 @@ namespace Lanrera.Windows.WorkflowEngine.Core;
 
 /// <summary>
 /// WorkflowDataSheet 라이프사이클 도구 — 삭제(참조 0 확인) · 병합(행·컬럼 이관 + 참조 재지정) · 컬럼 병합,
-/// 그리고 컬럼 diff. (#2037)
+/// 그리고 컬럼 diff.
 ///
 /// ## 삭제 — "얕은 안전망"
 /// 시트를 지우기 전에 모든 워크플로우를 훑어 바인딩을 확인한다(<see cref="SheetIntegrityTool.ReferencingNodesInAll"/>).
 /// 참조가 하나라도 있으면 삭제를 <em>거부</em>하고 걸린 노드 목록을 예외에 담는다. 0건일 때만 지운다.
 ///
 /// ## 병합
-/// 병합은 (a) 원본 시트의 행을 대상 시트로 옮기고, (b) 두 시트의 컬럼이 다르면 <b>원본에만 있는 컬럼을 대상 시트에 편입</b>한 뒤(#2043 —
+/// 병합은 (a) 원본 시트의 행을 대상 시트로 옮기고, (b) 두 시트의 컬럼이 다르면 <b>원본에만 있는 컬럼을 대상 시트에 편입</b>한 뒤(
 /// 대상으로 옮기지 않은 컬럼은 원본 삭제와 함께 사라지는 데이터 손실이라 자동 이관한다),
 /// (c) 모든 워크플로우의 노드 바인딩을 새 시트로 재지정하고 (d) 원본 시트를 제거한다.
 ///
-/// ### 셀 키는 컬럼 id 다 (#2047)
+/// ### 셀 키는 컬럼 id 다
 /// 행 셀은 키가 <b>컬럼 id</b> 다(<c>DataSheetColumn.Id</c>). 원본 컬럼 id 로 매핑되지 않는 키는 대상 컬럼의 이름으로 구제하고,
 /// 그래도 해석할 수 없는 키는 조용히 버리지 않고 원래 키 그대로 <b>보존</b>한다 —
 /// 데이터가 사라지는 경로를 막는 게 안전망의 할 일이다. 구제·보존된 건수는 호출자가 경고로 볼 수 있게 돌려준다.
@@ -25,7 +25,7 @@ public static class SheetLifecycleTool
 {
     // ── 컬럼 diff ─────────────────────────────────────────────
 
-    /// <summary>두 시트의 컬럼 집합 diff — 이름 매칭 기준(#2037).</summary>
+    /// <summary>두 시트의 컬럼 집합 diff — 이름 매칭 기준.</summary>
     public sealed record ColumnDiff(
         IReadOnlyList<string> OnlyInSource,
         IReadOnlyList<string> OnlyInTarget)
@@ -53,8 +53,8 @@ public static class SheetLifecycleTool
     // ── 시트 병합 ─────────────────────────────────────────────
 
     /// <summary>병합 결과 — 이관된 행 수 · 추가된 컬럼(이름) · 재지정된 바인딩.</summary>
-    /// <param name="RecoveredCellCount">#2047 — 원본의 "Intent" 같은 id 가 아닌 셀 키 중 <b>대상의 컬럼과 이름이 같아 옮겨진</b> 셀 수(구제).</param>
-    /// <param name="CarriedCellCount">#2047 — 이름으로도 대상 컬럼에 매핑할 수 없어 <b>원래 키 그대로 보존</b>된 셀 수(호출자에게 알림).</param>
+    /// <param name="RecoveredCellCount">원본의 "Intent" 같은 id 가 아닌 셀 키 중 <b>대상의 컬럼과 이름이 같아 옮겨진</b> 셀 수(구제).</param>
+    /// <param name="CarriedCellCount">이름으로도 대상 컬럼에 매핑할 수 없어 <b>원래 키 그대로 보존</b>된 셀 수(호출자에게 알림).</param>
     public sealed record MergeResult(
         string MergedSheetId,
         string MergedSheetName,
@@ -90,8 +90,8 @@ public static class SheetLifecycleTool
         if (string.Equals(sourceSheetId, targetSheetId, StringComparison.Ordinal))
             throw SheetLifecycleException.SameSheet();
 
-        // ① 데이터 단 — 리전 안에서 한 번에 처리한다(#2035).
-        //    행·컬럼 자동 이관은 대상 시트의 컬럼 본문이 바뀌므로 리전 안에서 원본 기준으로 한 번에 처리한다(#2043).
+        // ① 데이터 단 — 리전 안에서 한 번에 처리한다.
+        //    행·컬럼 자동 이관은 대상 시트의 컬럼 본문이 바뀌므로 리전 안에서 원본 기준으로 한 번에 처리한다.
         var mergeDone = store.RunExclusive(() =>
         {
             // Both loads happen inside the exclusive region, so the column and row changes below
@@ -105,7 +105,7 @@ public static class SheetLifecycleTool
                 tgtIdByNameKey[SheetColumnResolverTool.NormalizedNameKey(tc.Name)] = tc.Id;
 
             // 원본 컬럼 id → 대상 컬럼 id. 행 셀은 컬럼 id 를 키로 쓰는데 두 시트의 id 는 다르다.
-            // 같은 이름이면 대상 컬럼으로, 없으면 대상에 새 컬럼을 편입한다(#2043).
+            // 같은 이름이면 대상 컬럼으로, 없으면 대상에 새 컬럼을 편입한다.
             var columnMap = new Dictionary<string, string>(StringComparer.Ordinal);
             var added = new List<string>();
             foreach (var sc in src.Columns)
@@ -137,12 +137,12 @@ public static class SheetLifecycleTool
                 added.Add(sc.Name);
             }
 
-            // 컬럼 재매핑(#2043) — 원본 컬럼 id 키 셀을 대상 컬럼 id 로 옮긴다.
-            // 남은 키는 두 종류다(#2047). ① 대상 표시명으로 구제한다. ② 구제되지 않은 키는 버리지 않고
+            // 컬럼 재매핑 — 원본 컬럼 id 키 셀을 대상 컬럼 id 로 옮긴다.
+            // 남은 키는 두 종류다. ① 대상 표시명으로 구제한다. ② 구제되지 않은 키는 버리지 않고
             // 원래 키 그대로 보존한다: 호출자에게 건수를 돌려주고, 행을 실패시키지는 않는다.
 
             // 행 이관 — 원본 id 그대로 편입한다. 대상에 같은 id 의 행이 있고 셀이 같으면 이미 옮겨진 행으로 건너뛰고,
-            // 내용이 다르면 행 id 를 새로 발급해 한쪽이 조용히 사라지는 일을 막는다(#2042).
+            // 내용이 다르면 행 id 를 새로 발급해 한쪽이 조용히 사라지는 일을 막는다.
             var tgtIds = new HashSet<string>(tgt.Rows.Select(r => r.Id), StringComparer.Ordinal);   // 중복 행 id 가 있어도 안전하게
             var tgtById = new Dictionary<string, DataSheetRow>(StringComparer.Ordinal);             // 행 id → 행 (일치 판정)
             foreach (var row in tgt.Rows) tgtById.TryAdd(row.Id, row);
@@ -160,7 +160,7 @@ public static class SheetLifecycleTool
                     // placed by id.
                     if (columnMap.TryGetValue(key, out var newId) && !remapped.TryAdd(newId, value))
                     {
-                        // 같은 대상 컬럼으로 모이는 두 번째 셀은 덮어쓰지 않고 원래 키 그대로 보존한다(#2047).
+                        // 같은 대상 컬럼으로 모이는 두 번째 셀은 덮어쓰지 않고 원래 키 그대로 보존한다.
                         remapped[key] = value;
                         columnKeysCarried++;
                     }
@@ -171,7 +171,7 @@ public static class SheetLifecycleTool
                     if (columnMap.ContainsKey(key)) continue;
 
                     // id 로 대상에 매핑되지는 않지만 표시명이 대상의 컬럼과 같다 → 이름으로 구제한다.
-                    // 원본이 "Intent"처럼 id 가 아니라 이름으로 셀을 저장해 두었던 시트여도 병합으로 셀이 사라지지 않는다(#2047).
+                    // 원본이 "Intent"처럼 id 가 아니라 이름으로 셀을 저장해 두었던 시트여도 병합으로 셀이 사라지지 않는다.
                     var key2 = SheetColumnResolverTool.NormalizedNameKey(key);
                     // Recovery happens only when the target column slot is still empty. Otherwise
                     // the key falls through and is carried under its original key, so neither
@@ -182,7 +182,7 @@ public static class SheetLifecycleTool
                         columnKeysRecovered++;
                         continue;
                     }
-                    // 여전히 해석되지 않는 셀 키는 데이터 손실 경로를 막기 위해 조용히 버리지 않고 보존한다(#2047).
+                    // 여전히 해석되지 않는 셀 키는 데이터 손실 경로를 막기 위해 조용히 버리지 않고 보존한다.
                     // 호출자에게 "옮겨지지 않은 셀이 있다"고 알리고(MergeResult.CarriedCellCount), 행을 실패시키지는 않는다 —
                     // 화면에 컬럼이 표시되지 않을 수는 있지만 "데이터가 사라지는" 일은 막아 둔다.
                     remapped[key] = value;
@@ -235,11 +235,11 @@ public static class SheetLifecycleTool
             mergeDone.Recovered, mergeDone.Carried);
     }
 
-    // ── 컬럼 병합(#2041) ──────────────────────────────────────
+    // ── 컬럼 병합 ──────────────────────────────────────
 
-    /// <summary>같은 시트 안의 두 컬럼을 합친다 — 같은 값을 두 컬럼에 따로 적어 생긴 중복 컬럼 2개를 1개로(#2041).
+    /// <summary>같은 시트 안의 두 컬럼을 합친다 — 같은 값을 두 컬럼에 따로 적어 생긴 중복 컬럼 2개를 1개로.
     /// 원본 컬럼의 셀을 대상 컬럼으로 옮기고 원본 컬럼을 제거한다. 옮긴 셀 수와 충돌 셀 수를 돌려준다.</summary>
-    /// <param name="onConflict">양쪽 다 값이 있을 때 무엇을 남길지. 기본은 대상 값 유지(#1632 리뷰).</param>
+    /// <param name="onConflict">양쪽 다 값이 있을 때 무엇을 남길지. 기본은 대상 값 유지.</param>
     public static ColumnMergeResult MergeColumns(
         string workflowId, string sheetId, string sourceColumnId, string targetColumnId,
         IWorkflowDataSheetStore store, ColumnConflict onConflict = ColumnConflict.KeepTarget)
@@ -307,7 +307,7 @@ public static class SheetLifecycleTool
         });
     }
 
-    /// <summary>양쪽 다 값이 있는 셀을 어떻게 합칠지(#1632 리뷰).</summary>
+    /// <summary>양쪽 다 값이 있는 셀을 어떻게 합칠지.</summary>
     public enum ColumnConflict
     {
         /// <summary>대상 값을 유지하고 원본 값은 버린다(기본).</summary>

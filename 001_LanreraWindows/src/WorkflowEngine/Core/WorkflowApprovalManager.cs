@@ -188,7 +188,7 @@ public sealed class WorkflowApprovalManager
             var data = checkpoint.DataStore;
             if (approved && !string.IsNullOrEmpty(draftId))
             {
-                // #2204 — the approved draft is read again (in its own account) so the run goes on
+                // The approved draft is read again (in its own account) so the run goes on
                 // with what the user approved; a draft that cannot be read is not sent.
                 var draft = (await ResolveReviewDraftAsync(runId, draftAccount ?? string.Empty))?.Draft
                     ?? throw new ApprovalDraftUnavailableException("draft_unreadable");
@@ -295,7 +295,7 @@ public sealed class WorkflowApprovalManager
             var account = await AccountOfAsync(checkpoint);
             if (account is null) return;
             var linked = await _linkedAccounts();
-            // #1430 — an account-scoped gate: only the linked accounts' holds are shown.
+            // An account-scoped gate: only the linked accounts' holds are shown.
             if (!string.IsNullOrEmpty(account) && !linked.Contains(account, StringComparer.OrdinalIgnoreCase))
             {
                 Log.Information("[WorkflowApproval] 다른 계정의 승인 대기 — 표시 안 함 runId={RunId}", runId);

@@ -70,7 +70,7 @@ public sealed class WorkflowNode
     /// <summary>
     /// 보조 포트(데이터시트/바인딩, in1)를 받을 수 있는 호스트인가.
     /// 캔버스(데이터시트 드래그), 실행기, 검증, 출력 재매핑이 이 식별자를 각자 하드코딩해 호스트 집합이
-    /// 서로 어긋났다(#38-10) — 규칙은 여기 하나다: 보조 포트가 있는 노드는 트리거·종료가 아니고,
+    /// 서로 어긋났다 — 규칙은 여기 하나다: 보조 포트가 있는 노드는 트리거·종료가 아니고,
     /// 데이터시트 계열은 자기 출력이 곧 노드 결과이므로 호스트가 될 수 없다.
     /// </summary>
     public bool IsHostEligibleForAuxBindingPorts
@@ -88,21 +88,21 @@ public sealed class WorkflowNode
     /// <summary>
     /// DB(데이터시트) 채널 참여 노드 여부: 호스트 자격이 있는 노드 또는 데이터시트 계열.
     /// 캔버스 최대 1개 속성 검증의 분모가 이 술어다 — 보조포트로 DB를 쥔 호스트까지 분모에 들지
-    /// 않으면 좌우 최대 1개 검증이 모수를 잃어 사실상 무력화된다(#38-10, Adversary).
+    /// 않으면 좌우 최대 1개 검증이 모수를 잃어 사실상 무력화된다.
     /// </summary>
     public bool ParticipatesInDbChannel =>
         NodeType.IsDataSheetFamily() || IsHostEligibleForAuxBindingPorts;
 
     public bool IsDataSheetFamily => NodeType.IsDataSheetFamily();
 
-    // 액션룸이 rawValue 문자열로 분류하던 "바인딩" 여부의 단일 출처(#38-8).
+    // 액션룸이 rawValue 문자열로 분류하던 "바인딩" 여부의 단일 출처.
     public bool IsBindingDataSheet =>
         NodeType == WorkflowNodeType.ActionDataSheet && (Config.DataSheetNodeRole ?? Lanrera.Windows.WorkflowEngine.Config.DataSheetNodeRole.Binding) == Lanrera.Windows.WorkflowEngine.Config.DataSheetNodeRole.Binding
         || NodeType == WorkflowNodeType.ActionBindingDataSheet;
 
     /// <summary>
     /// 데이터시트 노드의 실행 role. 레거시(본체 + DataSheetForEachRow)는 행 순회로 보정한다 —
-    /// 실행기(ActionDataSheetHandler.ResolveRole)의 invariant(#31-7/#32-9). 실행 경로는 친족 3종
+    /// 실행기(ActionDataSheetHandler.ResolveRole)의 invariant. 실행 경로는 친족 3종
     /// 데이터시트만 뜨므로(위저드 보조 포트는 호스트 Config에 복사), 캔버스가 이것으로 실행 중심의
     /// 시각 채널을 판정할 수 있다 — 검증기가 Config을 실행 순서로 훑으므로(WorkflowCanvasValidator)
     /// 방향도 실행과 같다.
@@ -122,7 +122,7 @@ public sealed class WorkflowNode
     /// <summary>
     /// 노드 종류별 Config 기본값 — 매핑 원본은 WD의 「노드 종류 ↔ Config 필드 매핑」 표.
     /// 호출처는 목록에서 종류를 갈아 끼운 뒤 한 줄로 쓸 수 있어야 한다.
-    /// 분리 규칙: 친족(본체·루프)과 바인딩을 한 노드의 종류 교체로 섞지 않는다(#31-7) —
+    /// 분리 규칙: 친족(본체·루프)과 바인딩을 한 노드의 종류 교체로 섞지 않는다 —
     /// 바인딩으로 전환하면 보조포트·EachRow·NodeRole이 바인딩의 값으로 정해지고, 친족으로 돌아오면
     /// 루프 여부는 바인딩으로 처리한 적 없는 EachRow가 남게 둔다.
     /// </summary>

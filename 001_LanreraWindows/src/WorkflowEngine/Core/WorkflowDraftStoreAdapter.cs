@@ -118,7 +118,7 @@ public sealed class WorkflowDraftStoreAdapter : IWorkflowDraftStore
         // A blank id has nothing to remove and reports success.
         if (string.IsNullOrWhiteSpace(serverDraftId)) return true;
 
-        // #2178 — 좌표 영속 TTL: 저장 시점이 TTL 을 넘은 UID 좌표는 UIDVALIDITY 롤오버로
+        // 좌표 영속 TTL: 저장 시점이 TTL 을 넘은 UID 좌표는 UIDVALIDITY 롤오버로
         // 다른 메시지를 가리킬 수 있으므로 서버 삭제를 건너뛴다.
         if (DraftComposer.ClassifyDraftId(serverDraftId, out _) == DraftIdKind.ImapUid
             && coordinateSavedAtUtc.HasValue)

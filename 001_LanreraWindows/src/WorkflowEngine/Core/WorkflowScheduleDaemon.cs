@@ -27,16 +27,16 @@ namespace Lanrera.Windows.WorkflowEngine.Core
         private const int SummaryHeartbeatPolls = 60;
         private string? _lastSummary;
         private int _pollCount;
-        /// <summary>#1985 — 이번 프로세스에서 스케줄 데몬 필드(주기/Cron)를 파생·로그한 워크플로(로그 1회용).</summary>
+        /// <summary>이번 프로세스에서 스케줄 데몬 필드(주기/Cron)를 파생·로그한 워크플로(로그 1회용).</summary>
         private readonly HashSet<string> _derivedOnce = new();
-        /// <summary>#1986 결함 B — cron 놓친 예정 따라잡기는 프로세스당 워크플로당 1회만(이후는 다음 예정을 기다린다).</summary>
+        /// <summary>cron 놓친 예정 따라잡기는 프로세스당 워크플로당 1회만(이후는 다음 예정을 기다린다).</summary>
         private readonly HashSet<string> _cronCatchUpChecked = new();
-        /// <summary>#1983 — 워크플로별 마지막 기록 상태(같은 상태면 매 폴링 반복 라인 없이 변경 시만 1회 기록).</summary>
+        /// <summary>워크플로별 마지막 기록 상태(같은 상태면 매 폴링 반복 라인 없이 변경 시만 1회 기록).</summary>
         private readonly Dictionary<string, string> _lastLoggedState = new(StringComparer.Ordinal);
 
-        /// <summary>#1983 다음 예정 캐시 재확인 주기 — 4년 순회 결과(부재 포함)를 이만큼 캐시해 매 틱 재계산을 막는다.</summary>
+        /// <summary>다음 예정 캐시 재확인 주기 — 4년 순회 결과(부재 포함)를 이만큼 캐시해 매 틱 재계산을 막는다.</summary>
         private static readonly TimeSpan NoNextRecheck = TimeSpan.FromHours(24);
-        /// <summary>#1983 — 워크플로별 다음 예정 캐시(식 바뀌면 자동 무효). Next가 null = 다음 예정 없음(캐시된 부재).</summary>
+        /// <summary>워크플로별 다음 예정 캐시(식 바뀌면 자동 무효). Next가 null = 다음 예정 없음(캐시된 부재).</summary>
         private readonly Dictionary<string, (string Expr, DateTime? Next, DateTime At)> _nextCronCache = new(StringComparer.Ordinal);
 
         public WorkflowScheduleDaemon(
@@ -111,7 +111,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             var workflows = all.Where(w => w.Nodes.Any(n =>
                 n.NodeType == WorkflowNodeType.TriggerSchedule)).ToList();
 
-            // #1985 — 마이그 전 운영 DB엔 스케줄 데몬 필드가 비어 있어 파생이 매 틱 재실행되던 것을 보강:
+            // 마이그 전 운영 DB엔 스케줄 데몬 필드가 비어 있어 파생이 매 틱 재실행되던 것을 보강:
             // 보강된 워크플로는 1회만 영속화해 빈 상태를 메운다(영속화 실패 시 다음 틱에 재시도).
             foreach (var w in workflows)
             {
@@ -154,7 +154,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                 if (trigger is null) continue;
 
                 var config = trigger.Config;
-                // #1985 — 마이그 전 DB 방어망: 주기/Cron이 비었어도 기존 빈도에서 인메모리 파생(영속화는 별도).
+                // 마이그 전 DB 방어망: 주기/Cron이 비었어도 기존 빈도에서 인메모리 파생(영속화는 별도).
                 if (config.DeriveScheduleDaemonFieldsIfNeeded())
                 {
                     derived++;
@@ -242,8 +242,8 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                 LogScheduledOutcomeAsync(workflow, _orchestrator.ExecuteOnceAsync(workflow, "schedule_daemon", ct));
             }
 
-            // #1985 — 폴링 요약: 스케줄 트리거가 있는 워크플로가 몇 개이고 몇 개가 스킵·발화됐는지를 한 줄로.
-            // 요약이 바뀔 때 또는 SummaryHeartbeatPolls 폴링마다 1회 — 고요한 틱은 무음(#1983 반복 라인 금지).
+            // 폴링 요약: 스케줄 트리거가 있는 워크플로가 몇 개이고 몇 개가 스킵·발화됐는지를 한 줄로.
+            // 요약이 바뀔 때 또는 SummaryHeartbeatPolls 폴링마다 1회 — 고요한 틱은 무음(반복 라인 금지).
             string summary = $"전체 {all.Count}건 · 스케줄 트리거 {workflows.Count}건 · 비활성 스킵 {disabledSkipped}건 · 스케줄 미설정 {unconfigured}건 · 파생 {derived}건 · 발화 {fired}건";
             // _pollCount starts at 0, so the first poll always logs. After that, an unchanged
             // summary is logged every 60 polls, about once an hour at the 60-second check
@@ -256,7 +256,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             _pollCount++;
         }
 
-        /// <summary>#1983 진단용 로깅은 스케줄 판정을 절대 막지 않는다 — 개별 로그 예외를 삼킴.</summary>
+        /// <summary>진단용 로깅은 스케줄 판정을 절대 막지 않는다 — 개별 로그 예외를 삼킴.</summary>
         private static void SafeLog(Action write)
         {
             try
@@ -269,7 +269,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             }
         }
 
-        /// <summary>#1983 — 실행되지 않는 상태(비활성/미설정 등)를 1분 폴링마다 반복 기록하지 않는다(운영 로그 반복 방지).
+        /// <summary>실행되지 않는 상태(비활성/미설정 등)를 1분 폴링마다 반복 기록하지 않는다(운영 로그 반복 방지).
         /// 워크플로별 마지막 상태가 바뀔 때만 기록한다.</summary>
         private void ReportScheduleState(WorkflowDefinition workflow, string state, LogEventLevel level = LogEventLevel.Information)
         {
@@ -287,7 +287,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                 WfName(workflow), workflow.Id, state);
         }
 
-        /// <summary>#1983 — 실행되지 않는 워크플로의 "사용자가 기대할 다음 예정" 한 줄(상태 변경 때만).
+        /// <summary>실행되지 않는 워크플로의 "사용자가 기대할 다음 예정" 한 줄(상태 변경 때만).
         /// cron·interval 둘 다 없으면 아무것도 기록하지 않는다.</summary>
         private void ReportNextDue(WorkflowDefinition workflow, WorkflowNodeConfig config, DateTime now)
         {
@@ -307,7 +307,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                         LogEventLevel.Warning);
                     return;
                 }
-                // #1983 — 4년 순회는 무겁다. 다음 예정은 식+요일이 같으면 그대로이므로 (식, 반환값, 계산 시각) 캐시로 재계산을 막는다.
+                // 4년 순회는 무겁다. 다음 예정은 식+요일이 같으면 그대로이므로 (식, 반환값, 계산 시각) 캐시로 재계산을 막는다.
                 // 부재 캐시는 NoNextRecheck 뒤 재확인, 예정 시각 경과/요일 바뀜/식 변경 시 자동 무효.
                 string okey = expr + "|" + daysText;
                 DateTime? next;
@@ -365,7 +365,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             }
         }
 
-        /// <summary>#1983 — 실제 실행 근거의 한 줄 설명(cron은 지금 일치인지 놓친 예정 따라잡기인지, interval은 직전 기준 대비 경과).</summary>
+        /// <summary>실제 실행 근거의 한 줄 설명(cron은 지금 일치인지 놓친 예정 따라잡기인지, interval은 직전 기준 대비 경과).</summary>
         private static string DescribeBasis(WorkflowNodeConfig config, DateTime now, DateTime? previousRun)
         {
             if (!string.IsNullOrEmpty(config.ScheduleCronExpression))
@@ -384,7 +384,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             return $"{config.ScheduleIntervalMinutes}분 주기({elapsed})";
         }
 
-        /// <summary>#1983 — 로깅용 기준선 조회(부수 효과 없음).</summary>
+        /// <summary>로깅용 기준선 조회(부수 효과 없음).</summary>
         private DateTime? PeekLastRun(WorkflowDefinition workflow)
         {
             lock (_lock)
@@ -398,7 +398,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             return workflow.LastScheduledRunAt is DateTime persisted ? ToLocal(persisted) : null;
         }
 
-        /// <summary>스케줄 발화 결과를 운영 로그에 남긴다(#1983 최소 안전장치). 성공/실패뿐 아니라 예외·취소도 관측되어야
+        /// <summary>스케줄 발화 결과를 운영 로그에 남긴다(최소 안전장치). 성공/실패뿐 아니라 예외·취소도 관측되어야
         /// "트리거가 발화했는데 증거가 안 남음"을 막는다. await하지 않으므로 발화 판정 경로를 막지 않는다.</summary>
         private static async Task LogScheduledOutcomeAsync(WorkflowDefinition workflow, Task<WorkflowRunResult> run)
         {
@@ -426,7 +426,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
                     "[ScheduleDaemon] 스케줄 실행 예외: {Name}({Id}) ({Ms}ms) — {Reason}",
                     WfName(workflow), workflow.Id, sw.ElapsedMilliseconds,
                     WorkflowRunTrace.DescribeFailureForLog(ex)));
-                // #1992 — 예외의 본문도 top 로그로.
+                // 예외의 본문도 top 로그로.
                 SafeLog(() => WorkflowRunTrace.LogFailureDetail(
                     "[ScheduleDaemon] 스케줄 실행 예외",
                     ex, null));
@@ -450,14 +450,14 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             // The failure detail goes to the main log as well, not only to the run log.
             if (result is WorkflowRunResult.Failure failed)
             {
-                // #1992 — top 로그엔 분류 태그만 남고 원인 본문은 run 로그에만 있던 것을 노출.
+                // top 로그엔 분류 태그만 남고 원인 본문은 run 로그에만 있던 것을 노출.
                 SafeLog(() => WorkflowRunTrace.LogFailureDetail(
                     "[ScheduleDaemon] 스케줄 실행",
                     failed.Error, failed.RunId));
             }
         }
 
-        /// <summary>#1983 — cron의 실제 다음 발화 시각(요일 필터 반영). 상한 4년(4×366일) 순회. 없으면 null.</summary>
+        /// <summary>cron의 실제 다음 발화 시각(요일 필터 반영). 상한 4년(4×366일) 순회. 없으면 null.</summary>
         internal static DateTime? FindNextCronOccurrence(string[] parts, DateTime now, IReadOnlyCollection<int>? allowedDays = null)
         {
             // The search starts at the minute after now, with seconds dropped, so the current
@@ -492,7 +492,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             return null;
         }
 
-        /// <summary>#1983 운영 로그 이름 — 워크플로명은 LogPrivacy로 가공(이름이 없으면 "-").</summary>
+        /// <summary>운영 로그 이름 — 워크플로명은 LogPrivacy로 가공(이름이 없으면 "-").</summary>
         private static string WfName(WorkflowDefinition workflow)
         {
             try
@@ -507,7 +507,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
 
         private bool ShouldRunInterval(int intervalMinutes, WorkflowDefinition workflow, DateTime now)
         {
-            // #1983 — 기준선 유실 내구성: 메모리 → 영속화된 LastScheduledRunAt(재시작 견딤) → (신규만) 지금 기록하고 대기.
+            // 기준선 유실 내구성: 메모리 → 영속화된 LastScheduledRunAt(재시작 견딤) → (신규만) 지금 기록하고 대기.
             // 기준선이 메모리에만 있으면 프로세스 재시작 때마다 모든 워크플로가 일제히 발화한다.
             lock (_lock)
             {
@@ -594,7 +594,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             return true;
         }
 
-        /// <summary>#1983 결함 B: cron 미매치 시에도 "놓친 예정 시각"이 있으면 정확히 1회 실행한다.
+        /// <summary>cron 미매치 시에도 "놓친 예정 시각"이 있으면 정확히 1회 실행한다.
         /// 중복 방지: ①프로세스당 워크플로당 1회 창(_cronCatchUpChecked) ②기준선(마지막 발화) 이후의 예정만 따라잡는다
         /// ③기준선이 없으면 기준선만 기록하고 대기.</summary>
         private bool ShouldCatchUpCron(string[] parts, DateTime now, WorkflowDefinition workflow, DateTime? lastRun)
@@ -642,7 +642,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             return true;
         }
 
-        /// <summary>#1983 놓친 예정 따라잡기 조회 — now(분 절단값)에서 1분씩 과거로 내려가며 첫 cron 매치 시각을 찾는다(상한 31일).</summary>
+        /// <summary>놓친 예정 따라잡기 조회 — now(분 절단값)에서 1분씩 과거로 내려가며 첫 cron 매치 시각을 찾는다(상한 31일).</summary>
         internal static DateTime? FindPreviousCronOccurrence(string[] parts, DateTime now)
         {
             // The search starts at now with seconds dropped and steps back before each check, so
@@ -663,7 +663,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             return null;
         }
 
-        /// <summary>#1983 — 발화 기준선을 UTC로 워크플로에 기록하고 영속화한다(판정은 로컬 시각, 저장은 UTC).
+        /// <summary>발화 기준선을 UTC로 워크플로에 기록하고 영속화한다(판정은 로컬 시각, 저장은 UTC).
         /// 영속화 컬럼이 준비되지 않았으면(마이그 전) 인메모리 기준선만 쓰고 아무것도 하지 않는다.
         /// 영속화 실패는 경고 로그만 남긴다.</summary>
         private void MarkScheduleBaseline(WorkflowDefinition workflow, DateTime localNow)
@@ -696,7 +696,7 @@ namespace Lanrera.Windows.WorkflowEngine.Core
             }
         }
 
-        /// <summary>#1983 스케줄 판정 기준선 — 1차: 인메모리 → 2차: 영속화 컬럼(LastScheduledRunAt, 인메모리에 채움) → 없으면 null.</summary>
+        /// <summary>스케줄 판정 기준선 — 1차: 인메모리 → 2차: 영속화 컬럼(LastScheduledRunAt, 인메모리에 채움) → 없으면 null.</summary>
         private DateTime? ResolveLastRun(WorkflowDefinition workflow)
         {
             lock (_lock)

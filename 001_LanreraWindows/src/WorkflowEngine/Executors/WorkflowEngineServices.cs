@@ -60,7 +60,7 @@ public interface IWorkflowDataSheetStore
         // before SaveSheet runs.
         lock (CreateSheetGateLock)
         {
-            // 번호가 붙으면 원래 이름을 돌려주어 호출부가 새 이름을 알 수 있게 한다(#2024)
+            // 번호가 붙으면 원래 이름을 돌려주어 호출부가 새 이름을 알 수 있게 한다
             var candidate = autoNumber
                 ? SheetIntegrityTool.UniqueSheetName(LoadSheetNames(workflowId).Select(s => s.Name), name)
                 : name;
@@ -84,7 +84,7 @@ public interface IWorkflowDataSheetStore
 
 /// <summary>시트 생성의 결과 — 저장된 시트와, 제거·이름 변경이 있었다면 그 사실.</summary>
 /// <param name="RejectedColumns">예약어라 제거된 컬럼 이름들. 비어 있으면 그대로 반영됐다.</param>
-/// <param name="RenamedFrom">번호가 붙어 이름이 바뀌었다면 원래 이름(#2024).</param>
+/// <param name="RenamedFrom">번호가 붙어 이름이 바뀌었다면 원래 이름.</param>
 public sealed record SheetCreateOutcome(
     WorkflowDataSheet Sheet,
     IReadOnlyList<string> RejectedColumns,

@@ -163,7 +163,7 @@ public static class AgentChatTransportTool
             var error = McpParams.AsString(obj.GetValueOrDefault("error"));
             if (error is { Length: > 0 }) return Cap(error!);
         }
-        // 형태를 모르는 본문 원문은 메일 본문·수신자 식별정보·요청 값을 그대로 담을 수 있어 기본에서 싣지 않는다 (#2658).
+        // 형태를 모르는 본문 원문은 메일 본문·수신자 식별정보·요청 값을 그대로 담을 수 있어 기본에서 싣지 않는다.
         var trimmed = body.Trim();
         // Unknown body shapes log only their length unless verbose mode is on; a JSON body that
         // parsed but had none of the keys ends up here too.
@@ -175,7 +175,7 @@ public static class AgentChatTransportTool
     /// </summary>
     private static string? SummarizeValidationDetail(object? detail)
     {
-        var safe = McpJson.Sanitize(detail);   // 느슨한 자료형은 거르고 배열로만 본다 (#2398)
+        var safe = McpJson.Sanitize(detail);   // 느슨한 자료형은 거르고 배열로만 본다
         if (safe is IReadOnlyDictionary<string, object?>)
             return "(detail: object — 값 미기록)";
 
@@ -229,7 +229,7 @@ public static class AgentChatTransportTool
 
     private static string Cap(string s) => Cap2(s, 500);
 
-    /// <summary>최대 길이까지 자르고, 잘렸으면 말줄임표를 붙인다 (#2626).</summary>
+    /// <summary>최대 길이까지 자르고, 잘렸으면 말줄임표를 붙인다.</summary>
     private static string Cap2(string s, int max)
     {
         var clipped = Utilities.TextClip.Prefix(s, max);

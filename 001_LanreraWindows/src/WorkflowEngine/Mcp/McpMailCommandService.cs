@@ -59,7 +59,7 @@ public sealed class McpMailCommandService : IMcpMailCommandService
                 e.IsRead = true;
                 EmailEntityExtensions.SetProcessedByIfNil(e, by);
             },
-            // #2558 행위 기반 정법: 에이전트가 메일을 읽음으로 표시 = 읽기 근거(MCP 표면). id만
+            // 행위 기반 정법: 에이전트가 메일을 읽음으로 표시 = 읽기 근거(MCP 표면). id만
             // 던지고(Re-fetch 비용 0) 기록은 백그라운드. 본문 노출·메타 조작과 무관한 행위 신호.
             afterLocal: (e, c) => _readTracking.RecordAsync(e.Id, e.AccountEmail ?? "", "workflow_mcp", c));
     }
@@ -249,7 +249,7 @@ public sealed class McpMailCommandService : IMcpMailCommandService
     private async Task<ServerOutcome> ApplyArchiveAsync(EmailEntity e, string processedBy, CancellationToken ct)
     {
         // 보관 서비스가 있으면 원자 보관(로컬+서버 + 스냅샷 즉시 폐기) — 보관 메일이 계속 MCP로
-        // 노출(#2557)되던 강제 경로가 여기였다. 보관 서비스가 없거나 계정이 비면 기존 폴백.
+        // 노출되던 강제 경로가 여기였다. 보관 서비스가 없거나 계정이 비면 기존 폴백.
         if (_archive is not null && !string.IsNullOrEmpty(e.AccountEmail))
         {
             MailArchiveOutcome outcome = await this._archive.ArchiveAsync(

@@ -26,7 +26,7 @@ public static class ToolResultContextCaptureTool
         McpConversationSession session,
         McpConversationContext ctx)
     {
-        // 실패한 도구는 상태를 진행하지 않는다. 단, 초안 핸들이 만료/유실됐다는 신호(#2181) 뿐은
+        // 실패한 도구는 상태를 진행하지 않는다. 단, 초안 핸들이 만료/유실됐다는 신호 뿐은
         // 즉시 해제한다 — 그대로 두면 다음 턴의 개입 게이트가 오래된 핸들 id 로 또 호출해 같은 실패가 반복된다.
         if (result.Success == false)
         {
@@ -36,7 +36,7 @@ public static class ToolResultContextCaptureTool
             if (McpParams.AsBool(failed?.GetValueOrDefault("draftMissing"))
                     == true)
             {
-                // 키는 requested 인데(Tools.cs #2372) 태그가 확인한 핸들을 찍고 있었다 — 쏘지 않은 핸들 id.
+                // 키는 requested 인데(Tools.cs) 태그가 확인한 핸들을 찍고 있었다 — 쏘지 않은 핸들 id.
                 Log.Warning("[#2181] 초안 핸들 해제 — 도구가 draftMissing 을 보고했다 ({Tool}) 요청={Requested}",
                     toolName, LogPrivacy.MailTag(McpParams.AsString(failed?.GetValueOrDefault("requestedDraftId"))));
                 // Handle and account are cleared together so a later draft edit or send never
@@ -112,7 +112,7 @@ public static class ToolResultContextCaptureTool
                     session.PendingSkeletonId = null;
                     session.PendingSkeletonSetAt = null;
                 }
-                session.AgentAddedNodeIds.Clear();   // 삭제 → 빌드 리마인더 해제 (#2186)
+                session.AgentAddedNodeIds.Clear();   // 삭제 → 빌드 리마인더 해제
                 break;
             }
 
@@ -169,7 +169,7 @@ public static class ToolResultContextCaptureTool
                 }
                 else if (count > 1)
                 {
-                    // 여럿이면 이전 대상을 비워 상관없는 연락처 갱신 덮어쓰기를 막는다 (#2406)
+                    // 여럿이면 이전 대상을 비워 상관없는 연락처 갱신 덮어쓰기를 막는다
                     ctx.ContactEmail = null;
                 }
                 break;
@@ -183,7 +183,7 @@ public static class ToolResultContextCaptureTool
                 if (count == 1)
                 {
                     var first = McpParams.AsDictArray(data?.GetValueOrDefault("results"))?.FirstOrDefault();
-                    // #2333: 이메일 id 와 스레드 핸들을 따로 챙긴다.
+                    // 이메일 id 와 스레드 핸들을 따로 챙긴다.
                     var id = McpParams.AsString(first?.GetValueOrDefault("id"));
                     if (string.IsNullOrEmpty(id))
                         break;
@@ -199,7 +199,7 @@ public static class ToolResultContextCaptureTool
                 }
                 else if (count > 1)
                 {
-                    // 여럿이면 이전 대상을 비워 다른 메일에 대한 이동/삭제 의도 덮어쓰기를 막는다 (#2406)
+                    // 여럿이면 이전 대상을 비워 다른 메일에 대한 이동/삭제 의도 덮어쓰기를 막는다
                     ctx.EmailId = null;
                 }
                 break;
@@ -228,7 +228,7 @@ public static class ToolResultContextCaptureTool
             case "get_thread_history":
             {
                 // 요청 인자의 스레드 핸들을 승격시킨다 (C2-3). 뒤의 send_email 은 ThreadId+ThreadAccount 가 같이 있어야
-                // 같은 메일 묶음 안에서 회신하고, 그렇지 않으면 그 계정 새 대화로 보낸다 (#2708).
+                // 같은 메일 묶음 안에서 회신하고, 그렇지 않으면 그 계정 새 대화로 보낸다.
                 var threadId = McpParams.AsInt(McpParams.GetValueOrDefault(args, "threadID"));
                 if (threadId is not null and not 0)
                     ctx.ThreadId = threadId;
@@ -253,7 +253,7 @@ public static class ToolResultContextCaptureTool
 
             case "draft_email":
             {
-                // #2183 · #2184: 새로 만든 초안 핸들 + 그 작성 계정. 이번 턴의 send_email 과 다음 턴의
+                // 새로 만든 초안 핸들 + 그 작성 계정. 이번 턴의 send_email 과 다음 턴의
                 // "내용 수정해줘" 가 이 한 쌍을 같이 쓴다. 한쪽만 있으면 갱신하지 않는다 — 계정만 남으면 다른
                 // 초안을 엉뚱하게 붙잡고, 핸들만 남으면 첨부·SMTP 계정을 잃는다.
                 var draftId = McpParams.AsString(data?.GetValueOrDefault("draftId"));

@@ -4,7 +4,7 @@ namespace Lanrera.Windows.WorkflowEngine.Mcp;
 /// 워크플로우 id 인자의 별칭/환각 판정.
 /// LLM 은 id 대신 한국어 별칭("최근 워크플로우")·영어 별칭("latest")을 보내기도 하지만,
 /// 그대로 DB 에 넘기면 실패한다. 슬롯 오버라이드 단계에서 현재 워크플로우 id 로 바꿔 보낸다 (C2-2).
-/// #2385: `wf_mock*` 같은 합성 prefix 도 실제 id 가 아니므로 "환각" 으로 보고 바꿔 보낸다.
+/// `wf_mock*` 같은 합성 prefix 도 실제 id 가 아니므로 "환각" 으로 보고 바꿔 보낸다.
 /// 전부 인자 매핑 단계의 순수 판정이라 LLM·저장소 없이 테스트한다.
 /// </summary>
 public static class WorkflowIdAliasTool

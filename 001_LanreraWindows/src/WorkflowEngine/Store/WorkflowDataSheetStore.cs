@@ -25,26 +25,26 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
     // Phase 4 — DB 가 진실. 매 호출마다 짧은 수명의 context 생성.
     private readonly IDbContextFactory<WorkflowDbContext> _factory;
 
-    // [#2560] 가시성 대조용 — 시트만 단독으로 들고 있는 저장소에선 null 이다(테스트·이식).
+    // 가시성 대조용 — 시트만 단독으로 들고 있는 저장소에선 null 이다(테스트·이식).
     private readonly WorkflowPersistenceController? _persistence;
 
-    /// <summary>[#2047] 셀 키 1회 복구(DATASHEET-CELLKEY-WRITE-BACK) Pending 표식 이름.</summary>
+    /// <summary>셀 키 1회 복구(DATASHEET-CELLKEY-WRITE-BACK) Pending 표식 이름.</summary>
     internal const string CellKeyRepairMarkerName = "datasheet-cell-key-repair.v1";
 
-    /// <summary>예약어를 떼어낸 CSV 의 타입 표지 행(항목 #2565)의 첫 셀 — 컬럼 이름 행과 구별하는 센티넬.</summary>
+    /// <summary>예약어를 떼어낸 CSV 의 타입 표지 행의 첫 셀 — 컬럼 이름 행과 구별하는 센티넬.</summary>
     internal const string CsvTypeMarker = "#lanrera_types";
 
-    // [#2571] 이 프로세스에서 방금 삭제한 시트 Id 들. Record 가 `new WorkflowDataSheet(json)` 로 시트를 다시
+    // 이 프로세스에서 방금 삭제한 시트 Id 들. Record 가 `new WorkflowDataSheet(json)` 로 시트를 다시
     // 저장하는데, 파이프라인이 이걸 돌리는 동안 삭제가 끼어들면 지운 시트가 되살아난다(사일런트 오버라이트).
     // 새 시트에는 같은 Id 가 나올 일이 없다(Guid) — 세션 안에서 한 번 지운 Id 만 추적하면 충분하고, 디스크에
     // 남기지 않아 재시작하면 비어 있다(그전에 시트는 이미 DB 에서 지워졌다).
     private readonly ConcurrentDictionary<string, byte> _deletedSheetIds = new(StringComparer.Ordinal);
 
     // 데이터시트 쓰기 임계구간. 프리뷰(UI 스레드)·그래프 실행(ThreadPool) 두 경로가 동시에 쓰면 LosT UPDATE 가
-    // 생겨 한쪽의 셀 변경이 유실됐다(#2456.17 #17). 저장소는 싱글톤이라 여기에 두면 모든 호출자가 공유한다.
+    // 생겨 한쪽의 셀 변경이 유실됐다. 저장소는 싱글톤이라 여기에 두면 모든 호출자가 공유한다.
     private readonly object _writeGate = new();
 
-    // [#2241] 나라별 데이터시트(data/<계정홈>/lanrera-workflows.db) factory.
+    // 나라별 데이터시트(data/<계정홈>/lanrera-workflows.db) factory.
     public WorkflowDataSheetStore(IDbContextFactory<WorkflowDbContext> factory, WorkflowPersistenceController? persistence = null)
     {
         _factory = factory;
@@ -70,8 +70,8 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
             SaveSheetLocked(sheet);
     }
 
-    /// <summary>[#2564] Upsert 조건에 <see cref="WorkflowDataSheetEntity.WorkflowId"/> 를 보지 않는다는 주의
-    /// (Id 는 전역 PK) 와 지운 시트 되살림 가드([#2571])를 담은 본문 — 호출부에서 쓰기 임계구간을 잡은 뒤 부른다.</summary>
+    /// <summary>Upsert 조건에 <see cref="WorkflowDataSheetEntity.WorkflowId"/> 를 보지 않는다는 주의
+    /// (Id 는 전역 PK) 와 지운 시트 되살림 가드를 담은 본문 — 호출부에서 쓰기 임계구간을 잡은 뒤 부른다.</summary>
     private void SaveSheetLocked(WorkflowDataSheet sheet)
     {
         using var ctx = _factory.CreateDbContext();
@@ -79,14 +79,14 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         // saved with another WorkflowId therefore updates the existing row.
         var e = ctx.DataSheets.FirstOrDefault(s => s.Id == sheet.Id);
 
-        // [#2571] DB 에 행이 없고 이 세션에서 지운 시트라면, 삭제 뒤에 늦게 도착한 저장이다 — 되살리지 않는다.
+        // DB 에 행이 없고 이 세션에서 지운 시트라면, 삭제 뒤에 늦게 도착한 저장이다 — 되살리지 않는다.
         if (e is null && _deletedSheetIds.ContainsKey(sheet.Id))
         {
             Log.Warning("[DataSheetStore] 지운 시트의 저장 — 되살리지 않는다 sheet={Sheet} wf={Wf} reason=deleted_here", sheet.Id, sheet.WorkflowId);
             return;
         }
 
-        // [#2571] 저장되는 모든 시트가 병합의 승패를 가리고, 프록시(Record 가 `new WorkflowDataSheet(json)` 로
+        // 저장되는 모든 시트가 병합의 승패를 가리고, 프록시(Record 가 `new WorkflowDataSheet(json)` 로
         // 만든)는 역직렬화된 채 멈춘 UpdatedAt 을 들고 온다 — 그대로 두면 DB 에 이미 있는 행이 "디스크
         // 쪽이 더 새것"으로 보여 이 저장은 아무 일도 하지 않고, 되살리려는 시트가 조용히 그대로 남는다.
         // DataSheetEditEngine 이 계약으로 요구하던 것과 같은 이유이고, 쓰는 쪽에서 한 번만 지키면 불변식이
@@ -124,17 +124,17 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         => CreateSheetWithOutcome(workflowId, name, columns).Sheet;
 
     /// <summary>무슨 일이 있었는지(예약어 제거·이름 충돌)를 알리는 생성 — 호출부가 사용자에게 드러낸다
-    /// ([#2565]·[#2564]·[#2563]). 이름이 겹치면 게이트가 번호를 붙여 충돌을 푼다.</summary>
+    ///. 이름이 겹치면 게이트가 번호를 붙여 충돌을 푼다.</summary>
     public SheetCreateOutcome CreateSheetWithOutcome(
         string workflowId, string name, List<DataSheetColumn>? columns = null)
         => ((IWorkflowDataSheetStore)this).CreateSheetThroughGate(workflowId, name, columns, true);
 
-    /// <summary>[#2563] 시트를 아이디 또는 이름으로 찾는다.
+    /// <summary>시트를 아이디 또는 이름으로 찾는다.
     /// 1) 정확한 아이디 → 2) 전체 이름 정확히 일치(유일할 때만) → 3) 이름 부분 일치(유일할 때만, 경고 로그).
     /// 어느 쪽이든 제안이 있으면 고르지 않고 `null` — 틀린 표에 열을 무너뜨리는 것보다 적게 할 일이 낫고,
     /// 모호한 매칭은 묻지도 않고 하나를 고를 때만 사고가 난다.
     /// 아이디로는 예전 그대로고, 이름·부분 이름은 지금까지 경고 없이 이웃 시트에 맞아떨어지던 경로를
-    /// 닫고도 닫히지 않던 경로(이 부분 일치)까지 닫는다([#2563]).</summary>
+    /// 닫고도 닫히지 않던 경로(이 부분 일치)까지 닫는다.</summary>
     public WorkflowDataSheet? LoadSheetByIdOrName(string workflowId, string sheetIdOrName)
     {
         var exact = LoadSheet(workflowId, sheetIdOrName);
@@ -142,7 +142,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
 
         var all = LoadAllSheets(workflowId);
 
-        // 이름 매칭은 공유 전용 도구에서 — 같은 그래프 설정으로 항상 같은 시트를 고르고, 모호하면 null 이다([#2564]).
+        // 이름 매칭은 공유 전용 도구에서 — 같은 그래프 설정으로 항상 같은 시트를 고르고, 모호하면 null 이다.
         var match = SheetIdResolveTool.MatchByName(sheetIdOrName, all.Select(s => (s.Id, s.Name)).ToList());
         // A resolved name is used only if that id is also in the list just loaded. Otherwise the
         // lookup falls through to the later checks.
@@ -160,7 +160,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
 
         var lower = sheetIdOrName.Trim().ToLowerInvariant();
         // 너무 짧은 조각("테")은 거의 모든 시트에 맞아떨어진다 — 유니코드 텍스트 요소 기준 3 미만은 포기한다.
-        // 이모지·조합형 글자가 글자 수를 흐트러뜨리지 않도록 .NET StringInfo 파서를 거친다(항목 #2560).
+        // 이모지·조합형 글자가 글자 수를 흐트러뜨리지 않도록 .NET StringInfo 파서를 거친다.
         if (new System.Globalization.StringInfo(lower).LengthInTextElements < 3)
             return null;
 
@@ -195,7 +195,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         // [SheetIntegrity] 참조하는 노드 없이 지우는 경로는 대화 경로(DataSheetAgent.DeleteSheetAsync)뿐이 아니다 —
         // UI·마이그레이션·로컬 API 도 여기를 지난다. 이 한 곳에서 경고를 남기고 `_deletedSheetIds` 에 추적해, 지운
         // 시트가 뒤늦게 되살아나는 불변식을 여기 한 곳에서 지킨다 (2026-07-18 타임랩스 감사). 사용처 커맨드가
-        // 이름으로 거부되는 것(항목 #2543)과는 별개로, 이것은 수면 아래로 빠지는 경로를 막는 층이다.
+        // 이름으로 거부되는 것과는 별개로, 이것은 수면 아래로 빠지는 경로를 막는 층이다.
         var referencing = ReferencingNodes(sheetId);
         using var ctx = _factory.CreateDbContext();
         var e = ctx.DataSheets.FirstOrDefault(s => s.WorkflowId == workflowId && s.Id == sheetId);
@@ -221,7 +221,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
     }
 
     /// <summary>저장된 모든 워크플로의 정의 목록 — 그래프 역직렬화 실패는 목록에서 뺀다(경고를 남긴다).
-    /// 지금 계정에 보이는 워크플로로 좁힌다([#2560]) — 스캔은 화면이 보여 자기 그래프만 읽히고 쓰이는 원칙과 같다.
+    /// 지금 계정에 보이는 워크플로로 좁힌다 — 스캔은 화면이 보여 자기 그래프만 읽히고 쓰이는 원칙과 같다.
     /// 목록에서 애초에 접을 방법이 없는 워크플로는, 어느 시트를 참조하는지 그래프를 읽어 잡는 길밖에 없으니
     /// 빠지는 것 없이 끝까지 닿을 때까지만 스캔한다.</summary>
     private List<WorkflowDefinition> LoadAllWorkflowDefinitions()
@@ -261,7 +261,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
 
     /// <summary>캐니컬 시트 삭제 \u2014 <see cref="SheetLifecycleTool.DeleteAsync"/> 뒤로 위임. 외부에서 참조하는
     /// 노드가 있으면 <c>false</c> + blockedBy, 없으면 삭제 후 <c>true</c>([SheetIntegrity]). 워크플로를 아직
-    /// 정하지 못한(<c>null</c>) 참조도 거부한다(항목 #2543 — 예전: null 이 매칭되지 않아 거부되지 않고, 그대로 삭제됐다).
+    /// 정하지 못한(<c>null</c>) 참조도 거부한다(예전: null 이 매칭되지 않아 거부되지 않고, 그대로 삭제됐다).
     /// 대화형·비-대화형 경로가 모두 여기를 탄다(DataSheetAgent 는 확인창으로 이름을 드러낸 뒤 이 경로를 쓴다).</summary>
     public bool TryDeleteSheet(string workflowId, string sheetId, out IReadOnlyList<SheetIntegrityTool.Hit> blockedBy)
     {
@@ -285,11 +285,11 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         return true;
     }
 
-    /// <summary>[#2047 셀 키 영속 복구(DATASHEET-CELLKEY-WRITE-BACK)] 시동 시 Pending 으로 1회.
+    /// <summary>셀 키 영속 복구(DATASHEET-CELLKEY-WRITE-BACK): 시동 시 Pending 으로 1회.
     /// Pending(<c>datasheet-cell-key-repair.v1</c>)이 있으면 <see cref="MigrateCellKeysToColumnIds"/>를
     /// 호출하고 표식(`PendingPostMigrationMarker`)으로 1회만 수행한다 — 멱등(containsKey 재매핑·이미 id 인
     /// 키는 건너뜀). 변경분 저장 실패·호출 실패는 로그·status 만 남기고 삼킨다(예외가 시동을 막지 않는다).
-    /// [#2241] DB → 계정 홈 폴더(data\&lt;계정홈&gt;). <c>DATASHEET-CELLKEY-WRITE-BACK</c> 은 OPERATIONS.md 에 없는
+    /// DB → 계정 홈 폴더(data\&lt;계정홈&gt;). <c>DATASHEET-CELLKEY-WRITE-BACK</c> 은 OPERATIONS.md 에 없는
     /// Issue graph 항목이라 그래프 리키비전 때 함께 정리.</summary>
     public CellKeyRepairSummary? RunCellKeyRepairIfNeeded()
     {
@@ -300,7 +300,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
             if (File.Exists(Path.Combine(folder, CellKeyRepairMarkerName)))
                 return null;
             var marker = CellKeyRepairMarkerName;
-            // 표식은 그 계정 파일을 고친 때에만 남긴다([#2047]) — 그래프 계정이 아닌 쪽에서 시동하면 여는 쪽도
+            // 표식은 그 계정 파일을 고친 때에만 남긴다 — 그래프 계정이 아닌 쪽에서 시동하면 여는 쪽도
             // 건너뛰었고, 남은 표식은 틀린 파일을 레거시 계정 파일로 돌려놓았다. 저장소가 연 계정 파일이 곧 고친
             // 파일이다(점유 잠금 안에서 박아 두었다).
             if (_factory is AccountWorkflowDbFactory account)
@@ -354,14 +354,14 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         }
     }
 
-    /// <summary>[#2047 셀 키 영속 복구(DATASHEET-CELLKEY-WRITE-BACK)] migration 실행.
+    /// <summary>셀 키 영속 복구(DATASHEET-CELLKEY-WRITE-BACK): migration 실행.
     /// 시트 Columns(id·name)로 셀 키(이름이나 이름 앞 8자)→컬럼 id 를 정규화한 DB 행을 **저장**해, 다음
     /// 시동에도 정규화된 상태가 유지된다(프로젝션만 고치고 끝내지 않는다). 켜질 때 한 번 덜컥했던 증상의
     /// 기준 시점을 되돌리는 근본 수단. 매칭되지 않는 키는 값을 보존한다(인식 못 한 키로 값을 잃지 않음).
     /// 안전하게 1회 실행 후 표식(`datasheet-cell-key-repair.v1`)으로 no-op — 다시 호출해도 안전(멱등).</summary>
-    /// <remarks>매핑은 <see cref="SheetColumnResolverTool.NormalizeCellKeys"/> 한 곳(폴리시 상시 정규화와 공유 —
-    /// [#2456.17] #9)을 쓴다. 컬럼 매핑이 교정한 키는 Warning 으로 한 줄씩(종전엔 조용히 손실). 표식으로
-    /// 1회만 실행되므로 이 안의 Entity 갱신·저장은 `_deletedSheetIds`(지운 시트 부활 방지) 와 무관하다([#2543]).</remarks>
+    /// <remarks>매핑은 <see cref="SheetColumnResolverTool.NormalizeCellKeys"/> 한 곳(폴리시 상시 정규화와 공유)
+    /// 을 쓴다. 컬럼 매핑이 교정한 키는 Warning 으로 한 줄씩(종전엔 조용히 손실). 표식으로
+    /// 1회만 실행되므로 이 안의 Entity 갱신·저장은 `_deletedSheetIds`(지운 시트 부활 방지) 와 무관하다.</remarks>
     public CellKeyRepairSummary MigrateCellKeysToColumnIds()
     {
         var summary = new CellKeyRepairSummary();
@@ -377,7 +377,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
             foreach (var row in sheet.Rows)
             {
                 var normalized = SheetColumnResolverTool.NormalizeCellKeys(row.Cells, sheet.Columns);
-                // [#2456.17] #9 — 손실 추적: 해석되지 않은 키는 조용히 잃지 않는다(보존은 SheetColumnResolverTool 안에서).
+                // 손실 추적: 해석되지 않은 키는 조용히 잃지 않는다(보존은 SheetColumnResolverTool 안에서).
                 summary.CellsUnresolved += normalized.Unknown.Count;
                 // Unresolved keys are still counted above even when nothing is remapped. A row can
                 // add to CellsUnresolved without being rewritten.
@@ -406,7 +406,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
     }
 
     // [E4 Phase 4] DB 기반 — 워크플로 영속 여부와 분리하는 원칙 유지.
-    // 설정 전환([#2562])이 이 저장소를 통하지 않고 데이터 폴더 디스크를 고치므로 닫힌 연결이 남지 않는다 —
+    // 설정 전환이 이 저장소를 통하지 않고 데이터 폴더 디스크를 고치므로 닫힌 연결이 남지 않는다 —
     // 파일 복원·삭제에는 ResetConnections 로 잠긴 채 남을 뿐이다.
     public void ClearAllForLogout()
     {
@@ -418,9 +418,9 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         Log.Verbose("[WorkflowDataSheetStore] 로그아웃으로 데이터시트 전체 삭제");
     }
 
-    /// <summary>[#2047] 이름·이름 앞 8자 키 → 컬럼 id 정규화 — <see cref="SheetColumnResolverTool.NormalizeCellKeys"/>
-    /// 에 맡긴다(폴리시 상시 정규화와 매핑을 공유 — [#2456.17] #9). 컬럼 매핑이 교정한 키는 증상의 원천(항목
-    /// [#2456.17])과 같은 바이트라 Warning 으로 남긴다(종전에는 매핑까지 조용히 해 원인 추적이 더 어려웠다).</summary>
+    /// <summary>이름·이름 앞 8자 키 → 컬럼 id 정규화 — <see cref="SheetColumnResolverTool.NormalizeCellKeys"/>
+    /// 에 맡긴다(폴리시 상시 정규화와 매핑을 공유). 컬럼 매핑이 교정한 키는 증상의 원천과
+    /// 같은 바이트라 Warning 으로 남긴다(종전에는 매핑까지 조용히 해 원인 추적이 더 어려웠다).</summary>
     private static SheetColumnResolverTool.CellKeyNormalization NormalizeCells(
         Dictionary<string, string> cells, WorkflowDataSheet sheet, string op)
     {
@@ -429,7 +429,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         {
             Log.Warning("[DataSheetStore][#2047] 컬럼이름 키를 id 로 교정({Op}): {N}개 키={Keys} (시트: {Sheet})",
                 op, result.Remapped.Count, LogPrivacy.ShapeTagged(string.Join(", ", result.Remapped.Keys)), sheet.Id);
-            // [#2456.17]①b(Verbose) — Debug 진단 모드(관리자 각성 전용 — 설정에서는 Warning 이상만 수집)에 켠다.
+            // Verbose — Debug 진단 모드(관리자 각성 전용 — 설정에서는 Warning 이상만 수집)에 켠다.
             if (DiagnosticMode.IsOn)
                 Log.Debug("[DataSheetStore][#2047] 교정 짝({Op}): {Map} (시트: {Sheet})",
                     op, string.Join(", ", result.Remapped.Select(kv => kv.Key + "→" + kv.Value)), sheet.Id);
@@ -447,7 +447,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
     public DataSheetRow? AddRow(string workflowId, string sheetId, Dictionary<string, string> cells)
         => AddRowChecked(workflowId, sheetId, cells).Row;
 
-    /// <summary>[#2524] 쓰기 결과를 같은 임계구간 안에서 드러내는 추가 — 정규화로 교정한 키와 미매칭 키를
+    /// <summary>쓰기 결과를 같은 임계구간 안에서 드러내는 추가 — 정규화로 교정한 키와 미매칭 키를
     /// <see cref="RowWriteOutcome"/> 으로 돌려준다. 미매칭 키는 값을 보존하므로(<see cref="CellKeyRepairSummary"/>)
     /// 호출부가 그대로 팩에 도달하게 할 수 있다.</summary>
     public RowWriteOutcome AddRowChecked(string workflowId, string sheetId, Dictionary<string, string> cells)
@@ -467,7 +467,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
     public void UpdateRow(string workflowId, string sheetId, string rowId, Dictionary<string, string> cells)
         => UpdateRowChecked(workflowId, sheetId, rowId, cells);
 
-    /// <summary>[#2524] <see cref="AddRowChecked"/> 의 갱신 쪽 — 행을 못 찾으면 기록도 교정도 없다(즉시 반환).</summary>
+    /// <summary><see cref="AddRowChecked"/> 의 갱신 쪽 — 행을 못 찾으면 기록도 교정도 없다(즉시 반환).</summary>
     public RowWriteOutcome UpdateRowChecked(string workflowId, string sheetId, string rowId, Dictionary<string, string> cells)
         => RunExclusive(() =>
         {
@@ -478,7 +478,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
             // sensor events are raised for it.
             if (row is null) return new RowWriteOutcome();   // 행이 없으면 기록·정규화·저장을 하지 않는다
             var normalized = NormalizeCells(cells, sheet, "updateRow");
-            // [#2456.17]②(c) — 덮어쓰기 CROSS-정책: cells 에 명시된 키만 갱신하고 다른 기존 셀은 보존한다
+            // 덮어쓰기 CROSS-정책: cells 에 명시된 키만 갱신하고 다른 기존 셀은 보존한다
             //   (값을 지우려면 빈 문자열을 넣는다). 행 전체 교체가 필요하면 항목 14 의 "전체 보기" 경로를 쓴다.
             foreach (var kv in normalized.Cells)
                 row.Cells[kv.Key] = kv.Value;
@@ -521,7 +521,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
 
     public void AddColumn(string workflowId, string sheetId, DataSheetColumn column)
     {
-        // [#2565] 예약어 컬럼명은 만들지 않는다(로드에서 제거되므로 저장만 하면 사일런트 유실 — 더 막는다).
+        // 예약어 컬럼명은 만들지 않는다(로드에서 제거되므로 저장만 하면 사일런트 유실 — 더 막는다).
         var rejected = SheetIntegrityTool.RejectedReservedNames(new[] { column.Name });
         // Reserved names are refused before loading because stored reserved columns are stripped
         // on load, which would lose them silently.
@@ -543,10 +543,10 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         });
 
     /// <summary>컬럼 헤더 이름 변경 — 셀은 id 키라 값은 그대로(메타만 갱신). 시트 없음 false.</summary>
-    /// <returns>적용 여부 — id 를 비우는 변경은 식별만 잃고 커밋되므로([#2541]) 조건이 먹히는지를 알릴 수단이 필요하다.</returns>
+    /// <returns>적용 여부 — id 를 비우는 변경은 식별만 잃고 커밋되므로 조건이 먹히는지를 알릴 수단이 필요하다.</returns>
     public bool RenameColumn(string workflowId, string sheetId, string columnId, string newName)
     {
-        // [#2565] 예약어로의 이름 변경도 막는다(생성과 같은 이유).
+        // 예약어로의 이름 변경도 막는다(생성과 같은 이유).
         var rejected = SheetIntegrityTool.RejectedReservedNames(new[] { newName });
         if (rejected.Count > 0)
         {
@@ -560,7 +560,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
             Log.Warning("[DataSheetStore] 컬럼 이름 변경 거부 — 시트 · 컬럼 없음 reason=missing (시트: {Id})", sheetId);
             return false;
         }
-        // [#2564] 생성과 같은 규칙(대소문자 무시, 자기 컬럼 제외) — 충돌하면 중복 헤더 행을 쓰게 된다.
+        // 생성과 같은 규칙(대소문자 무시, 자기 컬럼 제외) — 충돌하면 중복 헤더 행을 쓰게 된다.
         var normalized = newName.Trim();
         // Names are compared trimmed and case-insensitively, excluding the column being renamed.
         // Renaming "Email" to " email " on the same column is allowed.
@@ -597,7 +597,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
             Log.Warning("[DataSheetStore] 시트 이름 변경 거부 — 시트 없음 reason=missing (시트: {Id})", sheetId);
             return false;
         }
-        // [#2564] 이름이 곧 노드가 쓰는 식별자라, 같은 이름이 둘이면 "이름으로 부르기"가 한쪽으로 쏠린다 —
+        // 이름이 곧 노드가 쓰는 식별자라, 같은 이름이 둘이면 "이름으로 부르기"가 한쪽으로 쏠린다 —
         // 그래프는 건드리지 않고 저장만 거부한다(생성 쪽과 같은 규칙).
         var normalized = (newName ?? string.Empty).Trim();
         // Duplicate sheet names are checked the same way across the whole workflow, ignoring the
@@ -685,8 +685,8 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
             Type = idx < types.Count ? types[idx] : DataSheetColumnType.Text,
         }).ToList();
 
-        // [#2564] 이름이 곧 노드가 들여다보는 식별자 — 같은 CSV 를 두 번 넣어 같은 이름의 표를 두 개 만들면
-        // "이름으로 부르기"가 한쪽으로 쏠린다(#2465 가 파일명 비교로 막은 것과 같은 문제). 붙은 번호는 토스트로 드러난다.
+        // 이름이 곧 노드가 들여다보는 식별자 — 같은 CSV 를 두 번 넣어 같은 이름의 표를 두 개 만들면
+        // "이름으로 부르기"가 한쪽으로 쏠린다(파일명 비교로 막은 것과 같은 문제). 붙은 번호는 토스트로 드러난다.
         var outcome = CreateSheetWithOutcome(workflowId, sheetName, columns);
         var sheet = outcome.Sheet;
         if (outcome.RenamedFrom is not null)
@@ -715,11 +715,11 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
     }
 
     /// <summary>컬럼(열) 타입 행을 **첫 행 아래에 명시적으로** 기록한다 — 두 번째 행이 타입
-    /// 메타데이터임을 첫 셀의 <see cref="CsvTypeMarker"/> 센티넬로 식별(항목 #2565). 예전에는 첫 행 첫 셀의
+    /// 메타데이터임을 첫 셀의 <see cref="CsvTypeMarker"/> 센티넬로 식별. 예전에는 첫 행 첫 셀의
     /// 정확한 문자열 "id" 로 추측했기 때문에 사용자가 첫 컬럼을 id 로 이름 짓고 다음 행이 정확히 타입 토큰이면
     /// 타입 행으로 오인되어 사라졌다. 두 번째 행은 셀이 비어 추측 대상이 아니다. (프로젝트 저장 JSON 의
     /// 노드→시트 Id 참조는 Id 기반이라 영향이 없다.)
-    /// forSpreadsheet: 행 셀만 자동 변환 중화(Excel 오픈시 사고 방지 — [#2541]). CSV 재임포트 경로는
+    /// forSpreadsheet: 행 셀만 자동 변환 중화(Excel 오픈시 사고 방지). CSV 재임포트 경로는
     /// 기본값 false  라 값이 바이트 그대로 보존된다.</summary>
     public static string BuildCsv(WorkflowDataSheet sheet, bool includeTypeMarker = true, bool forSpreadsheet = false)
     {
@@ -738,7 +738,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         return string.Join("\n", new[] { header, typeRow }.Concat(rows));
     }
 
-    /// <summary>파싱된 행 목록에서 헤더(첫 행)·타입(명시된 타입 메타 행 — 항목 #2565)·데이터 행을 분리.
+    /// <summary>파싱된 행 목록에서 헤더(첫 행)·타입(명시된 타입 메타 행 — 항목)·데이터 행을 분리.
     /// 타입 행은 첫 셀이 <see cref="CsvTypeMarker"/> 일 때만 인식한다(컬럼 이름 행과의 충돌을 형식으로 푼다) —
     /// 마커가 없는 파일(예전 형식·외부 CSV)은 추측하지 않고 그대로 데이터로 읽는다.</summary>
     private static (List<string> Header, List<DataSheetColumnType> Types, List<List<string>> Rows) DecodeCsvSchema(
@@ -771,7 +771,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         return (header, types, rows);
     }
 
-    /// <summary>[#2565] 두 번째 행이 타입 메타데이터 행인지 — 첫 셀 센티넬.</summary>
+    /// <summary>두 번째 행이 타입 메타데이터 행인지 — 첫 셀 센티넬.</summary>
     internal static bool IsTypeMetadataRow(List<string> row) => row.Count > 0 && row[0].Trim().ToLowerInvariant() == CsvTypeMarker;
 
     /// <summary>따옴표 인지 RFC4180 호환 <see cref="string.Split(char)"/> replacement. 종전 단순 <c>Split</c> 은 따옴표 안의 콤마(예 <c>"hello, world"</c>)를 별개 셀로 분리했고, <c>""</c> escape 도 처리하지 않았다. 행 끝은 LF/CRLF 모두 처리. 모든 셀이 빈 행(빈 줄·트레일링 newline)은 결과에서 뺀다.</summary>
@@ -846,7 +846,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
     private void Mutate(string workflowId, string sheetId, System.Action<WorkflowDataSheet> mutate)
         => ((IWorkflowDataSheetStore)this).MutateSheet(workflowId, sheetId, mutate);
 
-    /// <summary>리스트 idx 항목을 Up/Down 방향으로 인접 항목과 교환. idx == -1 (못 찾음) 이거나 경계 벗어나면 no-op. Rows / Columns 의 Move* 메서드 공유 (#5587).</summary>
+    /// <summary>리스트 idx 항목을 Up/Down 방향으로 인접 항목과 교환. idx == -1 (못 찾음) 이거나 경계 벗어나면 no-op. Rows / Columns 의 Move* 메서드 공유.</summary>
     private static void MoveItem<T>(List<T> list, int idx, MoveDirection direction)
     {
         if (idx < 0) return;
@@ -911,15 +911,15 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
 
     private static readonly WorkflowGraphSerializer GraphSerializer = new();
 
-    /// <summary>[#2047] 셀 키 복구 결과(어드민 Storage UI·지표용).</summary>
+    /// <summary>셀 키 복구 결과(어드민 Storage UI·지표용).</summary>
     public sealed class CellKeyRepairSummary
     {
         public int SheetsScanned { get; set; }
         public int SheetsRepaired { get; set; }
         public int CellsRecovered { get; set; }
-        /// <summary>[#2456.17] #9 — 시트 컬럼 어디에도 안 잡힌 키(보존되나 화면에 안 보이는 셀) 수. repair 는 멱등이라
+        /// <summary>시트 컬럼 어디에도 안 잡힌 키(보존되나 화면에 안 보이는 셀) 수. repair 는 멱등이라
         /// 항상 0 이 나오면 "원인이 바이트로 저장돼 있을 리 없다"의 근거가 되고, 0 이 아니면 증상이 그 표에 있다는 뜻이라
-        /// 데이터 감사 범위를 좁힌다(이 값은 0 이 됐을 때의 렌더를 증명하지 않는다 — #17).</summary>
+        /// 데이터 감사 범위를 좁힌다(이 값은 0 이 됐을 때의 렌더를 증명하지 않는다).</summary>
         public int CellsUnresolved { get; set; }
         /// <summary>
         /// The default is true so that a run which changed nothing counts as successful.
@@ -927,7 +927,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         public bool Saved { get; set; } = true;
     }
 
-    /// <summary>[#2524] 행 추가·갱신의 결과 — 정규화로 교정한 키와 미매칭 키([#2047] 키 정규화로 보존된 값) 내역.
+    /// <summary>행 추가·갱신의 결과 — 정규화로 교정한 키와 미매칭 키(키 정규화로 보존된 값) 내역.
     /// 호출부(씬/메일 sink)는 이 내역을 워크플로 산출물 팩에 기록해 런 기록이 화면만큼 정직하게 한다.</summary>
     public sealed class RowWriteOutcome
     {

@@ -32,7 +32,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
         var workflow = await _s.Workflows.FetchByIdOrNameAsync(workflowId).ConfigureAwait(false);
         if (workflow == null) return await McpResolve.WorkflowNotFoundAsync(_s, workflowId, default).ConfigureAwait(false);
 
-        // #1351 root cause 1: at least one trigger node is required (daemon entry must exist).
+        // At least one trigger node is required (daemon entry must exist).
         var triggers = workflow.Nodes.Where(n => n.NodeType.Category() == WorkflowNodeCategory.Trigger).ToList();
         var hasEnd = workflow.Nodes.Any(n => n.NodeType.Category() == WorkflowNodeCategory.End);
         if (triggers.Count == 0)
@@ -40,7 +40,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
                 "wf.mcp.err.noTrigger");
         if (triggers.Count > 1)
         {
-            // #1491: one workflow must have exactly one start condition. Never delete nodes automatically.
+            // One workflow must have exactly one start condition. Never delete nodes automatically.
             var kinds = string.Join(", ", triggers.Select(t => t.NodeType.RawValue()));
             var idx  = triggers.Select(t => workflow.Nodes.FindIndex(n => n.Id == t.Id));
             return McpToolResult.Fail(
@@ -53,13 +53,13 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
             return McpToolResult.Fail("Validation failed: no end node",
                 "wf.mcp.err.noEnd");
 
-        // #2563 accountable agent build. Only nodes (and outputs) this session added are touched.
+        // Accountable agent build. Only nodes (and outputs) this session added are touched.
         var trackedNodeIds = _s.AgentGraphState?.CurrentAgentAddedNodeIds ?? Array.Empty<string>();
         var autoWired = WorkflowGraphEdit.AutoWireDanglingOutputs(
             workflow.Nodes, workflow.Connections, trackedNodeIds);
         var trackedCount = trackedNodeIds.Count;
         var matchedInGraph = workflow.Nodes.Count(n => trackedNodeIds.Contains(n.Id));
-        // #1988 — after auto-wiring, a newly-added END node can still be left with NOTHING flowing into
+        // After auto-wiring, a newly-added END node can still be left with NOTHING flowing into
         // it: the node the agent added was a dead-end branch whose outputs nothing re-connected (e.g. an
         // LLM whose true/false branches both pointed at some END, leaving the add_to_list True/False
         // outputs unconnected), or the agent created the end but never spliced it into the chain. Such an
@@ -68,18 +68,18 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
         var prunedEnds = WorkflowGraphEdit.PruneOrphanEndNodes(workflow.Nodes, workflow.Connections);
 
         // Reorder nodes by their dependencies before validation — AddNode appends when not
-        // dependency-anchored (#2559).
+        // dependency-anchored.
         _s.GraphSupport.EnsureDependencyOrder(workflow.Nodes);
 
-        // #2350 — every connected node must be checked in topological order. Agent-added nodes
+        // Every connected node must be checked in topological order. Agent-added nodes
         // get a SequenceNo from AddNode, but connection-only rewires and nodes whose sequence
         // could not be derived used to finalize unchecked.
         if (WorkflowOrdering.Validate(workflow.Nodes) is { } orderError)
             return McpToolResult.Fail(
                 "Validation failed: " + orderError, "wf.mcp.err.nodeOrdering");
 
-        // #1478: completion gate — same algorithm as diagnose_workflow, and placeholders count as missing.
-        // #2128 — continue on inconsistency and emit a single remediation summary.
+        // Completion gate — same algorithm as diagnose_workflow, and placeholders count as missing.
+        // Continue on inconsistency and emit a single remediation summary.
         var wfArg = workflow;
         var diagIssues = await WorkflowPlaceholderIssues.ComputeAsync(workflow, _s.DataSheets).ConfigureAwait(false);
         var diag = WorkflowDiagnosisReport.Build(wfArg, diagIssues, _s.GraphSupport);
@@ -108,20 +108,20 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
                 if (gi.GetValueOrDefault("severity") as string == "error")
                     problems.Add("graph: " + (gi.GetValueOrDefault("message") as string));
             return McpToolResult.Fail(
-                // #2220 Intent decides whether to fix or just report.
+                // Intent decides whether to fix or just report.
                 // Guard finalize retry loops — one preflight failure must not turn into repeated runaway calls.
                 "Not ready to finalize — the workflow is incomplete. Do NOT call finalize_workflow again yet (repeating it only piles up failures). IMPORTANT — only start fixing if the user's CURRENT request was to build/modify/finalize this workflow. If the user only asked to explain/summarize/inspect it, do NOT edit any node — just report these validation problems in text and ask whether they want you to fix them. When repair IS the intent: fix the nodes below by their index, then call diagnose_workflow(workflow_id) to confirm is_valid:true, and only THEN finalize ONCE:\n" +
                 string.Join("\n", problems),
                 "wf.mcp.err.missingSettings");
         }
 
-        // #1991 #2024 — auto-create the data sheet(s) referenced by data-sheet nodes, and bind the created
+        // auto-create the data sheet(s) referenced by data-sheet nodes, and bind the created
         // sheet back onto the NODE. This is the bug behind "시트를 만들었는데요?": create_sheet made a sheet
         // that lived only in memory, and finalize then persisted nodes that still named a sheet that did not
         // exist — so the sheet vanished on the next restart.
         //   - create_new_sheet=true  → the sheet is created (or an equally-named one reused) and bound.
         var createdSheets = new List<Dictionary<string, object?>>();
-        // #2037 — 예약어 충돌로 탈락한 컬럼을 성공 응답 안에 숨기지 않는다. 주문서 E2E에서 "가격(완료됨)"
+        // 예약어 충돌로 탈락한 컬럼을 성공 응답 안에 숨기지 않는다. 주문서 E2E에서 "가격(완료됨)"
         // 컬럼이 말없이 사라졌고, 에이전트는 컬럼이 있다고 주장하다가 add_sheet_column으로 재생성을
         // 시도해 409 DuplicateSheetColumn 을 나서야 비로소 알았다.
         if (_s.DataSheets != null)
@@ -133,7 +133,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
                     node.NodeType != WorkflowNodeType.ActionBindingDataSheet) continue;
                 if (node.Config.DataSheetCreateNewSheet != true) continue;
 
-                // #2024 심화#3 — 노드에 이미 실재하는 시트 id 가 바인딩돼 있으면 그 시트를 보존한다. 재생성하면
+                // 노드에 이미 실재하는 시트 id 가 바인딩돼 있으면 그 시트를 보존한다. 재생성하면
                 // 못 읽던 시트를 대체해 데이터를 지운다(유저 사고).
                 var boundSheetId = (node.Config.DataSheetId ?? string.Empty).Trim();
                 if (boundSheetId.Length > 0 &&
@@ -148,7 +148,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
                 var columns = node.Config.DataSheetNewSheetColumns ?? node.Config.DataSheetColumns ?? new List<DataSheetColumn>();
                 var syncStore = _s.DataSheets.SyncStore;
 
-                // #2024 E2E — "명시적 시트 만들기" added a DUPLICATE sheet named "새 DM 시트". The bound id
+                // "명시적 시트 만들기" added a DUPLICATE sheet named "새 DM 시트". The bound id
                 // stopped resolving, leaving this flow with no usable sheet — so this branch ran and
                 // created a second "새 DM 시트".
                 //
@@ -159,7 +159,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
                 var match = SheetIdResolveTool.MatchByName(
                     name, existingSheets.Select(x => (x.Id, x.Name)));
 
-                // #2556 — an ambiguous match must NOT be reused: doing so binds an arbitrary sheet whose
+                // An ambiguous match must NOT be reused: doing so binds an arbitrary sheet whose
                 // CONTENTS the user didn't ask about, and create_sheet_datascope then reports "exists":true
                 // for it, so the agent concludes "the sheet already exists" and never creates what was
                 // asked — which is exactly what stranded the conversation behind finalize_workflow.
@@ -215,7 +215,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
 
                 node.Config.DataSheetId = sheet.Id;                  // bind the (now real) sheet onto the node
                 node.Config.DataSheetCreateNewSheet = false;         // a bound sheet, not "create a new one" next run
-                // #1736: the agent often names only the column (e.g. 제목) but omits ColumnId.
+                // The agent often names only the column (e.g. 제목) but omits ColumnId.
                 // The runtime mapping engine prefers ColumnId, so fill it in from the sheet's columns by name.
                 var fieldMappings = node.Config.DataSheetFieldMappings;
                 if (fieldMappings is not null)
@@ -284,7 +284,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
 
         if (autoWired.Count > 0 || prunedEnds.Count > 0) _s.GraphSupport.ApplyLayout(workflow.Nodes, workflow.Connections);
 
-        // #2607/#2610 — schedule pattern wiring to final NodeConfig normalized fields
+        // Schedule pattern wiring to final NodeConfig normalized fields
         foreach (var node in workflow.Nodes)
         {
             if (node.NodeType == WorkflowNodeType.TriggerSchedule)
@@ -293,7 +293,7 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
 
         var enabledSnapshot = enabled;
 
-        // #2338 — finalize must also refuse a trigger-boundary mismatch (schedule trigger + flow
+        // Finalize must also refuse a trigger-boundary mismatch (schedule trigger + flow
         // polling source). Activation guard outcomes are translated to McpToolResult instead of
         // being bypassed silently.
         var activation = _s.WorkflowMetadata != null
@@ -316,10 +316,10 @@ public sealed class FinalizeWorkflowTool : McpToolBase, IMcpOutwardPreview
             "[MCP/finalize_workflow] 저장 wf={Id} name={Name} enabled={Enabled} 노드 {N}개 연결 {C}개 시트 생성 {S}개 자동배선 {W} 고아정리 {P} 종류=[{Types}]",
             workflow.Id, Lanrera.Windows.ViewModels.LogPrivacy.ShapeTagged(workflow.Name), enabled, workflow.Nodes.Count, workflow.Connections.Count, createdSheets.Count, autoWired.Count, prunedEnds.Count,
             string.Join(",", workflow.Nodes.Take(30).Select(n => { try { return n.NodeType.RawValue(); } catch (Exception ex) { Serilog.Log.Debug("[MCP] 노드 종류 raw 값을 못 구해 enum 이름으로 ({Kind})", ex.GetType().Name); return n.NodeType.ToString(); } })));
-        // id 를 드롭하지 않는다 (#2007).
+        // id 를 드롭하지 않는다.
 
         if (prunedEnds.Count > 0)
-            // #1988 사용자 확인 검증(/디버그) — Error(orphan)가 사라진 근거 추적.
+            // 사용자 확인 검증(/디버그) — Error(orphan)가 사라진 근거 추적.
             Serilog.Log.Information(
                 "[#1988 고아 종료 정리] pruned={Count} 저장됨 — 노드 {Nodes} (입력 없는 종료 = 실행 도달 불가 껍데기인데 isolatedNode(Error)로 활성화·실행을 막던 것)",
                 prunedEnds.Count, string.Join(", ", prunedEnds.Select(r => WorkflowRunTrace.RunShort(r.NodeId ?? string.Empty))));

@@ -9,7 +9,7 @@ namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools;
 /// MCP 도구 — 본문을 만들지 않고 저장된 초안(draftId)을 그대로 즉시 발송하고 초안을 지운다.
 /// </summary>
 /// <remarks>
-/// 이 도구가 보내는 것은 초안에 적힌 그 수신자·제목·본문이 <b>그대로</b>다 — 폼이 아니라 저장된 값이 진본이다(#2178).
+/// 이 도구가 보내는 것은 초안에 적힌 그 수신자·제목·본문이 <b>그대로</b>다 — 폼이 아니라 저장된 값이 진본이다.
 /// </remarks>
 public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
 {
@@ -53,7 +53,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
     private static readonly TimeSpan DraftCleanupTimeout = TimeSpan.FromSeconds(20);
 
     /// <summary>
-    /// 초안에서 읽힌 값 묶음 — 발송본과 정리 대상 ID의 출처를 한 곳에 모은다(#2178 리뷰).
+    /// 초안에서 읽힌 값 묶음 — 발송본과 정리 대상 ID의 출처를 한 곳에 모은다.
     /// </summary>
     /// <param name="Form">발송 내용(받는 사람·제목·본문) — 저장된 초안의 값.</param>
     /// <param name="ResolvedId">정리 대상. 메일함 초안은 출처의 DraftId, 로컬 초안은 해석된 id.</param>
@@ -72,7 +72,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
         if (String.IsNullOrEmpty(draftId)) draftId = null; // 빈 draftId는 draftId 없음과 같다
 
         // 에이전트의 검토 화면이 떠 있으면 사용자가 막 확인을 취소한 그 발송일 수 있다 —
-        // 검토로 보낸다(#1969). 저장된 초안을 발송(draftId)하는 경로는 이미 내용이 펼쳐져 있다.
+        // 검토로 보낸다. 저장된 초안을 발송(draftId)하는 경로는 이미 내용이 펼쳐져 있다.
         if (draftId == null && McpAgentScreenGuard.IsComposeReviewLive(_s))
             return McpToolResult.FailWithData(McpAgentScreenGuard.RedirectMessage(Name), McpAgentScreenGuard.RedirectData);
 
@@ -154,7 +154,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
     /// 저장된 초안을 읽어 발송 값으로 변환한다. 실패는 (null, 실패 결과), 정상은 (값, null).
     /// </summary>
     /// <remarks>
-    /// 로컬 초안 폴더에 없으면 메일함(IMAP)의 초안을 읽는다(#2178). 그 경우 호출자는 정리도
+    /// 로컬 초안 폴더에 없으면 메일함(IMAP)의 초안을 읽는다. 그 경우 호출자는 정리도
     /// <see cref="DraftValues.ResolvedId"/>·<see cref="DraftValues.MailboxDraft"/>로 그 초안에 맞춘다.
     /// </remarks>
     private async Task<(DraftValues? Values, McpToolResult? Failure)> LoadDraftAsync(string account, string draftId, bool log)
@@ -186,7 +186,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
                 snapshot = mb.Form;
                 // From here on cleanup uses the mailbox's own DraftId, which may differ from the
                 // requested id.
-                resolvedId = mb.DraftId; // 정리 대상은 메일함 원본의 DraftId(#2178 리뷰)
+                resolvedId = mb.DraftId; // 정리 대상은 메일함 원본의 DraftId
                 mailboxDraft = true;
             }
         }
@@ -205,7 +205,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
     }
 
     /// <summary>
-    /// 검토 카드(#2178). draftId가 있으면 저장된 초안을 읽어 그 수신자·제목·본문을, 없으면 인자를 그대로
+    /// 검토 카드. draftId가 있으면 저장된 초안을 읽어 그 수신자·제목·본문을, 없으면 인자를 그대로
     /// 싣는다 — 사용자가 본 것과 보내지는 것이 같도록.
     /// </summary>
     public async Task<MailConfirmCard?> PreviewMailCardAsync(IReadOnlyDictionary<string, object?> p)

@@ -8,7 +8,7 @@ namespace Lanrera.Windows.WorkflowEngine.Mcp.Tools;
 
 /// <summary>
 /// MCP 도구 — 특정 메일에 대한 답장을 즉시 발송한다(파괴적). draft_reply 의 발송 대응쌍이다 —
-/// 수신자·제목은 원본에서 자동으로 잡히고, 검토가 필요하면 draft_reply 로 초안을 만들면 된다(#2181).
+/// 수신자·제목은 원본에서 자동으로 잡히고, 검토가 필요하면 draft_reply 로 초안을 만들면 된다.
 /// </summary>
 public sealed class SendReplyTool : McpToolBase, IMcpMailCardPreview
 {
@@ -47,7 +47,7 @@ public sealed class SendReplyTool : McpToolBase, IMcpMailCardPreview
         if (_s.MailCommand == null || _s.MailSend == null)
             return McpToolResult.Fail("The mail service is unavailable");
         // 에이전트의 검토 화면(새 메일·답장·전달 모두)이 떠 있으면 단축경로라도 사용자가 막 확인을
-        // 취소한 그 발송일 수 있다 — 그 화면을 닫고 검토로 보낸다(#1969, AgentScreenCoordinator.
+        // 취소한 그 발송일 수 있다 — 그 화면을 닫고 검토로 보낸다(AgentScreenCoordinator.
         // GuardWritesAsync)
         if (McpAgentScreenGuard.IsComposeReviewLive(_s))
             return McpToolResult.FailWithData(McpAgentScreenGuard.RedirectMessage(Name), McpAgentScreenGuard.RedirectData);
@@ -55,7 +55,7 @@ public sealed class SendReplyTool : McpToolBase, IMcpMailCardPreview
         // The id is trimmed before the exact lookup, so surrounding whitespace in the argument
         // does not cause a miss.
         emailId = emailId.Trim();
-        // 정확 일치 조회만 원본으로 받는다 — 정확히 하나로 찾지 못하면 거절한다(#2142 리뷰).
+        // 정확 일치 조회만 원본으로 받는다 — 정확히 하나로 찾지 못하면 거절한다.
         var exact = new[] { emailId };
         // Only an exact id match is accepted; any shelved near-match refuses the reply, even when
         // an exact email was also found.
@@ -63,7 +63,7 @@ public sealed class SendReplyTool : McpToolBase, IMcpMailCardPreview
         if (shelved.Count > 0 || email == null)
             return McpMailHelper.RefuseNotExact(Name, new[] { emailId }, 1, "replying", "sent");
 
-        // 보내는 계정은 원본 메일이 받은 계정이어야 한다(#2251) — 잘못된 계정 지정은 거절한다.
+        // 보내는 계정은 원본 메일이 받은 계정이어야 한다 — 잘못된 계정 지정은 거절한다.
         // 원본 계정을 모르면 대조를 건너뛴다. 비교는 Trim+OrdinalIgnoreCase.
         var sourceAccount = email.AccountEmail;
         // An unknown owning account skips the check, so any given account may send the reply.

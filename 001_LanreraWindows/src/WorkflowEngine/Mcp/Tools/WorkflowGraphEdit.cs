@@ -128,7 +128,7 @@ internal static class WorkflowGraphEdit
         return connections
             .Where(c => (c.FromNodeId == from.Id && c.FromOutputIndex == 1)
                      || (c.ToNodeId == to.Id && c.ToInputIndex == 1))
-            // #2641: host↔data_sheet edges (self included) are the DB channel being edited — not displaced siblings.
+            // host↔data_sheet edges (self included) are the DB channel being edited — not displaced siblings.
             .Where(c => !(c.FromNodeId == from.Id && c.ToNodeId == to.Id))
             .Select(c => nodeName(c.FromNodeId) + " → " + nodeName(c.ToNodeId))
             .ToList();
@@ -177,7 +177,7 @@ internal static class WorkflowGraphEdit
         return PersistAsync(s, resolve, workflow);
     }
 
-    // Determinism (#1194): only the agent-added nodes in `agentAddedNodeIds`, in `nodes` order, with a
+    // Determinism: only the agent-added nodes in `agentAddedNodeIds`, in `nodes` order, with a
     // port-ascending order of dangling outputs per node. Pre-existing nodes are NEVER touched.
     public static System.Collections.Generic.List<WorkflowGraphEdit.AutoWireRecord> AutoWireDanglingOutputs(
         System.Collections.Generic.List<WorkflowNode> nodes,

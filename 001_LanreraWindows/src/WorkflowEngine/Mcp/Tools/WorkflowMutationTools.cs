@@ -69,7 +69,7 @@ public sealed class AddWorkflowNodeTool : McpToolBase, IMcpNodeWebAddressSource
         var node = _s.GraphSupport.CreateNode(nodeType.Value, position.X, position.Y);
         var nameArg = McpParams.String(p, "name");
         if (!string.IsNullOrEmpty(nameArg)) node.Name = nameArg!;
-        // 부분 config는 팩토리 기본값에 병합(#1928).
+        // 부분 config는 팩토리 기본값에 병합.
         var cfgDict = McpParams.AsDict(p.GetValueOrDefault("config"));
         if (cfgDict is not null)
         {
@@ -96,7 +96,7 @@ public sealed class AddWorkflowNodeTool : McpToolBase, IMcpNodeWebAddressSource
                 ? WorkflowGraphEdit.ApplyConnection(workflow.Connections, fromNode, node, 0, 0, null, workflow.Nodes)
                 : $"connect_from node not found: {McpParams.String(p, "connect_from") ?? "nil"}";
             // 요청대로 엣지가 서지 않았는데 ok=true + add에 연결 성공만 말하면 에이전트가
-            // 단일경로 성과 압박(#1859)과 맞물려 add_workflow_node를 연결까지 끝난 것으로 착각해 종료한다(#1910).
+            // 단일경로 성과 압박과 맞물려 add_workflow_node를 연결까지 끝난 것으로 착각해 종료한다.
             if (connectError is not null)
             {
                 // The node was already added to the in-memory list so ApplyConnection could see it
@@ -119,7 +119,7 @@ public sealed class AddWorkflowNodeTool : McpToolBase, IMcpNodeWebAddressSource
         // since a failure returned above.
         if (wantsConnect) data["connected_from"] = true;
         // 끝 노드가 이미 있는데 새 끝 노드를 독립으로 추가했다면, 에이전트가 경로 종료로 삼지 않고 별도 브랜치로 착각해 end 하나는
-        // 나두고 그 끝 노드는 완전 고립시키기도 한다(#1945).
+        // 나두고 그 끝 노드는 완전 고립시키기도 한다.
         if (nodeType.Value.Category() == WorkflowNodeCategory.End && existingEndRefs.Count > 0)
             data["hint"] = "An end node already exists in this workflow (" + string.Join("; ", existingEndRefs) + "). "
                 + "Multiple end nodes are only valid as separate branch termini. If you intended this path to finish at the existing end, "
@@ -280,7 +280,7 @@ public sealed class DisconnectWorkflowNodesTool : McpToolBase
         var impact = WorkflowGraphEdit.EditImpact(snapshotAfter, workflow);
         if (impact.IsBlocking)
         {
-            // #2017 파급 가드. 이 도구는 엄격하게 본다 — 끊는 엣지가 노드의 유일한 경로인 경우가 잦고, ERROR는 신규 한정이라 미리 걸러도 기존 라우팅이 막힐 일은 없다.
+            // 파급 가드. 이 도구는 엄격하게 본다 — 끊는 엣지가 노드의 유일한 경로인 경우가 잦고, ERROR는 신규 한정이라 미리 걸러도 기존 라우팅이 막힐 일은 없다.
             var edgeRef = edgeId ?? (McpParams.String(p, "from") ?? "?") + "->" + (McpParams.String(p, "to") ?? "?");
             // 1회차 거부 + 같은 엣지의 force=true 재시도만 통과 — 직접 구성한 엣지 수술이 시스템 판단으로 막힐 수 있어 탈출구가 필요하다(walk-forward).
             var rippleKey = workflow.Id + "|edge|" + edgeRef;
