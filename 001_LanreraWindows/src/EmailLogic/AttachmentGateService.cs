@@ -6,7 +6,7 @@ using Serilog;
 namespace Lanrera.Windows.EmailLogic;
 
 /// <summary>
-/// 첨부 게이트의 유일한 조립처(TASK-7.9). 검증 규칙은 정적 함수, 계정별 provider와
+/// 첨부 게이트의 유일한 조립처. 검증 규칙은 정적 함수, 계정별 provider와
 /// 드라이브 토큰은 여기서만 질의합니다 — 호출부는 Peek로 최신 원장값을 꺼내 씁니다.
 /// </summary>
 public sealed class AttachmentGateService

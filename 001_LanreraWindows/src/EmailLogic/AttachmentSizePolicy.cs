@@ -1,7 +1,7 @@
 namespace Lanrera.Windows.EmailLogic;
 
 /// <summary>
-/// 첨부 크기 가드 (TASK-7). <see cref="AttachmentGate"/> 하나로 한도·사유 결정.
+/// 첨부 크기 가드. <see cref="AttachmentGate"/> 하나로 한도·사유 결정.
 /// </summary>
 public readonly record struct AttachmentGate(bool IsGraphAccount, bool HasDrive, bool HasOneDrive)
 {
@@ -62,7 +62,7 @@ public static class AttachmentSizePolicy
     public static readonly long GraphInlineRawLimit = (long)(ExchangeWireLimit / Base64Factor); // ≈ 26,788,437
 
     /// <summary>
-    /// 위험 확장자(TASK-8.2 SD8-19) — 발신·재시도가 끊는 차단 목록.
+    /// 위험 확장자 — 발신·재시도가 끊는 차단 목록.
     /// </summary>
     public static readonly IReadOnlySet<string> BannedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {

@@ -15,7 +15,7 @@ using Lanrera.Windows.ViewModels;
 namespace Lanrera.Windows.Views.Insights;
 
 /// <summary>
-/// 인사이트 탭 루트 ViewModel — 문서 내역 + 생성 패널(표시 기간 드롭다운 + 분석 항목), 선택한 문서 상세 (스펙트럼 3차).
+/// 인사이트 탭 루트 ViewModel — 문서 내역 + 생성 패널(표시 기간 드롭다운 + 분석 항목), 선택한 문서 상세.
 /// </summary>
 public partial class InsightsViewModel : ObservableObject
 {
@@ -200,7 +200,7 @@ public partial class InsightsViewModel : ObservableObject
         }
     }
 
-    /// <summary>생성·갱신에 가져올 연동 계정 — 퀵스타트와 동일: 연동 계정이 곧 인사이트 대상 (스펙트럼 5차).</summary>
+    /// <summary>생성·갱신에 가져올 연동 계정 — 퀵스타트와 동일: 연동 계정이 곧 인사이트 대상.</summary>
     private List<string> LinkedAccountEmails()
     {
         var emails = Accounts.Select(a => a.Email).ToList();
@@ -312,7 +312,7 @@ public partial class InsightsViewModel : ObservableObject
         IsEmpty = Documents.Count == 0;
     }
 
-    /// <summary>인사이트 문서 카드의 삭제 버튼 (스펙트럼 3차, 사용자 지시 5차 — 정실 삭제는 Owlu에서만). 내역 재조회로 반영.</summary>
+    /// <summary>인사이트 문서 카드의 삭제 버튼 (정실 삭제는 Owlu에서만). 내역 재조회로 반영.</summary>
     private async Task DeleteDocumentAsync(InsightDocumentRowViewModel row)
     {
         // The detail pane is cleared before the delete so it does not keep showing a document that
@@ -344,7 +344,7 @@ public partial class InsightsViewModel : ObservableObject
         foreach (var d in Documents) d.IsActive = d == row;
         // Owlu별 독립 모드 (MAUI 대조): 인사이트 문서 오픈 = 인사이트 패널만. 생성 패널 펼침은 자동 전환 대상 아님.
         if (IsCreationOpen) IsCreationOpen = false;
-        // 열기 = 재계산 (MAUI와 동일): 저장된 스냅샷이 아니라 라이브 데이터로 산정 → "마지막 편지 40일 전" 같은 노후 스냅샷 방지 (사용자 지시 5차).
+        // 열기 = 재계산 (MAUI와 동일): 저장된 스냅샷이 아니라 라이브 데이터로 산정 → "마지막 편지 40일 전" 같은 노후 스냅샷 방지.
         // 연동 계정 전체를 대상으로 해당 문서만 재계산한다. 관계 섹션이 읽는 연락처 지표에 그 사이 온 메일을 먼저 접는다(증분).
         await Task.Run(() => _contactSync.SyncAsync(LinkedAccountEmails(), false));
         await Task.Run(() => _calculator.RecalculateOutdatedAsync(row.AccountEmail, LinkedAccountEmails(), docId: row.DocumentId));
@@ -365,7 +365,7 @@ public partial class InsightsViewModel : ObservableObject
         }
         // 인사이트 대상 = 사용자가 계정 선택 칩으로 고른 연동 계정 (복수 선택, 기본 전체).
         // 미리 생성된 개별 인사이트(기간 산정값 불변)는 계정별로 재사용되고,
-        // 기간 기반 섹션(발신량·자주 쓰는 어휘·월별 등)만 합산 범위가 넓어진다 (사용자 지시 7차).
+        // 기간 기반 섹션(발신량·자주 쓰는 어휘·월별 등)만 합산 범위가 넓어진다.
         var accounts = Accounts.Where(a => a.IsSelected).Select(a => a.Email).ToList();
         // If no account is selected, every listed account is used instead. The toggles here keep
         // one selected, so this only fills in when the list holds no selected entry.
@@ -387,7 +387,7 @@ public partial class InsightsViewModel : ObservableObject
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            // 생성 = 즉시 산정: 설정의 산정 조건 무시 (사용자 지시 5차).
+            // 생성 = 즉시 산정: 설정의 산정 조건 무시.
             var docId = await _calculator.CreateDocumentAsync(title, accounts, period, selectedTypes);
             Log.Information("[인사이트] 문서 생성 → ok doc={Doc} range={Range} sections={Sections} accounts={Accounts} title={Title} {Ms}ms",
                 ActionLog.Id(docId), SelectedTimeRange, selectedTypes.Count, accounts.Count,

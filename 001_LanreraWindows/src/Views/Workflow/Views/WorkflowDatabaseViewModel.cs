@@ -73,7 +73,7 @@ public sealed class WorkflowDatabaseViewModel
         }
     }
 
-    /// <summary>연결된 파일이 지금 열리지 않는 칸을 가리키는지 점검해 칸 이름표에 다는 표식을 구한다 (task_70).</summary>
+    /// <summary>연결된 파일이 지금 열리지 않는 칸을 가리키는지 점검해 칸 이름표에 다는 표식을 구한다.</summary>
     public async Task<IReadOnlyDictionary<string, ConnectedFileBadge>> InspectConnectedFilesAsync()
     {
         var wf = _definition;
@@ -109,7 +109,7 @@ public sealed class WorkflowDatabaseViewModel
         return badges;
     }
 
-    /// <summary>사이드바 시트 검색어 — 시트 이름에 대한 부분 일치 필터 (task_73).</summary>
+    /// <summary>사이드바 시트 검색어 — 시트 이름에 대한 부분 일치 필터.</summary>
     public string FilterText
     {
         get => _filterText;
@@ -147,7 +147,7 @@ public sealed class WorkflowDatabaseViewModel
         _sheets = all;
     }
 
-    /// <summary>지금 보여 줄 시트 — 이 워크플로 것, 또는 전체(이름에 출처 표시, task_72).</summary>
+    /// <summary>지금 보여 줄 시트 — 이 워크플로 것, 또는 전체(이름에 출처 표시).</summary>
     private List<WorkflowDataSheet> Visible => _currentOnly
         ? _sheets.Where(s => s.WorkflowId == _workflowId).ToList()
         : _sheets.OrderByDescending(s => s.UpdatedAt).ToList();
@@ -172,7 +172,7 @@ public sealed class WorkflowDatabaseViewModel
     {
         _selectedSheetId = id;
         NoticeText = null;
-        // 다른 시트에도 붙어 다닌다 — 선택해 둔 채 시트를 고치러 가면 Delete가 고르지 않은 행을 노린다 (task_155)
+        // 다른 시트에도 붙어 다닌다 — 선택해 둔 채 시트를 고치러 가면 Delete가 고르지 않은 행을 노린다
         _selectedRowIds.Clear();
         _selectedCell = null;
     }
@@ -209,7 +209,7 @@ public sealed class WorkflowDatabaseViewModel
             WorkflowConfigEnumUI.ColorHex(c.Type),
             WidthOf(c),
             _sortColumnId == c.Id ? (_sortAscending ? "▲" : "▼") : "⇅",
-            // 정렬 방향을 색이 아닌 도형으로도 (task_74)
+            // 정렬 방향을 색이 아닌 도형으로도
             Symbol: iconName,
             SortSymbol: _sortColumnId == c.Id ? (_sortAscending ? "chevron.up" : "chevron.down") : "arrow.up.arrow.down",
             SortedChevron: _sortColumnId == c.Id ? (_sortAscending ? "chevron.up" : "chevron.down") : "",
@@ -219,7 +219,7 @@ public sealed class WorkflowDatabaseViewModel
     private double WidthOf(DataSheetColumn c)
         => _columnWidths.TryGetValue(c.Id, out var w) ? w : (c.Width is > 60 ? c.Width.Value : 160);
 
-    /// <summary>표시 순서. 정렬은 화면에만 건다 — 행 순서는 공들여 만든 것이라 보기 조작으로 바꾸지 않는다 (task_61).</summary>
+    /// <summary>표시 순서. 정렬은 화면에만 건다 — 행 순서는 공들여 만든 것이라 보기 조작으로 바꾸지 않는다.</summary>
     private List<DataSheetRow> SortedRows(WorkflowDataSheet sheet)
     {
         if (_sortColumnId is not { } sortCol) return sheet.Rows.ToList();
@@ -280,12 +280,12 @@ public sealed class WorkflowDatabaseViewModel
             StatusColorKey: statusColorKey);
     }
 
-    /// <summary>열기를 제안할 주소 — 서식표와 같은 판정 (task_147).</summary>
+    /// <summary>열기를 제안할 주소 — 서식표와 같은 판정.</summary>
     internal static Uri? LinkTargetOf(string value)
     {
         var trimmed = value.Trim(' ', '\t');
         if (trimmed.Length == 0) return null;
-        // 꼴만 받는 에디터가 있어 묻지 않은 주소엔 덧붙인다 (task_118 2차 리뷰)
+        // 꼴만 받는 에디터가 있어 묻지 않은 주소엔 덧붙인다
         var candidate = trimmed.StartsWith("http://", StringComparison.Ordinal) || trimmed.StartsWith("https://", StringComparison.Ordinal)
             ? trimmed : "https://" + trimmed;
         return Uri.TryCreate(candidate, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
@@ -400,7 +400,7 @@ public sealed class WorkflowDatabaseViewModel
 
     public bool CopyCell(string rowId, string columnId)
     {
-        // 지금 보이는 시트에 없는 행이면 베끼지 않는다 (task_156)
+        // 지금 보이는 시트에 없는 행이면 베끼지 않는다
         if (Current?.Rows.FirstOrDefault(r => r.Id == rowId) is not { } row)
         {
             Log.Information("[워크플로/DB] 셀 복사 → not_found row={Row}", ActionLog.Id(rowId));
@@ -606,7 +606,7 @@ public sealed class WorkflowDatabaseViewModel
                 t.ToString(),
                 WorkflowConfigEnumUI.DisplayName(t),
                 current == t,
-                // 메뉴에 붙는 그림표는 칸 이름표 머리말과 같은 그림을 쓴다 (task_127)
+                // 메뉴에 붙는 그림표는 칸 이름표 머리말과 같은 그림을 쓴다
                 WorkflowConfigEnumUI.IconName(t)))
             .ToList();
     }
@@ -687,7 +687,7 @@ public sealed class WorkflowDatabaseViewModel
     }
 
     /// <summary>
-    /// 파일에서 읽어 넣는다 — 인코딩을 점검한다 (task_118, task_129).
+    /// 파일에서 읽어 넣는다 — 인코딩을 점검한다.
     /// </summary>
     /// <param name="path">화면이 대화상자에서 건넨 경로 — 파일 선택창을 다시 띄우지 않는다.</param>
     /// <param name="picked">대화상자에서 파일을 골랐는지 — 거짓이면 취소로 본다.</param>
@@ -746,15 +746,15 @@ public sealed class WorkflowDatabaseViewModel
             NoticeText = WorkflowLocalizer.L("wf.db.csvImport.empty");
             return false;
         }
-        // 표 위의 연산표는 자료가 아니다 — 들이는 행·돌려주는 개수에서 뺀다 (task_120)
+        // 표 위의 연산표는 자료가 아니다 — 들이는 행·돌려주는 개수에서 뺀다
         var dataStart = parsed.Count > 1 && WorkflowDataSheetStore.IsTypeMetadataRow(parsed[1]) ? 2 : 1;
         var expected = parsed.Count - dataStart;
-        // 결과는 로그가 아니라 화면에서 확인할 수 있다 (task_83)
+        // 결과는 로그가 아니라 화면에서 확인할 수 있다
         HashSet<string> beforeIds;
         try
         {
             ReloadRows();
-            // 들이기 전에 이 시트에 있던 행 — 들인 행을 가를 유일한 근거다 (task_131).
+            // 들이기 전에 이 시트에 있던 행 — 들인 행을 가를 유일한 근거다.
             beforeIds = new HashSet<string>((Current?.Rows ?? new()).Select(r => r.Id), StringComparer.Ordinal);
             _store!.ImportCsv(OwnerOf(sheetId), sheetId, text);
             ReloadRows();
@@ -766,7 +766,7 @@ public sealed class WorkflowDatabaseViewModel
             NoticeText = WorkflowLocalizer.L("wf.db.csvImport.saveFailed");
             return false;
         }
-        // 들인 행으로 헤아린다 — 이 시트에 이미 있던 행(같은 이름·같은 글)과 섞이지 않는다 (task_131, task_136).
+        // 들인 행으로 헤아린다 — 이 시트에 이미 있던 행(같은 이름·같은 글)과 섞이지 않는다.
         var onSheet = Current;
         var imported = onSheet is null ? new List<DataSheetRow>() : onSheet.Rows.Where(r => !beforeIds.Contains(r.Id)).ToList();
         var rows = onSheet is null ? 0 : CountImportedRows(onSheet, parsed, dataStart, imported);
@@ -785,7 +785,7 @@ public sealed class WorkflowDatabaseViewModel
         return true;
     }
 
-    /// <summary>들인 행으로 헤아린다 — 열 이름이 겹쳐도 같은 행을 두 번 세지 않는다 (task_136).</summary>
+    /// <summary>들인 행으로 헤아린다 — 열 이름이 겹쳐도 같은 행을 두 번 세지 않는다.</summary>
     private static int CountImportedRows(WorkflowDataSheet sheet, List<List<string>> parsed, int dataStart, IReadOnlyList<DataSheetRow> newRows)
     {
         var names = parsed[0].Distinct(StringComparer.Ordinal).ToList();
@@ -818,7 +818,7 @@ public sealed class WorkflowDatabaseViewModel
         return csv;
     }
 
-    /// <summary>경로에 CSV를 쓴다 — 대화상자 없이, 받은 텍스트를 받은 경로에. 파일 선택은 창이 맡는다 (task_118, task_129).</summary>
+    /// <summary>경로에 CSV를 쓴다 — 대화상자 없이, 받은 텍스트를 받은 경로에. 파일 선택은 창이 맡는다.</summary>
     public bool ExportCsvToFile(string? path, string? csv, bool picked = true)
     {
         var rows = Current?.RowCount ?? 0;
@@ -853,7 +853,7 @@ public sealed class WorkflowDatabaseViewModel
         return true;
     }
 
-    /// <summary>병합 — 저장소와 병합 훅이 있어야 한다 (task_87). 없으면 비활성.</summary>
+    /// <summary>병합 — 저장소와 병합 훅이 있어야 한다. 없으면 비활성.</summary>
     public bool CanMerge => _store is not null && _mergeHooks is not null;
 
     public string MergeMenuLabel => WorkflowLocalizer.L("wf.db.merge.menu");
@@ -863,7 +863,7 @@ public sealed class WorkflowDatabaseViewModel
     public string MergeWarnTitle => WorkflowLocalizer.L("wf.db.merge.warnTitle");
     public string MergeConfirmLabel => WorkflowLocalizer.L("wf.db.merge.confirm");
 
-    /// <summary>서식이 다른 짝을 고르면 확인 창의 제목에 경고를 붙여 보여 준다 (task_89 H3).</summary>
+    /// <summary>서식이 다른 짝을 고르면 확인 창의 제목에 경고를 붙여 보여 준다.</summary>
     public string MergeConfirmTitle(SheetMergePlan plan) => plan.IsIdentical ? MergeTitle : MergeWarnTitle;
     public string CancelLabel => WorkflowLocalizer.L("common.cancel");
     public string NoticeTitle => WorkflowLocalizer.L("wf.db.notice.title");
@@ -872,7 +872,7 @@ public sealed class WorkflowDatabaseViewModel
     public string MergeSubtitle(string sourceId)
         => WorkflowLocalizer.L("wf.db.merge.subtitle", _sheets.FirstOrDefault(s => s.Id == sourceId)?.Name ?? "");
 
-    /// <summary>합칠 짝 후보 — 같은 워크플로 시트를 앞에, 그 밖의 것은 워크플로 이름을 달아 뒤에 둔다 (task_87).</summary>
+    /// <summary>합칠 짝 후보 — 같은 워크플로 시트를 앞에, 그 밖의 것은 워크플로 이름을 달아 뒤에 둔다.</summary>
     public IReadOnlyList<SheetOption> MergeCandidates(string sourceId, bool includeOtherWorkflows)
     {
         if (_sheets.FirstOrDefault(s => s.Id == sourceId) is not { } source) return Array.Empty<SheetOption>();
@@ -887,7 +887,7 @@ public sealed class WorkflowDatabaseViewModel
             .ToList();
     }
 
-    /// <summary>미리보기 — 두 시트의 열 차이를 알린다 (task_87).</summary>
+    /// <summary>미리보기 — 두 시트의 열 차이를 알린다.</summary>
     public SheetMergePlan? PrepareMerge(string sourceId, string targetId)
     {
         if (_sheets.FirstOrDefault(s => s.Id == sourceId) is not { } source
@@ -902,7 +902,7 @@ public sealed class WorkflowDatabaseViewModel
         return new SheetMergePlan(diff.IsIdentical, body);
     }
 
-    /// <summary>병합 실행. 인자는 시트 id — 화면이 다른 시트로 바뀌어도 대상을 잃지 않는다 (task_87).</summary>
+    /// <summary>병합 실행. 인자는 시트 id — 화면이 다른 시트로 바뀌어도 대상을 잃지 않는다.</summary>
     public async Task<string> MergeAsync(string sourceId, string targetId, CancellationToken ct = default)
     {
         var source = _sheets.FirstOrDefault(s => s.Id == sourceId);
@@ -939,7 +939,7 @@ public sealed class WorkflowDatabaseViewModel
             Log.Information("[워크플로/DB] 시트 병합 → ok source={Source} target={Target} rows={Rows} 추가열={Added} 재지정={Rebound} 구제={Recovered} 보존={Carried} 다른워크플로={Cross}",
                 ActionLog.Id(source.Id), ActionLog.Id(target.Id), result.MovedRowCount, result.AddedColumns.Count,
                 result.ReboundReferences.Count, result.RecoveredCellCount, result.CarriedCellCount, crossWorkflow);
-            // 받는 시트가 다른 워크플로 것이면 그 워크플로의 문서로 함께 넘어간다 (task_154)
+            // 받는 시트가 다른 워크플로 것이면 그 워크플로의 문서로 함께 넘어간다
             if (crossWorkflow) hooks.OpenWorkflowDatabase?.Invoke(target.WorkflowId);
             return message;
         }
@@ -961,7 +961,7 @@ public sealed class WorkflowDatabaseViewModel
     public string EmptyImportLabel => WorkflowLocalizer.L("wf.settings.h97");
     public string ExportCsvLabel => WorkflowLocalizer.L("wf.db.h8");
 
-    /// <summary>알림에 보일 파일 이름만 — 절대 경로는 사용자 이름을 품는다 (task_151 보안 체크리스트).</summary>
+    /// <summary>알림에 보일 파일 이름만 — 절대 경로는 사용자 이름을 품는다.</summary>
     private static string SafeFileName(string? path)
         => Path.GetFileName(path ?? string.Empty) is { Length: > 0 } name ? name : "—";
 }
