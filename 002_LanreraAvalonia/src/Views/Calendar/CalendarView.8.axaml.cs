@@ -1,5 +1,0 @@
-using Avalonia.Controls;
-
-namespace Lanrera.Avalonia.Views.Calendar;
-public partial class CalendarView:UserControl {
-}

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Lanrera.Avalonia.Views.Insights;
-
-public partial class InsightDrilldownView : UserControl
-{
-}

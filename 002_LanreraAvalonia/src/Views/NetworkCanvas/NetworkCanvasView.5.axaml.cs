@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Lanrera.Avalonia.Views.NetworkCanvas;
-
-public partial class NetworkCanvasView : UserControl
-{
-}

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Lanrera.Avalonia.Views.Proposal;
-
-public partial class SharePopover : UserControl
-{
-}
