@@ -15,13 +15,13 @@ namespace Lanrera.Avalonia.Navigation;
 
 public partial class MainSideRail : UserControl
 {
-    private partial class XamlClosure_2
+    private partial class NavButtonTemplate
     {
         /// <summary>
         /// Builds the visual tree for one rail button. Children added later draw on top, so the
         /// order of the Add calls sets the stacking.
         /// </summary>
-        public static object Build_21(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // If no name scope is supplied, parts are still built but not registered, so they
             // cannot be found by name.

@@ -6,11 +6,11 @@ namespace Lanrera.Avalonia.Navigation;
 
 public partial class MainSideRail
 {
-    /// <summary>Loads the rail and gives its three button kinds the templates built in code (Build_21 and the two builders).</summary>
+    /// <summary>Loads the rail and gives its three button kinds the templates built in code (NavButtonTemplate.Build and the two builders).</summary>
     public MainSideRail()
     {
         InitializeComponent();
-        Styles.Add(TemplateStyle<RailNavButton>(scope => (Control)XamlClosure_2.Build_21(new ScopeServices(scope))));
+        Styles.Add(TemplateStyle<RailNavButton>(scope => (Control)NavButtonTemplate.Build(new ScopeServices(scope))));
         Styles.Add(TemplateStyle<RailTintButton>(BuildTintButtonTemplate));
         Styles.Add(TemplateStyle<RailSettingsButton>(BuildSettingsButtonTemplate));
     }
@@ -21,7 +21,7 @@ public partial class MainSideRail
             Setters = { new Setter(TemplateProperty, new FuncControlTemplate<T>((_, scope) => build(scope))) },
         };
 
-    /// <summary>Hands the template's name scope to Build_21, which registers its parts there.</summary>
+    /// <summary>Hands the template's name scope to NavButtonTemplate.Build, which registers its parts there.</summary>
     private sealed class ScopeServices(INameScope scope) : IServiceProvider
     {
         public object? GetService(Type serviceType) => serviceType == typeof(INameScope) ? scope : null;
