@@ -14,9 +14,9 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class AccountColorBreakdownView : UserControl
 {
-    private partial class XamlClosure_27
+    private partial class GridAndLegendTemplates
     {
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildGridRow(IServiceProvider serviceProvider)
         {
             var row = new DockPanel();
 
@@ -31,8 +31,8 @@ public partial class AccountColorBreakdownView : UserControl
 
             var cells = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_8(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<GridCellVm>((_, _) => (Control)Build_9(serviceProvider)),
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildCellsPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<GridCellVm>((_, _) => (Control)BuildCell(serviceProvider)),
             };
             // Cells is added last, so the DockPanel gives it all the width the label does not use.
             cells.Bind(ItemsControl.ItemsSourceProperty, new Binding("Cells"));
@@ -41,7 +41,7 @@ public partial class AccountColorBreakdownView : UserControl
             return row;
         }
 
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildCellsPanel(IServiceProvider serviceProvider)
         {
             var panel = new UniformGrid();
             // Rows fixed at 1 keeps every cell on one line, and the column count follows the item
@@ -50,7 +50,7 @@ public partial class AccountColorBreakdownView : UserControl
             return panel;
         }
 
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildCell(IServiceProvider serviceProvider)
         {
             var cell = new TextBlock { FontSize = 11, TextAlignment = TextAlignment.Right };
             cell.Bind(TextBlock.TextProperty, new Binding("Text"));
@@ -58,7 +58,7 @@ public partial class AccountColorBreakdownView : UserControl
             return cell;
         }
 
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildLegendPanel(IServiceProvider serviceProvider)
         {
             var panel = new WrapPanel();
             // Legend entries wrap onto more lines when they do not fit the available width.
@@ -66,7 +66,7 @@ public partial class AccountColorBreakdownView : UserControl
             return panel;
         }
 
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object BuildLegendItem(IServiceProvider serviceProvider)
         {
             var item = new StackPanel
             {
