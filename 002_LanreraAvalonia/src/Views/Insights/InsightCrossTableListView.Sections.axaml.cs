@@ -11,13 +11,13 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightCrossTableListView : UserControl
 {
-    private sealed partial class XamlClosure_28
+    private sealed partial class CrossTableLayout
     {
         /// <summary>
         /// Builds the whole view tree: a header followed by five sections, each bound to one member
         /// of CrossTables on the inherited DataContext.
         /// </summary>
-        public static object Build_6(global::System.IServiceProvider serviceProvider)
+        public static object Build(global::System.IServiceProvider serviceProvider)
         {
             var root = new StackPanel { Spacing = 20 };
 
