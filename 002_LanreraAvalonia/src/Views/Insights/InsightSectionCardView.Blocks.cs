@@ -243,5 +243,5 @@ public partial class InsightSectionCardView : UserControl
     }
 
     // The headline builder takes no services; it looks its converter up on the application.
-    private Control BuildHeadlineBlockView() => (Control)XamlClosure_52.Build_39(null!);
+    private Control BuildHeadlineBlockView() => (Control)BlockTemplates.BuildHeadlineBlock(null!);
 }

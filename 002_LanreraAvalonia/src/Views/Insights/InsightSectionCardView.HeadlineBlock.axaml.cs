@@ -10,9 +10,9 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightSectionCardView : UserControl
 {
-    private partial class XamlClosure_52
+    private partial class BlockTemplates
     {
-        public static object Build_39(IServiceProvider serviceProvider)
+        public static object BuildHeadlineBlock(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
 

@@ -23,9 +23,9 @@ namespace Lanrera.Avalonia.Views.Insights
             public const string LanreraWorkspaceSeparatorBrush = "LanreraWorkspaceSeparatorBrush";
             public const string CardLayout = "CardLayout";
         }
-        private partial class XamlClosure_52
+        private partial class BlockTemplates
         {
-            public static object Build_20(IServiceProvider serviceProvider)
+            public static object BuildTableBlock(IServiceProvider serviceProvider)
             {
                 var card = new Border
                 {
@@ -45,7 +45,7 @@ namespace Lanrera.Avalonia.Views.Insights
                 var rows = new ItemsControl
                 {
                     ItemTemplate = new FuncDataTemplate<global::Lanrera.Windows.Views.Insights.TableRowItem>(
-                        (_, _) => (Control)Build_21(serviceProvider)),
+                        (_, _) => (Control)BuildTableRow(serviceProvider)),
                 };
                 layers.Children.Add(rows);
                 rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
@@ -65,7 +65,7 @@ namespace Lanrera.Avalonia.Views.Insights
 
                 return card;
             }
-            public static object Build_21(IServiceProvider serviceProvider)
+            public static object BuildTableRow(IServiceProvider serviceProvider)
             {
                 var row = new StackPanel();
 
@@ -116,7 +116,7 @@ namespace Lanrera.Avalonia.Views.Insights
 
                 return row;
             }
-            public static object Build_22(IServiceProvider serviceProvider)
+            public static object BuildStackedBar(IServiceProvider serviceProvider)
             {
                 var bar = new Charts.StackedBar();
 
