@@ -15,13 +15,13 @@ namespace Lanrera.Avalonia.Views.NetworkCanvas {
     /// </summary>
     public partial class NetworkCanvasView : UserControl {
         
-        private partial class XamlClosure_70 {
+        private partial class CanvasItemTemplates {
             
-            public static object Build_47(global::System.IServiceProvider _) {
+            public static object BuildChipsPanel(global::System.IServiceProvider _) {
                 return new StackPanel { Spacing = 8d };
             }
 
-            public static object Build_48(global::System.IServiceProvider _) {
+            public static object BuildChip(global::System.IServiceProvider _) {
                 var border = new Border
                 {
                     CornerRadius = new CornerRadius(4d),
@@ -38,11 +38,11 @@ namespace Lanrera.Avalonia.Views.NetworkCanvas {
                 return border;
             }
 
-            public static object Build_49(global::System.IServiceProvider _) {
+            public static object BuildToggleRowsPanel(global::System.IServiceProvider _) {
                 return new StackPanel { Spacing = 3d };
             }
 
-            public static object Build_50(global::System.IServiceProvider _) {
+            public static object BuildToggleRow(global::System.IServiceProvider _) {
                 var toggle = new ToggleButton
                 {
                     Cursor = new Cursor(StandardCursorType.Hand),
