@@ -13,20 +13,20 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightDrilldownView : UserControl
 {
-    private partial class XamlClosure_30
+    private partial class DrilldownTemplates
     {
         /// <summary>
         /// Returns a data template for AiItemRow, so the same row layout is reused for every item
         /// in the drill-down list.
         /// </summary>
-        public static object Build_19(IServiceProvider serviceProvider)
+        public static object CreateAiItemRowTemplate(IServiceProvider serviceProvider)
         {
             // Each use of the template builds a fresh grid, so no row shares controls with another
             // row.
-            return new FuncDataTemplate<AiItemRow>((_, _) => (Control)Build_20(serviceProvider));
+            return new FuncDataTemplate<AiItemRow>((_, _) => (Control)BuildAiItemRow(serviceProvider));
         }
 
-        public static object Build_20(IServiceProvider serviceProvider)
+        public static object BuildAiItemRow(IServiceProvider serviceProvider)
         {
             // The widths are 120, 150 and 100 px for label, recipients and date, star for purpose
             // and 40 px for amount. The purpose column alone absorbs any change in the available
@@ -51,8 +51,8 @@ public partial class InsightDrilldownView : UserControl
             // template. A row with several recipients grows taller.
             var recipientsList = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_21(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<AiRecipientLine>((_, _) => (Control)Build_22(serviceProvider))
+                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildAiRecipientLinesPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<AiRecipientLine>((_, _) => (Control)BuildAiRecipientLine(serviceProvider))
             };
             Grid.SetColumn(recipientsList, 1);
             recipientsList[!ItemsControl.ItemsSourceProperty] = new Binding("Recipients");
@@ -102,7 +102,7 @@ public partial class InsightDrilldownView : UserControl
             return grid;
         }
 
-        public static object Build_21(IServiceProvider serviceProvider)
+        public static object BuildAiRecipientLinesPanel(IServiceProvider serviceProvider)
         {
             var stackPanel = new StackPanel();
             // Template priority lets a style or local value override this spacing.

@@ -15,13 +15,13 @@ namespace Lanrera.Avalonia.Views.Insights;
 
 public partial class InsightDrilldownView : UserControl
 {
-    private partial class XamlClosure_30
+    private partial class DrilldownTemplates
     {
         /// <summary>
         /// Builds the drilldown tree in code; every binding is relative, so the inherited
         /// DataContext must expose the bound property names or those values stay empty.
         /// </summary>
-        public static object Build_30(IServiceProvider serviceProvider)
+        public static object BuildContactPatterns(IServiceProvider serviceProvider)
         {
             var root = new StackPanel { Spacing = 12 };
 
@@ -72,8 +72,8 @@ public partial class InsightDrilldownView : UserControl
             // panel and row it creates.
             var rows = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_31(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<ContactPatternRow>((_, _) => (Control)Build_32(serviceProvider)),
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildPatternRowsPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<ContactPatternRow>((_, _) => (Control)BuildPatternRow(serviceProvider)),
             };
             section.Children.Add(rows);
             rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));

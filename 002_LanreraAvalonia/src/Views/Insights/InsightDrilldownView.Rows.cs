@@ -122,13 +122,13 @@ public partial class InsightDrilldownView : UserControl
         return panel;
     }
 
-    private partial class XamlClosure_30
+    private partial class DrilldownTemplates
     {
         // Items panel of the contact-pattern rows.
-        public static object Build_31(IServiceProvider serviceProvider) => new StackPanel { Spacing = 4 };
+        public static object BuildPatternRowsPanel(IServiceProvider serviceProvider) => new StackPanel { Spacing = 4 };
 
         // One contact-pattern row: name and email on the left, counts on the right.
-        public static object Build_32(IServiceProvider serviceProvider)
+        public static object BuildPatternRow(IServiceProvider serviceProvider)
         {
             var row = new DockPanel();
             var counts = new TextBlock { FontSize = 11, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
@@ -151,7 +151,7 @@ public partial class InsightDrilldownView : UserControl
         }
 
         // One recipient of an AI item row; secondary (CC) recipients are grey.
-        public static object Build_22(IServiceProvider serviceProvider)
+        public static object BuildAiRecipientLine(IServiceProvider serviceProvider)
         {
             var line = new TextBlock { FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis };
             line.Bind(TextBlock.TextProperty, new Binding(nameof(AiRecipientLine.Text)));
