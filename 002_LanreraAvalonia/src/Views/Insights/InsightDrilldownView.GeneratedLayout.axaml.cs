@@ -10,7 +10,7 @@ using Lanrera.Windows.Views.Insights;
 namespace Lanrera.Avalonia.Views.Insights;
 
 /// <summary>
-/// AI Integration V2 Phase 6 — full-detail view for one insight. Header echoes the
+/// Full-detail view for one insight. Header echoes the
 /// card's title row + a separator; body renders the markdown snapshot via
 /// <see cref="LanreraMarkdown"/> plus a copy button and, for <c>eta.generatedLayout</c>,
 /// a rendered mail table reconstructed from <c>RawJson</c>.

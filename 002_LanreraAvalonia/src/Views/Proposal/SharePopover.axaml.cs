@@ -32,7 +32,7 @@ public partial class SharePopover : UserControl
     /// </summary>
     public event Action<ShareOutcome>? ShareCompleted;
 
-    /// <summary>As a floating overlay card (step 2): width-fixed panel with shadow.</summary>
+    /// <summary>As a floating overlay card: width-fixed panel with shadow.</summary>
     public Border AsOverlayCard()
     {
         var card = new Border
