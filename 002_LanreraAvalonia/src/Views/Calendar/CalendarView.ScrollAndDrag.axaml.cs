@@ -30,7 +30,7 @@ public partial class CalendarView
         // next one.
         var now = Environment.TickCount64;
         // Reset only after a real pause, not mid-flick.
-        if (now - _wheelLastTickMs > 450)
+        if (now - _wheelLastTickMs > WheelGestureGapMs)
         {
             _wheelAccum = 0; // idle — any residual is stale
         }
@@ -40,16 +40,16 @@ public partial class CalendarView
         _wheelAccum += delta;
         // Truncation toward zero gives whole steps only. For example, an accumulator of 2.7 gives
         // a magnitude of 2 and leaves 0.7 behind; -0.4 gives 0 and stays pending.
-        var magnitude = (int)(Math.Abs(_wheelAccum) / 1.0);
+        var magnitude = (int)(Math.Abs(_wheelAccum) / WheelStepThreshold);
         if (magnitude == 0) return 0;
 
         // The cap applies only to the steps emitted for this event. The excess stays in the
         // accumulator and is paid out on later events unless a pause resets it.
-        magnitude = Math.Min(magnitude, 3);
+        magnitude = Math.Min(magnitude, WheelMaxStepsPerEvent);
         var sign = _wheelAccum > 0 ? 1 : -1;
         // The accumulator is reduced only by what was emitted, so the sign of the residual is
         // kept. For example, 4.2 emits 3 and leaves 1.2, which steps again on the next event.
-        _wheelAccum -= sign * magnitude * 1.0;
+        _wheelAccum -= sign * magnitude * WheelStepThreshold;
         return sign * magnitude;
     }
 
@@ -375,8 +375,8 @@ public partial class CalendarView
         {
             // The threshold is 5 DIP on each axis. A smaller jitter still counts as a click and is
             // handled by the Pending branches on release.
-            if (Math.Abs(pos.X - _monthDragStartPoint.X) < 5
-                && Math.Abs(pos.Y - _monthDragStartPoint.Y) < 5)
+            if (Math.Abs(pos.X - _monthDragStartPoint.X) < MonthDragThreshold
+                && Math.Abs(pos.Y - _monthDragStartPoint.Y) < MonthDragThreshold)
                 return;
             switch (_monthDrag)
             {
@@ -587,7 +587,7 @@ public partial class CalendarView
 
         // The top or bottom 6 DIP resize that edge. The same band is used by OnTimedEventHoverMove
         // to choose the cursor.
-        if (pos.Y < 6)
+        if (pos.Y < ResizeHandle)
         {
             _drag = DragKind.ResizingStart;
             _dragFixedMinute = vmEvent.EndMinute;
@@ -595,7 +595,7 @@ public partial class CalendarView
             _dragEndMinute = vmEvent.EndMinute;
             Cursor = SizeNsCursor;
         }
-        else if (height - pos.Y < 6)
+        else if (height - pos.Y < ResizeHandle)
         {
             _drag = DragKind.ResizingEnd;
             _dragFixedMinute = vmEvent.StartMinute;
@@ -639,7 +639,7 @@ public partial class CalendarView
         if (sender is not Control control)
             return;
         var pos = e.GetPosition(control);
-        var onEdge = pos.Y < 6 || control.Bounds.Height - pos.Y < 6;
+        var onEdge = pos.Y < ResizeHandle || control.Bounds.Height - pos.Y < ResizeHandle;
         control.Cursor = onEdge ? SizeNsCursor : SizeAllCursor;
     }
 
