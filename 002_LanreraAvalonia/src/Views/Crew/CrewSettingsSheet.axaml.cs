@@ -155,7 +155,7 @@ public partial class CrewSettingsSheet : UserControl
                     new DoubleTransition
                     {
                         Property = Layoutable.HeightProperty,
-                        Duration = TimeSpan.FromMilliseconds(200),
+                        Duration = TimeSpan.FromMilliseconds(ExpandAnimMs),
                         Easing = new CubicEaseInOut(),
                     },
                 };
@@ -170,7 +170,7 @@ public partial class CrewSettingsSheet : UserControl
                 {
                     panel.Transitions = null;
                     panel.Height = double.NaN;
-                }, TimeSpan.FromMilliseconds(200 + 20));
+                }, TimeSpan.FromMilliseconds(ExpandAnimMs + 20));
             }, DispatcherPriority.Loaded);
     }
 
