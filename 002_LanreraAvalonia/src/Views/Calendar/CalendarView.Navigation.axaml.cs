@@ -547,7 +547,7 @@ public partial class CalendarView : UserControl
         // A long gap (window hidden, a stall) is capped at PushMaxFrameDt. Without the cap a
         // single large step could throw the spring far past its target.
         if (dt > PushMaxFrameDt) dt = PushMaxFrameDt;
-        double w = Math.PI * 2 / 0.3;
+        double w = Math.PI * 2 / PushResponseSec;
         // Spring step toward 0 with w = 2π/0.3 ≈ 20.9 rad/s. The damping term 2·w·Vel makes it
         // critically damped, so Pos glides in without overshooting. For example, a 600 px push
         // starts with a ≈ −263,000 px/s², and Vel builds up on the first frame.
