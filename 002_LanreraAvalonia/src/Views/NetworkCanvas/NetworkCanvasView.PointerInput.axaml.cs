@@ -35,8 +35,7 @@ public partial class NetworkCanvasView : UserControl
         {
             // Each wheel event changes zoom by a fixed 0.1 whatever the delta size, kept within
             // 20% to 300%. For example, 2.95 plus one step gives 3.0, not 3.05.
-            var newZoom = Math.Clamp(vm.Zoom + zoomDelta, 0.2, 3.0);
-            vm.Zoom = newZoom;
+            vm.Zoom = Math.Clamp(vm.Zoom + zoomDelta, 0.2, 3.0);
         }
     }
 }
