@@ -19,7 +19,7 @@ public sealed class InitialAvatarConverter : IValueConverter {
         // Non-string values become null before the initial is taken.
         string initial = RowFormat.Initial(value as string);
         // An empty initial shows "?" so the avatar never renders blank.
-        return string.IsNullOrEmpty(initial) ? "?" : (object)initial;
+        return string.IsNullOrEmpty(initial) ? "?" : initial;
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>

@@ -14,7 +14,7 @@ public sealed class ColorToBrushConverter : IValueConverter
     /// with a valid brush when the value is not a Color.
     /// </summary>
     public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
-        => value is Color c ? (IBrush)new ImmutableSolidColorBrush(c) : Brushes.Transparent;
+        => value is Color c ? new ImmutableSolidColorBrush(c) : Brushes.Transparent;
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
         => BindingOperations.DoNothing;
