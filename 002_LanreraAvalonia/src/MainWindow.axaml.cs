@@ -566,7 +566,7 @@ namespace Lanrera.Avalonia
                         PersistCloseChoice(quitFully: true);
                     ConfirmAndClose();
                 }
-                else   // Background [#2209]
+                else   // Background
                 {
                     Log.Information("[close] behavior: Background (remember={Remember}) [#2209]", remember);
                     if (remember)

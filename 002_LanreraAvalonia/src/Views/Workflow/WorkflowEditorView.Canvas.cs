@@ -19,7 +19,7 @@ using Lanrera.Windows.Views.Workflow.ViewModels;
 using Lanrera.Windows.WorkflowEngine.Core;
 
 /// Canvas rendering plus pan/zoom/selection/gesture input for the editor
-/// (spec §3; plan Phase 3 Task 3.3). The engine always renders at full canvas size and
+/// (spec §3). The engine always renders at full canvas size and
 /// we scale+translate it, so hit-testing maps the pointer back to logical coordinates.
 public partial class WorkflowEditorView
 {

@@ -161,7 +161,7 @@ public partial class EmailDetailView : UserControl
             var tint = _vm.LabelTintHex;
             if (labeled && !string.IsNullOrEmpty(tint))
             {
-                // 라벨색: --rp-label 키만 내고 꾸밈은 pane.css (ISSUE-18)
+                // 라벨색: --rp-label 키만 내고 꾸밈은 pane.css
                 sb.Append("<span class=\"rp-chip label-tinted\" style=\"--rp-label:").Append(tint).Append("\">")
                   .Append(IconLibrary.Svg("Sf.TagFill", "rp-tag-svg"))
                   .Append(Attr(_vm.MailboxName))
