@@ -79,7 +79,7 @@ public partial class EmailDetailView
     private string? _perfMail;
     private double _perfAt;
 
-    // Named parts registered by InitializeComponent (EmailDetailView.4.axaml.cs).
+    // Named parts registered by InitializeComponent (EmailDetailView.Layout.axaml.cs).
     private Panel FocusPageContainer => this.FindControl<Panel>("FocusPageContainer")!;
     private ScrollViewer LiveScroll => this.FindControl<ScrollViewer>("LiveScroll")!;
     private StackPanel? ProposalBannerHost => this.FindControl<StackPanel>("ProposalBannerHost");
