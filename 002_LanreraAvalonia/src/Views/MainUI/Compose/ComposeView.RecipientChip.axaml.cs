@@ -13,13 +13,13 @@ namespace Lanrera.Avalonia.Views.MainUI.Compose;
 
 public partial class ComposeView : UserControl
 {
-    private partial class XamlClosure_60
+    private partial class RecipientTemplates
     {
         /// <summary>
         /// Builds one recipient item: a panel holding both the chip and the "more" button, with
         /// IsMore choosing which one is visible, so exactly one shows per item.
         /// </summary>
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object BuildRecipientChip(IServiceProvider serviceProvider)
         {
             // The root object is the ComposeView itself, which is needed so the buttons can call
             // its click handlers.
@@ -131,11 +131,11 @@ public partial class ComposeView : UserControl
             return root;
         }
 
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object CreateSuggestionTemplate(IServiceProvider serviceProvider)
         {
-            // Each suggestion gets a new control from Build_8; the template does not reuse the
+            // Each suggestion gets a new control from BuildSuggestionRow; the template does not reuse the
             // item's data context.
-            return new FuncDataTemplate<RecipientSuggestion>((_, _) => (Control)Build_8(serviceProvider));
+            return new FuncDataTemplate<RecipientSuggestion>((_, _) => (Control)BuildSuggestionRow(serviceProvider));
         }
     }
 }

@@ -23,12 +23,12 @@ public partial class ComposeView
         ToChips.ItemsPanel = ToWrapItemsPanel;
         CcChips.ItemsPanel = CcWrapItemsPanel;
         BccChips.ItemsPanel = BccWrapItemsPanel;
-        var chipTemplate = new FuncDataTemplate<RecipientChipItem>((_, _) => (Control)XamlClosure_60.Build_6(provider));
+        var chipTemplate = new FuncDataTemplate<RecipientChipItem>((_, _) => (Control)RecipientTemplates.BuildRecipientChip(provider));
         ToChips.ItemTemplate = chipTemplate;
         CcChips.ItemTemplate = chipTemplate;
         BccChips.ItemTemplate = chipTemplate;
 
-        var suggestionTemplate = (IDataTemplate)XamlClosure_60.Build_7(provider);
+        var suggestionTemplate = (IDataTemplate)RecipientTemplates.CreateSuggestionTemplate(provider);
         ToSuggestionsList.ItemTemplate = suggestionTemplate;
         CcSuggestionsList.ItemTemplate = suggestionTemplate;
         BccSuggestionsList.ItemTemplate = suggestionTemplate;
@@ -53,13 +53,13 @@ public partial class ComposeView
         public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 
-    private partial class XamlClosure_60
+    private partial class RecipientTemplates
     {
         /// <summary>
         /// Builds one row of the address suggestions: name and address, the address in Tag for
         /// OnSuggestionClick.
         /// </summary>
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildSuggestionRow(IServiceProvider serviceProvider)
         {
             var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
             var view = (ComposeView)rootProvider.RootObject;
