@@ -35,7 +35,7 @@ public partial class EmailDetailView
     private static IValueConverter BuildInfoBrushConverter() => new InfoBrushConverter();
 
     /// <summary>One thread card, built by the card closure with this view as its root.</summary>
-    private Control BuildThreadRowTemplate() => (Control)XamlClosure_62.Build_13(new ViewRootProvider(this));
+    private Control BuildThreadRowTemplate() => (Control)ThreadCardTemplates.BuildThreadCard(new ViewRootProvider(this));
 
     private static Control BuildSummaryPointTemplate() => BuildBulletLine();
 
@@ -121,10 +121,10 @@ public partial class EmailDetailView
             : null;
     }
 
-    private partial class XamlClosure_62
+    private partial class ThreadCardTemplates
     {
         /// <summary>One attachment row of a card: icon, name and size of the attachment.</summary>
-        public static object Build_14(IServiceProvider serviceProvider)
+        public static object BuildAttachmentRow(IServiceProvider serviceProvider)
         {
             var root = (EmailDetailView)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
             IValueConverter? Converter(string key) => root.FindResource(key) as IValueConverter;

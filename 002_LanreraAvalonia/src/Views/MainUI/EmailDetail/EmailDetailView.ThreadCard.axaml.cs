@@ -18,14 +18,14 @@ using Lanrera.Windows.ViewModels;
 
 namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
     public partial class EmailDetailView : UserControl {
-        private partial class XamlClosure_62 {
+        private partial class ThreadCardTemplates {
             /// <summary>
             /// Builds one thread card for an item of the thread's ItemsControl; the item itself is
             /// the data context for every relative binding below. Collapsed and expanded layouts
             /// are siblings in one Panel, and IsExpanded / !IsExpanded keep exactly one of them
             /// visible.
             /// </summary>
-            public static object Build_13(IServiceProvider serviceProvider) {
+            public static object BuildThreadCard(IServiceProvider serviceProvider) {
                 var root = (EmailDetailView)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))).RootObject;
                 var nameScope = serviceProvider.GetService(typeof(INameScope)) as INameScope;
 
@@ -347,11 +347,11 @@ namespace Lanrera.Avalonia.Views.MainUI.EmailDetail {
 
                 var attachmentList = new ItemsControl();
                 attachmentList.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleAttachments"));
-                // Each attachment row is built lazily by Build_14 from the same service provider,
+                // Each attachment row is built lazily by BuildAttachmentRow from the same service provider,
                 // so it sees the same root object and name scope as this card.
                 attachmentList.ItemTemplate = new DataTemplate {
                     DataType = typeof(IMailAttachment),
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(Build_14, serviceProvider)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(BuildAttachmentRow, serviceProvider)
                 };
                 attachments.Children.Add(attachmentList);
 
