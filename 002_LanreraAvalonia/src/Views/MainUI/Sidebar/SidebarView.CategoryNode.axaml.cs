@@ -13,14 +13,14 @@ namespace Lanrera.Avalonia.Views.MainUI.Sidebar
 {
     public partial class SidebarView : UserControl
     {
-        private partial class XamlClosure_67
+        private partial class CategoryTemplates
         {
             /// <summary>
             /// Builds one category node: the row (chevron plus selectable button) followed by a
             /// host for its child nodes, stacked so the children appear directly under their parent
             /// row.
             /// </summary>
-            public static object Build_20(IServiceProvider param)
+            public static object BuildCategoryNode(IServiceProvider param)
             {
                 var sectionList = new StackPanel { Spacing = 1d };
 
@@ -162,9 +162,9 @@ namespace Lanrera.Avalonia.Views.MainUI.Sidebar
                 // Children are hidden with the same IsExpanded flag that swaps the chevron,
                 // keeping arrow and list in step.
                 itemsHost.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
-                // Children use the panel built by Build_21 instead of the default ItemsControl
+                // Children use the panel built by BuildCategoryChildrenPanel instead of the default ItemsControl
                 // panel.
-                itemsHost.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)Build_21(param));
+                itemsHost.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)BuildCategoryChildrenPanel(param));
 
                 return sectionList;
             }

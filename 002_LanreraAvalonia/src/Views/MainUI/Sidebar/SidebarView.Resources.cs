@@ -40,7 +40,7 @@ public partial class SidebarView
 
     /// <summary>Category tree nodes; each node renders its children through this same key.</summary>
     private static object CreateCategoryNodeTemplate(IServiceProvider? provider) =>
-        new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_67.Build_20(provider!));
+        new FuncDataTemplate<object>((_, _) => (Control)CategoryTemplates.BuildCategoryNode(provider!));
 
     // ── item panels: vertical stacks, one pixel between rows (as CreateFolderItemsPanel) ──
 
@@ -52,9 +52,9 @@ public partial class SidebarView
     private static Panel BuildCategoryItemsPanel() => new StackPanel { Spacing = 1 };
     private static Panel? BuildChildrenPanel() => new StackPanel { Spacing = 1 };
 
-    private partial class XamlClosure_67
+    private partial class CategoryTemplates
     {
-        public static object Build_21(IServiceProvider _) => new StackPanel { Spacing = 1d };
+        public static object BuildCategoryChildrenPanel(IServiceProvider _) => new StackPanel { Spacing = 1d };
     }
 
     // ── items ──
