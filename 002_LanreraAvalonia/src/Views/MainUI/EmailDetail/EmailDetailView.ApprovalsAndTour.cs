@@ -56,8 +56,8 @@ public partial class EmailDetailView : UserControl
         text = Regex.Replace(text, "<br\\s*/?>", "\n", RegexOptions.IgnoreCase);
         text = Regex.Replace(text, "</(p|div|li|tr|h[1-6]|blockquote)>", "\n", RegexOptions.IgnoreCase);
         text = Regex.Replace(text, "<[^>]+>", string.Empty);
-        List<(string, string)> list = new List<(string, string)>();
-        list.AddRange(new(string pattern, string replacement)[]
+        List<(string, string)> entities = new List<(string, string)>();
+        entities.AddRange(new(string pattern, string replacement)[]
         {
             new("&nbsp;", " "),
             new("&amp;", "&"),
@@ -66,28 +66,27 @@ public partial class EmailDetailView : UserControl
             new("&quot;", "\""),
             new("&#39;", "'")
         });
-        List<(string, string)> list2 = list;
         // &amp; is decoded before &lt; and &gt;, so "&amp;lt;" ends up as "<" and not as "&lt;".
-        foreach (var item in list2)
+        foreach (var item in entities)
         {
             var (pattern, replacement) = item;
             text = text.Replace(pattern, replacement);
         }
         text = Regex.Replace(text, "[ \\t]+", " ");
-        IEnumerable<string> source = from l in text.Split('\n')
+        IEnumerable<string> trimmedLines = from l in text.Split('\n')
             select l.Trim(new char[2] { ' ', '\t' });
-        List<string> list3 = new List<string>();
-        bool flag = false;
-        foreach (string item2 in source)
+        List<string> lines = new List<string>();
+        bool previousBlank = false;
+        foreach (string line in trimmedLines)
         {
-            bool flag2 = item2.Length == 0;
-            if (!(flag2 && flag))
+            bool blank = line.Length == 0;
+            if (!(blank && previousBlank))
             {
-                list3.Add(item2);
-                flag = flag2;
+                lines.Add(line);
+                previousBlank = blank;
             }
         }
-        return string.Join("\n", list3).Trim();
+        return string.Join("\n", lines).Trim();
     }
 
     /// <summary>
@@ -144,11 +143,10 @@ public partial class EmailDetailView : UserControl
 
     private string? ResolvedEmailIdForRunId(string runId)
     {
-        string runId2 = runId;
         IReadOnlyList<WorkflowApprovalManager.PendingApproval> pending = ApprovalManager?.PendingApprovals;
         ProposalBannerData? item = BannerCardFor(runId)?.Item1;
         EmailDetailViewModel? emailDetailViewModel = _bannerVm ?? _vm;
-        return ProposalBannerCards.DecisionEmailId(runId2, pending, item, emailDetailViewModel?.FocusEmail?.Id);
+        return ProposalBannerCards.DecisionEmailId(runId, pending, item, emailDetailViewModel?.FocusEmail?.Id);
     }
 
     private async void OnApprovalDecision(string runId, bool approved)
@@ -235,18 +233,18 @@ public partial class EmailDetailView : UserControl
 
     private string BuildProposalBannersHtml(IMailRow? email)
     {
-        List<ProposalBannerData> list = PendingBannerData(email);
-        if (list.Count == 0)
+        List<ProposalBannerData> banners = PendingBannerData(email);
+        if (banners.Count == 0)
         {
             return string.Empty;
         }
         StringBuilder stringBuilder = new StringBuilder(2048);
         stringBuilder.Append("<div class=\"rp-banners\">");
-        foreach (var item2 in list)
+        foreach (var banner in banners)
         {
-            string text = NormalizeHex(item2.ButtonColorHex) ?? ModuleCardChrome.AccentHex("LanreraSystemBlueBrush", "#0088FF");
-            string text2 = ResolveKind(item2);
-            var (symbol, glyph) = text2 switch
+            string accent = NormalizeHex(banner.ButtonColorHex) ?? ModuleCardChrome.AccentHex("LanreraSystemBlueBrush", "#0088FF");
+            string kind = ResolveKind(banner);
+            var (symbol, glyph) = kind switch
             {
                 "schedule" => (symbol: "calendar.badge.clock", glyph: "📅"),
                 "mail" => (symbol: "paperplane.fill", glyph: "✈"),
@@ -254,33 +252,33 @@ public partial class EmailDetailView : UserControl
             };
             // A run whose reject strip is open gets rp-rejecting, so a page rebuilt while the
             // strip is open keeps showing the strip.
-            stringBuilder.Append("<div class=\"rp-banner").Append(_rejectStrips.ContainsKey(item2.RunId) ? " rp-rejecting" : string.Empty).Append("\" style=\"--rp-accent:")
-                .Append(text)
+            stringBuilder.Append("<div class=\"rp-banner").Append(_rejectStrips.ContainsKey(banner.RunId) ? " rp-rejecting" : string.Empty).Append("\" style=\"--rp-accent:")
+                .Append(accent)
                 .Append("\">");
             stringBuilder.Append("<div class=\"rp-banner-head\">").Append(EmailDetailView.SymbolHtml(symbol, glyph, "rp-banner-svg", "rp-banner-glyph"))
                 .Append("<span class=\"rp-banner-title\">")
                 .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.title")))
                 .Append("</span>");
-            if (!string.IsNullOrEmpty(item2.Question))
+            if (!string.IsNullOrEmpty(banner.Question))
             {
-                stringBuilder.Append("<span class=\"rp-banner-q\">· ").Append(EmailDetailView.HtmlEscape(item2.Question)).Append("</span>");
+                stringBuilder.Append("<span class=\"rp-banner-q\">· ").Append(EmailDetailView.HtmlEscape(banner.Question)).Append("</span>");
             }
             stringBuilder.Append("</div>");
             // The summary can come as one line with arrow separators or as several lines; both are
             // split into steps and empty steps are skipped. A step holding the pause mark is drawn
             // as a paused step with the mark removed. Example: "Read → ⏸ Wait" gives a step "Read"
             // and a paused step "Wait".
-            List<string> list2 = (from s in (item2.ProcessSummary ?? string.Empty).Replace(" → ", "\n").Split('\n')
+            List<string> steps = (from s in (banner.ProcessSummary ?? string.Empty).Replace(" → ", "\n").Split('\n')
                 where !string.IsNullOrEmpty(s)
                 select s).ToList();
-            if (list2.Count > 0)
+            if (steps.Count > 0)
             {
                 stringBuilder.Append("<div class=\"rp-banner-steps\">");
-                foreach (string text3 in list2)
+                foreach (string step in steps)
                 {
-                    bool flag = text3.Contains('⏸');
-                    string value = text3.Replace("⏸ ", string.Empty).Replace("⏸", string.Empty);
-                    stringBuilder.Append("<span class=\"rp-step").Append(flag ? " pause" : string.Empty).Append("\">").Append(EmailDetailView.SymbolHtml(flag ? "pause.circle.fill" : "checkmark.circle.fill", flag ? "⏸" : "✓", "rp-step-svg", "rp-step-glyph"))
+                    bool paused = step.Contains('⏸');
+                    string value = step.Replace("⏸ ", string.Empty).Replace("⏸", string.Empty);
+                    stringBuilder.Append("<span class=\"rp-step").Append(paused ? " pause" : string.Empty).Append("\">").Append(EmailDetailView.SymbolHtml(paused ? "pause.circle.fill" : "checkmark.circle.fill", paused ? "⏸" : "✓", "rp-step-svg", "rp-step-glyph"))
                         .Append("<span>")
                         .Append(EmailDetailView.HtmlEscape(value))
                         .Append("</span></span>");
@@ -288,11 +286,11 @@ public partial class EmailDetailView : UserControl
                 stringBuilder.Append("</div>");
             }
             // When node outcomes exist they take the place of the schedule box and the draft box.
-            bool flag2 = item2.NodeOutcomes is { Count: >0 };
-            if (flag2)
+            bool hasOutcomes = banner.NodeOutcomes is { Count: >0 };
+            if (hasOutcomes)
             {
                 stringBuilder.Append("<div class=\"rp-outcomes\">");
-                foreach (OutcomeRowView nodeOutcome in item2.NodeOutcomes)
+                foreach (OutcomeRowView nodeOutcome in banner.NodeOutcomes)
                 {
                     stringBuilder.Append("<div class=\"rp-outcome\" style=\"--rp-oc:").Append(NormalizeHex(nodeOutcome.ColorHex) ?? "#8E8E93").Append("\">")
                         .Append("<div class=\"rp-oc-head\">")
@@ -319,89 +317,89 @@ public partial class EmailDetailView : UserControl
                 }
                 stringBuilder.Append("</div>");
             }
-            if (!flag2 && text2 == "schedule")
+            if (!hasOutcomes && kind == "schedule")
             {
                 stringBuilder.Append("<div class=\"rp-banner-box\"><div class=\"rp-box-head\">").Append(EmailDetailView.SymbolHtml("calendar.badge.clock", "📅", "rp-line-svg rp-bh-accent rp-ls-cbc", "rp-line-glyph")).Append("<span>")
                     .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.scheduleLabel")))
                     .Append("</span></div>");
-                if (!string.IsNullOrEmpty(item2.ScheduleTitle))
+                if (!string.IsNullOrEmpty(banner.ScheduleTitle))
                 {
-                    stringBuilder.Append("<div class=\"rp-sched-title\">").Append(EmailDetailView.HtmlEscape(item2.ScheduleTitle)).Append("</div>");
+                    stringBuilder.Append("<div class=\"rp-sched-title\">").Append(EmailDetailView.HtmlEscape(banner.ScheduleTitle)).Append("</div>");
                 }
-                if (!string.IsNullOrEmpty(item2.ScheduleDate))
+                if (!string.IsNullOrEmpty(banner.ScheduleDate))
                 {
                     stringBuilder.Append("<div class=\"rp-sched-line\">").Append(EmailDetailView.SymbolHtml("clock", "🕒", "rp-line-svg", "rp-line-glyph")).Append("<span>")
-                        .Append(EmailDetailView.HtmlEscape(item2.ScheduleDate))
+                        .Append(EmailDetailView.HtmlEscape(banner.ScheduleDate))
                         .Append("</span></div>");
                 }
-                if (!string.IsNullOrEmpty(item2.ScheduleCalendar))
+                if (!string.IsNullOrEmpty(banner.ScheduleCalendar))
                 {
                     stringBuilder.Append("<div class=\"rp-sched-line dim\">").Append(EmailDetailView.SymbolHtml("calendar", "📆", "rp-line-svg rp-ls-cal", "rp-line-glyph")).Append("<span>")
-                        .Append(EmailDetailView.HtmlEscape(item2.ScheduleCalendar))
+                        .Append(EmailDetailView.HtmlEscape(banner.ScheduleCalendar))
                         .Append("</span></div>");
                 }
                 stringBuilder.Append("</div>");
             }
-            if (!flag2 && text2 == "mail" && !string.IsNullOrEmpty(item2.DraftBody))
+            if (!hasOutcomes && kind == "mail" && !string.IsNullOrEmpty(banner.DraftBody))
             {
                 stringBuilder.Append("<div class=\"rp-draft\"><div class=\"rp-box-head\">").Append(EmailDetailView.SymbolHtml("doc.text", "📄", "rp-line-svg", "rp-line-glyph")).Append("<span>")
                     .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.aiDraftReply")))
                     .Append("</span></div>");
-                var (text4, unknown) = EmailDetailView.RecipientsDisplay(item2.DraftRecipients);
+                var (recipients, unknown) = EmailDetailView.RecipientsDisplay(banner.DraftRecipients);
                 stringBuilder.Append("<div class=\"rp-draft-recip").Append(unknown ? " warn" : string.Empty).Append("\">")
                     .Append(EmailDetailView.SymbolHtml(unknown ? "exclamationmark.triangle.fill" : "person.crop.circle", unknown ? "⚠" : "👤", "rp-line-svg", "rp-line-glyph"))
                     .Append("<span>")
-                    .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.recipientPrefix", text4)))
+                    .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.recipientPrefix", recipients)))
                     .Append("</span></div>");
-                if (!string.IsNullOrEmpty(item2.DraftSubject))
+                if (!string.IsNullOrEmpty(banner.DraftSubject))
                 {
                     stringBuilder.Append("<div class=\"rp-draft-subj\">")
-                        .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.subjectPrefix", item2.DraftSubject)))
+                        .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.subjectPrefix", banner.DraftSubject)))
                         .Append("</div>");
                 }
-                stringBuilder.Append("<div class=\"rp-draft-body\">").Append(EmailDetailView.HtmlEscape(EmailDetailView.StripHtmlLite(item2.DraftBody))).Append("</div>");
+                stringBuilder.Append("<div class=\"rp-draft-body\">").Append(EmailDetailView.HtmlEscape(EmailDetailView.StripHtmlLite(banner.DraftBody))).Append("</div>");
                 stringBuilder.Append("</div>");
             }
             // The run id in the card is the page-trust handle for the run, not the raw id, so
             // messages from the page carry the handle back and must be mapped to the run before
             // acting.
-            string text5 = EmailDetailView.JsString(_pageTrust.HandleForRun(item2.RunId));
+            string runHandle = EmailDetailView.JsString(_pageTrust.HandleForRun(banner.RunId));
             // The email id is JS-escaped and then HTML-escaped because it sits inside a JavaScript
             // literal that is itself inside a double-quoted onclick attribute; dropping either
             // layer lets a quote in the id break out.
-            string text6 = EmailDetailView.HtmlEscape(EmailDetailView.JsString(item2.EmailId));
+            string emailIdArg = EmailDetailView.HtmlEscape(EmailDetailView.JsString(banner.EmailId));
             // The reject button adds rp-rejecting itself before posting, so the strip shows
             // without waiting for the page to be rebuilt.
             stringBuilder.Append("<div class=\"rp-banner-btns\">").Append("<button class=\"rp-bbtn reject\" onclick=\"var c=this.closest('.rp-banner');if(c)c.classList.add('rp-rejecting');").Append("lanreraBridge.post({type:'rpAction',action:'rejectStart',runId:")
-                .Append(text5)
+                .Append(runHandle)
                 .Append(",emailId:")
-                .Append(text6)
+                .Append(emailIdArg)
                 .Append("})\">")
                 .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.reject")))
                 .Append("</button>")
                 .Append("<button class=\"rp-bbtn accept\" onclick=\"lanreraBridge.post({type:'rpAction',action:'approve',runId:")
-                .Append(text5)
+                .Append(runHandle)
                 .Append(",emailId:")
-                .Append(text6)
+                .Append(emailIdArg)
                 .Append("})\">")
                 .Append(EmailDetailView.SymbolHtml("checkmark", "✓", "rp-acc-svg", "rp-acc-glyph"))
                 .Append("<span>")
-                .Append(EmailDetailView.HtmlEscape(EmailDetailView.NonEmpty(item2.ButtonName) ?? InsightLocalizer.L("wf.proposal.accept")))
+                .Append(EmailDetailView.HtmlEscape(EmailDetailView.NonEmpty(banner.ButtonName) ?? InsightLocalizer.L("wf.proposal.accept")))
                 .Append("</span></button>")
                 .Append("</div>");
             stringBuilder.Append("<div class=\"rp-reject-strip\"><div class=\"rp-rs-head\"><span class=\"rp-rs-prompt\">").Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.reject.reasonPrompt"))).Append("</span><span class=\"rp-rs-opt\">")
                 .Append(EmailDetailView.HtmlEscape(InsightLocalizer.L("wf.proposal.reject.optional")))
                 .Append("</span>")
                 .Append("<button class=\"rp-rs-x\" onclick=\"lanreraBridge.post({type:'rpAction',action:'rejectReason',runId:")
-                .Append(text5)
+                .Append(runHandle)
                 .Append("})\">")
                 .Append(EmailDetailView.SymbolHtml("xmark", "✕", "rp-rs-svg", "rp-rs-glyph"))
                 .Append("</button></div>")
                 .Append("<div class=\"rp-rs-chips\">");
-            foreach (RejectReasonChip item in NodeOutcomeRows.ReasonChips(item2.NodeOutcomes))
+            foreach (RejectReasonChip item in NodeOutcomeRows.ReasonChips(banner.NodeOutcomes))
             {
                 stringBuilder.Append("<button class=\"rp-rs-chip").Append(item.IsSuppress ? " suppress" : string.Empty).Append("\" onclick=\"lanreraBridge.post({type:'rpAction',action:'rejectReason',runId:")
-                    .Append(text5)
+                    .Append(runHandle)
                     .Append(",chip:")
                     .Append(EmailDetailView.HtmlEscape(EmailDetailView.JsString(item.Key)))
                     .Append("})\">")
@@ -672,8 +670,8 @@ public partial class EmailDetailView : UserControl
 
     private void OnPageWebMessage(WindowlessWebViewHost host, string raw)
     {
-        string text = null;
-        string text2 = null;
+        string type = null;
+        string action = null;
         try
         {
             // Repeated key messages are not logged, so holding a key does not flood the verbose
@@ -691,17 +689,16 @@ public partial class EmailDetailView : UserControl
                 EmailDetailViewModel.ReportUnknownPageMessage(null);
                 return;
             }
-            text = ((rootElement.TryGetProperty("type", out var value) && value.ValueKind == JsonValueKind.String) ? value.GetString() : null);
-            text2 = ((rootElement.TryGetProperty("action", out var value2) && value2.ValueKind == JsonValueKind.String) ? value2.GetString() : null);
+            type = ((rootElement.TryGetProperty("type", out var value) && value.ValueKind == JsonValueKind.String) ? value.GetString() : null);
+            action = ((rootElement.TryGetProperty("action", out var value2) && value2.ValueKind == JsonValueKind.String) ? value2.GetString() : null);
             // The rpResized message is dropped before the trust check, so it never reaches a
             // handler and never counts as a dropped message. Every other type must pass
             // PageMessagePasses before dispatch.
-            if (text == "rpResized" || !PageMessagePasses(host, rootElement, text, text2))
+            if (type == "rpResized" || !PageMessagePasses(host, rootElement, type, action))
             {
                 return;
             }
-            string text4 = text;
-            switch (text4)
+            switch (type)
             {
                 case "tourRects":
                     OnTourRectsMessage(host, rootElement);
@@ -737,13 +734,13 @@ public partial class EmailDetailView : UserControl
                     OnRpLinkMessage(host, rootElement);
                     break;
                 default:
-                    EmailDetailViewModel.ReportUnknownPageMessage(text);
+                    EmailDetailViewModel.ReportUnknownPageMessage(type);
                     break;
             }
         }
         catch (Exception exception)
         {
-            EmailDetailViewModel.ReportPageMessageFailure(text, text2, exception);
+            EmailDetailViewModel.ReportPageMessageFailure(type, action, exception);
         }
     }
 
@@ -754,19 +751,19 @@ public partial class EmailDetailView : UserControl
     /// </summary>
     private bool PageMessagePasses(WindowlessWebViewHost host, JsonElement root, string? type, string? action)
     {
-        string text;
+        string token;
         if (root.TryGetProperty("tk", out var val) && val.ValueKind == JsonValueKind.String)
         {
-            text = val.GetString();
+            token = val.GetString();
         }
         else
         {
-            text = null;
+            token = null;
         }
         // A null result means the input clock cannot tell; that is noted, and the null is still
         // passed on to the judge.
-        double? num = UserInputClock.Current.SecondsSinceInput();
-        if (!num.HasValue)
+        double? secondsSinceInput = UserInputClock.Current.SecondsSinceInput();
+        if (!secondsSinceInput.HasValue)
         {
             PageMessageTrust.NoteClockUnknown();
         }
@@ -781,12 +778,12 @@ public partial class EmailDetailView : UserControl
         {
             hostActive = true;
         }
-        PageMessageVerdict pageMessageVerdict = _pageTrust.Judge(type, action, text, num, hostActive);
+        PageMessageVerdict pageMessageVerdict = _pageTrust.Judge(type, action, token, secondsSinceInput, hostActive);
         if (pageMessageVerdict == PageMessageVerdict.Accept)
         {
             return true;
         }
-        _pageTrust.ReportDropped(pageMessageVerdict, type, action, num, hostActive);
+        _pageTrust.ReportDropped(pageMessageVerdict, type, action, secondsSinceInput, hostActive);
         return false;
     }
 }
