@@ -373,31 +373,27 @@ public sealed class McpMailCommandService : IMcpMailCommandService
         string toRecipients = e.ToRecipients;
         string rfcMessageId = e.RfcMessageID;
         string body = EmailEntitySnapshot.BodyTextFor(e.Body?.ImapPlainBody, e.Body?.ImapHtmlBody);
-        int num1;
+        int hasAttachments;
         if (e.Body == null)
         {
-            num1 = 0;
+            hasAttachments = 0;
         }
         else
         {
-            EmailBodyEntity body1 = e.Body;
             // HasAttachmentsHint and AttachmentsCount both read 0 or false when the body has not
             // been loaded.
-            num1 = body1 != null && body1.HasAttachmentsHint ? 1 : 0;
+            hasAttachments = e.Body.HasAttachmentsHint ? 1 : 0;
         }
-        EmailBodyEntity? body2 = e.Body;
-        int num2;
-        if (body2 == null)
+        int attachmentCount;
+        if (e.Body == null)
         {
-            num2 = 0;
+            attachmentCount = 0;
         }
         else
         {
-            int attachmentsCount = body2.AttachmentsCount;
-            num2 = attachmentsCount;
+            attachmentCount = e.Body.AttachmentsCount;
         }
-        string rfcMessageID = rfcMessageId;
-        // P117: MCP get_mail.attachments 에 local_path 절대경로 → 에이전트가 열 수 있도록.
+        // MCP get_mail.attachments 에 local_path 절대경로 → 에이전트가 열 수 있도록.
         return new McpMailRef(
             id,
             subject,
@@ -410,11 +406,11 @@ public sealed class McpMailCommandService : IMcpMailCommandService
             threadId,
             timestamp,
             toRecipients,
-            rfcMessageID,
+            rfcMessageId,
             body,
-            num1 != 0,
-            num2,
-            Attachments: (e.Body?.Attachments ?? new List<EmailAttachmentEntity>()).Select<EmailAttachmentEntity, McpAttachment>((Func<EmailAttachmentEntity, McpAttachment>)(a =>
+            hasAttachments != 0,
+            attachmentCount,
+            Attachments: (e.Body?.Attachments ?? new List<EmailAttachmentEntity>()).Select<EmailAttachmentEntity, McpAttachment>(a =>
             {
                 string filename = a.Filename ?? "unknown";
                 string mimeType = a.MimeType ?? "application/octet-stream";
@@ -425,7 +421,7 @@ public sealed class McpMailCommandService : IMcpMailCommandService
                 // missing name defaults to "unknown" and a missing type to
                 // "application/octet-stream".
                 return new McpAttachment(filename, mimeType, size, inline, (data != null && data.Length > 0) || !string.IsNullOrEmpty(a.LocalPath), a.PartID, a.LocalPath);
-            })).ToList<McpAttachment>(),
+            }).ToList<McpAttachment>(),
             References: EmailEntityInsightExtensions.ReferencesMessageIDs(e));
     }
 
