@@ -64,18 +64,18 @@ namespace Lanrera.Windows.WorkflowEngine.Core
 
             // Strict UTF-8 is tried before the Korean code pages, because those would also accept
             // many UTF-8 byte sequences and produce the wrong text.
-            string? text2 = TryDecode(data, Utf8Strict);
-            if (text2 != null)
+            string? utf8Text = TryDecode(data, Utf8Strict);
+            if (utf8Text != null)
             {
-                return StripLeadingBom(text2);
+                return StripLeadingBom(utf8Text);
             }
 
-            string? text3 = TryDecode(data, Cp949);
-            if (text3 != null)
+            string? cp949Text = TryDecode(data, Cp949);
+            if (cp949Text != null)
             {
                 // No BOM stripping is needed here, because these code pages have no byte-order
                 // mark.
-                return text3;
+                return cp949Text;
             }
 
             return TryDecode(data, EucKr);
