@@ -80,7 +80,7 @@ public sealed class AiProposalBroker
 
                 case "preai":
                 {
-                    // Phase 1 폐기 — 인제스트 경로는 없다. 수신되면 경고만 남긴다.
+                    // 폐기된 메시지 — 인제스트 경로는 없다. 수신되면 경고만 남긴다.
                     Log.Warning("[AiProposalBroker] preai 메시지 수신 — Phase 1 폐기로 무시");
                     break;
                 }

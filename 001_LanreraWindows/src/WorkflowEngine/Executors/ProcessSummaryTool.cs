@@ -5,7 +5,7 @@ namespace Lanrera.Windows.WorkflowEngine.Executors;
 
 /// <summary>자동화 처리 내역(CreatedWorkItem.ProcessSummary) 조립기 — Pure.</summary>
 /// <remarks>
-/// Foundation-Refactor §3.4 Phase 2. 노드 경로를 " → "로 잇고 마지막에 "승인 대기 중"을
+/// 노드 경로를 " → "로 잇고 마지막에 "승인 대기 중"을
 /// 덧붙인다. 실행되지 않은 노드는 제외하고, 실패한 단계는 경로에서 뺀다.
 /// 매핑이 비면 "승인 대기 중"만 남는다.
 /// </remarks>

@@ -22,7 +22,7 @@ namespace Lanrera.Windows.WorkflowEngine.Store;
 /// </summary>
 public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
 {
-    // Phase 4 — DB 가 진실. 매 호출마다 짧은 수명의 context 생성.
+    // DB 가 진실. 매 호출마다 짧은 수명의 context 생성.
     private readonly IDbContextFactory<WorkflowDbContext> _factory;
 
     // 가시성 대조용 — 시트만 단독으로 들고 있는 저장소에선 null 이다(테스트·이식).
@@ -405,7 +405,7 @@ public sealed class WorkflowDataSheetStore : IWorkflowDataSheetStore
         return summary;
     }
 
-    // [E4 Phase 4] DB 기반 — 워크플로 영속 여부와 분리하는 원칙 유지.
+    // DB 기반 — 워크플로 영속 여부와 분리하는 원칙 유지.
     // 설정 전환이 이 저장소를 통하지 않고 데이터 폴더 디스크를 고치므로 닫힌 연결이 남지 않는다 —
     // 파일 복원·삭제에는 ResetConnections 로 잠긴 채 남을 뿐이다.
     public void ClearAllForLogout()

@@ -6,7 +6,7 @@ using System.Net.NetworkInformation;
 namespace Lanrera.Windows.Views.Workflow.ViewModels;
 
 /// <summary>
-/// 에이전트 카드의 "지금 무슨 단계인지" 뷰모델 (Phase 5 무드 조각 ③).
+/// 에이전트 카드의 "지금 무슨 단계인지" 뷰모델.
 ///
 /// Assess → Plan → Execute → Reflect 4단계 진행을 <see cref="CurrentPhase"/>로
 /// 반영한다. Execute 단계에서는 현재 단계의 제목·진행과 스트리밍 중인 본문을 더한다.

@@ -37,7 +37,7 @@ internal static class WorkflowGraphEdit
         return null;
     }
 
-    // P0310 Channel B：port-index wording → index. The decision branch's two result ports
+    // Port-index wording → index. The decision branch's two result ports
     // are positional 0=true, 1=false, so the coordinator-facing vocabulary maps straight
     // onto `fromOutputIndex`. Accepts the natural word forms (any of the shipped locales)
     // and the numeric index the tool's own schema advertises.
@@ -218,7 +218,7 @@ internal static class WorkflowGraphEdit
                         node.Position.Y));
                 nodes.Add(endNode);
 
-                // P0318 Phase A: the autowire closes the port the agent left dangling with an
+                // The autowire closes the port the agent left dangling with an
                 // end edge. When that port belongs to a FOR-mode `if_filter`, the label comes from
                 // the filter config; any other multi-output node keeps the positional branch label.
                 var autoLabel = node.NodeType.OutputCount() <= 1 ? null
