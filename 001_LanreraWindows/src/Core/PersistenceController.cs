@@ -681,6 +681,7 @@ public sealed class PersistenceController
     /// </summary>
     private EmailDbContextFactory ReconcileStoreOwner(string accountEmail, EmailDbContextFactory current)
     {
+        Lazy<EmailDbContextFactory> reopened;
         lock (_ownerGate)
         {
             var key = CurrentOwnerKey();
@@ -743,9 +744,11 @@ public sealed class PersistenceController
                 }
             }
             // GetOrAdd rebuilds the slot through NewFactoryLazy, which runs EnsureStoreOwner again
-            // for the new login.
-            return _emailFactories.GetOrAdd(accountEmail, NewFactoryLazy).Value;
+            // for the new login. Its value is taken after the lock is left, since another caller may
+            // already be building it and waiting for this lock.
+            reopened = _emailFactories.GetOrAdd(accountEmail, NewFactoryLazy);
         }
+        return reopened.Value;
     }
 
     /// <summary>

@@ -102,6 +102,28 @@ public sealed class MailStoreTests : IDisposable
         Assert.Equal(new[] { "c" }, await ctx.Emails.Select(e => e.Id).ToListAsync());
     }
 
+    [Fact]
+    public async Task An_open_of_the_same_account_during_an_owner_swap_does_not_hang_the_swap()
+    {
+        var owner = "first@lanrera.test";
+        _persistence.StoreOwnerKeyProvider = () => owner;
+        _persistence.OpenStoreFor(Account);
+        Task<EmailDbContextFactory>? other = null;
+        // While the swap sets the old copy aside, another caller opens the same account.
+        _persistence.MailStoreReplaced += _ =>
+        {
+            if (other is not null) return;
+            other = Task.Run(() => _persistence.OpenStoreFor(Account));
+            other.Wait(500);
+        };
+        owner = "second@lanrera.test";
+
+        var ct = TestContext.Current.CancellationToken;
+        var reopened = await Task.Run(() => _persistence.OpenStoreFor(Account), ct).WaitAsync(TimeSpan.FromSeconds(10), ct);
+        Assert.NotNull(other);
+        Assert.Same(reopened, await other!.WaitAsync(TimeSpan.FromSeconds(10), ct));
+    }
+
     public void Dispose()
     {
         _persistence.CloseAllContainers();
