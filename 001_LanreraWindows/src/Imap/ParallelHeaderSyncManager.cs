@@ -283,10 +283,11 @@ namespace Lanrera.Windows.Imap
             // even when connect or a fatal chunk throws.
             await _sessions.AcquireWorkerSlotAsync(email, ct);
             int fetched = 0;
+            ImapClient? client = null;
 
             try
             {
-                using var client = await _factory.ConnectAsync(email, host, port, ct);
+                client = await _factory.ConnectAsync(email, host, port, ct);
                 string? currentFolder = null;
                 IMailFolder? folder = null;
 
@@ -370,6 +371,15 @@ namespace Lanrera.Windows.Imap
                             workerId, MapRole(chunk.Type), chunk.StartUid, chunk.EndUid,
                             SyncStateManager.FailureCodeOf(ex), ex.Message);
                         chunkFailures.TryAdd(MapRole(chunk.Type), "chunk:" + SyncStateManager.FailureCodeOf(ex));
+                        // The worker pauses before its next chunk and replaces a session the server
+                        // dropped, so a throttled or dead connection does not fail the rest of the queue.
+                        await Task.Delay(TimeSpan.FromSeconds(2), ct);
+                        if (!client.IsConnected)
+                        {
+                            client.Dispose();
+                            client = await _factory.ConnectAsync(email, host, port, ct);
+                            currentFolder = null;
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -383,6 +393,7 @@ namespace Lanrera.Windows.Imap
             }
             finally
             {
+                client?.Dispose();
                 _sessions.ReleaseWorkerSlot(email);
             }
 
