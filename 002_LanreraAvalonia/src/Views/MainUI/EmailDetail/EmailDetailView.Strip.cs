@@ -293,13 +293,13 @@ public partial class EmailDetailView
         // height above and scrolls to zero.
         if (down)
         {
-            Canvas.SetTop(StripImageA, 0);
-            Canvas.SetTop(StripImageB, height);
+            Canvas.SetTop(StripImageB, 0);
+            Canvas.SetTop(StripImageA, height);
         }
         else
         {
-            Canvas.SetTop(StripImageB, 0);
-            Canvas.SetTop(StripImageA, height);
+            Canvas.SetTop(StripImageA, 0);
+            Canvas.SetTop(StripImageB, height);
         }
         var fromY = down ? 0d : -height;
         var toY = down ? -height : 0d;
