@@ -1,12 +1,16 @@
+using Avalonia.Headless.XUnit;
 using Lanrera.Windows.Core;
 using Lanrera.Windows.ViewModels;
+using Lanrera.Windows.Views.EmailControl;
 using Lanrera.Windows.Views.Workflow.Model;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 using Lanrera.Windows.Views.Workflow.Views;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
+using Lanrera.Windows.WorkflowEngine.Mcp;
 using Lanrera.Windows.WorkflowEngine.Store;
 using Xunit;
+using static Lanrera.Tests.HeadlessSession;
 
 namespace Lanrera.Tests;
 
@@ -114,6 +118,24 @@ public class WorkflowViewModelTests : IDisposable
         editor.Undo();
         Assert.Contains(editor.Nodes, n => n.Id == alarm.Id);
         Assert.Equal(2, editor.Connections.Count(c => c.FromNodeId == alarm.Id || c.ToNodeId == alarm.Id));
+    }
+
+    // ── agent compose review ──
+
+    [AvaloniaFact]
+    public async Task An_agent_send_the_compose_review_refuses_reports_its_reason_to_the_agent()
+    {
+        var state = new McpAgentScreenState();
+        state.OpenCompose(new McpAgentComposeDraft { AccountEmail = "me@example.com", Subject = "Plan", HtmlBody = "<p>Hi</p>" });
+        var review = new AgentComposeReviewViewModel(state, Service<EmailSenderViewModel>());
+        review.Attach();
+
+        // A Cc alone passes the agent's recipient check but not the screen's.
+        var outcome = await state.RequestComposeSendAsync(null, ["carl@example.com"], null);
+        review.Detach();
+
+        Assert.Equal(McpComposeSendOutcome.ScreenRejected, outcome);
+        Assert.Contains("'To' recipient", state.ComposeSendFailure);
     }
 
     // ── data sheet view model: columns and rows ──

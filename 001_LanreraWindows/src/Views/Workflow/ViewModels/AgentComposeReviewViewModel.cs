@@ -420,10 +420,10 @@ public sealed class AgentComposeReviewViewModel : INotifyPropertyChanged
             // Cleared before the result is reported, so a dismiss raised after this point closes
             // directly.
             _agentSendInFlight = false;
+            // Always reports exactly once per triggered send, including early returns and exceptions.
+            _state.ReportComposeSendResult(failure is null, failure);
         }
 
-        // Always reports exactly once per triggered send, including early returns and exceptions.
-        _state.ReportComposeSendResult(failure is null, failure);
         if (_closeAfterAgentSend)
         {
             _closeAfterAgentSend = false;
