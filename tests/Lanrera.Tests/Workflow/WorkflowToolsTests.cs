@@ -155,6 +155,15 @@ public class WorkflowToolsTests
     }
 
     [Fact]
+    public void Mail_date_between_matches_a_mail_inside_the_range_only()
+    {
+        var mail = new EmailEntitySnapshot { Id = "m1", Timestamp = new DateTime(2026, 3, 15, 10, 0, 0, DateTimeKind.Utc) };
+        FilterRule Between(string range) => new() { Field = FilterField.MailDate, Condition = FilterCondition.Between, Value = range };
+        Assert.True(FilterRuleTool.EvaluateRule(Between("2026-03-01T00:00:00Z ~ 2026-03-31T00:00:00Z"), mail));
+        Assert.False(FilterRuleTool.EvaluateRule(Between("2026-04-01T00:00:00Z ~ 2026-04-30T00:00:00Z"), mail));
+    }
+
+    [Fact]
     public void Free_slot_search_moves_a_slot_that_would_run_past_the_workday_to_the_next_morning()
     {
         var today = DateTime.Today;

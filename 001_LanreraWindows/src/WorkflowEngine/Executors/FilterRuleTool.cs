@@ -113,8 +113,8 @@ public static class FilterRuleTool
 
 
     /// <summary>
-    /// Conditions without a matching case, including Between, evaluate to false. Null rule fields
-    /// are not guarded here.
+    /// Conditions without a matching case evaluate to false. Null rule fields are not guarded
+    /// here.
     /// </summary>
     public static bool EvaluateRule(FilterRule rule, EmailEntitySnapshot email, string mailSummary = "")
     {
@@ -197,7 +197,7 @@ public static class FilterRuleTool
 
     /// <summary>
     /// A field value that cannot be parsed as a date never matches. WithinDays accepts fractional
-    /// days: 1.5 means the last 129600 seconds.
+    /// days: 1.5 means the last 129600 seconds. Between takes "start ~ end" and includes both ends.
     /// </summary>
     public static bool EvaluateDateCondition(string fieldValue, FilterCondition condition, string value)
     {
@@ -213,6 +213,10 @@ public static class FilterRuleTool
                                           DateTimeStyles.RoundtripKind, out var before) && fd < before,
             FilterCondition.After => DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture,
                                          DateTimeStyles.RoundtripKind, out var after) && fd > after,
+            FilterCondition.Between => value.Split('~') is [var from, var to]
+                                       && DateTimeOffset.TryParse(from, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var start)
+                                       && DateTimeOffset.TryParse(to, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var end)
+                                       && fd >= start && fd <= end,
             _ => false
         };
     }
