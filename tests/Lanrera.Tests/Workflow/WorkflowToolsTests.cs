@@ -3,6 +3,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using Lanrera.Windows.Manager.Networking;
+using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.WorkflowEngine.Config;
 using Lanrera.Windows.WorkflowEngine.Core;
@@ -35,6 +36,18 @@ public class WorkflowToolsTests
 
         Assert.Equal(plain.DedupeKey, MailSendTool.BuildDedupeKey("wf1", "mail1", " Hi "));
         Assert.NotEqual(plain.DedupeKey, MailSendTool.BuildDedupeKey("wf1", "mail2", "Hi"));
+    }
+
+    [Fact]
+    public void An_agent_screen_mail_asked_with_its_body_carries_the_body_up_to_the_limit()
+    {
+        var mail = new EmailEntity
+        {
+            Id = "m1", Subject = "Plan", ToRecipients = "me@example.com",
+            Body = new EmailBodyEntity { ImapPlainBody = new string('a', AgentScreenToolSupport.BodyCharLimit + 10) },
+        };
+        Assert.Equal(new string('a', AgentScreenToolSupport.BodyCharLimit), AgentScreenToolSupport.Serialize(mail, includeBody: true)["body"]);
+        Assert.False(AgentScreenToolSupport.Serialize(mail, includeBody: false).ContainsKey("body"));
     }
 
     // ── document export ──

@@ -96,10 +96,13 @@ internal static class AgentScreenToolSupport
             }
         }
 
-        // Recipients are included only when the body is requested, so the finder sample leaves
-        // them out.
+        // Recipients and the body (its first BodyCharLimit characters) are included only when the
+        // body is requested, so the finder sample leaves them out.
         if (includeBody)
+        {
             data["recipients"] = e.ToRecipients ?? string.Empty;
+            data["body"] = Lanrera.Windows.Utilities.TextClip.Prefix(Core.EmailEntitySnapshot.BodyTextFor(e.Body?.ImapPlainBody, e.Body?.ImapHtmlBody) ?? string.Empty, BodyCharLimit);
+        }
 
         return data;
     }
