@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Lanrera.Windows.Core;
 using Lanrera.Windows.Manager.Networking;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
@@ -36,6 +37,39 @@ public class WorkflowToolsTests
 
         Assert.Equal(plain.DedupeKey, MailSendTool.BuildDedupeKey("wf1", "mail1", " Hi "));
         Assert.NotEqual(plain.DedupeKey, MailSendTool.BuildDedupeKey("wf1", "mail2", "Hi"));
+    }
+
+    private sealed class Outbox : IWorkflowMailSendService
+    {
+        public WorkflowMailSendRequest? Sent;
+        public Task SendAsync(WorkflowMailSendRequest request, CancellationToken ct = default)
+        {
+            Sent = request;
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task A_saved_draft_is_sent_with_its_cc_recipients()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "lanrera-p6-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var drafts = new McpDraftStore(new AppPaths(root));
+            var outbox = new Outbox();
+            var id = await drafts.UpsertAsync("me@example.com", null!, ["ann@example.com"], "carl@example.com; dora@example.com",
+                "Plan", "<p>Hi</p>", "Hi", null!, TestContext.Current.CancellationToken);
+
+            var result = await new SendEmailTool(new McpServices { Drafts = drafts, MailSend = new McpMailSendService(outbox) })
+                .ExecuteAsync(new Dictionary<string, object?> { ["accountEmail"] = "me@example.com", ["draftId"] = id });
+
+            Assert.True(result.Success);
+            Assert.Equal(new[] { "carl@example.com", "dora@example.com" }, outbox.Sent!.Cc);
+        }
+        finally
+        {
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+        }
     }
 
     [Fact]

@@ -232,7 +232,7 @@ public sealed class McpDraftStore : IMcpDraftStore
                 && string.Equals(d.AccountEmail, accountEmail, StringComparison.OrdinalIgnoreCase))
             {
                 return Task.FromResult<McpDraftForm?>(new McpDraftForm(
-                    d.To, d.Subject, d.Html, d.Plain));
+                    d.To, d.Subject, d.Html, d.Plain, d.Cc));
             }
             return Task.FromResult<McpDraftForm?>(null);
         }

@@ -199,13 +199,14 @@ public sealed class McpMailReadService : IMcpMailReadService
         var html = entity.GetHtmlBody();
         var plain = entity.GetPlainBody();
         // An entry counts as a stub only when both bodies are empty and the body record does not
-        // report content. Empty parts of the form are passed as null rather than "".
+        // report content. Empty bodies are passed as null rather than "".
         var stub = html.Length == 0 && plain.Length == 0 && entity.Body?.HasBodyContent != true;
         var form = new McpDraftForm(
             entity.ToAddresses(),
             MailboxDraftSubject(entity),
             html.Length > 0 ? html : null,
-            plain.Length > 0 ? plain : null);
+            plain.Length > 0 ? plain : null,
+            entity.Body?.CcRecipients);
         return new McpMailboxDraft(entity.Id, entity.AccountEmail ?? accountEmail, form, stub);
     }
 

@@ -11,6 +11,7 @@ namespace Lanrera.Windows.WorkflowEngine.Mcp;
 /// <param name="InReplyToRfc">Optional Message-ID this message replies to.</param>
 /// <param name="OriginDraftId">Optional draft this message originates from.</param>
 /// <param name="References">Optional RFC Message-ID thread chain.</param>
+/// <param name="Cc">Optional Cc addresses.</param>
 public sealed record McpMailSendRequest(
     string From,
     IReadOnlyList<string> To,
@@ -19,4 +20,5 @@ public sealed record McpMailSendRequest(
     string PlainBody,
     string? InReplyToRfc = null,
     string? OriginDraftId = null,
-    IReadOnlyList<string>? References = null);
+    IReadOnlyList<string>? References = null,
+    IReadOnlyList<string>? Cc = null);

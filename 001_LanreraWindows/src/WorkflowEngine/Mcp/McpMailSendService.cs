@@ -21,6 +21,7 @@ public sealed class McpMailSendService : IMcpMailSendService
             {
                 From = request.From,
                 To = request.To,
+                Cc = request.Cc ?? Array.Empty<string>(),
                 Subject = request.Subject,
                 HtmlBody = request.HtmlBody,
                 PlainBody = request.PlainBody,

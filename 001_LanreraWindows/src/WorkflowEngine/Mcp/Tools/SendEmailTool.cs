@@ -78,7 +78,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
 
         string? resolvedId = null;    // 정리에 쓸 식별자 — 로컬=해석된 id, 메일함=초안 원본의 DraftId
         var mailboxDraft = false;     // 정리가 로컬 폴더가 아니라 메일함(IMAP)을 건드려야 하나
-        IReadOnlyList<string> to;
+        IReadOnlyList<string> to, cc = [];
         string subject;
         string htmlBody, plainBody;
         if (draftId != null)
@@ -92,6 +92,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
             resolvedId = values.ResolvedId;
             mailboxDraft = values.MailboxDraft;
             to = form.To;
+            cc = AgentScreenToolSupport.Normalize([form.Cc ?? ""]);
             subject = form.Subject;
             // The body falls back from Html to Plain to empty, and plain text is derived from the
             // HTML when the draft has none. A draft with only Plain "hi" sends "hi" as both
@@ -114,7 +115,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
 
         // The original draftId, not resolvedId, goes into the request; reply threading and
         // references are left unset for a new send.
-        var request = new McpMailSendRequest(account, to, subject, MailSendTool.HtmlBody(htmlBody), plainBody, null, draftId);
+        var request = new McpMailSendRequest(account, to, subject, MailSendTool.HtmlBody(htmlBody), plainBody, null, draftId, Cc: cc);
         await _s.MailSend.SendAsync(request);
 
         // Cleanup runs only after SendAsync returns. If the send throws, the draft is kept, so the
@@ -232,7 +233,7 @@ public sealed class SendEmailTool : McpToolBase, IMcpMailCardPreview
         var (values, failure) = await LoadDraftAsync(account, draftId, log: false);
         if (values == null) return MailConfirmCard.UnavailableSend(MailSendVia.Draft);
         var f = values.Form;
-        return MailConfirmCard.ForSend(MailSendVia.Draft, f.To, null, null,
+        return MailConfirmCard.ForSend(MailSendVia.Draft, f.To, AgentScreenToolSupport.Normalize([f.Cc ?? ""]), null,
                 f.Subject, MailSendTool.PlainText(f.Html ?? f.Plain ?? String.Empty), 0)
             with
             {
