@@ -4,8 +4,10 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using Lanrera.Avalonia;
 using Lanrera.Avalonia.Navigation;
 using Lanrera.Avalonia.Views.Calendar;
 using Lanrera.Avalonia.Views.Crew;
@@ -15,6 +17,8 @@ using Lanrera.Avalonia.Views.PriorityStack;
 using Lanrera.Avalonia.Views.Proposal;
 using Lanrera.Avalonia.Views.Settings;
 using Lanrera.Avalonia.Views.Tour;
+using Lanrera.Windows.Core;
+using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.Calendar;
@@ -24,6 +28,8 @@ using Lanrera.Windows.Views.Plan;
 using Lanrera.Windows.Views.PriorityStack;
 using Lanrera.Windows.Views.Settings;
 using Lanrera.Windows.Views.Tour;
+using LanreraServer;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Lanrera.Tests.HeadlessSession;
 
@@ -112,6 +118,43 @@ public class P13bOtherScreensTests
         }
         finally { OnboardingFlow.CurrentPage = before; }
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Onboarding_link_list_remove_button_unlinks_the_account()
+    {
+        var services = App.Services!;
+        var email = $"onbd{Guid.NewGuid():N}"[..14] + "@example.com";
+        var second = $"onbe{Guid.NewGuid():N}"[..14] + "@example.com";
+        // The stand-in lists two mailboxes of the user: the sign-in links both.
+        var user = StubStore.UserByEmail(email, "google");
+        lock (user.Mailboxes)
+        {
+            user.Mailboxes.Add(new StubMailbox { Email = email, Provider = "custom" });
+            user.Mailboxes.Add(new StubMailbox { Email = second, Provider = "custom" });
+        }
+        var (signedIn, detail) = await ProgramSignIn.RunAsync(services, email);
+        Assert.True(signedIn, detail);
+        var links = services.GetRequiredService<LinkedEmailManager>();
+        for (var i = 0; i < 200 && !(await links.ListAsync()).Any(u => u.Email == second); i++) await Task.Delay(50);
+        var popup = new IntegrationPopUp();
+        var window = Show(popup);
+        try
+        {
+            Button? Remove() => popup.GetVisualDescendants().OfType<Button>().SingleOrDefault(b => second.Equals(b.Tag));
+            await Until(() => Remove() is not null);
+            Remove()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => { lock (user.Mailboxes) return user.Mailboxes.All(m => m.Email != second); });
+        }
+        finally
+        {
+            var auth = services.GetRequiredService<AuthManager>();
+            await auth.UnlinkEmailAsync(second);
+            await auth.UnlinkEmailAsync(email);
+            ProgramSignIn.EndAppSession(services);
+            AccountDataFolder.Close("test_end");
+            window.Close();
+        }
     }
 
     [AvaloniaFact]

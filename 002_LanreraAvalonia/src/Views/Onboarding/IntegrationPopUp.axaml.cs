@@ -466,14 +466,14 @@ public partial class IntegrationPopUp : UserControl
         ShowWizardSheet(wizVm);
     }
 
-    private void OnRemoveRow(object? sender, RoutedEventArgs e)
+    private async void OnRemoveRow(object? sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: string email }) return;
-        // This removes the row only from the local list. Every row with that email is removed, and
-        // nothing else in the shown code is notified.
+        // Every row with that email leaves the local list at once; the account is then unlinked.
         _rows.RemoveAll(r => r.Email == email);
         RenderRows();
         UpdateButtonState();
+        await OnboardingFlow.UnlinkAsync(email);
     }
 
     // ── 팝업 ──
