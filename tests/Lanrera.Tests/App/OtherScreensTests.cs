@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.VisualTree;
 using Lanrera.Avalonia;
 using Lanrera.Avalonia.Navigation;
@@ -273,6 +274,35 @@ public class P13bOtherScreensTests
         vm.RequestDelete(crew);
         vm.ConfirmDelete();
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Crew_settings_sheet_marks_the_automation_level_picked_in_it()
+    {
+        var vm = Service<CrewViewModel>();
+        var view = new CrewView { DataContext = vm };
+        var window = Show(view);
+        vm.CreateNewCrew();
+        var crew = vm.Crews[0];
+        vm.SelectCrew(crew);
+        vm.OpenSettingsCommand.Execute(null);
+        Settle(window);
+        try
+        {
+            var list = Assert.Single(view.GetVisualDescendants().OfType<CrewSettingsSheet>()).FindControl<StackPanel>("AutomationList")!;
+            var pick = Array.FindIndex(CrewSettingsOptions.AutomationLevels, l => l != crew.AutomationLevel);
+            ((Button)list.Children[pick]).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Settle(window);
+            // Only the active level's row is tinted.
+            Assert.Equal(pick, list.Children.OfType<Button>().ToList().FindIndex(b => b.Background != Brushes.Transparent));
+        }
+        finally
+        {
+            vm.DoneSettingsCommand.Execute(null);
+            vm.RequestDelete(crew);
+            vm.ConfirmDelete();
+            window.Close();
+        }
     }
 
     [AvaloniaFact]

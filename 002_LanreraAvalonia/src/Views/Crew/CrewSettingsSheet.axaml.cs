@@ -20,7 +20,7 @@ namespace Lanrera.Avalonia.Views.Crew;
 
 /// <summary>
 /// Settings sheet for the selected crew. Rebuilds the account cards when
-/// SelectedCrew or ExpandedAccountId changes, and every section when
+/// ExpandedAccountId changes, and every section when SelectedCrew or
 /// SettingsTab changes.
 /// </summary>
 public partial class CrewSettingsSheet : UserControl
@@ -66,12 +66,12 @@ public partial class CrewSettingsSheet : UserControl
     {
         switch (e.PropertyName)
         {
-            // A crew or expansion change rebuilds only the account cards; a tab change, or the
+            // An expansion change rebuilds only the account cards; a crew or tab change, or the
             // sheet being opened for the selected crew, rebuilds both sections.
-            case nameof(CrewViewModel.SelectedCrew):
             case nameof(CrewViewModel.ExpandedAccountId):
                 RebuildAccounts();
                 break;
+            case nameof(CrewViewModel.SelectedCrew):
             case nameof(CrewViewModel.SettingsTab):
             case nameof(CrewViewModel.ShowSettings):
                 RebuildAll();
