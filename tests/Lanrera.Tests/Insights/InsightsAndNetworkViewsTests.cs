@@ -101,6 +101,32 @@ public class P13aInsightsAndNetworkViewsTests
     }
 
     [AvaloniaFact]
+    public void Network_canvas_press_on_the_view_itself_clears_the_selection()
+    {
+        var vm = Service<NetworkCanvasViewModel>();
+        var view = new NetworkCanvasView { DataContext = vm };
+        var window = Show(view);
+
+        vm.ActivateTourDemo();
+        Settle(window);
+        try
+        {
+            vm.Workspace.Select(vm.OrganizationNodes.First().MemberEmails.ToList(), additive: false);
+            Assert.NotEmpty(vm.Workspace.SelectedContactEmails);
+            var pointer = new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true);
+            view.RaiseEvent(new PointerPressedEventArgs(view, pointer, view, default, 0,
+                new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
+            Assert.Empty(vm.Workspace.SelectedContactEmails);
+        }
+        finally
+        {
+            vm.Workspace.ClearSelection();
+            vm.DeactivateTourDemo();
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
     public void Side_panel_mail_pill_in_the_main_window_opens_the_mail_tab()
     {
         var main = (MainWindow)((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;
