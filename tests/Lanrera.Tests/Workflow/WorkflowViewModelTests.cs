@@ -3,6 +3,7 @@ using Lanrera.Windows.Core;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.EmailControl;
 using Lanrera.Windows.Views.Workflow.Model;
+using Lanrera.Windows.Views.Workflow.SettingsPanels;
 using Lanrera.Windows.Views.Workflow.ViewModels;
 using Lanrera.Windows.Views.Workflow.Views;
 using Lanrera.Windows.WorkflowEngine.Config;
@@ -118,6 +119,24 @@ public class WorkflowViewModelTests : IDisposable
         editor.Undo();
         Assert.Contains(editor.Nodes, n => n.Id == alarm.Id);
         Assert.Equal(2, editor.Connections.Count(c => c.FromNodeId == alarm.Id || c.ToNodeId == alarm.Id));
+    }
+
+    [Fact]
+    public async Task A_header_row_edited_after_an_earlier_row_is_deleted_changes_that_header()
+    {
+        var (editor, _, _, _) = await EditorAsync();
+        editor.AddNode(WorkflowNodeType.ActionAPIRequest, new WorkflowPoint(392, 1600));
+        var api = Assert.Single(editor.Nodes, n => n.NodeType == WorkflowNodeType.ActionAPIRequest);
+        api.Config.ApiHeaders = [new ApiHeader { Key = "Accept" }, new ApiHeader { Key = "X-Team" }];
+        var panel = new NodeEditContext(api, editor);
+        var rows = NodeSettingsAssist.ApiHeaderRows(panel);
+        panel.Rebuild = () => rows = NodeSettingsAssist.ApiHeaderRows(panel);
+
+        rows[0].Delete();
+        rows.Single(r => r.Key == "X-Team").SetValue("sales");
+
+        var header = Assert.Single(panel.Node.Config.ApiHeaders!);
+        Assert.Equal(("X-Team", "sales"), (header.Key, header.Value));
     }
 
     // ── agent compose review ──

@@ -110,6 +110,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
         private static IReadOnlyList<KeyValueRowView> KeyValueRows<T>(
             Func<List<T>> getList,
             Action<List<T>> commitList,
+            Action rebuild,
             Func<T, string> getKey, Func<T, string> getValue,
             Action<T, string> setKey, Action<T, string> setValue,
             Func<T, bool>? getEnabled = null, Action<T, bool>? setEnabled = null)
@@ -121,8 +122,8 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
             for (var i = 0; i < src.Count; i++)
             {
                 // Each row keeps only its index, not the item. Every callback re-reads the current
-                // list by that index, so a row built before another row was deleted can act on a
-                // different item, and can go out of range.
+                // list by that index, so a delete rebuilds the rows: a row built before another row
+                // was deleted would act on a different item, or go out of range.
                 var idx = i; // 捕获
                 rows.Add(new KeyValueRowView(
                     Key: getKey(src[idx]),
@@ -151,6 +152,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
                         var l = getList()?.ToList() ?? new List<T>();
                         if (idx < l.Count) l.RemoveAt(idx);
                         commitList(l);
+                        rebuild();
                     },
                     IsEnabled: getEnabled?.Invoke(src[idx]) ?? true,
                     ToggleEnabled: () =>
@@ -171,6 +173,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
         internal static IReadOnlyList<KeyValueRowView> ApiHeaderRows(NodeEditContext ctx) => KeyValueRows(
             getList: () => ctx.Node.Config.ApiHeaders,
             commitList: l => ctx.Commit(cfg => cfg.ApiHeaders = l),
+            rebuild: () => ctx.Rebuild?.Invoke(),
             getKey: h => h.Key, getValue: h => h.Value,
             setKey: (h, v) => h.Key = v, setValue: (h, v) => h.Value = v,
             getEnabled: h => h.IsEnabled, setEnabled: (h, on) => h.IsEnabled = on);
@@ -188,6 +191,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
         internal static IReadOnlyList<KeyValueRowView> ApiQueryRows(NodeEditContext ctx) => KeyValueRows(
             getList: () => ctx.Node.Config.ApiQueryParams,
             commitList: l => ctx.Commit(cfg => cfg.ApiQueryParams = l),
+            rebuild: () => ctx.Rebuild?.Invoke(),
             getKey: q => q.Key, getValue: q => q.Value,
             setKey: (q, v) => q.Key = v, setValue: (q, v) => q.Value = v,
             getEnabled: q => q.IsEnabled, setEnabled: (q, on) => q.IsEnabled = on);
@@ -203,6 +207,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
         internal static IReadOnlyList<KeyValueRowView> ApiFormDataRows(NodeEditContext ctx) => KeyValueRows(
             getList: () => ctx.Node.Config.ApiBodyFormData,
             commitList: l => ctx.Commit(cfg => cfg.ApiBodyFormData = l),
+            rebuild: () => ctx.Rebuild?.Invoke(),
             getKey: f => f.Key, getValue: f => f.Value,
             setKey: (f, v) => f.Key = v, setValue: (f, v) => f.Value = v,
             getEnabled: f => f.IsEnabled, setEnabled: (f, on) => f.IsEnabled = on);
@@ -262,6 +267,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
                         var l = ctx.Node.Config.ApiResponseParsing?.ToList() ?? new List<ApiResponseMapping>();
                         if (idx < l.Count) l.RemoveAt(idx);
                         ctx.Commit(cfg => cfg.ApiResponseParsing = l);
+                        ctx.Rebuild?.Invoke();
                     }));
             }
 
@@ -314,6 +320,7 @@ namespace Lanrera.Windows.Views.Workflow.SettingsPanels
                             var l = cfg.MailEditActions;
                             if (l != null && idx < l.Count) l.RemoveAt(idx);
                         });
+                        ctx.Rebuild?.Invoke();
                     }));
             }
             return rows;
