@@ -154,6 +154,28 @@ public class P11WorkflowViewsTests
     }
 
     [AvaloniaFact]
+    public async Task A_chat_panel_shown_again_shows_the_conversation_opened_after()
+    {
+        var (vm, _, window) = await OpenContainer();
+        var chat = new WorkflowChatPanel { DataContext = vm.Chat };
+        window.Content = chat;
+        Settle(window);
+        // The panel leaves the window and comes back under the same view model.
+        window.Content = null;
+        Settle(window);
+        window.Content = chat;
+        Settle(window);
+
+        var conv = vm.Conversations.CreateConversation("P11 shown again");
+        vm.Conversations.AppendMessage(conv.Id, new WorkflowChatMessage(ChatRole.User, "Which invoices are still open?"));
+        vm.Chat.LoadConversation(conv);
+        Settle(window);
+
+        Assert.Contains(Texts(chat), t => t.Contains("Which invoices are still open?"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Database_tab_shows_the_rows_of_the_workflow_sheet()
     {
         var (vm, view, window) = await OpenContainer();

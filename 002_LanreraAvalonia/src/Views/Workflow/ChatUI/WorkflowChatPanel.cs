@@ -116,6 +116,9 @@ public partial class WorkflowChatPanel : UserControl
 
     private void OnPanelLoaded(object? sender, RoutedEventArgs e)
     {
+        // Unloaded drops the view-model hooks, and a panel loaded again under the same data
+        // context gets no DataContextChanged, so they are re-attached here.
+        if (_vm is null && DataContext is WorkflowAIChatViewModel) HookVm();
         UpdateModeChrome();
         UpdateSendButton();
         var loc = InsightLocalizer.Manager;
