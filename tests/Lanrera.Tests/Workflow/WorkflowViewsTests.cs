@@ -134,6 +134,38 @@ public class P11WorkflowViewsTests
     }
 
     [AvaloniaFact]
+    public async Task A_link_drag_cut_off_before_the_release_connects_nothing()
+    {
+        var (vm, _, canvas, window) = await OpenNewWorkflowEditor();
+        var editorVm = vm.Host.ActiveEditor!;
+        var frame = canvas.Frame!;
+        var link = Assert.Single(frame.Scene.Edges);
+        var t = new CanvasTransformTool(frame.Scale, new VectorD(frame.OffsetX, frame.OffsetY));
+        var (a, b) = (t.ToScreen(new PointD(link.StartX, link.StartY)), t.ToScreen(new PointD(link.EndX, link.EndY)));
+        var (from, to) = (canvas.TranslatePoint(new Point(a.X, a.Y), window)!.Value, canvas.TranslatePoint(new Point(b.X, b.Y), window)!.Value);
+        editorVm.RemoveConnection(Assert.Single(editorVm.Connections).Id);
+        Settle(window);
+
+        // The pointer is taken from the canvas (a system dialog, a focus change) while the link's end is on the port.
+        EventHandler<PointerEventArgs> takeAway = (_, e) => e.Pointer.Capture(null);
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        window.AddHandler(InputElement.PointerMovedEvent, takeAway, handledEventsToo: true);
+        window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        window.RemoveHandler(InputElement.PointerMovedEvent, takeAway);
+        window.MouseUp(to, MouseButton.Left);
+        Settle(window);
+        Assert.Empty(editorVm.Connections);
+
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(to, MouseButton.Left);
+        Settle(window);
+        Assert.Single(editorVm.Connections);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task A_conversation_row_opens_the_chat_panel_on_its_messages()
     {
         var (vm, view, window) = await OpenContainer();

@@ -485,9 +485,13 @@ public partial class WorkflowEditorView
         // CaptureLost synchronously while we're still handling Release. Without the guard
         // that second pass would double-run EndPortDrag and reset the state again.
         if (_releasing) return;
-        // With no release position available, the last recorded move point is used to end the port
-        // drag.
-        if (_portDragging && Vm is not null) Vm.EndPortDrag(ToModel(_portDragLastPoint), _scale, ToModel(_offset));
+        // The start port is cleared first, so ending the port drag only resets its state and
+        // connects nothing.
+        if (_portDragging && Vm is not null)
+        {
+            Vm.DragStartPort = null;
+            Vm.EndPortDrag(ToModel(_portDragLastPoint), _scale, ToModel(_offset));
+        }
         _panning = false;
         _selectionBox = null;
         ResetInputState();
