@@ -81,6 +81,10 @@ public partial class CrewView : UserControl
         MenuItem deactivate = new() { Header = CrewCopy.Deactivate };
         deactivate.Bind(Visual.IsVisibleProperty, new Binding("IsEnabled"));
 
+        // Both toggle the Crew of the row the menu was opened on, which need not be the selected one.
+        activate.Click += (_, _) => { if (activate.DataContext is Lanrera.Windows.Views.Crew.Crew crew) _vm?.ToggleEnabled(crew); };
+        deactivate.Click += (_, _) => { if (deactivate.DataContext is Lanrera.Windows.Views.Crew.Crew crew) _vm?.ToggleEnabled(crew); };
+
         LanreraIcon trashIcon = new() { Size = 12 };
         BindResource(trashIcon, LanreraIcon.DataProperty, "LanreraIcon.Crew.Trash");
         BindResource(trashIcon, LanreraIcon.BrushProperty, "LanreraDestructiveBrush");
