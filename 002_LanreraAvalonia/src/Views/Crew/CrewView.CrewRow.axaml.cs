@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Lanrera.Avalonia.Controls;
@@ -82,8 +83,12 @@ public partial class CrewView : UserControl
         deactivate.Bind(Visual.IsVisibleProperty, new Binding("IsEnabled"));
 
         // Both toggle the Crew of the row the menu was opened on, which need not be the selected one.
-        activate.Click += (_, _) => { if (activate.DataContext is Lanrera.Windows.Views.Crew.Crew crew) _vm?.ToggleEnabled(crew); };
-        deactivate.Click += (_, _) => { if (deactivate.DataContext is Lanrera.Windows.Views.Crew.Crew crew) _vm?.ToggleEnabled(crew); };
+        EventHandler<RoutedEventArgs> toggle = (sender, _) =>
+        {
+            if ((sender as MenuItem)?.DataContext is Lanrera.Windows.Views.Crew.Crew crew) _vm?.ToggleEnabled(crew);
+        };
+        activate.Click += toggle;
+        deactivate.Click += toggle;
 
         LanreraIcon trashIcon = new() { Size = 12 };
         BindResource(trashIcon, LanreraIcon.DataProperty, "LanreraIcon.Crew.Trash");

@@ -20,7 +20,7 @@ public partial class NetworkCanvasView : UserControl
         // Clicking on empty canvas deselects all
         if (e.Source == this || e.Source is Border { Name: "InfiniteCanvas" })
         {
-            (DataContext as Lanrera.Windows.Views.NetworkCanvas.NetworkCanvasViewModel)?.Workspace.ClearSelection();
+            Vm?.Workspace.ClearSelection();
         }
     }
 

@@ -101,7 +101,8 @@ internal static class AgentScreenToolSupport
         if (includeBody)
         {
             data["recipients"] = e.ToRecipients ?? string.Empty;
-            data["body"] = Lanrera.Windows.Utilities.TextClip.Prefix(Core.EmailEntitySnapshot.BodyTextFor(e.Body?.ImapPlainBody, e.Body?.ImapHtmlBody) ?? string.Empty, BodyCharLimit);
+            data["body"] = Utilities.TextClip.Prefix(
+                Core.EmailEntitySnapshot.BodyTextFor(e.Body?.ImapPlainBody, e.Body?.ImapHtmlBody), BodyCharLimit) ?? string.Empty;
         }
 
         return data;
