@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -15,9 +16,12 @@ using Lanrera.Avalonia.Views.MainUI.EmailDetail;
 using Lanrera.Avalonia.Views.MainUI.EmailList;
 using Lanrera.Avalonia.Views.MainUI.Sidebar;
 using Lanrera.Avalonia.Views.MainUI.Toolbar;
+using Lanrera.Windows.EmailLogic;
+using Lanrera.Windows.Manager.Auth;
 using Lanrera.Windows.Models;
 using Lanrera.Windows.ViewModels;
 using Lanrera.Windows.Views.EmailControl;
+using Lanrera.Windows.Views.MainUI.Sidebar;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Lanrera.Tests.HeadlessSession;
@@ -143,5 +147,39 @@ public class P12MailViewsTests
         vm.SenderVM.Subject = "Launch checklist";
         Assert.Contains(Texts(sender), t => t == "Launch checklist");
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_category_row_and_a_label_row_are_built_and_their_menus_reach_their_account_section()
+    {
+        var sidebar = new SidebarView();
+        var windows = new List<Window>();
+        List<MenuItem> OpenMenu(string templateKey, string email, string provider, out SidebarViewModel.AccountSectionVM section)
+        {
+            var template = Assert.IsAssignableFrom<IDataTemplate>(sidebar.FindResource(templateKey));
+            section = new SidebarViewModel.AccountSectionVM(new UserEntity { Email = email, Provider = provider },
+                Service<MainUIViewModel>().Navigator, Service<GmailLabelApiClient>(), new GraphCategoryApiClient(), Service<AccessTokenManager>());
+            var node = new NavigatorViewModel.InboxFolderNode { Name = "Red", FullPath = "Red" };
+            var row = template.Build(node)!;
+            row.DataContext = node;
+            var window = Show(new AccountSectionHost { Section = section, Content = row });
+            windows.Add(window);
+            Assert.Contains("Red", Texts(row));
+            var button = row.GetVisualDescendants().OfType<Button>().Single(b => b.ContextMenu is not null);
+            button.ContextMenu!.Open(button);
+            Settle(window);
+            return button.ContextMenu.Items.OfType<MenuItem>().ToList();
+        }
+
+        var categoryItems = OpenMenu("CategoryNodeTemplate", "cat@outlook.com", "microsoft", out var categories);
+        Assert.Equal(categories.CategoryColorMenu, categoryItems[0].Header);
+        Assert.Same(categories.SetLabelColorCommand, categoryItems[1].Command);
+        Assert.Equal("cat@outlook.com|mscategory|Red|", categoryItems[1].CommandParameter);
+        Assert.Same(categories.DeleteCategoryCommand, categoryItems[2].Command);
+
+        var labelItems = OpenMenu("GmailLabelNodeTemplate", "label@gmail.com", "google", out var labels);
+        Assert.Same(labels.SetLabelColorCommand, labelItems[1].Command);
+        Assert.Same(labels.DeleteLabelCommand, labelItems[3].Command);
+        windows.ForEach(w => w.Close());
     }
 }

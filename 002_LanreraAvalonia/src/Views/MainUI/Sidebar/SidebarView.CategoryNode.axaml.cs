@@ -169,20 +169,31 @@ namespace Lanrera.Avalonia.Views.MainUI.Sidebar
                 return sectionList;
             }
 
-            private static T StaticResource<T>(IServiceProvider provider, string key) =>
-                (T)new StaticResourceExtension(key).ProvideValue(provider);
+            // The deferred template is built with no service provider, so a StaticResourceExtension
+            // can't resolve here; each key is made by the same factory the view registers it with.
+            private static T StaticResource<T>(IServiceProvider provider, string key) => (T)(key switch
+            {
+                "IndentConv" => CreateIndentConverter(provider),
+                "ArgbBrushConv" => CreateArgbBrushConverter(provider),
+                "MsCategoryColorMenu" => CreateMsCategoryColorMenu(provider),
+                "MsCategoryNoColorParam" => CreateMsCategoryNoColorParam(provider),
+                "MsCategoryColorBrush" => CreateMsCategoryColorBrush(provider),
+                _ => throw new ArgumentOutOfRangeException(nameof(key), key),
+            });
 
             /// <summary>
             /// Paths starting with "Section." resolve against the nearest AccountSectionHost
             /// ancestor rather than the node's DataContext, so commands and colours are shared
-            /// across all nodes of one account.
+            /// across all nodes of one account. The logical tree is searched, as the row's context
+            /// menu sits in a popup whose visual tree never reaches the host.
             /// </summary>
             private static Binding SectionBinding(string path, IValueConverter? converter = null) =>
                 new Binding(path)
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {
-                        AncestorType = typeof(AccountSectionHost)
+                        AncestorType = typeof(AccountSectionHost),
+                        Tree = TreeType.Logical
                     },
                     Converter = converter
                 };

@@ -162,11 +162,13 @@ public partial class SidebarView : UserControl
 
     /// <summary>
     /// The row's DataContext is the label node, so section-level state and commands are reached
-    /// through the nearest AccountSectionHost ancestor rather than through the node itself.
+    /// through the nearest AccountSectionHost ancestor rather than through the node itself. The
+    /// logical tree is searched, as the row's context menu sits in a popup whose visual tree never
+    /// reaches the host.
     /// </summary>
     private static Binding SectionBinding(string path) => new(path)
     {
-        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(AccountSectionHost) }
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(AccountSectionHost), Tree = TreeType.Logical }
     };
 
     /// <summary>Multi-binding of the owning section and this node's label path, fed to the given converter.</summary>
